@@ -1,0 +1,1700 @@
+using System;
+using System.Drawing;
+using System.Drawing.Drawing2D;
+using System.Windows.Forms;
+
+namespace QianchuanAuto
+{
+	internal sealed class RoundedButton : Button
+	{
+		private bool hover;
+
+		private bool pressed;
+
+		public RoundedButton()
+		{
+			this.Radius = 7;
+			this.BorderWidth = 2f;
+			this.BorderColor = AppOutlineTokens.Neutral;
+			this.HoverBackColor = AppTheme.PanelSoft;
+			this.DownBackColor = AppTheme.PrimaryDark;
+			this.GradientEndColor = Color.Empty;
+			this.DisabledBackColor = Color.Empty;
+			this.DisabledGradientEndColor = Color.Empty;
+			this.DisabledBorderColor = Color.Empty;
+			this.DisabledForeColor = Color.Empty;
+			this.DisabledIconForeColor = Color.Empty;
+			this.UseCompleteOutlineRenderer = true;
+			this.ActiveOutlineColor = AppOutlineTokens.Active;
+			this.SurfacePaintInset = 0;
+			this.ShowBottomBorder = false;
+			this.BottomBorderColor = Color.Empty;
+			this.IconText = string.Empty;
+			this.IconSize = 26;
+			this.IconBackColor = Color.Empty;
+			this.IconForeColor = Color.Empty;
+			this.IconBorderColor = Color.Empty;
+			this.SidebarIcon = SidebarIconKind.None;
+			this.SidebarIconLeft = 13;
+			this.SidebarIconTextGap = 22;
+			this.SidebarLayoutScale = 1f;
+			this.CenterSidebarIconAndText = false;
+			this.ShowIconUnderline = false;
+			this.ShowRightDot = false;
+			this.ShowLeftAccent = false;
+			this.LeftAccentColor = AppTheme.Primary;
+			this.ShowCheckGlyph = false;
+			this.ShowRadioGlyph = false;
+			this.RadioSelected = false;
+			this.BadgeText = string.Empty;
+			this.BadgeBackColor = Color.FromArgb(237, 244, 255);
+			this.BadgeForeColor = AppTheme.Primary;
+			this.BatchGlyph = BatchGlyphKind.None;
+			this.BatchGlyphSize = 18;
+			this.BatchGlyphGap = 7;
+			this.BatchGlyphRotationDegrees = 0f;
+			this.CompactBatchGlyph = false;
+			this.ShowDropdownGlyph = false;
+			this.ShowDropdownGlyphBorder = true;
+			this.CompactDropdownGlyph = false;
+			this.DropdownGlyphExpanded = false;
+			this.DropdownGlyphGap = 10;
+			this.DropdownGlyphScale = 1f;
+			this.ShowCopyGlyph = false;
+			this.ShowSurface = true;
+			this.ContentGoalGlyph = ContentGoalGlyphKind.None;
+			this.ContentGoalGlyphSelected = false;
+			this.ContentGoalGlyphSize = 20;
+			this.ContentGoalGlyphGap = 7;
+			base.FlatStyle = FlatStyle.Flat;
+			base.FlatAppearance.BorderSize = 0;
+			base.UseVisualStyleBackColor = false;
+			base.SetStyle(ControlStyles.AllPaintingInWmPaint | ControlStyles.UserPaint | ControlStyles.OptimizedDoubleBuffer | ControlStyles.ResizeRedraw, true);
+		}
+
+		public int Radius { get; set; }
+
+		public float BorderWidth { get; set; }
+
+		public Color BorderColor { get; set; }
+
+		public Color HoverBackColor { get; set; }
+
+		public Color DownBackColor { get; set; }
+
+		public Color GradientEndColor { get; set; }
+
+		public Color DisabledBackColor { get; set; }
+
+		public Color DisabledGradientEndColor { get; set; }
+
+		public Color DisabledBorderColor { get; set; }
+
+		public Color DisabledForeColor { get; set; }
+
+		public Color DisabledIconForeColor { get; set; }
+
+		public bool UseCompleteOutlineRenderer { get; set; }
+
+		public Color ActiveOutlineColor { get; set; }
+
+		public int SurfacePaintInset { get; set; }
+
+		public bool ShowBottomBorder { get; set; }
+
+		public Color BottomBorderColor { get; set; }
+
+		public string IconText { get; set; }
+
+		public int IconSize { get; set; }
+
+		public Color IconBackColor { get; set; }
+
+		public Color IconForeColor { get; set; }
+
+		public Color IconBorderColor { get; set; }
+
+		public SidebarIconKind SidebarIcon { get; set; }
+
+		public Image SharedBrandArtwork { get; set; }
+
+		public bool MonochromeNavigation { get; set; }
+
+		public int SidebarIconLeft { get; set; }
+
+		public int SidebarIconTextGap { get; set; }
+
+		public float SidebarLayoutScale { get; set; }
+
+		public bool CenterSidebarIconAndText { get; set; }
+
+		public string SidebarBadgeText { get; set; }
+
+		public bool ShowForwardChevron { get; set; }
+
+		public bool UseCompactTextPadding { get; set; }
+
+		public bool ShowIconUnderline { get; set; }
+
+		public bool ShowRightDot { get; set; }
+
+		public bool ShowLeftAccent { get; set; }
+
+		public Color LeftAccentColor { get; set; }
+
+		public bool ShowCheckGlyph { get; set; }
+
+		public bool ShowRadioGlyph { get; set; }
+
+		public bool RadioSelected { get; set; }
+
+		public string BadgeText { get; set; }
+
+		public Color BadgeBackColor { get; set; }
+
+		public Color BadgeForeColor { get; set; }
+
+		public BatchGlyphKind BatchGlyph { get; set; }
+
+		public int BatchGlyphSize { get; set; }
+
+		public int BatchGlyphGap { get; set; }
+
+		public float BatchGlyphRotationDegrees { get; set; }
+
+		public bool CompactBatchGlyph { get; set; }
+
+		public bool ShowDropdownGlyph { get; set; }
+
+		public bool ShowDropdownGlyphBorder { get; set; }
+
+		public bool CompactDropdownGlyph { get; set; }
+
+		public bool DropdownGlyphExpanded { get; set; }
+
+		public int DropdownGlyphGap { get; set; }
+
+		public float DropdownGlyphScale { get; set; }
+
+		public bool ShowCopyGlyph { get; set; }
+
+		public bool ShowSurface { get; set; }
+
+		public ContentGoalGlyphKind ContentGoalGlyph { get; set; }
+
+		public bool ContentGoalGlyphSelected { get; set; }
+
+		public int ContentGoalGlyphSize { get; set; }
+
+		public int ContentGoalGlyphGap { get; set; }
+
+		protected override void OnMouseEnter(EventArgs e)
+		{
+			this.hover = true;
+			base.Invalidate();
+			base.OnMouseEnter(e);
+		}
+
+		protected override void OnMouseLeave(EventArgs e)
+		{
+			this.hover = false;
+			this.pressed = false;
+			base.Invalidate();
+			base.OnMouseLeave(e);
+		}
+
+		protected override void OnMouseDown(MouseEventArgs mevent)
+		{
+			this.pressed = true;
+			base.Invalidate();
+			base.OnMouseDown(mevent);
+		}
+
+		protected override void OnMouseUp(MouseEventArgs mevent)
+		{
+			this.pressed = false;
+			base.Invalidate();
+			base.OnMouseUp(mevent);
+		}
+
+		protected override void OnGotFocus(EventArgs e)
+		{
+			base.OnGotFocus(e);
+			base.Invalidate();
+		}
+
+		protected override void OnLostFocus(EventArgs e)
+		{
+			base.OnLostFocus(e);
+			base.Invalidate();
+		}
+
+		protected override void OnPaint(PaintEventArgs pevent)
+		{
+			Graphics graphics = pevent.Graphics;
+			graphics.SmoothingMode = SmoothingMode.AntiAlias;
+			Color clearColor = this.ResolveParentBackColor();
+			// The control paints its own corners, so the area outside the rounded shape is filled
+			// with the nearest opaque ancestor color; without this the corners would show stale
+			// pixels or a mismatched block.
+			graphics.Clear(clearColor);
+			// A negative inset is treated as zero, so the surface never grows past the client
+			// bounds.
+			int num = Math.Max(0, this.SurfacePaintInset);
+			Rectangle rectangle = Rectangle.Inflate(base.ClientRectangle, -num, -num);
+			// Shrinks width and height by one so the right and bottom edges of the path land
+			// inside the client area; a path built on the full rectangle would lose its last pixel
+			// column and row to clipping.
+			rectangle.Width--;
+			rectangle.Height--;
+			// With ShowSurface off the base color is the parent color, so the hover, pressed and
+			// disabled colors below never apply.
+			Color color = this.ShowSurface ? this.BackColor : clearColor;
+			// Priority order is disabled, then pressed, then hover. A disabled button ignores
+			// mouse state even if the flags are still set.
+			if (this.ShowSurface && !base.Enabled)
+			{
+				color = (this.DisabledBackColor.IsEmpty ? Color.FromArgb(239, 243, 249) : this.DisabledBackColor);
+			}
+			else if (this.ShowSurface && this.pressed && !this.DownBackColor.IsEmpty)
+			{
+				color = this.DownBackColor;
+			}
+			else if (this.ShowSurface && this.hover && !this.HoverBackColor.IsEmpty)
+			{
+				color = this.HoverBackColor;
+			}
+			// Monochrome navigation always paints a flat parent-colored surface, overriding every
+			// state color chosen above.
+			if (this.MonochromeNavigation)
+			{
+				color = clearColor;
+			}
+			if (this.ShowSurface && !this.MonochromeNavigation)
+			{
+				Color color2 = base.Enabled ? this.GradientEndColor : this.DisabledGradientEndColor;
+				// The gradient is used only at rest, or whenever the button is disabled, so hover
+				// and pressed show their solid color instead of being masked by the gradient.
+				bool flag = !color2.IsEmpty && (!base.Enabled || (!this.hover && !this.pressed));
+				Color color3 = base.Enabled ? this.BorderColor : (this.DisabledBorderColor.IsEmpty ? AppTheme.Line : this.DisabledBorderColor);
+				// The pen width is at least one pixel, so a zero or negative BorderWidth still
+				// gives a visible stroke.
+				float num2 = Math.Max(1f, this.BorderWidth);
+				using (GraphicsPath graphicsPath = RoundedButton.CreateRoundPath(rectangle, this.Radius))
+				{
+					using (Brush brush = flag ? new LinearGradientBrush(rectangle, color, color2, LinearGradientMode.Horizontal) : new SolidBrush(color))
+					{
+						using (Pen pen = new Pen(color3, num2))
+						{
+							// An inset pen keeps the stroke inside the path, so a thick border is
+							// not clipped at the control edge.
+							pen.Alignment = PenAlignment.Inset;
+							graphics.FillPath(brush, graphicsPath);
+							// When the complete outline renderer is on, the border is drawn once
+							// at the end of painting, over all content, instead of here.
+							if (!this.UseCompleteOutlineRenderer)
+							{
+								graphics.DrawPath(pen, graphicsPath);
+							}
+						}
+					}
+				}
+				// The bottom border only makes sense with the plain border; the complete outline
+				// renderer draws its own edge.
+				if (this.ShowBottomBorder && !this.UseCompleteOutlineRenderer)
+				{
+					RoundedButton.DrawBottomRoundedBorder(graphics, rectangle, this.Radius, this.BottomBorderColor.IsEmpty ? color3 : this.BottomBorderColor, num2);
+				}
+			}
+			if (this.ShowLeftAccent && base.Enabled && !this.MonochromeNavigation)
+			{
+				// The accent bar height is clamped to between 18 and 30. For example, a 40 pixel
+				// tall rectangle gives 40 - 20 = 20.
+				int num3 = Math.Max(18, Math.Min(30, rectangle.Height - 20));
+				// These two Tag values stretch the accent to nearly full height, two pixels short
+				// at top and bottom.
+				if (string.Equals(Convert.ToString(base.Tag), "secondary-nav", StringComparison.Ordinal) || string.Equals(Convert.ToString(base.Tag), "home-nav", StringComparison.Ordinal))
+				{
+					num3 = Math.Max(1, rectangle.Height - 4);
+				}
+				Rectangle rect = new Rectangle(rectangle.Left + 3, rectangle.Top + Math.Max(0, (rectangle.Height - num3) / 2), 4, num3);
+				using (GraphicsPath graphicsPath2 = RoundedButton.CreateRoundPath(rect, 2))
+				{
+					using (SolidBrush brush2 = new SolidBrush(this.LeftAccentColor.IsEmpty ? AppTheme.Primary : this.LeftAccentColor))
+					{
+						graphics.FillPath(brush2, graphicsPath2);
+					}
+				}
+			}
+			// This is the text and glyph color for every content block below, so the disabled gray
+			// is applied once here.
+			Color foreColor = base.Enabled ? this.ForeColor : (this.DisabledForeColor.IsEmpty ? Color.FromArgb(145, 154, 171) : this.DisabledForeColor);
+			if (base.Enabled && this.MonochromeNavigation)
+			{
+				// In monochrome navigation the text turns to the highlight color on hover, while
+				// pressed, or when the item carries the left accent.
+				foreColor = ((this.hover || this.pressed || this.ShowLeftAccent) ? Color.FromArgb(0, 82, 254) : Color.FromArgb(32, 36, 43));
+			}
+			// The text rectangle starts as the padded surface, and each content block below
+			// narrows or moves it in turn. The order of those blocks matters, because later blocks
+			// read the rectangle left by earlier ones.
+			Rectangle rectangle2 = new Rectangle(rectangle.Left + base.Padding.Left, rectangle.Top + base.Padding.Top, Math.Max(0, rectangle.Width - base.Padding.Horizontal), Math.Max(0, rectangle.Height - base.Padding.Vertical));
+			if (this.ContentGoalGlyph != ContentGoalGlyphKind.None)
+			{
+				// The glyph size is kept between 16 and the rectangle height minus 12, but never
+				// below 16 even on short buttons. For example, with a size of 20 and a height of
+				// 30, the result is min(20, 18) = 18.
+				int num4 = Math.Max(16, Math.Min(this.ContentGoalGlyphSize, Math.Max(16, rectangle.Height - 12)));
+				int num5 = Math.Max(4, this.ContentGoalGlyphGap);
+				Size size = TextRenderer.MeasureText(this.Text ?? string.Empty, this.Font, new Size(int.MaxValue, int.MaxValue), TextFormatFlags.SingleLine | TextFormatFlags.NoPrefix | TextFormatFlags.NoPadding);
+				int num6 = num4 + num5 + size.Width;
+				// The glyph and text are centered as one group. The left offset is at least 4, so
+				// a text wider than the button starts at the left edge instead of a negative
+				// position.
+				int num7 = rectangle.Left + Math.Max(4, (rectangle.Width - num6) / 2);
+				Rectangle rectangle3 = new Rectangle(num7, rectangle.Top + Math.Max(0, (rectangle.Height - num4) / 2), num4, num4);
+				RoundedButton.DrawContentGoalGlyph(graphics, rectangle3, this.ContentGoalGlyph, this.ContentGoalGlyphSelected, foreColor);
+				// The text rectangle is only as wide as the measured text plus two pixels, and the
+				// caller's text alignment works inside that narrow box.
+				rectangle2 = new Rectangle(rectangle3.Right + num5, rectangle.Top + base.Padding.Top, Math.Min(size.Width + 2, Math.Max(0, rectangle.Right - rectangle3.Right - num5 - 4)), Math.Max(0, rectangle.Height - base.Padding.Vertical));
+			}
+			else if (this.SidebarIcon != SidebarIconKind.None)
+			{
+				// A zero or negative IconSize falls back to 28 here, while the IconText badge
+				// further down falls back to 26.
+				int num8 = (this.IconSize <= 0) ? 28 : this.IconSize;
+				int num9 = Math.Max(4, this.SidebarIconTextGap);
+				int num10 = rectangle.Left + Math.Max(4, this.SidebarIconLeft);
+				Size size2 = Size.Empty;
+				if (this.CenterSidebarIconAndText)
+				{
+					size2 = TextRenderer.MeasureText(this.Text ?? string.Empty, this.Font, new Size(int.MaxValue, int.MaxValue), TextFormatFlags.SingleLine | TextFormatFlags.NoPrefix | TextFormatFlags.NoPadding);
+					int num11 = num8 + num9 + size2.Width;
+					// Centering replaces SidebarIconLeft, which is ignored in this mode.
+					num10 = rectangle.Left + Math.Max(4, (rectangle.Width - num11) / 2);
+				}
+				Rectangle rectangle4 = new Rectangle(num10, rectangle.Top + Math.Max(0, (rectangle.Height - num8) / 2), num8, num8);
+				Color color5 = base.Enabled ? (this.IconForeColor.IsEmpty ? AppTheme.Primary : this.IconForeColor) : (this.DisabledIconForeColor.IsEmpty ? Color.FromArgb(145, 154, 171) : this.DisabledIconForeColor);
+				if (!this.IconBackColor.IsEmpty)
+				{
+					using (GraphicsPath graphicsPath3 = RoundedButton.CreateRoundPath(rectangle4, Math.Max(4, num8 / 4)))
+					{
+						using (SolidBrush brush3 = new SolidBrush(this.IconBackColor))
+						{
+							graphics.FillPath(brush3, graphicsPath3);
+							if (!this.IconBorderColor.IsEmpty)
+							{
+								using (Pen pen2 = new Pen(this.IconBorderColor, 1f))
+								{
+									graphics.DrawPath(pen2, graphicsPath3);
+								}
+							}
+						}
+					}
+				}
+				// The icon color switch happens after the icon background has been painted, so the
+				// background box keeps its own colors in monochrome mode.
+				if (this.MonochromeNavigation)
+				{
+					color5 = foreColor;
+				}
+				// When brand artwork is set it replaces the line icon, except in monochrome mode,
+				// where the tinted line icon is always drawn.
+				if (this.SharedBrandArtwork != null && !this.MonochromeNavigation)
+				{
+					graphics.DrawImage(this.SharedBrandArtwork, rectangle4);
+				}
+				else
+				{
+					RoundedButton.DrawSidebarLineIcon(graphics, rectangle4, this.SidebarIcon, color5);
+				}
+				if (this.ShowIconUnderline && base.Enabled)
+				{
+					using (Pen pen3 = new Pen(color5, 3f))
+					{
+						pen3.StartCap = LineCap.Round;
+						pen3.EndCap = LineCap.Round;
+						// The underline sits at the bottom of the button, not under the icon box,
+						// and runs five pixels past the icon on each side.
+						graphics.DrawLine(pen3, rectangle4.Left - 5, rectangle.Bottom - 3, rectangle4.Right + 5, rectangle.Bottom - 3);
+					}
+				}
+				if (this.CenterSidebarIconAndText)
+				{
+					rectangle2 = new Rectangle(rectangle4.Right + num9, rectangle.Top + base.Padding.Top, Math.Min(size2.Width + 2, Math.Max(0, rectangle.Right - rectangle4.Right - num9 - 4)), Math.Max(0, rectangle.Height - base.Padding.Vertical));
+				}
+				else
+				{
+					// Extra right margin is reserved for the right dot: 20 pixels with the dot and
+					// 6 without, both multiplied by the layout scale. For example, a scale of 1.5
+					// with the dot gives 30.
+					int num12 = Math.Max(1, (int)Math.Round((double)((float)(this.ShowRightDot ? 20 : 6) * this.SidebarLayoutScale)));
+					rectangle2 = new Rectangle(rectangle4.Right + num9, rectangle.Top + base.Padding.Top, Math.Max(0, rectangle.Right - rectangle4.Right - num9 - num12), Math.Max(0, rectangle.Height - base.Padding.Vertical));
+				}
+			}
+			else if (!string.IsNullOrWhiteSpace(this.IconText))
+			{
+				int num13 = (this.IconSize <= 0) ? 26 : this.IconSize;
+				Rectangle rectangle5 = new Rectangle(rectangle.Left + 12, rectangle.Top + Math.Max(0, (rectangle.Height - num13) / 2), num13, num13);
+				Color color6 = this.IconBackColor.IsEmpty ? Color.FromArgb(237, 244, 255) : this.IconBackColor;
+				Color color7 = this.IconForeColor.IsEmpty ? AppTheme.Primary : this.IconForeColor;
+				if (!base.Enabled)
+				{
+					color6 = Color.FromArgb(232, 236, 244);
+					color7 = Color.FromArgb(145, 154, 171);
+				}
+				// Labels with more than one character use a smaller font so they fit the box. For
+				// example, a 26 pixel box gives 26 × 0.36 = 9.36, raised to the 9.8 minimum, for
+				// one character, and 26 × 0.3 = 7.8 for two.
+				float num14 = (this.IconText.Length > 1) ? Math.Max(7.8f, (float)num13 * 0.3f) : Math.Max(9.8f, (float)num13 * 0.36f);
+				using (GraphicsPath graphicsPath4 = RoundedButton.CreateRoundPath(rectangle5, 7))
+				{
+					using (SolidBrush brush4 = new SolidBrush(color6))
+					{
+						using (Font font = AppTheme.Font(num14, FontStyle.Bold))
+						{
+							graphics.FillPath(brush4, graphicsPath4);
+							if (!this.IconBorderColor.IsEmpty)
+							{
+								using (Pen pen4 = new Pen(this.IconBorderColor))
+								{
+									graphics.DrawPath(pen4, graphicsPath4);
+								}
+							}
+							TextRenderer.DrawText(graphics, this.IconText, font, rectangle5, color7, TextFormatFlags.SingleLine | TextFormatFlags.NoPrefix | TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
+						}
+					}
+				}
+				// The text starts 12 pixels after the badge, and 20 is taken off the width,
+				// leaving 8 pixels on the right.
+				rectangle2 = new Rectangle(rectangle5.Right + 12, rectangle.Top + base.Padding.Top, Math.Max(0, rectangle.Right - rectangle5.Right - 20), Math.Max(0, rectangle.Height - base.Padding.Vertical));
+			}
+			// The radio circle is placed at the left of the current text rectangle, so it follows
+			// any icon placed before it.
+			if (this.ShowRadioGlyph)
+			{
+				int num15 = Math.Max(13, Math.Min(17, rectangle.Height - 16));
+				Rectangle rectangle6 = new Rectangle(rectangle2.Left, rectangle.Top + Math.Max(0, (rectangle.Height - num15) / 2), num15, num15);
+				// A selected radio on a disabled button keeps its dot but drops the ring to the
+				// unselected gray.
+				Color color8 = (this.RadioSelected && base.Enabled) ? AppTheme.Primary : Color.FromArgb(157, 169, 190);
+				using (Pen pen5 = new Pen(color8, 1.25f))
+				{
+					graphics.DrawEllipse(pen5, rectangle6);
+				}
+				if (this.RadioSelected)
+				{
+					// The inner dot is inset by at least 3 pixels. For example, a 17 pixel ring
+					// gives an inset of 4 and a dot of 9.
+					int num16 = Math.Max(3, num15 / 4);
+					Rectangle rectangle7 = Rectangle.Inflate(rectangle6, -num16, -num16);
+					using (SolidBrush brush5 = new SolidBrush(base.Enabled ? AppTheme.Primary : Color.FromArgb(145, 154, 171)))
+					{
+						graphics.FillEllipse(brush5, rectangle7);
+					}
+				}
+				int num17 = 9;
+				rectangle2 = new Rectangle(rectangle6.Right + num17, rectangle2.Top, Math.Max(0, rectangle2.Right - rectangle6.Right - num17), rectangle2.Height);
+			}
+			// The batch glyph lays out the text from the full surface, discarding any text
+			// rectangle set by icon blocks above it.
+			if (this.BatchGlyph != BatchGlyphKind.None)
+			{
+				// The same clamp as the goal glyph, with a floor of 14: a size of 18 on a 24 pixel
+				// button gives min(18, 12) = 12, raised to 14.
+				int num18 = Math.Max(14, Math.Min(this.BatchGlyphSize, Math.Max(14, rectangle.Height - 12)));
+				Size size3 = TextRenderer.MeasureText(this.Text ?? string.Empty, this.Font, new Size(int.MaxValue, int.MaxValue), TextFormatFlags.SingleLine | TextFormatFlags.NoPrefix | TextFormatFlags.NoPadding);
+				int num19 = (this.BatchGlyphGap <= 0) ? 7 : this.BatchGlyphGap;
+				int num20 = num18 + num19 + size3.Width;
+				int num21 = rectangle.Left + Math.Max(4, (rectangle.Width - num20) / 2);
+				Rectangle rectangle8 = new Rectangle(num21, rectangle.Top + (rectangle.Height - num18) / 2, num18, num18);
+				// Rotation below 0.01 degrees is skipped, so the usual case avoids touching the
+				// graphics transform.
+				if (Math.Abs(this.BatchGlyphRotationDegrees) > 0.01f)
+				{
+					// The rotation is made around the glyph center by translating, rotating and
+					// translating back. The saved state is restored in finally, so an exception
+					// while drawing cannot leave later drawing rotated.
+					GraphicsState gstate = graphics.Save();
+					try
+					{
+						graphics.TranslateTransform((float)rectangle8.Left + (float)rectangle8.Width / 2f, (float)rectangle8.Top + (float)rectangle8.Height / 2f);
+						graphics.RotateTransform(this.BatchGlyphRotationDegrees);
+						graphics.TranslateTransform(-((float)rectangle8.Left + (float)rectangle8.Width / 2f), -((float)rectangle8.Top + (float)rectangle8.Height / 2f));
+						RoundedButton.DrawBatchToolbarGlyph(graphics, rectangle8, this.BatchGlyph, foreColor);
+					}
+					finally
+					{
+						graphics.Restore(gstate);
+					}
+				}
+				else
+				{
+					RoundedButton.DrawBatchToolbarGlyph(graphics, rectangle8, this.BatchGlyph, foreColor);
+				}
+				// Non-compact mode keeps at least the measured text width, even when that runs
+				// past the right edge, so the text is cut off by the control rather than squeezed.
+				rectangle2 = new Rectangle(rectangle8.Right + num19, rectangle.Top, this.CompactBatchGlyph ? (size3.Width + 3) : Math.Max(size3.Width + 3, rectangle.Right - rectangle8.Right - num19), rectangle.Height);
+			}
+			if (this.ShowDropdownGlyph)
+			{
+				// The sidebar layout scale affects dropdown sizing only when a sidebar icon is
+				// shown. The 0.01 floor prevents zero or negative scales.
+				float num22 = (this.SidebarIcon == SidebarIconKind.None) ? 1f : Math.Max(0.01f, this.SidebarLayoutScale);
+				float num23 = Math.Max(0.75f, Math.Min(1.5f, this.DropdownGlyphScale));
+				// The arrow box is 46% of the height, adjusted by the glyph scale clamped to
+				// 0.75–1.5, then bounded to 14–32 scaled pixels. For example, a 36 pixel height at
+				// scale 1 gives round(16.56) = 17.
+				int num24 = Math.Max(Math.Max(1, (int)Math.Round((double)(14f * num22))), Math.Min(Math.Max(1, (int)Math.Round((double)(32f * num22))), (int)Math.Round((double)((float)rectangle.Height * 0.46f * num23))));
+				if (this.SidebarIcon != SidebarIconKind.None && !string.IsNullOrWhiteSpace(this.SidebarBadgeText))
+				{
+					// A sidebar badge shares the row, so the box is limited to 18 scaled pixels,
+					// and never below 10.
+					num24 = Math.Min(num24, Math.Max(10, (int)Math.Round((double)(18f * num22))));
+				}
+				int num25 = rectangle.Right - num24 - Math.Max(1, (int)Math.Round((double)(5f * num22)));
+				if (this.CompactDropdownGlyph)
+				{
+					Size size4 = TextRenderer.MeasureText(this.Text ?? string.Empty, this.Font, new Size(int.MaxValue, int.MaxValue), TextFormatFlags.SingleLine | TextFormatFlags.NoPrefix | TextFormatFlags.NoPadding);
+					// Compact mode puts the arrow just after the measured text, but never further
+					// right than the normal right-edge spot.
+					num25 = Math.Min(num25, rectangle2.Left + size4.Width + Math.Max(4, this.DropdownGlyphGap));
+				}
+				Rectangle rectangle9 = new Rectangle(num25, rectangle.Top + Math.Max(0, (rectangle.Height - num24) / 2), num24, num24);
+				using (GraphicsPath graphicsPath5 = RoundedButton.CreateRoundPath(rectangle9, Math.Max(3, num24 / 4)))
+				{
+					using (Pen pen6 = new Pen(Color.FromArgb(193, 207, 226), 1f))
+					{
+						using (Pen pen7 = new Pen(foreColor, Math.Max(1f, (float)num24 * 0.065f)))
+						{
+							pen7.StartCap = LineCap.Round;
+							pen7.EndCap = LineCap.Round;
+							if (this.ShowDropdownGlyphBorder)
+							{
+								graphics.DrawPath(pen6, graphicsPath5);
+							}
+							float num26 = (float)rectangle9.Left + (float)rectangle9.Width / 2f;
+							// The half-pixel drop offsets the antialiased chevron toward the
+							// center of the pixels.
+							float num27 = (float)rectangle9.Top + (float)rectangle9.Height / 2f + 0.5f;
+							float num28 = (float)rectangle9.Width * 0.18f;
+							if (this.DropdownGlyphExpanded)
+							{
+								graphics.DrawLine(pen7, num26 - num28, num27 + num28 * 0.45f, num26, num27 - num28 * 0.45f);
+								graphics.DrawLine(pen7, num26, num27 - num28 * 0.45f, num26 + num28, num27 + num28 * 0.45f);
+							}
+							else
+							{
+								graphics.DrawLine(pen7, num26 - num28, num27 - num28 * 0.45f, num26, num27 + num28 * 0.45f);
+								graphics.DrawLine(pen7, num26, num27 + num28 * 0.45f, num26 + num28, num27 - num28 * 0.45f);
+							}
+						}
+					}
+				}
+				// The text width is cut so it ends 7 scaled pixels before the arrow box, and
+				// ellipsis truncation then avoids overlapping the arrow.
+				rectangle2 = new Rectangle(rectangle2.Left, rectangle2.Top, Math.Max(0, rectangle9.Left - rectangle2.Left - Math.Max(1, (int)Math.Round((double)(7f * num22)))), rectangle2.Height);
+			}
+			if (this.ShowForwardChevron)
+			{
+				float num29 = Math.Max(0.01f, this.SidebarLayoutScale);
+				float num30 = (float)rectangle.Right - 21f * num29;
+				float num31 = (float)rectangle.Top + (float)rectangle.Height / 2f;
+				float num32 = 5f * num29;
+				using (Pen pen8 = new Pen(foreColor, Math.Max(1f, 2f * num29)))
+				{
+					pen8.StartCap = LineCap.Round;
+					pen8.EndCap = LineCap.Round;
+					graphics.DrawLines(pen8, new PointF[]
+					{
+						new PointF(num30 - num32 / 2f, num31 - num32),
+						new PointF(num30 + num32 / 2f, num31),
+						new PointF(num30 - num32 / 2f, num31 + num32)
+					});
+				}
+				// The text stops 14 scaled pixels before the chevron center. The cast truncates,
+				// and a negative result is clamped to zero.
+				rectangle2.Width = Math.Max(0, (int)(num30 - 14f * num29) - rectangle2.Left);
+			}
+			if (!string.IsNullOrWhiteSpace(this.SidebarBadgeText) && !string.IsNullOrWhiteSpace(this.Text))
+			{
+				float num33 = Math.Max(0.01f, this.SidebarLayoutScale);
+				// The badge font is derived from the button font, at 48% in monochrome mode and
+				// 62% otherwise. It is a new Font, so the using statement disposes it.
+				using (Font font2 = new Font(this.Font.FontFamily, this.Font.Size * (this.MonochromeNavigation ? 0.48f : 0.62f), FontStyle.Bold, this.Font.Unit))
+				{
+					TextFormatFlags textFormatFlags = TextFormatFlags.SingleLine | TextFormatFlags.NoPrefix | TextFormatFlags.NoPadding;
+					Size size5 = TextRenderer.MeasureText(graphics, this.SidebarBadgeText, font2, Size.Empty, textFormatFlags);
+					Size size6 = TextRenderer.MeasureText(graphics, this.Text, this.Font, Size.Empty, textFormatFlags);
+					int num34 = Math.Max(2, (int)Math.Round((double)(4f * num33)));
+					int num35 = size5.Width + Math.Max(4, (int)Math.Round((double)(6f * num33)));
+					int num36 = Math.Min(rectangle.Height - 2, size5.Height + Math.Max(2, (int)Math.Round((double)(4f * num33))));
+					int num37 = rectangle2.Left + size6.Width + num34;
+					Rectangle rectangle10 = new Rectangle(num37, rectangle.Top + (rectangle.Height - num36) / 2, num35, num36);
+					if (this.MonochromeNavigation)
+					{
+						rectangle10.Y = rectangle.Top + Math.Max(1, (int)Math.Round((double)(3f * num33)));
+					}
+					// The badge is drawn only if it fits inside the text rectangle. Then the text
+					// rectangle shrinks to the exact text width so the badge sits right after the
+					// text.
+					if (rectangle10.Right <= rectangle2.Right)
+					{
+						rectangle2.Width = size6.Width;
+						using (GraphicsPath graphicsPath6 = RoundedButton.CreateRoundPath(rectangle10, Math.Max(2, num36 / 2)))
+						{
+							using (SolidBrush brush6 = new SolidBrush(Color.FromArgb(255, 247, 230)))
+							{
+								using (Pen pen9 = new Pen(Color.FromArgb(255, 213, 145), Math.Max(1f, num33)))
+								{
+									graphics.FillPath(brush6, graphicsPath6);
+									graphics.DrawPath(pen9, graphicsPath6);
+									TextRenderer.DrawText(graphics, this.SidebarBadgeText, font2, rectangle10, Color.FromArgb(212, 136, 6), textFormatFlags | TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
+								}
+							}
+						}
+					}
+				}
+			}
+			TextFormatFlags tflags = RoundedButton.TextFlagsFromAlign(this.TextAlign);
+			// NoPadding keeps the drawn text aligned with the widths measured with NoPadding
+			// above; without it the badge could overlap the text.
+			if (this.UseCompactTextPadding || !string.IsNullOrWhiteSpace(this.SidebarBadgeText))
+			{
+				tflags |= TextFormatFlags.NoPadding;
+			}
+			TextRenderer.DrawText(graphics, this.Text, this.Font, rectangle2, foreColor, tflags);
+			if (this.ShowCopyGlyph)
+			{
+				// The copy icon is 8–11 pixels, centered in the whole button, not in the text
+				// rectangle, so it is meant for buttons without text.
+				int num38 = Math.Max(8, Math.Min(11, Math.Min(rectangle.Width - 9, rectangle.Height - 8)));
+				int num39 = rectangle.Left + Math.Max(4, (rectangle.Width - num38) / 2);
+				int num40 = rectangle.Top + Math.Max(4, (rectangle.Height - num38) / 2);
+				Rectangle rect2 = new Rectangle(num39 - 2, num40 - 2, num38, num38);
+				Rectangle rect3 = new Rectangle(num39 + 1, num40 + 1, num38, num38);
+				using (Pen pen10 = new Pen(foreColor, 1.35f))
+				{
+					// The front square is filled with the surface color so it hides the outline of
+					// the square behind it.
+					using (SolidBrush brush7 = new SolidBrush(color))
+					{
+						using (GraphicsPath graphicsPath7 = RoundedButton.CreateRoundPath(rect2, 2))
+						{
+							using (GraphicsPath graphicsPath8 = RoundedButton.CreateRoundPath(rect3, 2))
+							{
+								graphics.DrawPath(pen10, graphicsPath7);
+								graphics.FillPath(brush7, graphicsPath8);
+								graphics.DrawPath(pen10, graphicsPath8);
+							}
+						}
+					}
+				}
+			}
+			if (!string.IsNullOrWhiteSpace(this.BadgeText) && base.Enabled)
+			{
+				Size size7 = TextRenderer.MeasureText(this.Text ?? string.Empty, this.Font, new Size(int.MaxValue, int.MaxValue), TextFormatFlags.SingleLine | TextFormatFlags.NoPrefix | TextFormatFlags.NoPadding);
+				using (Font font3 = AppTheme.Font(Math.Max(7.2f, this.Font.Size - 1.4f), FontStyle.Regular))
+				{
+					Size size8 = TextRenderer.MeasureText(this.BadgeText, font3, new Size(int.MaxValue, int.MaxValue), TextFormatFlags.SingleLine | TextFormatFlags.NoPrefix | TextFormatFlags.NoPadding);
+					int num41 = size8.Width + 14;
+					int num42 = Math.Min(Math.Max(22, size8.Height + 6), Math.Max(22, rectangle.Height - 8));
+					// The badge follows the text by 12 pixels, but it is pulled left to stay 10
+					// pixels inside the right edge, and never before the text start.
+					int num43 = Math.Min(rectangle.Right - num41 - 10, rectangle2.Left + size7.Width + 12);
+					Rectangle rect4 = new Rectangle(Math.Max(rectangle2.Left, num43), rectangle.Top + (rectangle.Height - num42) / 2, num41, num42);
+					using (GraphicsPath graphicsPath9 = RoundedButton.CreateRoundPath(rect4, 5))
+					{
+						using (SolidBrush brush8 = new SolidBrush(this.BadgeBackColor.IsEmpty ? Color.FromArgb(237, 244, 255) : this.BadgeBackColor))
+						{
+							using (Pen pen11 = new Pen(Color.FromArgb(153, 188, 250)))
+							{
+								using (Font font4 = AppTheme.Font(Math.Max(7.2f, this.Font.Size - 1.4f), FontStyle.Regular))
+								{
+									graphics.FillPath(brush8, graphicsPath9);
+									graphics.DrawPath(pen11, graphicsPath9);
+									TextRenderer.DrawText(graphics, this.BadgeText, font4, rect4, this.BadgeForeColor.IsEmpty ? AppTheme.Primary : this.BadgeForeColor, TextFormatFlags.SingleLine | TextFormatFlags.NoPrefix | TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
+								}
+							}
+						}
+					}
+				}
+			}
+			if (this.ShowRightDot && base.Enabled)
+			{
+				using (SolidBrush brush9 = new SolidBrush(this.IconForeColor.IsEmpty ? AppTheme.Primary : this.IconForeColor))
+				{
+					graphics.FillEllipse(brush9, rectangle.Right - 16, rectangle.Top + rectangle.Height / 2 - 4, 8, 8);
+				}
+			}
+			if (this.ShowCheckGlyph)
+			{
+				Color color9 = base.Enabled ? this.ForeColor : Color.FromArgb(145, 154, 171);
+				// The check stroke scales with the smaller side, at least 3 pixels. For example, a
+				// 40 × 40 button gives 3.8.
+				float width = Math.Max(3f, Math.Min((float)rectangle.Width, (float)rectangle.Height) * 0.095f);
+				using (Pen pen12 = new Pen(color9, width))
+				{
+					pen12.StartCap = LineCap.Round;
+					pen12.EndCap = LineCap.Round;
+					pen12.LineJoin = LineJoin.Round;
+					graphics.DrawLines(pen12, new PointF[]
+					{
+						new PointF((float)rectangle.Left + (float)rectangle.Width * 0.25f, (float)rectangle.Top + (float)rectangle.Height * 0.53f),
+						new PointF((float)rectangle.Left + (float)rectangle.Width * 0.43f, (float)rectangle.Top + (float)rectangle.Height * 0.7f),
+						new PointF((float)rectangle.Left + (float)rectangle.Width * 0.76f, (float)rectangle.Top + (float)rectangle.Height * 0.34f)
+					});
+				}
+			}
+			// Drawn last so the outline sits above every glyph and badge. The active color applies
+			// on hover or focus, which is why focus changes trigger a repaint.
+			if (this.ShowSurface && this.UseCompleteOutlineRenderer && !this.MonochromeNavigation)
+			{
+				Color outlineColor = base.Enabled ? (((this.hover || base.Focused) && !this.ActiveOutlineColor.IsEmpty) ? this.ActiveOutlineColor : this.BorderColor) : (this.DisabledBorderColor.IsEmpty ? this.BorderColor : this.DisabledBorderColor);
+				UploadControlOutlineRenderer.DrawCompleteOutline(graphics, base.ClientSize, outlineColor, this.BorderWidth, this.Radius);
+			}
+		}
+
+		/// <summary>
+		/// Returns the first fully opaque ancestor color, skipping transparent or translucent
+		/// parents, and falls back to the theme background when there is none.
+		/// </summary>
+		private Color ResolveParentBackColor()
+		{
+			for (Control control = base.Parent; control != null; control = control.Parent)
+			{
+				if (control.BackColor.A == 255)
+				{
+					return control.BackColor;
+				}
+			}
+			return AppTheme.Bg;
+		}
+
+		private static void DrawContentGoalGlyph(Graphics g, Rectangle rect, ContentGoalGlyphKind glyph, bool selected, Color iconColor)
+		{
+			// The half-pixel inset and 1.5 reduction keep the antialiased circle inside the
+			// rectangle. The 2 pixel minimum keeps tiny rectangles drawable.
+			RectangleF rectangleF = new RectangleF((float)rect.Left + 0.5f, (float)rect.Top + 0.5f, Math.Max(2f, (float)rect.Width - 1.5f), Math.Max(2f, (float)rect.Height - 1.5f));
+			// The selected state replaces the kind-specific drawing with a filled circle and a
+			// white check, whatever the glyph is.
+			if (selected)
+			{
+				using (SolidBrush solidBrush = new SolidBrush(iconColor))
+				{
+					g.FillEllipse(solidBrush, rectangleF);
+				}
+				using (Pen pen = new Pen(Color.White, Math.Max(1.4f, (float)rect.Width * 0.085f)))
+				{
+					pen.StartCap = LineCap.Round;
+					pen.EndCap = LineCap.Round;
+					g.DrawLines(pen, new PointF[]
+					{
+						new PointF(rectangleF.Left + rectangleF.Width * 0.25f, rectangleF.Top + rectangleF.Height * 0.52f),
+						new PointF(rectangleF.Left + rectangleF.Width * 0.43f, rectangleF.Top + rectangleF.Height * 0.69f),
+						new PointF(rectangleF.Left + rectangleF.Width * 0.76f, rectangleF.Top + rectangleF.Height * 0.34f)
+					});
+					return;
+				}
+			}
+			using (Pen pen2 = new Pen(iconColor, Math.Max(1f, (float)rect.Width * 0.055f)))
+			{
+				g.DrawEllipse(pen2, rectangleF);
+			}
+			// The inner drawing area is inset by 22% of the width, at least 4 pixels. For example,
+			// a 20 pixel glyph gives 18.5 × 0.22 = 4.07.
+			float num = Math.Max(4f, rectangleF.Width * 0.22f);
+			RectangleF rect2 = RectangleF.Inflate(rectangleF, -num, -num);
+			using (Pen pen3 = new Pen(iconColor, Math.Max(1.05f, (float)rect.Width * 0.065f)))
+			{
+				pen3.StartCap = LineCap.Round;
+				pen3.EndCap = LineCap.Round;
+				pen3.LineJoin = LineJoin.Round;
+				switch (glyph)
+				{
+				case ContentGoalGlyphKind.ProductSeed:
+				{
+					using (GraphicsPath graphicsPath = new GraphicsPath())
+					{
+						graphicsPath.StartFigure();
+						graphicsPath.AddBezier(rect2.Left + rect2.Width * 0.38f, rect2.Top + rect2.Height * 0.86f, rect2.Left + rect2.Width * 0.25f, rect2.Top + rect2.Height * 0.73f, rect2.Left + rect2.Width * 0.04f, rect2.Top + rect2.Height * 0.56f, rect2.Left + rect2.Width * 0.04f, rect2.Top + rect2.Height * 0.34f);
+						graphicsPath.AddBezier(rect2.Left + rect2.Width * 0.04f, rect2.Top + rect2.Height * 0.34f, rect2.Left + rect2.Width * 0.04f, rect2.Top + rect2.Height * 0.13f, rect2.Left + rect2.Width * 0.31f, rect2.Top + rect2.Height * 0.08f, rect2.Left + rect2.Width * 0.38f, rect2.Top + rect2.Height * 0.28f);
+						graphicsPath.AddBezier(rect2.Left + rect2.Width * 0.38f, rect2.Top + rect2.Height * 0.28f, rect2.Left + rect2.Width * 0.47f, rect2.Top + rect2.Height * 0.08f, rect2.Left + rect2.Width * 0.72f, rect2.Top + rect2.Height * 0.13f, rect2.Left + rect2.Width * 0.72f, rect2.Top + rect2.Height * 0.35f);
+						graphicsPath.AddBezier(rect2.Left + rect2.Width * 0.72f, rect2.Top + rect2.Height * 0.35f, rect2.Left + rect2.Width * 0.72f, rect2.Top + rect2.Height * 0.56f, rect2.Left + rect2.Width * 0.51f, rect2.Top + rect2.Height * 0.73f, rect2.Left + rect2.Width * 0.38f, rect2.Top + rect2.Height * 0.86f);
+						g.DrawPath(pen3, graphicsPath);
+					}
+					PointF pointF = new PointF(rect2.Left + rect2.Width * 0.82f, rect2.Top + rect2.Height * 0.34f);
+					float num2 = rect2.Width * 0.17f;
+					float num3 = rect2.Width * 0.055f;
+					using (GraphicsPath graphicsPath2 = new GraphicsPath())
+					{
+						graphicsPath2.AddPolygon(new PointF[]
+						{
+							new PointF(pointF.X, pointF.Y - num2),
+							new PointF(pointF.X + num3, pointF.Y - num3),
+							new PointF(pointF.X + num2, pointF.Y),
+							new PointF(pointF.X + num3, pointF.Y + num3),
+							new PointF(pointF.X, pointF.Y + num2),
+							new PointF(pointF.X - num3, pointF.Y + num3),
+							new PointF(pointF.X - num2, pointF.Y),
+							new PointF(pointF.X - num3, pointF.Y - num3)
+						});
+						g.DrawPath(pen3, graphicsPath2);
+					}
+					return;
+				}
+				case ContentGoalGlyphKind.SellingPoint:
+				{
+					RectangleF r = new RectangleF(rect2.Left + rect2.Width * 0.1f, rect2.Top + rect2.Height * 0.31f, rect2.Width * 0.8f, rect2.Height * 0.61f);
+					using (GraphicsPath graphicsPath3 = RoundedButton.CreateRoundPath(Rectangle.Round(r), Math.Max(1, (int)Math.Round((double)(rect2.Width * 0.08f)))))
+					{
+						g.DrawPath(pen3, graphicsPath3);
+					}
+					g.DrawArc(pen3, rect2.Left + rect2.Width * 0.31f, rect2.Top + rect2.Height * 0.04f, rect2.Width * 0.38f, rect2.Height * 0.5f, 180f, 180f);
+					return;
+				}
+				case ContentGoalGlyphKind.Tutorial:
+					g.DrawLines(pen3, new PointF[]
+					{
+						new PointF(rect2.Left + rect2.Width * 0.05f, rect2.Top + rect2.Height * 0.45f),
+						new PointF(rect2.Left + rect2.Width * 0.5f, rect2.Top + rect2.Height * 0.08f),
+						new PointF(rect2.Left + rect2.Width * 0.95f, rect2.Top + rect2.Height * 0.45f)
+					});
+					g.DrawRectangle(pen3, rect2.Left + rect2.Width * 0.18f, rect2.Top + rect2.Height * 0.42f, rect2.Width * 0.64f, rect2.Height * 0.5f);
+					g.DrawRectangle(pen3, rect2.Left + rect2.Width * 0.43f, rect2.Top + rect2.Height * 0.65f, rect2.Width * 0.17f, rect2.Height * 0.27f);
+					return;
+				case ContentGoalGlyphKind.Conversion:
+					g.DrawRectangle(pen3, rect2.Left + rect2.Width * 0.1f, rect2.Top + rect2.Height * 0.36f, rect2.Width * 0.8f, rect2.Height * 0.56f);
+					g.DrawRectangle(pen3, rect2.Left + rect2.Width * 0.05f, rect2.Top + rect2.Height * 0.27f, rect2.Width * 0.9f, rect2.Height * 0.17f);
+					g.DrawLine(pen3, rect2.Left + rect2.Width * 0.5f, rect2.Top + rect2.Height * 0.27f, rect2.Left + rect2.Width * 0.5f, rect2.Bottom - rect2.Height * 0.08f);
+					g.DrawBezier(pen3, rect2.Left + rect2.Width * 0.5f, rect2.Top + rect2.Height * 0.28f, rect2.Left + rect2.Width * 0.35f, rect2.Top - rect2.Height * 0.04f, rect2.Left + rect2.Width * 0.11f, rect2.Top + rect2.Height * 0.09f, rect2.Left + rect2.Width * 0.5f, rect2.Top + rect2.Height * 0.28f);
+					g.DrawBezier(pen3, rect2.Left + rect2.Width * 0.5f, rect2.Top + rect2.Height * 0.28f, rect2.Left + rect2.Width * 0.65f, rect2.Top - rect2.Height * 0.04f, rect2.Left + rect2.Width * 0.89f, rect2.Top + rect2.Height * 0.09f, rect2.Left + rect2.Width * 0.5f, rect2.Top + rect2.Height * 0.28f);
+					break;
+				default:
+					return;
+				}
+			}
+		}
+
+		private static void DrawBatchToolbarGlyph(Graphics g, Rectangle rect, BatchGlyphKind glyph, Color color)
+		{
+			// This sets antialiasing on the shared Graphics and does not restore it; OnPaint
+			// already uses the same mode.
+			g.SmoothingMode = SmoothingMode.AntiAlias;
+			using (Pen pen = new Pen(color, Math.Max(1.25f, (float)rect.Width * 0.075f)))
+			{
+				pen.StartCap = LineCap.Round;
+				pen.EndCap = LineCap.Round;
+				pen.LineJoin = LineJoin.Round;
+				if (glyph == BatchGlyphKind.HomeRefresh)
+				{
+					// Two 125 degree arcs on opposite sides leave gaps where the arrowheads go.
+					RectangleF rect2 = RectangleF.Inflate(rect, (float)(-(float)rect.Width) * 0.14f, (float)(-(float)rect.Height) * 0.14f);
+					g.DrawArc(pen, rect2, 205f, 125f);
+					g.DrawLines(pen, new PointF[]
+					{
+						new PointF((float)rect.Left + (float)rect.Width * 0.62f, (float)rect.Top + (float)rect.Height * 0.31f),
+						new PointF((float)rect.Left + (float)rect.Width * 0.81f, (float)rect.Top + (float)rect.Height * 0.32f),
+						new PointF((float)rect.Left + (float)rect.Width * 0.76f, (float)rect.Top + (float)rect.Height * 0.49f)
+					});
+					g.DrawArc(pen, rect2, 25f, 125f);
+					g.DrawLines(pen, new PointF[]
+					{
+						new PointF((float)rect.Left + (float)rect.Width * 0.38f, (float)rect.Top + (float)rect.Height * 0.69f),
+						new PointF((float)rect.Left + (float)rect.Width * 0.19f, (float)rect.Top + (float)rect.Height * 0.68f),
+						new PointF((float)rect.Left + (float)rect.Width * 0.24f, (float)rect.Top + (float)rect.Height * 0.51f)
+					});
+					return;
+				}
+				if (glyph == BatchGlyphKind.Refresh)
+				{
+					RectangleF rect3 = RectangleF.Inflate(rect, (float)(-(float)rect.Width) * 0.16f, (float)(-(float)rect.Height) * 0.16f);
+					g.DrawArc(pen, rect3, 35f, 255f);
+					g.DrawLines(pen, new PointF[]
+					{
+						new PointF((float)rect.Right - (float)rect.Width * 0.18f, (float)rect.Top + (float)rect.Height * 0.18f),
+						new PointF((float)rect.Right - (float)rect.Width * 0.12f, (float)rect.Top + (float)rect.Height * 0.39f),
+						new PointF((float)rect.Right - (float)rect.Width * 0.34f, (float)rect.Top + (float)rect.Height * 0.35f)
+					});
+					return;
+				}
+				if (glyph == BatchGlyphKind.Download)
+				{
+					float num = (float)rect.Left + (float)rect.Width * 0.5f;
+					float num2 = (float)rect.Top + (float)rect.Height * 0.12f;
+					float num3 = (float)rect.Top + (float)rect.Height * 0.62f;
+					g.DrawLine(pen, num, num2, num, num3);
+					g.DrawLines(pen, new PointF[]
+					{
+						new PointF((float)rect.Left + (float)rect.Width * 0.29f, (float)rect.Top + (float)rect.Height * 0.44f),
+						new PointF(num, num3),
+						new PointF((float)rect.Right - (float)rect.Width * 0.29f, (float)rect.Top + (float)rect.Height * 0.44f)
+					});
+					float num4 = (float)rect.Top + (float)rect.Height * 0.72f;
+					g.DrawLine(pen, (float)rect.Left + (float)rect.Width * 0.18f, num4, (float)rect.Left + (float)rect.Width * 0.18f, (float)rect.Bottom - (float)rect.Height * 0.1f);
+					g.DrawLine(pen, (float)rect.Left + (float)rect.Width * 0.18f, (float)rect.Bottom - (float)rect.Height * 0.1f, (float)rect.Right - (float)rect.Width * 0.18f, (float)rect.Bottom - (float)rect.Height * 0.1f);
+					g.DrawLine(pen, (float)rect.Right - (float)rect.Width * 0.18f, (float)rect.Bottom - (float)rect.Height * 0.1f, (float)rect.Right - (float)rect.Width * 0.18f, num4);
+					return;
+				}
+				if (glyph == BatchGlyphKind.StoreAdd)
+				{
+					using (Pen pen2 = new Pen(color, Math.Max(1.35f, (float)rect.Width * 0.06f)))
+					{
+						pen2.StartCap = LineCap.Round;
+						pen2.EndCap = LineCap.Round;
+						pen2.LineJoin = LineJoin.Round;
+						// The lid height is at least 5 pixels so small glyphs still show a visible
+						// band.
+						Rectangle rectangle = new Rectangle(rect.Left + (int)Math.Round((double)((float)rect.Width * 0.1f)), rect.Top + (int)Math.Round((double)((float)rect.Height * 0.13f)), (int)Math.Round((double)((float)rect.Width * 0.8f)), Math.Max(5, (int)Math.Round((double)((float)rect.Height * 0.24f))));
+						using (GraphicsPath graphicsPath = RoundedButton.CreateRoundPath(rectangle, Math.Max(2, rect.Width / 11)))
+						{
+							g.DrawPath(pen2, graphicsPath);
+						}
+						float num5 = (float)rect.Left + (float)rect.Width * 0.19f;
+						float num6 = (float)rect.Right - (float)rect.Width * 0.19f;
+						float num7 = (float)rectangle.Bottom + (float)rect.Height * 0.035f;
+						float num8 = (float)rect.Bottom - (float)rect.Height * 0.12f;
+						float num9 = Math.Max(2f, (float)rect.Width * 0.1f);
+						g.DrawLine(pen2, num5, num7, num5, num8 - num9);
+						// A negative sweep draws the bottom-left corner counterclockwise, so the
+						// arc joins the side line and the base line.
+						g.DrawArc(pen2, num5, num8 - num9 * 2f, num9 * 2f, num9 * 2f, 180f, -90f);
+						g.DrawLine(pen2, num5 + num9, num8, num6 - num9, num8);
+						g.DrawArc(pen2, num6 - num9 * 2f, num8 - num9 * 2f, num9 * 2f, num9 * 2f, 90f, -90f);
+						g.DrawLine(pen2, num6, num8 - num9, num6, num7);
+						float num10 = num7 + (num8 - num7) * 0.48f;
+						float num11 = (float)rect.Width * 0.085f;
+						float num12 = (float)rect.Left + (float)rect.Width * 0.5f;
+						g.DrawLine(pen2, num12 - num11, num10, num12 + num11, num10);
+					}
+					return;
+				}
+				if (glyph == BatchGlyphKind.Search)
+				{
+					RectangleF rect4 = new RectangleF((float)rect.Left + (float)rect.Width * 0.1f, (float)rect.Top + (float)rect.Height * 0.08f, (float)rect.Width * 0.58f, (float)rect.Height * 0.58f);
+					g.DrawEllipse(pen, rect4);
+					g.DrawLine(pen, (float)rect.Left + (float)rect.Width * 0.61f, (float)rect.Top + (float)rect.Height * 0.61f, (float)rect.Right - (float)rect.Width * 0.08f, (float)rect.Bottom - (float)rect.Height * 0.08f);
+					return;
+				}
+				if (glyph == BatchGlyphKind.Trash)
+				{
+					float num13 = (float)rect.Left + (float)rect.Width * 0.25f;
+					float num14 = (float)rect.Right - (float)rect.Width * 0.25f;
+					float num15 = (float)rect.Top + (float)rect.Height * 0.29f;
+					float num16 = (float)rect.Bottom - (float)rect.Height * 0.13f;
+					g.DrawLine(pen, (float)rect.Left + (float)rect.Width * 0.16f, num15, (float)rect.Right - (float)rect.Width * 0.16f, num15);
+					g.DrawLine(pen, (float)rect.Left + (float)rect.Width * 0.39f, (float)rect.Top + (float)rect.Height * 0.17f, (float)rect.Right - (float)rect.Width * 0.39f, (float)rect.Top + (float)rect.Height * 0.17f);
+					g.DrawLines(pen, new PointF[]
+					{
+						new PointF(num13, num15 + (float)rect.Height * 0.09f),
+						new PointF(num13 + (float)rect.Width * 0.07f, num16),
+						new PointF(num14 - (float)rect.Width * 0.07f, num16),
+						new PointF(num14, num15 + (float)rect.Height * 0.09f)
+					});
+					g.DrawLine(pen, (float)rect.Left + (float)rect.Width * 0.43f, num15 + (float)rect.Height * 0.16f, (float)rect.Left + (float)rect.Width * 0.45f, num16 - (float)rect.Height * 0.12f);
+					g.DrawLine(pen, (float)rect.Right - (float)rect.Width * 0.43f, num15 + (float)rect.Height * 0.16f, (float)rect.Right - (float)rect.Width * 0.45f, num16 - (float)rect.Height * 0.12f);
+					return;
+				}
+				if (glyph == BatchGlyphKind.Clear)
+				{
+					PointF pt = new PointF((float)rect.Right - (float)rect.Width * 0.14f, (float)rect.Top + (float)rect.Height * 0.12f);
+					PointF pt2 = new PointF((float)rect.Left + (float)rect.Width * 0.43f, (float)rect.Top + (float)rect.Height * 0.64f);
+					g.DrawLine(pen, pt, pt2);
+					PointF[] points = new PointF[]
+					{
+						new PointF((float)rect.Left + (float)rect.Width * 0.37f, (float)rect.Top + (float)rect.Height * 0.55f),
+						new PointF((float)rect.Left + (float)rect.Width * 0.16f, (float)rect.Bottom - (float)rect.Height * 0.18f),
+						new PointF((float)rect.Left + (float)rect.Width * 0.66f, (float)rect.Bottom - (float)rect.Height * 0.18f),
+						new PointF((float)rect.Left + (float)rect.Width * 0.57f, (float)rect.Top + (float)rect.Height * 0.48f)
+					};
+					g.DrawPolygon(pen, points);
+					g.DrawLine(pen, (float)rect.Left + (float)rect.Width * 0.27f, (float)rect.Bottom - (float)rect.Height * 0.18f, (float)rect.Left + (float)rect.Width * 0.22f, (float)rect.Bottom - (float)rect.Height * 0.05f);
+					g.DrawLine(pen, (float)rect.Left + (float)rect.Width * 0.42f, (float)rect.Bottom - (float)rect.Height * 0.18f, (float)rect.Left + (float)rect.Width * 0.42f, (float)rect.Bottom - (float)rect.Height * 0.05f);
+					g.DrawLine(pen, (float)rect.Left + (float)rect.Width * 0.57f, (float)rect.Bottom - (float)rect.Height * 0.18f, (float)rect.Left + (float)rect.Width * 0.62f, (float)rect.Bottom - (float)rect.Height * 0.05f);
+					return;
+				}
+				if (glyph == BatchGlyphKind.AddCircle)
+				{
+					RectangleF rect5 = RectangleF.Inflate(rect, (float)(-(float)rect.Width) * 0.06f, (float)(-(float)rect.Height) * 0.06f);
+					g.DrawEllipse(pen, rect5);
+					g.DrawLine(pen, (float)rect.Left + (float)rect.Width * 0.31f, (float)rect.Top + (float)rect.Height * 0.5f, (float)rect.Right - (float)rect.Width * 0.31f, (float)rect.Top + (float)rect.Height * 0.5f);
+					g.DrawLine(pen, (float)rect.Left + (float)rect.Width * 0.5f, (float)rect.Top + (float)rect.Height * 0.31f, (float)rect.Left + (float)rect.Width * 0.5f, (float)rect.Bottom - (float)rect.Height * 0.31f);
+					return;
+				}
+				if (glyph == BatchGlyphKind.Folder)
+				{
+					float num17 = (float)rect.Left + (float)rect.Width * 0.1f;
+					float num18 = (float)rect.Right - (float)rect.Width * 0.08f;
+					float num19 = (float)rect.Top + (float)rect.Height * 0.25f;
+					float num20 = (float)rect.Bottom - (float)rect.Height * 0.15f;
+					float num21 = (float)rect.Left + (float)rect.Width * 0.48f;
+					g.DrawLines(pen, new PointF[]
+					{
+						new PointF(num17, num19 + (float)rect.Height * 0.1f),
+						new PointF(num17 + (float)rect.Width * 0.05f, num19 - (float)rect.Height * 0.12f),
+						new PointF(num21 - (float)rect.Width * 0.08f, num19 - (float)rect.Height * 0.12f),
+						new PointF(num21, num19 + (float)rect.Height * 0.04f),
+						new PointF(num18, num19 + (float)rect.Height * 0.04f),
+						new PointF(num18 - (float)rect.Width * 0.06f, num20),
+						new PointF(num17 + (float)rect.Width * 0.06f, num20),
+						new PointF(num17, num19 + (float)rect.Height * 0.1f)
+					});
+					return;
+				}
+				if (glyph == BatchGlyphKind.Magic)
+				{
+					using (GraphicsPath graphicsPath2 = new GraphicsPath())
+					{
+						graphicsPath2.AddPolygon(new PointF[]
+						{
+							new PointF((float)rect.Left + (float)rect.Width * 0.79f, (float)rect.Top + (float)rect.Height * 0.08f),
+							new PointF((float)rect.Left + (float)rect.Width * 0.92f, (float)rect.Top + (float)rect.Height * 0.21f),
+							new PointF((float)rect.Left + (float)rect.Width * 0.21f, (float)rect.Top + (float)rect.Height * 0.92f),
+							new PointF((float)rect.Left + (float)rect.Width * 0.08f, (float)rect.Top + (float)rect.Height * 0.79f)
+						});
+						g.DrawPath(pen, graphicsPath2);
+					}
+					g.DrawLine(pen, (float)rect.Left + (float)rect.Width * 0.58f, (float)rect.Top + (float)rect.Height * 0.29f, (float)rect.Left + (float)rect.Width * 0.71f, (float)rect.Top + (float)rect.Height * 0.42f);
+					g.DrawLine(pen, (float)rect.Left + (float)rect.Width * 0.21f, (float)rect.Top + (float)rect.Height * 0.25f, (float)rect.Left + (float)rect.Width * 0.21f, (float)rect.Top + (float)rect.Height * 0.42f);
+					g.DrawLine(pen, (float)rect.Left + (float)rect.Width * 0.13f, (float)rect.Top + (float)rect.Height * 0.33f, (float)rect.Left + (float)rect.Width * 0.29f, (float)rect.Top + (float)rect.Height * 0.33f);
+					g.DrawLine(pen, (float)rect.Left + (float)rect.Width * 0.79f, (float)rect.Top + (float)rect.Height * 0.58f, (float)rect.Left + (float)rect.Width * 0.79f, (float)rect.Top + (float)rect.Height * 0.75f);
+					g.DrawLine(pen, (float)rect.Left + (float)rect.Width * 0.71f, (float)rect.Top + (float)rect.Height * 0.67f, (float)rect.Left + (float)rect.Width * 0.88f, (float)rect.Top + (float)rect.Height * 0.67f);
+					g.DrawLine(pen, (float)rect.Left + (float)rect.Width * 0.42f, (float)rect.Top + (float)rect.Height * 0.08f, (float)rect.Left + (float)rect.Width * 0.42f, (float)rect.Top + (float)rect.Height * 0.17f);
+					g.DrawLine(pen, (float)rect.Left + (float)rect.Width * 0.38f, (float)rect.Top + (float)rect.Height * 0.13f, (float)rect.Left + (float)rect.Width * 0.46f, (float)rect.Top + (float)rect.Height * 0.13f);
+					return;
+				}
+				if (glyph == BatchGlyphKind.Sliders)
+				{
+					float num22 = (float)rect.Top + (float)rect.Height * 0.21f;
+					float num23 = (float)rect.Top + (float)rect.Height * 0.5f;
+					float num24 = (float)rect.Top + (float)rect.Height * 0.79f;
+					float num25 = (float)rect.Left + (float)rect.Width * 0.08f;
+					float num26 = (float)rect.Right - (float)rect.Width * 0.08f;
+					float num27 = (float)rect.Height * 0.13f;
+					float num28 = (float)rect.Left + (float)rect.Width * 0.61f;
+					float num29 = (float)rect.Left + (float)rect.Width * 0.33f;
+					float num30 = (float)rect.Left + (float)rect.Width * 0.48f;
+					g.DrawLine(pen, num25, num22, num26, num22);
+					g.DrawLine(pen, num25, num23, num26, num23);
+					g.DrawLine(pen, num25, num24, num26, num24);
+					g.DrawLine(pen, num28, num22 - num27, num28, num22 + num27);
+					g.DrawLine(pen, num29, num23 - num27, num29, num23 + num27);
+					g.DrawLine(pen, num30, num24 - num27, num30, num24 + num27);
+					return;
+				}
+				if (glyph == BatchGlyphKind.Bag)
+				{
+					float num31 = (float)rect.Left + (float)rect.Width * 0.1f;
+					float num32 = (float)rect.Top + (float)rect.Height * 0.25f;
+					float num33 = (float)rect.Width * 0.8f;
+					float num34 = (float)rect.Height * 0.67f;
+					using (GraphicsPath graphicsPath3 = RoundedButton.CreateRoundPath(Rectangle.Round(new RectangleF(num31, num32, num33, num34)), Math.Max(2, (int)Math.Round((double)((float)rect.Width * 0.1f)))))
+					{
+						g.DrawPath(pen, graphicsPath3);
+					}
+					g.DrawArc(pen, (float)rect.Left + (float)rect.Width * 0.33f, (float)rect.Top + (float)rect.Height * 0.05f, (float)rect.Width * 0.34f, (float)rect.Height * 0.4f, 180f, 180f);
+					g.DrawArc(pen, (float)rect.Left + (float)rect.Width * 0.31f, (float)rect.Top + (float)rect.Height * 0.35f, (float)rect.Width * 0.38f, (float)rect.Height * 0.25f, 0f, 180f);
+					return;
+				}
+				if (glyph == BatchGlyphKind.Skip)
+				{
+					using (SolidBrush solidBrush = new SolidBrush(color))
+					{
+						g.FillPolygon(solidBrush, new PointF[]
+						{
+							new PointF(rect.Left + rect.Width * 0.2f, rect.Top + rect.Height * 0.18f),
+							new PointF(rect.Left + rect.Width * 0.2f, rect.Bottom - rect.Height * 0.18f),
+							new PointF(rect.Right - rect.Width * 0.28f, rect.Top + rect.Height * 0.5f)
+						});
+					}
+					g.DrawLine(pen, (float)rect.Right - (float)rect.Width * 0.18f, (float)rect.Top + (float)rect.Height * 0.18f, (float)rect.Right - (float)rect.Width * 0.18f, (float)rect.Bottom - (float)rect.Height * 0.18f);
+					return;
+				}
+				if (glyph == BatchGlyphKind.Pause)
+				{
+					using (Pen pen3 = new Pen(color, Math.Max(2.2f, (float)rect.Width * 0.16f)))
+					{
+						// Flat caps keep the pause bars at exactly the computed length; round caps
+						// would make them longer.
+						pen3.StartCap = LineCap.Flat;
+						pen3.EndCap = LineCap.Flat;
+						g.DrawLine(pen3, (float)rect.Left + (float)rect.Width * 0.34f, (float)rect.Top + (float)rect.Height * 0.2f, (float)rect.Left + (float)rect.Width * 0.34f, (float)rect.Bottom - (float)rect.Height * 0.2f);
+						g.DrawLine(pen3, (float)rect.Right - (float)rect.Width * 0.34f, (float)rect.Top + (float)rect.Height * 0.2f, (float)rect.Right - (float)rect.Width * 0.34f, (float)rect.Bottom - (float)rect.Height * 0.2f);
+						return;
+					}
+				}
+				if (glyph == BatchGlyphKind.Play)
+				{
+					using (SolidBrush solidBrush2 = new SolidBrush(color))
+					{
+						g.FillPolygon(solidBrush2, new PointF[]
+						{
+							new PointF(rect.Left + rect.Width * 0.28f, rect.Top + rect.Height * 0.16f),
+							new PointF(rect.Left + rect.Width * 0.28f, rect.Bottom - rect.Height * 0.16f),
+							new PointF(rect.Right - rect.Width * 0.17f, rect.Top + rect.Height * 0.5f)
+						});
+						return;
+					}
+				}
+				if (glyph == BatchGlyphKind.Cancel)
+				{
+					using (SolidBrush solidBrush3 = new SolidBrush(color))
+					{
+						g.FillEllipse(solidBrush3, rect);
+					}
+					using (Pen pen4 = new Pen(Color.White, Math.Max(1.35f, (float)rect.Width * 0.085f)))
+					{
+						pen4.StartCap = LineCap.Round;
+						pen4.EndCap = LineCap.Round;
+						g.DrawLine(pen4, (float)rect.Left + (float)rect.Width * 0.34f, (float)rect.Top + (float)rect.Height * 0.34f, (float)rect.Right - (float)rect.Width * 0.34f, (float)rect.Bottom - (float)rect.Height * 0.34f);
+						g.DrawLine(pen4, (float)rect.Right - (float)rect.Width * 0.34f, (float)rect.Top + (float)rect.Height * 0.34f, (float)rect.Left + (float)rect.Width * 0.34f, (float)rect.Bottom - (float)rect.Height * 0.34f);
+					}
+				}
+			}
+		}
+
+		private static void DrawSidebarLineIcon(Graphics g, Rectangle rect, SidebarIconKind kind, Color color)
+		{
+			// Publish icons use a 1 pixel inset and a pen that scales with size. Other icons,
+			// except shield and back arrow, use a fixed 2.2 pixel pen.
+			bool flag = kind == SidebarIconKind.PublishFolder || kind == SidebarIconKind.PublishCopy || kind == SidebarIconKind.PublishMonitor || kind == SidebarIconKind.PublishUserCheck;
+			bool flag2 = kind == SidebarIconKind.ShieldCheck || kind == SidebarIconKind.BackArrow;
+			// The inset is 1 for publish icons, 2 for the queue list and 3 for others. For
+			// example, a 28 pixel box with inset 3 leaves a 22 pixel drawing area.
+			float num = flag ? 1f : ((kind == SidebarIconKind.QueueList) ? 2f : 3f);
+			float num2 = (float)rect.Left + num;
+			float num3 = (float)rect.Top + num;
+			float num4 = (float)rect.Right - num;
+			float num5 = (float)rect.Bottom - num;
+			float num6 = num4 - num2;
+			float num7 = num5 - num3;
+			float num8 = (num2 + num4) / 2f;
+			float num9 = (num3 + num5) / 2f;
+			float num10 = flag ? Math.Max(2.6f, Math.Min((float)rect.Width, (float)rect.Height) * 0.095f) : (flag2 ? Math.Max(2.8f, Math.Min((float)rect.Width, (float)rect.Height) * 0.095f) : 2.2f);
+			using (Pen pen = new Pen(color, num10))
+			{
+				pen.StartCap = LineCap.Round;
+				pen.EndCap = LineCap.Round;
+				pen.LineJoin = LineJoin.Round;
+				switch (kind)
+				{
+				case SidebarIconKind.Home:
+					g.DrawLines(pen, new PointF[]
+					{
+						new PointF(num2, num9 - 1f),
+						new PointF(num8, num3),
+						new PointF(num4, num9 - 1f)
+					});
+					g.DrawLine(pen, num2 + 2f, num9 - 2f, num2 + 2f, num5);
+					g.DrawLine(pen, num4 - 2f, num9 - 2f, num4 - 2f, num5);
+					g.DrawLine(pen, num2 + 2f, num5, num4 - 2f, num5);
+					g.DrawRectangle(pen, num8 - num6 * 0.13f, num5 - num7 * 0.38f, num6 * 0.26f, num7 * 0.38f);
+					return;
+				case SidebarIconKind.Account:
+				{
+					RectangleF rectangleF = new RectangleF(num2 + num6 * 0.03f, num3 + num7 * 0.13f, num6 * 0.94f, num7 * 0.74f);
+					using (GraphicsPath graphicsPath = new GraphicsPath())
+					{
+						float num11 = Math.Max(2.5f, num6 * 0.08f);
+						float num12 = num11 * 2f;
+						graphicsPath.AddArc(rectangleF.Left, rectangleF.Top, num12, num12, 180f, 90f);
+						graphicsPath.AddArc(rectangleF.Right - num12, rectangleF.Top, num12, num12, 270f, 90f);
+						graphicsPath.AddArc(rectangleF.Right - num12, rectangleF.Bottom - num12, num12, num12, 0f, 90f);
+						graphicsPath.AddArc(rectangleF.Left, rectangleF.Bottom - num12, num12, num12, 90f, 90f);
+						graphicsPath.CloseFigure();
+						g.DrawPath(pen, graphicsPath);
+					}
+					g.DrawLine(pen, rectangleF.Left + num6 * 0.08f, rectangleF.Top + num7 * 0.23f, rectangleF.Right - num6 * 0.08f, rectangleF.Top + num7 * 0.23f);
+					g.DrawEllipse(pen, rectangleF.Left + num6 * 0.6f, rectangleF.Top + num7 * 0.44f, num6 * 0.13f, num7 * 0.13f);
+					return;
+				}
+				case SidebarIconKind.Search:
+					g.DrawEllipse(pen, num2, num3, num6 * 0.7f, num7 * 0.7f);
+					g.DrawLine(pen, num2 + num6 * 0.57f, num3 + num7 * 0.57f, num4, num5);
+					return;
+				case SidebarIconKind.Refresh:
+				{
+					RectangleF rect2 = new RectangleF(num2 + num6 * 0.12f, num3 + num7 * 0.12f, num6 * 0.76f, num7 * 0.76f);
+					g.DrawArc(pen, rect2, -52f, 278f);
+					g.DrawLines(pen, new PointF[]
+					{
+						new PointF(num4 - num6 * 0.04f, num3 + num7 * 0.14f),
+						new PointF(num4 - num6 * 0.05f, num3 + num7 * 0.4f),
+						new PointF(num4 - num6 * 0.3f, num3 + num7 * 0.28f)
+					});
+					return;
+				}
+				case SidebarIconKind.AutoPlanRefresh:
+				{
+					RectangleF rect3 = new RectangleF(num2 + num6 * 0.08f, num3 + num7 * 0.08f, num6 * 0.84f, num7 * 0.84f);
+					g.DrawArc(pen, rect3, 200f, 135f);
+					g.DrawArc(pen, rect3, 20f, 135f);
+					using (SolidBrush solidBrush = new SolidBrush(pen.Color))
+					{
+						g.FillPolygon(solidBrush, new PointF[]
+						{
+							new PointF(num4 - num6 * 0.02f, num3 + num7 * 0.43f),
+							new PointF(num4 - num6 * 0.27f, num3 + num7 * 0.28f),
+							new PointF(num4 - num6 * 0.23f, num3 + num7 * 0.53f)
+						});
+						g.FillPolygon(solidBrush, new PointF[]
+						{
+							new PointF(num2 + num6 * 0.02f, num3 + num7 * 0.57f),
+							new PointF(num2 + num6 * 0.27f, num3 + num7 * 0.72f),
+							new PointF(num2 + num6 * 0.23f, num3 + num7 * 0.47f)
+						});
+					}
+					return;
+				}
+				case SidebarIconKind.ShieldCheck:
+					using (GraphicsPath graphicsPath2 = new GraphicsPath())
+					{
+						graphicsPath2.AddLines(new PointF[]
+						{
+							new PointF(num8, num3),
+							new PointF(num4 - num6 * 0.08f, num3 + num7 * 0.18f),
+							new PointF(num4 - num6 * 0.16f, num3 + num7 * 0.63f),
+							new PointF(num8, num5),
+							new PointF(num2 + num6 * 0.16f, num3 + num7 * 0.63f),
+							new PointF(num2 + num6 * 0.08f, num3 + num7 * 0.18f)
+						});
+						graphicsPath2.CloseFigure();
+						g.DrawPath(pen, graphicsPath2);
+					}
+					g.DrawLines(pen, new PointF[]
+					{
+						new PointF(num2 + num6 * 0.29f, num3 + num7 * 0.51f),
+						new PointF(num2 + num6 * 0.44f, num3 + num7 * 0.66f),
+						new PointF(num2 + num6 * 0.73f, num3 + num7 * 0.36f)
+					});
+					return;
+				case SidebarIconKind.BackArrow:
+					g.DrawLine(pen, num4 - num6 * 0.06f, num9, num2 + num6 * 0.14f, num9);
+					g.DrawLine(pen, num2 + num6 * 0.14f, num9, num2 + num6 * 0.43f, num3 + num7 * 0.22f);
+					g.DrawLine(pen, num2 + num6 * 0.14f, num9, num2 + num6 * 0.43f, num5 - num7 * 0.22f);
+					return;
+				case SidebarIconKind.Plus:
+					g.DrawLine(pen, num8, num3 + num7 * 0.18f, num8, num5 - num7 * 0.18f);
+					g.DrawLine(pen, num2 + num6 * 0.18f, num9, num4 - num6 * 0.18f, num9);
+					return;
+				case SidebarIconKind.Upload:
+					g.DrawLine(pen, num8, num3 + num7 * 0.1f, num8, num3 + num7 * 0.66f);
+					g.DrawLine(pen, num8, num3 + num7 * 0.1f, num2 + num6 * 0.25f, num3 + num7 * 0.36f);
+					g.DrawLine(pen, num8, num3 + num7 * 0.1f, num4 - num6 * 0.25f, num3 + num7 * 0.36f);
+					g.DrawLine(pen, num2 + num6 * 0.13f, num5 - num7 * 0.24f, num2 + num6 * 0.13f, num5 - num7 * 0.08f);
+					g.DrawLine(pen, num2 + num6 * 0.13f, num5 - num7 * 0.08f, num4 - num6 * 0.13f, num5 - num7 * 0.08f);
+					g.DrawLine(pen, num4 - num6 * 0.13f, num5 - num7 * 0.08f, num4 - num6 * 0.13f, num5 - num7 * 0.24f);
+					return;
+				case SidebarIconKind.Link:
+				{
+					// The two overlapping squares are offset by 62% of their side, so the pair
+					// spans 1.62 sides and is centered on the icon.
+					float num13 = Math.Max(8f, Math.Min(num6, num7) * 0.56f);
+					float num14 = num13 * 0.62f;
+					float num15 = num13 + num14;
+					float num16 = num8 - num15 / 2f;
+					float num17 = num9 - num15 / 2f;
+					using (GraphicsPath graphicsPath3 = RoundedButton.CreateRoundPath(Rectangle.Round(new RectangleF(num16, num17, num13, num13)), Math.Max(2, (int)Math.Round((double)(num13 * 0.27f)))))
+					{
+						using (GraphicsPath graphicsPath4 = RoundedButton.CreateRoundPath(Rectangle.Round(new RectangleF(num16 + num14, num17 + num14, num13, num13)), Math.Max(2, (int)Math.Round((double)(num13 * 0.27f)))))
+						{
+							using (Pen pen2 = new Pen(color, Math.Max(1.7f, Math.Min((float)rect.Width, (float)rect.Height) * 0.085f)))
+							{
+								pen2.StartCap = LineCap.Round;
+								pen2.EndCap = LineCap.Round;
+								pen2.LineJoin = LineJoin.Round;
+								g.DrawPath(pen2, graphicsPath3);
+								g.DrawPath(pen2, graphicsPath4);
+							}
+						}
+					}
+					return;
+				}
+				case SidebarIconKind.Play:
+					using (SolidBrush solidBrush2 = new SolidBrush(color))
+					{
+						g.FillPolygon(solidBrush2, new PointF[]
+						{
+							new PointF(num2 + num6 * 0.3f, num3 + num7 * 0.16f),
+							new PointF(num2 + num6 * 0.3f, num5 - num7 * 0.16f),
+							new PointF(num4 - num6 * 0.16f, num9)
+						});
+					}
+					return;
+				case SidebarIconKind.Pause:
+					using (SolidBrush pauseBrush = new SolidBrush(color))
+					{
+						g.FillRectangle(pauseBrush, num2 + num6 * 0.22f, num3 + num7 * 0.15f, num6 * 0.18f, num7 * 0.7f);
+						g.FillRectangle(pauseBrush, num4 - num6 * 0.4f, num3 + num7 * 0.15f, num6 * 0.18f, num7 * 0.7f);
+					}
+					return;
+				case SidebarIconKind.Close:
+					g.DrawLine(pen, num2 + num6 * 0.18f, num3 + num7 * 0.18f, num4 - num6 * 0.18f, num5 - num7 * 0.18f);
+					g.DrawLine(pen, num4 - num6 * 0.18f, num3 + num7 * 0.18f, num2 + num6 * 0.18f, num5 - num7 * 0.18f);
+					return;
+				case SidebarIconKind.Trash:
+					g.DrawLine(pen, num2 + num6 * 0.16f, num3 + num7 * 0.27f, num4 - num6 * 0.16f, num3 + num7 * 0.27f);
+					g.DrawLine(pen, num2 + num6 * 0.37f, num3 + num7 * 0.12f, num4 - num6 * 0.37f, num3 + num7 * 0.12f);
+					using (GraphicsPath graphicsPath5 = new GraphicsPath())
+					{
+						graphicsPath5.AddLines(new PointF[]
+						{
+							new PointF(num2 + num6 * 0.25f, num3 + num7 * 0.36f),
+							new PointF(num2 + num6 * 0.31f, num5 - num7 * 0.1f),
+							new PointF(num4 - num6 * 0.31f, num5 - num7 * 0.1f),
+							new PointF(num4 - num6 * 0.25f, num3 + num7 * 0.36f)
+						});
+						g.DrawPath(pen, graphicsPath5);
+					}
+					g.DrawLine(pen, num2 + num6 * 0.43f, num3 + num7 * 0.44f, num2 + num6 * 0.45f, num5 - num7 * 0.22f);
+					g.DrawLine(pen, num4 - num6 * 0.43f, num3 + num7 * 0.44f, num4 - num6 * 0.45f, num5 - num7 * 0.22f);
+					return;
+				case SidebarIconKind.ChevronDown:
+					g.DrawLine(pen, num2 + num6 * 0.18f, num3 + num7 * 0.38f, num8, num3 + num7 * 0.66f);
+					g.DrawLine(pen, num8, num3 + num7 * 0.66f, num4 - num6 * 0.18f, num3 + num7 * 0.38f);
+					return;
+				case SidebarIconKind.Remix:
+					g.DrawEllipse(pen, num2, num3 + num7 * 0.57f, num6 * 0.28f, num7 * 0.28f);
+					g.DrawEllipse(pen, num4 - num6 * 0.28f, num3 + num7 * 0.57f, num6 * 0.28f, num7 * 0.28f);
+					g.DrawLine(pen, num2 + num6 * 0.22f, num3 + num7 * 0.68f, num4 - num6 * 0.12f, num3 + num7 * 0.05f);
+					g.DrawLine(pen, num4 - num6 * 0.22f, num3 + num7 * 0.68f, num2 + num6 * 0.12f, num3 + num7 * 0.05f);
+					return;
+				case SidebarIconKind.Batch:
+					// Fixed pixel offsets mean this icon does not scale; it is laid out for a box
+					// of about 28 pixels.
+					g.DrawLine(pen, num8, num3 + 5f, num8, num9);
+					g.DrawLine(pen, num2 + 5f, num9, num4 - 5f, num9);
+					g.DrawLine(pen, num2 + 5f, num9, num2 + 5f, num5 - 5f);
+					g.DrawLine(pen, num4 - 5f, num9, num4 - 5f, num5 - 5f);
+					g.DrawEllipse(pen, num8 - 4f, num3, 8f, 8f);
+					g.DrawEllipse(pen, num2 + 1f, num5 - 9f, 8f, 8f);
+					g.DrawEllipse(pen, num4 - 9f, num5 - 9f, 8f, 8f);
+					return;
+				case SidebarIconKind.OneCut:
+					g.DrawLines(pen, new PointF[]
+					{
+						new PointF(num2 + num6 * 0.18f, num5 - num7 * 0.12f),
+						new PointF(num2 + num6 * 0.48f, num3 + num7 * 0.08f),
+						new PointF(num4 - num6 * 0.05f, num3 + num7 * 0.36f),
+						new PointF(num2 + num6 * 0.18f, num5 - num7 * 0.12f)
+					});
+					g.DrawLine(pen, num2 + num6 * 0.12f, num5 - num7 * 0.02f, num4 - num6 * 0.02f, num3 + num7 * 0.42f);
+					g.DrawLine(pen, num2 + num6 * 0.22f, num5 - num7 * 0.2f, num2 + num6 * 0.46f, num5 - num7 * 0.02f);
+					return;
+				case SidebarIconKind.Download:
+					g.DrawLine(pen, num8, num3 + num7 * 0.04f, num8, num5 - num7 * 0.34f);
+					g.DrawLine(pen, num8, num5 - num7 * 0.34f, num2 + num6 * 0.29f, num9);
+					g.DrawLine(pen, num8, num5 - num7 * 0.34f, num4 - num6 * 0.29f, num9);
+					g.DrawLine(pen, num2 + num6 * 0.12f, num5 - num7 * 0.23f, num2 + num6 * 0.12f, num5 - num7 * 0.02f);
+					g.DrawLine(pen, num2 + num6 * 0.12f, num5 - num7 * 0.02f, num4 - num6 * 0.12f, num5 - num7 * 0.02f);
+					g.DrawLine(pen, num4 - num6 * 0.12f, num5 - num7 * 0.02f, num4 - num6 * 0.12f, num5 - num7 * 0.23f);
+					return;
+				case SidebarIconKind.Image:
+					using (GraphicsPath graphicsPath6 = RoundedButton.CreateRoundPath(Rectangle.Round(new RectangleF(num2, num3, num6, num7)), 4))
+					{
+						g.DrawPath(pen, graphicsPath6);
+					}
+					g.DrawEllipse(pen, num4 - num6 * 0.28f, num3 + num7 * 0.16f, num6 * 0.13f, num7 * 0.13f);
+					g.DrawLines(pen, new PointF[]
+					{
+						new PointF(num2 + num6 * 0.12f, num5 - num7 * 0.18f),
+						new PointF(num2 + num6 * 0.38f, num3 + num7 * 0.48f),
+						new PointF(num2 + num6 * 0.56f, num3 + num7 * 0.68f),
+						new PointF(num2 + num6 * 0.72f, num3 + num7 * 0.52f),
+						new PointF(num4 - num6 * 0.08f, num5 - num7 * 0.18f)
+					});
+					return;
+				case SidebarIconKind.Ai:
+				{
+					using (GraphicsPath graphicsPath7 = RoundedButton.CreateRoundPath(Rectangle.Round(new RectangleF(num2, num3, num6, num7)), 4))
+					{
+						g.DrawPath(pen, graphicsPath7);
+					}
+					using (Font font = AppTheme.Font(Math.Max(7.5f, (float)rect.Height * 0.29f), FontStyle.Regular))
+					{
+						TextRenderer.DrawText(g, "AI", font, rect, color, TextFormatFlags.SingleLine | TextFormatFlags.NoPrefix | TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
+					}
+					return;
+				}
+				case SidebarIconKind.Video:
+					using (GraphicsPath graphicsPath17 = RoundedButton.CreateRoundPath(Rectangle.Round(new RectangleF(num2, num3, num6, num7)), 4))
+					{
+						g.DrawPath(pen, graphicsPath17);
+					}
+					// The camera lens is drawn to the right of the box edge, up to 24% of the
+					// width past it, so it can spill outside the icon rectangle.
+					g.DrawLine(pen, num4, num9 - num7 * 0.22f, num4 + num6 * 0.24f, num3 + num7 * 0.27f);
+					g.DrawLine(pen, num4 + num6 * 0.24f, num3 + num7 * 0.27f, num4 + num6 * 0.24f, num5 - num7 * 0.27f);
+					g.DrawLine(pen, num4 + num6 * 0.24f, num5 - num7 * 0.27f, num4, num9 + num7 * 0.22f);
+					using (SolidBrush videoBrush = new SolidBrush(color))
+					{
+						g.FillPolygon(videoBrush, new PointF[]
+						{
+							new PointF(num2 + num6 * 0.38f, num3 + num7 * 0.3f),
+							new PointF(num2 + num6 * 0.38f, num5 - num7 * 0.3f),
+							new PointF(num2 + num6 * 0.68f, num9)
+						});
+					}
+					return;
+				case SidebarIconKind.Calculator:
+				{
+					using (GraphicsPath calculatorPath = RoundedButton.CreateRoundPath(Rectangle.Round(new RectangleF(num2, num3, num6, num7)), 4))
+					{
+						g.DrawPath(pen, calculatorPath);
+					}
+					g.DrawLine(pen, num2 + num6 * 0.18f, num3 + num7 * 0.28f, num4 - num6 * 0.18f, num3 + num7 * 0.28f);
+					using (SolidBrush solidBrush5 = new SolidBrush(color))
+					{
+						for (int k = 0; k < 2; k++)
+						{
+							for (int l = 0; l < 3; l++)
+							{
+								float num30 = num2 + num6 * (0.23f + (float)l * 0.27f);
+								float num31 = num3 + num7 * (0.55f + (float)k * 0.22f);
+								// Keys are fixed 3 pixel dots placed on a 3 by 2 grid in relative
+								// positions.
+								g.FillEllipse(solidBrush5, num30 - 1.5f, num31 - 1.5f, 3f, 3f);
+							}
+						}
+					}
+					return;
+				}
+				case SidebarIconKind.Report:
+				{
+					float num18 = num6 * 0.28f;
+					g.DrawLines(pen, new PointF[]
+					{
+						new PointF(num2 + 2f, num3),
+						new PointF(num4 - num18, num3),
+						new PointF(num4, num3 + num18),
+						new PointF(num4, num5),
+						new PointF(num2 + 2f, num5),
+						new PointF(num2 + 2f, num3)
+					});
+					g.DrawLine(pen, num4 - num18, num3, num4 - num18, num3 + num18);
+					g.DrawLine(pen, num4 - num18, num3 + num18, num4, num3 + num18);
+					g.DrawLine(pen, num2 + num6 * 0.2f, num3 + num7 * 0.52f, num4 - num6 * 0.16f, num3 + num7 * 0.52f);
+					g.DrawLine(pen, num2 + num6 * 0.2f, num3 + num7 * 0.7f, num4 - num6 * 0.16f, num3 + num7 * 0.7f);
+					return;
+				}
+				case SidebarIconKind.QueueList:
+				{
+					using (SolidBrush solidBrush3 = new SolidBrush(color))
+					{
+						float num19 = Math.Max(3f, num6 * 0.14f);
+						float num20 = Math.Max(2.2f, num7 * 0.1f);
+						float num21 = num2 + num6 * 0.31f;
+						float num22 = num7 * 0.36f;
+						for (int i = 0; i < 3; i++)
+						{
+							float num23 = num3 + num7 * 0.06f + (float)i * num22;
+							g.FillRectangle(solidBrush3, num2, num23, num19, num19);
+							g.FillRectangle(solidBrush3, num21, num23 + (num19 - num20) / 2f, num4 - num21, num20);
+						}
+					}
+					return;
+				}
+				case SidebarIconKind.PublishFolder:
+					using (GraphicsPath graphicsPath8 = new GraphicsPath())
+					{
+						using (GraphicsPath graphicsPath9 = new GraphicsPath())
+						{
+							graphicsPath8.StartFigure();
+							graphicsPath8.AddLine(num2 + num6 * 0.08f, num3 + num7 * 0.38f, num2 + num6 * 0.08f, num3 + num7 * 0.24f);
+							graphicsPath8.AddLine(num2 + num6 * 0.08f, num3 + num7 * 0.24f, num2 + num6 * 0.36f, num3 + num7 * 0.24f);
+							graphicsPath8.AddLine(num2 + num6 * 0.36f, num3 + num7 * 0.24f, num2 + num6 * 0.47f, num3 + num7 * 0.39f);
+							graphicsPath8.AddLine(num2 + num6 * 0.47f, num3 + num7 * 0.39f, num4 - num6 * 0.07f, num3 + num7 * 0.39f);
+							g.DrawPath(pen, graphicsPath8);
+							graphicsPath9.StartFigure();
+							graphicsPath9.AddLine(num2 + num6 * 0.06f, num3 + num7 * 0.4f, num4 - num6 * 0.05f, num3 + num7 * 0.4f);
+							graphicsPath9.AddLine(num4 - num6 * 0.05f, num3 + num7 * 0.4f, num4 - num6 * 0.16f, num5 - num7 * 0.11f);
+							graphicsPath9.AddLine(num4 - num6 * 0.16f, num5 - num7 * 0.11f, num2 + num6 * 0.15f, num5 - num7 * 0.11f);
+							graphicsPath9.AddLine(num2 + num6 * 0.15f, num5 - num7 * 0.11f, num2 + num6 * 0.06f, num3 + num7 * 0.4f);
+							graphicsPath9.CloseFigure();
+							g.DrawPath(pen, graphicsPath9);
+						}
+					}
+					return;
+				case SidebarIconKind.PublishCopy:
+				{
+					using (GraphicsPath graphicsPath10 = RoundedButton.CreateRoundPath(Rectangle.Round(new RectangleF(num2 + num6 * 0.08f, num3 + num7 * 0.05f, num6 * 0.66f, num7 * 0.76f)), 3))
+					{
+						using (GraphicsPath graphicsPath11 = RoundedButton.CreateRoundPath(Rectangle.Round(new RectangleF(num2 + num6 * 0.26f, num3 + num7 * 0.19f, num6 * 0.66f, num7 * 0.76f)), 3))
+						{
+							g.DrawPath(pen, graphicsPath10);
+							g.DrawPath(pen, graphicsPath11);
+						}
+					}
+					g.DrawLine(pen, num2 + num6 * 0.39f, num3 + num7 * 0.43f, num4 - num6 * 0.17f, num3 + num7 * 0.43f);
+					g.DrawLine(pen, num2 + num6 * 0.39f, num3 + num7 * 0.6f, num4 - num6 * 0.17f, num3 + num7 * 0.6f);
+					g.DrawLine(pen, num2 + num6 * 0.39f, num3 + num7 * 0.77f, num4 - num6 * 0.24f, num3 + num7 * 0.77f);
+					return;
+				}
+				case SidebarIconKind.PublishMonitor:
+				{
+					using (GraphicsPath graphicsPath12 = RoundedButton.CreateRoundPath(Rectangle.Round(new RectangleF(num2 + num6 * 0.04f, num3 + num7 * 0.06f, num6 * 0.92f, num7 * 0.64f)), 3))
+					{
+						g.DrawPath(pen, graphicsPath12);
+					}
+					g.DrawLine(pen, num8, num3 + num7 * 0.7f, num8, num5 - num7 * 0.12f);
+					g.DrawLine(pen, num2 + num6 * 0.27f, num5 - num7 * 0.12f, num4 - num6 * 0.27f, num5 - num7 * 0.12f);
+					return;
+				}
+				case SidebarIconKind.PublishUserCheck:
+				{
+					g.DrawEllipse(pen, num2 + num6 * 0.22f, num3 + num7 * 0.04f, num6 * 0.3f, num7 * 0.3f);
+					using (GraphicsPath graphicsPath13 = new GraphicsPath())
+					{
+						graphicsPath13.AddBezier(num2 + num6 * 0.07f, num5 - num7 * 0.1f, num2 + num6 * 0.1f, num3 + num7 * 0.47f, num2 + num6 * 0.63f, num3 + num7 * 0.47f, num2 + num6 * 0.66f, num5 - num7 * 0.1f);
+						g.DrawPath(pen, graphicsPath13);
+					}
+					g.DrawLines(pen, new PointF[]
+					{
+						new PointF(num2 + num6 * 0.57f, num3 + num7 * 0.69f),
+						new PointF(num2 + num6 * 0.7f, num3 + num7 * 0.82f),
+						new PointF(num4 - num6 * 0.04f, num3 + num7 * 0.51f)
+					});
+					return;
+				}
+				case SidebarIconKind.PublishCheckCircle:
+					g.DrawEllipse(pen, num2 + num6 * 0.05f, num3 + num7 * 0.05f, num6 * 0.9f, num7 * 0.9f);
+					g.DrawLines(pen, new PointF[]
+					{
+						new PointF(num2 + num6 * 0.25f, num9),
+						new PointF(num2 + num6 * 0.43f, num3 + num7 * 0.68f),
+						new PointF(num4 - num6 * 0.2f, num3 + num7 * 0.31f)
+					});
+					return;
+				case SidebarIconKind.PublishInfo:
+					g.DrawEllipse(pen, num2 + num6 * 0.05f, num3 + num7 * 0.05f, num6 * 0.9f, num7 * 0.9f);
+					using (SolidBrush solidBrush4 = new SolidBrush(color))
+					{
+						g.FillEllipse(solidBrush4, num8 - 1.6f, num3 + num7 * 0.24f, 3.2f, 3.2f);
+					}
+					g.DrawLine(pen, num8, num3 + num7 * 0.45f, num8, num5 - num7 * 0.2f);
+					return;
+				case SidebarIconKind.Settings:
+				{
+					g.DrawEllipse(pen, num8 - num6 * 0.2f, num9 - num7 * 0.2f, num6 * 0.4f, num7 * 0.4f);
+					g.DrawEllipse(pen, num8 - num6 * 0.38f, num9 - num7 * 0.38f, num6 * 0.76f, num7 * 0.76f);
+					for (int j = 0; j < 8; j++)
+					{
+						// Eight spokes at 45 degree steps run from the outer ring at 38% to 49% of
+						// the size.
+						double num24 = (double)j * 3.1415926535897931 / 4.0;
+						float num25 = num8 + (float)Math.Cos(num24) * num6 * 0.38f;
+						float num26 = num9 + (float)Math.Sin(num24) * num7 * 0.38f;
+						float num27 = num8 + (float)Math.Cos(num24) * num6 * 0.49f;
+						float num28 = num9 + (float)Math.Sin(num24) * num7 * 0.49f;
+						g.DrawLine(pen, num25, num26, num27, num28);
+					}
+					return;
+				}
+				case SidebarIconKind.Bell:
+					using (GraphicsPath graphicsPath14 = new GraphicsPath())
+					{
+						graphicsPath14.StartFigure();
+						graphicsPath14.AddBezier(num2 + num6 * 0.22f, num5 - num7 * 0.27f, num2 + num6 * 0.29f, num5 - num7 * 0.42f, num2 + num6 * 0.28f, num3 + num7 * 0.23f, num8, num3 + num7 * 0.16f);
+						graphicsPath14.AddBezier(num8, num3 + num7 * 0.16f, num4 - num6 * 0.28f, num3 + num7 * 0.23f, num4 - num6 * 0.29f, num5 - num7 * 0.42f, num4 - num6 * 0.22f, num5 - num7 * 0.27f);
+						graphicsPath14.AddLine(num4 - num6 * 0.22f, num5 - num7 * 0.27f, num2 + num6 * 0.22f, num5 - num7 * 0.27f);
+						g.DrawPath(pen, graphicsPath14);
+					}
+					g.DrawArc(pen, num8 - num6 * 0.12f, num5 - num7 * 0.31f, num6 * 0.24f, num7 * 0.22f, 0f, 180f);
+					return;
+				case SidebarIconKind.Headset:
+					g.DrawArc(pen, num2 + num6 * 0.12f, num3 + num7 * 0.1f, num6 * 0.76f, num7 * 0.76f, 190f, 160f);
+					using (GraphicsPath graphicsPath15 = RoundedButton.CreateRoundPath(Rectangle.Round(new RectangleF(num2 + num6 * 0.08f, num9, num6 * 0.2f, num7 * 0.34f)), 3))
+					{
+						using (GraphicsPath graphicsPath16 = RoundedButton.CreateRoundPath(Rectangle.Round(new RectangleF(num4 - num6 * 0.28f, num9, num6 * 0.2f, num7 * 0.34f)), 3))
+						{
+							g.DrawPath(pen, graphicsPath15);
+							g.DrawPath(pen, graphicsPath16);
+						}
+					}
+					g.DrawArc(pen, num4 - num6 * 0.34f, num5 - num7 * 0.27f, num6 * 0.25f, num7 * 0.22f, 0f, 90f);
+					g.DrawLine(pen, num4 - num6 * 0.12f, num5 - num7 * 0.16f, num8 + num6 * 0.08f, num5 - num7 * 0.16f);
+					return;
+				default:
+					return;
+				}
+			}
+		}
+
+		private static TextFormatFlags TextFlagsFromAlign(ContentAlignment align)
+		{
+			// Text is always a single line with ellipsis. Vertical alignment from TextAlign is
+			// ignored and always centered.
+			TextFormatFlags textFormatFlags = TextFormatFlags.SingleLine | TextFormatFlags.NoPrefix | TextFormatFlags.VerticalCenter | TextFormatFlags.EndEllipsis;
+			if (align == ContentAlignment.MiddleLeft || align == ContentAlignment.TopLeft || align == ContentAlignment.BottomLeft)
+			{
+				textFormatFlags |= TextFormatFlags.Left;
+			}
+			else if (align == ContentAlignment.MiddleRight || align == ContentAlignment.TopRight || align == ContentAlignment.BottomRight)
+			{
+				textFormatFlags |= TextFormatFlags.Right;
+			}
+			else
+			{
+				textFormatFlags |= TextFormatFlags.HorizontalCenter;
+			}
+			return textFormatFlags;
+		}
+
+		private static GraphicsPath CreateRoundPath(Rectangle rect, int radius)
+		{
+			GraphicsPath graphicsPath = new GraphicsPath();
+			// The corner diameter is twice the radius, but no more than the shorter side. For
+			// example, a radius of 7 on a 10 pixel tall rectangle gives 10.
+			int num = Math.Max(1, Math.Min(radius * 2, Math.Min(rect.Width, rect.Height)));
+			// A diameter of 2 or less falls back to a plain rectangle, which also covers zero or
+			// negative radius and empty rectangles.
+			if (num <= 2)
+			{
+				graphicsPath.AddRectangle(rect);
+				graphicsPath.CloseFigure();
+				return graphicsPath;
+			}
+			graphicsPath.AddArc(rect.Left, rect.Top, num, num, 180f, 90f);
+			graphicsPath.AddArc(rect.Right - num, rect.Top, num, num, 270f, 90f);
+			graphicsPath.AddArc(rect.Right - num, rect.Bottom - num, num, num, 0f, 90f);
+			graphicsPath.AddArc(rect.Left, rect.Bottom - num, num, num, 90f, 90f);
+			graphicsPath.CloseFigure();
+			return graphicsPath;
+		}
+
+		private static void DrawBottomRoundedBorder(Graphics graphics, Rectangle rect, int radius, Color color, float width)
+		{
+			// Rectangles 2 pixels or smaller are skipped, since the arc math would give a negative
+			// radius.
+			if (graphics == null || rect.Width <= 2 || rect.Height <= 2)
+			{
+				return;
+			}
+			float num = Math.Max(1f, width);
+			float num2 = num / 2f;
+			float num3 = (float)rect.Left + num2;
+			float num4 = (float)rect.Right - num2 - 1f;
+			float num5 = (float)rect.Bottom - num2 - 1f;
+			// The corner radius is clamped to half the inner width or height, and at least 1, so
+			// the arcs never cross each other.
+			float num6 = Math.Max(1f, Math.Min((float)radius, Math.Min((num4 - num3) / 2f, (num5 - (float)rect.Top) / 2f)));
+			float num7 = num6 * 2f;
+			using (GraphicsPath graphicsPath = new GraphicsPath())
+			{
+				using (Pen pen = new Pen(color, num))
+				{
+					pen.StartCap = LineCap.Round;
+					pen.EndCap = LineCap.Round;
+					pen.LineJoin = LineJoin.Round;
+					graphicsPath.StartFigure();
+					// Only the bottom edge and the lower halves of the corners are drawn, as an
+					// open figure with round caps, so it blends into the rounded fill.
+					graphicsPath.AddArc(num3, num5 - num7, num7, num7, 180f, -90f);
+					graphicsPath.AddLine(num3 + num6, num5, num4 - num6, num5);
+					graphicsPath.AddArc(num4 - num7, num5 - num7, num7, num7, 90f, -90f);
+					graphics.DrawPath(pen, graphicsPath);
+				}
+			}
+		}
+	}
+}
