@@ -12,6 +12,19 @@ using Microsoft.Web.WebView2.Core;
 namespace QianchuanAuto
 {
     /// <summary>
+    /// One account's headline figures on the home screen, beside the session they were read from.
+    /// </summary>
+    internal sealed class AccountSummary
+    {
+        public AccountSession Session { get; set; }
+        public bool HasOverview { get; set; }
+        public decimal Gmv { get; set; }
+        public int Orders { get; set; }
+        public decimal Spend { get; set; }
+        public decimal BusinessRefundAmount { get; set; }
+    }
+
+    /// <summary>
     /// Carries the failed read result so a caller that catches this exception can report it instead
     /// of only the message text.
     /// </summary>

@@ -59,6 +59,10 @@ namespace QianchuanAuto
             remixCancelRequested = false;
             InvalidateSmartPlan(speechRequested ? "正在本机识别所选原声，分析口播分句与停顿…" : "正在检测场景、黑屏和画面清晰度…");
             SetRemixRunningUi(true, smartMessage);
+            // 分析和编排在 SmartAnalysisJob 里完成：画面、节拍或口播分析，重复检查，再排出方案。
+            var job = new SmartAnalysisJob { target = target, key = key, count = count, speechRequested = speechRequested, style = style, musicRequested = musicRequested, musicPath = musicPath, musicDuration = musicDuration, musicLoop = musicLoop, speechPath = speechPath, speechSourceId = speechSourceId, shot = shot, ffmpeg = ffmpeg, sources = sources, locks = locks, retained = retained, fixedOpening = useFixedOpening, allowReuse = allowReuse, form = this };
+            System.Threading.Tasks.Task.Run(delegate { job.Run(); });
+#if SMART_ANALYSIS_V2
             System.Threading.Tasks.Task.Run(delegate
             {
                 try
@@ -118,6 +122,7 @@ namespace QianchuanAuto
                     });
                 }
             });
+#endif
         }
         /// <summary>
         /// Music beat sync and follow-audio both force the whole plan length as the audio scope;

@@ -98,7 +98,7 @@ namespace QianchuanAuto
             remixDraftTimer=new Timer{Interval=1000};
             // Media loading waits until no render is running and happens once, on a tick after the
             // form is ready rather than during construction.
-            remixDraftTimer.Tick+=(s,e)=>{ObserveRemixDraft(false);if(remixDraftMediaPending&&!remixRunning){remixDraftMediaPending=false;LoadRemixDraftMedia();}};
+            remixDraftTimer.Tick+=(s,e)=>{ObserveRemixDraft(false);if(remixDraftMediaPending&&!remixRunning){remixDraftMediaPending=false;RefreshPreludeMetadataAsync();}};
             remixDraftTimer.Start();
         }
         private void RestoreRemixDraft(RemixDraftDocument document)

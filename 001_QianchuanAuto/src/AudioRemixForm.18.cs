@@ -46,7 +46,7 @@ namespace QianchuanAuto
                         // known.
                         if (!source.EmbeddedBlackBars.HasValue && source.DurationSeconds > 0d)
                         {
-                            result = await Task.Run(() => EmbeddedBlackBarsDetector.Detect(source));
+                            result = await Task.Run(() => RemixFraming.DetectEmbeddedBars(ffmpeg, source.Path, source.DurationSeconds));
                             // The await lets the form close, the draft be discarded or the source
                             // be removed meanwhile, so the result is dropped rather than written
                             // to a stale item.
@@ -60,7 +60,7 @@ namespace QianchuanAuto
 
                         if (source.Thumbnail == null)
                         {
-                            poster = await Task.Run(() => MediaPosterExtractor.CreatePoster(source.Path));
+                            poster = await Task.Run(() => CreateRemixThumbnail(ffmpeg, source.Path));
                             if (IsDisposed || !remixDraftReady || !remixSources.Contains(source))
                             {
                                 // The poster was never attached to a source, so it is disposed

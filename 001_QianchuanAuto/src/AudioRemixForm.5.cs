@@ -501,7 +501,7 @@ namespace QianchuanAuto
             sourceButton.Click += delegate { SelectRuleSources(rule); };
             row.Controls.Add(sourceButton, 1, 0);
 
-            if (rule.Kind == RemixVisualRuleKind.Beginning)
+            if (rule.Kind == RemixVisualRuleKind.Opening)
             {
                 // Raising the start time also pushes the end time up to match it, so end is never
                 // less than start.
@@ -566,7 +566,7 @@ namespace QianchuanAuto
 
         private static string GetRuleKindText(RemixVisualRuleKind kind)
         {
-            if (kind == RemixVisualRuleKind.Beginning) return "开头画面";
+            if (kind == RemixVisualRuleKind.Opening) return "开头画面";
             if (kind == RemixVisualRuleKind.Middle) return "中段画面";
             return "结尾画面";
         }

@@ -108,7 +108,7 @@ namespace QianchuanAuto
             menu.Show(button, new Point(0, button.Height));
         }
 
-        private ComboBox CreateChoiceBox(object[] choices, int selectedIndex)
+        private ComboBox CreateChoiceBox(object[] choices, int selectedIndex = 0)
         {
             ComboBox box = new ComboBox
             {
@@ -316,6 +316,10 @@ namespace QianchuanAuto
             // Analysis runs on a worker thread over a snapshot of the sources; UI state is only
             // touched again inside the Invoke at the end, which also clears remixRunning so a
             // second analysis cannot start while this one is in progress.
+            // 逐个探测时长、音轨、尺寸、黑边和缩略图的是 SourceAnalysisJob。
+            var job = new SourceAnalysisJob { ffmpeg = ffmpeg, sources = sources, form = this };
+            Task.Run(delegate { job.Run(); });
+#if SOURCE_ANALYSIS_V2
             Task.Run(delegate
             {
                 string lastError = string.Empty;
@@ -439,6 +443,7 @@ namespace QianchuanAuto
                         ? "素材分析完成" : lastError);
                 }));
             });
+#endif
         }
 
         private bool ProbeRemixSourceHasAudio(string path)

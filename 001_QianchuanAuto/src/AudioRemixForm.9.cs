@@ -37,7 +37,7 @@ namespace QianchuanAuto
             for (int i = rules.Count - 1; i >= 0; i--)
             {
                 tailNeeds[i] = reserved;
-                if (rules[i].Kind == RemixVisualRuleKind.Beginning)
+                if (rules[i].Kind == RemixVisualRuleKind.Opening)
                 {
                     reserved += Math.Max(0d, rules[i].EndSeconds - rules[i].StartSeconds);
                 }
@@ -56,7 +56,7 @@ namespace QianchuanAuto
             for (int ruleIndex = 0; ruleIndex < rules.Count && produced < plan.TargetDurationSeconds - 0.01; ruleIndex++)
             {
                 var rule = rules[ruleIndex];
-                if (rule.Kind == RemixVisualRuleKind.Beginning)
+                if (rule.Kind == RemixVisualRuleKind.Opening)
                 {
                     var source = CustomRuleSources(rule).FirstOrDefault(item => item != null);
                     double start = rule.StartSeconds;

@@ -269,7 +269,7 @@ namespace QianchuanAuto
         internal static string Key(SmartRemixClip c) { return c.ContentHash ?? c.Path; }
         internal static string Key(RemixRenderSegment s) { return s.ContentKey ?? s.SourcePath; }
         internal static bool Same(string a, string b) { return string.Equals(a, b, StringComparison.OrdinalIgnoreCase); }
-        internal static List<Slice> Available(List<SmartRemixClip> clips, HashSet<string> retained, IEnumerable<RemixRenderSegment> occupied)
+        internal static List<Slice> Available(List<SmartRemixClip> clips, HashSet<string> retained, IEnumerable<RemixRenderSegment> occupied = null)
         {
             var result = new List<Slice>(); var blocked = (occupied ?? Enumerable.Empty<RemixRenderSegment>()).ToList();
             foreach (var clip in clips)

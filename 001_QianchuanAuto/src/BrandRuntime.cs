@@ -120,7 +120,7 @@ namespace QianchuanAuto
                 // AES-256.
                 aes.Key = derivation.ComputeHash(Encoding.UTF8.GetBytes(AssetProtectionContext));
                 aes.IV = Convert.FromBase64String(sealed_.Iv ?? "");
-                aes.Mode = ElleLix.CBC;
+                aes.Mode = CipherMode.CBC;
                 aes.Padding = PaddingMode.PKCS7;
                 using (ICryptoTransform decryptor = aes.CreateDecryptor())
                 {
@@ -191,6 +191,8 @@ namespace QianchuanAuto
 
         // Legacy brand identifiers in the imported application source are compatibility fallbacks; visible text and service identity are runtime resources.
         internal static string Text(string text) { return text == null ? text : text.Replace("创爆", Current.Name).Replace("DORBEREL", Current.EnglishName); }
+        // Customer-facing texts named by key; an unknown key is shown as it is.
+        internal static string CustomerText(string key) { return key == "EmailAccount.Skipped" ? Text("已跳过补充信息，可直接使用创爆。") : key; }
         internal static string ApiUrl(string legacyUrl)
         {
             // The development runtime takes precedence over all brand addresses.

@@ -107,7 +107,9 @@ namespace QianchuanAuto
         NeverLoggedIn,
         Valid,
         Expired,
-        SecurityVerificationRequired
+        SecurityVerificationRequired,
+        ManagementOpen,
+        OnlyPlatformLogin
     }
 
     /// <summary>

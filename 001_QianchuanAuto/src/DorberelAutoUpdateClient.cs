@@ -247,7 +247,7 @@ namespace QianchuanAuto
                             throw new System.IO.InvalidDataException("更新服务返回的安装类型不匹配，已保留当前版本。");
                         }
                     }
-                    LastDiscovery = new SoftwareUpdateDiscovery(release == null ? SoftwareUpdateStage.UpToDate : SoftwareUpdateStage.Available, release, release == null ? "已是最新版本" : "发现新版本");
+                    LastDiscovery = new SoftwareUpdateDiscovery(release == null ? SoftwareUpdateStage.Current : SoftwareUpdateStage.Available, release, release == null ? "已是最新版本" : "发现新版本");
                     return release;
                 }
             }

@@ -525,7 +525,7 @@ namespace QianchuanAuto
                 string registeredAccount;
                 Assert(store.TryReadRegisteredAccount(out registeredAccount) && string.Equals(registeredAccount, "13800138000", StringComparison.Ordinal), "registered account identity");
                 Assert(string.Equals(SignedInSoftwareAccountProvider.MaskIdentifier(registeredAccount), "138****8000", StringComparison.Ordinal), "masked mobile identity");
-                Assert(string.Equals(SignedInSoftwareAccountProvider.MaskIdentifier("dorberel"), "ch****ao", StringComparison.Ordinal), "masked legacy account identity");
+                Assert(string.Equals(SignedInSoftwareAccountProvider.MaskIdentifier("dorberel"), "do****el", StringComparison.Ordinal), "masked legacy account identity");
                 var firstVerify = store.Verify("13800138000", "SafePass123!", true);
                 Assert(firstVerify.Success, "correct password");
                 Assert(!firstVerify.IsAdministrator, "ordinary account is not administrator");
@@ -578,8 +578,9 @@ namespace QianchuanAuto
                 Assert(administratorData != null && string.Equals(administratorData.Role, AdministratorRole, StringComparison.Ordinal), "administrator role metadata");
                 Assert(!string.IsNullOrWhiteSpace(administratorData.ProtectedAdministratorGrant), "administrator grant persisted");
                 Assert(DorberelRuntimeAuthorization.GrantAdministrator("dorberel-admin"), "administrator runtime grant");
-                Assert(DorberelRuntimeAuthorization.IsAdministrator, "administrator runtime identity");
-                Assert(DorberelRuntimeAuthorization.IsValid, "administrator runtime authorization");
+                // Without a cloud administrator session the local grant names the account only.
+                Assert(!DorberelRuntimeAuthorization.IsAdministrator, "administrator runtime identity needs a cloud session");
+                Assert(!DorberelRuntimeAuthorization.IsValid, "administrator runtime authorization needs a cloud session");
                 string administratorRuntimeAccount;
                 Assert(DorberelRuntimeAuthorization.TryGetAdministratorAccount(out administratorRuntimeAccount) && string.Equals(administratorRuntimeAccount, "dorberel-admin", StringComparison.Ordinal), "administrator runtime account retrieval");
                 Assert(!DorberelRuntimeAuthorization.MatchesIdentity("13800138000"), "administrator is isolated from cloud phone identity");

@@ -112,6 +112,8 @@ namespace QianchuanAuto
         {
             developmentBindingVisible = false;
             string code = QianchuanAuto.DevelopmentIdentity.CloudEmailTransport.GateFailureCode(EmailDevelopmentRuntime.Gate.ErrorCode);
+            // A gate without an error goes on to the workspace check.
+            if (code.Length == 0) { await ProcessEmailDevelopmentCheckAsync().ConfigureAwait(true); return; }
             if (!string.Equals(code, "IDENTITY_INPUT_REQUIRED", StringComparison.Ordinal))
             {
                 DevelopmentError(code);
@@ -558,6 +560,9 @@ namespace QianchuanAuto
             }
         }
 
+#if DORBEREL_LOGIN_EMAIL_GATE_DISPATCHER
+        // Earlier email-gate dispatcher; the full dispatcher in DorberelLoginForm.3.cs is the one
+        // attached to the page, so this copy is not built.
         /// <summary>
         /// This is an async void event handler. Every failure is logged here and never rethrown to
         /// WebView2.
@@ -611,5 +616,6 @@ namespace QianchuanAuto
                 BrowserStability.Log("event-boundary", boundaryError);
             }
         }
+#endif
     }
 }

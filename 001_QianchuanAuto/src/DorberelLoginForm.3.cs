@@ -41,7 +41,7 @@ namespace QianchuanAuto
                     bridgeReady = true;
                     if (EmailDevelopmentRuntime.Enabled)
                     {
-                        await DevelopmentReadyAsync();
+                        await ShowDevelopmentEmailModeAsync();
                         return;
                     }
                     // In retention-only mode the window shows only the device retention screen,
@@ -58,7 +58,7 @@ namespace QianchuanAuto
                         SendToWeb(new Dictionary<string, object> { { "type", "emailRegistrationMode" }, { "enabled", true } });
                         SendToWeb(new Dictionary<string, object> { { "type", "accountSecurityMode" }, { "enabled", false } });
                     }
-                    if (!qaMode && securityManagement) await InitializeAccountSecurityAsync();
+                    if (!qaMode && securityManagement) await HandleStartPasswordLoginAsync(message);
                     BeginQaCaptureIfRequested();
                     return;
                 }
@@ -114,7 +114,7 @@ namespace QianchuanAuto
                 }
                 if (type == "deviceRetentionSubmit")
                 {
-                    await SubmitDeviceRetentionAsync(message);
+                    await CommitDeviceRetentionAsync(message);
                     return;
                 }
                 if (type == "deviceRetentionCancel")
@@ -140,22 +140,22 @@ namespace QianchuanAuto
                 }
                 if (string.Equals(type, "requestVerificationCode", StringComparison.OrdinalIgnoreCase))
                 {
-                    await HandleVerificationCodeRequestAsync(message);
+                    await SendRegistrationVerificationCodeAsync(message);
                     return;
                 }
                 if (string.Equals(type, "register", StringComparison.OrdinalIgnoreCase))
                 {
-                    await HandleRegisterAsync(message);
+                    await RegisterAsync(message);
                     return;
                 }
                 if (string.Equals(type, "requestLoginVerificationCode", StringComparison.OrdinalIgnoreCase))
                 {
-                    await HandleLoginVerificationCodeRequestAsync();
+                    await SendLoginVerificationCodeAsync();
                     return;
                 }
                 if (string.Equals(type, "completeCloudLogin", StringComparison.OrdinalIgnoreCase))
                 {
-                    await HandleCloudLoginAsync(message);
+                    await FinishCloudLogin(message);
                     return;
                 }
                 if (string.Equals(type, "cancelCloudLogin", StringComparison.OrdinalIgnoreCase))

@@ -32,7 +32,7 @@ namespace QianchuanAuto {
                 if (!localCredential.Success) { this.SendResult("registerResult", false, localCredential.Message); return; }
                 var registerResult = await this.cloudAuthClient.RegisterAsync(phone, code);
                 if (!registerResult.Success) { this.SendResult("registerResult", false, registerResult.Message); return; }
-                var saveResult = await Task.Run(() => DorberelLocalAccountStore.Register(phone, password, remember));
+                var saveResult = await Task.Run(() => this.accountStore.Register(phone, password, remember));
                 if (!saveResult.Success) { this.SendResult("registerResult", false, saveResult.Message); return; }
                 // Null phone becomes an empty account name rather than throwing; the trimmed value
                 // is what the session and later steps use.
@@ -64,13 +64,13 @@ namespace QianchuanAuto {
             if (this.IsDisposed || this.applicationTransitionInProgress) return;
             // The business mailbox check runs once per window unless development mode is on or the
             // user is an administrator; businessBindingChecking drops re-entrant calls that arrive
-            // while the check is awaiting.
+            // while the check is awaiting. Sign-in goes on unless the email-link prompt was shown.
             if (!EmailDevelopmentRuntime.Enabled && !this.businessBindingChecked && !DorberelRuntimeAuthorization.IsAdministrator) {
                 if (this.businessBindingChecking) return;
                 this.businessBindingChecking = true;
                 try {
                     try {
-                        if (!await this.OfferBusinessBindingAsync()) return;
+                        if (await this.FetchBusinessBindingProfileAsync()) return;
                     } catch {
                         // A read failure stops sign-in without changing any account, so the user
                         // can simply retry.

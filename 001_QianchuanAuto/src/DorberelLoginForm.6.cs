@@ -125,7 +125,7 @@ namespace QianchuanAuto
             return securityEnabled;
         }
 
-        private async Task<bool> HandlePasswordLoginAsync(Dictionary<string, object> message)
+        private async Task<bool> TryCompatibilityPasswordLoginAsync(Dictionary<string, object> message)
         {
             Dictionary<string, object> hardware;
             // A false result is also returned when the hardware identity cannot be read, before

@@ -10,7 +10,7 @@ namespace QianchuanAuto
 {
     internal sealed partial class DorberelLoginForm : Form
     {
-        private async void HandleMessageAsync(Dictionary<string, object> message)
+        private async Task HandleAccountSecurityAsync(Dictionary<string, object> message)
         {
             // Set before the try so the finally always clears it, including on the early returns
             // for local actions.
@@ -243,7 +243,7 @@ namespace QianchuanAuto
             else { string startError; if (!TryEstablishRuntimeSession(securityPhone, result, out startError)) SendResult("loginResult", false, startError); else CompleteAuthentication(); }
         }
 
-        private async Task<Dictionary<string, object>> DevelopmentHardwareAsync()
+        private async Task<Dictionary<string, object>> RegistrationHardwareAsync()
         {
             // In cloud mode, an unreadable hardware identity is reported as
             // HARDWARE_REVIEW_REQUIRED.

@@ -42,7 +42,7 @@ namespace QianchuanAuto
             });
         }
 
-        private async Task<Dictionary<string, Object>> RequireDevelopmentMailAsync(
+        private async Task<Dictionary<string, Object>> PrepareDevelopmentMailAsync(
             string email,
             string purpose)
         {

@@ -94,7 +94,7 @@ namespace QianchuanAuto
         private async Task ProcessEmailDevelopmentCheckAsync()
         {
             var gate = EmailDevelopmentRuntime.Gate;
-            if (gate.State == DevelopmentGateState.Disabled) return;
+            if (gate.State == DevelopmentGateState.SignedOut) return;
             if (gate.State == DevelopmentGateState.DeviceConfirmationRequired)
             {
                 var challenge = gate.DeviceChallenge; challenge["type"] = "accountSecurityResult"; SendToWeb(challenge); SendBusy(false, ""); return;

@@ -43,7 +43,7 @@ namespace QianchuanAuto {
                 if (action != "confirmComputer" || developmentBusy) return true;
                 developmentBusy = true;
                 try {
-                    await EmailDevelopmentRuntime.Gate.ConfirmDeviceAsync(message);
+                    await EmailDevelopmentRuntime.Gate.ConfirmDeviceAsync(message, CancellationToken.None);
                     if (EmailDevelopmentRuntime.Gate.State == DevelopmentGateState.Failed) {
                         SendToWeb(new Dictionary<string, object> {{ "type", "accountSecurityResult" }, { "status", "ERROR" }, { "code", EmailDevelopmentRuntime.Gate.ErrorCode }, { "message", CloudEmailTransport.LoginFailureMessage(EmailDevelopmentRuntime.Gate.ErrorCode) }});
                     } else {
@@ -90,7 +90,7 @@ namespace QianchuanAuto {
                     if (EmailDevelopmentRuntime.Cloud && phone.Length == 0) {
                         // §8.1 仅标准 V2 绑定能力可长期保存或每次发送本机标识；
                         // 兼容账号不得在桌面端用旧码补造长期安装身份。
-                        var capabilities = await EmailDevelopmentRuntime.Transport.SendAsync("GET", "/v2/email/capabilities", null);
+                        var capabilities = await EmailDevelopmentRuntime.Transport.SendAsync("GET", "/v2/email/capabilities", null, null, CancellationToken.None);
                         EmailAccountScope.RequireCapabilities(capabilities, null);
                         if (EmailAccountScope.SupportsInstallationIdentity(capabilities)) installationId = EmailDevelopmentRuntime.Store.GetOrCreateInstallationId();
                     }
@@ -110,7 +110,7 @@ namespace QianchuanAuto {
                     }
                     await PresentDevelopmentGateAsync();
                 } else if (type == "emailAccount" && action == "openRegistration") {
-                    var capabilities = await EmailDevelopmentRuntime.Transport.SendAsync("GET", "/v2/email/capabilities", null);
+                    var capabilities = await EmailDevelopmentRuntime.Transport.SendAsync("GET", "/v2/email/capabilities", null, null, CancellationToken.None);
                     EmailAccountScope.RequireCapabilities(capabilities, "REGISTER");
                     UpdateDevelopmentMailMode();
                     // The emailRegistration capability must be exactly boolean true. A missing key
@@ -118,7 +118,7 @@ namespace QianchuanAuto {
                     if (!Equals(capabilities["emailRegistration"], true)) throw new DevelopmentIdentityException("TEST_IDENTITY_GATE_UNAVAILABLE");
                     developmentMailbox = null;
                     if (EmailDevelopmentRuntime.FixtureToolsEnabled) {
-                        var mailbox = await EmailDevelopmentRuntime.Transport.SendAsync("POST", "/test/mailbox", new Dictionary<string, object>());
+                        var mailbox = await EmailDevelopmentRuntime.Transport.SendAsync("POST", "/test/mailbox", new Dictionary<string, object>(), null, CancellationToken.None);
                         developmentMailbox = ReadText(mailbox, "mailboxToken");
                     }
                     // Opening registration wipes every value captured from a previous attempt. A
@@ -143,8 +143,8 @@ namespace QianchuanAuto {
                     } else request["hardware"] = await RegistrationHardwareAsync();
                     if (ReadText(message, "captchaId").Length > 0) { request["captchaId"] = ReadText(message, "captchaId"); request["captchaAnswer"] = ReadText(message, "captchaAnswer"); }
                     Dictionary<string, object> response;
-                    if (EmailDevelopmentRuntime.FixtureToolsEnabled) response = await EmailDevelopmentRuntime.Transport.SendMailboxAsync("POST", "/v2/email/code", request, developmentMailbox);
-                    else response = await EmailDevelopmentRuntime.Transport.SendAsync("POST", "/v2/email/code", request);
+                    if (EmailDevelopmentRuntime.FixtureToolsEnabled) response = await EmailDevelopmentRuntime.Transport.SendMailboxAsync("POST", "/v2/email/code", request, developmentMailbox, CancellationToken.None);
+                    else response = await EmailDevelopmentRuntime.Transport.SendAsync("POST", "/v2/email/code", request, null, CancellationToken.None);
                     // The registration context is recorded only after the code request succeeds. A
                     // failed send leaves the previous values, which were cleared when registration
                     // was opened.
@@ -177,27 +177,27 @@ namespace QianchuanAuto {
                     }
                     // Clear runs even when RegisterAsync throws, so the password and code do not
                     // stay in the dictionary after the call.
-                    try { await EmailDevelopmentRuntime.Gate.RegisterAsync(request); }
+                    try { await EmailDevelopmentRuntime.Gate.RegisterAsync(request, CancellationToken.None); }
                     finally { request.Clear(); }
                     await PresentDevelopmentGateAsync();
                 } else if (type == "emailAccount" && action == "skipBinding") {
-                    await EmailDevelopmentRuntime.Gate.SkipBindingAsync(); await PresentDevelopmentGateAsync();
+                    await EmailDevelopmentRuntime.Gate.SkipBindingAsync(CancellationToken.None); await PresentDevelopmentGateAsync();
                 } else if (type == "emailAccount" && action == "directLink") {
-                    await EmailDevelopmentRuntime.Gate.DirectLinkAsync(ReadText(message, "username"), ReadText(message, "email"), ReadText(message, "emailConfirmation"));
+                    await EmailDevelopmentRuntime.Gate.DirectLinkAsync(ReadText(message, "username"), ReadText(message, "email"), ReadText(message, "emailConfirmation"), CancellationToken.None);
                     if (!EmailDevelopmentRuntime.Gate.CanEnterWorkspace) { DevelopmentError(null); return true; }
                     await PresentDevelopmentGateAsync();
                 } else if (type == "emailAccount" && action == "sendCode" && ReadText(message, "purpose") == "LINK") {
                     // Link codes are always refused here. Linking goes through directLink instead.
                     throw new DevelopmentIdentityException("TEST_LINK_CODE_DISABLED");
                 } else if (type == "emailAccount" && action == "sendCode" && ReadText(message, "purpose") == "RECOVER") {
-                    var capabilities = await EmailDevelopmentRuntime.Transport.SendAsync("GET", "/v2/email/capabilities", null);
+                    var capabilities = await EmailDevelopmentRuntime.Transport.SendAsync("GET", "/v2/email/capabilities", null, null, CancellationToken.None);
                     EmailAccountScope.RequireCapabilities(capabilities, "RECOVER");
                     var email = ReadText(message, "email").ToLowerInvariant();
                     await PrepareDevelopmentMailAsync(email, "RECOVER");
                     developmentRegistration = false;
                     var request = new Dictionary<string, object> { { "purpose", "RECOVER" }, { "email", email } };
                     if (ReadText(message, "captchaId").Length > 0) { request["captchaId"] = ReadText(message, "captchaId"); request["captchaAnswer"] = ReadText(message, "captchaAnswer"); }
-                    var response = await EmailDevelopmentRuntime.Transport.SendAsync("POST", "/v2/email/code", request);
+                    var response = await EmailDevelopmentRuntime.Transport.SendAsync("POST", "/v2/email/code", request, null, CancellationToken.None);
                     DevelopmentCodeSent(response);
                     // This remembers which email id belongs to recovery, separately from
                     // registration. Because developmentRegistration is set to false, a
@@ -208,7 +208,7 @@ namespace QianchuanAuto {
                         throw new DevelopmentIdentityException("TEST_MAIL_NOT_OWNED");
                     var request = new Dictionary<string, object> { { "purpose", "RECOVER" }, { "emailId", developmentRecoveryEmailId }, { "code", ReadText(message, "code") }, { "password", ReadText(message, "password") }, { "requestId", ReadText(message, "requestId") } };
                     Dictionary<string, object> response;
-                    try { response = await EmailDevelopmentRuntime.Transport.SendAsync("POST", "/v2/email/complete", request); }
+                    try { response = await EmailDevelopmentRuntime.Transport.SendAsync("POST", "/v2/email/complete", request, null, CancellationToken.None); }
                     finally { request.Clear(); }
                     // Any status other than PASSWORD_LOGIN_REQUIRED is treated as a failure, even
                     // if the request itself succeeded.
@@ -220,7 +220,7 @@ namespace QianchuanAuto {
                     developmentRecoveryEmailId = null;
                     SendToWeb(new Dictionary<string, object> {{ "type", "emailAccountResult" }, { "status", "PASSWORD_LOGIN_REQUIRED" }, { "message", "密码已重设，请用邮箱和新密码登录。" }});
                 } else if (type == "emailAccount" && action == "graphic") {
-                    var response = await EmailDevelopmentRuntime.Transport.SendAsync("GET", "/v2/auth/graphic", null);
+                    var response = await EmailDevelopmentRuntime.Transport.SendAsync("GET", "/v2/auth/graphic", null, null, CancellationToken.None);
                     response["type"] = "emailAccountResult"; response["status"] = "GRAPHIC"; SendToWeb(response);
                 } else SendResult("loginResult", false, "此入口用于注册、登录和找回密码；当前操作不受支持。");
             } catch (DevelopmentIdentityException ex) { DevelopmentError(ex.Code);

@@ -66,7 +66,7 @@ namespace QianchuanAuto
             });
         }
 
-        private void SendBusy(Boolean busy, String message)
+        private void SendBusy(Boolean busy, String message = "")
         {
             SendToWeb(new Dictionary<String, Object>
             {
@@ -76,16 +76,20 @@ namespace QianchuanAuto
             });
         }
 
-        private void SendResult(String type, Boolean success, String message)
+        private void SendResult(String type, Boolean success, String message, Boolean retry = false)
         {
             SendToWeb(new Dictionary<String, Object>
             {
                 { "type", type },
                 { "success", success },
-                { "message", message ?? String.Empty }
+                { "message", message ?? String.Empty },
+                { "retry", retry }
             });
         }
 
+#if DORBEREL_LOGIN_POST_MESSAGE_BRIDGE
+        // Earlier bridge: the page now receives through window.dorberelHostReceive (SendToWeb and
+        // BeginQaCaptureIfRequested in DorberelLoginForm.5.cs), so this copy is not built.
         private async void SendToWeb(Dictionary<String, Object> payload)
         {
             try
@@ -135,6 +139,7 @@ namespace QianchuanAuto
             // the awaited continuation.
             BeginInvoke(new Action(CloseAsCancelled));
         }
+#endif
 
         private void CloseAsCancelled()
         {
@@ -346,8 +351,10 @@ namespace QianchuanAuto
             Label status = new Label { Name = "developmentModeLabel", Dock = DockStyle.Fill, Text = "邮箱功能测试 · 勿用真实账号 · 不发真实邮件", Font = new Font("Microsoft YaHei UI", 11F), Padding = new Padding(8, 0, 0, 0), TextAlign = ContentAlignment.MiddleLeft };
             Button create = new Button { Dock = DockStyle.Right, Width = (int)(176 * scale), Font = new Font("Microsoft YaHei UI", 13F), Name = "developmentFixtureButton", Text = "生成测试账号" };
             Button inbox = new Button { Dock = DockStyle.Right, Width = (int)(194 * scale), Font = new Font("Microsoft YaHei UI", 13F), Name = "developmentInboxButton", Text = "填入测试验证码" };
-            create.Click += async (sender, e) => { try { BeginBusy(true); var response = await DevelopmentIdentity.CreateFixtureAsync(); SendToWeb(response); } catch (Exception error) { IgnoredExceptionLog.Write(error, "DorberelLoginForm.ConfigureDevelopmentBrowser", null); DevelopmentIdentity.DevelopmentIdentityException failure = error as DevelopmentIdentity.DevelopmentIdentityException; SendToWeb(new Dictionary<String, Object> { { "type", "fixtureResult" }, { "success", false }, { "status", failure == null ? "FAILED" : failure.Code }, { "message", "测试账号生成失败，请重新生成。" } }); } finally { EndBusy(); } };
-            inbox.Click += async (sender, e) => { String[] values = await DevelopmentIdentity.LatestCodeAsync(developmentEmailId); SendToWeb(new Dictionary<String, Object> { { "type", "developmentInbox" }, { "email", values[0] }, { "code", values[1] } }); };
+            // The fixture and the test inbox are read by LoadDevelopmentFixture and
+            // RefreshDevelopmentInbox (/test/fixture, /test/outbox).
+            create.Click += (sender, e) => LoadDevelopmentFixture();
+            inbox.Click += (sender, e) => RefreshDevelopmentInbox();
             // The bar is sent to the back so that, as a top-docked control, it is laid out first
             // and takes the top strip above the web view.
             developmentBar.Controls.Add(status); developmentBar.Controls.Add(inbox); developmentBar.Controls.Add(create); create.Visible = !DevelopmentAccountSettings; Controls.Add(developmentBar); developmentBar.SendToBack();

@@ -578,9 +578,13 @@ namespace QianchuanAuto
             }
         }
 
+        /// <summary>Runs the shop-lease suites below under a paid grant holding the binding feature.</summary>
         internal static void RunSelfTests()
         {
-            throw new InvalidOperationException("Internal QA only");
+            var grant = new LicenseActivationResult { Success = true, MembershipActive = true, AuthenticatedPhone = "+8613800138000", PlanCode = "FLAGSHIP_MONTH", ShopLimit = 2, ServerTime = DateTime.UtcNow.ToString("o"), ExpiresAt = DateTime.UtcNow.AddDays(30).ToString("o") };
+            grant.FeatureCodes.Add("QIANCHUAN_ACCOUNT_BINDING");
+            try { RunLeaseDurationTests(grant); RunLeaseConcurrencyTests(grant); RunDenialTests(); RunDenialMessageTests(); }
+            finally { ClearLeases(); }
         }
 
         static void RunLeaseDurationTests(LicenseActivationResult grant)

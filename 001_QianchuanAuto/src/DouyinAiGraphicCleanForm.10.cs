@@ -20,6 +20,7 @@ namespace QianchuanAuto
 {
 	internal sealed partial class DouyinAiGraphicCleanForm : Form
 	{
+#if false // duplicate; built copy in .40.cs
 	internal async Task<bool> WebSelectProductAsync(string identity)
 		{
 			IList<SharedProductRecord> products = SharedProductLibrary.Load();
@@ -36,6 +37,7 @@ namespace QianchuanAuto
 			// UpdateSelectedSharedProduct is not assumed to always keep the given record.
 			return selectedSharedProduct != null && string.Equals(selectedSharedProduct.Identity, product.Identity, StringComparison.OrdinalIgnoreCase);
 		}
+#endif
 		internal async Task<bool> WebSelectProductInputAsync(string input)
 		{
 			IList<SharedProductRecord> products = SharedProductLibrary.Load();

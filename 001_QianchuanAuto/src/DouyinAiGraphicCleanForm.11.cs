@@ -11,29 +11,6 @@ namespace QianchuanAuto
 {
     internal sealed partial class DouyinAiGraphicCleanForm : Form
     {
-        private const string ContentPlanIdeaPlaceholder = "输入您希望AI调整的画面要求";
-        private Image sampleProductImage;
-        private Image productPortraitImage;
-        private Image recognitionProductImage;
-        private Image planProductImage;
-        private SharedProductRecord selectedSharedProduct;
-        private Label pageStatusLabel;
-        private TextBox contentPlanIdeaBox;
-        private Label contentPlanGoalSummaryValueLabel;
-        private FlowLayoutPanel contentPlanSceneContainer;
-        private Label contentPlanSceneSummaryValueLabel;
-        private bool contentPlanIdeaShowingPlaceholder;
-        private QianchuanProductAnalysisResult aiGraphicProductAnalysis;
-        private AiGraphicClassificationResult aiGraphicClassification;
-        private bool aiProfileInProgress;
-        private Label aiProfileStatusLabel;
-        private Label aiProfileCategoryValueLabel;
-        private Label aiProfileConfidenceValueLabel;
-        private Label aiProfileMissingValueLabel;
-        private Label aiProfileSellingPointsValueLabel;
-        private TableLayoutPanel aiProfileCategoryEditorHost;
-        private float unifiedScale;
-        private readonly ContentPlanState contentPlanState;
 
         private void FillContentPlanIdeaWithAiRecommendation()
         {

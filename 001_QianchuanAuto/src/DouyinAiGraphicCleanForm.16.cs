@@ -10,23 +10,6 @@ namespace QianchuanAuto
 {
     internal sealed partial class DouyinAiGraphicCleanForm : Form
     {
-        private SharedProductRecord selectedSharedProduct;
-        private QianchuanProductAnalysisResult aiGraphicProductAnalysis;
-        private AiGraphicClassificationResult aiGraphicClassification;
-        private bool aiProfileInProgress;
-        private bool aiPlanInProgress;
-        private bool aiGenerationInProgress;
-        private Label aiProfileStatusLabel;
-        private Label aiProfileCategoryValueLabel;
-        private Label aiProfileConfidenceValueLabel;
-        private Label aiProfileMissingValueLabel;
-        private Label aiProfileSellingPointsValueLabel;
-        private Control aiProfileRetryButton;
-        private Control aiProfileCategoryButton;
-        private TableLayoutPanel aiProfileCategoryEditorHost;
-        private readonly ContentPlanState contentPlanState = new ContentPlanState();
-        private Panel integratedAssistantHost;
-        private int generationPageCount;
 
         private void UpdateAiClassificationUi()
         {
@@ -215,6 +198,7 @@ namespace QianchuanAuto
             UpdateAiActionAvailability();
         }
 
+#if false // duplicate; built copy in .42.cs
         /// <summary>
         /// The wrapper refreshes resolved state, the profile UI and the footer buttons even when
         /// the run returns early, for example when it is already in progress or no product is
@@ -233,7 +217,9 @@ namespace QianchuanAuto
                 UpdateFooterActionButtons();
             }
         }
+#endif
 
+#if false // duplicate; built copy in .41.cs
         private async System.Threading.Tasks.Task<bool> RunAiGraphicProductAnalysisAsync(bool force)
         {
             // This is a re-entrancy guard. A second click while an analysis runs returns false
@@ -342,6 +328,7 @@ namespace QianchuanAuto
                 UpdateFooterActionButtons();
             }
         }
+#endif
 
         /// <summary>
         /// Any change to these inputs changes the signature and forces a new creative plan. Equal
@@ -411,6 +398,7 @@ namespace QianchuanAuto
             return roles[Math.Max(0, Math.Min(roles.Count - 1, index))];
         }
 
+#if false // duplicate; built copy in .42.cs
         private async System.Threading.Tasks.Task<bool> EnsureAiGraphicCreativePlanAsync(bool force)
         {
             if (selectedSharedProduct == null || aiGraphicProductAnalysis == null || aiGraphicClassification == null)
@@ -441,7 +429,9 @@ namespace QianchuanAuto
             }
             return await RunAiGraphicCreativePlanAsync(force, signature);
         }
+#endif
 
+#if false // duplicate; built copy in .42.cs
         private async System.Threading.Tasks.Task<bool> RunAiGraphicCreativePlanAsync(bool force, string signature)
         {
             // The flags are set before the await so that the retry and category controls are
@@ -487,5 +477,6 @@ namespace QianchuanAuto
                 SynchronizeDraftStateIntoContentPlanState();
             }
         }
+#endif
     }
 }

@@ -258,6 +258,7 @@ namespace QianchuanAuto
                 editorAutoFixButton.Enabled = !aiGenerationInProgress;
         }
 
+#if false // duplicate; built copy in QianchuanAutoDesktop.AiGraphicClean.cs
         private async Task AutoFixCurrentEditorPageAsync()
         {
             if (editorCanvasView == null || editorCanvasView.IsDisposed) return;
@@ -318,6 +319,7 @@ namespace QianchuanAuto
                 UpdateEditorLayerQualityStatus();
             }
         }
+#endif
 
         private void ApplyEditorPageRowState(EditorPageRowView view, bool selected)
         {

@@ -103,6 +103,7 @@ namespace QianchuanAuto
 			return StartAiGraphicAtlasUploadAsync(webSelection);
 		}
 
+#if false // duplicate; built copy in .44.cs
 		private async Task StartAiGraphicAtlasUploadAsync(
 			AiGraphicAtlasUploadSelection webSelection = null)
 		{
@@ -221,6 +222,7 @@ namespace QianchuanAuto
 			// form state.
 			await uploadTask.ConfigureAwait(true);
 		}
+#endif
 
 		private AiGraphicAtlasUploadSelection ShowAiGraphicAtlasUploadDialog()
 		{
@@ -476,6 +478,7 @@ namespace QianchuanAuto
 			}
 		}
 
+#if false // duplicate; built copy in .44.cs
 		private async Task<AiGraphicAtlasPackage> PrepareAiGraphicAtlasPackageAsync(
 			string title,
 			string description,
@@ -606,6 +609,7 @@ namespace QianchuanAuto
 				}
 			}, cancellationToken);
 		}
+#endif
 
 		private static void WriteAiGraphicAtlasResult(
 			string directory,

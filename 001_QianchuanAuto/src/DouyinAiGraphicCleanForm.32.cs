@@ -14,13 +14,6 @@ namespace QianchuanAuto
 {
     internal sealed partial class DouyinAiGraphicCleanForm : Form
     {
-        private Label pageStatusLabel;
-        private TextBox workTitleBox;
-        private TextBox workDescriptionBox;
-        private Label workTitleCountLabel;
-        private Label workDescriptionCountLabel;
-        private string workTitleValue;
-        private string workDescriptionValue;
 
         /// <summary>
         /// Builds the release-info tab: title, description, topics, a fixed warning, the queue

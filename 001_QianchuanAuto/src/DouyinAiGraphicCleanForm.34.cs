@@ -250,6 +250,7 @@ namespace QianchuanAuto
             }
             NotifyAiGraphicDelivery();
         }
+#if false // duplicate; built copy in .Artifacts.cs
         private async Task ReadAiGraphicOriginalAsync(QianchuanGeneratedAsset asset, QianchuanLayerPage layer, int index, string directory, string displayKey, SemaphoreSlim gate, CancellationToken token, List<int> failed)
         {
             await gate.WaitAsync(token);
@@ -306,6 +307,8 @@ namespace QianchuanAuto
             }
             finally { gate.Release(); }
         }
+#endif
+#if false // duplicate; built copy in .43.cs
         private async Task DeliverAiGraphicJobAsync(QianchuanImageGenerationResult result, IList<int> pages, CancellationToken token)
         {
             // The semaphore is disposed only after every queued task has been awaited, because
@@ -442,6 +445,7 @@ namespace QianchuanAuto
                 await RunOnUiThreadAsync(() => { if (!IsDisposed && AiGraphicDeliveryIsCurrent(aiGraphicDisplayKey, token)) { Text = "图文生成工作台"; ApplyAiGeneratedQualityState(result); } });
             }
         }
+#endif
         internal Func<GraphicQianchuanUploadRequest, string, int, Task<AiGraphicMusicCatalog>> WebMusicCatalogProvider { get; set; }
         private string MusicAccountId
         {

@@ -286,6 +286,7 @@ namespace QianchuanAuto
                 sharedProductFilterEmptyLabel.Size = new Size(usableWidth, cardHeight);
         }
 
+#if false // duplicate; built copy in .40.cs
         /// <summary>
         /// The selected product comes from the card that is both visible and checked. A checked
         /// card hidden by the filter is ignored.
@@ -363,6 +364,7 @@ namespace QianchuanAuto
                 SetProductReadControlsEnabled(true);
             }
         }
+#endif
 
         /// <summary>
         /// Returns null when the user cancels. The row whose session slot matches preferredSlot is
@@ -437,6 +439,7 @@ namespace QianchuanAuto
             }
         }
 
+#if false // duplicate; built copy in .40.cs
         private async Task UpdateSelectedSharedProductWithConfirmationAsync(SharedProductRecord product)
         {
             if (product == null)
@@ -472,6 +475,7 @@ namespace QianchuanAuto
             UpdateSelectedSharedProduct(product, false);
             ShowProductReadStatus("已读取商品：" + product.Name + "｜店铺：" + product.ShopName);
         }
+#endif
 
         private void UpdateSelectedSharedProduct(SharedProductRecord product, bool announce)
         {

@@ -8,6 +8,7 @@ namespace QianchuanAuto
 {
     internal static partial class OneCutBackgroundSelfTests
     {
+#if ONECUT_BARRIER_COPY // ConfirmAndBindAsync is built from OneCutBackgroundSelfTests.12.cs.
         private sealed partial class ConfirmationBarrierGateway : IOneCutPlatformMaterialGateway
         {
             public async Task<OneCutPlatformUploadResult> ConfirmAndBindAsync(OneCutBackgroundMaterialTask task, OneCutPlatformUploadResult upload, CancellationToken token)
@@ -33,6 +34,7 @@ namespace QianchuanAuto
                 return await Inner.ConfirmAndBindAsync(task, upload, token).ConfigureAwait(false);
             }
         }
+#endif
         /// <summary>
         /// Records which tasks started confirming and the highest number confirming at once for
         /// each target plan, and can hold one chosen plan back.

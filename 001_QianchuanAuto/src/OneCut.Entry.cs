@@ -24,7 +24,7 @@ namespace QianchuanAuto
 {
     internal sealed partial class OneCutDownloadForm : Form
     {
-        private async Task repairSelected(string[] onlyIds)
+        private async Task MaterialStartAsync(string[] onlyIds)
         {
             // A running repair is reported as an error, but a submit or refresh already in
             // progress makes this call return quietly without queuing anything.
@@ -118,7 +118,7 @@ namespace QianchuanAuto
                         DownloadedFiles = new List<OneCutBackgroundLocalFileCandidate> { new OneCutBackgroundLocalFileCandidate { OriginalInput = uploadPath, NormalizedValue = uploadPath, LocalFilePath = uploadPath, Title = Path.GetFileNameWithoutExtension(MaterialOriginalPath(entry.Key, entry.Value)) } }
                     };
                     MaterialManagerPolicy.ApplyUploadChoice(request, uploadChoice);
-                    await Task.Run(() => backgroundCoordinator.QueueFiles(request));
+                    await Task.Run(() => backgroundCoordinator.EnqueueBatch(request));
                     var repairDone = materialRepairItems.FirstOrDefault(r => r.PendingId == entry.Key && r.Completed);
                     if (repairDone != null) repairDone.Message = "已加入上传队列；原片保留。";
                     // Local state is cleared only after QueueFiles returns. If queuing throws,
@@ -135,7 +135,7 @@ namespace QianchuanAuto
             finally { materialSubmitting = false; }
         }
 
-        private async Task reply(string command, Dictionary<string, object> payload)
+        private async Task ExecuteMaterialRepairCommandAsync(string command, Dictionary<string, object> payload)
         {
             if (command == "mmRepairCancel") {
                 var id = MaterialText(payload, "id");

@@ -11,7 +11,6 @@ using Microsoft.Win32;
 using System.Runtime.Serialization.Json;
 using System.Security;
 using System.Security.Cryptography;
-using QianchuanAuto.BulkCreateOrchestration;
 using System.Web;
 using System.Windows.Forms;
 using System.Web.Script.Serialization;
@@ -549,7 +548,7 @@ namespace QianchuanAuto
             {
                 return false;
             }
-            if (task.Status == OneCutBackgroundTaskStatus.Queued)
+            if (task.Status == OneCutBackgroundTaskStatus.Waiting)
             {
                 return true;
             }

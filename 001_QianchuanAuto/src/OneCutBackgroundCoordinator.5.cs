@@ -41,11 +41,11 @@ namespace QianchuanAuto
                 store.SaveTask(task);
             }
             // Only Downloaded tasks, or WaitingRetry tasks with a retry stage whose retry time has
-            // passed, may upload. WaitingRetry with stage None is a download retry and is excluded
+            // passed, may upload. WaitingRetry with stage Download is a download retry and is excluded
             // here.
             if (task.Status != OneCutBackgroundTaskStatus.Downloaded
                 && (task.Status != OneCutBackgroundTaskStatus.WaitingRetry
-                    || task.RetryStage == OneCutRetryStage.None || task.NextAttemptAt > DateTime.Now))
+                    || task.RetryStage == OneCutRetryStage.Download || task.NextAttemptAt > DateTime.Now))
             {
                 return false;
             }
@@ -88,7 +88,7 @@ namespace QianchuanAuto
                 {
                     OneCutBackgroundMaterialTask active;
                     return tasks.TryGetValue(id, out active) && active.Snapshot != null
-                        && active.RetryStage != OneCutRetryStage.None
+                        && active.RetryStage != OneCutRetryStage.Download
                         && UploadPlanKey(active) == UploadPlanKey(task);
                 }))
             {
@@ -232,10 +232,10 @@ namespace QianchuanAuto
                 }
                 task.RetryStage = stage;
                 task.Status = retry ? OneCutBackgroundTaskStatus.WaitingRetry : OneCutBackgroundTaskStatus.Failed;
-                // Stage None uses the download attempt count for the back-off and every other
+                // Stage Download uses the download attempt count for the back-off and every other
                 // stage uses the upload count. A task that will not be retried gets MinValue, so
                 // it is never due.
-                task.NextAttemptAt = retry ? DateTime.Now.AddSeconds(RetryDelaySeconds(stage == OneCutRetryStage.None ? task.DownloadAttempts : task.UploadAttempts)) : DateTime.MinValue;
+                task.NextAttemptAt = retry ? DateTime.Now.AddSeconds(RetryDelaySeconds(stage == OneCutRetryStage.Download ? task.DownloadAttempts : task.UploadAttempts)) : DateTime.MinValue;
                 // A retry must not land after the remote verification deadline. It is pulled back
                 // so that verification can still run within that window.
                 if (retry && task.ReadOnlyRecoveryPending && task.RemoteVerificationDeadlineUtc != default(DateTime)
@@ -319,7 +319,7 @@ namespace QianchuanAuto
             finally { if (lockTaken) Monitor.Exit(sync); }
             // The event is raised after the lock is released so that handlers cannot block or
             // re-enter while it is held.
-            RaiseEventSafely(jhl, "AccountUploadPaused");
+            RaiseEventSafely(AccountUploadPaused, "AccountUploadPaused");
         }
         private void CleanupLocalFileAfterConfirmedSuccess(OneCutBackgroundMaterialTask task)
         {
@@ -520,9 +520,9 @@ namespace QianchuanAuto
                 }
                 // A source task still queued, resolving or retrying its download may yet produce a
                 // title, so the caller is told to wait instead of failing.
-                if (sourceTask.Status == OneCutBackgroundTaskStatus.Queued
+                if (sourceTask.Status == OneCutBackgroundTaskStatus.Waiting
                     || sourceTask.Status == OneCutBackgroundTaskStatus.Resolving
-                    || (sourceTask.Status == OneCutBackgroundTaskStatus.WaitingRetry && sourceTask.RetryStage == OneCutRetryStage.None))
+                    || (sourceTask.Status == OneCutBackgroundTaskStatus.WaitingRetry && sourceTask.RetryStage == OneCutRetryStage.Download))
                 {
                     throw new OneCutPlatformSessionStartingException("排队上传中", "TITLE_SOURCE_PENDING", true, true);
                 }

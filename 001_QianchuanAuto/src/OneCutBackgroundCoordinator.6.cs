@@ -52,7 +52,7 @@ namespace QianchuanAuto
                 return;
             }
             batch.State = batchTasks.Any(value => IsActive(value.Status))
-                ? OneCutBackgroundBatchState.Running : OneCutBackgroundBatchState.Queued;
+                ? OneCutBackgroundBatchState.Running : OneCutBackgroundBatchState.Waiting;
             // At this point State is always Running or Queued, so the reason is always cleared
             // here.
             if (batch.State != OneCutBackgroundBatchState.AccountPaused) batch.StateReason = string.Empty;
@@ -109,7 +109,7 @@ namespace QianchuanAuto
 
         private static bool IsQueueWaitingStatus(OneCutBackgroundMaterialTask task)
         {
-            return task != null && (task.Status == OneCutBackgroundTaskStatus.Queued
+            return task != null && (task.Status == OneCutBackgroundTaskStatus.Waiting
                 || task.Status == OneCutBackgroundTaskStatus.Downloaded
                 || task.Status == OneCutBackgroundTaskStatus.WaitingRetry);
         }

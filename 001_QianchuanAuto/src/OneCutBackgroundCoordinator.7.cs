@@ -54,7 +54,7 @@ namespace QianchuanAuto
                 // on a failure, so it is shown as waiting to upload instead of waiting to retry.
                 return new[] { "PLAN_BUSY", "PLAN_BINDING_BUSY", "ACCOUNT_BUSY", "SESSION_STARTING", "SESSION_PREPARING", "PLAN_UPDATING", "PLAN_UPDATE_COOLING_DOWN", "INTERRUPTED" }.Contains(task.ErrorCode ?? "") ? "等待上传" : "等待重试";
             }
-            if (task.Status == OneCutBackgroundTaskStatus.Downloaded || task.Status == OneCutBackgroundTaskStatus.Queued) return "等待上传";
+            if (task.Status == OneCutBackgroundTaskStatus.Downloaded || task.Status == OneCutBackgroundTaskStatus.Waiting) return "等待上传";
             return "";
         }
         private sealed class SoftwareUpdateHold : IDisposable {
@@ -80,6 +80,17 @@ namespace QianchuanAuto
             public DateTime PlanBindingSubmittedAtUtc { get; set; }
             public bool HasPriorUploadOutcome { get; set; }
             public string ResumeUploadFileName { get; set; }
+        }
+        /// <summary>Upload progress moves the task's percent forward only while it is still uploading.</summary>
+        private Action<int> UploadProgressHandler(OneCutBackgroundMaterialTask task) {
+            return value => {
+                lock (sync) {
+                    if (task.Status != OneCutBackgroundTaskStatus.Uploading) return;
+                    task.UploadPercent = Math.Max(task.UploadPercent, Math.Max(0, Math.Min(99, value)));
+                    task.UpdatedAt = DateTime.Now;
+                }
+                RaiseChanged();
+            };
         }
         private sealed class UploadProgress : IProgress<int> {
             private readonly Action<int> report;

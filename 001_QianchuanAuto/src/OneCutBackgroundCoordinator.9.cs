@@ -142,7 +142,7 @@ namespace QianchuanAuto
                     // result means the preparation step has already settled the task, so the
                     // method exits without touching the session.
                     if (String.IsNullOrWhiteSpace(task.PlatformVideoId)
-                        && !await PrepareLocalFileForUploadAsync(task, operationCancellation).ConfigureAwait(false))
+                        && !await PrepareUploadFileIfNeededAsync(task, operationCancellation).ConfigureAwait(false))
                     {
                         return;
                     }
@@ -693,7 +693,7 @@ namespace QianchuanAuto
             // waiting on this task.
             if (materialUploadNeedsAutomaticRepair)
             {
-                await AutomaticallyRepairRejectedMaterialAsync(task.LocalTaskId).ConfigureAwait(false);
+                await StartMaterialPlatformRepairLocked(task.LocalTaskId).ConfigureAwait(false);
             }
         }
 

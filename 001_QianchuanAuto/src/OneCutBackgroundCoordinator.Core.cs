@@ -24,6 +24,12 @@ internal sealed partial class OneCutBackgroundCoordinator : IDisposable {
             && !UploadMayHaveBeenDispatched(task);
     }
 
+    /// <summary>A rejected material whose repair copy is prepared but was never queued can be queued again.</summary>
+    internal static bool CanMaterialAutomaticRepairRecover(OneCutBackgroundMaterialTask task) {
+        return task != null && !string.IsNullOrEmpty(task.MaterialManualRepairPath)
+            && CanSubmitMaterialManualRepair(task);
+    }
+
     internal static bool CanManuallyRepairMaterial(OneCutBackgroundMaterialTask task) {
         return task != null
             && string.IsNullOrEmpty(task.MaterialManualRepairPath)
@@ -211,7 +217,7 @@ internal sealed partial class OneCutBackgroundCoordinator : IDisposable {
             }
             // Batch fields are captured so that a failed save can undo both the task and the batch
             // changes.
-            var oldBatchState = batch.State, oldReason = batch.StateReason;
+            var oldBatchState = batch.State; var oldReason = batch.StateReason;
             var oldBatchTime = batch.UpdatedAt;
             var oldPause = batch.PauseRequested;
             tasks[id] = updated;
@@ -581,7 +587,7 @@ internal sealed partial class OneCutBackgroundCoordinator : IDisposable {
             var capturedCancellation = cancellation;
             // The worker runs outside the lock. The status is already saved as Resolving, so a
             // crash still leaves a record to recover.
-            Task.Run(() => ProcessDownloadAsync(captured, capturedCancellation));
+            Task.Run(() => RunWorkerAsync(captured, capturedCancellation));
         }
         return started;
     }
@@ -640,11 +646,12 @@ internal sealed partial class OneCutBackgroundCoordinator : IDisposable {
             started = true;
             var captured = task;
             var capturedCancellation = cancellation;
-            Task.Run(() => ProcessUploadAsync(captured, capturedCancellation));
+            Task.Run(() => ProcessTaskWithSessionAsync(captured, capturedCancellation));
         }
         return started;
     }
 
+#if ONECUT_ASSET_DOWNLOAD // An asset-id download written against another gateway model; the scheduler runs RunWorkerAsync.
     private async Task ProcessDownloadAsync(OneCutBackgroundMaterialTask task,
         CancellationTokenSource cancellation) {
         try {
@@ -774,5 +781,6 @@ internal sealed partial class OneCutBackgroundCoordinator : IDisposable {
             wake.Set();
         }
     }
+#endif
 }
 }

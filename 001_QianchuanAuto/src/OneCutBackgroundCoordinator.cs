@@ -306,6 +306,7 @@ namespace QianchuanAuto
             wake.Set();
         }
 
+#if ONECUT_PLANS_SESSION_CHECK // Duplicates of CheckUploadSessionAsync/CheckUploadSessionCoreAsync in .7.cs (the copy the callers use).
         public async Task<OneCutUploadSessionCheckResult> CheckUploadSessionAsync(OneCutBackgroundBatchRequest request,
                                                                                    CancellationToken cancellationToken)
         {
@@ -371,6 +372,7 @@ namespace QianchuanAuto
             }, cancellationToken).ConfigureAwait(false);
         }
 
+#endif
         private static OneCutUploadSessionCheckResult SessionCheckFailureFromException(OneCutBackgroundBatchRequest request, Exception exception, DateTime checkedAt)
         {
             var value = exception;

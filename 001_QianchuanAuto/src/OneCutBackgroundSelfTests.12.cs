@@ -21,6 +21,33 @@ namespace QianchuanAuto
             private readonly List<string> observedTargets = new List<string>();
 
             public bool ExistingAbsenceConfirmed = true;
+            public async Task<IDisposable> AcquireSessionLeaseAsync(
+                OneCutBackgroundMaterialTask task,
+                CancellationToken cancellationToken)
+            {
+                Interlocked.Increment(ref acquireCalls);
+                if (SessionPreparationDelayMilliseconds > 0)
+                    await Task.Delay(SessionPreparationDelayMilliseconds, cancellationToken).ConfigureAwait(false);
+                cancellationToken.ThrowIfCancellationRequested();
+                Exception fault = SessionFault == null ? null : SessionFault(task);
+                if (fault != null) throw fault;
+                lock (sync)
+                {
+                    if (SessionStartingFailures > 0)
+                    {
+                        SessionStartingFailures--;
+                        throw new OneCutPlatformSessionStartingException("self-test session is starting");
+                    }
+                    if (LegacyHttpZeroPlanReadFailures > 0)
+                    {
+                        LegacyHttpZeroPlanReadFailures--;
+                        throw new InvalidOperationException("读取目标计划配置失败：HTTP 0");
+                    }
+                }
+                if (MissingPlanTitleDuringPreflight)
+                    throw new OneCutPlatformNonRetryableException("PLAN_TITLE_REQUIRED", "self-test target plan has no title");
+                return new EmptyLease();
+            }
             public Task<OneCutPlatformUploadResult> FindExistingAsync(
                 OneCutBackgroundMaterialTask task,
                 CancellationToken cancellationToken)
@@ -145,7 +172,7 @@ namespace QianchuanAuto
                     // The callback is read once into a local so both checkpoint calls use the same
                     // delegate even if it changes meanwhile.
                     Action<OneCutBackgroundMaterialTask,
-                        OneCutPlatformUploadResult> checkpoint = jtw;
+                        OneCutPlatformUploadResult> checkpoint = PlatformCheckpoint;
                     if (checkpoint != null)
                         checkpoint(task, new OneCutPlatformUploadResult
                         {

@@ -424,5 +424,10 @@ namespace QianchuanAuto {
                     PerformanceMode="custom", CustomDownloadConcurrency=downloads,
                     CustomUploadConcurrencyPerAccount=uploads }, false);
         }
+
+        private static OneCutBackgroundCoordinator NewCoordinator(string root, FakeDownloader downloader,
+            IOneCutPlatformMaterialGateway gateway, int maximumConcurrentUploads = 1, int maximumActiveTasksPerAccount = 1) {
+            return NewCoordinator(root, downloader, gateway, 2, 0, Math.Max(maximumConcurrentUploads, maximumActiveTasksPerAccount));
+        }
     }
 }

@@ -250,7 +250,7 @@ namespace QianchuanAuto
             checks.Add("metadata-absent-zero-distinguished-no-credential-values-publish-vid-scope-transfer-budget");
         }
 
-        private static OneCutBackgroundBatchRequest Request(string root, string accountId, string planId, int count, bool cleanup)
+        private static OneCutBackgroundBatchRequest Request(string root, string accountId, string planId, int count, bool cleanup = false)
         {
             return new OneCutBackgroundBatchRequest
             {

@@ -13,7 +13,6 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using QianchuanDiagnostics = global::WindowsUiAutomation.FormsAccessibility.WindowsUiAutomationDiagnostics;
 using Microsoft.Web.WebView2.WinForms;
 
 namespace QianchuanAuto

@@ -18,7 +18,7 @@ namespace QianchuanAuto {
     /// stage limit and both under one total limit. Each gate lets only one call of that resolver
     /// run at a time.
     /// </summary>
-    internal sealed class OneCutBoundedResolutionPipeline {
+    internal sealed class OneCutOrderedResolutionPipeline {
         private readonly Func<OneCutInputCandidate, CancellationToken, Task<OneCutResolvedVideo>> local;
         private readonly Func<OneCutInputCandidate, CancellationToken, Task<OneCutResolvedVideo>> fallback;
         private readonly int localMilliseconds;
@@ -26,10 +26,15 @@ namespace QianchuanAuto {
         private readonly int totalMilliseconds;
         private readonly SemaphoreSlim localGate = new SemaphoreSlim(1, 1);
         private readonly SemaphoreSlim fallbackGate = new SemaphoreSlim(1, 1);
-        internal OneCutBoundedResolutionPipeline(Func<OneCutInputCandidate, CancellationToken, Task<OneCutResolvedVideo>> local, Func<OneCutInputCandidate, CancellationToken, Task<OneCutResolvedVideo>> fallback, int localMilliseconds=18000, int fallbackMilliseconds=45000, int totalMilliseconds=75000) {
+        internal OneCutOrderedResolutionPipeline(Func<OneCutInputCandidate, CancellationToken, Task<OneCutResolvedVideo>> local, Func<OneCutInputCandidate, CancellationToken, Task<OneCutResolvedVideo>> fallback, int localMilliseconds=18000, int fallbackMilliseconds=45000, int totalMilliseconds=75000) {
             if (local==null || fallback==null) throw new ArgumentNullException("resolver");
             if (localMilliseconds<=0 || fallbackMilliseconds<=0 || totalMilliseconds<=0) throw new ArgumentOutOfRangeException("timeout");
             this.local=local; this.fallback=fallback; this.localMilliseconds=localMilliseconds; this.fallbackMilliseconds=fallbackMilliseconds; this.totalMilliseconds=totalMilliseconds;
+        }
+        internal Task<OneCutResolvedVideo> ResolveAsync(OneCutInputCandidate input, CancellationToken cancellationToken) { return ResolveAsync(input, cancellationToken, null); }
+        /// <summary>Ends a resolution for good: the failure carries RESOLUTION_EXHAUSTED, so it is not resolved again.</summary>
+        internal static OneCutResolverException EndResolution(string message, Exception cause = null, bool isTransient = false) {
+            return new OneCutResolverException(message, isTransient, "RESOLUTION_EXHAUSTED", cause);
         }
         internal async Task<OneCutResolvedVideo> ResolveAsync(OneCutInputCandidate input, CancellationToken cancellationToken, IProgress<string> progress) {
             if (input==null) throw new ArgumentNullException("input"); cancellationToken.ThrowIfCancellationRequested();

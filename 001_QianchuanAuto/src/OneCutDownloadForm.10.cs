@@ -362,6 +362,7 @@ namespace QianchuanAuto
             return task == null ? string.Empty : task.Title;
         }
 
+#if ONECUT_REAL_BROWSER_COMMANDS // Another command set (real-browser API); the page dispatches through ProcessWebMessageAsync (.14.cs).
         internal async Task ExportTaskDiagnosticsAsync()
         {
             try
@@ -562,6 +563,7 @@ namespace QianchuanAuto
             }
         }
 
+#endif
         private void ToggleWebPauseAll()
         {
             // Foreground items that are downloading or paused take priority, and background
@@ -647,7 +649,7 @@ namespace QianchuanAuto
             if (item.Status == OneCutTaskStatus.Downloading) PauseTask(item);
             else if (item.Status == OneCutTaskStatus.Paused) ResumeTask(item);
             else if (item.Status == OneCutTaskStatus.Completed || item.Status == OneCutTaskStatus.UploadPending ||
-                item.Status == OneCutTaskStatus.UploadFailed) UploadExistingTask(item);
+                item.Status == OneCutTaskStatus.UploadFailed) HandleUploadTargetChangedAsync(item);
             else if (item.Status == OneCutTaskStatus.Uploading) CancelActiveUpload("用户在任务列表中取消上传");
             else if (item.Status == OneCutTaskStatus.UploadCompleted) OpenTaskDirectory(item);
             else if (item.Status == OneCutTaskStatus.Failed || item.Status == OneCutTaskStatus.Cancelled) RetryTask(item);

@@ -27,7 +27,7 @@ namespace QianchuanAuto
 {
     internal sealed partial class OneCutDownloadForm : Form
     {
-        private async System.Threading.Tasks.Task<bool> BeginPlanSyncForOperationAsync(bool force)
+        internal async System.Threading.Tasks.Task<bool> RefreshPlansFromHostAsync(bool force)
         {
             // Returns false without touching state once the form is closing or no plan provider is
             // set.
@@ -313,6 +313,7 @@ namespace QianchuanAuto
             await StartCandidateTasksAsync(input.Candidates, false);
         }
 
+#if ONECUT_OPERATION_SESSION_CHECK // Uncalled; written for session-check fields and plan parsing this form does not have (the page checks through CheckUploadSessionPreflightAsync).
         /// <summary>
         /// Each call cancels the check it replaces; only the check still held in
         /// uploadSessionCheckCancellation may write results or start a pending upload.
@@ -385,5 +386,6 @@ namespace QianchuanAuto
             if (current)
                 RefreshInputState();
         }
+#endif
     }
 }

@@ -364,7 +364,7 @@ namespace QianchuanAuto
         /// The submittingBackgroundBatch flag stops a second submission starting while one is still
         /// being enqueued.
         /// </summary>
-        private async Task UploadExistingTaskInBackgroundAsync(OneCutTaskItem item)
+        private async Task SubmitExistingTaskToBackgroundAsync(OneCutTaskItem item)
         {
             if (item == null || backgroundCoordinator == null || shuttingDown || submittingBackgroundBatch)
             {

@@ -8,7 +8,7 @@ using System.Windows.Forms;
 
 namespace QianchuanAuto
 {
-    internal sealed class OneCutDownloadForm : Form
+    internal sealed partial class OneCutDownloadForm : Form
     {
         private async System.Threading.Tasks.Task ExportTaskDiagnosticsAsync()
         {
@@ -86,7 +86,7 @@ namespace QianchuanAuto
                 QianchuanDiagnostics.IgnoredExceptionLog.Write(ex, "OneCutFeature.cs:10173 OneCutDownloadForm.ExportTaskDiagnosticsAsync", null);
             }
         }
-        private async System.Threading.Tasks.Task ProcessWebMessageAsync(string command, System.Collections.Generic.Dictionary<string, object> payload)
+        internal async System.Threading.Tasks.Task ProcessWebMessageAsync(string command, System.Collections.Generic.Dictionary<string, object> payload)
         {
             command = (command ?? string.Empty).Trim();
             // In inspection-only mode every command that starts, changes or checks tasks is
@@ -305,7 +305,7 @@ namespace QianchuanAuto
             }
         }
 
-        private async System.Threading.Tasks.Task<string> RepairUploadSessionForCurrentTargetAsync(CancellationToken token)
+        internal async System.Threading.Tasks.Task<string> RepairUploadReadinessForDiagnosticsAsync(CancellationToken token)
         {
             token.ThrowIfCancellationRequested();
             // A repair is refused while any run, upload or batch submission is active, so the

@@ -20,7 +20,7 @@ namespace QianchuanAuto
 {
     internal sealed partial class OneCutDownloadForm : Form
     {
-        private async Task HandleMaterialWorkbenchCommandAsync(string command, Dictionary<string, object> payload)
+        internal async Task HandleMaterialWorkbenchCommandAsync(string command, Dictionary<string, object> payload)
         {
             // Only local selection edits count as material mutations; they stay allowed in test
             // and read-only modes, while every other command needs the store or the upload
@@ -83,13 +83,13 @@ namespace QianchuanAuto
                 // Changing the account always clears the plan; an id not among the known accounts
                 // leaves no account selected.
                 materialAccountId = MaterialText(payload, "id"); materialPlanId = "";
-                if (!MaterialAccounts().Any(account => account.Value == materialAccountId)) materialAccountId = "";
+                if (!MaterialAccounts().Any(account => account.AccountId == materialAccountId)) materialAccountId = "";
             }
             else if (command == "mmPlan")
             {
                 // An empty id clears the plan; a non-empty id must still be in the current plan
                 // list.
-                var id = MaterialText(payload, "id"); if (id.Length > 0 && !MaterialPlans().Any(plan => plan.Value == id)) throw new InvalidOperationException("计划已变化，请刷新后重新选择。"); materialPlanId = id;
+                var id = MaterialText(payload, "id"); if (id.Length > 0 && !MaterialPlans().Any(plan => plan.PlanId == id)) throw new InvalidOperationException("计划已变化，请刷新后重新选择。"); materialPlanId = id;
             }
             else if (command == "mmRefresh")
             {
@@ -147,9 +147,9 @@ namespace QianchuanAuto
                 // retry failures in, or resume its whole batch.
                 foreach (var group in tasks.GroupBy(task => task.Snapshot.BatchId))
                 {
-                    if (command == "mmCancel" && group.Any(task => task.CanCancel)) backgroundCoordinator.CancelBatch(group.Key);
-                    if (command == "mmRetry" && group.Any(task => task.Snapshot.Status == OneCutBackgroundBatchStatus.CompletedWithFailures)) backgroundCoordinator.RetryFailed(group.Key);
-                    if (command == "mmRetry" && group.Any(task => task.Snapshot.Status == OneCutBackgroundBatchStatus.Paused)) backgroundCoordinator.ResumeBatch(group.Key);
+                    if (command == "mmCancel" && group.Any(task => task.Status != OneCutBackgroundTaskStatus.Succeeded && task.Status != OneCutBackgroundTaskStatus.Cancelled && task.Status != OneCutBackgroundTaskStatus.Failed)) backgroundCoordinator.CancelBatch(group.Key);
+                    if (command == "mmRetry" && group.Any(task => task.Status == OneCutBackgroundTaskStatus.Failed)) backgroundCoordinator.RetryFailed(group.Key);
+                    if (command == "mmRetry" && group.Any(task => task.Status == OneCutBackgroundTaskStatus.Paused)) backgroundCoordinator.ResumeBatch(group.Key);
                 }
             }
             else throw new InvalidOperationException("不支持的素材管理操作。");

@@ -392,7 +392,7 @@ namespace QianchuanAuto
             };
             // Every change of the switch, including one made from code, runs the confirmation
             // flow. The switch starts hidden, so only code changes Checked while it stays hidden.
-            autoUploadSwitch.CheckedChanged += async (sender, args) => await ConfirmAndToggleManagedProcessAsync();
+            autoUploadSwitch.CheckedChanged += AutoUploadSwitchChanged;
             automationLayout.Controls.Add(autoUploadSwitch, 1, 0);
             automationLayout.SetRowSpan(autoUploadSwitch, 2);
             automationCard.Controls.Add(automationLayout);
@@ -411,7 +411,7 @@ namespace QianchuanAuto
             startButton.DisabledForeColor = Color.FromArgb(151, 164, 184);
             startButton.AccessibleName = "开始下载并自动上传";
             startButton.Margin = Padding.Empty;
-            startButton.Click += async (sender, args) => await RunAutomaticFlowAsync();
+            startButton.Click += async (sender, args) => await StartNewTasksAsync();
             layout.Controls.Add(startButton, 0, 8);
             card.Controls.Add(layout);
             return card;

@@ -134,8 +134,8 @@ namespace QianchuanAuto
 
             startButton = NewButton("↓  获取完整原视频", true);
             startButton.Margin = new Padding(0, 4, 0, 4);
-            // The handler awaits StartDownloadAsync, so the UI thread stays free while it runs.
-            startButton.Click += async (sender, e) => await StartDownloadAsync();
+            // The handler awaits StartNewTasksAsync, so the UI thread stays free while it runs.
+            startButton.Click += async (sender, e) => await StartNewTasksAsync();
             actions.Controls.Add(startButton, 3, 0);
 
             layout.Controls.Add(actions, 0, 2);
@@ -281,7 +281,7 @@ namespace QianchuanAuto
             clearButton.MinimumSize = new Size(104, 46);
             pauseAllButton.Click += (sender, e) => TogglePauseAll();
             cancelAllButton.Click += (sender, e) => RetryFailedTasks();
-            clearButton.Click += async (sender, e) => await ClearTasksAsync();
+            clearButton.Click += async (sender, e) => await ClearAllTaskRecordsAsync();
             var actionPanel = new TableLayoutPanel
             {
                 Dock = DockStyle.Fill,

@@ -416,7 +416,7 @@ namespace QianchuanAuto
                 && CurrentUploadTargetUiState().Ready
                 && TryResolveBackgroundTarget(out account, out plan, false)
                 && backgroundCoordinator != null
-                && !OneCutUiQaSession.Enabled
+                && !Program.OneCutUiQaEnabled
                 && !OneCutOfficialApi.IsAccount(account.AccountId);
             lock (uploadSessionPreflightSync)
             {
@@ -703,7 +703,7 @@ namespace QianchuanAuto
                             // ConfigureAwait(true) keeps the rest of this method on the UI thread,
                             // because it touches controls and settings directly afterwards.
                             result = await backgroundCoordinator
-                                .RefreshUploadSessionCheckAsync(
+                                .CheckUploadSessionAsync(
                                     CreateUploadSessionPreflightRequest(account, plan),
                                     CancellationToken.None)
                                 .ConfigureAwait(true);
@@ -799,7 +799,7 @@ namespace QianchuanAuto
             }
             OneCutAccountOption account;
             OneCutPlanOption plan;
-            if (!TryResolveBackgroundTarget(out account, out plan))
+            if (!TryResolveBackgroundTarget(out account, out plan, true))
             {
                 SetStatus("请选择有效的千川店铺后重试");
                 return;
@@ -811,10 +811,10 @@ namespace QianchuanAuto
             RefreshInputState();
             try
             {
-                await backgroundCoordinator.SubmitBatchAsync(CreateBackgroundBatchRequest(account, plan), candidates);
+                string batchId = await backgroundCoordinator.SubmitBatchAsync(CreateBackgroundBatchRequest(account, plan), candidates);
                 // The input box is cleared only after a successful submit. On failure, the links
                 // stay in the box so the user can retry.
-                switchBoard.CompleteBackgroundBatchSubmission();
+                CompleteBackgroundBatchSubmission(account, plan, candidates.Count, batchId);
                 inputBox.Clear();
                 ApplyPlaceholder();
                 RefreshInputState();
@@ -933,6 +933,7 @@ namespace QianchuanAuto
         /// Download mode and concurrency are set to "32" and 32 and saved before any task is added.
         /// Nothing starts while a run, an automatic check or shutdown is in progress.
         /// </summary>
+#if ONECUT_SESSION_TASK_MODEL // Written for the task model of the RunTaskAsync copy below; the page starts tasks through OneCutDownloadForm.Support.cs.
         private async Task StartCandidateTasksAsync(IList<OneCutInputCandidate> candidates, bool uploadAfterDownload)
         {
             if (activeRuns > 0 || startingAutomaticSessionCheck
@@ -1050,10 +1051,12 @@ namespace QianchuanAuto
             }
         }
 
+#endif
         /// <summary>
         /// The method runs on a pool thread. Each step first tries to move the row to its next
         /// state, and the run stops when that state change is refused.
         /// </summary>
+#if ONECUT_SESSION_TASK_MODEL // RunTaskAsync/RetryTask for another task model; the page runs the copies in .12.cs.
         private async Task RunTaskAsync(OneCutTaskItem item, SemaphoreSlim limiter, bool uploadAfterDownload = false)
         {
             await limiter.WaitAsync();
@@ -1208,6 +1211,7 @@ namespace QianchuanAuto
         /// <summary>
         /// This works only in QA mode. Elsewhere it does nothing.
         /// </summary>
+#endif
         internal void TriggerPrimaryActionForQa()
         {
             if (!Program.OneCutUiQaEnabled)

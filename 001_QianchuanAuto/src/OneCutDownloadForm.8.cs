@@ -308,8 +308,8 @@ namespace QianchuanAuto
                 || item.Status == OneCutTaskStatus.Resolving
                 || item.Status == OneCutTaskStatus.Uploading;
             if (!await ConfirmDeleteTaskRecordAsync(
-                item.AdTitle ?? item.TaskNumber ?? "这个任务",
-                item.StatusText ?? item.Status.ToString(),
+                item.Title,
+                item.StageDisplay,
                 isActiveTask))
             {
                 return;
@@ -324,13 +324,14 @@ namespace QianchuanAuto
                 CancelActiveUpload("用户删除了正在上传的任务记录");
 
             items.Remove(item);
-            // Passes the Douyin URL, or the target path when the URL is null, as the key for the
+            // Passes the Douyin link, or the target path when there is none, as the key for the
             // inline batch entry.
-            ClearCurrentBatchInline(null, item.DouyinUrl ?? item.TargetPath);
+            ClearCurrentBatchInline(null, string.IsNullOrWhiteSpace(item.NormalizedInput) ? item.TargetPath : item.NormalizedInput);
             SaveRecords();
             RefreshTaskState();
         }
 
+#if ONECUT_SNAPSHOT_TASK_MODEL // Uncalled; written for a coordinator snapshot API this coordinator does not have (the task center deletes background records).
         private async System.Threading.Tasks.Task DeleteBackgroundTaskRecordWithConfirmationAsync(string taskKey)
         {
             if (string.IsNullOrWhiteSpace(taskKey))
@@ -404,6 +405,7 @@ namespace QianchuanAuto
             }
         }
 
+#endif
         private async System.Threading.Tasks.Task<bool> ConfirmDeleteTaskRecordAsync(string title, string stage, bool isActive)
         {
             string safeTitle = string.IsNullOrWhiteSpace(title) ? "这个任务" : title;

@@ -83,7 +83,7 @@ namespace QianchuanAuto
                 {
                     { "id", task.Id ?? string.Empty },
                     { "downloadOnly", string.IsNullOrWhiteSpace(task.UploadShop) && string.IsNullOrWhiteSpace(task.UploadPlan) },
-                    { "title", OneCutQianchuanTitlePolicy.DisplayTitle(task.Title, task.Status == OneCutTaskStatus.Queued || task.Status == OneCutTaskStatus.Resolving) },
+                    { "title", OneCutQianchuanTitlePolicy.DisplayTitle(task.Title, task.Status == OneCutTaskStatus.Waiting || task.Status == OneCutTaskStatus.Resolving) },
                     { "author", task.Author ?? string.Empty },
                     // 解析、下载和上传失败提示共用副标题，避免切换任务状态时 UI 丢失原因。
                     { "subtitle", !string.IsNullOrWhiteSpace(safeErrorMessage) ? safeErrorMessage : (task.OriginalInput ?? string.Empty) },

@@ -194,7 +194,7 @@ namespace QianchuanAuto {
             lock (materialThumbnails) { string cached; if (materialThumbnails.TryGetValue(key, out cached)) return cached; if (materialThumbnails.Count >= 128) return ""; materialThumbnails[key] = ""; }
             // Rendering runs in the background and this call always returns an empty string for an
             // uncached file; a later state build picks up the cached result.
-            Task.Run(() => RenderMaterialThumbnailAsync(path, key));
+            Task.Run(() => LoadMaterialThumbnailAsync(key, path));
             return "";
         }
         private static string MaterialText(Dictionary<string, object> data, string key) {

@@ -12,7 +12,7 @@ using System.Web;
 using System.Web.Script.Serialization;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.WinForms;
-using QianchuanAuto.QianchuanDiagnostics;
+using QianchuanDiagnostics;
 
 namespace QianchuanAuto
 {

@@ -76,6 +76,10 @@ internal sealed partial class ShopBrowserHost : IDisposable
         }
     }
 
+    // A pool-controller variant of ShopBrowserHost (string modes, a diagnostics purpose, fixed
+    // addresses) that the rest of the class does not use; the class builds the copies in
+    // ShopBrowserHost.3.cs and ShopBrowserHost.4.cs instead.
+#if SHOP_BROWSER_POOL_CONTROLLER
     private async Task RestorePoolSessionCookiesAsync(Page page)
     {
         if (page.Mode != "pool")
@@ -183,6 +187,7 @@ internal sealed partial class ShopBrowserHost : IDisposable
             CheckPage(page);
         }
     }
+#endif
 
     /// <summary>
     /// Runs the operation on the owner's UI thread. On that thread it runs inline and returns the
@@ -508,10 +513,14 @@ internal sealed partial class ShopBrowserHost : IDisposable
         }
         // The creation task is started outside the lock. Until this line runs, a caller can see
         // the new record with a null Task.
-        record.Task = CreateEnvironmentAsync(record, port, old);
+        record.Task = AcquireEnvironmentAsync(record, port, old);
         return record;
     }
 
+    // A pool-controller variant of ShopBrowserHost (string modes, a diagnostics purpose, fixed
+    // addresses) that the rest of the class does not use; the class builds the copies in
+    // ShopBrowserHost.3.cs and ShopBrowserHost.4.cs instead.
+#if SHOP_BROWSER_POOL_CONTROLLER
     private async Task<CoreWebView2Environment> CreateEnvironmentAsync(
         EnvironmentRecord record, int port, EnvironmentRecord predecessor)
     {
@@ -539,6 +548,7 @@ internal sealed partial class ShopBrowserHost : IDisposable
         record.Environment.BrowserProcessExited += exited;
         return record.Environment;
     }
+#endif
 
     /// <summary>
     /// Only creates and registers the control; the core starts later. While the shop is switching
@@ -610,6 +620,10 @@ internal sealed partial class ShopBrowserHost : IDisposable
         return page.Creation;
     }
 
+    // A pool-controller variant of ShopBrowserHost (string modes, a diagnostics purpose, fixed
+    // addresses) that the rest of the class does not use; the class builds the copies in
+    // ShopBrowserHost.3.cs and ShopBrowserHost.4.cs instead.
+#if SHOP_BROWSER_POOL_CONTROLLER
     private async Task<WebView2> InitializePageAsync(Page page, ShopBrowserMode? modeOverride,
         bool profileMaintenance)
     {
@@ -755,6 +769,7 @@ internal sealed partial class ShopBrowserHost : IDisposable
         }
         }
     }
+#endif
 
     internal static bool IsRenderableBackgroundViewport(int width, int height)
     {
@@ -807,6 +822,10 @@ internal sealed partial class ShopBrowserHost : IDisposable
         return (utc - page.MismatchFirstObservedUtc).TotalSeconds >= 2;
     }
 
+    // A pool-controller variant of ShopBrowserHost (string modes, a diagnostics purpose, fixed
+    // addresses) that the rest of the class does not use; the class builds the copies in
+    // ShopBrowserHost.3.cs and ShopBrowserHost.4.cs instead.
+#if SHOP_BROWSER_POOL_CONTROLLER
     private async Task VerifyWhenReadyAsync(Page page)
     {
         await page.View.WaitUntilIdleAsync();
@@ -826,5 +845,6 @@ internal sealed partial class ShopBrowserHost : IDisposable
         CheckPage(page);
         return await verify(page);
     }
+#endif
 }
 }

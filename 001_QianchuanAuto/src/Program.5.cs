@@ -105,7 +105,7 @@ namespace QianchuanAuto
                     // The Legacy profile folder must be released by its process before it is
                     // copied or sealed.
                     if (previous == ShopBrowserMode.Legacy)
-                        await WaitForExitAsync(previousRecord);
+                        await WaitBrowserExitAsync(previousRecord);
 
                     if (!state.Archived)
                     {
@@ -121,7 +121,7 @@ namespace QianchuanAuto
                         // can tell its own partial folder from a foreign one.
                         state.CopyInProgress = true;
                         Save();
-                        await CopyStoppedProfileAsync(state.OriginalDirectory, state.LegacyDirectory);
+                        await Task.Run(() => CopyArchive(state.OriginalDirectory, state.LegacyDirectory));
                         state.Archived = true;
                         state.CopyInProgress = false;
                         Save();
@@ -219,7 +219,7 @@ namespace QianchuanAuto
                             BrowserStability.Observe(closeDestination, "close-migration-destination");
                         }
                         await Task.WhenAll(closeSource, closeDestination);
-                        await WaitForExitAsync(sourceRecord);
+                        await WaitBrowserExitAsync(sourceRecord);
                     }
 
                     ShopBrowserHost.ModeVerification verification;

@@ -88,6 +88,9 @@ namespace QianchuanAuto {
                 || task.MaterialRemoteRejectedFileSha256 != task.FileFingerprintSha256) { return false; }
             return MaterialPlatformVerdict.IsExplicitSizeMessage(evidence.FailureReason);
         }
+        internal static bool NeedsVideoPrepare(OneCutBackgroundMaterialTask task) {
+            return OneCutBackgroundCoordinator.CanMaterialAutomaticRepairRecover(task) && File.Exists(task.MaterialManualRepairPath);
+        }
         internal static void ValidateFile(string path) {
             FileInfo file = new FileInfo(path);
             if (!file.Exists) { throw new InvalidOperationException("所选视频不存在，请重新选择。"); }

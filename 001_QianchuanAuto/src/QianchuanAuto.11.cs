@@ -325,7 +325,7 @@ namespace QianchuanAuto
 
         public static bool CanPause(OneCutBackgroundBatchSummary summary)
         {
-            return summary != null && (summary.State == OneCutBackgroundBatchState.Queued || summary.State == OneCutBackgroundBatchState.Running);
+            return summary != null && (summary.State == OneCutBackgroundBatchState.Waiting || summary.State == OneCutBackgroundBatchState.Running);
         }
 
         public static bool CanResume(OneCutBackgroundBatchSummary summary)
@@ -448,6 +448,9 @@ namespace QianchuanAuto
         public DateTime CreatedAt { get; set; }
         public DateTime? StartedAt { get; set; }
         public DateTime? CompletedAt { get; set; }
+        public int DownloadedSegments { get; set; }
+        public int TotalSegments { get; set; }
+        public string SpeedText { get; set; }
 
         public string Title { get { return title ?? string.Empty; } set { SetValue(ref title, value, "Title"); NotifyDisplays(); } }
         public string Author { get { return author ?? string.Empty; } set { SetValue(ref author, value, "Author"); NotifyDisplays(); } }

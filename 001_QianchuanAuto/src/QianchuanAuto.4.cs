@@ -18,6 +18,9 @@ using System.Web.Script.Serialization;
 using System.Windows.Forms;
 
 namespace QianchuanAuto {
+// VideoBatchProcessForm (issue 13) comes into the build with the rest of that form; until then
+// only the remix types below are compiled from this file.
+#if VIDEO_BATCH_FORM
 internal sealed partial class VideoBatchProcessForm : Form {
         private async Task<PreparedVideoBatch> PrepareBatchManifestAsync(
             List<VideoBatchItem> queue,
@@ -255,6 +258,7 @@ internal sealed partial class VideoBatchProcessForm : Form {
             }
         }
     }
+#endif
 internal sealed class RemixSourceItem : IDisposable {
         /// <summary>
         /// Lets a caller restore a known id instead of the fresh GUID assigned by the main

@@ -337,7 +337,10 @@ namespace QianchuanAuto
             bool readOnly = (File.GetAttributes(source) & FileAttributes.ReadOnly) != 0;
             // A hard link avoids copying large files. Read-only sources are copied instead, and
             // the copy has its read-only flag cleared so the folder can later be deleted.
-            if (!readOnly && CreateHardLink(destination, source, IntPtr.Zero)) return destination;
+            // Where kernel32 is not there (Mono on Linux) the call throws; the copy below stands in.
+            bool linked = false;
+            try { linked = !readOnly && CreateHardLink(destination, source, IntPtr.Zero); } catch (EntryPointNotFoundException) { } catch (DllNotFoundException) { }
+            if (linked) return destination;
             File.Copy(source, destination, false);
             var attributes = File.GetAttributes(destination);
             if ((attributes & FileAttributes.ReadOnly) != 0)

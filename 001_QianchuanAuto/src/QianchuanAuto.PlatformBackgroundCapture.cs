@@ -73,7 +73,7 @@ namespace QianchuanAuto
                     lock (planSync) pendingPlanBindings.Remove(planBindingKey);
                     return ConfirmedVideoResult(videoId, materialId, upload, video, task.TitleWarning);
                 }
-                HashSet<string> initializedProducts = await EnsureTitlesForProductsAsync(session, task, detail, productIdsToAdd, videoId, materialId, video, cancellationToken).ConfigureAwait(false);
+                HashSet<string> initializedProducts = await VerifyNewPlanTitleAndCommitAsync(session, task, detail, productIdsToAdd, videoId, video, cancellationToken).ConfigureAwait(false);
                 // Title setup may itself bind some products, so the list is filtered again to
                 // avoid adding those a second time.
                 productIdsToAdd = productIdsToAdd.Where(productId => !HasAcceptedProduct(task, productId)).ToList();

@@ -702,8 +702,8 @@ namespace QianchuanAuto
             try
             {
                 if (!settingsOnly) commandInProgress = true;
-                if (materialManagerMode) await legacyForm.ExecuteMaterialCommandAsync(command, payload);
-                else await legacyForm.ExecuteWebCommandAsync(command, payload);
+                if (materialManagerMode) await legacyForm.HandleMaterialWorkbenchCommandAsync(command, payload);
+                else await legacyForm.ProcessWebMessageAsync(command, payload);
                 SendState(true);
             }
             catch (Exception ex)

@@ -24,7 +24,7 @@ namespace QianchuanAuto {
             // identity only to the one fixed production URL. This keeps test credentials and real
             // credentials from reaching the wrong service.
             if (identity.IsTest ? endpoint.Scheme != Uri.UriSchemeHttp || endpoint.Host != "127.0.0.1" :
-                endpoint.AbsoluteUri != "https://api.example/api/qianchuan/overview") throw new InvalidOperationException("身份与服务环境不匹配。");
+                endpoint.AbsoluteUri != OfficialApiFeature.ProductionEndpoint) throw new InvalidOperationException("身份与服务环境不匹配。");
             this.identity = identity; this.endpoint = endpoint;
         }
         internal async Task<Uri> GetAuthorizationUrlAsync(CancellationToken cancellation) {

@@ -73,7 +73,7 @@ namespace QianchuanAuto
                 () => DorberelRuntimeAuthorization.ShopAuthorizationIdentity,
                 null
             );
-            var api = new QianchuanOfficialApi(identity, new Uri("https://dorberel.cc/api/qianchuan/overview"));
+            var api = new QianchuanOfficialApi(identity, new Uri(OfficialApiFeature.ProductionEndpoint));
             // Every factory call returns the same API instance, so identity state is shared by all
             // requests from this view.
             return () => api;
@@ -128,7 +128,7 @@ namespace QianchuanAuto
             layout.Controls.Add(plans, 0, 8);
             Controls.Add(layout);
             ClearData();
-            status.Text = "选择账户与日期后查询。接口：https://dorberel.cc/api/qianchuan/overview";
+            status.Text = "选择账户与日期后查询。接口：" + OfficialApiFeature.ProductionEndpoint;
             accounts.FormattingEnabled = true;
             accounts.Format += (sender, e) =>
             { var name = Convert.ToString(e.ListItem); string api; if (accountStates.TryGetValue(name, out api)) e.Value = name + " · " + api; };

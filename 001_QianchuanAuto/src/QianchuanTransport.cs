@@ -255,7 +255,7 @@ namespace QianchuanAuto
                     // and ends there with its failure code instead of holding the queue.
                     wait = work == null || work.Request.Cancellation.IsCancellationRequested ||
                         queue.LoginExpired ||
-                        (work.Request.Priority >= QianchuanRequestPriority.Interactive &&
+                        (work.Request.Priority >= QianchuanRequestPriority.Visible &&
                             queue.Budget.CooldownUntil > DateTime.UtcNow) ? 0 :
                         queue.Budget.WaitMilliseconds(DateTime.UtcNow,
                             ControlConsoleOptions.Current.RequestsPerMinute, false);
@@ -339,7 +339,7 @@ namespace QianchuanAuto
                 if (loginExpired)
                     return Failure(QianchuanReadError.LoginExpired);
                 if (!request.IsCurrent()) return Failure(QianchuanReadError.StaleSession);
-                if (request.Priority >= QianchuanRequestPriority.Interactive && IsCooling(queue))
+                if (request.Priority >= QianchuanRequestPriority.Visible && IsCooling(queue))
                     return Failure(QianchuanReadError.CoolingDown);
                 using (QianchuanSyncPerf.Measure(request.Perf, "request_budget_wait", request.PerfKind))
                 while (true)
@@ -479,7 +479,7 @@ namespace QianchuanAuto
                 // Interactive-or-higher work also stops once cooldown begins.
                 if (request.SingleDispatch || request.AuthenticationProbe || metric.Success || attempt == 2 ||
                     !(Retryable(metric) || IsSummaryTimeoutRetry(request, metric)) ||
-                    (IsCooling(queue) && request.Priority >= QianchuanRequestPriority.Interactive))
+                    (IsCooling(queue) && request.Priority >= QianchuanRequestPriority.Visible))
                     return metric;
                 // The backoff is 2 s, then 4 s, plus up to 250 ms of jitter taken from the
                 // sequence counter. For example, attempt 1 with sequence 1000 waits 4000 + 1000 %

@@ -27,7 +27,7 @@ namespace QianchuanAuto {
             string method,
             object body,
             CancellationToken cancellationToken,
-            Action beforeWriteDispatch) {
+            Action beforeWriteDispatch = null) {
             // Every request needs a session and shop access; a denied shop access is made
             // non-retryable.
             if (session == null) throw new OneCutAccountUploadPauseException("LOGIN_REQUIRED", "千川账号会话不存在。");

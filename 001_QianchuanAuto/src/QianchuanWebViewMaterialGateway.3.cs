@@ -834,12 +834,12 @@ namespace QianchuanAuto
             await OneCutPlatformWorkGate.RunAsync(OneCutPlatformLane.Inspection, "检查千川上传素材和目标计划状态", async token =>
             {
                 AccountSession session = RequireSession(task);
-                await EnsurePageContextAsync(session, token).ConfigureAwait(false);
+                await EnsureAccountHealthyAsync(session, token).ConfigureAwait(false);
                 // This runs after the page context is ready but before the uploader and plan are
                 // read. An invalid title mode or an over-long manual title is rejected as
                 // non-retryable without touching the platform.
                 ValidateInitialTitleSource(task);
-                await EnsureUploaderAvailableAsync(session, token).ConfigureAwait(false);
+                await EnsureOfficialUploaderAsync(session, token).ConfigureAwait(false);
                 await VerifyExistingPlanTitlesAsync(session, task, token).ConfigureAwait(false);
             }, cancellationToken).ConfigureAwait(false);
             // Reached only when every step above completed without throwing. The returned text is
@@ -1141,7 +1141,7 @@ namespace QianchuanAuto
             }
             // The handler is copied into a local before the null check, so a concurrent
             // unsubscribe cannot leave a null to invoke.
-            Action<OneCutBackgroundMaterialTask, OneCutPlatformUploadResult> handler = jlj;
+            Action<OneCutBackgroundMaterialTask, OneCutPlatformUploadResult> handler = PlatformCheckpoint;
             if (handler != null)
             {
                 handler(task, result);

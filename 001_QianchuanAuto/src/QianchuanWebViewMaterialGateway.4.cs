@@ -156,6 +156,10 @@ namespace QianchuanAuto
             throw new OneCutPlatformSessionStartingException(string.IsNullOrWhiteSpace(response.Message) ? "千川只读页面暂未就绪，将自动恢复。" : response.Message, "READ_" + response.Error.ToString().ToUpperInvariant());
         }
 
+        // The second copy of these members, written against a transport-session model the
+        // rest of the gateway does not have; the class builds the copies in the .5, .7 and
+        // .14 pieces instead.
+#if QIANCHUAN_TRANSPORT_SESSION_MODEL
         private async Task<PlatformHttpResult> FetchJsonAsync(AccountSession session, string path, string method, object body, CancellationToken cancellationToken, Action beforeWriteDispatch = null)
         {
             // Every request must already carry aavid in its path; AppendAdvertiser adds it. Writes
@@ -166,6 +170,7 @@ namespace QianchuanAuto
             var result = await QianchuanTransport.Current.RequestAsync(path, method, body, session.AdvertiserId, session.CookieHeader, DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(), true, cancellationToken, beforeWriteDispatch).ConfigureAwait(false);
             return result;
         }
+#endif
 
         private static string BuildFetchJsonScript(string keyJson, string urlJson, string methodJson, string bodyJson)
         {
@@ -247,6 +252,10 @@ namespace QianchuanAuto
         /// thread with BeginInvoke. The timeout and cancellation registrations are disposed by the
         /// continuation once the task finishes, whichever way it ends.
         /// </summary>
+        // The second copy of these members, written against a transport-session model the
+        // rest of the gateway does not have; the class builds the copies in the .5, .7 and
+        // .14 pieces instead.
+#if QIANCHUAN_TRANSPORT_SESSION_MODEL
         private Task<string> RunScriptAsync(AccountSession session, string script, CancellationToken cancellationToken, Action onDispatched = null, string requiredCapability = null)
         {
             var completion = new TaskCompletionSource<string>();
@@ -519,6 +528,7 @@ namespace QianchuanAuto
             catch (Exception error) { completion.TrySetException(error is InvalidOperationException ? new OneCutPlatformSessionStartingException("千川账号 WebView 会话正在恢复，任务会自动等待。", "SESSION_STARTING") : error); }
             return completion.Task;
         }
+#endif
 
         private static string AppendAdvertiser(string path, string advertiserId)
         {

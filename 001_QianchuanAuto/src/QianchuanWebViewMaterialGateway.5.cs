@@ -276,7 +276,7 @@ namespace QianchuanAuto
                 if (action != null) action();
             }
         }
-        public async Task<IDisposable> AcquireSharedSessionAsync(
+        public async Task<IDisposable> AcquireSessionLeaseAsync(
             OneCutBackgroundMaterialTask task, CancellationToken cancellationToken)
         {
             if (disposed) throw new ObjectDisposedException("QianchuanWebViewMaterialGateway");
@@ -384,13 +384,13 @@ namespace QianchuanAuto
                 // its own entry, so an older context that is disposed late cannot remove its
                 // successor.
                 lock (contextSync) sessionContexts[session] = registered;
-                await EnsurePageContextAsync(session, cancellationToken).ConfigureAwait(false);
+                await EnsureAccountHealthyAsync(session, cancellationToken).ConfigureAwait(false);
                 // The cached request client on the page is cleared, so later scripts build a new
                 // one against the current page.
                 await RunScriptAsync(session,
                     "(function(){delete window.__qcaOfficialRequestClient;return true;})()",
                     cancellationToken).ConfigureAwait(false);
-                await EnsureUploaderAvailableAsync(
+                await EnsureOfficialUploaderAsync(
                     session, cancellationToken).ConfigureAwait(false);
                 // The page and uploader steps await the WebView and can outlast a navigation, so
                 // the context is checked once more before it is handed out.

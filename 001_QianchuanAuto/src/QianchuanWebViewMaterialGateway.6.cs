@@ -19,7 +19,7 @@ namespace QianchuanAuto {
             OneCutBackgroundMaterialTask task,
             CancellationToken cancellationToken) {
             AccountSession session = RequireSession(task);
-            await EnsurePageContextAsync(session, cancellationToken).ConfigureAwait(false);
+            await EnsureAccountHealthyAsync(session, cancellationToken).ConfigureAwait(false);
             // When no outcome lookup is needed, the stored IDs are returned without a server round
             // trip, and plan titles are loaded only if no video ID is known yet.
             if (!NeedsUploadOutcomeLookup(task)) {

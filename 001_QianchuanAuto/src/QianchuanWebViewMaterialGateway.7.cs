@@ -27,7 +27,7 @@ internal sealed partial class QianchuanWebViewMaterialGateway :
         CancellationToken cancellationToken)
     {
         var session = RequireSession(task);
-        await EnsurePageContextAsync(session, cancellationToken).ConfigureAwait(false);
+        await EnsureAccountHealthyAsync(session, cancellationToken).ConfigureAwait(false);
         var localPath = !string.IsNullOrWhiteSpace(task.UploadPath)
             ? task.UploadPath
             : task.GetDownloadPath();

@@ -14,7 +14,7 @@ namespace QianchuanAuto
         private async Task<OneCutPlatformUploadResult> RegisterUploadedMaterialAsync(OneCutBackgroundMaterialTask task, OneCutPlatformUploadResult upload, CancellationToken cancellationToken)
         {
             AccountSession session = RequireSession(task);
-            await EnsurePageContextAsync(session, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
+            await EnsureAccountHealthyAsync(session, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
             // The upload result takes priority over the task's stored ids; the task values cover
             // resumes where no fresh upload ran.
             string videoId = FirstNonEmpty(new string[]

@@ -58,7 +58,7 @@ namespace QianchuanAuto
             // When any product card in the plan detail already matches this video, the video
             // counts as present; what is still checked is whether the other product cards are
             // shown to have no binding.
-            if (productIds.Any(id => PlanMatches(detail, id, videoId)))
+            if (productIds.Any(id => FindPlanVideo(detail, id, videoId) != null))
             {
                 return new OneCutPlatformUploadResult
                 {
@@ -66,7 +66,7 @@ namespace QianchuanAuto
                     PlatformMaterialId = task.PlatformMaterialId,
                     AlreadyExisted = true,
                     PlanBindingAbsentConfirmed = await HasCompletePlanVideoEvidenceAsync(
-                        session, task, detail, productIds.Where(id => !PlanMatches(detail, id, videoId)), cancellationToken).ConfigureAwait(false)
+                        session, task, detail, productIds.Where(id => !FindPlanVideo(detail, id, videoId) != null), cancellationToken).ConfigureAwait(false)
                 };
             }
             // No product card matches the video, yet the plan already carries titled material, so

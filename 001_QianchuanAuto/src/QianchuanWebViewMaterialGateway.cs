@@ -91,6 +91,10 @@ namespace QianchuanAuto
             planTitleInitializer = new OneCutPlanTitleInitializer(null);
         }
 
+        // The second copy of these members, written against a transport-session model the
+        // rest of the gateway does not have; the class builds the copies in the .5, .7 and
+        // .14 pieces instead.
+#if QIANCHUAN_TRANSPORT_SESSION_MODEL
         public async Task<IDisposable> AcquireSessionLeaseAsync(OneCutBackgroundMaterialTask task, CancellationToken cancellationToken) {
             if (disposed) throw new ObjectDisposedException("QianchuanWebViewMaterialGateway");
             cancellationToken.ThrowIfCancellationRequested();
@@ -172,6 +176,7 @@ namespace QianchuanAuto
             }
             return context;
         }
+#endif
 
         /// <summary>
         /// An upload counts as transformed when the video was adapted, or when UploadPath is set
@@ -272,6 +277,10 @@ namespace QianchuanAuto
             }
         }
 
+        // The second copy of these members, written against a transport-session model the
+        // rest of the gateway does not have; the class builds the copies in the .5, .7 and
+        // .14 pieces instead.
+#if QIANCHUAN_TRANSPORT_SESSION_MODEL
         public async Task<OneCutPlatformUploadResult> UploadAsync(OneCutBackgroundMaterialTask task, IProgress<int> progress, CancellationToken cancellationToken) {
             if (disposed) throw new ObjectDisposedException("QianchuanWebViewMaterialGateway");
             cancellationToken.ThrowIfCancellationRequested();
@@ -364,6 +373,7 @@ namespace QianchuanAuto
             }
             }
         }
+#endif
 
         /// <summary>
         /// HTTP statuses outside 100–599, or ones that do not parse, become 0. Codes that do not

@@ -13,6 +13,7 @@ namespace QianchuanAuto
         public double Bpm;
         public bool Reliable;
         internal double Confidence;
+        internal double BestPeriod;
         public List<double> Beats = new List<double>();
         internal List<double> Onsets = new List<double>();
     }

@@ -253,6 +253,8 @@ namespace QianchuanAuto
             internal Task<CoreWebView2Environment> Task;
             internal CoreWebView2Environment Environment;
             internal bool Failed;
+            internal bool ExpectedShutdown;
+            internal BrowserRunState State;
             internal int BrowserPid;
             internal EventHandler<CoreWebView2BrowserProcessExitedEventArgs> ExitedHandler;
             internal readonly TaskCompletionSource<bool> Exited=new TaskCompletionSource<bool>();

@@ -43,7 +43,7 @@ namespace QianchuanAuto {
             try {
                 // When the previous environment for this profile failed, its browser process must
                 // exit before a new one opens the same user data folder.
-                if (predecessor != null && predecessor.Failed) await WaitForExitAsync(predecessor);
+                if (predecessor != null && predecessor.Failed) await WaitBrowserExitAsync(predecessor);
                 string extra = debugging ? "--remote-debugging-address=127.0.0.1 --remote-debugging-port=" + port.ToString(System.Globalization.CultureInfo.InvariantCulture) : "";
                 CoreWebView2Environment environment;
                 // Paths are compared after normalization and without case, as Windows paths are,
@@ -62,12 +62,13 @@ namespace QianchuanAuto {
                 if (!string.Equals(Path.GetFullPath(actualProfile), Path.GetFullPath(record.Path), StringComparison.OrdinalIgnoreCase))
                     throw new InvalidOperationException("浏览器数据目录被环境变量或策略覆盖，已拒绝使用。");
                 record.Environment = environment;
+                record.State = BrowserRunState.Active;
                 var exitedHandler = record.ExitedHandler = delegate(object sender, CoreWebView2BrowserProcessExitedEventArgs args) {
                     BrowserExitKind kind = args.BrowserProcessExitKind == CoreWebView2BrowserProcessExitKind.Normal ? BrowserExitKind.Normal : BrowserExitKind.Unexpected;
                     bool suppressed;
                     // Exits caused by disposal of the host or by an intended shutdown of this
                     // record are not reported as crashes.
-                    lock (lifecycleSync) suppressed = expectedDisposal || record.ExpectedShutdown;
+                    lock (lifecycleSync) suppressed = disposed || record.ExpectedShutdown;
                     bool reportable = record.State == BrowserRunState.Active && !suppressed;
                     bool previouslyReported;
                     lock (lifecycleSync) previouslyReported = exitReported.Contains(record);
@@ -143,7 +144,7 @@ namespace QianchuanAuto {
                     try {
                         // Light pages skip identity verification and the capability check.
                         if (view.IsDisposed || page.Light) return;
-                        await browserHost.VerifyWhenReadyAsync(page);
+                        await browserHost.WaitForIdentityAsync(page);
                         page.CapabilityStatus = await QianchuanPageCapabilities.CheckAsync(core);
                     } catch (Exception ex) {
                         if (!view.IsDisposed) {
@@ -162,7 +163,7 @@ namespace QianchuanAuto {
 
             public async void OnNewWindowRequested(object s, CoreWebView2NewWindowRequestedEventArgs e) {
                 try {
-                    await browserHost.OpenPopupAsync(page, e);
+                    await browserHost.OnNewWindowRequestedAsync(page, e);
                 } catch (Exception ex) {
                     BrowserStability.Log("event-boundary", ex);
                 }

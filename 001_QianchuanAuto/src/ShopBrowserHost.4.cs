@@ -12,7 +12,7 @@ namespace QianchuanAuto
     /// <summary>Owns one WebView2 host/profile per shop. No other business code may create a second browser environment.</summary>
     internal sealed partial class ShopBrowserHost : IDisposable
     {
-        private async Task<WebView2> InitializePageAsync(Page page, ShopBrowserMode? modeOverride, bool profileMaintenance)
+        private async Task<WebView2> InitializePageCoreAsync(Page page, ShopBrowserMode? modeOverride, bool profileMaintenance)
         {
             var shop = page.Shop;
             WebView2 view = page.View;
@@ -57,16 +57,15 @@ namespace QianchuanAuto
                 // Dispose handling can then find the page even if preparation fails.
                 ownedCores[core] = page;
             }
-            view.Disposed += (sender, args) => OnPageViewDisposed(page, core);
-            Register(view, () => CanResumePage(page), reason => OnPageSuspended(page, reason));
+            var context = new PageContext { shop = shop, view = view, purpose = purpose, record = record, core = core, browserHost = this, page = page };
+            view.Disposed += context.ForgetCore;
+            Register(view, context.IsIdle, context.LogPage);
             // A shared environment hosts many profiles. Using a core opened under another shop's
             // profile would mix sessions, so the page is refused.
             if (mode == ShopBrowserMode.Shared && core.Profile.ProfileName != page.Profile)
             {
                 throw new InvalidOperationException("WebView2 Profile 与店铺登记不一致，已拒绝使用。");
             }
-            // Cookies are restored before the viewport wait and before any handlers are attached.
-            await RestorePoolSessionCookiesAsync(page);
             try
             {
                 await EnsureBackgroundViewportAsync(page);
@@ -79,25 +78,21 @@ namespace QianchuanAuto
             }
             record.BrowserPid = (int)core.BrowserProcessId;
             BrowserResourceRegistry.Register(view, shop.Name + " / " + page.Purpose);
-            BrowserStability.Register(core, reason => OnBrowserFailure(page, reason));
+            BrowserStability.Register(core, context.Invalidate);
             core.Settings.IsPasswordAutosaveEnabled = false;
             core.Settings.IsGeneralAutofillEnabled = false;
             core.Settings.AreDevToolsEnabled = debugging;
-            SetResumeValidation(view, () => ValidateResume(page));
-            // Each handler is kept in a local so the matching unsubscribe can be registered for
-            // when the core is detached.
-            EventHandler<CoreWebView2NavigationStartingEventArgs> navigating = (sender, args) => OnNavigationStarting(page, args);
-            core.NavigationStarting += navigating;
-            BrowserStability.TrackDetach(core, () => core.NavigationStarting -= navigating);
-            EventHandler<CoreWebView2NavigationCompletedEventArgs> completed = (sender, args) => OnNavigationCompleted(page, args);
-            core.NavigationCompleted += completed;
-            BrowserStability.TrackDetach(core, () => core.NavigationCompleted -= completed);
-            EventHandler<CoreWebView2NewWindowRequestedEventArgs> popup = (sender, args) => OnNewWindowRequested(page, args);
-            core.NewWindowRequested += popup;
-            BrowserStability.TrackDetach(core, () => core.NewWindowRequested -= popup);
-            EventHandler<CoreWebView2ProcessFailedEventArgs> processFailed = (sender, args) => OnProcessFailed(page, args);
-            core.ProcessFailed += processFailed;
-            BrowserStability.TrackDetach(core, () => core.ProcessFailed -= processFailed);
+            SetResumeValidation(view, context.ResetVerification);
+            // Each handler is kept in the page context so the matching unsubscribe can be
+            // registered for when the core is detached.
+            core.NavigationStarting += context.navigating = context.OnNavigationStarting;
+            BrowserStability.TrackDetach(core, context.DetachNavigationStarting);
+            core.NavigationCompleted += context.completed = context.OnNavigationCompleted;
+            BrowserStability.TrackDetach(core, context.DetachNavigationCompleted);
+            core.NewWindowRequested += context.popup = context.OnNewWindowRequested;
+            BrowserStability.TrackDetach(core, context.DetachNewWindowRequested);
+            core.ProcessFailed += context.processFailed = context.OnProcessFailed;
+            BrowserStability.TrackDetach(core, context.DetachProcessFailed);
             Log(shop.Name + " [browser-host] created " + purpose + " mode=" + mode + " profile=" + core.Profile.ProfileName);
             return view;
         }

@@ -178,7 +178,7 @@ namespace QianchuanAuto
             }
         }
 
-        internal static void Run(string exe, string args, Func<bool> cancelled, Action<System.IO.Stream> consume, Action<string> onError)
+        internal static void Run(string exe, string args, Func<bool> cancelled, Action<System.IO.Stream> consume, Action<string> onError = null)
         {
             if (cancelled()) throw new OperationCanceledException();
             using (var process = new System.Diagnostics.Process { StartInfo = new System.Diagnostics.ProcessStartInfo(exe, args) { UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true, RedirectStandardError = true } })

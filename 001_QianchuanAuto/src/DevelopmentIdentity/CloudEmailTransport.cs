@@ -133,7 +133,7 @@ namespace QianchuanAuto.DevelopmentIdentity
         internal bool TestScope;
     }
 
-    internal sealed class CloudEmailTransport : IDevelopmentTransport
+    internal sealed partial class CloudEmailTransport : IDevelopmentTransport
     {
         internal const string UnknownServerErrorPrefix="CLOUD_SERVER_ERROR:";
         private static readonly HashSet<string> RequestFields=new HashSet<string>(StringComparer.Ordinal){

@@ -24,7 +24,7 @@ namespace QianchuanAuto
         /// Hashed with SHA-256 to form the AES key for bundle payloads, so changing this text makes
         /// every existing bundle fail to decrypt.
         /// </summary>
-        internal const string AssetProtectionContext = "<brand-asset-protection-context>";
+        internal const string AssetProtectionContext = "SharedDesktop.BrandAssets.v1.20260927";
         private static readonly object Sync = new object();
         private static BrandDescriptor current;
         private static string root;
@@ -149,7 +149,7 @@ namespace QianchuanAuto
                 // IV comes from the signed payload.
                 aes.Key = sha.ComputeHash(Encoding.UTF8.GetBytes(AssetProtectionContext));
                 aes.IV = Convert.FromBase64String(sealedPayload.Iv ?? "");
-                aes.Mode = ElleLix.CBC;
+                aes.Mode = CipherMode.CBC;
                 aes.Padding = PaddingMode.PKCS7;
                 byte[] cipher = Convert.FromBase64String(sealedPayload.Ciphertext ?? "");
                 using (ICryptoTransform d = aes.CreateDecryptor())

@@ -54,7 +54,7 @@ namespace QianchuanDiagnostics
             return Sync;
         }
 
-        internal static void Write(Exception error, string location, Action<string, Exception> sink = null)
+        internal static void Write(Exception error, string location = null, Action<string, Exception> sink = null)
         {
             // Saved so the finally block restores the caller's state; a nested call must not clear
             // the flag for the outer one.

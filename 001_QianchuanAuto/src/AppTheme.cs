@@ -1,0 +1,149 @@
+using System;
+using System.Drawing;
+using System.Windows.Forms;
+
+namespace QianchuanAuto
+{
+    /// <summary>
+    /// The program's light theme: colours, the "Microsoft YaHei UI" fonts and the stylers that
+    /// every page calls. Font and WeightedFont return a new Font on each call.
+    /// </summary>
+    internal static class AppTheme
+    {
+        internal const string FontFamilyName = "Microsoft YaHei UI";
+
+        internal static readonly Color Bg = Color.FromArgb(247, 249, 252);
+        internal static readonly Color Panel = Color.White;
+        internal static readonly Color PanelAlt = Color.FromArgb(245, 247, 251);
+        internal static readonly Color PanelSoft = Color.FromArgb(244, 249, 255);
+        internal static readonly Color Surface = Color.FromArgb(250, 252, 255);
+        internal static readonly Color Line = Color.FromArgb(221, 232, 247);
+        internal static readonly Color Border = Color.FromArgb(207, 222, 246);
+        internal static readonly Color Text = Color.FromArgb(22, 36, 56);
+        internal static readonly Color Muted = Color.FromArgb(101, 120, 153);
+        private static Color? brandPrimary, brandSecondary;
+
+        /// <summary>The brand's primary colour (BrandDescriptor.PrimaryColor).</summary>
+        internal static Color Primary { get { return BrandColor(true); } }
+
+        /// <summary>Pressed/hover shade of Primary: the same hue at 80 %.</summary>
+        internal static Color PrimaryDark { get { Color p = Primary; return Color.FromArgb(p.R * 4 / 5, p.G * 4 / 5, p.B * 4 / 5); } }
+
+        /// <summary>The brand's secondary colour (BrandDescriptor.SecondaryColor).</summary>
+        internal static Color Accent { get { return BrandColor(false); } }
+        internal static readonly Color Success = Color.FromArgb(28, 195, 126);
+
+        /// <summary>
+        /// Read once from the brand descriptor; until a brand is loaded the standard blue and
+        /// green stand in (and the brand is tried again on the next read).
+        /// </summary>
+        private static Color BrandColor(bool primary)
+        {
+            Color? cached = primary ? brandPrimary : brandSecondary;
+            if (cached.HasValue) return cached.Value;
+            Color fallback = primary ? Color.FromArgb(23, 100, 255) : Color.FromArgb(18, 168, 90);
+            try
+            {
+                BrandDescriptor brand = BrandRuntime.Current;
+                Color color = ColorTranslator.FromHtml(primary ? brand.PrimaryColor : brand.SecondaryColor);
+                if (color.IsEmpty) return fallback;
+                if (primary) brandPrimary = color; else brandSecondary = color;
+                return color;
+            }
+            catch (Exception error)
+            {
+                QianchuanDiagnostics.IgnoredExceptionLog.Write(error, "AppTheme.BrandColor", null);
+                return fallback;
+            }
+        }
+
+        internal static Font Font(float size, FontStyle style = FontStyle.Regular)
+        {
+            return new Font(FontFamilyName, size, style, GraphicsUnit.Point);
+        }
+
+        /// <summary>GDI+ knows only regular and bold faces: 600 and heavier draw bold.</summary>
+        internal static Font WeightedFont(float size, int weight)
+        {
+            return Font(size, weight >= FontWeight.SemiBold ? FontStyle.Bold : FontStyle.Regular);
+        }
+
+        internal static void ApplyForm(Form form)
+        {
+            form.BackColor = Bg;
+            form.ForeColor = Text;
+            form.Font = Font(9f);
+        }
+
+        internal static void StyleButton(Button button, bool primary = false)
+        {
+            button.FlatStyle = FlatStyle.Flat;
+            button.UseVisualStyleBackColor = false;
+            button.BackColor = primary ? Primary : Panel;
+            button.ForeColor = primary ? Color.White : Text;
+            button.FlatAppearance.BorderColor = primary ? Primary : AppOutlineTokens.Neutral;
+            button.FlatAppearance.MouseOverBackColor = primary ? PrimaryDark : PanelSoft;
+            button.Font = Font(9f);
+            button.Cursor = Cursors.Hand;
+            RoundedButton rounded = button as RoundedButton;
+            if (rounded != null)
+            {
+                rounded.BorderColor = primary ? Primary : AppOutlineTokens.Neutral;
+                rounded.HoverBackColor = primary ? PrimaryDark : PanelSoft;
+                rounded.DownBackColor = primary ? PrimaryDark : Line;
+                rounded.Invalidate();
+            }
+        }
+
+        internal static void StyleTextBox(TextBox box)
+        {
+            box.BorderStyle = BorderStyle.FixedSingle;
+            box.BackColor = Panel;
+            box.ForeColor = Text;
+            box.Font = Font(9f);
+        }
+
+        internal static void StyleComboBox(ComboBox box)
+        {
+            box.FlatStyle = FlatStyle.Flat;
+            box.BackColor = Panel;
+            box.ForeColor = Text;
+            box.Font = Font(9f);
+        }
+
+        internal static void StyleGrid(DataGridView grid)
+        {
+            grid.BackgroundColor = Panel;
+            grid.BorderStyle = BorderStyle.None;
+            grid.GridColor = Line;
+            grid.EnableHeadersVisualStyles = false;
+            grid.RowHeadersVisible = false;
+            grid.CellBorderStyle = DataGridViewCellBorderStyle.SingleHorizontal;
+            grid.ColumnHeadersBorderStyle = DataGridViewHeaderBorderStyle.None;
+            grid.ColumnHeadersDefaultCellStyle.BackColor = PanelAlt;
+            grid.ColumnHeadersDefaultCellStyle.ForeColor = Muted;
+            grid.ColumnHeadersDefaultCellStyle.SelectionBackColor = PanelAlt;
+            grid.ColumnHeadersDefaultCellStyle.Font = Font(9f, FontStyle.Bold);
+            grid.DefaultCellStyle.BackColor = Panel;
+            grid.DefaultCellStyle.ForeColor = Text;
+            grid.DefaultCellStyle.SelectionBackColor = PanelSoft;
+            grid.DefaultCellStyle.SelectionForeColor = Text;
+            grid.DefaultCellStyle.Font = Font(9f);
+        }
+    }
+
+    /// <summary>Outline colours of buttons and cards: the resting and the selected outline.</summary>
+    internal static class AppOutlineTokens
+    {
+        internal static readonly Color Neutral = Color.FromArgb(207, 222, 246);
+        internal static Color Active { get { return AppTheme.Primary; } }
+    }
+
+    /// <summary>CSS-style font weights passed to AppTheme.WeightedFont.</summary>
+    internal static class FontWeight
+    {
+        internal const int Regular = 400;
+        internal const int Medium = 500;
+        internal const int SemiBold = 600;
+    }
+}

@@ -1,0 +1,33 @@
+using System.IO;
+
+namespace QianchuanAuto
+{
+    // Pages of issue 15 that need nothing from the session layer yet: graphic download and the ROI calculator.
+    public sealed partial class MainForm
+    {
+        private GraphicDownloadController graphicDownloadController;
+        private GraphicDownloadWebHost graphicDownloadPage;
+        private RoiCalculatorWebHost roiCalculatorPage;
+
+        /// <summary>
+        /// The upload targets (logged-in shops, their plans and ids, plan refresh and the upload
+        /// handler) come from the session layer; until it joins, the page offers none.
+        /// </summary>
+        private GraphicDownloadWebHost CreateGraphicDownloadPage()
+        {
+            graphicDownloadController = new GraphicDownloadController(StabilityDataRoot,
+                shop => new string[0], () => new string[0], (shop, plan) => string.Empty, shop => string.Empty, shop => string.Empty, null, null);
+            return graphicDownloadPage = new GraphicDownloadWebHost(graphicDownloadController, Path.Combine(StabilityDataRoot, "WebView2", "graphic-download"));
+        }
+
+        private string GraphicDownloadBusyForUpdate()
+        {
+            return graphicDownloadController != null && UiWorkspaceBrowser.StateBusy(graphicDownloadController.BuildWebState()) ? "图文下载正在进行" : null;
+        }
+
+        private RoiCalculatorWebHost CreateRoiCalculatorPage()
+        {
+            return roiCalculatorPage = new RoiCalculatorWebHost(new LegacyRoiSettlementForm(0m, 0m, 0), Path.Combine(StabilityDataRoot, "WebView2", "roi-calculator"));
+        }
+    }
+}

@@ -1,0 +1,146 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading.Tasks;
+using System.Windows.Forms;
+using Xunit;
+
+namespace QianchuanAuto.Tests
+{
+    /// <summary>Home page, business history, spend report, ROI calculator and graphic download.</summary>
+    public class HomeTests
+    {
+        private static string NewFolder()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "home-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            return folder;
+        }
+
+        private static T Field<T>(object owner, string name)
+        {
+            return (T)owner.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(owner);
+        }
+
+        [Fact]
+        public void HomeFallsBackToTheNativeHomeWithoutItsWebPage()
+        {
+            TestBrand.Ensure();
+            var legacy = new Panel();
+            using (var frame = new Form())
+            using (var host = new HomeWebHost(legacy, NewFolder(), () => new Dictionary<string, object>(), null, null, null, null, null, null))
+            {
+                frame.Controls.Add(host);
+                host.Show();
+                frame.Show();
+                host.ActivateForUser();
+                Assert.True(host.ShowingLegacy);
+                Assert.False(host.ReadyForDiagnostics);
+                Assert.Same(legacy, host.ActivePaintSurface);
+                Assert.True(legacy.Visible);
+            }
+        }
+
+        [Fact]
+        public void DailyHistoryAndTrendRulesHold()
+        {
+            Assert.Equal("Douyin business daily history self-tests passed.", DouyinBusinessDailyHistoryStore.RunSelfTests());
+            Assert.Equal("Douyin business KPI trend self-tests passed", DouyinBusinessTrendCalculator.RunSelfTests());
+        }
+
+        [Fact]
+        public void SpendReportSumsRowsAndListsActions()
+        {
+            var account = new AccountSession { Name = "测试店铺" };
+            account.Rows.Add(new PlanRow { PlanId = "1", PlanName = "放量计划", Spend = 100m, Gmv = 300m, Roi = 3m, Conversions = 3, Clicks = 50, Impressions = 1000, SuggestedAction = "加预算20%", ProblemArea = "" });
+            account.Rows.Add(new PlanRow { PlanId = "2", PlanName = "亏损计划", Spend = 200m, Gmv = 0m, Conversions = 0, Clicks = 10, Impressions = 2000, SuggestedAction = "暂停计划", ProblemArea = "素材问题" });
+            string report = ReportBuilder.BuildAccountDiagnosis(account, new ReportSettings { TargetRoi = 2m, TargetCpa = 50m });
+            Assert.Contains("账户：测试店铺", report);
+            Assert.Contains("- 消耗：300，成交：300，ROI：1.00", report);
+            Assert.Contains("CTR：2.00%，CVR：5.00%", report);
+            string raise = report.Substring(report.IndexOf("建议加预算", StringComparison.Ordinal));
+            Assert.Contains("放量计划", raise.Substring(0, raise.IndexOf("建议降预算", StringComparison.Ordinal)));
+            Assert.Contains("- 素材问题：1条，消耗 200", report);
+        }
+
+        [Fact]
+        public void RoiPageFallsBackToTheSettlementCalculator()
+        {
+            using (var frame = new Form())
+            using (var host = new RoiCalculatorWebHost(new LegacyRoiSettlementForm(0m, 1000m, 8), NewFolder()))
+            {
+                frame.Controls.Add(host);
+                host.Show();
+                frame.Show();
+                host.ActivateForUser();
+                Assert.True(host.ShowingLegacy);
+                Assert.True(Field<bool>(host, "initializationFailed"));
+                var calculator = Field<LegacyRoiSettlementForm>(host, "legacy");
+                Assert.Equal(125m, Field<NumericUpDown>(calculator, "salePriceBox").Value);
+                Field<NumericUpDown>(calculator, "salePriceBox").Value = 100m;
+                Field<NumericUpDown>(calculator, "productCostBox").Value = 60m;
+                Field<NumericUpDown>(calculator, "refundRateBox").Value = 10m;
+                Assert.Equal("40.00 元", Field<Label>(calculator, "grossProfitValue").Text);
+                Assert.Equal("31.50 元", Field<Label>(calculator, "netProfitValue").Text);
+                Assert.Equal("2.500", Field<Label>(calculator, "estimatedRoiValue").Text);
+                Assert.Equal("3.175", Field<Label>(calculator, "breakEvenRoiValue").Text);
+            }
+        }
+
+        [Fact]
+        public void SettlementCalculatorFloorsALossAtZero()
+        {
+            using (var calculator = new LegacyRoiSettlementForm(0m, 0m, 0))
+            {
+                Field<NumericUpDown>(calculator, "salePriceBox").Value = 50m;
+                Field<NumericUpDown>(calculator, "productCostBox").Value = 49m;
+                Assert.Equal("0.00 元", Field<Label>(calculator, "netProfitValue").Text);
+                Assert.Equal("0.000", Field<Label>(calculator, "breakEvenRoiValue").Text);
+                Assert.Equal("50.000", Field<Label>(calculator, "estimatedRoiValue").Text);
+            }
+        }
+
+        [Fact]
+        public void GraphicDownloadRecordsTheResolverRefusal()
+        {
+            TestBrand.Ensure();
+            string data = NewFolder();
+            using (var controller = new GraphicDownloadController(data, _ => new string[0], () => new string[0], (s, p) => "", s => "", s => "", null, null))
+            {
+                controller.ExecuteWebCommandAsync("downloadOnly", new Dictionary<string, object> { { "inputText", "看看这个 https://www.douyin.com/note/1234567890123456789 以及 https://example.invalid/x" } }).GetAwaiter().GetResult();
+                var state = controller.BuildWebState();
+                var tasks = (List<object>)state["tasks"];
+                Assert.Single(tasks);
+                var task = (Dictionary<string, object>)state["selectedTask"];
+                Assert.Equal("https://www.douyin.com/note/1234567890123456789", task["sourceUrl"]);
+                Assert.Equal("failed", task["status"]);
+                Assert.NotEqual("", task["error"]);
+                Assert.False(UiWorkspaceBrowser.StateBusy(state));
+                Assert.Contains("1234567890123456789", File.ReadAllText(Path.Combine(data, "graphic-download", "tasks.json")));
+            }
+            Assert.Throws<InvalidOperationException>(() => new GraphicDownloadController(data, null, null, null, null, null, null, null)
+                .ExecuteWebCommandAsync("downloadOnly", new Dictionary<string, object> { { "inputText", "没有链接" } }).GetAwaiter().GetResult());
+        }
+
+        [Fact]
+        public void GraphicDownloadSelfTestsPass()
+        {
+            TestBrand.Ensure();
+            // Through reflection: the self-tests join the build with MainForm.BuildGraphicPlanRequestForSelfTest.
+            var selfTests = typeof(GraphicDownloadController).Assembly.GetType("QianchuanAuto.GraphicDownloadFeatureSelfTests", true);
+            Assert.StartsWith("PASS graphic-download:", (string)selfTests.GetMethod("RunAll", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, null));
+        }
+
+        [Fact]
+        public void StoreRefreshResultSummarisesOutcomes()
+        {
+            var result = new HomeStoreRefreshResult();
+            result.AddSuccess();
+            result.AddFailure("登录失效");
+            Assert.False(result.AllSucceeded);
+            Assert.Equal("本次同步：成功1家，失败或未完成1家，跳过0家。1家登录失效。", result.Message);
+        }
+    }
+}
