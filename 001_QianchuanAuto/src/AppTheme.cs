@@ -21,41 +21,12 @@ namespace QianchuanAuto
         internal static readonly Color Border = Color.FromArgb(207, 222, 246);
         internal static readonly Color Text = Color.FromArgb(22, 36, 56);
         internal static readonly Color Muted = Color.FromArgb(101, 120, 153);
-        private static Color? brandPrimary, brandSecondary;
-
-        /// <summary>The brand's primary colour (BrandDescriptor.PrimaryColor).</summary>
-        internal static Color Primary { get { return BrandColor(true); } }
-
-        /// <summary>Pressed/hover shade of Primary: the same hue at 80 %.</summary>
-        internal static Color PrimaryDark { get { Color p = Primary; return Color.FromArgb(p.R * 4 / 5, p.G * 4 / 5, p.B * 4 / 5); } }
-
-        /// <summary>The brand's secondary colour (BrandDescriptor.SecondaryColor).</summary>
-        internal static Color Accent { get { return BrandColor(false); } }
+        /// <summary>The brand blue of the program's pages.</summary>
+        internal static readonly Color Primary = Color.FromArgb(23, 100, 255);
+        internal static readonly Color PrimaryDark = Color.FromArgb(17, 78, 218);
+        /// <summary>The secondary (green) colour: finished uploads and results.</summary>
+        internal static readonly Color Accent = Color.FromArgb(18, 168, 90);
         internal static readonly Color Success = Color.FromArgb(28, 195, 126);
-
-        /// <summary>
-        /// Read once from the brand descriptor; until a brand is loaded the standard blue and
-        /// green stand in (and the brand is tried again on the next read).
-        /// </summary>
-        private static Color BrandColor(bool primary)
-        {
-            Color? cached = primary ? brandPrimary : brandSecondary;
-            if (cached.HasValue) return cached.Value;
-            Color fallback = primary ? Color.FromArgb(23, 100, 255) : Color.FromArgb(18, 168, 90);
-            try
-            {
-                BrandDescriptor brand = BrandRuntime.Current;
-                Color color = ColorTranslator.FromHtml(primary ? brand.PrimaryColor : brand.SecondaryColor);
-                if (color.IsEmpty) return fallback;
-                if (primary) brandPrimary = color; else brandSecondary = color;
-                return color;
-            }
-            catch (Exception error)
-            {
-                QianchuanDiagnostics.IgnoredExceptionLog.Write(error, "AppTheme.BrandColor", null);
-                return fallback;
-            }
-        }
 
         internal static Font Font(float size, FontStyle style = FontStyle.Regular)
         {
@@ -85,14 +56,6 @@ namespace QianchuanAuto
             button.FlatAppearance.MouseOverBackColor = primary ? PrimaryDark : PanelSoft;
             button.Font = Font(9f);
             button.Cursor = Cursors.Hand;
-            RoundedButton rounded = button as RoundedButton;
-            if (rounded != null)
-            {
-                rounded.BorderColor = primary ? Primary : AppOutlineTokens.Neutral;
-                rounded.HoverBackColor = primary ? PrimaryDark : PanelSoft;
-                rounded.DownBackColor = primary ? PrimaryDark : Line;
-                rounded.Invalidate();
-            }
         }
 
         internal static void StyleTextBox(TextBox box)
@@ -136,7 +99,7 @@ namespace QianchuanAuto
     internal static class AppOutlineTokens
     {
         internal static readonly Color Neutral = Color.FromArgb(207, 222, 246);
-        internal static Color Active { get { return AppTheme.Primary; } }
+        internal static readonly Color Active = AppTheme.Primary;
     }
 
     /// <summary>CSS-style font weights passed to AppTheme.WeightedFont.</summary>

@@ -1,4 +1,6 @@
 using System.Collections.Generic;
+using System.IO;
+using System.Linq;
 
 namespace QianchuanAuto
 {
@@ -20,6 +22,16 @@ namespace QianchuanAuto
         public bool PendingPlanInventoryVerification { get; set; }
         public bool HasPlanInventorySnapshot { get; set; }
         public string WebImageUrl { get; set; }
+        /// <summary>The picture the native grid shows: the first local image, else the first https source.</summary>
+        public string ProductImageSource
+        {
+            get
+            {
+                if (Product == null) return string.Empty;
+                string local = (Product.Images ?? new List<string>()).FirstOrDefault(path => !string.IsNullOrWhiteSpace(path) && File.Exists(path));
+                return local ?? (Product.ImageSourceUrls ?? new List<string>()).FirstOrDefault(url => !string.IsNullOrWhiteSpace(url)) ?? string.Empty;
+            }
+        }
 
         public AutoPlanProductView()
         {

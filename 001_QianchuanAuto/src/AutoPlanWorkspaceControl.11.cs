@@ -5,6 +5,7 @@ using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Linq;
 using System.Runtime.CompilerServices;
+using System.Threading;
 using System.Threading.Tasks;
 using System.Web.Script.Serialization;
 using System.Windows.Forms;
@@ -202,6 +203,38 @@ namespace QianchuanAuto
             if (product == null) return "";
             return remoteProductThumbnails.Register(currentAccountIdentity, ProductIdentity(product),
                 product.ImageSourceUrls);
+        }
+
+        /// <summary>
+        /// After the host's product sync: the number of products the account's catalog now holds.
+        /// The host has already written the catalog; this only reads it back for the summary.
+        /// </summary>
+        private int SaveProducts(AutoPlanAccountContext account)
+        {
+            return AutoPlanQianchuanCatalog.LoadProducts(dataRoot, account).Count(product => ProductMatchesAccount(product, account));
+        }
+
+        /// <summary>
+        /// A status refresh that is still only queued when its wait budget runs out gives up its
+        /// place: the timeout is recorded, the queued refresh dropped and the reservation released.
+        /// A budget cancelled by its release, or a refresh already running, is left alone.
+        /// </summary>
+        private async Task WatchQueuedStatusBudgetAsync(AutoPlanStatusReservation reservation, string shop)
+        {
+            AutoPlanStatusWaitBudget budget = reservation.Budget;
+            try { await Task.Delay(Timeout.Infinite, budget.Token); }
+            catch (OperationCanceledException) { }
+            if (IsDisposed || Disposing || !budget.Expired) return;
+            if (ReferenceEquals(executingStatusReservation, reservation) || !ReferenceEquals(statusPriorityReservation, reservation)) return;
+            budget.RecordTimeout();
+            manualRefreshQueue.Remove(shop, "refreshPlanStatuses");
+            ReleaseQueuedStatusPriorityIf(reservation);
+            if (taskActionStatusLabel != null && string.Equals(shop, AccountIdentity(CurrentAccount()), StringComparison.OrdinalIgnoreCase))
+            {
+                taskActionStatusLabel.Text = budget.TimeoutMessage;
+                taskActionStatusLabel.ForeColor = AutoPlanWarning;
+            }
+            if (webSurface != null) webSurface.NotifyStateChanged();
         }
     }
 }

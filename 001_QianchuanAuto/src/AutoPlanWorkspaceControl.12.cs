@@ -10,7 +10,7 @@ namespace QianchuanAuto {
     /// matches no branch. Most commands are ignored or only report a status while publishing or a
     /// refresh is running.
     /// </summary>
-    private async System.Threading.Tasks.Task ExecuteWebCommandAsync(string command, Dictionary<string, object> payload) {
+    internal async System.Threading.Tasks.Task ExecuteWebCommandAsync(string command, Dictionary<string, object> payload = null) {
       command = command ?? string.Empty;
       payload = payload ?? new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
       // These commands go to batch recovery before any busy check, so they work even while another

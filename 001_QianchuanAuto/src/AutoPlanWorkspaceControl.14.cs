@@ -11,7 +11,7 @@ namespace QianchuanAuto
 {
     internal sealed partial class AutoPlanWorkspaceControl : UserControl
     {
-        private async Task ConfirmAndBapublishAsync()
+        private async Task PublishSelectedTasksAsync()
         {
             if (publicationConfirmationOpen) return;
             if (!BatchWritesEnabled)
@@ -234,7 +234,7 @@ namespace QianchuanAuto
                 taskActionStatusLabel.ForeColor = AutoPlanMutedText;
                 return;
             }
-            await ExecuteConfirmedBatchAsync(batch, true, confirmedShopIdentity, confirmedAdvertiserId);
+            await RunConfirmedBatchAsync(true, batch, true, confirmedShopIdentity, confirmedAdvertiserId);
         }
 
         private async Task ExecuteConfirmedBatchAsync(List<AutoPlanTaskRecord> batch, bool addTasks, string expectedShopIdentity = null, string expectedAdvertiserId = null)
@@ -331,6 +331,96 @@ namespace QianchuanAuto
             // Manual refreshes queued during publishing run only after the batch has fully
             // finished.
             await DrainManualRefreshQueueAsync();
+        }
+
+        /// <summary>
+        /// Resends the unsent rest of the latest batch ("继续剩余"). It asks for the same page
+        /// confirmation as a new batch and sends only the records that are still sendable, in
+        /// their batch order; records that need review block it.
+        /// </summary>
+        private async Task ContinueRemainingAsync()
+        {
+            if (ReportBatchRecoveryBlocked(false)) return;
+            LoadTasks();
+            if (!string.IsNullOrWhiteSpace(taskJournalLoadError))
+            {
+                taskActionStatusLabel.Text = taskJournalLoadError;
+                return;
+            }
+            var account = CurrentAccount();
+            List<AutoPlanTaskRecord> remaining = LatestResumableBatch().Where(AutoPlanMultiBatch.CanSend).ToList();
+            if (account == null || !BatchWritesEnabled || remaining.Count == 0)
+            {
+                taskActionStatusLabel.Text = remaining.Count == 0 ? "没有可继续发送的计划。" : "当前千川账户未就绪，请先返回投放管理完成登录与账户绑定。";
+                taskActionStatusLabel.ForeColor = AutoPlanWarning;
+                return;
+            }
+            if (RecoveryBatch().Any(AutoPlanMultiBatch.NeedsReview))
+            {
+                taskActionStatusLabel.Text = "上一批仍有待确认计划，请先到千川后台核实后再继续剩余。";
+                taskActionStatusLabel.ForeColor = AutoPlanWarning;
+                return;
+            }
+            if (webSurface == null || !webSurface.CanShowPublicationConfirmation)
+            {
+                taskActionStatusLabel.Text = "确认页面尚未就绪，请重新打开自动创建计划后再试；本次未发送。";
+                return;
+            }
+            string shopIdentity = AccountIdentity(account);
+            string advertiserId = account.AdvertiserId;
+            AutoPlanTaskRecord first = remaining[0];
+            bool confirmed;
+            publicationConfirmationOpen = true;
+            try
+            {
+                confirmed = await webSurface.ConfirmPublicationAsync(new Dictionary<string, object>
+                {
+                    { "shopKey", shopIdentity },
+                    { "shopName", account.ShopName ?? string.Empty },
+                    { "advertiserId", advertiserId ?? string.Empty },
+                    { "deliveryMode", first.DeliveryMode ?? string.Empty },
+                    { "combine", AutoPlanTaskProducts.Ids(first).Count > 1 },
+                    { "productCount", remaining.SelectMany(AutoPlanTaskProducts.Ids).Distinct().Count() },
+                    { "productsPerPlan", AutoPlanTaskProducts.Ids(first).Count },
+                    { "largeBudgetThreshold", AutoPlanMultiBatch.LargeDailyBudget },
+                    { "planCount", remaining.Count },
+                    { "dailyBudget", first.DailyBudget },
+                    { "totalBudget", remaining.Sum(task => task.DailyBudget) },
+                    { "roiTarget", first.RoiTarget },
+                    { "autoPause", first.AutoPauseAfterCreation },
+                    { "resume", true }
+                });
+            }
+            finally { publicationConfirmationOpen = false; }
+            await RunConfirmedBatchAsync(confirmed, remaining, false, shopIdentity, advertiserId);
+        }
+
+        /// <summary>
+        /// Opens writing for the confirmed advertiser for exactly one batch run; a changed account,
+        /// a refused confirmation or a batch that fails validation sends nothing.
+        /// </summary>
+        private async Task RunConfirmedBatchAsync(bool confirmed, List<AutoPlanTaskRecord> batch, bool addTasks, string shopIdentity, string advertiserId)
+        {
+            var current = CurrentAccount();
+            bool started = false;
+            try
+            {
+                started = await AutoPlanMultiBatch.ExecuteConfirmedAsync(confirmed && !IsDisposed && !Disposing, batch,
+                    shopIdentity, AccountIdentity(current), advertiserId, current == null ? null : current.AdvertiserId,
+                    BatchWritesEnabled, () => ExecuteConfirmedBatchAsync(batch, addTasks, shopIdentity, advertiserId));
+            }
+            catch (Exception ex)
+            {
+                taskActionStatusLabel.Text = "本批计划未发送：" + AutoPlanUiSafeError(ex.Message);
+                taskActionStatusLabel.ForeColor = AutoPlanFailure;
+                if (webSurface != null) webSurface.NotifyStateChanged();
+                return;
+            }
+            if (!started)
+            {
+                taskActionStatusLabel.Text = "已取消，本次没有向千川发送创建请求。";
+                taskActionStatusLabel.ForeColor = AutoPlanMutedText;
+            }
         }
     }
 }

@@ -310,6 +310,9 @@ namespace QianchuanAuto
             };
         }
 
+        // A second copy of the web command dispatcher (other command names, other helpers); the
+        // surface and the manual refresh queue call the one in AutoPlanWorkspaceControl.12.cs.
+#if AUTO_PLAN_WEB_COMMANDS_V2
         /// <summary>
         /// Web commands dispatch on the UI thread only; an unknown command name throws rather than
         /// being ignored.
@@ -490,6 +493,7 @@ namespace QianchuanAuto
             }
             throw new InvalidOperationException("未知自动建计划命令：" + command);
         }
+#endif
 
         /// <summary>
         /// A task belongs to the current account when its shop key, platform shop id or session

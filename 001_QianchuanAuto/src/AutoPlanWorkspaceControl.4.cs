@@ -216,10 +216,8 @@ namespace QianchuanAuto
             refresh.IconForeColor = AutoPlanPrimary;
             refresh.TextAlign = ContentAlignment.MiddleLeft;
             // The refresh is awaited so the UI thread stays free while the catalog reloads.
-            refresh.Click += async delegate
-            {
-                await RefreshProductCatalogAsync(true);
-            };
+            refreshProductsButton = refresh;
+            refresh.Click += RefreshProductsButtonOnClick;
             toolbar.Controls.Add(refresh);
             stack.Controls.Add(toolbar, 0, 1);
 
@@ -571,7 +569,7 @@ namespace QianchuanAuto
             // Publishing is awaited for the same reason as the refresh.
             generateTasksButton.Click += async delegate
             {
-                await CreateAutoPlanPublishTasksAsync();
+                await PublishSelectedTasksAsync();
             };
             stack.Controls.Add(generateTasksButton, 0, 6);
 

@@ -369,7 +369,7 @@ namespace QianchuanAuto {
             }
             // hasSnapshot decides whether the current rows stay visible during the background
             // refresh or are cleared to a loading state.
-            StartProductLoad(account, identity, hasSnapshot);
+            StartProductLoadAsync(account, identity, hasSnapshot);
         }
         /// <summary>
         /// Rebuilds productViews for one account from the raw shared catalog, then updates the sync

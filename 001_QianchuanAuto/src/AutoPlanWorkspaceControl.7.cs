@@ -21,10 +21,6 @@ using System.Windows.Forms;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.WinForms;
 using QianchuanDiagnostics;
-using QianchuanDomain;
-using QianchuanGui;
-using QianchuanNetworking;
-using QianchuanStore;
 
 namespace QianchuanAuto
 {

@@ -6,9 +6,11 @@ using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Drawing.Text;
 using System.Globalization;
+using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Net.Http;
+using System.Threading.Tasks;
 using System.Web;
 using System.Windows.Forms;
 
@@ -211,7 +213,9 @@ namespace QianchuanAuto
         /// </summary>
         private async void QueueThumbnailLoad(AutoPlanProductView view)
         {
-            if (string.IsNullOrWhiteSpace(view.ProductImageSource)) return;
+            // Each product's picture is fetched once while the page lives; a failed fetch keeps the
+            // placeholder instead of retrying on every repaint.
+            if (string.IsNullOrWhiteSpace(view.ProductImageSource) || !thumbnailLoadAttempted.Add(view.Identity)) return;
             try
             {
                 Image loaded = await AutoPlanHttp.LoadThumbnailAsync(view.ProductImageSource);
@@ -414,7 +418,7 @@ namespace QianchuanAuto
             // Only the exact "✓" string selects the check icon; any other text gets the refresh
             // icon. IconText is then cleared so the text glyph is not drawn as well.
             button.SidebarIcon = string.Equals(iconText, "✓", StringComparison.Ordinal)
-                ? SidebarIconKind.Check
+                ? SidebarIconKind.PublishCheckCircle
                 : SidebarIconKind.Refresh;
             button.IconSize = 29;
             button.IconForeColor = AutoPlanPrimary;
@@ -597,6 +601,48 @@ namespace QianchuanAuto
             };
             syncText();
             return host;
+        }
+
+        /// <summary>Draws the image scaled to fit a size×size white square, aspect kept.</summary>
+        private static Image RenderThumbnail(Image source, int size)
+        {
+            Bitmap output = new Bitmap(size, size);
+            using (Graphics graphics = Graphics.FromImage(output))
+            {
+                graphics.Clear(Color.White);
+                graphics.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.HighQualityBicubic;
+                double scale = Math.Min((double)size / source.Width, (double)size / source.Height);
+                int w = Math.Max(1, (int)(source.Width * scale)), h = Math.Max(1, (int)(source.Height * scale));
+                graphics.DrawImage(source, (size - w) / 2, (size - h) / 2, w, h);
+            }
+            return output;
+        }
+    }
+
+    /// <summary>Loads a product picture for the native product grid: a local file or an https address.</summary>
+    internal static class AutoPlanHttp
+    {
+        private static readonly HttpClient Client = new HttpClient { Timeout = TimeSpan.FromSeconds(20) };
+
+        internal static async Task<Image> LoadThumbnailAsync(string source)
+        {
+            byte[] bytes;
+            Uri uri;
+            if (Uri.TryCreate(source, UriKind.Absolute, out uri) && uri.Scheme == Uri.UriSchemeHttps)
+            {
+                using (HttpResponseMessage response = await Client.GetAsync(uri, HttpCompletionOption.ResponseHeadersRead).ConfigureAwait(false))
+                {
+                    if (!response.IsSuccessStatusCode) return null;
+                    if (response.Content.Headers.ContentLength > AutoPlanThumbnailCache.MaximumBytes) return null;
+                    bytes = await response.Content.ReadAsByteArrayAsync().ConfigureAwait(false);
+                }
+            }
+            else if (File.Exists(source)) bytes = File.ReadAllBytes(source);
+            else return null;
+            if (bytes.Length == 0 || bytes.Length > AutoPlanThumbnailCache.MaximumBytes) return null;
+            using (var stream = new MemoryStream(bytes))
+            using (Image decoded = Image.FromStream(stream))
+                return new Bitmap(decoded);
         }
     }
 }

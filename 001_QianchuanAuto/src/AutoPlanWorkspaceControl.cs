@@ -93,6 +93,7 @@ namespace QianchuanAuto
         private Label previewTotalBudgetValue;
         private Label previewInitialStateValue;
         private bool combineSelectedProducts;
+        private RoundedButton refreshProductsButton;
         private RoundedButton generateTasksButton;
         private RoundedButton saveTemplateButton;
         private RoundedButton taskQueueToggleButton;

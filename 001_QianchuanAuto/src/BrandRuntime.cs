@@ -198,13 +198,17 @@ namespace QianchuanAuto
             // The development runtime takes precedence over all brand addresses.
             if (EmailDevelopmentRuntime.Enabled) return EmailDevelopmentRuntime.Api(legacyUrl);
             if (legacyUrl == null) return legacyUrl;
-            // Only the legacy base address and paths under it are remapped. For example,
-            // ".../v1/login" becomes ApiBase + "/v1/login"; anything else throws.
-            if (legacyUrl == "https://api.brand-service.example") return Current.ApiBase;
-            if (!legacyUrl.StartsWith("https://api.brand-service.example/", StringComparison.Ordinal))
-                throw new InvalidOperationException("品牌服务地址不在允许的范围内。");
-            return Current.ApiBase + legacyUrl.Substring("https://api.brand-service.example".Length);
+            // Only the legacy base addresses of the brand service and paths under them are
+            // remapped. For example, ".../v1/login" becomes ApiBase + "/v1/login"; anything else throws.
+            foreach (string legacyBase in LegacyServiceBases)
+            {
+                if (legacyUrl == legacyBase) return Current.ApiBase;
+                if (legacyUrl.StartsWith(legacyBase + "/", StringComparison.Ordinal)) return Current.ApiBase + legacyUrl.Substring(legacyBase.Length);
+            }
+            throw new InvalidOperationException("品牌服务地址不在允许的范围内。");
         }
+        // The pages name the one brand service under the addresses of their original modules.
+        private static readonly string[] LegacyServiceBases = { "https://api.brand-service.example", "https://api.dorberelvip.example", "https://api.videostudio.example", "https://api.vendor.example" };
         internal static string Identity(string legacy) { return legacy.Replace("Dorberel.QianchuanAuto", Current.LegacyIdentity); }
         internal static string StorageVendor { get { return EmailDevelopmentRuntime.Enabled ? (EmailDevelopmentRuntime.Cloud ? "DorberelEmailCloud" : "DorberelEmailDevelopment") : Current.StorageVendor; } }
         internal static string StorageProduct { get { return EmailDevelopmentRuntime.Enabled ? (EmailDevelopmentRuntime.Cloud ? EmailDevelopmentRuntime.CloudEndpoint.StorageKey : EmailDevelopmentRuntime.Endpoint.StorageKey) : Current.StorageProduct; } }

@@ -1,7 +1,4 @@
 using Microsoft.Web.WebView2.WinForms;
-using QianchuanAuto.ContentPlanCore;
-using QianchuanAutomation;
-using QianchuanAuto.QianchuanCdpAutomation;
 using System;
 using System.Collections.Generic;
 using System.Drawing;
@@ -38,6 +35,7 @@ namespace QianchuanAuto
 			return selectedSharedProduct != null && string.Equals(selectedSharedProduct.Identity, product.Identity, StringComparison.OrdinalIgnoreCase);
 		}
 #endif
+#if false // another object model; callers use WebSelectProductAsync (.40.cs)
 		internal async Task<bool> WebSelectProductInputAsync(string input)
 		{
 			IList<SharedProductRecord> products = SharedProductLibrary.Load();
@@ -45,6 +43,7 @@ namespace QianchuanAuto
 			await Task.Yield();
 			return await WebSelectProductRecordAsync(product);
 		}
+#endif
 		private Task<bool> WebSelectProductRecordAsync(SharedProductRecord product)
 		{
 			if (product == null)
@@ -55,6 +54,7 @@ namespace QianchuanAuto
 			return Task.FromResult(selectedSharedProduct != null && string.Equals(ProductIdentity(selectedSharedProduct), ProductIdentity(product), StringComparison.OrdinalIgnoreCase));
 		}
 
+#if false // another object model; callers use ReadbackRefreshGraphicCatalogAsync (.41.cs)
 	internal async Task<bool> WebSyncProductsAsync()
 		{
 			string account = QianchuanPublisherWebForm.CurrentQianchuanAccountKeyForViewer();
@@ -94,6 +94,7 @@ namespace QianchuanAuto
 			WebBridgeQueue.PublishMessage(JsonSerializer.Serialize(message));
 			return true;
 		}
+#endif
 
 	internal void WebApplyPlanSettings(string goal, string direction)
 		{
@@ -112,7 +113,7 @@ namespace QianchuanAuto
 			{
 				return false;
 			}
-			await ApplyAiGraphicRecommendationAsync(force);
+			await EnsureAiGraphicProductAnalysisAndApplyRecommendationAsync(force);
 			return true;
 		}
 
@@ -126,7 +127,7 @@ namespace QianchuanAuto
 			// already recorded while the plan runs.
 			webRequestedStage = 1;
 			contentPlanState.IsDirty = true;
-			bool accepted = await AdvanceToAiGraphicGenerationStageAsync();
+			bool accepted = await AdvanceAiGraphicFromOneClickAsync();
 			// Success needs an accepted advance and a plan with at least one brief; only then are
 			// the structure pages rebuilt and a draft save queued.
 			if (!accepted || aiGraphicCreativePlan == null || aiGraphicCreativePlan.Briefs.Count <= 0)
@@ -262,7 +263,7 @@ namespace QianchuanAuto
 			{
 				// A ratio change starts a plan refresh only when a product is selected; without
 				// one, the invalidated plan is left for later.
-				BeginAiGraphicCreativePlanRefresh();
+				GenerateAiRecommendationPlanAsync();
 			}
 			return true;
 		}
@@ -273,9 +274,11 @@ namespace QianchuanAuto
 			{
 				return false;
 			}
+#if false // no chat log in this form's content plan
 			AppendContentPlanChatMessage("user", "AI重新编排：请根据当前商品、张数和图片比例重排内容方案、版式与卖点分配。");
+#endif
 			contentPlanState.IsDirty = true;
-			bool accepted = await AdvanceToAiGraphicGenerationStageAsync(true);
+			bool accepted = await AdvanceAiGraphicFromContentRecommendationAsync();
 			if (!accepted || aiGraphicCreativePlan == null || aiGraphicCreativePlan.Briefs.Count <= 0)
 			{
 				return false;
@@ -365,7 +368,7 @@ namespace QianchuanAuto
 			{
 				return 8;
 			}
-			await RunAiGraphicGenerationActionAsync();
+			await AdvanceAiGraphicToGenerationAsync();
 			// Returns 8 when no product is selected, 0 while generation is running or waiting to
 			// start, and 3 otherwise.
 			return aiGenerationInProgress || aiGenerationStartPending ? 0 : 3;
@@ -495,6 +498,7 @@ namespace QianchuanAuto
 			sharedProductUiImages.Clear();
 		}
 
+#if false // uncalled variant of the goal section; the built one is in .6.cs (RoundedButton goal cards)
 		private Control BuildCombinedContentPlanStage()
 		{
 			TableLayoutPanel root = CreateFiveStepPage(74, 2, 24);
@@ -586,6 +590,7 @@ namespace QianchuanAuto
 				contentPlanGoalSummaryValueLabel.Text = title;
 			}
 		}
+#endif
 
 		private void UpdateCombinedGoalSelection(RoundedButton selectedButton, string title)
 		{
@@ -611,6 +616,7 @@ namespace QianchuanAuto
 			}
 		}
 
+#if false // uncalled variant (another layout/object model)
 		private Control BuildCombinedIdeaSection()
 		{
 			TableLayoutPanel section = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 1, RowCount = 4, BackColor = AppTheme.Panel, Margin = Padding.Empty };
@@ -734,5 +740,6 @@ namespace QianchuanAuto
 			section.Controls.Add(scenes, 0, 3);
 			return section;
 		}
+#endif
 	}
 }

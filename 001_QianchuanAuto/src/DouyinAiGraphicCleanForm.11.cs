@@ -79,6 +79,7 @@ namespace QianchuanAuto
             contentPlanIdeaBox.SelectionLength = 0;
         }
 
+#if false // uncalled variant (another layout/object model)
         private Control CreateCombinedSceneChip(string text, bool selected, int width, Action action)
         {
             var chip = new SceneChipControl()
@@ -96,7 +97,9 @@ namespace QianchuanAuto
             if (action != null) chip.Click += (sender, args) => action();
             return chip;
         }
+#endif
 
+#if false // uncalled variant (another layout/object model)
         private void ToggleCombinedScene(string scene)
         {
             // Selected scenes are matched by exact string. Chip text and stored scene must be
@@ -120,7 +123,9 @@ namespace QianchuanAuto
             UpdateCombinedSceneSelection();
             QueueDraftAutoSave();
         }
+#endif
 
+#if false // uncalled variant (another layout/object model)
         private void EditCombinedCustomScene()
         {
             using (var dialog = new Form())
@@ -222,7 +227,9 @@ namespace QianchuanAuto
                 QueueDraftAutoSave();
             }
         }
+#endif
 
+#if false // uncalled variant (another layout/object model)
         private void UpdateCombinedSceneSelection()
         {
             if (contentPlanSceneContainer != null && !contentPlanSceneContainer.IsDisposed)
@@ -249,6 +256,7 @@ namespace QianchuanAuto
                 contentPlanSceneSummaryValueLabel.Text = string.Join("、", contentPlanState.SelectedScenes.ToArray());
             }
         }
+#endif
 
         private Control BuildCombinedStructureSection()
         {
@@ -416,6 +424,7 @@ namespace QianchuanAuto
             return text;
         }
 
+#if false // uncalled variant (another layout/object model)
         private Control CreateCombinedStructureCard(StructurePage structurePage, int index)
         {
             var card = new CardPanel()
@@ -460,6 +469,7 @@ namespace QianchuanAuto
             card.Controls.Add(content);
             return card;
         }
+#endif
 
         private Control BuildCombinedPlanSummary()
         {

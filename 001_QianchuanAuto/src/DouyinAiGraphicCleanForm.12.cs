@@ -21,6 +21,7 @@ namespace QianchuanAuto
         /// right. Column 1 of the page is left empty, so the cards go into columns 0 and 2; the
         /// page is made with widths 64, 2 and 34.
         /// </summary>
+#if false // uncalled variant (another layout/object model)
         private Control BuildFiveStepGoalStage()
         {
             TableLayoutPanel root = CreateFiveStepPage(64, 2, 34);
@@ -58,11 +59,13 @@ namespace QianchuanAuto
             root.Controls.Add(BuildFiveGoalReasonCard(), 2, 0);
             return root;
         }
+#endif
 
         /// <summary>
         /// Builds the right-hand card for the goal step. It has five rows: title, picture with
         /// reason text, caption, the points to highlight, and a tip pinned to the bottom.
         /// </summary>
+#if false // uncalled variant (another layout/object model)
         private Control BuildFiveGoalReasonCard()
         {
             TableLayoutPanel card = new TableLayoutPanel
@@ -109,11 +112,13 @@ namespace QianchuanAuto
             card.Controls.Add(CreateFiveTip("不知道怎么选？保持AI推荐即可。"), 0, 4);
             return WrapTargetCard(card);
         }
+#endif
 
         /// <summary>
         /// Builds the scheme step, using a 72 / 2 / 26 page split. The recommended scheme takes 66%
         /// of the space left under the heading, and the two alternatives share the other 34%.
         /// </summary>
+#if false // uncalled variant (another layout/object model)
         private Control BuildFiveStepSchemeStage()
         {
             TableLayoutPanel root = CreateFiveStepPage(72, 2, 26);
@@ -142,11 +147,13 @@ namespace QianchuanAuto
             root.Controls.Add(BuildFiveSchemeSettingsCard(), 2, 0);
             return root;
         }
+#endif
 
         /// <summary>
         /// Shows the recommended scheme. It has a primary-colored border and a 1.6 scaled border
         /// width, which set it apart from the plain-bordered alternatives.
         /// </summary>
+#if false // uncalled variant (another layout/object model)
         private Control CreateFiveRecommendedScheme()
         {
             CardPanel card = new CardPanel
@@ -190,11 +197,13 @@ namespace QianchuanAuto
             card.Controls.Add(layout);
             return card;
         }
+#endif
 
         /// <summary>
         /// The index must be from 0 to 5. Any other value throws IndexOutOfRangeException from the
         /// arrays below.
         /// </summary>
+#if false // uncalled variant (another layout/object model)
         private Control CreateFiveSchemePage(int index)
         {
             string[] titles = { "01 封面吸引", "02 用户痛点", "03 核心卖点", "04 细节证明", "05 使用场景", "06 行动引导" };
@@ -217,12 +226,14 @@ namespace QianchuanAuto
             page.Controls.Add(NewLabel(titles[index], 7.2f, FontStyle.Regular, AppTheme.Text, ContentAlignment.MiddleCenter), 0, 2);
             return page;
         }
+#endif
 
         /// <summary>
         /// With offset 1, the card gets a right margin of 5 and no left margin. Any other value
         /// gives a left margin of 5 instead. This way, two side-by-side cards leave a single 5-unit
         /// gap between them and stay flush with the outer edges.
         /// </summary>
+#if false // uncalled variant (another layout/object model)
         private Control CreateFiveAlternativeScheme(string title, string subtitle, int offset)
         {
             CardPanel card = new CardPanel
@@ -254,11 +265,13 @@ namespace QianchuanAuto
             card.Controls.Add(layout);
             return card;
         }
+#endif
 
         /// <summary>
         /// Builds the summary card for the scheme step. It has nine rows: title, preview, five info
         /// rows, a filler row, and a tip.
         /// </summary>
+#if false // uncalled variant (another layout/object model)
         private Control BuildFiveSchemeSettingsCard()
         {
             TableLayoutPanel card = new TableLayoutPanel
@@ -301,6 +314,7 @@ namespace QianchuanAuto
             card.Controls.Add(CreateFiveTip("不修改也可以，AI推荐方案适合直接生成。"), 0, 8);
             return WrapTargetCard(card);
         }
+#endif
 
         /// <summary>
         /// Builds the generation step with a 74 / 2 / 24 page split. The task grid fills the only

@@ -296,7 +296,7 @@ namespace QianchuanAuto
             {
                 // Resumes on the UI thread, which is needed because the plan code touches controls
                 // after awaiting.
-                await BeginAiGraphicCreativePlanAsync(true).ConfigureAwait(true);
+                await EnsureAiGraphicCreativePlanAsync(true).ConfigureAwait(true);
             };
             structureTable.Controls.Add(structureButton, 2, 0);
             structureCard.Controls.Add(structureTable);
@@ -338,7 +338,7 @@ namespace QianchuanAuto
                 InvalidateAiGraphicCreativePlanForSettings();
                 RefreshGenerationStageInPlace(false);
                 QueueDraftAutoSave();
-                BeginAiGraphicCreativePlanRefresh();
+                GenerateAiRecommendationPlanAsync();
             };
             return button;
         }

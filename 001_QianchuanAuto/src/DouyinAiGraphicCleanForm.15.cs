@@ -221,10 +221,14 @@ namespace QianchuanAuto {
             aiGenerationRetryButton = NewButton(aiGenerationCompletedCount > 0 ? "继续生成" : "重试", false); aiGenerationRetryButton.Size = new Size(S(108f), S(32f)); aiGenerationRetryButton.ForeColor = AppTheme.Primary; aiGenerationRetryButton.BorderColor = AppTheme.Primary;
             // Retry is shown only between runs when some pages, but not all, are finished.
             aiGenerationRetryButton.Visible = !aiGenerationInProgress && aiGenerationCompletedCount > 0 && aiGenerationCompletedCount < generationPageCount;
+#if false // another object model; retry resumes generation as ResumeFailedGraphicFromEditAsync does
             // When the last result already holds a ready image, the button exports it instead of
             // generating again.
             aiGenerationRetryButton.Click += async delegate { if (IsAiGraphicImageReady(lastAiGraphicGenerationResult)) {
                     StartAiGraphicExport(lastAiGraphicGenerationResult); } else { await GenerateAiGraphicBatchAsync(); } };
+#else
+            aiGenerationRetryButton.Click += async delegate { await RunAiGraphicGenerationAsync(true); };
+#endif
             buttons.Controls.Add(aiGenerationCancelButton); buttons.Controls.Add(aiGenerationRetryButton);
             panel.Controls.Add(buttons, 0, 1);
             return panel;

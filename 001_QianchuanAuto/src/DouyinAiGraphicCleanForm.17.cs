@@ -258,6 +258,7 @@ namespace QianchuanAuto
         /// This is a static mock card. Index 4 is shown as the selected, in-progress page, lower
         /// indices as done, and index 5 as waiting. Index must be 0 to 5 to match labels.
         /// </summary>
+#if false // uncalled variant (another layout/object model)
         private Control CreateFiveGenerationPreview(int index)
         {
             string[] labels = { "01 封面", "02 痛点", "03 卖点", "04 细节", "05 场景", "06 结尾" };
@@ -303,6 +304,7 @@ namespace QianchuanAuto
             card.Controls.Add(layout);
             return card;
         }
+#endif
 
         /// <summary>
         /// The progress card shows fixed figures (68%, 4 / 6) and does not read live generation
@@ -456,6 +458,7 @@ namespace QianchuanAuto
             editorAutoFixButton.Margin = SP(5, 5, 0, 5);
             // In dialog mode the button only labels the autosave behaviour and never runs a
             // refresh.
+#if false // another object model; the button runs the auto-fix entry RegenerateCurrentEditorPage (QianchuanAutoDesktop.AiGraphicClean.cs)
             if (dialogMode) editorAutoFixButton.Enabled = false; else editorAutoFixButton.Click += async delegate
             {
                 // The refresh is refused while a shared product edit is running, to avoid two
@@ -468,6 +471,9 @@ namespace QianchuanAuto
                 var refreshTask = RunExclusiveSharedProductEditAsync(RefreshEditorLayerPageAsync);
                 await refreshTask;
             };
+#else
+            if (dialogMode) editorAutoFixButton.Enabled = false; else editorAutoFixButton.Click += delegate { RegenerateCurrentEditorPage(); };
+#endif
             layout.Controls.Add(editorAutoFixButton, 3, 0);
             // Defer the potentially large manifest/asset JSON parse until the acceptance
             // header is actually realized, preventing a synchronous stall on stage open.

@@ -31,6 +31,7 @@ namespace QianchuanAuto
 {
     internal sealed partial class DouyinAiGraphicCleanForm : Form
 	{
+#if false // another object model; callers use RefreshAtlasUploadPlanForShopAsync (QianchuanAutoDesktop.AiGraphicWizard.cs)
 		internal async Task<bool> WebRefreshUploadPlansAsync()
 		{
 			try
@@ -80,6 +81,7 @@ namespace QianchuanAuto
 				return false;
 			}
 		}
+#endif
 
 		internal Task WebStartAtlasUploadAsync()
 		{
@@ -647,6 +649,7 @@ namespace QianchuanAuto
 				new UTF8Encoding(false));
 		}
 
+#if false // export package: another object model (GraphicEditor, AiJobPublishBundle, PublishPageState ... exist nowhere)
 		private async Task ExportAiGraphicPublishPackageAsync()
 		{
 			await WebSyncEditableAiGraphicEditorFromSelectionAsync();
@@ -795,6 +798,7 @@ namespace QianchuanAuto
 				"已创建AI图文发布包：" + fileSafeName +
 				"。请在输出目录中创建本次图文的独立上传目录并检查确认。";
 		}
+#endif
 
 		private static string SafePublishFileName(string value)
 		{

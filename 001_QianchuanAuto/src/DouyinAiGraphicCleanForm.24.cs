@@ -314,7 +314,7 @@ namespace QianchuanAuto
             uploadButton.IconSize = S(22F);
             uploadButton.IconForeColor = AppTheme.Primary;
             // The handler awaits the upload, so the UI thread stays responsive while it runs.
-            uploadButton.Click += async delegate { await SelectPlanAndUploadToQianchuanAsync(); };
+            uploadButton.Click += async delegate { await StartAiGraphicAtlasUploadAsync(null); };
             publishActions.Controls.Add(folderButton, 0, 0);
             publishActions.Controls.Add(uploadButton, 1, 0);
             stack.Controls.Add(publishActions, 0, 4);
@@ -462,6 +462,7 @@ namespace QianchuanAuto
         /// IndexOutOfRangeException. The editor receives the 1-based page number, for example index
         /// 2 opens page 3.
         /// </summary>
+#if false // uncalled variant (another layout/object model)
         private Control CreateFiveReviewResult(int index)
         {
             string[] labels = new string[] { "01 封面", "02 痛点", "03 卖点", "04 细节", "05 场景", "06 结尾" };
@@ -505,11 +506,13 @@ namespace QianchuanAuto
             card.Controls.Add(tile);
             return card;
         }
+#endif
 
         /// <summary>
         /// Summary card with fixed sample content: 8 rows, made up of a heading, the product, four
         /// info rows, the copy block that takes the remaining height, and the tip.
         /// </summary>
+#if false // uncalled variant (another layout/object model)
         private Control BuildFivePublishSummaryCard()
         {
             TableLayoutPanel layout = new TableLayoutPanel
@@ -553,6 +556,7 @@ namespace QianchuanAuto
             layout.Controls.Add(CreateFiveTip("系统会自动填写图片和文案，但不会自动点击最终发布。"), 0, 7);
             return WrapTargetCard(layout);
         }
+#endif
 
         /// <summary>
         /// Three-column page with a middle spacer. The percentages are shares of the width after

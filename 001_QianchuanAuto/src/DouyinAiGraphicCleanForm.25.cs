@@ -10,6 +10,7 @@ namespace QianchuanAuto
         /// Builds a static demo card. Variant 0 shows the product picture; any other variant shows
         /// a text placeholder whose tint and caption depend on whether variant is 1.
         /// </summary>
+#if false // uncalled variant (another layout/object model)
         private Control CreateFiveProductChoice(string title, string price, bool selected, int variant)
         {
             CardPanel card = new CardPanel { Dock = DockStyle.Fill, Margin = SP(4f, 0f, 4f, 0f), Padding = SP(6f, 6f, 6f, 5f), BackColor = AppTheme.Panel, BorderColor = selected ? AppTheme.Primary : AppTheme.Line, BorderWidth = SF(selected ? 1.6f : 1f), Radius = S(7f), Shadow = false, Cursor = Cursors.Hand };
@@ -37,12 +38,14 @@ namespace QianchuanAuto
             card.Controls.Add(inner);
             return card;
         }
+#endif
 
         /// <summary>
         /// Builds a fixed-size, non-docked product card and records it in
         /// sharedProductChoiceBindings. Each call adds a binding, so building the same cards twice
         /// leaves duplicate entries.
         /// </summary>
+#if false // uncalled variant (another layout/object model)
         private Control CreateFiveProductChoice(SharedProductRecord product)
         {
             bool selected = IsSharedProductChoiceSelected(product);
@@ -130,6 +133,7 @@ namespace QianchuanAuto
             selectedBadge.Click += selectProduct;
             return card;
         }
+#endif
 
         /// <summary>
         /// Two records match only on ShopKey and Id, both compared case-insensitively; Name is not
@@ -295,6 +299,7 @@ namespace QianchuanAuto
             return tip;
         }
 
+#if false // uncalled variant (another layout/object model)
         private Control BuildProductStage()
         {
             TableLayoutPanel row = new TableLayoutPanel
@@ -322,5 +327,6 @@ namespace QianchuanAuto
             row.Controls.Add(understanding, 4, 0);
             return row;
         }
+#endif
     }
 }

@@ -19,6 +19,7 @@ namespace QianchuanAuto
     internal sealed partial class DouyinAiGraphicCleanForm : Form
     {
         /// <summary>选择商品卡片：输入与搜索样式。</summary>
+#if false // uncalled variant (another layout/object model)
         private Control BuildProductSelectionCard()
         {
             TableLayoutPanel content = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 1, RowCount = 6, BackColor = AppTheme.Panel, Padding = SP(22f, 21f, 24f, 45f), Margin = Padding.Empty };
@@ -113,8 +114,10 @@ namespace QianchuanAuto
 
             return CreateTargetSectionCard("选择商品", true, content);
         }
+#endif
 
         /// <summary>最近商品卡片：示例商品列表。</summary>
+#if false // uncalled variant (another layout/object model)
         private Control BuildRecentProductsCard()
         {
             TableLayoutPanel content = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 1, RowCount = 6, BackColor = AppTheme.Panel, Padding = SP(21f, 16f, 23f, 14f), Margin = Padding.Empty };
@@ -140,8 +143,10 @@ namespace QianchuanAuto
             content.Controls.Add(allBtn, 0, 5);
             return CreateTargetSectionCard("最近商品", false, content);
         }
+#endif
 
         /// <summary>商品理解摘要卡片：显示示例文案。</summary>
+#if false // uncalled variant (another layout/object model)
         private Control BuildProductUnderstandingCard()
         {
             TableLayoutPanel content = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 1, RowCount = 1, BackColor = AppTheme.Panel, Padding = SP(15f, 0f, 9f, 19f), Margin = Padding.Empty };
@@ -164,6 +169,7 @@ namespace QianchuanAuto
             content.Controls.Add(summaryCard, 0, 0);
             return CreateTargetSectionCard("商品理解摘要", false, content);
         }
+#endif
 
         private Control CreateTargetRecentProduct(string time, bool divider)
         {
@@ -239,6 +245,7 @@ namespace QianchuanAuto
         /// <summary>
         /// 策略阶段布局：模板、配置与侧栏三列。
         /// </summary>
+#if false // uncalled variant (another layout/object model)
         private Control BuildPlanStage()
         {
             TableLayoutPanel content = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 5, RowCount = 1, BackColor = AppTheme.Bg, Margin = Padding.Empty, Padding = SP(18f, 0f, 18f, 14f) };
@@ -259,6 +266,7 @@ namespace QianchuanAuto
             content.Controls.Add(BuildTargetStrategySide(), 4, 0);
             return content;
         }
+#endif
 
         private Control BuildTargetTemplateCard()
         {

@@ -15,6 +15,7 @@ using System.Runtime.Serialization.Json;
 
 namespace QianchuanAuto {
     internal sealed partial class DouyinAiGraphicCleanForm : System.Windows.Forms.Form {
+#if false // uncalled variant (another layout/object model)
         private System.Windows.Forms.Control BuildTargetStrategyConfigCard() {
             // Five rows: title, the four plan selectors, the angle allocation, the tone choices
             // and the free-text input, in that order; each Add below targets one of these rows by
@@ -56,6 +57,7 @@ namespace QianchuanAuto {
             root.Controls.Add(CreateTargetInput("补充要求（选填）", "如需强调特定卖点、避免使用的表达、重点突出的信息等，可在此补充说明..."), 0, 4);
             return WrapTargetCard(root);
         }
+#endif
         /// <summary>
         /// Builds one allocation row: icon, title with description, the share shown as "− n +", and
         /// a bar drawn from the same share.
@@ -118,6 +120,7 @@ namespace QianchuanAuto {
             root.Controls.Add(input, 0, 1);
             return root;
         }
+#if false // uncalled variant (another layout/object model)
         private Control BuildTargetStrategySide() {
             TableLayoutPanel root = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 1, RowCount = 2, BackColor = AppTheme.Bg, Margin = Padding.Empty };
             // The summary takes 62% of the side column's height and the compliance card the
@@ -132,6 +135,8 @@ namespace QianchuanAuto {
             root.Controls.Add(compliance, 0, 1);
             return root;
         }
+#endif
+#if false // uncalled variant (another layout/object model)
         private Control BuildTargetSummaryCard() {
             TableLayoutPanel root = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 1, RowCount = 5, BackColor = AppTheme.Panel, Padding = SP(14, 8, 14, 10), Margin = Padding.Empty };
             root.RowStyles.Add(new RowStyle(SizeType.Absolute, S(52F)));
@@ -153,6 +158,7 @@ namespace QianchuanAuto {
             root.Controls.Add(CreateTargetSummaryRow("转化目标", "提升点击率、互动率与商品转化\r\n促进下单购买"), 0, 4);
             return WrapTargetCard(root);
         }
+#endif
         private Control CreateTargetSummaryRow(string title, string value) {
             TableLayoutPanel row = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 2, RowCount = 1, BackColor = AppTheme.Panel, Margin = Padding.Empty, Padding = SP(0, 5, 0, 5) };
             row.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, S(82F)));
@@ -183,6 +189,7 @@ namespace QianchuanAuto {
             card.Controls.Add(body);
             return card;
         }
+#if false // uncalled variant (another layout/object model)
         private Control BuildCompactProductSummary() {
             CardPanel card = NewCardPanel();
             card.Margin = Padding.Empty;
@@ -208,6 +215,8 @@ namespace QianchuanAuto {
             card.Controls.Add(root);
             return card;
         }
+#endif
+#if false // uncalled variant (another layout/object model)
         private Control BuildInsightColumn() {
             Control card = CreatePlanColumnCard(0, true);
             TableLayoutPanel red = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 1, RowCount = 7, BackColor = AppTheme.Panel, Margin = Padding.Empty };
@@ -229,6 +238,8 @@ namespace QianchuanAuto {
             card.Controls.Add(red);
             return card;
         }
+#endif
+#if false // uncalled variant (another layout/object model)
         private Control BuildStrategyColumn() {
             Control card = CreatePlanColumnCard(0, true);
             TableLayoutPanel blue = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 1, RowCount = 10, BackColor = AppTheme.Panel, Margin = Padding.Empty };
@@ -255,6 +266,8 @@ namespace QianchuanAuto {
             card.Controls.Add(blue);
             return card;
         }
+#endif
+#if false // uncalled variant (another layout/object model)
         private Control BuildStoryboardColumn() {
             Control card = CreatePlanColumnCard(0, false);
             TableLayoutPanel purple = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 1, RowCount = 5, BackColor = AppTheme.Panel, Margin = Padding.Empty };
@@ -282,6 +295,8 @@ namespace QianchuanAuto {
             card.Controls.Add(purple);
             return card;
         }
+#endif
+#if false // uncalled variant (another layout/object model)
         private Control BuildPlanSummaryCard() {
             CardPanel card = new CardPanel { Dock = DockStyle.Fill, Margin = Padding.Empty, Padding = Padding.Empty, BackColor = AppTheme.Panel, BorderColor = AppTheme.Line, Radius = 8, Shadow = false };
             // The 42-pixel top padding leaves room above the heading inside the card; the rows
@@ -303,5 +318,6 @@ namespace QianchuanAuto {
             card.Controls.Add(root);
             return card;
         }
+#endif
     }
 }

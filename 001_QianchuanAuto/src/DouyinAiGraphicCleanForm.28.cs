@@ -10,6 +10,7 @@ namespace QianchuanAuto
         /// grid in the middle and the current page's settings on the right. All content is fixed
         /// text and sample images. Nothing here reads live plan data.
         /// </summary>
+#if false // uncalled variant (another layout/object model)
         private Control BuildV1StructureStage()
         {
             var root = new TableLayoutPanel
@@ -165,6 +166,7 @@ namespace QianchuanAuto
             root.Controls.Add(WrapTargetCard(detail), 4, 0);
             return root;
         }
+#endif
 
         /// <summary>
         /// Builds one plan entry. A selected card gets a tinted background, the primary border

@@ -61,6 +61,7 @@ namespace QianchuanAuto {
             return card;
         }
 
+#if false // uncalled variant (another layout/object model)
         private Control BuildV1ReviewStage() {
             // Columns 1 and 3 are fixed-width gutters; the percent columns share the remaining
             // width, 22/52/26.
@@ -122,6 +123,7 @@ namespace QianchuanAuto {
             root.Controls.Add(side, 4, 0);
             return root;
         }
+#endif
 
         private Control CreateV1ReviewSchemeCard(string title, string metric, string score, bool selected) {
             // A selected scheme is marked by fill, border colour and a thicker border, plus the
@@ -140,6 +142,7 @@ namespace QianchuanAuto {
             return card;
         }
 
+#if false // uncalled variant (another layout/object model)
         private Control CreateV1ReviewResultCard(int number, int score) {
             var card = new CardPanel { Dock = DockStyle.Fill, Margin = SP(4, 4, 4, 4), Padding = SP(5, 5, 5, 5), BackColor = AppTheme.Panel, BorderColor = AppTheme.Line, Radius = S(7), Shadow = false };
             var row = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 1, RowCount = 3, BackColor = AppTheme.Panel, Margin = Padding.Empty };
@@ -160,6 +163,7 @@ namespace QianchuanAuto {
             card.Controls.Add(row);
             return card;
         }
+#endif
 
         private Control BuildV1QualityCard() {
             var card = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 1, RowCount = 6, BackColor = AppTheme.Panel, Padding = SP(10, 8, 10, 10), Margin = Padding.Empty };
@@ -204,6 +208,7 @@ namespace QianchuanAuto {
             return WrapTargetCard(card);
         }
 
+#if false // uncalled variant (another layout/object model)
         private void ShowV1SinglePageEditor(int selectedPage) {
             // Without a content host there is nowhere to put the editor, so the navigation shell
             // and row heights are also left untouched.
@@ -239,5 +244,6 @@ namespace QianchuanAuto {
                 rootLayout.RowStyles[3].Height = 0f;
             }
         }
+#endif
     }
 }

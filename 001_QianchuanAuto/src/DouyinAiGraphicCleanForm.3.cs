@@ -156,7 +156,7 @@ namespace QianchuanAuto
                     this.SaveCurrentDraft(false, false);
                 this.ResetAiGraphicWorkflow();
                 this.selectedSharedProduct = draftProject.Product;
-                this.webUploadProductIdentity = this.ProductIdentity(this.selectedSharedProduct);
+                this.webUploadProductIdentity = ProductIdentity(this.selectedSharedProduct);
                 this.webUploadPlanName = draftProject.UploadPlanName ?? string.Empty;
                 this.webUploadPlanId = draftProject.UploadPlanId ?? string.Empty;
                 this.webUploadShopName = draftProject.UploadShopName ?? string.Empty;
@@ -196,7 +196,7 @@ namespace QianchuanAuto
                 this.RefreshAiGraphicClassification(this.contentPlanState.CategoryUserCorrected ? draftProject.SecondaryCategory : null, false);
                 this.aiGraphicCreativePlan = DouyinAiGraphicCleanForm.FromDraftCreativePlan(draftProject);
                 this.aiGraphicCreativePlanSignature = draftProject.CreativePlanSignature ?? string.Empty;
-                this.publishTitleCandidateIndex = this.ClampPublishTitleCandidateIndex(this.aiGraphicCreativePlan == null ? null : this.aiGraphicCreativePlan.PublishCopy, draftProject.PublishTitleCandidateIndex);
+                this.publishTitleCandidateIndex = ClampPublishTitleCandidateIndex(this.aiGraphicCreativePlan == null ? null : this.aiGraphicCreativePlan.PublishCopy, draftProject.PublishTitleCandidateIndex);
                 if (this.aiGraphicCreativePlan != null)
                 {
                     // The index passed to the select lambda gives each brief its role by position
@@ -302,7 +302,7 @@ namespace QianchuanAuto
                 // The stage is set to -1 so ShowStage treats the target stage as a change and
                 // redraws it.
                 this.currentStage = -1;
-                int num = this.MapDraftStageToCurrentWorkflow(draftProject.SchemaVersion, draftProject.CurrentStage);
+                int num = MapDraftStageToCurrentWorkflow(draftProject.SchemaVersion, draftProject.CurrentStage);
                 // Until every page has an image, the workflow may not go past stage 1, even if the
                 // draft was saved at a later stage.
                 if (this.aiGenerationCompletedCount < this.generationPageCount)

@@ -11,6 +11,7 @@ namespace QianchuanAuto
         /// the remaining height, and a fixed-height action bar. selectedPage is 1-based, so page 1
         /// highlights the first entry in the page list and any value outside 1..6 highlights none.
         /// </summary>
+#if false // uncalled variant (another layout/object model)
         private Control BuildV1SinglePageEditor(int selectedPage)
         {
             TableLayoutPanel root = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 1, RowCount = 3, BackColor = AppTheme.Bg, Padding = SP(14, 6, 14, 10), Margin = Padding.Empty };
@@ -81,6 +82,7 @@ namespace QianchuanAuto
             root.Controls.Add(bottom, 0, 2);
             return root;
         }
+#endif
 
         /// <summary>
         /// Row 0 holds the title, rows 1 to 6 hold one card per page, and row 7 holds the add
@@ -149,6 +151,7 @@ namespace QianchuanAuto
             return WrapTargetCard(outer);
         }
 
+#if false // uncalled variant (another layout/object model)
         private Control BuildV1EditorProperties()
         {
             // There are nine rows: a tab header, six fixed 78-unit field rows, a stretching
@@ -186,7 +189,9 @@ namespace QianchuanAuto
             outer.Controls.Add(actions, 0, 8);
             return WrapTargetCard(outer);
         }
+#endif
 
+#if false // uncalled variant (another layout/object model)
         private Control BuildV1UploadStage()
         {
             TableLayoutPanel outer = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 1, RowCount = 2, BackColor = AppTheme.Bg, Padding = SP(18, 0, 18, 14), Margin = Padding.Empty };
@@ -211,6 +216,7 @@ namespace QianchuanAuto
             outer.Controls.Add(body, 0, 1);
             return outer;
         }
+#endif
 
         private Control CreateV1UploadCounter(string icon, string title, string value, Color color)
         {

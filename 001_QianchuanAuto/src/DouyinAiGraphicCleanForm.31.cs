@@ -10,6 +10,7 @@ namespace QianchuanAuto {
         // V1 版本的上传确认右侧预览：不使用绿色步骤图，不显示“上传完成/待发布”状态。
         // 下半部分保持为“登录页 → 填写图文 → 用户检查 → 最终发布”的中性说明流程，
         // 用户仍需手动点击最终发布。
+#if false // uncalled variant (another layout/object model)
         private Control BuildV1UploadConfirmationCard() {
             // Eight rows, top to bottom: title, shop, product, upload position, title input, page
             // strip, stepper and reminder. Only the stepper row (index 6) is percent-sized, so it
@@ -76,8 +77,10 @@ namespace QianchuanAuto {
             root.Controls.Add(reminder, 0, 7);
             return WrapTargetCard(root);
         }
+#endif
 
         // V3 生成中：不使用绿色主题，保留蓝色进度条、蓝色按钮和淡雅背景。
+#if false // uncalled variant (another layout/object model)
         private Control BuildGenerationStage() {
             TableLayoutPanel root = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 1, RowCount = 2, BackColor = AppTheme.Bg, Margin = Padding.Empty };
             // A fixed 142-pixel progress band on top, with the content row taking the remaining
@@ -95,6 +98,7 @@ namespace QianchuanAuto {
             root.Controls.Add(content, 0, 1);
             return root;
         }
+#endif
 
         private Control BuildProgressCard() {
             CardPanel card = NewCardPanel();
@@ -135,6 +139,7 @@ namespace QianchuanAuto {
             return card;
         }
 
+#if false // uncalled variant (another layout/object model)
         private Control BuildGenerationGallery() {
             CardPanel card = NewCardPanel();
             card.Margin = Padding.Empty;
@@ -159,7 +164,9 @@ namespace QianchuanAuto {
             card.Controls.Add(root);
             return card;
         }
+#endif
 
+#if false // uncalled variant (another layout/object model)
         private Control BuildQuickReviewCard() {
             CardPanel card = NewCardPanel();
             card.Margin = new Padding(8, 0, 0, 0);
@@ -203,15 +210,19 @@ namespace QianchuanAuto {
             card.Controls.Add(root);
             return card;
         }
+#endif
 
         // V3 发布准备：页面编辑 / 上传设置卡片化。
+#if false // uncalled variant (another layout/object model)
         private Control BuildPublishStage() {
             TableLayoutPanel root = TwoColumns(68f, 32f);
             root.Controls.Add(BuildMaterialPreviewCard(), 0, 0);
             root.Controls.Add(BuildPublishSideCard(), 1, 0);
             return root;
         }
+#endif
 
+#if false // uncalled variant (another layout/object model)
         private Control BuildMaterialPreviewCard() {
             CardPanel card = NewCardPanel();
             card.Margin = Padding.Empty;
@@ -251,7 +262,9 @@ namespace QianchuanAuto {
             card.Controls.Add(root);
             return card;
         }
+#endif
 
+#if false // uncalled variant (another layout/object model)
         private Control BuildPublishSideCard() {
             // The button list is filled again on every build. Clearing it first keeps
             // ShowPublishTab from styling buttons left over from an earlier build, and keeps list
@@ -295,7 +308,9 @@ namespace QianchuanAuto {
             BeginInvoke(new Action(delegate { if (!IsDisposed) ShowPublishTab(0); }));
             return card;
         }
+#endif
 
+#if false // uncalled variant (another layout/object model)
         private void ShowPublishTab(int index) {
             // Guard for calls before BuildPublishSideCard has created the host, or after it was
             // disposed. The quick review's open button can call this at any time, so it may arrive
@@ -324,5 +339,6 @@ namespace QianchuanAuto {
                 publishTabButtons[i].BorderColor = active ? Color.FromArgb(151,187,251) : AppTheme.Line;
             }
         }
+#endif
     }
 }

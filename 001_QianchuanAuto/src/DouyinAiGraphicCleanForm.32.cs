@@ -20,6 +20,7 @@ namespace QianchuanAuto
         /// summary and the save row. The ten row styles below are matched to the row indexes used
         /// in the Controls.Add calls, so inserting a row means shifting every later index.
         /// </summary>
+#if false // uncalled variant (another layout/object model)
         private Control BuildReleaseInfoTab()
         {
             var layout = new TableLayoutPanel
@@ -207,11 +208,13 @@ namespace QianchuanAuto
             layout.Controls.Add(saveRow, 0, 9);
             return layout;
         }
+#endif
 
         /// <summary>
         /// Builds the page-edit tab. The title, size, colour and "12/30" counter are fixed starting
         /// text; the counter does not follow edits to the title box.
         /// </summary>
+#if false // uncalled variant (another layout/object model)
         private Control BuildPageEditTab()
         {
             var layout = new TableLayoutPanel
@@ -277,11 +280,13 @@ namespace QianchuanAuto
             layout.Controls.Add(pageSave, 0, 8);
             return layout;
         }
+#endif
 
         /// <summary>
         /// Builds the upload-settings tab from fixed labels and selector boxes that show a single
         /// preset choice each.
         /// </summary>
+#if false // uncalled variant (another layout/object model)
         private Control BuildUploadSettingsTab()
         {
             var layout = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 1, RowCount = 6, BackColor = AppTheme.Panel, Padding = new Padding(2, 6, 2, 2) };
@@ -298,6 +303,7 @@ namespace QianchuanAuto
             layout.Controls.Add(NewLabel("AI 图文名称与作品描述已生成并保存。\r\n系统负责填写名称、描述和6张图片，最终提交由用户在已登录页面确认。", 8.1F, FontStyle.Regular, AppTheme.Muted, ContentAlignment.MiddleLeft), 0, 4);
             return layout;
         }
+#endif
 
         /// <summary>
         /// Builds the queue card with fixed account and status text. Only the add button has a
@@ -383,6 +389,7 @@ namespace QianchuanAuto
         /// Builds a fixed poster preview. The 30/40/30 columns keep the poster in the centre column
         /// at 40% of the width.
         /// </summary>
+#if false // uncalled variant (another layout/object model)
         private Control CreatePosterCanvas()
         {
             var wrapper = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 3, RowCount = 1, BackColor = Color.FromArgb(243, 246, 251), Padding = new Padding(16, 8, 16, 8) };
@@ -407,5 +414,6 @@ namespace QianchuanAuto
             wrapper.Controls.Add(surface, 1, 0);
             return wrapper;
         }
+#endif
     }
 }

@@ -115,7 +115,7 @@ namespace QianchuanAuto
                 return button;
             }
 
-            private Label NewLabel(string text, float size, FontStyle style, Color color, ContentAlignment align)
+            private Label NewLabel(string text, float size, FontStyle style, Color color, ContentAlignment align = ContentAlignment.MiddleLeft)
             {
                 return new Label
                 {
@@ -490,6 +490,7 @@ internal sealed partial class DouyinAiGraphicCleanForm
 
     private async Task RefreshGraphicCatalogCoreAsync()
     {
+#if false // another object model; the catalogue snapshot is read by LoadProductsAndShops (.34.cs)
         // Reading records runs off the UI thread. The UI lists below are filled after the await,
         // on the calling context.
         var result = await Task.Run(() =>
@@ -510,6 +511,14 @@ internal sealed partial class DouyinAiGraphicCleanForm
         if (result.Shops.Count == 0)
             shopButton.Items.Add("暂无店铺"); else shopButton.Items.AddRange(result.Shops.Cast<object>().ToArray());
         WebGraphicCatalogLoaded = true;
+#else
+        var result = await Task.Run(() => LoadProductsAndShops());
+        if (IsDisposed)
+            return;
+        graphicCatalogSnapshot = result.Item1;
+        graphicShopSnapshot = result.Item2;
+        WebGraphicCatalogLoaded = true;
+#endif
     }
 
     internal Task WebPrepareDraftRecoveryAsync()
@@ -522,6 +531,7 @@ internal sealed partial class DouyinAiGraphicCleanForm
 
     private async Task ScanGraphicRecoveryAsync()
     {
+#if false // another object model; the recoverable draft is found by FindRecoverableDraftPath (.34.cs)
         // Short delay before the scan, with a disposal check after it.
         await Task.Delay(650);
         if (IsDisposed)
@@ -534,6 +544,14 @@ internal sealed partial class DouyinAiGraphicCleanForm
         });
         if (IsDisposed || changed)
             return;
+#else
+        await Task.Delay(650);
+        if (IsDisposed)
+            return;
+        string path = await Task.Run(() => FindRecoverableDraftPath());
+        if (!IsDisposed)
+            pendingRecoveryProjectPath = path;
+#endif
     }
 
     private void EnsureGraphicReferenceImages()

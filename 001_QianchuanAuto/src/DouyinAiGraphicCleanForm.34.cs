@@ -88,8 +88,8 @@ namespace QianchuanAuto
         }
         internal event EventHandler WebGenerationStateChanged
         {
-            add { fla += value; }
-            remove { fla -= value; }
+            add { webGenerationStateChanged += value; }
+            remove { webGenerationStateChanged -= value; }
         }
         internal string WebGenerationDisplayKey { get { return aiGraphicDisplayKey; } }
         internal Image WebGenerationDisplayImage(int index)
@@ -103,7 +103,7 @@ namespace QianchuanAuto
             if (IsDisposed || disposingDraftForm) return;
             // The delegate is copied to a local first, so a handler that unsubscribes between the
             // null check and the call cannot cause a null invocation.
-            var changed = fla; if (changed != null) changed(this, EventArgs.Empty);
+            var changed = webGenerationStateChanged; if (changed != null) changed(this, EventArgs.Empty);
         }
         private void ClearAiGraphicDelivery()
         {
@@ -569,6 +569,7 @@ namespace QianchuanAuto
             QueueDraftAutoSave();
             return true;
         }
+#if false // another object model; callers use QueryWebMusicCatalogAsync (.Artifacts.cs)
         internal async Task<AiGraphicMusicCatalog> WebLoadMusicCatalogAsync(string source, int page, bool refresh, string shop, string productKey)
         {
             if (atlasUploadInProgress) throw new InvalidOperationException("正在上传复杂图片，请稍后刷新音乐库。");
@@ -618,6 +619,8 @@ namespace QianchuanAuto
             }
             return catalog;
         }
+#endif
+#if false // another object model; callers use WebPrepareMusicPreservingAsync (.45.cs)
         internal async Task<AiGraphicMusicSelection> WebMusicPreviewAsync(string id, string shop, string productKey)
         {
             if (atlasUploadInProgress || !MusicContextMatches(shop, productKey) || !AiGraphicMusicProtocol.ValidId(id))
@@ -664,6 +667,7 @@ namespace QianchuanAuto
                 return music.Copy(false);
             }
         }
+#endif
         private bool GenerationPreviewMissing(int index) { return WebGenerationPreviewImage(index) == null; }
         private bool GeneratedPreviewMissing(int index) { return index >= aiGeneratedPreviewImages.Count || aiGeneratedPreviewImages[index] == null; }
         private bool GeneratedPreviewSlotEmpty(int index) { return index >= aiGeneratedPreviewImages.Count || aiGeneratedPreviewImages[index] == null; }

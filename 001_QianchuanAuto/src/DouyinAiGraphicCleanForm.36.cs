@@ -25,7 +25,7 @@ namespace QianchuanAuto
                 if (!EditModeActive) BeginTextEditing();
                 EnsureTitleBounds();
                 titleSelected = true;
-                if (fvw != null) fvw(this, EventArgs.Empty);
+                if (TitleSelected != null) TitleSelected(this, EventArgs.Empty);
                 // This is saved so CancelInlineEdit can restore the title text.
                 inlineEditOriginal = titleText;
                 inlineEditing = true;
@@ -64,7 +64,7 @@ namespace QianchuanAuto
 
             private void OnTitleTextChanged()
             {
-                if (fvx != null) fvx(this, EventArgs.Empty);
+                if (TitleTextChanged != null) TitleTextChanged(this, EventArgs.Empty);
             }
 
             private void EnsureTitleBounds()
@@ -284,14 +284,14 @@ namespace QianchuanAuto
                         if (buttons[i].Contains(e.Location)) {
                             if (i == 0) BeginInlineEdit();
                             else if (i == 1) { try { if (!string.IsNullOrEmpty(titleText)) Clipboard.SetText(titleText); } catch (Exception ex) { QianchuanDiagnostics.IgnoredExceptionLog.Write(ex, "QianchuanAuto.cs:85625 DouyinAiGraphicCleanForm.LegacyEditorPosterCanvas.OnMouseDown", null); } }
-                            else if (i == 2) { CommitInlineEdit(); TitleText = string.Empty; SubtitleText = string.Empty; OnTitleTextChanged(); titleBounds = RectangleF.Empty; EndTextEditing(true); if (fvy != null) fvy(this, EventArgs.Empty); }
+                            else if (i == 2) { CommitInlineEdit(); TitleText = string.Empty; SubtitleText = string.Empty; OnTitleTextChanged(); titleBounds = RectangleF.Empty; EndTextEditing(true); if (TitleDeleted != null) TitleDeleted(this, EventArgs.Empty); }
                             return;
                         }
                     }
                 }
                 if (titleBounds.Contains(e.Location)) {
                     titleSelected = true;
-                    if (fvw != null) fvw(this, EventArgs.Empty);
+                    if (TitleSelected != null) TitleSelected(this, EventArgs.Empty);
                     // Dragging is not started while the inline editor is open, so clicks inside it
                     // only keep the selection.
                     if (!inlineEditing) { dragging = true; dragOrigin = e.Location; Cursor = Cursors.SizeAll; }

@@ -27,7 +27,7 @@ namespace QianchuanAuto
                 TextContentVisible = state.TitleVisible || state.SubtitleVisible;
                 RevalidateLayout();
                 Invalidate();
-                if (fwe != null) fwe(this, EventArgs.Empty);
+                if (LayoutValidationChanged != null) LayoutValidationChanged(this, EventArgs.Empty);
             }
 
             public EditorPageState CaptureState()
@@ -83,7 +83,7 @@ namespace QianchuanAuto
                 // A locked or hidden title cannot be edited. It returns before any event is raised
                 // or any state changes.
                 if (state.TitleLocked || !state.TitleVisible) return;
-                if (fwc != null) fwc(this, EventArgs.Empty);
+                if (EditStarting != null) EditStarting(this, EventArgs.Empty);
                 selectedLayer = EditorLayerKind.Title;
                 EditModeActive = true;
                 TextContentVisible = true;
@@ -95,7 +95,7 @@ namespace QianchuanAuto
                 inlineEditor.Focus();
                 // The caret is placed at the end of the existing text instead of selecting it all.
                 inlineEditor.SelectionStart = inlineEditor.TextLength;
-                if (fwf != null) fwf(this, EventArgs.Empty);
+                if (TitleSelected != null) TitleSelected(this, EventArgs.Empty);
                 Invalidate();
             }
 
@@ -110,7 +110,7 @@ namespace QianchuanAuto
                 inlineEditor.Visible = false;
                 EnsureState();
                 state.TitleText = inlineEditor.Text;
-                if (fwg != null) fwg(this, EventArgs.Empty);
+                if (TitleTextChanged != null) TitleTextChanged(this, EventArgs.Empty);
                 NotifyStateChanged();
             }
 
@@ -124,7 +124,7 @@ namespace QianchuanAuto
 
             public void ResetLayerBounds()
             {
-                if (fwc != null) fwc(this, EventArgs.Empty);
+                if (EditStarting != null) EditStarting(this, EventArgs.Empty);
                 EnsureState();
                 state.TitleBounds = new RectangleF(0.10f, 0.07f, 0.80f, 0.18f);
                 state.SubtitleBounds = new RectangleF(0.12f, 0.26f, 0.76f, 0.08f);
@@ -306,8 +306,8 @@ namespace QianchuanAuto
             {
                 RevalidateLayout();
                 Invalidate();
-                if (fwd != null) fwd(this, EventArgs.Empty);
-                if (fwe != null) fwe(this, EventArgs.Empty);
+                if (StateChanged != null) StateChanged(this, EventArgs.Empty);
+                if (LayoutValidationChanged != null) LayoutValidationChanged(this, EventArgs.Empty);
             }
 
             private void RevalidateLayout()
@@ -501,7 +501,7 @@ namespace QianchuanAuto
                 SelectedLayer = hit;
                 // A hidden or locked layer can still be selected but not dragged.
                 if (!LayerCanDrag(hit)) return;
-                if (fwc != null) fwc(this, EventArgs.Empty);
+                if (EditStarting != null) EditStarting(this, EventArgs.Empty);
                 dragging = true;
                 // Each move is computed from the start bounds plus the total mouse offset, so
                 // rounding does not build up during the drag.

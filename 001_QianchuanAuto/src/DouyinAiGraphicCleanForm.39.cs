@@ -153,6 +153,7 @@ namespace QianchuanAuto
                 ShowAiWorkflowStatus("项目仍保留在草稿箱，可随时继续。");
         }
 
+#if false // uncalled variant of OpenAiGraphicDraftBox (.4.cs), written against another form
         private void ShowDraftCenter()
         {
             using (Form dialog = new Form())
@@ -254,7 +255,9 @@ namespace QianchuanAuto
                 dialog.ShowDialog(this);
             }
         }
+#endif
 
+#if false // export button handler; the export (.22.cs) rests on another object model
         /// <summary>
         /// An async void event handler cannot pass exceptions to a caller, so they are logged here
         /// instead of reaching the UI thread.
@@ -264,6 +267,7 @@ namespace QianchuanAuto
             try { await ExportAiGraphicPublishPackageAsync(); }
             catch (Exception ex) { BrowserStability.Log("event-boundary", ex); }
         }
+#endif
 
         private async void AdvanceAiWorkflowSafeAsync()
         {
@@ -286,7 +290,7 @@ namespace QianchuanAuto
                     ShowAiWorkflowStatus("已收到生成请求，正在检查真实内容方案和商品主图…");
                     // A resume index above zero means an earlier run stopped partway, so
                     // generation continues from there rather than restarting.
-                    await StartAiGraphicGenerationAsync(aiGenerationResumeIndex > 0);
+                    await RunAiGraphicGenerationAsync(aiGenerationResumeIndex > 0);
                     return;
                 }
                 // Steps 0 and 1 return above, so this only handles step 2 moving to 3, or step 3

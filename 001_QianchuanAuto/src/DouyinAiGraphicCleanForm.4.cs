@@ -77,7 +77,7 @@ namespace QianchuanAuto {
                         if (File.Exists(selected.ProjectPath)) File.Delete(selected.ProjectPath);
                         string directory = Path.GetDirectoryName(selected.ProjectPath);
                         if (!string.IsNullOrWhiteSpace(directory) && Directory.Exists(directory)) Directory.Delete(directory, true);
-                    } catch (Exception ex) { QianchuanDiagnostics.IgnoredExceptionLog.Write(ex, $"{AppConfig.SourceFileName}:{AppConfig.SourceLine} {GetType().FullName}", this); }
+                    } catch (Exception ex) { QianchuanDiagnostics.IgnoredExceptionLog.Write(ex, "QianchuanAuto.cs DouyinAiGraphicCleanForm.OpenAiGraphicDraftBox", null); }
                     dialog.Close();
                 };
                 actions.Controls.Add(close); actions.Controls.Add(restore); actions.Controls.Add(deleteDraft);
@@ -280,7 +280,7 @@ namespace QianchuanAuto {
         /// a UI scale of 1.515 gives font scale 1.0, and 2.40 gives about 1.58.
         /// </summary>
         float FontLayoutScale { get { return Math.Max(0.72F, Math.Min(1.65F, unifiedScale / 1.515F)); } }
-        Font ScaledFont(float size, FontStyle style) { return AppTheme.Font(size * FontLayoutScale, style); }
+        Font ScaledFont(float size, FontStyle style = FontStyle.Regular) { return AppTheme.Font(size * FontLayoutScale, style); }
         static Font CreateAiGraphicProductInputFont() { return new Font("Microsoft YaHei UI", 10F, FontStyle.Regular, GraphicsUnit.Point); }
 
         /// <summary>

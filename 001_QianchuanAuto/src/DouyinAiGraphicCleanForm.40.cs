@@ -126,7 +126,7 @@ namespace QianchuanAuto {
             return await WebSelectProductRecordAsync(product);
         }
 
-        private async Task<bool> WebSelectProductAsync(string input) {
+        internal async Task<bool> WebSelectProductAsync(string input) {
             string productId = SharedProductCatalog.ExtractProductId(input);
             if (string.IsNullOrWhiteSpace(productId)) return false;
             SharedProductRecord product = LoadCurrentShopProducts().FirstOrDefault(candidate => string.Equals(candidate.Id, productId, StringComparison.OrdinalIgnoreCase));

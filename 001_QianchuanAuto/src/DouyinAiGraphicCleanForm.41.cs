@@ -7,7 +7,7 @@ namespace QianchuanAuto
 {
     internal sealed partial class DouyinAiGraphicCleanForm : Form
     {
-        private async Task<bool> ReadbackRefreshGraphicCatalogAsync()
+        internal async Task<bool> ReadbackRefreshGraphicCatalogAsync()
         {
             if (productSync == null) return false;
             bool ok = await productSync();
@@ -21,6 +21,7 @@ namespace QianchuanAuto
             return ok;
         }
 
+#if false // uncalled variant (another layout/object model)
         private async Task<bool> EnsureAiGraphicProductAnalysisCoreAsync(bool force)
         {
             if (selectedSharedProduct == null) return false;
@@ -55,7 +56,9 @@ namespace QianchuanAuto
                 if (ReferenceEquals(aiProfileOperation, operation)) aiProfileOperation = null;
             }
         }
+#endif
 
+#if false // uncalled variant (another layout/object model)
         private async Task<bool> RunAiGraphicProductAnalysisAsync(bool force)
         {
             var selectedProduct = selectedSharedProduct;
@@ -134,6 +137,7 @@ namespace QianchuanAuto
                 }
             }
         }
+#endif
 
         private async Task<bool> EnsureAiGraphicProductAnalysisAndApplyRecommendationAsync(bool force)
         {
@@ -236,7 +240,7 @@ namespace QianchuanAuto
             else
             {
                 // Resume mode applies when generation stopped partway or any page failed.
-                await StartAiGraphicGenerationAsync(aiGenerationResumeIndex > 0 || aiGenerationHasFailure);
+                await RunAiGraphicGenerationAsync(aiGenerationResumeIndex > 0 || aiGenerationHasFailure);
             }
             return currentStage;
         }
@@ -264,7 +268,7 @@ namespace QianchuanAuto
         {
             try
             {
-                await StartAiGraphicGenerationAsync(true);
+                await RunAiGraphicGenerationAsync(true);
             }
             catch (Exception ex)
             {

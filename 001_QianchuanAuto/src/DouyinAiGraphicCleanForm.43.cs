@@ -105,7 +105,7 @@ namespace QianchuanAuto
             // On resume only pages with no stored preview URL are targeted; otherwise every page
             // from 0 to generationPageCount - 1 is regenerated.
             List<int> targetIndexes = Enumerable.Range(0, generationPageCount)
-                .Where(index => !resume || aiGeneratedPreviewUrls[index] == null || aiGeneratedPreviewUrls[index].Length == 0)
+                .Where(index => !resume || string.IsNullOrEmpty(aiGeneratedImageUrls.ElementAtOrDefault(index)))
                 .ToList();
             if (targetIndexes.Count == 0)
             {
@@ -145,8 +145,7 @@ namespace QianchuanAuto
                     // After delivering the old job, the list of missing pages is recomputed so
                     // only pages still without a preview go into a new job.
                     targetIndexes = Enumerable.Range(0, generationPageCount)
-                        .Where(index => aiGeneratedPreviewUrls[index] == null
-                            || aiGeneratedPreviewUrls[index].Length == 0)
+                        .Where(index => string.IsNullOrEmpty(aiGeneratedImageUrls.ElementAtOrDefault(index)))
                         .ToList();
                     if (targetIndexes.Count == 0)
                     {
@@ -191,8 +190,7 @@ namespace QianchuanAuto
                 // The resume index becomes the first page still missing a preview, or
                 // generationPageCount when every page is done.
                 aiGenerationResumeIndex = Enumerable.Range(0, generationPageCount)
-                    .Where(index => aiGeneratedPreviewUrls[index] == null
-                        || aiGeneratedPreviewUrls[index].Length == 0)
+                    .Where(index => string.IsNullOrEmpty(aiGeneratedImageUrls.ElementAtOrDefault(index)))
                     .DefaultIfEmpty(generationPageCount)
                     .First();
                 // Any page left without a preview marks the run as failed so the UI offers to
@@ -347,6 +345,7 @@ namespace QianchuanAuto
         /// ownership rules. It returns null when the page fails quality checks and rethrows any
         /// load or store failure.
         /// </summary>
+#if false // uncalled variant (another layout/object model)
         private async Task<GeneratedLayerPageResult> GenerateAiLayeredPageAsync(
             int index,
             string[] images,
@@ -418,5 +417,6 @@ namespace QianchuanAuto
                 throw;
             }
         }
+#endif
     }
 }

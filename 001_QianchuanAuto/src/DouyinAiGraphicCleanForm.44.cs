@@ -128,7 +128,7 @@ namespace QianchuanAuto
             // selection is expected to carry its own MusicUrl.
             if (webSelection != null && !string.IsNullOrWhiteSpace(selection.MusicUri))
             {
-                AiGraphicMusicSelection music = await WebMusicPreviewAsync(selection.MusicUri, selection.ShopName, ProductIdentity(selectedSharedProduct));
+                AiGraphicMusicSelection music = await WebPrepareMusicPreservingAsync(selection.MusicUri, selection.ShopName, ProductIdentity(selectedSharedProduct));
                 selection.MusicUrl = music.PreviewUrl;
             }
 
@@ -190,7 +190,7 @@ namespace QianchuanAuto
                     request.MusicFile = selection.MusicFile;
                     request.MusicUri = selection.MusicUri;
                     request.MusicUrl = selection.MusicUrl;
-                    Progress<GraphicUploadProgress> progress = new Progress<GraphicUploadProgress>(fug);
+                    Progress<GraphicUploadProgress> progress = new Progress<GraphicUploadProgress>(ShowUploadProgress);
                     GraphicQianchuanUploadResult result = await atlasUploadHandler(request, progress, cancellationToken);
                     // Success alone is not enough. The platform must also confirm the material was
                     // written, or the run is reported as failed.
@@ -253,7 +253,7 @@ namespace QianchuanAuto
             Size outputSize = GetAiGraphicOutputSize();
             // The page states are materialised on the UI thread before Task.Run, so the worker
             // does not touch form state.
-            List<DouyinAiGraphicCleanForm.EditorPageState> states = Enumerable.Range(0, generationPageCount).Select(fuj).ToList();
+            List<DouyinAiGraphicCleanForm.EditorPageState> states = Enumerable.Range(0, generationPageCount).Select(EditorPageStateAt).ToList();
             List<byte[]> renderedPages = await Task.Run(() =>
             {
                 List<byte[]> list = new List<byte[]>();

@@ -21,7 +21,7 @@ namespace QianchuanAuto
         /// Returns a copy of the selection so the caller never holds the live object. Throws
         /// InvalidOperationException with a user-facing message when the music cannot be previewed.
         /// </summary>
-        private async Task<AiGraphicMusicSelection> WebPrepareMusicPreservingAsync(string id, string shop, string productKey)
+        internal async Task<AiGraphicMusicSelection> WebPrepareMusicPreservingAsync(string id, string shop, string productKey)
         {
             if (!MusicContextMatches(shop, productKey)) throw new InvalidOperationException("当前不能试听，请重新选择音乐。");
             // An empty id with a local file skips the catalog entirely; the local file's own
@@ -48,7 +48,7 @@ namespace QianchuanAuto
                 // ready; otherwise the user must reopen the library.
                 if (!knownInCatalog && (webUploadMusic.Mode != "library" || webUploadMusic.Id != musicId || !WebMusicReady))
                     throw new InvalidOperationException("请重新打开音乐库选择音乐。");
-                await WebLoadMusicCatalogAsync(choice.Source ?? "platform", Math.Max(1, choice.Page), true, shop, productKey);
+                await QueryWebMusicCatalogAsync(choice.Source ?? "platform", Math.Max(1, choice.Page), true, shop, productKey);
                 // Looked up again after the reload because the reload may have replaced the
                 // entries; a still-missing id leaves fromCatalog null.
                 webMusicChoices.TryGetValue(MusicChoiceKey(musicId), out fromCatalog);

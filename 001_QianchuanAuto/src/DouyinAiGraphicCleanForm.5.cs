@@ -67,12 +67,14 @@ internal sealed partial class DouyinAiGraphicCleanForm : Form
         publishExportButton.BorderColor = AppTheme.Primary;
         publishExportButton.HoverBackColor = Color.FromArgb(246, 250, 255);
         publishExportButton.Visible = false;
+#if false // the export package rests on another object model (.22.cs ExportAiGraphicPublishPackageAsync, excluded)
         publishExportButton.Click += async delegate { await AppendPublishOutputAsync(); };
+#endif
         bottomLayout.Controls.Add(publishExportButton, 2, 0);
         nextButton = NewButton("下一步", true);
         nextButton.Margin = Padding.Empty;
         nextButton.Font = ScaledFont(13, FontStyle.Bold);
-        nextButton.Click += async delegate { await AdvanceFromGraphicActionAsync(); };
+        nextButton.Click += delegate { AdvanceAiWorkflowSafeAsync(); };
         bottomLayout.Controls.Add(nextButton, 3, 0);
         bar.Controls.Add(bottomLayout);
         Panel topLine = new Panel { Dock = DockStyle.Top, Height = 2, BackColor = AppTheme.Line };
@@ -111,13 +113,13 @@ internal sealed partial class DouyinAiGraphicCleanForm : Form
         // Every stage after 0 needs a selected product, so without one any request falls back to
         // stage 0.
         if (index > 0 && selectedSharedProduct == null) { index = 0; }
-        // Going back to stage 0 or 1 while the web content-plan shell is on is handed to the fkz
+        // Going back to stage 0 or 1 while the web content-plan shell is on is handed to the WebContentPlanRequested
         // handler instead of the WinForms pages. The requested stage is clamped to 0..1 in
         // webRequestedStage, and nothing local changes.
-        if (index <= 1 && currentStage > index && WebContentPlanShellEnabled && fkz != null)
+        if (index <= 1 && currentStage > index && WebContentPlanShellEnabled && WebContentPlanRequested != null)
         {
             webRequestedStage = Math.Max(0, Math.Min(1, index));
-            fkz(this, EventArgs.Empty);
+            WebContentPlanRequested(this, EventArgs.Empty);
             return;
         }
         if (contentHost == null) return;

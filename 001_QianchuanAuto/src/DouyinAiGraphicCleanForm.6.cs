@@ -188,8 +188,8 @@ namespace QianchuanAuto
             parse.Radius = S(6f);
             parse.HoverBackColor = Color.FromArgb(247, 250, 255);
             parse.Font = ScaledFont(9.2f, FontStyle.Bold);
-            // The button is passed in so the parse routine can act on the control that started it.
-            parse.Click += delegate { ParseIntegratedProductLink(parse); };
+            // The button is the sender, so the read routine can act on the control that started it.
+            parse.Click += readProductButton_Click;
             linkRow.Controls.Add(parse, 1, 0);
             library.Controls.Add(linkRow, 0, 3);
 

@@ -360,6 +360,7 @@ namespace QianchuanAuto
         /// rebuilding the stage does not keep handlers or images from the previous build. Only the
         /// 12 most recently updated products of the current shop are listed.
         /// </summary>
+#if false // uncalled variant (another layout/object model)
         private Control BuildFiveStepProductStage()
         {
             sharedProductChoiceBindings.Clear();
@@ -549,5 +550,6 @@ namespace QianchuanAuto
             ResizeSharedProductChoiceCards();
             return layout;
         }
+#endif
     }
 }

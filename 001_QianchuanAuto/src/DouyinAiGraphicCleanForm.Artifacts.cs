@@ -19,7 +19,7 @@ namespace QianchuanAuto
         /// keyed by shop, advertiser, source and page. Concurrent callers with the same key share
         /// one in-flight load.
         /// </summary>
-        private async Task<AiGraphicMusicCatalog> QueryWebMusicCatalogAsync(
+        internal async Task<AiGraphicMusicCatalog> QueryWebMusicCatalogAsync(
             string source,
             int page,
             bool refresh,

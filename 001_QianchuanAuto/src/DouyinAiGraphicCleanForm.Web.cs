@@ -284,7 +284,7 @@ namespace QianchuanAuto
 
         internal Task<bool> WebRewritePublishCopyAsync()
         {
-            return RewritePublishCopyAsync();
+            return ApplyCurrentPublishCopyWithAiAsync();
         }
 
         private void UpdateWebPublishCopyJson(QianchuanPublishCopy publishCopy)

@@ -650,7 +650,7 @@ namespace QianchuanAuto
                             }
                             commandInProgress = true;
                             SendBusy(true, "正在解析商品链接…");
-                            bool parsed = await legacyForm.WebSelectProductInputAsync(
+                            bool parsed = await legacyForm.WebSelectProductAsync(
                                 MessageText(message, "input"));
                             bool selected = parsed;
                             SendState();
@@ -671,7 +671,7 @@ namespace QianchuanAuto
                             commandInProgress = true;
                             SendBusy(true, "正在同步所选店铺的商品…");
                             bool synchronized = ShopSync == null
-                                ? await legacyForm.WebSyncProductsAsync()
+                                ? await legacyForm.ReadbackRefreshGraphicCatalogAsync()
                                 : await ShopSync(SelectedShopKey);
                             // When shop state comes from the provider, the catalog is refreshed
                             // only after a successful sync, and the toast path below is skipped.
@@ -855,7 +855,7 @@ namespace QianchuanAuto
                             try
                             {
                                 refreshed = await
-                                    legacyForm.WebRefreshUploadPlansAsync();
+                                    legacyForm.RefreshAtlasUploadPlanForShopAsync();
                                 SendToast(refreshed
                                     ? "店铺计划已刷新。"
                                     : "暂时无法刷新，请确认店铺已登录千川；当前保留上次的计划列表。",
@@ -2213,7 +2213,7 @@ namespace QianchuanAuto
                     // A missing or non-numeric page number falls back to 1.
                     if (!int.TryParse(MessageText(message, "page"), out page)) page = 1;
                     AiGraphicMusicCatalog catalog = await
-                        legacyForm.WebLoadMusicCatalogAsync(
+                        legacyForm.QueryWebMusicCatalogAsync(
                             MessageText(message, "source"),
                             page,
                             string.Equals(MessageText(message, "refresh"),
@@ -2262,7 +2262,7 @@ namespace QianchuanAuto
                 else if (action == "musicPreview")
                 {
                     AiGraphicMusicSelection selected = await
-                        legacyForm.WebMusicPreviewAsync(
+                        legacyForm.WebPrepareMusicPreservingAsync(
                             MessageText(message, "id"),
                             shop,
                             product);

@@ -786,7 +786,7 @@ namespace QianchuanAuto
                 state["type"] = "state";
                 state["announcementConfig"] = new Dictionary<string, object>
                 {
-                    { "apiBase", BrandRuntime.ApiUrl("https://api.brand-service.example").TrimEnd('/') },
+                    { "apiBase", BrandRuntime.ApiUrl("https://api.vendor.example").TrimEnd('/') },
                     { "brand", BrandRuntime.Current.BrandId }
                 };
                 PostMessage(state);

@@ -64,6 +64,54 @@ namespace QianchuanAuto
             return root;
         }
 
+        /// <summary>
+        /// One live plan catalog per account, shared by every page that lists or creates that
+        /// account's plans. A new advertiser binding starts a new catalog.
+        /// </summary>
+        private static readonly Dictionary<string, OneCutLivePlanCatalog> planCatalogs = new Dictionary<string, OneCutLivePlanCatalog>(StringComparer.Ordinal);
+
+        internal static OneCutLivePlanCatalog PlanCatalog(string accountId, string advertiserId)
+        {
+            lock (planCatalogs)
+            {
+                OneCutLivePlanCatalog catalog;
+                if (!planCatalogs.TryGetValue(accountId ?? string.Empty, out catalog) || catalog.AdvertiserId != advertiserId)
+                {
+                    catalog = new OneCutLivePlanCatalog { AccountId = accountId, AdvertiserId = advertiserId, BindingConfirmedAt = DateTime.Now };
+                    planCatalogs[accountId ?? string.Empty] = catalog;
+                }
+                return catalog;
+            }
+        }
+
+        internal static void VerifyOneCutAccountPlanSharing()
+        {
+            string first = "qa-share-" + Guid.NewGuid().ToString("N"), second = first + "-other";
+            try
+            {
+                OneCutLivePlanCatalog oneCut = PlanCatalog(first, "1000001"), autoPlan = PlanCatalog(first, "1000001"), other = PlanCatalog(second, "1000002");
+                if (!ReferenceEquals(oneCut, autoPlan)) throw new InvalidOperationException("同一账户的计划清单必须在页面间共享");
+                DateTime now = DateTime.Now;
+                var plan = new OneCutPlanOption { AccountId = first, PlanId = "7000000001", PlanName = "共享计划", DeliveryType = OneCutPlanCatalogQuery.DeliveryTypes[0] };
+                if (!autoPlan.AddConfirmedCreation(plan, now) || !oneCut.ReadPlans(now).Any(p => p.PlanId == plan.PlanId && p.AccountId == first))
+                    throw new InvalidOperationException("其他页面新建的计划必须立即出现在一刀不剪计划清单");
+                if (other.ReadPlans(now).Count != 0) throw new InvalidOperationException("不同账户的计划清单不能混用");
+                if (ReferenceEquals(PlanCatalog(first, "1000003"), oneCut)) throw new InvalidOperationException("账户换绑广告主后必须重建计划清单");
+            }
+            finally
+            {
+                lock (planCatalogs) { planCatalogs.Remove(first); planCatalogs.Remove(second); }
+            }
+        }
+
+        /// <summary>The creative request that binds a graphic to every product of its plan, in the given order.</summary>
+        internal static string BuildGraphicPlanRequestForSelfTest(string[] productIds)
+        {
+            return new System.Web.Script.Serialization.JavaScriptSerializer().Serialize(new Dictionary<string, object> {
+                { "createMultiProductsCreative", (productIds ?? new string[0]).Select(id => (object)new Dictionary<string, object> { { "productId", id } }).ToArray() }
+            });
+        }
+
         public MainForm()
         {
             SuspendLayout();
@@ -117,6 +165,7 @@ namespace QianchuanAuto
         private void RegisterPages()
         {
             AddPage("graphic-download", "图文下载", SidebarIconKind.Download, CreateGraphicDownloadPage, GraphicDownloadBusyForUpdate, () => graphicDownloadPage.ActivateForUser());
+            AddPage("auto-plan", "自动创建计划", SidebarIconKind.AutoPlanRefresh, CreateAutoPlanPage, AutoPlanBusyForUpdate, () => autoPlanPage.ActivateForCurrentAccount());
             AddPage("roi-calculator", "ROI计算器", SidebarIconKind.Calculator, CreateRoiCalculatorPage, null, () => roiCalculatorPage.ActivateForUser());
         }
 

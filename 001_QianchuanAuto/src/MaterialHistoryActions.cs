@@ -202,6 +202,10 @@ namespace QianchuanAuto {
         public static bool RecordsVisible(object target) {
             return RecordSessions.GetOrCreateValue(target).Visible;
         }
+        public static void OpenRecords(object target) {
+            RecordSessions.GetOrCreateValue(target).Visible = true;
+            PushRecords(target);
+        }
         public static void CloseRecords(object target) {
             RecordSessions.GetOrCreateValue(target).Visible = false;
             PushRecords(target);

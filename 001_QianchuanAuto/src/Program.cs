@@ -180,14 +180,11 @@ namespace QianchuanAuto
             // calls.
             ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12;
             string[] args = Environment.GetCommandLineArgs();
-            // Receives the full argument list, unlike the QA switches below, which read only the
-            // first element.
             DorberelAutoUpdateBootstrap.ConfigureHealthSignal(args);
-            // Only the first command-line element is examined for QA switches. GetCommandLineArgs
-            // puts the executable path at index 0, so a prefix like "--material-ui-qa-state=" can
-            // never match from the real command line. Every QA property below then stays empty or
-            // false, and normal startup runs.
-            string[] validationArgs = new[] { args.Length == 0 ? string.Empty : args[0] };
+            // GetCommandLineArgs puts the executable path at index 0; the QA and helper switches
+            // are the arguments that follow it. Without any, every QA property below stays empty
+            // or false, and normal startup runs.
+            string[] validationArgs = args.Skip(1).ToArray();
             MaterialSwitchQaEnabled = validationArgs.Any(argument => string.Equals(argument, "--material-switch-qa", StringComparison.OrdinalIgnoreCase));
             MaterialUiQaState = ReadArgumentValue(validationArgs, "--material-ui-qa-state=");
             MaterialUiQaEnabled = !string.IsNullOrWhiteSpace(MaterialUiQaState);

@@ -23,7 +23,7 @@ namespace QianchuanAuto
             // is repeated.
             if (upload != null && upload.BindingConfirmed && !string.IsNullOrWhiteSpace(upload.PlatformMaterialId))
             {
-                await EnsurePageContextAsync(session, cancellationToken).ConfigureAwait(false);
+                await EnsureAccountHealthyAsync(session, cancellationToken).ConfigureAwait(false);
                 return upload;
             }
             var submitted = await PrepareMaterialAsync(task, upload, cancellationToken).ConfigureAwait(false);

@@ -88,7 +88,7 @@ namespace QianchuanAuto
             // When the service returns no layer page for this page index, a direct text overlay
             // page built from the main asset is used instead.
             var layerPage = generationResult.LayerPages
-                .FirstOrDefault(item => item.PageIndex == page.PageIndex)
+                .FirstOrDefault(item => item.Slot == asset.Slot)
                 ?? CreateDirectTextOverlayPage(index, asset);
             Image background = null;
             Image product = null;

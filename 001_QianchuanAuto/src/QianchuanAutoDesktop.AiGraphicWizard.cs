@@ -21,7 +21,7 @@ namespace QianchuanAuto
         /// Returns false without calling the refresh when no shop name is set, no refresh delegate
         /// exists or an upload is running.
         /// </summary>
-        private async Task<bool> RefreshAtlasUploadPlanForShopAsync()
+        internal async Task<bool> RefreshAtlasUploadPlanForShopAsync()
         {
             var shopName = WebUploadShopName;
             if (string.IsNullOrWhiteSpace(shopName) || atlasPlanRefresh == null || atlasUploadInProgress)

@@ -66,7 +66,7 @@ namespace QianchuanAuto
                     PlatformMaterialId = task.PlatformMaterialId,
                     AlreadyExisted = true,
                     PlanBindingAbsentConfirmed = await HasCompletePlanVideoEvidenceAsync(
-                        session, task, detail, productIds.Where(id => !FindPlanVideo(detail, id, videoId) != null), cancellationToken).ConfigureAwait(false)
+                        session, task, detail, productIds.Where(id => FindPlanVideo(detail, id, videoId) == null), cancellationToken).ConfigureAwait(false)
                 };
             }
             // No product card matches the video, yet the plan already carries titled material, so

@@ -1153,7 +1153,7 @@ namespace QianchuanAuto
 			}
 		}
 
-		private static void DrawSidebarLineIcon(Graphics g, Rectangle rect, SidebarIconKind kind, Color color)
+		internal static void DrawSidebarLineIcon(Graphics g, Rectangle rect, SidebarIconKind kind, Color color)
 		{
 			// Publish icons use a 1 pixel inset and a pen that scales with size. Other icons,
 			// except shield and back arrow, use a fixed 2.2 pixel pen.

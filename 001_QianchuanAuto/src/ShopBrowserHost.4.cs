@@ -66,6 +66,8 @@ namespace QianchuanAuto
             {
                 throw new InvalidOperationException("WebView2 Profile 与店铺登记不一致，已拒绝使用。");
             }
+            // Cookies are restored before the viewport wait and before any handlers are attached.
+            await RestorePoolSessionCookiesAsync(page);
             try
             {
                 await EnsureBackgroundViewportAsync(page);

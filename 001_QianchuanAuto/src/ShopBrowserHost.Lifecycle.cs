@@ -42,6 +42,29 @@ namespace QianchuanAuto
             if (invalidated != null) invalidated(shop, reason);
         }
 
+        /// <summary>
+        /// A page rebuilt after its view was released for the live-browser limit gets back the
+        /// session cookies saved at release (EvictLeastRecentlyUsedPageIfNeededAsync), so the
+        /// shop stays signed in; the saved set is dropped once the page is up.
+        /// </summary>
+        private Task RestorePoolSessionCookiesAsync(Page page)
+        {
+            SessionCookie[] cookies;
+            lock (lifecycleSync) poolSessionCookies.TryGetValue(CookieKey(page), out cookies);
+            if (cookies == null || cookies.Length == 0) return Task.FromResult(true);
+            CheckPage(page);
+            CoreWebView2CookieManager manager = page.View.CoreWebView2.CookieManager;
+            foreach (SessionCookie saved in cookies)
+            {
+                CoreWebView2Cookie cookie = manager.CreateCookie(saved.Name, saved.Value, saved.Domain, saved.Path);
+                cookie.IsHttpOnly = saved.HttpOnly;
+                cookie.IsSecure = saved.Secure;
+                cookie.SameSite = saved.SameSite;
+                manager.AddOrUpdateCookie(cookie);
+            }
+            return Task.FromResult(true);
+        }
+
         private void ReportBrowserExit(EnvironmentRecord record, BrowserExitKind kind)
         {
             lock (lifecycleSync) exitReported.Add(record);

@@ -50,7 +50,7 @@ namespace QianchuanAuto
             this.busy = busy;
             this.release = release;
             this.restore = restore;
-            shared = sharedPages ?? (() => ControlConsoleOptions.Current.SharedUiPages);
+            shared = sharedPages ?? (Func<bool>)(() => ControlConsoleOptions.Current.SharedUiPages);
             entry = BrowserIdleLifecycle.Register(owner, title, core, () => KeptAlive || (busy != null && busy()));
             Func<bool> forUpdate = updateBusy ?? busy;
             // A page without any busy check blocks updates, as BrowserIdleLifecycle rules.

@@ -33,6 +33,7 @@ namespace QianchuanAuto.Tests
                 if (!File.Exists(Path.Combine(tools, name + ".exe"))) Run("ln", "-sf /usr/bin/" + name + " \"" + Path.Combine(tools, name + ".exe") + "\"");
             // The page keeps its draft and result list next to the program; each test starts clean.
             string data = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data");
+            Directory.CreateDirectory(data);
             foreach (string file in new[] { "remix-draft.json", "remix-draft.json.bak", "remix-results.json" }) File.Delete(Path.Combine(data, file));
         }
 

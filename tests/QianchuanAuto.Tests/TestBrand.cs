@@ -7,6 +7,10 @@ using System.Net;
 using System.Net.Sockets;
 using CloudService;
 using QianchuanAuto;
+using Xunit;
+
+// Forms and the process-wide brand state are shared, so the tests run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace QianchuanAuto.Tests
 {

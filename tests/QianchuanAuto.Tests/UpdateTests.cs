@@ -18,6 +18,7 @@ namespace QianchuanAuto.Tests
     /// the signature check, as does the launch of the updater; a restarted program signals health;
     /// an interrupted update found at start stops the start when its runner is not vouched for.
     /// </summary>
+    [Collection("Software update")]
     public sealed class UpdateTests
     {
         static readonly JavaScriptSerializer Json = new JavaScriptSerializer();
@@ -232,4 +233,11 @@ namespace QianchuanAuto.Tests
             Assert.StartsWith("PASS auto-update contract", DorberelAutoUpdateSelfTests.RunAll());
         }
     }
+
+    /// <summary>
+    /// Runs alone: these tests set process-wide update settings and, on their UI thread, keep
+    /// WinForms from installing its own synchronization context.
+    /// </summary>
+    [CollectionDefinition("Software update", DisableParallelization = true)]
+    public sealed class SoftwareUpdateCollection { }
 }

@@ -1,0 +1,188 @@
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.Drawing.Imaging;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Runtime.ExceptionServices;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Windows.Forms;
+using Microsoft.Web.WebView2.WinForms;
+using QianchuanAuto;
+using Xunit;
+
+namespace QianchuanAuto.Tests
+{
+    /// <summary>
+    /// The Douyin AI graphic page (DouyinAiGraphicCleanForm) on its native screen: product choice
+    /// from the shared catalog, AI analysis and plan, page generation and auto-fix against the AI
+    /// service stand-in, drafts, and the atlas publisher up to the offline browser.
+    /// </summary>
+    public sealed class AiGraphicTests
+    {
+        private const string ProductId = "3810918269397893203";
+        private const string ProductUrl = "https://haohuo.jinritemai.com/views/product/detail?id=" + ProductId;
+
+        private static string ShopKey { get { return SharedProductCatalog.BuildShopKey("1853457141", "slot1", "示例小店"); } }
+
+        private static string CreateCatalog()
+        {
+            TestBrand.Ensure();
+            string root = Path.Combine(Path.GetTempPath(), "qa-aigraphic-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(root);
+            string image = Path.Combine(root, "main.png");
+            using (var bitmap = new Bitmap(64, 64))
+            {
+                using (Graphics g = Graphics.FromImage(bitmap)) g.Clear(Color.SteelBlue);
+                bitmap.Save(image, ImageFormat.Png);
+            }
+            var product = new SharedProductRecord { Id = ProductId, Name = "北欧风 陶瓷马克杯 咖啡杯", PlatformShopId = "1853457141", ShopKey = ShopKey, SessionSlot = "slot1", ShopName = "示例小店", Images = new List<string> { image } };
+            Assert.True(SharedProductCatalog.SaveShopSnapshot(root, "1853457141", ShopKey, "slot1", "示例小店", new[] { product }, "已同步"));
+            return root;
+        }
+
+        /// <summary>Builds the page in its host as MainForm does and runs the body on an STA thread with a message loop.</summary>
+        private static void WithPage(string root, Func<DouyinAiGraphicCleanForm, Task> body)
+        {
+            Exception error = null;
+            var thread = new Thread(() =>
+            {
+                var host = new Form { ShowInTaskbar = false, Width = 1200, Height = 800 };
+                host.Load += async (sender, args) =>
+                {
+                    try
+                    {
+                        var page = new DouyinAiGraphicCleanForm(1f, root, TestBrand.CloudBase + "/", () => Task.FromResult(true), () => "slot1", () => "示例小店", () => ShopKey,
+                            shop => new[] { "图文计划" }, shop => Task.FromResult(true), (shop, plan) => "1790000000000000001", shop => "1700000000000000", shop => "slot1",
+                            new QianchuanGraphicAtlasPublisher(slot => null).UploadAsync);
+                        using (var graphicHost = new DouyinAiGraphicWebHost(page))
+                        {
+                            host.Controls.Add(graphicHost);
+                            graphicHost.Show();
+                            graphicHost.ActivateForUser();
+                            // The page's web front end is not shipped, so the host falls back to the native screen.
+                            for (int wait = 0; wait < 100 && !graphicHost.ShowingLegacy; wait++) await Task.Delay(50);
+                            Assert.True(graphicHost.ShowingLegacy);
+                            await body(page);
+                        }
+                    }
+                    catch (Exception ex) { error = ex; }
+                    finally { host.Close(); }
+                };
+                Application.Run(host);
+            });
+            thread.SetApartmentState(ApartmentState.STA);
+            thread.Start();
+            Assert.True(thread.Join(TimeSpan.FromSeconds(120)), "UI body timed out");
+            if (error != null) ExceptionDispatchInfo.Capture(error).Throw();
+        }
+
+        private static T Get<T>(object target, string field)
+        {
+            return (T)target.GetType().GetField(field, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(target);
+        }
+
+        private static Task Call(object target, string method, params object[] args)
+        {
+            MethodInfo info = target.GetType().GetMethods(BindingFlags.Instance | BindingFlags.NonPublic).First(m => m.Name == method && m.GetParameters().Length == args.Length);
+            return (Task)info.Invoke(target, args);
+        }
+
+        private static async Task SelectAnalyseAndPlanAsync(DouyinAiGraphicCleanForm page)
+        {
+            Assert.True(await page.WebSelectProductAsync(ProductUrl));
+            await Call(page, "EnsureAiGraphicProductAnalysisAsync", false);
+            Assert.True(await (Task<bool>)Call(page, "EnsureAiGraphicCreativePlanAsync", true));
+        }
+
+        [Fact]
+        public void ChoosesProductFromSharedCatalog()
+        {
+            WithPage(CreateCatalog(), async page =>
+            {
+                Assert.True(await page.WebSelectProductAsync(ProductUrl));
+                Assert.Equal(ProductId, Get<SharedProductRecord>(page, "selectedSharedProduct").Id);
+                // An id that no product of the current shop has selects nothing.
+                Assert.False(await page.WebSelectProductAsync("https://haohuo.jinritemai.com/views/product/detail?id=3810918269397890000"));
+            });
+        }
+
+        [Fact]
+        public void AnalysesProductAndPlansOneBriefPerPage()
+        {
+            WithPage(CreateCatalog(), async page =>
+            {
+                await SelectAnalyseAndPlanAsync(page);
+                var analysis = Get<QianchuanProductAnalysisResult>(page, "aiGraphicProductAnalysis");
+                Assert.Contains(analysis.SellingPoints, point => point.Contains("马克杯"));
+                var plan = Get<QianchuanCreativePlanResult>(page, "aiGraphicCreativePlan");
+                Assert.Equal(Get<int>(page, "generationPageCount"), plan.Briefs.Count);
+                Assert.False(string.IsNullOrWhiteSpace(plan.PublishCopy.RecommendedTitle));
+            });
+        }
+
+        [Fact]
+        public void GeneratesEveryPageThenAutoFixReplacesTheSelectedPage()
+        {
+            WithPage(CreateCatalog(), async page =>
+            {
+                await SelectAnalyseAndPlanAsync(page);
+                await Call(page, "RunAiGraphicGenerationAsync", false);
+                Assert.Equal(6, Get<int>(page, "aiGenerationCompletedCount"));
+                var urls = Get<List<string>>(page, "aiGeneratedImageUrls");
+                string before = urls[0];
+                await Call(page, "AutoFixCurrentEditorPageAsync");
+                Assert.NotEqual(before, urls[0]);
+                Assert.NotNull(Get<List<Image>>(page, "aiGeneratedPreviewImages")[0]);
+            });
+        }
+
+        [Fact]
+        public void SavesReopensAndDeletesDrafts()
+        {
+            string root = CreateCatalog();
+            GraphicDraftLibraryItem saved = null;
+            WithPage(root, async page =>
+            {
+                await SelectAnalyseAndPlanAsync(page);
+                Assert.True(page.WebSaveDraft());
+                saved = page.WebReadDraftLibrary(null).Single();
+                Assert.Equal(ProductId, saved.ProductId);
+                Assert.True(page.WebRestoreLibraryDraft(saved));
+                // The draft open in this window may not be deleted.
+                Assert.Throws<InvalidOperationException>(() => page.WebDeleteLibraryDraft(page.WebReadDraftLibrary(saved.DirectoryPath).Single()));
+            });
+            WithPage(root, page =>
+            {
+                page.WebDeleteLibraryDraft(page.WebReadDraftLibrary(null).Single());
+                Assert.Empty(page.WebReadDraftLibrary(null));
+                return Task.FromResult(0);
+            });
+        }
+
+        [Fact]
+        public void PublisherRunsUntilTheBrowserReportsNoConnection()
+        {
+            string root = CreateCatalog();
+            var request = new GraphicQianchuanUploadRequest { ShopName = "示例小店", SessionSlot = "slot1", PlanName = "图文计划", PlanId = "1790000000000000001", AdvertiserId = "1700000000000000", ProductId = ProductId, Title = "标题", Content = "正文" };
+            request.ImageFiles.Add(Path.Combine(root, "main.png"));
+            GraphicQianchuanUploadResult result = null, refused = null;
+            var reports = new List<GraphicUploadProgress>();
+            WithPage(root, async page =>
+            {
+                var view = new WebView2();
+                page.Controls.Add(view);
+                var publisher = new QianchuanGraphicAtlasPublisher(slot => slot == "slot1" ? new AccountSession { QianchuanWebView = view } : null);
+                result = await publisher.UploadAsync(request, new Progress<GraphicUploadProgress>(reports.Add), CancellationToken.None);
+                // A plan id that is not a platform id is refused before the session is touched.
+                refused = await publisher.UploadAsync(new GraphicQianchuanUploadRequest { PlanId = "图文计划", AdvertiserId = request.AdvertiserId, SessionSlot = "slot1", ImageFiles = request.ImageFiles }, null, CancellationToken.None);
+            });
+            Assert.False(result.Success);
+            Assert.Equal("connection_failed", result.Status);
+            Assert.Contains("无法连接千川", result.Message);
+            Assert.Equal("invalid_request", refused.Status);
+        }
+    }
+}
