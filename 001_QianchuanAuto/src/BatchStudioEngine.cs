@@ -32,7 +32,7 @@ internal static class BatchStudioEngine {
     internal static double Number(object x, double fallback) { double v; return x != null && double.TryParse(Convert.ToString(x, CultureInfo.InvariantCulture), NumberStyles.Float, CultureInfo.InvariantCulture, out v) && !double.IsNaN(v) && !double.IsInfinity(v) ? v : fallback; }
     internal static object Get(Dictionary<string, object> d, string key) { object v; return d != null && d.TryGetValue(key, out v) ? v : null; }
     internal static double Fraction(string x) { var p = (x ?? "").Replace(':', '/').Split('/'); return p.Length != 2 ? Number(x, 0) : (Number(p[0], 0) / Math.Max(0.000001, Number(p[1], 1))); }
-    internal static string Run(string exe, string args, CancellationToken token, int timeout, Action<double> progress) {
+    internal static string Run(string exe, string args, CancellationToken token, int timeout, Action<double> progress = null) {
         token.ThrowIfCancellationRequested();
         var output = new StringBuilder(); var error = new StringBuilder();
         using (var process = new Process { StartInfo = new ProcessStartInfo(exe, args) { UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true, RedirectStandardError = true, StandardOutputEncoding = Encoding.UTF8, StandardErrorEncoding = Encoding.UTF8 } }) {
@@ -242,9 +242,9 @@ internal static class BatchStudioEngine {
         if (m.HasAudio) v += ";[0:a:0]asetpts=PTS-STARTPTS,atempo=" + Num(p.Speed) + ",volume=" + Num(p.Volume) + "[a]";
         return v;
     }
-    internal static string CaptionFont() { return FindCaptionFont(@"C:\Windows\Fonts"); }
+    internal static string CaptionFont() { return FindCaptionFont(Directory.Exists(@"C:\Windows\Fonts") ? @"C:\Windows\Fonts" : "/usr/share/fonts/opentype/noto"); }
     internal static string FindCaptionFont(string folder) {
-        foreach (var name in new[] { "msyh.ttc", "simhei.ttf" }) {
+        foreach (var name in new[] { "msyh.ttc", "simhei.ttf", "NotoSansCJK-Regular.ttc" }) {
             var candidate = Path.Combine(folder, name);
             if (File.Exists(candidate)) return candidate;
         }

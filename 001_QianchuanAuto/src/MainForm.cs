@@ -164,9 +164,18 @@ namespace QianchuanAuto
         // Pages: one line each, in sidebar order. A page joins here when its part builds.
         private void RegisterPages()
         {
+            AddPage("qianchuan-account", "千川账户", SidebarIconKind.Account, CreateAccountsPage, null, () => accountsPage.ActivateForUser());
+            AddPage("selection-center", "选品中心", SidebarIconKind.Search, CreateSelectionPage);
+            AddPage("one-cut", "一刀不剪", SidebarIconKind.OneCut, CreateOneCutPage, null, () => oneCutPage.ActivateForUser());
+            AddPage("material-generate", "AI商品卡", SidebarIconKind.Image, CreateMaterialPage);
+            AddPage("ai-graphic", "抖音AI图文", SidebarIconKind.Image, CreateAiGraphicPage, null, () => aiGraphicPage.ActivateForUser());
+            AddPage("ai-video", "AI视频", SidebarIconKind.Ai, CreateAiVideoPage, null, () => aiVideoPage.ActivateForUser());
+            AddPage("audio-remix", "混剪", SidebarIconKind.Remix, CreateAudioRemixPage, AudioRemixBusyForUpdate, () => audioRemixPage.ActivateForUser());
+            AddPage("video-batch", "视频裂变", SidebarIconKind.Batch, CreateVideoBatchPage, null, () => videoBatchPage.ActivateForUser());
             AddPage("graphic-download", "图文下载", SidebarIconKind.Download, CreateGraphicDownloadPage, GraphicDownloadBusyForUpdate, () => graphicDownloadPage.ActivateForUser());
             AddPage("auto-plan", "自动创建计划", SidebarIconKind.AutoPlanRefresh, CreateAutoPlanPage, AutoPlanBusyForUpdate, () => autoPlanPage.ActivateForCurrentAccount());
             AddPage("roi-calculator", "ROI计算器", SidebarIconKind.Calculator, CreateRoiCalculatorPage, null, () => roiCalculatorPage.ActivateForUser());
+            AddPage("video-watermark", "视频水印", SidebarIconKind.Video, CreateVideoWatermarkPage, null, () => videoWatermarkPage.ActivateForUser());
         }
 
         private void AddPage(string key, string title, SidebarIconKind icon, Func<Control> create, Func<string> busyForUpdate = null, Action activate = null)

@@ -9,6 +9,7 @@ namespace QianchuanAuto
 {
     internal sealed partial class MaterialGeneratorForm : Form
     {
+#if false // duplicate: the copy the callers use is built
         private async Task ShowGenerationRecordsPanelAsync()
         {
             // When the web surface is ready the records are shown there; the native panel is the
@@ -29,6 +30,7 @@ namespace QianchuanAuto
                 await RefreshGenerationRecordsPanelAsync();
             }
         }
+#endif
 
         /// <summary>
         /// Async void is needed for an event handler, so every exception is caught here; one
@@ -148,6 +150,7 @@ namespace QianchuanAuto
             }
         }
 
+#if false // duplicate: the copy the callers use is built
         private async Task RefreshGenerationRecordsPanelAsync()
         {
             if (generationRecordsListPanel == null) return;
@@ -187,6 +190,7 @@ namespace QianchuanAuto
                 RenderGenerationRecordList(new List<GenerationJobListItem>());
             }
         }
+#endif
 
         private async void RefreshGenerationRecordsPanelSafelyAsync()
         {

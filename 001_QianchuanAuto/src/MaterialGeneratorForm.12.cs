@@ -317,7 +317,7 @@ namespace QianchuanAuto
                         page,
                         webStage,
                         () => ProductCardState(BuildMaterialGenerateWebState(), true),
-                        (command, payload) => ProductCardCommand(command, payload, HandleMaterialGenerateWebCommandAsync));
+                        (command, payload) => HandleBridgeMessageAsync(command, payload, HandleMaterialAiCommandAsync));
                     materialGenerateTabPage.Controls.Add(materialGenerateWebSurface);
                     materialGenerateWebSurface.PresentationFallbackChanged += RefreshProductCardChrome;
                     materialGenerateWebSurface.Show();

@@ -192,7 +192,7 @@ namespace QianchuanAuto
             referenceTopRow.Controls.Add(chooseMainButton, 2, 0);
             RoundedButton supplementButton = CreateMaterialCompactOutlineButton("补全主图", true);
             supplementButton.Margin = new Padding(TemplateX(2), TemplateY(2), 0, TemplateY(2));
-            supplementButton.Click += delegate { CompleteSelectedProductImagesFromPreview(); };
+            supplementButton.Click += delegate { RefreshCurrentProductWithLoginAsync(); };
             referenceTopRow.Controls.Add(supplementButton, 3, 0);
             referenceLayout.Controls.Add(referenceTopRow, 0, 0);
 
@@ -307,7 +307,7 @@ namespace QianchuanAuto
             button.Enabled = false;
             button.Click += async delegate
             {
-                await UploadSelectedGeneratedImagesToQianchuanAsync();
+                await UploadGeneratedAssetsToQianchuanCoreAsync(null);
             };
             return button;
         }
@@ -371,12 +371,13 @@ namespace QianchuanAuto
             return true;
         }
 
+#if false // second upload path; MaterialGeneratorForm.Component.cs is built
         /// <summary>
         /// Uploads the selected preview images to one campaign plan, one at a time and in slot
         /// order. The batch stops on a context change, on an unconfirmed result or on a blocking
         /// failure. Every exit path releases the upload session and resets the busy state.
         /// </summary>
-        private async Task UploadSelectedGeneratedImagesToQianchuanAsync(string requestedPlanName = null)
+        private async Task UploadGeneratedAssetsToQianchuanCoreAsync(string requestedPlanName = null)
         {
             // This is the re-entry guard. The flag is set before the first await, so a second
             // click during an upload returns here without doing anything.
@@ -639,6 +640,7 @@ namespace QianchuanAuto
                 SetBusy(false, "可以编辑提示词后生成界图或主图");
             }
         }
+#endif
 
         private static bool ShouldStopQianchuanImageUploadBatch(QianchuanImageUploadResult failure)
         {

@@ -15,8 +15,6 @@ using System.Windows.Forms;
 using System.Xml.Serialization;
 using Microsoft.Web.WebView2.WinForms;
 using Microsoft.Web.WebView2.Core;
-using QianchuanAuto.Models;
-using QianchuanAuto.Services;
 
 namespace QianchuanAuto
 {

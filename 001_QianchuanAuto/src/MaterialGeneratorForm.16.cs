@@ -636,7 +636,7 @@ namespace QianchuanAuto
             generateButton = CreateMaterialActionButton("一键生成" + 6.ToString(CultureInfo.InvariantCulture) + "张图片", true);
             generateButton.Click += (param0, param1) =>
             {
-                GenerateMaterials();
+                GenerateMaterialImages();
             };
             // Column 2 is an empty 24 px spacer between the two buttons. Column 0 takes the
             // remaining width.

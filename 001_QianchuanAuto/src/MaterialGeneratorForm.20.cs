@@ -210,7 +210,7 @@ namespace QianchuanAuto
                 // In drag mode a press on the button is meant to move it, so the click must not
                 // start generation.
                 if (materialDragMode) return;
-                GenerateMaterials();
+                GenerateMaterialImages();
             };
             // Order matters: generateButton and imageCountBox must be built before their holder
             // panels are created, or these factories would dereference null.

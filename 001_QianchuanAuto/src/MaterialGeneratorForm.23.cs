@@ -42,7 +42,7 @@ namespace QianchuanAuto
                     TextAlign = ContentAlignment.MiddleCenter,
                     BackColor = Color.FromArgb(248, 251, 255),
                     ForeColor = AppTheme.Muted,
-                    Font = MaterialWeightedFont(MaterialBodyTypeSize(), 600F)
+                    Font = MaterialWeightedFont(MaterialBodyTypeSize(), 600)
                 });
                 return;
             }
@@ -87,7 +87,7 @@ namespace QianchuanAuto
                     AutoEllipsis = true,
                     BackColor = cardPanel.BackColor,
                     ForeColor = AppTheme.Text,
-                    Font = MaterialWeightedFont(MaterialBodyTypeSize(), 600F)
+                    Font = MaterialWeightedFont(MaterialBodyTypeSize(), 600)
                 }, 0, 0);
                 inner.Controls.Add(new Label
                 {
@@ -97,7 +97,7 @@ namespace QianchuanAuto
                     AutoEllipsis = true,
                     BackColor = cardPanel.BackColor,
                     ForeColor = AppTheme.Muted,
-                    Font = MaterialWeightedFont(MaterialMetaTypeSize(), 400F)
+                    Font = MaterialWeightedFont(MaterialMetaTypeSize(), 400)
                 }, 0, 1);
                 cardPanel.Controls.Add(inner);
                 sellingPointPanel.Controls.Add(cardPanel);
@@ -152,7 +152,7 @@ namespace QianchuanAuto
 
         private Label CreateTemplatePointPill(string text)
         {
-            Font font = MaterialWeightedFont(MaterialBodyTypeSize(), 600f);
+            Font font = MaterialWeightedFont(MaterialBodyTypeSize(), 600);
             // Pill width follows the measured text plus scaled padding, clamped to 84..210. Longer
             // text is cut by AutoEllipsis rather than widening the row.
             int width = Math.Max(84, Math.Min(210, TextRenderer.MeasureText(text, font).Width + TemplateX(30)));
@@ -245,7 +245,7 @@ namespace QianchuanAuto
 
         private Font MaterialChipFont()
         {
-            return MaterialWeightedFont(Math.Max(uiSettings.TemplateButtonFontSize, MaterialMetaTypeSize()), 600f);
+            return MaterialWeightedFont(Math.Max(uiSettings.TemplateButtonFontSize, MaterialMetaTypeSize()), 600);
         }
 
         private int MaterialChipWidth(string text, int minimumWidth)
@@ -368,7 +368,7 @@ namespace QianchuanAuto
             bool active = state != null && state.Selected;
             chip.BackColor = active ? Color.FromArgb(222, 236, 255) : Color.FromArgb(251, 253, 255);
             chip.ForeColor = AppTheme.Text;
-            chip.Font = MaterialWeightedFont(MaterialBodyTypeSize(), 600f);
+            chip.Font = MaterialWeightedFont(MaterialBodyTypeSize(), 600);
             chip.FlatAppearance.BorderColor = active ? Color.FromArgb(94, 150, 255) : AppTheme.Line;
             chip.FlatAppearance.MouseOverBackColor = active ? Color.FromArgb(212, 229, 255) : Color.FromArgb(246, 250, 255);
             chip.FlatAppearance.MouseDownBackColor = active ? Color.FromArgb(199, 220, 255) : Color.FromArgb(239, 246, 255);
@@ -380,11 +380,11 @@ namespace QianchuanAuto
             if (chip == null) return;
             // The same font is used for measuring and for display so the computed width fits the
             // text; the width is never below 150.
-            chip.Width = Math.Max(150, TextRenderer.MeasureText(chip.Text, MaterialWeightedFont(11.6f, 600f)).Width + 42);
+            chip.Width = Math.Max(150, TextRenderer.MeasureText(chip.Text, MaterialWeightedFont(11.6f, 600)).Width + 42);
             chip.Height = 44;
             chip.Dock = DockStyle.None;
             chip.Margin = new Padding(0, 0, 10, 0);
-            chip.Font = MaterialWeightedFont(11.6f, 600f);
+            chip.Font = MaterialWeightedFont(11.6f, 600);
             chip.BackColor = AppTheme.Primary;
             chip.ForeColor = Color.White;
             chip.Cursor = Cursors.Default;
@@ -643,6 +643,7 @@ namespace QianchuanAuto
             return Math.Sqrt(sum / left.Length);
         }
 
+#if false // foreign fragment (another object model), nothing calls it
         private async Task<bool> GenerateProductCopywriting(Button trigger)
         {
             string[] images = SelectProductAnalysisImages(currentProduct);
@@ -760,6 +761,7 @@ namespace QianchuanAuto
             }
             return false;
         }
+#endif
 
         private string PostCopywritingRequest(string productId, string productName, string sourceUrl, string[] imagePaths, string campaignGoal)
         {

@@ -11,8 +11,6 @@ using System.Threading.Tasks;
 using System.Windows.Forms;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.WinForms;
-using QianchuanAuto.Carousel;
-using QianchuanAuto.RemoteUi;
 
 namespace QianchuanAuto
 {
@@ -184,7 +182,7 @@ namespace QianchuanAuto
                 || string.Equals(result.Status, "partial", StringComparison.OrdinalIgnoreCase))
             {
                 MaterialProduct completedProduct = products.FirstOrDefault(item =>
-                        string.Equals(item.ProductId, result.ProductId, StringComparison.OrdinalIgnoreCase))
+                        string.Equals(item.Id, result.ProductId, StringComparison.OrdinalIgnoreCase))
                     ?? currentProduct;
                 ApplyStyleUsagePolicyAfterCompletedBatch(completedProduct, result.JobId);
             }

@@ -274,7 +274,7 @@ namespace QianchuanAuto
             // The product is selected before the job is restored, so the job's results load
             // against the matching product. If no product is found, the select step does nothing
             // and the restore still runs.
-            resultsButton.Click += delegate { SelectGenerationRecordProduct(FindProductForGenerationContext(job.ProductId, job.ShopKey, job.PlatformShopId, job.ShopName)); RestoreGenerationJob(job.JobId, false, job); };
+            resultsButton.Click += delegate { SelectGenerationRecordProduct(FindProductForGenerationContext(job.ProductId, job.ShopKey, job.PlatformShopId, job.ShopName)); RestoreGenerationJobAsync(job.JobId, false, job); };
             row.Controls.Add(resultsButton, 3, 0);
             var folderButton = CreateMaterialActionButton("打开目录", false);
             folderButton.Margin = new Padding(8, 22, 8, 22);

@@ -107,7 +107,7 @@ namespace QianchuanAuto
                 foreach (GeneratedAssetItem item in VisibleQianchuanUploadAssets().ToList()) { SetGeneratedAssetSelectedForQianchuan(item, false); qianchuanUploadWorkspaceExcludedItems.Add(QianchuanUploadWorkspaceItemId(item)); }
             } else if (string.Equals(command, "startUpload", StringComparison.OrdinalIgnoreCase)) {
                 qianchuanUploadWorkspaceLog = "正在启动图片上传模块...";
-                await UploadSelectedGeneratedImagesToQianchuanAsync(CurrentQianchuanUploadWorkspacePlan());
+                await UploadGeneratedAssetsToQianchuanCoreAsync(CurrentQianchuanUploadWorkspacePlan());
             } else if (string.Equals(command, "pauseUpload", StringComparison.OrdinalIgnoreCase)) {
                 if (!materialImageUploadInProgress) throw new InvalidOperationException("当前没有正在运行的上传任务。");
                 // Resuming revalidates the currently selected plan. If validation fails, the throw
@@ -196,7 +196,7 @@ namespace QianchuanAuto
                 string plan = qianchuanUploadWorkspacePlanBox == null || qianchuanUploadWorkspacePlanBox.SelectedIndex < 0
                     ? string.Empty
                     : Convert.ToString(qianchuanUploadWorkspacePlanBox.SelectedItem, CultureInfo.CurrentCulture);
-                await UploadSelectedGeneratedImagesToQianchuanAsync(plan);
+                await UploadGeneratedAssetsToQianchuanCoreAsync(plan);
                 RefreshQianchuanImageUploadWorkspace();
                 RefreshQianchuanImageUploadHistoryWorkspace();
             }

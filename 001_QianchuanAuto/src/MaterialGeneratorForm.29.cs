@@ -268,13 +268,13 @@ namespace QianchuanAuto
                 InvalidateVisualSystemConfirmation(currentProduct);
                 SaveMaterialAiCache();
                 RefreshCreativePlanButtonState();
-                var planReady = await EnsureCreativePlanAsync(true);
+                var planReady = await TriggerCreativePlanAsync(true);
                 // Generation runs only after a plan is ready and the visual system is confirmed,
                 // in that order. A failed or cancelled plan stops here, which skips the final
                 // refresh.
                 if (!planReady) return;
                 ConfirmCurrentVisualSystem();
-                GenerateMaterials();
+                GenerateMaterialImages();
             }
             else if (string.Equals(command, "advanced", StringComparison.OrdinalIgnoreCase))
             {
@@ -282,13 +282,13 @@ namespace QianchuanAuto
             }
             else if (string.Equals(command, "analyze", StringComparison.OrdinalIgnoreCase))
             {
-                RunCombinedProductAnalysis(combinedAnalysisButton);
+                TriggerProductAnalysis(combinedAnalysisButton);
             }
             else if (string.Equals(command, "creativePlan", StringComparison.OrdinalIgnoreCase))
             {
                 // Passes whether a plan is already ready, so an existing plan is not silently
                 // rebuilt.
-                await EnsureCreativePlanAsync(IsCreativePlanReady());
+                await TriggerCreativePlanAsync(IsCreativePlanReady());
             }
             else if (string.Equals(command, "confirmVisual", StringComparison.OrdinalIgnoreCase))
             {
@@ -296,13 +296,13 @@ namespace QianchuanAuto
                 // place. Otherwise it builds a plan first and gives up without confirming if that
                 // fails.
                 var ready = IsCreativePlanReady() && HasChosenStyleOrGeneratedVisualSystem(currentProduct);
-                if (!ready) ready = await EnsureCreativePlanAsync(false);
+                if (!ready) ready = await TriggerCreativePlanAsync(false);
                 if (!ready) return;
                 ConfirmCurrentVisualSystem();
             }
             else if (string.Equals(command, "generate", StringComparison.OrdinalIgnoreCase))
             {
-                GenerateMaterials();
+                GenerateMaterialImages();
             }
             else if (string.Equals(command, "showRecords", StringComparison.OrdinalIgnoreCase))
             {
@@ -353,7 +353,7 @@ namespace QianchuanAuto
 
         private async void UploadSelectedGeneratedImagesToQianchuanSafe()
         {
-            try { await UploadSelectedGeneratedImagesToQianchuanAsync(null); }
+            try { await UploadGeneratedAssetsToQianchuanCoreAsync(null); }
             catch (Exception ex) { BrowserStability.Log("event-boundary", ex); }
         }
     }

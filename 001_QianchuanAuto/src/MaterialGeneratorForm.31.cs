@@ -23,7 +23,7 @@ namespace QianchuanAuto
         {
             try
             {
-                await EnsureCreativePlanAsync(true);
+                await TriggerCreativePlanAsync(true);
             }
             catch (Exception exception)
             {
@@ -38,7 +38,7 @@ namespace QianchuanAuto
                 // Clears the previous inline error before retrying so a stale message does not
                 // stay on screen next to the refreshed plan.
                 materialInlineError = string.Empty;
-                await EnsureCreativePlanAsync(true);
+                await TriggerCreativePlanAsync(true);
             }
             catch (Exception exception)
             {
@@ -46,6 +46,7 @@ namespace QianchuanAuto
             }
         }
 
+#if false // foreign fragment (another object model), nothing calls it
         private void AddInlineStyleRecommendationRows(FlowLayoutPanel panel, QianchuanCreativePlan plan)
         {
             panel.Controls.Add(UiFactory.Muted("完整商品详情包（品牌、类目、卖点、主图、详情和 LEO）"));
@@ -69,8 +70,10 @@ namespace QianchuanAuto
                 AddInlineStyleRecommendationRow(panel, recommendation);
             }
         }
+#endif
 
         // 一条推荐方向：内容方向 + 理由 + 【选用方向】
+#if false // foreign fragment (another object model), nothing calls it
         private void AddInlineStyleRecommendationRow(FlowLayoutPanel panel, QianchuanStyleRecommendation recommendation)
         {
             RoundedPanel card = new RoundedPanel();
@@ -107,10 +110,10 @@ namespace QianchuanAuto
                     materialInlineError = string.Empty;
                     if (IsFastPlanningMode(currentProduct) && !IsAnalysisReadyForMode(currentProduct))
                     {
-                        RunCombinedProductAnalysis(useStyle);
+                        TriggerProductAnalysis(useStyle);
                         return;
                     }
-                    await EnsureCreativePlanAsync(true);
+                    await TriggerCreativePlanAsync(true);
                 }
                 catch (Exception exception)
                 {
@@ -136,6 +139,7 @@ namespace QianchuanAuto
             card.Controls.Add(useStyle);
             panel.Controls.Add(card);
         }
+#endif
 
         private void UpdateInlineStyleRecommendationSelection()
         {
@@ -143,15 +147,17 @@ namespace QianchuanAuto
             if (stylePanelHost == null) return;
             // When the style subpanel is active the whole next-steps area is rebuilt. Otherwise
             // rows are added to the existing host without clearing it first.
+#if false // the rows belong to the foreign style-panel fragment above
             if (nextStepSubpanel == NextStepSubpanel.StylePanel) RenderStreamlinedNextSteps();
             else AddInlineStyleRecommendationRows(stylePanelHost, currentProduct == null ? null : currentProduct.CachedCreativePlan);
+#endif
         }
 
         private async void RecommendStylesButton_Click(object sender, EventArgs e)
         {
             try
             {
-                await EnsureCreativePlanAsync(true);
+                await TriggerCreativePlanAsync(true);
             }
             catch (Exception exception)
             {
@@ -159,6 +165,7 @@ namespace QianchuanAuto
             }
         }
 
+#if false // foreign fragment (another object model), nothing calls it
         private async void GenerateMaterialButton_Click(object sender, EventArgs e)
         {
             try
@@ -171,6 +178,7 @@ namespace QianchuanAuto
                 BrowserStability.Log("event-boundary", exception);
             }
         }
+#endif
 
         // 商品同步入口：有内置浏览器同步时更新共享商品库；否则运行本地同步脚本并读取 TSV。
         private async void SyncProductsButton_Click(object sender, EventArgs e)
@@ -416,6 +424,7 @@ namespace QianchuanAuto
             });
         }
 
+#if false // foreign fragment (another object model), nothing calls it
         private async void EvaluationButton_Click(object sender, EventArgs e)
         {
             try
@@ -427,7 +436,9 @@ namespace QianchuanAuto
                 BrowserStability.Log("event-boundary", exception);
             }
         }
+#endif
 
+#if false // foreign fragment (another object model), nothing calls it
         private void HandleEvaluationPrimaryAction()
         {
             // Checks run in priority order: retryable first, then active evaluation, then
@@ -448,5 +459,6 @@ namespace QianchuanAuto
             else if (materialEvaluationButton != null) materialEvaluationButton.Text = "生成质检";
             UpdateEvaluationControlsState(currentProduct);
         }
+#endif
     }
 }

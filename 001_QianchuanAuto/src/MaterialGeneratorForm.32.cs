@@ -218,7 +218,7 @@ namespace QianchuanAuto
             {
                 materialInlineError = string.Empty;
                 materialStyleSelectionVisible = false;
-                await EnsureCreativePlanAsync(true).ConfigureAwait(true);
+                await TriggerCreativePlanAsync(true).ConfigureAwait(true);
             }
             finally
             {

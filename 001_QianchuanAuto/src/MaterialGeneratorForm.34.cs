@@ -28,7 +28,7 @@ namespace QianchuanAuto
         /// automatic restores load the job here, attach it to its product and resume polling while
         /// it is still running.
         /// </summary>
-        private async Task OpenGenerationRecordAsync(string jobId, bool automatic, GenerationJobListItem knownJob = null)
+        private async Task RestoreGenerationJobAsync(string jobId, bool automatic, GenerationJobListItem knownJob = null)
         {
             if (!automatic)
             {

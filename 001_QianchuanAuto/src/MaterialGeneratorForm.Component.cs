@@ -237,7 +237,7 @@ namespace QianchuanAuto
             {
                 // An async void handler must catch everything; an escaped exception would reach
                 // the message loop and could crash the form.
-                await EnsureCreativePlanAsync(true);
+                await TriggerCreativePlanAsync(true);
             }
             catch (Exception ex)
             {
@@ -251,7 +251,7 @@ namespace QianchuanAuto
             {
                 materialInlineError = string.Empty;
                 // The assistant is only re-rendered when the creative plan was not ensured.
-                if (!await EnsureCreativePlanAsync(true)) RenderAiAssistant();
+                if (!await TriggerCreativePlanAsync(true)) RenderAiAssistant();
             }
             catch (Exception ex)
             {

@@ -37,7 +37,7 @@ namespace QianchuanAuto
             // Remember the position of the chosen style so that after a fast analysis the same
             // slot in the rebuilt library list can be reselected; -1 when nothing matched.
             int selectedStyleIndexBeforeAnalysis = requestProduct.StyleRecommendations.FindIndex(style =>
-                string.Equals(style.Id, requestProduct.SelectedStyleId, StringComparison.OrdinalIgnoreCase) ||
+                string.Equals(style.StyleId, requestProduct.SelectedStyleId, StringComparison.OrdinalIgnoreCase) ||
                 string.Equals(style.Name, requestProduct.SelectedStyleName, StringComparison.OrdinalIgnoreCase));
             string[] analysisImages = SelectProductAnalysisImages(requestProduct);
             if (analysisImages.Length == 0)
@@ -336,7 +336,7 @@ namespace QianchuanAuto
                 bool forceRefresh = false;
                 while (true)
                 {
-                    bool planned = await EnsureCreativePlanAsync(forceRefresh);
+                    bool planned = await TriggerCreativePlanAsync(forceRefresh);
                     if (!planned)
                     {
                         return;

@@ -16,6 +16,7 @@ namespace QianchuanAuto
 {
     internal sealed partial class MaterialGeneratorForm
     {
+#if false // foreign fragment (history-entry generator model); the retry of the job model is in MaterialGeneratorForm.GapsA.cs
         private async System.Threading.Tasks.Task RetrySingleGenerationSlot(int slot)
         {
             if (slot < 0 || currentHistoryEntry == null || currentHistoryEntry.ImageUrls == null)
@@ -92,6 +93,7 @@ namespace QianchuanAuto
             // resolution, source and account directory.
             await GenerateMaterialSlot(slot, asset, stateText, currentModel, currentMode, currentResolution, currentSource, 1, GenerationHistoryEntriesSnapshot(), currentGenerationAccountDirectory);
         }
+#endif
 
         private void ResizeTemplateGalleryCards()
         {

@@ -22,10 +22,10 @@ namespace QianchuanAuto
             for (int i = 0; i < names.GetLength(0); i++)
             {
                 if (FindProductByGoodsId(names[i, 0]) != null) continue;
-                QianchuanProduct product = new QianchuanProduct();
-                product.GoodsId = names[i, 0];
+                MaterialProduct product = new MaterialProduct();
+                product.Id = names[i, 0];
                 product.Name = names[i, 1];
-                product.PriceRange = names[i, 2];
+                product.Price = names[i, 2];
                 product.Ctr = names[i, 3];
                 product.Orders = names[i, 4];
                 product.Focus = "点击详情和千川质检查看差异";
@@ -44,9 +44,9 @@ namespace QianchuanAuto
         /// Creates a single standalone demo product that is not added to the list. Its id matches
         /// the first row above, but its text fields differ.
         /// </summary>
-        private QianchuanProduct CreateMockProduct()
+        private MaterialProduct CreateMockProduct()
         {
-            return new QianchuanProduct { GoodsId = "MOCK001", Name = "樱桃手机平替磁吸充电宝", PriceRange = "¥59-69", Ctr = "52.6%", Orders = "157", Score = 8.4, Fresh = false, Cached = false, RealData = false, Focus = "同款客户核心卖点会自动在这里汇总", Evaluation = "缺少客户原始数据时会标记，不会把系统文案混进客户展示区。", Recommendation = "先补充商品标题、价格和真实卖点，再查看实际视频建议。" };
+            return new MaterialProduct { Id = "MOCK001", Name = "樱桃手机平替磁吸充电宝", Price = "¥59-69", Ctr = "52.6%", Orders = "157", Score = 8.4, Fresh = false, Cached = false, RealData = false, Focus = "同款客户核心卖点会自动在这里汇总", Evaluation = "缺少客户原始数据时会标记，不会把系统文案混进客户展示区。", Recommendation = "先补充商品标题、价格和真实卖点，再查看实际视频建议。" };
         }
         /// <summary>
         /// The labels are set after SelectFirstProduct so the demo warning replaces the title and

@@ -19,6 +19,7 @@ namespace QianchuanAuto
 {
     internal sealed partial class MaterialGeneratorForm
     {
+#if false // third upload path; MaterialGeneratorForm.Component.cs is built
         /// <summary>由主窗体在素材图像换页成功后调用，用本机独立流程上传到巨量。</summary>
         public bool TryStartMaterialImageUploadFromHost(string requestedPlanName)
         {
@@ -26,7 +27,9 @@ namespace QianchuanAuto
             // is the same as the async variant's.
             return TryStartMaterialImageUploadFromHostAsync(requestedPlanName).GetAwaiter().GetResult();
         }
+#endif
 
+#if false // third upload path; MaterialGeneratorForm.Component.cs is built
         /// <summary>从主窗体上传图片素材；主窗体不再复用素材库网页上传流程。</summary>
         public async Task<bool> TryStartMaterialImageUploadFromHostAsync(string requestedPlanName)
         {
@@ -65,7 +68,9 @@ namespace QianchuanAuto
             }
             return await StartQianchuanImageUploadAsync(request, batch);
         }
+#endif
 
+#if false // third upload path; MaterialGeneratorForm.Component.cs is built
         /// <summary>使用主窗体任务自己的七牛 Token 上传素材图片，不依赖左侧素材库网页状态。</summary>
         public async Task<QianchuanImageUploadResult> UploadMaterialImageForHostTaskAsync(Image image, string fileName, string platformType, long accountId, string objectName, string directoryId, CancellationToken cancellationToken)
         {
@@ -119,7 +124,9 @@ namespace QianchuanAuto
             }
             return result;
         }
+#endif
 
+#if false // third upload path; MaterialGeneratorForm.Component.cs is built
         /// <summary>仅用于素材图像换页；普通素材库右键上传仍走原有 context/file-path 流程。</summary>
         private async Task<bool> StartQianchuanImageUploadAsync(QianchuanImageUploadRequest request, List<GeneratedAssetItem> batch)
         {
@@ -179,7 +186,9 @@ namespace QianchuanAuto
                 UpdateMaterialGallerySelectionText();
             }
         }
+#endif
 
+#if false // third upload path; MaterialGeneratorForm.Component.cs is built
         /// <summary>生成单个素材的上传进度回调；仅当该素材仍是本轮上传的当前项时刷新界面。</summary>
         private Action<QianchuanUploadProgress> CreateMaterialImageUploadProgressHandler(GeneratedAssetItem capturedAsset, int capturedIndex, CancellationTokenSource capturedUploadCancellation, Func<GeneratedAssetItem> activeUploadAsset, ICollection<GeneratedAssetItem> selected)
         {
@@ -228,5 +237,6 @@ namespace QianchuanAuto
                 apply();
             };
         }
+#endif
     }
 }

@@ -6,6 +6,7 @@ namespace QianchuanAuto
 {
     internal sealed partial class MaterialGeneratorForm
     {
+#if false // duplicate: the copy the callers use is built
         /// <summary>刷新图片素材上传共用页的当前账户与千川 Token 展示。</summary>
         private void RefreshQianchuanImageUploadWorkspaceState()
         {
@@ -40,6 +41,7 @@ namespace QianchuanAuto
             }
             RefreshMaterialWebCaptureState();
         }
+#endif
 
     }
 }

@@ -143,7 +143,7 @@ namespace QianchuanAuto
             qianchuanUploadWorkspaceStartButton.Dock = DockStyle.Fill;
             qianchuanUploadWorkspaceStartButton.Margin = new Padding(0, TemplateY(6), 0, 0);
             // Awaiting inside the handler keeps the upload's continuation on the UI thread.
-            qianchuanUploadWorkspaceStartButton.Click += async (sender, args) => await StartQianchuanImageUploadAsync();
+            qianchuanUploadWorkspaceStartButton.Click += async (sender, args) => await StartQianchuanImageUploadWorkspaceAsync(true);
             grid.Controls.Add(qianchuanUploadWorkspaceStartButton, 0, 5);
             card.Controls.Add(grid);
             return card;
@@ -172,6 +172,7 @@ namespace QianchuanAuto
             finally { qianchuanUploadWorkspacePlanBox.EndUpdate(); }
         }
 
+#if false // duplicate: the copy the callers use is built
         private async Task<bool> RefreshQianchuanImageUploadPlansFromPlatformAsync()
         {
             // A configured user id that is not an integer aborts the refresh with false, before
@@ -192,6 +193,7 @@ namespace QianchuanAuto
             }
             catch (Exception ex) { WriteRuntimeLog("creative_upload_companion_refresh_list_failed", ex.Message); return false; }
         }
+#endif
 
         private void RefreshQianchuanImageUploadWorkspace()
         {

@@ -458,7 +458,7 @@ namespace QianchuanAuto
             }
 
             initialMaterialContentReadyReported = true;
-            var handler = fwy;
+            var handler = InitialMaterialContentReady;
             if (handler != null)
             {
                 handler();
@@ -477,7 +477,7 @@ namespace QianchuanAuto
             }
 
             initialMaterialContentFailureReported = true;
-            var handler = fwz;
+            var handler = InitialMaterialContentFailed;
             if (handler != null)
             {
                 handler(string.IsNullOrWhiteSpace(message) ? "千川素材加载失败。" : message);
@@ -598,7 +598,7 @@ namespace QianchuanAuto
                 Path.Combine(DataRoot, "webview2_ui", "material-upload"),
                 QianchuanImageUploadThumbnailCacheDirectory(),
                 () => ProductCardState(BuildQianchuanImageUploadWebState(), false),
-                (command, payload) => ProductCardCommand(command, payload, HandleQianchuanImageUploadWebCommandAsync),
+                (command, payload) => HandleBridgeMessageAsync(command, payload, HandleQianchuanImageUploadWebCommandAsync),
                 AddDroppedImagesToQianchuanUploadWorkspace);
             materialUploadTabPage.Controls.Add(materialUploadWebHost);
             // Chrome is refreshed whenever the host switches between its web presentation and the
@@ -627,7 +627,7 @@ namespace QianchuanAuto
                 Path.Combine(DataRoot, "webview2_ui", "material-upload-history"),
                 QianchuanImageUploadThumbnailCacheDirectory(),
                 () => ProductCardState(BuildQianchuanImageUploadHistoryWebState(), false),
-                (command, payload) => ProductCardCommand(command, payload, HandleQianchuanImageUploadHistoryWebCommandAsync));
+                (command, payload) => HandleBridgeMessageAsync(command, payload, HandleQianchuanImageUploadHistoryCommandAsync));
             materialHistoryTabPage.Controls.Add(materialUploadHistoryWebHost);
             materialUploadHistoryWebHost.PresentationFallbackChanged += RefreshProductCardChrome;
             materialUploadHistoryWebHost.Show();

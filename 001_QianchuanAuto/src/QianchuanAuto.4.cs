@@ -18,9 +18,6 @@ using System.Web.Script.Serialization;
 using System.Windows.Forms;
 
 namespace QianchuanAuto {
-// VideoBatchProcessForm (issue 13) comes into the build with the rest of that form; until then
-// only the remix types below are compiled from this file.
-#if VIDEO_BATCH_FORM
 internal sealed partial class VideoBatchProcessForm : Form {
         private async Task<PreparedVideoBatch> PrepareBatchManifestAsync(
             List<VideoBatchItem> queue,
@@ -136,9 +133,9 @@ internal sealed partial class VideoBatchProcessForm : Form {
             var copies = GetCopiesCount();
             // Lists are copied so the worker thread gets snapshots unaffected by later template
             // reloads on the UI thread.
-            var batchTemplates = (mode == VideoBatchMode.SmartHybrid ? smartTemplates : templates).ToList();
+            var batchTemplates = (mode == VideoBatchMode.SmartAuto ? smartTemplates : templates).ToList();
             var legacyFusionTemplates = templates.ToList();
-            if (mode == VideoBatchMode.SmartHybrid && batchTemplates.Count == 0) {
+            if (mode == VideoBatchMode.SmartAuto && batchTemplates.Count == 0) {
                 InlineWorkspaceFeedback.Notice(this, "智能处理参数库为空，请检查 xiaoxiong-v3-template.json，或在高级设置中切换处理方案。", "视频批处理", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 return;
             }
@@ -258,7 +255,6 @@ internal sealed partial class VideoBatchProcessForm : Form {
             }
         }
     }
-#endif
 internal sealed class RemixSourceItem : IDisposable {
         /// <summary>
         /// Lets a caller restore a known id instead of the fresh GUID assigned by the main

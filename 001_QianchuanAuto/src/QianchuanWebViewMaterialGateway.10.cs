@@ -43,6 +43,7 @@ namespace QianchuanAuto
                 string readerSnapshot = PlanKey(session, task.Snapshot.TargetPlanId) + "\n" + productId;
                 bool firstRead = true;
                 string titleWarning = string.Empty;
+                var context = new InitialPlanTitleContext { Parameters = parameters, Mode = mode, CurrentDetail = currentDetail, Session = session, Task = task, VideoId = videoId, Video = video };
                 bool changed = await planTitleInitializer.EnsureAsync(
                     readerSnapshot,
                     mode,
@@ -63,7 +64,7 @@ namespace QianchuanAuto
                     },
                     delegate
                     {
-                        return testTitle();
+                        return PrepareInitialTitle(context, out titleWarning);
                     },
                     async delegate (string titleText, CancellationToken token)
                     {
@@ -125,11 +126,10 @@ namespace QianchuanAuto
                     {
                         // The title and the video go in one request, so the video is bound in the
                         // same step that adds the title.
-                        return SubmitPlanTitleAndVideoAsync(
+                        return PostInitialPlanCreateAsync(
                             session,
                             task,
-                            BuildInitialTitleAndVideoBody(
-                                task.Snapshot.TargetPlanId, productId, titleText, videoId, video),
+                            productId, titleText, videoId, video, context.CurrentDetail,
                             submitToken);
                     },
                     cancellationToken,
@@ -138,7 +138,7 @@ namespace QianchuanAuto
                         // Used to check whether the video is already on the plan for this product.
                         // A successful submit whose response was lost can then be recognised
                         // instead of being written again.
-                        return HasPlanVideoAsync(session, task, productId, videoId, verifyToken);
+                        return ConfirmInitialPlanMaterialsAbsentAsync(context, productId, verifyToken);
                     },
                     true).ConfigureAwait(false);
                 if (changed)

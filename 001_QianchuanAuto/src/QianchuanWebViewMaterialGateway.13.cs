@@ -72,7 +72,7 @@ namespace QianchuanAuto {
                     HttpStatus=result.Status,
                     ResponseSha256=responseDigest,
                     ResponseShape=stage=="video-info"?VideoMetadataShape(result.Body):QianchuanTransport.SafeResponseShape(QianchuanOrigin+path,result.Status,result.Body),
-                    ProductIds=stage=="plan-add" && IsSuccess(result)?ReadSubmittedProductIds(body):null,
+                    ProductIds=stage=="plan-add" && IsSuccess(result)?ReadSubmittedProductIds(body).ToList():null,
                     PlatformCode=EvidencePlatformCode(result.Body),
                     VideoId=task.PlatformVideoId,
                     MaterialId=task.PlatformMaterialId,

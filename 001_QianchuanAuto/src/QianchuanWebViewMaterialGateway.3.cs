@@ -304,7 +304,15 @@ namespace QianchuanAuto
         /// The existing store and backup are captured first and restored in finally, because this
         /// test writes to the real data root.
         /// </summary>
-        internal static async Task<string> RunPlanTitleInitializationSelfTestsAsync(string testDataRoot)
+        internal static Task<string> RunPlanTitleInitializationSelfTestsAsync(string testDataRoot)
+        {
+            return RunPlanTitleInitializationSelfTestAsync(testDataRoot);
+        }
+
+        // The checks below are written against the transport-session model (UploadFlow resume
+        // keys); the gateway's own plan-title test is RunPlanTitleInitializationSelfTestAsync (.12).
+#if QIANCHUAN_TRANSPORT_SESSION_MODEL
+        internal static async Task<string> RunTransportPlanTitleInitializationSelfTestsAsync(string testDataRoot)
         {
             string root = Path.Combine(testDataRoot, "one_cut", "background", "v1");
             string planTitleStore = Path.Combine(root, "plan-title-initializations.json");
@@ -391,12 +399,25 @@ namespace QianchuanAuto
             }
         }
 
+#endif
+
         /// <summary>
         /// Registers a fake shared session for advertiser folder 101 and checks the lease
         /// lifecycle: extraction, loss of the lease after the advertiser changes, and restoration
         /// after re-registering. The finally block stops the browser and clears the registration.
         /// </summary>
         internal static async Task<string> RunSharedSessionLeaseSelfTestsAsync()
+        {
+            using (QianchuanWebViewMaterialGateway gateway = new QianchuanWebViewMaterialGateway(account => null))
+            {
+                return await gateway.SharedGateSelfTestAsync().ConfigureAwait(false);
+            }
+        }
+
+        // The checks below are written against the transport-session model (LoginSharedSessions,
+        // VOD bridge scripts); the gateway's own lease test is SharedGateSelfTestAsync.
+#if QIANCHUAN_TRANSPORT_SESSION_MODEL
+        internal static async Task<string> RunTransportSharedSessionLeaseSelfTestsAsync()
         {
             const string account = "lease-test-account";
             AccountSession session = new AccountSession(account) { QianchuanAdvertiserIdInMemory = "101" };
@@ -791,6 +812,8 @@ namespace QianchuanAuto
             }
         }
 
+#endif
+
         /// <summary>
         /// The key combines the advertiser of the session's live upload context with the plan id,
         /// separated by a newline. The same plan id under two advertisers therefore gets two
@@ -886,7 +909,17 @@ namespace QianchuanAuto
         /// Ensures the target plan has a first title before videos are bound. Returns the source
         /// notice from title preparation, or null when the plan only needed verification.
         /// </summary>
-        private async Task<string> EnsureExistingPlanTitlesAsync(AccountSession session, OneCutBackgroundMaterialTask task,
+        private Task<string> EnsureExistingPlanTitlesAsync(AccountSession session, OneCutBackgroundMaterialTask task,
+            CancellationToken cancellationToken, bool requireAvailableTitles = false)
+        {
+            return PreflightPublishAsync(session, task, cancellationToken, requireAvailableTitles);
+        }
+
+        // The title commit below is written against the transport-session model; the gateway
+        // checks titles in PreflightPublishAsync and commits them with the first video
+        // (VerifyNewPlanTitleAndCommitAsync).
+#if QIANCHUAN_TRANSPORT_SESSION_MODEL
+        private async Task<string> EnsureTransportPlanTitlesAsync(AccountSession session, OneCutBackgroundMaterialTask task,
             CancellationToken cancellationToken, bool requireAvailableTitles = false)
         {
             Dictionary<string, object> parameters = DeserializeObject(task.Snapshot.UploadParametersJson);
@@ -983,11 +1016,24 @@ namespace QianchuanAuto
             }
         }
 
+#endif
+
         /// <summary>
         /// Reads the plan, narrows its product candidates to single-title creative groups when any
         /// are listed, remembers the product, and then requires a title for this task's group.
         /// </summary>
         private async Task VerifyExistingPlanTitlesAsync(AccountSession session, OneCutBackgroundMaterialTask task,
+            CancellationToken cancellationToken)
+        {
+            Dictionary<string, object> detail = await ReadPlanDetailAsync(session, task.Snapshot.TargetPlanId, cancellationToken).ConfigureAwait(false);
+            IList<string> productIds = ReadProductIds(detail);
+            if (productIds.Count == 0) throw new OneCutPlatformNonRetryableException("PLAN_PRODUCT_REQUIRED", "目标计划没有可绑定的商品配置，已停止上传。");
+            RequireExistingPlanTitles(detail, productIds);
+        }
+
+        // The plan read below is written against the transport-session model.
+#if QIANCHUAN_TRANSPORT_SESSION_MODEL
+        private async Task VerifyTransportPlanTitlesAsync(AccountSession session, OneCutBackgroundMaterialTask task,
             CancellationToken cancellationToken)
         {
             string body = BuildPlanTitleBodyWithoutProductFields(task.Snapshot.GroupId);
@@ -1018,6 +1064,8 @@ namespace QianchuanAuto
             // null is passed to RequireExistingPlanTitles.
             RequireExistingPlanTitles(result.Values.FirstOrDefault(plan => ReadAdDetailCandidates(plan).Length > 0), new[] { task.Snapshot.GroupId });
         }
+
+#endif
 
         /// <summary>
         /// Gate for every platform call. Failure reasons are ordered from coarsest to finest:

@@ -38,7 +38,15 @@ namespace QianchuanAuto
         /// endpoint. Any other failure ends the loop at once. The first successful read decides how
         /// the video is registered on the plan.
         /// </summary>
-        private async Task<Dictionary<string, object>> ReadPlanWithEvidenceAsync(AccountSession session, OneCutBackgroundMaterialTask task, string videoId, CancellationToken token)
+        private Task<Dictionary<string, object>> ReadPlanWithEvidenceAsync(AccountSession session, OneCutBackgroundMaterialTask task, string videoId, CancellationToken token)
+        {
+            return FetchPlanAdDetailAsync(session, task, videoId, token);
+        }
+
+        // The three-endpoint read below is written against the transport-session model
+        // (QianchuanTransport.Current); the gateway reads the plan through the page session.
+#if QIANCHUAN_TRANSPORT_SESSION_MODEL
+        private async Task<Dictionary<string, object>> ReadTransportPlanWithEvidenceAsync(AccountSession session, OneCutBackgroundMaterialTask task, string videoId, CancellationToken token)
         {
             const string promotionPath = "/ad/api/pmc/v1/uni-promotion/material/get-ad-material-counts";
             const string modifyPath = "/ad/api/ocean/v1/modify/get";
@@ -109,6 +117,7 @@ namespace QianchuanAuto
             RequireUnifiedReadSuccess(last, modifyPath + "/", token);
             throw new InvalidOperationException();
         }
+#endif
 
         internal static bool IsBareReadAccessRejection(int status, string body, string path)
         {
@@ -116,6 +125,7 @@ namespace QianchuanAuto
                 && string.Equals((body ?? string.Empty).Trim(), "Forbidden", StringComparison.OrdinalIgnoreCase)
                 && QianchuanTransport.IsReadEndpoint(QianchuanOrigin + (path ?? string.Empty));
         }
+
 
         /// <summary>
         /// Checks are applied in a fixed order: cancellation, no response, login, captcha, bare

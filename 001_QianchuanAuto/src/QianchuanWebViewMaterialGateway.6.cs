@@ -42,7 +42,7 @@ namespace QianchuanAuto {
             // isn't library-only; a fully confirmed binding with a material ID ends the lookup
             // early.
             if (!string.IsNullOrWhiteSpace(task.PlatformVideoId) && !MaterialManagerPolicy.LibraryOnly(task)) {
-                remembered = await FindVerifiedPlanBindingAsync(session, task, cancellationToken).ConfigureAwait(false);
+                remembered = await TryReadExistingTitledMaterialAsync(session, task, cancellationToken).ConfigureAwait(false);
                 if (remembered?.BindingConfirmed == true && !string.IsNullOrWhiteSpace(remembered.PlatformMaterialId)) {
                     PublishCheckpoint(task, remembered);
                     return remembered;

@@ -70,7 +70,7 @@ namespace QianchuanAuto
             {
                 // The upload's own metadata is passed along as a fallback source; 3 is the attempt
                 // count for reading playback details.
-                video = await ReadPlayableVideoAsync(session, task, videoId, 3, cancellationToken, (upload == null) ? null : upload.VideoMetadataJson).ConfigureAwait(continueOnCapturedContext: false);
+                video = await DeserializeFreshPlanVideoInfoAsync(session, task, videoId, 3, (upload == null) ? null : upload.VideoMetadataJson, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
             }
             if (video == null)
             {
@@ -121,7 +121,7 @@ namespace QianchuanAuto
                             });
                             // Metadata read earlier belongs to the old id, so playback details are
                             // read again for the canonical one.
-                            video = await ReadPlayableVideoAsync(session, task, videoId, 3, cancellationToken, null).ConfigureAwait(continueOnCapturedContext: false);
+                            video = await DeserializeFreshPlanVideoInfoAsync(session, task, videoId, 3, null, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
                             if (video == null)
                             {
                                 throw new OneCutPlatformUploadUncertainException("素材库已返回重复视频的标准 Vid，但播放信息仍在生成；后续只核验，不会重复上传。");

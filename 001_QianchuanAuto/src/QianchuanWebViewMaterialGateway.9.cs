@@ -205,5 +205,40 @@ namespace QianchuanAuto
             }
             return PrepareInitialPlanTitle(context.Mode, manual, out titleWarning);
         }
+
+        /// <summary>
+        /// A resumed task carries the ids an earlier pass committed; they fill whatever the
+        /// incoming result lacks, so a rerun continues instead of uploading again.
+        /// </summary>
+        private Task LoadCommittedResumeCheckpointAsync(OneCutBackgroundMaterialTask task, OneCutPlatformUploadResult upload, CancellationToken cancellationToken)
+        {
+            cancellationToken.ThrowIfCancellationRequested();
+            if (upload != null)
+            {
+                if (string.IsNullOrWhiteSpace(upload.PlatformVideoId)) upload.PlatformVideoId = task.PlatformVideoId;
+                if (string.IsNullOrWhiteSpace(upload.PlatformMaterialId)) upload.PlatformMaterialId = task.PlatformMaterialId;
+            }
+            return Task.FromResult(true);
+        }
+
+        /// <summary>
+        /// A product of the plan has an earlier first-title-and-video submission whose outcome
+        /// the title journal has not settled.
+        /// </summary>
+        private bool HasOriginUpload(string planKey, string productId)
+        {
+            return planTitleInitializer.HasPending(planKey + "\n" + productId);
+        }
+
+        /// <summary>
+        /// The plan-title journal the initializer keeps under a data root, read back as stored.
+        /// </summary>
+        private static Dictionary<string, object> ReadPlanTitleJournal(string dataRoot)
+        {
+            string path = System.IO.Path.Combine(System.IO.Path.GetFullPath(dataRoot), "one_cut", "background", "v1", "plan-title-initializations.json");
+            if (!System.IO.File.Exists(path)) return new Dictionary<string, object>(StringComparer.Ordinal);
+            return CreateSerializer().DeserializeObject(System.IO.File.ReadAllText(path, System.Text.Encoding.UTF8)) as Dictionary<string, object>
+                ?? new Dictionary<string, object>(StringComparer.Ordinal);
+        }
     }
 }

@@ -32,13 +32,13 @@ namespace QianchuanAuto {
             if(productIds.Count==0)throw new OneCutPlatformNonRetryableException("PLAN_PRODUCT_REQUIRED","目标计划没有可绑定的商品配置，已停止上传。");
             // Only products with an earlier origin upload go through pending recovery before
             // titles are checked.
-            if(productIds.Any(id=>HasOriginUpload(session,id))){
+            if(productIds.Any(id=>HasOriginUpload(planKey,id))){
                 Dictionary<string,object> recoveryCounts=null;
                 // Plan material counts are fetched lazily, once, and only if the initializer
                 // actually asks about a product. The local function captures pendingProducts,
                 // which is assigned just below and before any call.
                 IReadOnlyDictionary<string,string> pendingProducts;async Task<bool> ProductSafeAsync(string scope,CancellationToken token){if(recoveryCounts==null)recoveryCounts=await ReadPlanMaterialCountsAsync(session,task,token).ConfigureAwait(false);return CanProveEmptyPlanMaterials(detail,recoveryCounts,task.Snapshot.TargetPlanId,new[]{pendingProducts[scope]},true);}
-                pendingProducts=productIds.Where(id=>HasOriginUpload(session,id)).ToDictionary(id=>id,id=>id,StringComparer.Ordinal);
+                pendingProducts=productIds.Where(id=>HasOriginUpload(planKey,id)).ToDictionary(id=>planKey+"\n"+id,id=>id,StringComparer.Ordinal);
                 await planTitleInitializer.EnsurePendingRecoveryReadyAsync(pendingProducts.Keys,ProductSafeAsync,cancellationToken).ConfigureAwait(false);
                 if(requireAvailableTitles){
                     var parameters=DeserializeObject(task.Snapshot.UploadParametersJson);

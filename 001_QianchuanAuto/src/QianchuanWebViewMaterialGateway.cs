@@ -247,6 +247,17 @@ namespace QianchuanAuto
         public async Task<OneCutPlatformUploadResult> FindExistingAsync(OneCutBackgroundMaterialTask task, CancellationToken cancellationToken) {
             if (disposed) throw new ObjectDisposedException("QianchuanWebViewMaterialGateway");
             cancellationToken.ThrowIfCancellationRequested();
+            using (await AcquireSessionLeaseAsync(task, cancellationToken).ConfigureAwait(false)) {
+                return await FindExistingUploadAsync(task, cancellationToken).ConfigureAwait(false);
+            }
+        }
+
+        // The lookup below is written against the transport-session model; the gateway's own
+        // lookup through the page session is FindExistingUploadAsync (.6).
+#if QIANCHUAN_TRANSPORT_SESSION_MODEL
+        public async Task<OneCutPlatformUploadResult> FindExistingTrajectoryUploadAsync(OneCutBackgroundMaterialTask task, CancellationToken cancellationToken) {
+            if (disposed) throw new ObjectDisposedException("QianchuanWebViewMaterialGateway");
+            cancellationToken.ThrowIfCancellationRequested();
             AccountSession session = RequireSession(task);
             QuickUploadRouteConsistency.Verify(task, OneCutUploadOperationKind.UploadPrepare, QuickSessionCommand.Prepare);
             using (await AcquireSessionLeaseAsync(task, cancellationToken).ConfigureAwait(false)) {
@@ -276,6 +287,8 @@ namespace QianchuanAuto
                     PlatformVideoEvidenceJson = CreateSerializer().Serialize(item) };
             }
         }
+
+#endif
 
         // The second copy of these members, written against a transport-session model the
         // rest of the gateway does not have; the class builds the copies in the .5, .7 and
@@ -421,10 +434,10 @@ namespace QianchuanAuto
             // gate. Work on one plan is serialized, while different plans on the same account can
             // proceed in turn under the lease.
             await LoadCommittedResumeCheckpointAsync(task, upload, cancellationToken).ConfigureAwait(false);
-            SemaphoreSlim gate = PlanCommitGate(task.PlanId);
+            SemaphoreSlim gate = GetPlanGate(PlanKey(session, task.Snapshot.TargetPlanId));
             await gate.WaitAsync(cancellationToken).ConfigureAwait(false);
             try {
-                return await PrepareMaterialCoreAsync(task, upload, session, cancellationToken).ConfigureAwait(false);
+                return await RegisterUploadedMaterialAsync(task, upload, cancellationToken).ConfigureAwait(false);
             } finally {
                 gate.Release();
             }
@@ -437,13 +450,9 @@ namespace QianchuanAuto
             AccountSession session = RequireSession(task);
             using (await AcquireSessionLeaseAsync(task, cancellationToken).ConfigureAwait(false)) {
                 await LoadCommittedResumeCheckpointAsync(task, upload, cancellationToken).ConfigureAwait(false);
-                SemaphoreSlim gate = PlanCommitGate(task.PlanId);
-                await gate.WaitAsync(cancellationToken).ConfigureAwait(false);
-                try {
-                    return await ConfirmAndBindCoreAsync(task, upload, session, cancellationToken).ConfigureAwait(false);
-                } finally {
-                    gate.Release();
-                }
+                // The binding step takes the plan gate itself (without waiting) after it has run
+                // the material preparation, which waits on the same gate.
+                return await AddVideoToExplicitPlanAsync(task, upload, cancellationToken).ConfigureAwait(false);
             }
         }
 
@@ -461,6 +470,7 @@ namespace QianchuanAuto
         /// duration, or the attempts run out. maxAttempts below 1 still runs one attempt. The first
         /// attempt uses initialMetadataJson without a network read when it is supplied.
         /// </summary>
+#if QIANCHUAN_TRANSPORT_SESSION_MODEL
         private async Task<Dictionary<string, object>> ReadPlayableVideoAsync(AccountSession session, OneCutBackgroundMaterialTask task, string videoId, int maxAttempts, CancellationToken cancellationToken, string initialMetadataJson = null) {
             const int readTimeoutMilliseconds = 5000;
             Dictionary<string, object> candidate = null;
@@ -603,6 +613,8 @@ namespace QianchuanAuto
             // message includes the last recorded failure when there is one.
             throw new VolcVodTransientHandoffException("视频未转为可用素材，请重试本条合成" + (string.IsNullOrWhiteSpace(lastFailure) ? "。" : "：" + lastFailure));
         }
+
+#endif
 
         /// <summary>
         /// A trimmed key equal to the requested id (ignoring case) wins. Otherwise a mapping is

@@ -103,7 +103,7 @@ namespace QianchuanAuto
             logoutShopButton = logoutButton;
             // The async handler awaits LogoutCurrentShopAsync so that the work continues on the UI
             // thread after each await.
-            logoutShopButton.Click += async delegate { await LogoutCurrentShopAsync(); };
+            logoutShopButton.Click += async delegate { await TryLogout(true); };
             FlowLayoutPanel headerActions = new FlowLayoutPanel
             {
                 Dock = DockStyle.Fill,

@@ -112,7 +112,7 @@ namespace QianchuanAuto
 
         private async Task<Dictionary<string, object>> AllianceScriptAsync(
             Dictionary<string, object> request,
-            CancellationToken cancellationToken)
+            CancellationToken cancellationToken = default(CancellationToken))
         {
             Microsoft.Web.WebView2.WinForms.WebView2 browser = allianceBrowser;
             CoreWebView2 core = browser == null ? null : browser.CoreWebView2;

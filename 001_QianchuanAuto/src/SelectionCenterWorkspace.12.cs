@@ -50,7 +50,7 @@ namespace QianchuanAuto {
                     if (cookies!=settled) { allianceVerifiedUtc=DateTime.MinValue; allianceMappingCache.Clear(); throw new InvalidOperationException("登录会话在校验期间发生变化，请重新点击映射数据。"); }
                     allianceLoginWindow.Hide();
                     string accountKey=DictionaryString(response,"accountKey");
-                    await RememberAllianceLoginAsync(accountKey);
+                    await AdoptAllianceSessionBaselineAsync(accountKey);
                     return accountKey;
                 }
                 allianceVerifiedUtc = DateTime.MinValue;
@@ -76,7 +76,7 @@ namespace QianchuanAuto {
                     _=WatchAllianceLoginPageAsync(allianceBrowser, completion, waitCancellation.Token);
                     _=CheckAllianceLoginAfterNavigationAsync();
                     string account = await completion.Task;
-                    await RememberAllianceLoginAsync(account);
+                    await AdoptAllianceSessionBaselineAsync(account);
                     return account;
                 }
                 finally {

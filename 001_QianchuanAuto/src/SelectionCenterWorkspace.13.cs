@@ -45,7 +45,7 @@ namespace QianchuanAuto
                 // once before the next query. The document is then checked again because
                 // navigating can change it.
                 if (allianceEnvironmentNeedsReload) { await EnsureAllianceBrowserAsync(identity); await NavigateAlliancePageAsync("https://buyin.jinritemai.com/dashboard"); allianceVerifiedUtc = DateTime.MinValue; allianceEnvironmentNeedsReload = false; CheckMappingDocument(core, generation, identity, CancellationToken.None); }
-                string accountKey = await GetAllianceLoginAsync(identity); CheckMappingDocument(core, generation, identity, CancellationToken.None);
+                string accountKey = await EnsureAllianceAccountAsync(identity); CheckMappingDocument(core, generation, identity, CancellationToken.None);
                 // Results cached under one account must never be served to another, so the whole
                 // cache is dropped when the login account changes.
                 if (accountKey != allianceAccountKey) { allianceMappingCache.Clear(); allianceAccountKey = accountKey; }
@@ -107,7 +107,7 @@ namespace QianchuanAuto
                     // accountKey is removed only after validation, so it is neither cached nor
                     // passed to the page.
                     if ((await AllianceCookieFingerprintAsync()) != cookieFingerprint) { allianceVerifiedUtc = DateTime.MinValue; allianceMappingCache.Clear(); throw new InvalidOperationException("登录会话在查询期间发生变化，已丢弃结果，请重新点击映射数据。"); } response.Remove("accountKey");
-                    await RememberAllianceLoginAsync(accountKey);
+                    await AdoptAllianceSessionBaselineAsync(accountKey);
                     // The cache is capped by clearing it completely when it reaches 100 entries,
                     // not by evicting single entries.
                     if (allianceMappingCache.Count >= 100) allianceMappingCache.Clear();

@@ -105,7 +105,7 @@ namespace QianchuanAuto
                 allianceLoginStatus = label;
                 allianceLoginWindow.Controls.Add(allianceBrowser);
                 allianceLoginWindow.Controls.Add(allianceLoginStatus);
-                allianceLoginWindow.FormClosing += kde;
+                allianceLoginWindow.FormClosing += allianceLoginWindowClosing;
                 // Reading Handle forces window handles to exist before WebView2 initialises, even
                 // though the window is not shown yet.
                 var handle = allianceLoginWindow.Handle;
@@ -129,14 +129,14 @@ namespace QianchuanAuto
                     throw;
                 }
                 RegisterSelectionIdleBrowser(allianceBrowser);
-                allianceBrowser.CoreWebView2.NavigationStarting += kdf;
+                allianceBrowser.CoreWebView2.NavigationStarting += allianceNavigationStarting;
                 // The script is registered before the first navigation, so it runs on the
                 // dashboard page too.
                 await allianceBrowser.CoreWebView2.AddScriptToExecuteOnDocumentCreatedAsync(
                     AllianceLoginPresentationScript);
                 allianceBrowser.CoreWebView2.NavigationCompleted += OnAllianceNavigationCompleted;
                 allianceBrowser.CoreWebView2.SourceChanged += OnAllianceSourceChanged;
-                allianceBrowser.CoreWebView2.NewWindowRequested += kdi;
+                allianceBrowser.CoreWebView2.NewWindowRequested += allianceNewWindowRequested;
                 // The dashboard may redirect to the login page. The check below ignores login URLs
                 // and waits for a later navigation.
                 await NavigateAlliancePageAsync("https://buyin.jinritemai.com/dashboard");
@@ -309,24 +309,6 @@ namespace QianchuanAuto
             {
                 BrowserStability.Log("alliance-login-redirect", ex);
             }
-        }
-
-        [System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Auto)]
-        private partial struct cts : System.Runtime.CompilerServices.IAsyncStateMachine
-        {
-            public int aexy;
-            public System.Runtime.CompilerServices.AsyncTaskMethodBuilder aexz;
-            public SelectionCenterWorkspace aeya;
-            public WebView2 web;
-            public TaskCompletionSource<string> pending;
-            public CancellationToken cancellationToken;
-            public DateTime aeyb;
-            public Task<string> aeyc;
-            public bool aeyd;
-            private System.Runtime.CompilerServices.TaskAwaiter aeye;
-            private object aeyf;
-            private System.Runtime.CompilerServices.TaskAwaiter<Task> aeyg;
-            private System.Runtime.CompilerServices.TaskAwaiter<string> aeyh;
         }
     }
 }

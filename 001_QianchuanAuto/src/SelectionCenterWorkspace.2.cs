@@ -54,7 +54,7 @@ namespace QianchuanAuto
                         browser.CoreWebView2.NavigationCompleted += BrowserNavigationCompleted;
                         browser.CoreWebView2.SourceChanged += BrowserSourceChanged;
                         browser.CoreWebView2.NewWindowRequested += BrowserNewWindowRequested;
-                        browser.CoreWebView2.WebMessageReceived += BrowserWebMessageReceived;
+                        browser.CoreWebView2.WebMessageReceived += OnSelectionWebMessageReceived;
                         browser.CoreWebView2.WebResourceResponseReceived += BrowserWebResourceResponseReceived;
 
                         // An early return here leaves browserReady false, so navigation stays
@@ -75,7 +75,7 @@ namespace QianchuanAuto
                         detailBrowser.CoreWebView2.NewWindowRequested += DetailBrowserNewWindowRequested;
                         // The detail browser shares the message and response handlers with the
                         // main browser, so those handlers must accept either source.
-                        detailBrowser.CoreWebView2.WebMessageReceived += BrowserWebMessageReceived;
+                        detailBrowser.CoreWebView2.WebMessageReceived += OnSelectionWebMessageReceived;
                         detailBrowser.CoreWebView2.WebResourceResponseReceived += BrowserWebResourceResponseReceived;
                         detailBrowserReady = true;
                         // The detail view is ready but stays hidden until something shows it.
@@ -84,7 +84,7 @@ namespace QianchuanAuto
                         // Set only after both browsers are configured, so navigation is never
                         // enabled with a half-built detail view.
                         browserReady = true;
-                        BrowserStability.Observe(WarmAllianceBrowserAsync(), "alliance-page-prepare");
+                        BrowserStability.Observe(PrepareAllianceBrowserWhenSelectionOpensAsync(), "alliance-page-prepare");
                         if (selectionResumeAssistant)
                         {
                             // Cleared before the await so the assistant is initialized at most
@@ -109,7 +109,7 @@ namespace QianchuanAuto
                         // precedence over a fresh login.
                         if (HasPendingSelectionSignOut())
                         {
-                            await LogoutCurrentShopAsync(false).ConfigureAwait(true);
+                            await TryLogout(false).ConfigureAwait(true);
                         }
                         else if (rememberedSelectionLogin)
                         {

@@ -107,7 +107,7 @@ namespace QianchuanAuto {
                                 SetAssistantStatus("●  正在停止采集…", string.Empty);
                             }
                             else {
-                                await CaptureCurrentPageAsync();
+                                await StartAssistantCaptureAsync();
                             }
                         }
                         else if (string.Equals(type, "save", StringComparison.Ordinal)) {

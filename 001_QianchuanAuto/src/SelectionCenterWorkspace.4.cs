@@ -16,7 +16,7 @@ namespace QianchuanAuto
         private async Task<Dictionary<string, object>> MappingScriptAsync(
             CoreWebView2 core,
             Dictionary<string, object> payload,
-            CancellationToken cancellationToken)
+            CancellationToken cancellationToken = default(CancellationToken))
         {
             EventHandler<CoreWebView2WebMessageReceivedEventArgs> receivedHandler = null;
             EventHandler<CoreWebView2NavigationStartingEventArgs> navigatingHandler = null;
@@ -178,6 +178,7 @@ namespace QianchuanAuto
             }
         }
 
+#if SELECTION_LEGACY_PRODUCT_MAPPING // never called; written against another product's item model
         /// <summary>
         /// Every await on the backend is followed by a check that the route generation, capability
         /// key and backend namespace still match the values captured at the start. If any changed,
@@ -358,5 +359,6 @@ namespace QianchuanAuto
             cancellationToken.ThrowIfCancellationRequested();
             return result;
         }
+#endif
     }
 }

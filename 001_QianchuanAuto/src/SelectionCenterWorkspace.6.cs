@@ -350,12 +350,12 @@ namespace QianchuanAuto
                     if (!ReferenceEquals(finished, selectionCleanupTask))
                     {
                         FailSelectionLogout(true);
-                        BrowserStability.Observe(FinishSelectionLogoutAsync(
+                        BrowserStability.Observe(ClearSelectionAfterSessionClearedAsync(
                             blockedJournal, blockedWindow, selectionCleanupTask), "selection-logout-drain");
                         return;
                     }
 
-                    await FinishSelectionLogoutAsync(
+                    await ClearSelectionAfterSessionClearedAsync(
                         blockedJournal, blockedWindow, selectionCleanupTask);
                 }
                 catch

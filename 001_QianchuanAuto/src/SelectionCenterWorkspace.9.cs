@@ -95,7 +95,7 @@ namespace QianchuanAuto
             if (this.allianceBrowserInitialization != null) { await this.allianceBrowserInitialization; }
             // An existing live browser is reused only when it was made for the same identity.
             if (this.allianceBrowser != null && !this.allianceBrowser.IsDisposed && this.allianceBrowser.CoreWebView2 != null && this.allianceSoftwareIdentity == identity) return;
-            System.Threading.Tasks.Task initialization = this.CreateAllianceBrowserAsync(identity);
+            System.Threading.Tasks.Task initialization = this.EnsureAllianceBrowserAsync(identity);
             this.allianceBrowserInitialization = initialization;
             try { await initialization; }
             finally { if (object.ReferenceEquals(this.allianceBrowserInitialization, initialization)) this.allianceBrowserInitialization = null; }

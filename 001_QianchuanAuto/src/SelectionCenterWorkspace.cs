@@ -286,7 +286,7 @@ render();post({type:'ready'});
 
         private async void PushAssistantState()
         {
-            if (browser == null || browser.CoreWebView2 == null)
+            if (assistantBrowser == null || assistantBrowser.CoreWebView2 == null)
                 return;
             if (activeAssistantMode == "罗盘数据" && !assistantCaptureBusy)
             {
@@ -294,13 +294,13 @@ render();post({type:'ready'});
                 {
                     SelectionCaptureSnapshot snapshot = await CaptureSelectionCenterPageAsync(true, true, false, false);
                     string snapshotJson = serializer.Serialize(CreateAssistantStatePayload(snapshot));
-                    browser.CoreWebView2.PostWebMessageAsJson(snapshotJson);
+                    assistantBrowser.CoreWebView2.PostWebMessageAsJson(snapshotJson);
                     return;
                 }
                 catch { }
             }
-            string json = serializer.Serialize(CreateAssistantStatePayload(null));
-            browser.CoreWebView2.PostWebMessageAsJson(json);
+            string json = serializer.Serialize(CreateAssistantStatePayload(lastSnapshot));
+            assistantBrowser.CoreWebView2.PostWebMessageAsJson(json);
         }
 
         private void SetAssistantStatus(string value, string placeholder)

@@ -99,7 +99,7 @@ sealed partial class VideoBatchProcessForm : Form
         arguments.Append("-nostdin -hide_banner -loglevel error -y -i ").Append(Quote(input));
         // Always map explicit streams per copy.
         arguments.Append(" -map 0:v:0 -map 0:a:0?");
-        if (mode == VideoBatchMode.Smart)
+        if (mode == VideoBatchMode.SmartAuto)
         {
             if (template == null) throw new InvalidOperationException("智能处理参数不可用。");
             arguments.Append(" -map_metadata -1");
@@ -376,7 +376,7 @@ sealed partial class VideoBatchProcessForm : Form
         if (pauseButton != null)
         {
             pauseButton.Text = isPaused ? "继续" : "暂停";
-            pauseButton.BatchGlyph = isPaused ? BatchGlyphKind.Start : BatchGlyphKind.Pause;
+            pauseButton.BatchGlyph = isPaused ? BatchGlyphKind.Play : BatchGlyphKind.Pause;
             pauseButton.ForeColor = isPaused ? AppTheme.Primary : AppTheme.Text;
             pauseButton.Invalidate();
         }
@@ -505,7 +505,7 @@ sealed partial class VideoBatchProcessForm : Form
     static string BuildUniqueOutputPath(string directory, VideoBatchItem item, VideoBatchTemplate template, VideoBatchMode mode, int copyIndex, int copies, HashSet<string> reserved)
     {
         string baseName = SafeFileName(Path.GetFileNameWithoutExtension(item.InputPath));
-        string suffix = mode == VideoBatchMode.Smart
+        string suffix = mode == VideoBatchMode.SmartAuto
             ? "_智能" + (template == null ? "000" : template.Id.ToString("000", CultureInfo.InvariantCulture))
             : mode == VideoBatchMode.PureNormalize
                 ? "_纯净"

@@ -37,12 +37,15 @@ namespace QianchuanAuto
         private string lastStateJson = string.Empty;
         private OptionalComponentPage componentPage;
         private UiPageLifetime uiLifetime;
+        private readonly VideoBatchProcessForm legacyForm;
 
         internal VideoBatchWebHost(VideoBatchProcessForm legacy, string isolatedUserDataFolder)
         {
             if (legacy == null) throw new ArgumentNullException("legacy");
-            // The legacy form is disposed at once and only used as a construction argument.
-            legacy.Dispose();
+            // The native batch form is the page's fallback: hosted hidden, shown when the web page fails.
+            legacyForm = legacy;
+            legacy.TopLevel = false; legacy.FormBorderStyle = FormBorderStyle.None; legacy.Dock = DockStyle.Fill; legacy.Visible = false;
+            Controls.Add(legacy);
             userDataFolder = isolatedUserDataFolder;
             businessSession = new RetainedVideoWorkspace<VideoBatchStudio>(new VideoBatchStudio(this,
                 AppDomain.CurrentDomain.BaseDirectory, Path.Combine(userDataFolder, "VideoBatchStudio")));
@@ -486,6 +489,7 @@ namespace QianchuanAuto
         {
             if (!webReady || !bridgeReady) return;
             initializationFailed = false;
+            legacyForm.Visible = false;
             loadingPanel.Visible = false;
             webView.Visible = true;
             webView.BringToFront();
@@ -550,6 +554,8 @@ namespace QianchuanAuto
             loadingPanel.Visible = true;
             loadingPanel.BringToFront();
             retryButton.BringToFront();
+            legacyForm.Show();
+            legacyForm.BringToFront();
         }
 
         /// <summary>

@@ -43,6 +43,8 @@ namespace QianchuanAuto
             ffmpeg = System.IO.Path.Combine(root, "Tools", "FFmpeg", "ffmpeg.exe");
             probe = System.IO.Path.Combine(root, "Tools", "FFmpeg", "ffprobe.exe");
             python = System.IO.Path.Combine(root, "assets", "one-cut-parser", "runtime", "python.exe");
+            // Without the bundled runtime (a machine other than Windows) the python3 found on PATH runs the worker.
+            if (!File.Exists(python)) python = (Environment.GetEnvironmentVariable("PATH") ?? "").Split(System.IO.Path.PathSeparator).Select(d => System.IO.Path.Combine(d, "python3")).FirstOrDefault(File.Exists) ?? python;
             worker = System.IO.Path.Combine(root, "assets", "video-watermark", "worker.py");
             component = System.IO.Path.Combine(root, "Tools", "Watermark");
             Directory.CreateDirectory(stateRoot);
@@ -270,7 +272,7 @@ namespace QianchuanAuto
             return new Dictionary<string, object>
             {
                 { "input", m.Path }, { "width", dim[0] }, { "height", dim[1] }, { "fps", Math.Min(120, m.Fps) }, { "duration", m.Duration },
-                { "settings", item.Settings }, { "component", component }, { "ffmpeg", ffmpeg }, { "font", Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Fonts), "msyh.ttc") }, { "cancel", NewFile(".cancel") }
+                { "settings", item.Settings }, { "component", component }, { "ffmpeg", ffmpeg }, { "font", BatchStudioEngine.CaptionFont() }, { "cancel", NewFile(".cancel") }
             };
         }
         private void RunWorker(Dictionary<string, object> job, CancellationToken token)
@@ -325,7 +327,9 @@ namespace QianchuanAuto
             // taskkill with /T /F ends the worker and every child it started, which Process.Kill
             // on .NET Framework would not do; the wait is capped at 5 seconds so a stuck kill
             // cannot hang the caller.
-            using (Process kill = Process.Start(new ProcessStartInfo(System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System), "taskkill.exe"), "/PID " + p.Id + " /T /F") { UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true, RedirectStandardError = true })) kill.WaitForExit(5000);
+            string taskkill = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System), "taskkill.exe");
+            if (!File.Exists(taskkill)) { p.Kill(); p.WaitForExit(5000); return; }
+            using (Process kill = Process.Start(new ProcessStartInfo(taskkill, "/PID " + p.Id + " /T /F") { UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true, RedirectStandardError = true })) kill.WaitForExit(5000);
         }
         private static void TryDelete(string path) { try { if (File.Exists(path)) File.Delete(path); } catch (Exception exc) { QianchuanDiagnostics.IgnoredExceptionLog.Write(exc, "VideoWatermarkStudio.cs:191 VideoWatermarkStudio.TryDelete", null); } }
         private void DeleteUrl(string url)

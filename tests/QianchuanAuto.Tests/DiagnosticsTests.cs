@@ -105,12 +105,11 @@ namespace QianchuanAuto.Tests
         }
 
         [Fact]
-        public void ReaderRejectsZipWithoutReport()
+        public void ReaderRejectsAReportThatIsNotAnObject()
         {
-            string zip = Path.Combine(NewFolder(), "other.zip");
-            using (var archive = System.IO.Compression.ZipFile.Open(zip, System.IO.Compression.ZipArchiveMode.Create))
-                archive.CreateEntry("readme.txt");
-            Assert.Throws<InvalidDataException>(() => ReportReader.Read(zip));
+            string report = Path.Combine(NewFolder(), "report.json");
+            File.WriteAllText(report, "[1,2]");
+            Assert.Throws<InvalidDataException>(() => ReportReader.Read(report));
         }
 
         [Fact]
