@@ -15,7 +15,7 @@ namespace QianchuanAuto
         /// </summary>
         private DouyinAiGraphicWebHost CreateAiGraphicPage()
         {
-            var legacy = new DouyinAiGraphicCleanForm(1.515f * DeviceDpi / 96f, StabilityDataRoot, BrandRuntime.ApiUrl("https://api.brand-service.example") + "/",
+            var legacy = new DouyinAiGraphicCleanForm(1.515f * ScreenDpi / 96f, StabilityDataRoot, BrandRuntime.ApiUrl("https://api.brand-service.example") + "/",
                 () => Task.FromResult(false), null, null, null,
                 shop => new string[0], shop => Task.FromResult(false), (shop, plan) => string.Empty, shop => string.Empty, shop => string.Empty,
                 new QianchuanGraphicAtlasPublisher(slot => null).UploadAsync);

@@ -120,7 +120,7 @@ namespace QianchuanAuto
             BackColor = AppTheme.Bg;
             Font = AppTheme.Font(9.5f);
             Rectangle workingArea = Screen.PrimaryScreen == null ? new Rectangle(0, 0, 1920, 1080) : Screen.PrimaryScreen.WorkingArea;
-            int dpi = DeviceDpi;
+            int dpi = ScreenDpi;
             MinimumSize = AdaptiveDisplayLayout.MinimumWindowSize(workingArea, dpi, new Size(AdaptiveDisplayLayout.CompactWindowLogicalWidth, AdaptiveDisplayLayout.CompactWindowLogicalHeight));
             Size = AdaptiveDisplayLayout.ComfortableWindowSize(workingArea, dpi,
                 new Size(AdaptiveDisplayLayout.WideWindowLogicalWidth, AdaptiveDisplayLayout.WideWindowLogicalHeight),
@@ -181,15 +181,16 @@ namespace QianchuanAuto
         private void AddPage(string key, string title, SidebarIconKind icon, Func<Control> create, Func<string> busyForUpdate = null, Action activate = null)
         {
             var page = new MainPage { Key = key, Title = title, Create = create, BusyForUpdate = busyForUpdate, Activate = activate };
+            int dpi = ScreenDpi;
             page.Button = new RoundedButton
             {
                 Text = title,
                 SidebarIcon = icon,
                 MonochromeNavigation = true,
                 Font = SidebarNavigationFont,
-                Width = sidebar.Width - AdaptiveDisplayLayout.ToDevicePixels(16, DeviceDpi),
-                Height = AdaptiveDisplayLayout.ToDevicePixels(40, DeviceDpi),
-                Margin = new Padding(AdaptiveDisplayLayout.ToDevicePixels(8, DeviceDpi), 2, 0, 2),
+                Width = sidebar.Width - AdaptiveDisplayLayout.ToDevicePixels(16, dpi),
+                Height = AdaptiveDisplayLayout.ToDevicePixels(40, dpi),
+                Margin = new Padding(AdaptiveDisplayLayout.ToDevicePixels(8, dpi), 2, 0, 2),
                 BackColor = AppTheme.Panel,
                 ForeColor = AppTheme.Text,
                 TextAlign = ContentAlignment.MiddleLeft,
@@ -231,6 +232,12 @@ namespace QianchuanAuto
             activePage = page;
             if (page.Activate != null) page.Activate();
             return true;
+        }
+
+        /// <summary>The window's DPI, read from its graphics (Control.DeviceDpi is missing from Mono's WinForms).</summary>
+        private int ScreenDpi
+        {
+            get { using (Graphics graphics = CreateGraphics()) return (int)Math.Round(graphics.DpiX); }
         }
 
         internal string ActivePageKey { get { return activePage == null ? null : activePage.Key; } }

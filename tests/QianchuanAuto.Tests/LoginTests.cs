@@ -1,6 +1,3 @@
-// Built once issue 5's group (the login window and its clients) is in QianchuanAuto.csproj:
-// delete this #if and the #endif at the end then.
-#if DORBEREL_LOGIN_IN_BUILD
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -154,4 +151,3 @@ namespace QianchuanAuto.Tests
         }
     }
 }
-#endif

@@ -106,7 +106,7 @@ namespace QianchuanAuto.Tests
             var invalidations = new List<string>();
             string profile = null;
             bool? navigated = null;
-            CoreWebView2WebErrorStatus error = CoreWebView2WebErrorStatus.Unknown;
+            CoreWebView2WebErrorStatus? error = null;
             RunUi(async form =>
             {
                 var host = new ShopBrowserHost(form, root, s => Path.Combine(root, "legacy", s.QianchuanSlot), s => true,
@@ -127,7 +127,7 @@ namespace QianchuanAuto.Tests
                 finally { host.Dispose(); }
             });
             Assert.False(navigated.Value);
-            Assert.NotEqual(CoreWebView2WebErrorStatus.Unknown, error);
+            Assert.Equal(CoreWebView2WebErrorStatus.CannotConnect, error);
             Assert.Equal(ShopBrowserMode.Shared, shop.BrowserMode);
             // The shop's browser profile is recorded, so a new host (the next start) binds the same one.
             RunUi(form =>
