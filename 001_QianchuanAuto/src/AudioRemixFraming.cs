@@ -192,10 +192,12 @@ namespace QianchuanAuto
         {
             string w = Width(mode) + ":" + Height(mode);
             mode = Normalize(mode).Split('|')[0];
-            string fit = "scale=" + w + ":force_original_aspect_ratio=decrease:force_divisible_by=2:reset_sar=1";
+            // Each fit or fill first scales to square pixels (what scale's reset_sar=1 does on
+            // FFmpeg 7.1 and later; older builds have no such option).
+            string fit = "scale=iw*sar:ih,scale=" + w + ":force_original_aspect_ratio=decrease:force_divisible_by=2";
             // Fill scales up until both sides cover the frame, then crops to exactly width:height.
             // Fit scales down inside the frame.
-            string fill = "scale=" + w + ":force_original_aspect_ratio=increase:force_divisible_by=2:reset_sar=1,crop=" + w;
+            string fill = "scale=iw*sar:ih,scale=" + w + ":force_original_aspect_ratio=increase:force_divisible_by=2,crop=" + w;
             if (mode == "cover") return fill + ",setsar=1";
             // Blur splits the stream: a filled and blurred copy is the background, and the fitted
             // original is centred on top. shortest=1 ends the output with the shorter input.
@@ -223,7 +225,7 @@ namespace QianchuanAuto
                         // Quotes are stripped from the path so it cannot break out of the quoted
                         // argument. Frames are shrunk to fit 160×160 so cropdetect runs quickly.
                         // showinfo supplies the frame size that the crop values are divided by.
-                        p.StartInfo = new ProcessStartInfo(ffmpeg, "-nostdin -hide_banner -loglevel info -ss " + (duration * startedAt).ToString("0.###", CultureInfo.InvariantCulture) + " -i \"" + path.Replace("\"", "") + "\" -an -sn -frames:v 8 -vf \"scale=160:160:force_original_aspect_ratio=decrease:reset_sar=1,showinfo,cropdetect=limit=0.1:round=2:reset=0\" -f null -") { UseShellExecute = false, CreateNoWindow = true, RedirectStandardError = true };
+                        p.StartInfo = new ProcessStartInfo(ffmpeg, "-nostdin -hide_banner -loglevel info -ss " + (duration * startedAt).ToString("0.###", CultureInfo.InvariantCulture) + " -i \"" + path.Replace("\"", "") + "\" -an -sn -frames:v 8 -vf \"scale=iw*sar:ih,scale=160:160:force_original_aspect_ratio=decrease,showinfo,cropdetect=limit=0.1:round=2:reset=0\" -f null -") { UseShellExecute = false, CreateNoWindow = true, RedirectStandardError = true };
                         p.ErrorDataReceived += (sender, e) => {
                             if (e.Data == null) return;
                             var size = Regex.Match(e.Data, @"\bs:(\d+)x(\d+)\b");

@@ -389,7 +389,7 @@ namespace QianchuanAuto
                     string report = "browser=" + browserSize
                         + Environment.NewLine + "client=" + webView.ClientSize.Width.ToString(CultureInfo.InvariantCulture)
                         + "x" + webView.ClientSize.Height.ToString(CultureInfo.InvariantCulture)
-                        + Environment.NewLine + "deviceDpi=" + webView.DeviceDpi.ToString(CultureInfo.InvariantCulture)
+                        + Environment.NewLine + "deviceDpi=" + AdaptiveDisplayLayout.DeviceDpi(webView).ToString(CultureInfo.InvariantCulture)
                         + Environment.NewLine + "zoom=" + webView.ZoomFactor.ToString("0.###", CultureInfo.InvariantCulture);
                     File.WriteAllText(path, report, new UTF8Encoding(false));
                 }

@@ -46,6 +46,16 @@ namespace QianchuanAuto
         /// DPI outside 72 to 768 falls back to 96 and is treated as a 1.0 scale.
         /// </summary>
         internal static int NormalizeDpi(int dpi) { return dpi < 72 || dpi > 768 ? 96 : dpi; }
+        private static readonly System.Reflection.PropertyInfo ControlDeviceDpi = typeof(Control).GetProperty("DeviceDpi");
+        /// <summary>
+        /// The control's DeviceDpi where the WinForms runtime has it (Mono's has not); otherwise the
+        /// DPI of the control's graphics.
+        /// </summary>
+        internal static int DeviceDpi(Control control)
+        {
+            if (ControlDeviceDpi != null) return (int)ControlDeviceDpi.GetValue(control, null);
+            using (Graphics graphics = control.CreateGraphics()) return (int)Math.Round(graphics.DpiX);
+        }
         internal static float DpiScale(int dpi) { return NormalizeDpi(dpi) / 96f; }
         internal static Size ToLogicalSize(Size deviceSize, int dpi)
         {

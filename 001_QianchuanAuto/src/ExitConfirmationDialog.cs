@@ -257,7 +257,7 @@ namespace QianchuanAuto
                 // DPI readings below 96 are raised to 96, which keeps the DPI factor at 1 or more,
                 // matching the lower bound in the constructor.
                 int ownerDpi = owner == null || owner.IsDisposed
-                    ? 96 : Math.Max(96, owner.DeviceDpi);
+                    ? 96 : Math.Max(96, AdaptiveDisplayLayout.DeviceDpi(owner));
                 Rectangle workingArea = owner == null || owner.IsDisposed
                     ? (Screen.PrimaryScreen == null
                         ? new Rectangle(0, 0, 1920, 1080)

@@ -153,7 +153,7 @@ namespace QianchuanAuto
 
                 // DeviceDpi is floored at 96, so the dialog never lays out smaller than 100%.
                 int ownerDpi = owner != null && !owner.IsDisposed
-                    ? Math.Max(96, owner.DeviceDpi)
+                    ? Math.Max(96, AdaptiveDisplayLayout.DeviceDpi(owner))
                     : 96;
                 // Without a usable owner, the primary screen is used, or a fixed 1920×1080 area if
                 // there is none.

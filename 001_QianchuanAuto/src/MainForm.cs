@@ -176,6 +176,10 @@ namespace QianchuanAuto
             AddPage("auto-plan", "自动创建计划", SidebarIconKind.AutoPlanRefresh, CreateAutoPlanPage, AutoPlanBusyForUpdate, () => autoPlanPage.ActivateForCurrentAccount());
             AddPage("roi-calculator", "ROI计算器", SidebarIconKind.Calculator, CreateRoiCalculatorPage, null, () => roiCalculatorPage.ActivateForUser());
             AddPage("video-watermark", "视频水印", SidebarIconKind.Video, CreateVideoWatermarkPage, null, () => videoWatermarkPage.ActivateForUser());
+            // The diagnostics center is a window of its own, not a page.
+            var diagnostics = new RoundedButton { Text = "软件修复工具", SidebarIcon = SidebarIconKind.ShieldCheck, MonochromeNavigation = true, Font = SidebarNavigationFont, Dock = DockStyle.Bottom, Height = AdaptiveDisplayLayout.ToDevicePixels(40, ScreenDpi), BackColor = AppTheme.Panel, ForeColor = AppTheme.Muted, TextAlign = ContentAlignment.MiddleLeft };
+            diagnostics.Click += delegate { SoftwareDiagnosticCenter.Open(this); };
+            sidebar.Controls.Add(diagnostics);
         }
 
         private void AddPage(string key, string title, SidebarIconKind icon, Func<Control> create, Func<string> busyForUpdate = null, Action activate = null)
@@ -234,11 +238,7 @@ namespace QianchuanAuto
             return true;
         }
 
-        /// <summary>The window's DPI, read from its graphics (Control.DeviceDpi is missing from Mono's WinForms).</summary>
-        private int ScreenDpi
-        {
-            get { using (Graphics graphics = CreateGraphics()) return (int)Math.Round(graphics.DpiX); }
-        }
+        private int ScreenDpi { get { return AdaptiveDisplayLayout.DeviceDpi(this); } }
 
         internal string ActivePageKey { get { return activePage == null ? null : activePage.Key; } }
 
@@ -249,10 +249,16 @@ namespace QianchuanAuto
             OpenPage(action.Trim());
         }
 
-        protected override void OnPaint(PaintEventArgs e)
+        protected override void OnShown(EventArgs e)
         {
-            base.OnPaint(e);
-            if (firstFrameRaised) return;
+            base.OnShown(e);
+            // Queued behind the paint of the first layout, so it runs once the window shows its pages.
+            BeginInvoke(new MethodInvoker(RaiseFirstFrameRendered));
+        }
+
+        private void RaiseFirstFrameRendered()
+        {
+            if (firstFrameRaised || IsDisposed) return;
             firstFrameRaised = true;
             // The window is up: an update restart is healthy from here on.
             DorberelAutoUpdateBootstrap.SignalStartupHealthy();

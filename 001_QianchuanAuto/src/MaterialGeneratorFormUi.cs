@@ -43,7 +43,8 @@ namespace QianchuanAuto
                 QianchuanDiagnostics.IgnoredExceptionLog.Write(ex, "QianchuanAuto.cs:96393 MaterialGeneratorForm.EffectiveMaterialDpi", null);
             }
 
-            return DeviceDpi > 0 ? DeviceDpi : 96;
+            int deviceDpi = AdaptiveDisplayLayout.DeviceDpi(this);
+            return deviceDpi > 0 ? deviceDpi : 96;
         }
 
         /// <summary>

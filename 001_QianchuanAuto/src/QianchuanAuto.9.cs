@@ -315,7 +315,9 @@ namespace QianchuanAuto
         {
             // Prefers the fixed, ready drive with the most free space other than the system drive.
             // The temp folder is used when no such drive exists.
-            var system = Path.GetPathRoot(Environment.GetFolderPath(Environment.SpecialFolder.Windows));
+            // Mono on Linux has no Windows folder; there the root file system is the system drive.
+            string windows = Environment.GetFolderPath(Environment.SpecialFolder.Windows);
+            var system = windows.Length == 0 ? "/" : Path.GetPathRoot(windows);
             var drive = DriveInfo.GetDrives().Where(x => x.IsReady && x.DriveType == DriveType.Fixed
                 && !string.Equals(x.Name, system, StringComparison.OrdinalIgnoreCase))
                 .OrderByDescending(x => x.AvailableFreeSpace).FirstOrDefault();

@@ -154,7 +154,13 @@ namespace QianchuanAuto
             grid.Columns.Add(TextColumn("佣金率", "CommissionDisplay", 82));
             // UseColumnTextForLinkValue shows the fixed text "打开页面" in every row. The actual Href
             // is read from the bound item when the link is clicked.
-            grid.Columns.Add(new DataGridViewLinkColumn { HeaderText = "来源链接", DataPropertyName = "Href", Width = 90, UseColumnTextForLinkValue = true, Text = "打开页面", LinkColor = Color.FromArgb(23, 105, 255), ActiveLinkColor = Color.FromArgb(10, 87, 235) });
+            // The link settings are made once the column is in the grid: Mono's setters walk the grid's rows.
+            var sourceLink = new DataGridViewLinkColumn { HeaderText = "来源链接", DataPropertyName = "Href", Width = 90 };
+            grid.Columns.Add(sourceLink);
+            sourceLink.UseColumnTextForLinkValue = true;
+            sourceLink.Text = "打开页面";
+            sourceLink.LinkColor = Color.FromArgb(23, 105, 255);
+            sourceLink.ActiveLinkColor = Color.FromArgb(10, 87, 235);
             grid.Columns.Add(TextColumn("保存时间", "SavedAtDisplay", 150));
         }
 

@@ -137,8 +137,8 @@ namespace QianchuanAuto
                             cssHeight = height,
                             containerWidth = container.ClientSize.Width,
                             containerHeight = container.ClientSize.Height,
-                            dpi = container.DeviceDpi,
-                            scale = container.DeviceDpi / 96d,
+                            dpi = AdaptiveDisplayLayout.DeviceDpi(container),
+                            scale = AdaptiveDisplayLayout.DeviceDpi(container) / 96d,
                             zoom = page.View.ZoomFactor
                         }, null);
                     return;
@@ -152,8 +152,8 @@ namespace QianchuanAuto
                     cssHeight = height,
                     containerWidth = container.ClientSize.Width,
                     containerHeight = container.ClientSize.Height,
-                    dpi = container.DeviceDpi,
-                    scale = container.DeviceDpi / 96d,
+                    dpi = AdaptiveDisplayLayout.DeviceDpi(container),
+                    scale = AdaptiveDisplayLayout.DeviceDpi(container) / 96d,
                     zoom = page.View.ZoomFactor
                 }, null);
             throw new TimeoutException("隐藏页面尺寸尚未就绪（CSS " + width + "×" + height + "），将重新创建后核验；未允许使用未核验数据。");

@@ -132,6 +132,8 @@ namespace QianchuanAuto.Tests
                 using (var host = new AudioRemixWebHost(form, Path.Combine(folder, "webview2_ui", "audio-remix")))
                 {
                     IntPtr handle = host.Handle;
+                    // MainForm shows the page in its content area, then activates it.
+                    host.Show();
                     host.ActivateForUser();
                     Until(() => form.Visible, 30);
                     Assert.Same(host, form.Parent);

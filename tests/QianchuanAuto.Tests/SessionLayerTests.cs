@@ -167,8 +167,10 @@ namespace QianchuanAuto.Tests
                 // No account web front end ships here, so the page falls back to its native screen.
                 for (int i = 0; i < 100 && !page.ShowingLegacy; i++) await Task.Delay(100);
                 Assert.True(page.ShowingLegacy);
+                // Shown, the view starts its own account load; a call made while that runs returns at once.
                 await view.LoadAccountsAsync();
                 ComboBox accounts = Find<ComboBox>(view).Single();
+                for (int i = 0; i < 100 && accounts.Items.Count == 0; i++) await Task.Delay(100);
                 Assert.Equal(new[] { "1853457141672963", "1861005398534602" }, accounts.Items.Cast<string>().ToArray());
                 await view.RefreshAsync();
                 DataGridView[] grids = Find<DataGridView>(view);

@@ -162,13 +162,31 @@ namespace QianchuanAuto.Tests
             Exception failure = null;
             var thread = new Thread(() =>
             {
-                try { using (var form = new VideoBatchProcessForm()) { IntPtr handle = form.Handle; body(form); } }
+                try
+                {
+                    using (var form = new VideoBatchProcessForm())
+                    {
+                        IntPtr handle = form.Handle;
+                        // Mono's WindowsFormsSynchronizationContext posts through one static control made on
+                        // the first UI thread of the run; the page's awaits must come back to this test's thread.
+                        SynchronizationContext.SetSynchronizationContext(new FormContext(form));
+                        body(form);
+                    }
+                }
                 catch (Exception exception) { failure = exception; }
             });
             thread.SetApartmentState(ApartmentState.STA);
             thread.Start();
             thread.Join();
             if (failure != null) ExceptionDispatchInfo.Capture(failure).Throw();
+        }
+
+        private sealed class FormContext : SynchronizationContext
+        {
+            private readonly Control control;
+            internal FormContext(Control control) { this.control = control; }
+            public override void Post(SendOrPostCallback d, object state) { control.BeginInvoke(d, state); }
+            public override void Send(SendOrPostCallback d, object state) { control.Invoke(d, state); }
         }
 
         private static T Get<T>(object target, string field) { return (T)target.GetType().GetField(field, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(target); }
@@ -197,6 +215,8 @@ namespace QianchuanAuto.Tests
                 using (var host = new VideoBatchWebHost(form, Path.Combine(folder, "ui", "video-batch")))
                 {
                     IntPtr handle = host.Handle;
+                    // MainForm shows the page in its content area, then activates it.
+                    host.Show();
                     host.ActivateForUser();
                     Until(() => form.Visible, 30);
                     Call(form, "AddFiles", (object)new[] { a, b, bad, Path.Combine(folder, "notes.txt") });
