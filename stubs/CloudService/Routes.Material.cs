@@ -95,7 +95,13 @@ namespace CloudService
             {
                 { "category", category }, { "product_type", category }, { "appearance_summary", name }, { "target_audience", GraphicField(body, "audience") },
                 { "selling_points", points.Take(4).ToArray() }, { "usage_scenarios", new[] { "日常使用" + category, category + "细节展示" } },
-                { "product_profile", new Dictionary<string, object> { { "name", name }, { "category", category }, { "goal", GraphicField(body, "goal") }, { "reference_images", body.ContainsKey("images") ? body["images"] : new object[0] } } }
+                { "product_profile", new Dictionary<string, object> { { "name", name }, { "category", category }, { "goal", GraphicField(body, "goal") }, { "reference_images", body.ContainsKey("images") ? body["images"] : new object[0] },
+                    // The identity profile (policy version 3) the page requires before it plans.
+                    { "identity_anchor_policy_version", 3 }, { "product_category", category }, { "product_subtype", points.Last() }, { "season_context", "四季通用" },
+                    { "audience_visual_tone", "自然生活" }, { "product_positioning", name }, { "recommended_people_policy", "可无人物" },
+                    { "target_audience", new[] { string.IsNullOrWhiteSpace(GraphicField(body, "audience")) ? "日常" + category + "用户" : GraphicField(body, "audience") } },
+                    { "usage_scenarios", new[] { "日常使用" + category } }, { "recommended_scene_directions", new[] { category + "细节展示" } }, { "recommended_visual_keywords", points.Take(3).ToArray() },
+                    { "identity_prompt", "商品身份锚点：" + name + "（" + category + "）" } } }
             };
             if (GraphicField(body, "mode") == "full")
                 answer["style_recommendations"] = new[] { new Dictionary<string, object> { { "style_id", "clean-" + category.Length }, { "name", category + "清爽实拍" }, { "reason", "突出" + points[0] }, { "palette", "白色与浅灰" }, { "lighting", "柔光" }, { "must_avoid", new[] { "夸大功效" } } } };
