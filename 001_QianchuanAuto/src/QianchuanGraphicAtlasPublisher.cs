@@ -80,7 +80,7 @@ namespace QianchuanAuto
         }
 
         /// <summary>Navigates the session's view and waits for the result; null means the page loaded.</summary>
-        private static async Task<string> NavigateAsync(WebView2 view, string url, CancellationToken cancellationToken)
+        internal static async Task<string> NavigateAsync(WebView2 view, string url, CancellationToken cancellationToken)
         {
             await view.EnsureCoreWebView2Async();
             var completion = new TaskCompletionSource<string>();
@@ -98,7 +98,7 @@ namespace QianchuanAuto
         }
 
         /// <summary>Starts a script that stores its answer under a window key, then polls for it.</summary>
-        private static async Task<string> RunAsync(WebView2 view, string function, object[] arguments, CancellationToken cancellationToken)
+        internal static async Task<string> RunAsync(WebView2 view, string function, object[] arguments, CancellationToken cancellationToken)
         {
             string key = "__qcaAtlas" + Guid.NewGuid().ToString("N");
             var serializer = new JavaScriptSerializer { MaxJsonLength = int.MaxValue };

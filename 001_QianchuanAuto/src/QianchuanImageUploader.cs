@@ -62,7 +62,7 @@ namespace QianchuanAuto
             if (view == null || view.IsDisposed)
                 return Failed(request, "session_missing", receipt.Stage, "店铺千川账户未登录，请先登录后再上传。");
             Report(progress, QianchuanUploadStage.Started, "正在打开千川计划", 5);
-            string failure = await NavigateAsync(view, QianchuanOrigin + "/uni-prom?aavid=" + request.AdvertiserId, cancellationToken);
+            string failure = await QianchuanGraphicAtlasPublisher.NavigateAsync(view, QianchuanOrigin + "/uni-prom?aavid=" + request.AdvertiserId, cancellationToken);
             if (failure != null) return Failed(request, "connection_failed", receipt.Stage, "无法连接千川：" + failure);
 
             string fileName = Path.GetFileName(request.LocalFilePath);
@@ -74,7 +74,7 @@ namespace QianchuanAuto
                 string uploadScript = "(function(k,n,b,a){window[k]=null;var bin=atob(b),u=new Uint8Array(bin.length);for(var i=0;i<bin.length;i++)u[i]=bin.charCodeAt(i);"
                     + "var f=new FormData();f.append('fileName',n);f.append('imageMode','155');f.append('Filedata',new Blob([u],{type:'image/png'}),n);f.append('aavid',a);"
                     + "fetch('" + UploadPath + "?aavid='+a,{method:'POST',body:f,credentials:'include'}).then(function(r){return r.text();}).then(function(t){window[k]=t;},function(e){window[k]=JSON.stringify({status_code:-1,message:String(e)});});return 'started';})";
-                string uploaded = await RunAsync(view, uploadScript, new object[] { fileName, Convert.ToBase64String(File.ReadAllBytes(request.LocalFilePath)), request.AdvertiserId }, cancellationToken);
+                string uploaded = await QianchuanGraphicAtlasPublisher.RunAsync(view, uploadScript, new object[] { fileName, Convert.ToBase64String(File.ReadAllBytes(request.LocalFilePath)), request.AdvertiserId }, cancellationToken);
                 if (!QianchuanImageProtocolParser.TryParseUploadResponse(uploaded, out artifact, out message) || !QianchuanImageUploadRecoveryPolicy.IsReusableArtifact(artifact))
                     return Failed(request, "image_upload_failed", QianchuanUploadStage.FileAttached, "图片上传失败：" + (message.Length == 0 ? "千川返回的图片不是 600-3000 像素的方图。" : message));
                 receipt.MaterialId = artifact.MaterialId; receipt.ImageWebUri = artifact.ImageWebUri; receipt.SignedUrl = artifact.SignedUrl;
@@ -143,44 +143,7 @@ namespace QianchuanAuto
         {
             string script = "(function(k,p,a,b){window[k]=null;fetch(p+'?aavid='+a,{method:'POST',headers:{'content-type':'application/json'},body:b,credentials:'include'})"
                 + ".then(function(r){return r.text();}).then(function(t){window[k]=t;},function(e){window[k]=JSON.stringify({status_code:-1,message:String(e)});});return 'started';})";
-            return RunAsync(view, script, new object[] { path, advertiserId, body ?? string.Empty }, cancellationToken);
-        }
-
-        /// <summary>Navigates the session's view and waits for the result; null means the page loaded.</summary>
-        private static async Task<string> NavigateAsync(WebView2 view, string url, CancellationToken cancellationToken)
-        {
-            await view.EnsureCoreWebView2Async();
-            var completion = new TaskCompletionSource<string>();
-            EventHandler<CoreWebView2NavigationCompletedEventArgs> completed = (sender, e) => completion.TrySetResult(e.IsSuccess ? null : e.WebErrorStatus.ToString());
-            view.CoreWebView2.NavigationCompleted += completed;
-            try
-            {
-                using (cancellationToken.Register(() => completion.TrySetCanceled()))
-                {
-                    view.CoreWebView2.Navigate(url);
-                    return await completion.Task;
-                }
-            }
-            finally { view.CoreWebView2.NavigationCompleted -= completed; }
-        }
-
-        /// <summary>Starts a script that stores its answer under a window key, then polls for it.</summary>
-        private static async Task<string> RunAsync(WebView2 view, string function, object[] arguments, CancellationToken cancellationToken)
-        {
-            string key = "__qcaImage" + Guid.NewGuid().ToString("N");
-            var serializer = new JavaScriptSerializer { MaxJsonLength = int.MaxValue };
-            var values = new List<object> { key };
-            values.AddRange(arguments);
-            string call = function + "(" + string.Join(",", values.ConvertAll(value => serializer.Serialize(value))) + ")";
-            await ShopBrowserHost.ExecuteScriptAsync(view, call);
-            for (int attempt = 0; attempt < 240; attempt++)
-            {
-                await Task.Delay(500, cancellationToken);
-                string state = await ShopBrowserHost.ExecuteScriptAsync(view, "window[" + serializer.Serialize(key) + "]");
-                string text = string.IsNullOrEmpty(state) || state == "null" ? null : serializer.Deserialize<string>(state);
-                if (text != null) return text;
-            }
-            throw new TimeoutException("千川页面没有在两分钟内返回结果。");
+            return QianchuanGraphicAtlasPublisher.RunAsync(view, script, new object[] { path, advertiserId, body ?? string.Empty }, cancellationToken);
         }
 
         private static void Report(Action<QianchuanUploadProgress> progress, string stage, string message, int percent)
