@@ -99,7 +99,7 @@ namespace QianchuanAuto.Tests
             Assert.Contains("pause-write-before-read", result);
         }
 
-        [Fact(Skip = "Not passing yet: fails in the full run after the other form tests.")]
+        [Fact]
         public void PageOffersLoggedInShopsSwitchesShopAndListsTheShopsProducts()
         {
             var accounts = new Dictionary<string, AutoPlanAccountContext>();
@@ -122,9 +122,7 @@ namespace QianchuanAuto.Tests
             string current = "shop-a";
             var switched = new List<string>();
             // The page's loads resume on the window's message loop, as under the program.
-            SynchronizationContext previous = SynchronizationContext.Current;
-            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
-            try
+            UiThread.Start(() =>
             {
             using (var frame = new Form())
             using (var page = new AutoPlanWorkspaceControl(dataRoot, Path.Combine(dataRoot, "jobs"), () => accounts[current],
@@ -132,6 +130,7 @@ namespace QianchuanAuto.Tests
                 key => { switched.Add(key); if (!accounts.ContainsKey(key)) return false; current = key; return true; },
                 () => Task.FromResult(true), () => Task.FromResult(false), (batch, progress, token) => Task.FromResult(0), null))
             {
+                UiThread.Install(frame);
                 frame.Controls.Add(page);
                 frame.Show();
                 page.ActivateForCurrentAccount();
@@ -151,8 +150,7 @@ namespace QianchuanAuto.Tests
                 Assert.Equal("shop-b", current);
                 Assert.Contains("店铺切换失败", (string)page.BuildWebState()["actionStatus"]);
             }
-            }
-            finally { SynchronizationContext.SetSynchronizationContext(previous); }
+            });
         }
 
         [Fact]

@@ -28,25 +28,7 @@ namespace QianchuanAuto.Tests
         }
 
         /// <summary>Runs the body on an STA thread with its own message loop, as the main window does.</summary>
-        private static void RunUi(Func<Form, Task> body)
-        {
-            Exception error = null;
-            var thread = new Thread(() =>
-            {
-                var form = new Form { ShowInTaskbar = false, Width = 900, Height = 700 };
-                form.Load += async (sender, args) =>
-                {
-                    try { await body(form); }
-                    catch (Exception ex) { error = ex; }
-                    finally { form.Close(); }
-                };
-                Application.Run(form);
-            });
-            thread.SetApartmentState(ApartmentState.STA);
-            thread.Start();
-            Assert.True(thread.Join(TimeSpan.FromSeconds(90)), "UI body timed out");
-            if (error != null) ExceptionDispatchInfo.Capture(error).Throw();
-        }
+        private static void RunUi(Func<Form, Task> body) { UiThread.Run(body); }
 
         [Fact]
         public void ParserAndProductPolicySelfTestsPass()
@@ -97,7 +79,7 @@ namespace QianchuanAuto.Tests
             Assert.False(QianchuanDailyPlanAggregatePolicy.TryBuild(session, DateTime.Today, out aggregate));
         }
 
-        [Fact(Skip = "Not passing yet: passes alone; times out after the other form tests (Mono WinForms posts await continuations to an earlier test's UI thread).")]
+        [Fact]
         public void ShopSignInPageRunsToTheBrowserAndKeepsTheShopProfile()
         {
             TestBrand.Ensure();
@@ -151,7 +133,7 @@ namespace QianchuanAuto.Tests
             return root.Controls.Cast<Control>().SelectMany(c => (c is T ? new[] { (T)c } : new T[0]).Concat(Find<T>(c))).ToArray();
         }
 
-        [Fact(Skip = "Not passing yet: passes alone; times out after the other form tests (Mono WinForms posts await continuations to an earlier test's UI thread).")]
+        [Fact]
         public void AccountsPageListsAccountsAndReadsOverviewPlansAndSpend()
         {
             TestBrand.Ensure();
@@ -176,7 +158,7 @@ namespace QianchuanAuto.Tests
                 DataGridView[] grids = Find<DataGridView>(view);
                 DataGridView daily = grids.First(g => g.Columns[0].HeaderText == "日期");
                 DataGridView plans = grids.First(g => g.Columns[0].HeaderText == "计划名称");
-                Assert.Equal(7, daily.Rows.Count); // last seven days through yesterday
+                Assert.True(7 == daily.Rows.Count, string.Join("|", Find<Label>(view).Select(l => l.Text)) + "|" + string.Join(",", Find<Button>(view).Select(b => b.Text + b.Enabled))); // DEBUG
                 Assert.Contains(plans.Rows.Cast<DataGridViewRow>(), row => Convert.ToString(row.Cells[1].Value) == "185345714167296301");
                 // Switching the account and refreshing reads the other advertiser's overview.
                 accounts.SelectedIndex = 1;

@@ -63,7 +63,7 @@ namespace QianchuanAuto.Tests
                         var clock = Stopwatch.StartNew();
                         form.Shown += (sender, args) =>
                         {
-                            SynchronizationContext.SetSynchronizationContext(new FormContext(form));
+                            UiThread.Install(form);
                             read = start(form);
                             timer.Start();
                         };
@@ -83,18 +83,6 @@ namespace QianchuanAuto.Tests
             thread.Join();
             if (error != null) throw error;
             return value;
-        }
-
-        /// <summary>
-        /// Continuations go back to this window's thread. Mono's own WinForms context (not installed
-        /// meanwhile) posts through one control made on the first UI thread of the process, which
-        /// another test may have ended.
-        /// </summary>
-        sealed class FormContext : SynchronizationContext
-        {
-            readonly Form form;
-            internal FormContext(Form owner) { form = owner; }
-            public override void Post(SendOrPostCallback callback, object state) { form.BeginInvoke(callback, state); }
         }
 
         static string Notice(SoftwareUpdateExperience experience)

@@ -159,16 +159,7 @@ namespace QianchuanAuto.Tests
 
         private static void OnForm(Action<VideoBatchProcessForm> body)
         {
-            Exception failure = null;
-            var thread = new Thread(() =>
-            {
-                try { using (var form = new VideoBatchProcessForm()) { IntPtr handle = form.Handle; body(form); } }
-                catch (Exception exception) { failure = exception; }
-            });
-            thread.SetApartmentState(ApartmentState.STA);
-            thread.Start();
-            thread.Join();
-            if (failure != null) ExceptionDispatchInfo.Capture(failure).Throw();
+            UiThread.Start(() => { using (var form = new VideoBatchProcessForm()) { UiThread.Install(form); body(form); } });
         }
 
         private static T Get<T>(object target, string field) { return (T)target.GetType().GetField(field, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(target); }
@@ -186,7 +177,7 @@ namespace QianchuanAuto.Tests
 
         private static List<Dictionary<string, object>> Queue(VideoBatchProcessForm form) { return ((IEnumerable)form.BuildWebState()["queue"]).Cast<Dictionary<string, object>>().ToList(); }
 
-        [Fact(Skip = "Not passing yet: passes alone; after other form tests Mono posts its await continuation to an earlier test's UI thread.")]
+        [Fact]
         public void QueueRunsEveryCopyFiltersByStatusAndRedoesOnlyMissingOutputsOnRetry()
         {
             string a = Video("queue-a.mp4"), b = Video("queue-b.mp4"), bad = Path.Combine(folder, "bad.mp4");
