@@ -242,6 +242,65 @@ namespace QianchuanAuto.Tests
         }
 
         [Fact]
+        public void PageKeepsItsRulesAsATemplateAndSendsNoPlanWithoutThePageConfirmation()
+        {
+            var account = new AutoPlanAccountContext
+            {
+                ShopKey = "shop-a", ShopId = "7000000000000001", ShopName = "店铺A", SessionSlot = "slot-a", AdvertiserId = Advertiser,
+                UseQianchuanProducts = true, HasTrustedShopIdentity = true, QianchuanLoginReady = true,
+                ExistingPlanInventoryVerified = true, ExistingPlanInventorySyncedAt = DateTime.Now,
+                CatalogScopeKey = AutoPlanQianchuanCatalog.Scope("shop-a", "slot-a", Advertiser)
+            };
+            AutoPlanQianchuanCatalog.Save(dataRoot, account, new List<SharedProductRecord>
+            {
+                new SharedProductRecord { Id = ProductA, Name = "可投商品", PlatformShopId = account.ShopId, SessionSlot = account.SessionSlot, ShopKey = "shop-a", QianchuanCatalogScope = account.CatalogScopeKey, QianchuanCanDeliver = true, Stock = 5 }
+            });
+            int published = 0;
+            Func<AutoPlanWorkspaceControl> open = () => new AutoPlanWorkspaceControl(dataRoot, Path.Combine(dataRoot, "jobs"), () => account,
+                () => new List<AutoPlanStoreOption>(), key => false, () => Task.FromResult(true), () => Task.FromResult(true),
+                (batch, progress, token) => { published++; return Task.FromResult(0); }, null);
+            UiThread.Start(() =>
+            {
+            using (var frame = new Form())
+            {
+                UiThread.Install(frame);
+                using (AutoPlanWorkspaceControl first = open())
+                {
+                    foreach (string[] rule in new[] { new[] { "deliveryMode", "全域投放" }, new[] { "dailyBudget", "400" }, new[] { "plansPerProduct", "3" }, new[] { "roiTarget", "2.5" } })
+                        first.ExecuteWebCommandAsync("setRule", new Dictionary<string, object> { { "name", rule[0] }, { "value", rule[1] } }).GetAwaiter().GetResult();
+                    first.ExecuteWebCommandAsync("saveTemplate").GetAwaiter().GetResult();
+                }
+                // A page opened later starts from the saved template, the mode's budget floor applied before its budget.
+                using (AutoPlanWorkspaceControl page = open())
+                {
+                    frame.Controls.Add(page);
+                    frame.Show();
+                    page.ActivateForCurrentAccount();
+                    var rules = (Dictionary<string, object>)page.BuildWebState()["rules"];
+                    Assert.Equal("全域投放", rules["deliveryMode"]);
+                    Assert.Equal(400m, (decimal)rules["dailyBudget"]);
+                    Assert.Equal(2.5m, (decimal)rules["roiTarget"]);
+                    Assert.Equal(3, (int)rules["plansPerProduct"]);
+
+                    Pump(() => page.EligibleProductCount == 1);
+                    string identity = (string)((List<Dictionary<string, object>>)page.BuildWebState()["products"])[0]["identity"];
+                    page.ExecuteWebCommandAsync("setProductSelection", new Dictionary<string, object> { { "identity", identity }, { "selected", true } }).GetAwaiter().GetResult();
+                    var metrics = (Dictionary<string, object>)page.BuildWebState()["metrics"];
+                    Assert.Equal(3, (int)metrics["planCount"]);
+                    Assert.Equal(1200m, (decimal)metrics["totalBudget"]);
+
+                    // The confirmation is the web page's; on the native page the publish stops before anything is sent.
+                    page.ExecuteWebCommandAsync("generateTasks", new Dictionary<string, object>
+                        { { "shopKey", account.CatalogScopeKey }, { "identities", new object[] { identity } }, { "combineSelectedProducts", false } }).GetAwaiter().GetResult();
+                    Assert.Contains("确认页面尚未就绪", (string)page.BuildWebState()["actionStatus"]);
+                }
+            }
+            });
+            Assert.Equal(0, published);
+            Assert.False(File.Exists(Path.Combine(dataRoot, "qianchuan_auto_plan_tasks_v1.json")));
+        }
+
+        [Fact]
         public void StatusFollowUpConfirmsAnUnknownResultFromTheOfficialPlanList()
         {
             AutoPlanTaskRecord task = Batch(1)[0];
@@ -259,16 +318,33 @@ namespace QianchuanAuto.Tests
                 + ",\"smartBidType\":7,\"adDeliveryName\":\"已暂停\"}],\"adGoodsMap\":{\"6666666666666666\":[{\"id\":\"" + ProductA + "\"}]},\"pagination\":{\"totalPage\":1}}}";
             Assert.True(AutoPlanPacketContract.MergePlanInventoryPage(page, 7, inventory, out totalPage, out error), error);
 
-            using (var workspace = new AutoPlanWorkspaceControl(dataRoot, Path.Combine(dataRoot, "jobs"), () => null, () => new List<AutoPlanStoreOption>(),
-                key => false, () => Task.FromResult(false), () => Task.FromResult(true), (batch, progress, token) => Task.FromResult(0), null))
+            var session = new AccountSession();
+            var account = new AutoPlanAccountContext { ShopKey = "shop-a", ShopId = "7000000000000001", AdvertiserId = Advertiser, HasTrustedShopIdentity = true, QianchuanLoginReady = true };
+            int readersDuringRead = -1;
+            AutoPlanWorkspaceControl workspace = null;
+            // The page's "refresh plan statuses" command: the host reads the official plan list while the
+            // page's reservation holds the shop, and hands the read back to the page.
+            using (workspace = new AutoPlanWorkspaceControl(dataRoot, Path.Combine(dataRoot, "jobs"), () => account, () => new List<AutoPlanStoreOption>(),
+                key => false, () => Task.FromResult(false), () =>
+                {
+                    readersDuringRead = session.AutoPlanStatusReaders;
+                    workspace.ReconcileConfirmedPauses(account.ShopId, Advertiser, null, inventory);
+                    account.ExistingPlanInventoryLastProductCount = 1;
+                    return Task.FromResult(true);
+                }, (batch, progress, token) => Task.FromResult(0), null))
             {
+                workspace.ReservePlanStatusPriority = () => new AutoPlanStatusReservation(session, null, new AutoPlanStatusWaitBudget(dataRoot, session, 120));
                 // Another advertiser's read, or a read not verified complete, never touches the record.
                 workspace.ReconcileConfirmedPauses("7000000000000001", "9999999999999999", null, inventory);
                 workspace.ReconcileConfirmedPauses("7000000000000001", Advertiser, null, inventory);
                 Assert.Equal("待人工确认", serializer.Deserialize<AutoPlanTaskDocument>(File.ReadAllText(journal)).Tasks[0].CreationStatus);
 
                 inventory.Verified = true;
-                workspace.ReconcileConfirmedPauses("7000000000000001", Advertiser, null, inventory);
+                workspace.ExecuteWebCommandAsync("refreshPlanStatuses").GetAwaiter().GetResult();
+                Assert.Equal(1, readersDuringRead);
+                Assert.Equal(0, session.AutoPlanStatusReaders);
+                Assert.Null(session.AutoPlanStatusBudget);
+                Assert.Contains("已核对1个商品", (string)workspace.BuildWebState()["actionStatus"]);
             }
             AutoPlanTaskRecord saved = serializer.Deserialize<AutoPlanTaskDocument>(File.ReadAllText(journal)).Tasks[0];
             Assert.Equal("6666666666666666", saved.AdId);
