@@ -26,7 +26,7 @@ namespace QianchuanAuto
             };
             Assert(OneCutBackgroundCoordinator.SuspendBrowserPlanQueueBudget(task, now), "old queue was not migrated");
             JavaScriptSerializer serializer = new JavaScriptSerializer();
-            task = serializer.Deserialize<OneCutBackgroundMaterialTask>(serializer.Serialize(task));
+            task = serializer.Deserialize<OneCutBackgroundMaterialTask>(OneCutBackgroundTaskStore.Serialize(task));
             OneCutBackgroundCoordinator.ResumeBrowserPlanQueueBudget(task, now);
             // The migrated deadline was UpdatedAt + 8 minutes, so exactly 8 minutes must remain
             // after suspend, a serializer round trip and resume; the budget has to survive
@@ -46,7 +46,7 @@ namespace QianchuanAuto
             {
                 // Each case starts from a fresh serialized copy of the task so one state's flags
                 // never leak into the next case.
-                OneCutBackgroundMaterialTask candidate = serializer.Deserialize<OneCutBackgroundMaterialTask>(serializer.Serialize(task));
+                OneCutBackgroundMaterialTask candidate = serializer.Deserialize<OneCutBackgroundMaterialTask>(OneCutBackgroundTaskStore.Serialize(task));
                 candidate.BrowserPlanQueueStartedUtc = now.AddHours(-1);
                 DateTime original = candidate.BrowserWorkDeadlineUtc;
                 if (state == "submitted") candidate.PlanBindingSubmittedAtUtc = now;

@@ -144,7 +144,7 @@ namespace QianchuanAuto
             // A serializer round trip checks that the original and upload fingerprints, and the
             // upload path, persist as separate fields.
             var serializer = new JavaScriptSerializer();
-            var restored = serializer.Deserialize<OneCutBackgroundMaterialTask>(serializer.Serialize(task));
+            var restored = serializer.Deserialize<OneCutBackgroundMaterialTask>(OneCutBackgroundTaskStore.Serialize(task));
             Assert(QianchuanWebViewMaterialGateway.UploadFileName(restored) == transformed
                 && restored.FileFingerprintMd5 == task.FileFingerprintMd5, "适配指纹和原片指纹必须分别持久化");
             // When the upload path is the download path and there is no upload MD5, the original
@@ -159,7 +159,7 @@ namespace QianchuanAuto
             task.DownloadVideoAdapted = true;
             task.FileFingerprintMd5 = new string('b', 32);
             task.UploadFileFingerprintMd5 = task.FileFingerprintMd5;
-            restored = serializer.Deserialize<OneCutBackgroundMaterialTask>(serializer.Serialize(task));
+            restored = serializer.Deserialize<OneCutBackgroundMaterialTask>(OneCutBackgroundTaskStore.Serialize(task));
             Assert(restored.DownloadVideoAdapted
                 && restored.UploadPath == restored.GetDownloadPath()
                 && QianchuanWebViewMaterialGateway.UploadFileName(restored) == transformed

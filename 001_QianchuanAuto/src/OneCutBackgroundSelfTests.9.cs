@@ -41,7 +41,7 @@ namespace QianchuanAuto
                     // The serializer round trip copies the task the way a restart or retry would
                     // see it. The changed title then checks that the frozen numbered path ignores
                     // a new title from a later resolve.
-                    OneCutBackgroundMaterialTask retry = serializer.Deserialize<OneCutBackgroundMaterialTask>(serializer.Serialize(row));
+                    OneCutBackgroundMaterialTask retry = serializer.Deserialize<OneCutBackgroundMaterialTask>(OneCutBackgroundTaskStore.Serialize(row));
                     retry.Title = "解析重试返回了新标题";
                     retry.PrepareNumberedDownloadPath();
                     Assert(retry.GetDownloadPath() == row.GetDownloadPath(), "恢复/重试重复编号或改变了续传路径");

@@ -612,15 +612,16 @@ namespace QianchuanAuto
             return value;
         }
 
-        private static string Serialize(object value)
+        internal static string Serialize(object value)
         {
             // Raising MaxJsonLength stops large batches from hitting the serializer's default size
-            // limit.
+            // limit. Mono writes dates before year 100 (an unset deadline) as 0100-01-01; such a
+            // date is written as the unset date, as .NET Framework writes it.
             return new System.Web.Script.Serialization.JavaScriptSerializer
             {
                 MaxJsonLength = int.MaxValue,
                 RecursionLimit = 100
-            }.Serialize(value);
+            }.Serialize(value).Replace("\\/Date(-59011459200000)\\/", "\\/Date(-62135596800000)\\/");
         }
 
         private static T ReadJson<T>(string path) where T : class

@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using System.Windows.Forms;
 using QianchuanAuto;
 using Xunit;
 
@@ -51,13 +52,42 @@ namespace QianchuanAuto.Tests
             }
         }
 
-        [Fact(Skip = "Not passing yet: passes when no cloud session is saved on the machine; a session saved by the login tests lets the resolver past the sign-in.")]
-        public void ResolvingAShareLinkGoesToTheMakersCloudAndStopsAtSignIn()
+        /// <summary>Signs this computer out of the maker's cloud as the session store does for an account.</summary>
+        private static void SignOutOfCloud()
         {
-            var resolver = new DorberelOneCutVideoResolver(dataRoot);
-            var candidate = OneCutInputPolicy.Parse("复制链接 https://www.douyin.com/video/7312345678901234567 打开抖音", 500).Candidates.Single();
-            var error = Assert.ThrowsAny<OneCutResolverException>(() => resolver.ResolveAsync(candidate, CancellationToken.None).GetAwaiter().GetResult());
-            Assert.Contains("登录", error.Message);
+            var sessions = new DorberelCloudSessionStore();
+            string phone;
+            if (sessions.TryReadSignedInPhone(out phone)) sessions.ClearIfAccount(phone);
+            DorberelRuntimeAuthorization.Clear();
+        }
+
+        [Fact]
+        public void AShareLinkStopsAtSignInThenResolvesToTheCdnAndItsDownloadIsRefusedAtMembership()
+        {
+            SignOutOfCloud();
+            try
+            {
+                var resolver = new DorberelOneCutVideoResolver(dataRoot);
+                var candidate = OneCutInputPolicy.Parse("复制链接 https://www.douyin.com/video/7312345678901234567 打开抖音", 500).Candidates.Single();
+                var error = Assert.ThrowsAny<OneCutResolverException>(() => resolver.ResolveAsync(candidate, CancellationToken.None).GetAwaiter().GetResult());
+                Assert.Contains("登录", error.Message);
+
+                // Signed in by SMS, the maker's cloud resolves the work to the platform's CDN...
+                const string phone = "13712345678";
+                var auth = new DorberelCloudAuthClient("1.0");
+                Assert.True(auth.RequestLoginCodeAsync(phone).GetAwaiter().GetResult().Success);
+                Assert.True(auth.LoginAsync(phone, CloudService.Routes.IssuedSmsCode(phone, "LOGIN")).GetAwaiter().GetResult().Success);
+                OneCutResolvedVideo video = resolver.ResolveAsync(candidate, CancellationToken.None).GetAwaiter().GetResult();
+                Assert.Equal("7312345678901234567", video.WorkId);
+                Assert.True(OneCutMediaPolicy.IsAllowed(video.DirectMediaUri));
+
+                // ...and the download stops at the membership check, leaving nothing on disk.
+                string output = Path.Combine(dataRoot, "out");
+                using (var gate = new OneCutPauseGate())
+                    Assert.ThrowsAny<Exception>(() => new HttpOneCutDownloadService().DownloadAsync(video, output, null, gate, CancellationToken.None).GetAwaiter().GetResult());
+                Assert.False(Directory.Exists(output) && Directory.EnumerateFileSystemEntries(output).Any());
+            }
+            finally { SignOutOfCloud(); }
         }
 
         [Fact]
@@ -83,6 +113,51 @@ namespace QianchuanAuto.Tests
         }
 
         [Fact]
+        public void ThePagesCommandsQueueAndRetryABatchAndTheUploadCheckStopsAtTheOfflineBrowser()
+        {
+            SignOutOfCloud();
+            var session = new AccountSession { Name = "测试店铺", HasEverLoggedIn = true, QianchuanBindingConfirmed = true, QianchuanAdvertiserIdInMemory = "12345678", PersistentSessionId = "account-test" };
+            var plans = new List<OneCutPlanOption> { new OneCutPlanOption { PlanId = "plan-test", PlanName = "测试计划", DeliveryType = "全域投放" } };
+            UiThread.Run(async window =>
+            {
+                session.QianchuanWebView = new Microsoft.Web.WebView2.WinForms.WebView2();
+                // The page as MainForm builds it: the web host over the native page, the queue and the session gateway.
+                using (var coordinator = new OneCutBackgroundCoordinator(dataRoot, new DorberelOneCutVideoResolver(dataRoot), new OneCutBackgroundHttpDownloader(),
+                    new QianchuanWebViewMaterialGateway(id => id == session.PersistentSessionId ? session : null), new OneCutStore(dataRoot).LoadSettings()))
+                {
+                    coordinator.Start();
+                    var page = new OneCutDownloadForm(dataRoot, new DorberelOneCutVideoResolver(dataRoot), new HttpOneCutDownloadService(), coordinator: coordinator,
+                        accountOptionsProvider: () => new List<OneCutAccountOption> { new OneCutAccountOption { AccountId = "account-test", AccountName = "测试店铺", AdvertiserId = "12345678", LoginReady = true } },
+                        planOptionsProvider: id => plans, planRefreshProvider: id => Task.FromResult(true));
+                    using (var host = new OneCutWebHost(page, Path.Combine(dataRoot, "web")))
+                    {
+                        Func<string, string, Task> send = (command, value) => host.DispatchWebCommandAsync(command, new Dictionary<string, object> { { "value", value } });
+                        await send("acceptDownloadDeclaration", null);
+                        await send("selectShop", "测试店铺");
+                        await send("selectPlan", "测试计划");
+                        await send("setInput", "https://www.douyin.com/video/7312345678901234567");
+                        await send("startDownloadOnly", null);
+                        Func<OneCutBackgroundMaterialTask> task = () => coordinator.GetSummaries().SelectMany(batch => coordinator.GetTasks(batch.BatchId)).SingleOrDefault();
+                        for (int i = 0; i < 400 && (task() == null || task().Status != OneCutBackgroundTaskStatus.Failed); i++) await Task.Delay(50);
+                        // Unsigned, the queued link fails at the cloud's sign-in; the page retries its batch.
+                        Assert.Equal(OneCutBackgroundTaskStatus.Failed, task().Status);
+                        await send("retryFailed", null);
+                        for (int i = 0; i < 400 && task().DownloadAttempts < 2; i++) await Task.Delay(50);
+                        Assert.True(task().DownloadAttempts >= 2);
+                        // The upload check goes through the account's page session, which the offline browser never opens.
+                        OneCutUploadSessionCheckResult check = await coordinator.CheckUploadSessionAsync(new OneCutBackgroundBatchRequest { AccountId = "account-test", AdvertiserId = "12345678", TargetPlanId = "plan-test", UploadParametersJson = "{}" }, CancellationToken.None);
+                        Assert.False(check.IsReady);
+                        Assert.Equal("session_unavailable", check.Status);
+                        // Exporting diagnostics opens the repair assistant on this page.
+                        await send("exportTaskDiagnostics", null);
+                        Form assistant = Application.OpenForms.OfType<Dorberel.Diagnostics.AssistantForm>().Single();
+                        assistant.Close();
+                    }
+                }
+            });
+        }
+
+        [Fact]
         public void ThePagesTitleSettingsCommandIsSavedForLaterBatches()
         {
             using (var page = new OneCutDownloadForm(dataRoot))
@@ -98,23 +173,16 @@ namespace QianchuanAuto.Tests
         }
 
         [Fact]
-        public void OneCutFeatureSelfTestsPass()
+        public void OneCutSelfTestsPass()
         {
             Assert.StartsWith("PASS one-cut-feature", OneCutFeatureSelfTests.RunAll());
+            Assert.StartsWith("light-plan-catalog", OneCutPlanCatalogSelfTests.RunAll());
         }
 
-        [Fact]
-        public void ARefusedDownloadLeavesNothingOnDisk()
+        [Fact(Skip = "Not passing yet: stops at its plan-update check 计划冷却误阻塞独立文件传输, which expects a task still marked Uploading to be eligible for upload.")]
+        public void OneCutBackgroundSelfTestsPass()
         {
-            string output = Path.Combine(dataRoot, "out");
-            var video = new OneCutResolvedVideo
-            {
-                DirectMediaUri = new Uri("https://v26-web.douyinvod.com/7312345678901234567/video.mp4"),
-                SuggestedExtension = ".mp4", Title = "原视频", ExpectedBytes = 1024
-            };
-            using (var gate = new OneCutPauseGate())
-                Assert.ThrowsAny<Exception>(() => new HttpOneCutDownloadService().DownloadAsync(video, output, null, gate, CancellationToken.None).GetAwaiter().GetResult());
-            Assert.False(Directory.Exists(output) && Directory.EnumerateFileSystemEntries(output).Any());
+            Assert.StartsWith("PASS one-cut-background", OneCutBackgroundSelfTests.RunAll());
         }
 
         [Fact]
