@@ -56,6 +56,14 @@ namespace QianchuanAuto
             button.FlatAppearance.MouseOverBackColor = primary ? PrimaryDark : PanelSoft;
             button.Font = Font(9f);
             button.Cursor = Cursors.Hand;
+            // A RoundedButton paints its own outline and hover/pressed surfaces instead of FlatAppearance's.
+            var rounded = button as RoundedButton;
+            if (rounded != null)
+            {
+                rounded.BorderColor = button.FlatAppearance.BorderColor;
+                rounded.HoverBackColor = button.FlatAppearance.MouseOverBackColor;
+                rounded.DownBackColor = primary ? PrimaryDark : Line;
+            }
         }
 
         internal static void StyleTextBox(TextBox box)
