@@ -636,11 +636,21 @@ namespace QianchuanAuto
 
         private async Task HandleComputeRechargeAsync(Dictionary<string, object> message)
         {
-            string correlation = MessageText(message, "correlation");
             Guid localRequestId;
             // A non-GUID correlation is dropped without a reply, since the page could not match
             // any result to it.
-            if (!Guid.TryParse(correlation, out localRequestId)) return;
+            if (!Guid.TryParse(MessageText(message, "correlation"), out localRequestId)) return;
+            PostMessage(await ComputeRechargeAsync(message).ConfigureAwait(true));
+        }
+
+        /// <summary>
+        /// One compute-recharge operation (catalog, list, create, checkout, query) for the new
+        /// home's recharge center or the native home's; the reply carries the request's correlation.
+        /// </summary>
+        internal async Task<Dictionary<string, object>> ComputeRechargeAsync(Dictionary<string, object> message)
+        {
+            string correlation = MessageText(message, "correlation");
+            Guid localRequestId;
             Dictionary<string, object> result = new Dictionary<string, object>
             {
                 { "type", "computeRechargeResult" },
@@ -652,8 +662,7 @@ namespace QianchuanAuto
             if (computeRechargeBusy)
             {
                 result["message"] = "上一笔操作正在处理，请稍后再试";
-                PostMessage(result);
-                return;
+                return result;
             }
             computeRechargeBusy = true;
             try
@@ -757,11 +766,11 @@ namespace QianchuanAuto
             }
             finally
             {
-                // Cleared before the reply is posted, so a request sent on receiving the result is
+                // Cleared before the reply is returned, so a request sent on receiving the result is
                 // not rejected as busy.
                 computeRechargeBusy = false;
-                PostMessage(result);
             }
+            return result;
         }
 
         private static string MessageText(Dictionary<string, object> message, string key)

@@ -24,23 +24,81 @@ namespace QianchuanAuto.Tests
             return (T)owner.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(owner);
         }
 
+        private static RoundedButton SidebarEntry(Control root, string key)
+        {
+            foreach (Control child in root.Controls)
+            {
+                var button = child as RoundedButton;
+                if (button != null && Equals(button.Tag, key)) return button;
+                RoundedButton nested = SidebarEntry(child, key);
+                if (nested != null) return nested;
+            }
+            return null;
+        }
+
         [Fact]
-        public void HomeFallsBackToTheNativeHomeWithoutItsWebPage()
+        public void HomeOpensOnItsNativeScreenRecordsStoresAndSwitchesPeriods()
         {
             TestBrand.Ensure();
-            var legacy = new Panel();
-            using (var frame = new Form())
-            using (var host = new HomeWebHost(legacy, NewFolder(), () => new Dictionary<string, object>(), null, null, null, null, null, null))
+            using (var form = new MainForm())
             {
-                frame.Controls.Add(host);
-                host.Show();
-                frame.Show();
-                host.ActivateForUser();
+                form.Show();
+                string shopId = "9" + DateTime.Now.Ticks.ToString().Substring(6);
+                DateTime yesterday = DouyinBusinessDailyHistoryStore.ChinaNow().AddDays(-1);
+                var stores = Field<List<AccountSession>>(form, "accountSessions");
+                // Only this test's stores, not the ones other tests left in the shared data folder.
+                stores.Clear();
+                stores.Add(new AccountSession { PersistentSessionId = "home-a", ShopId = shopId, ShopName = "首页测试店", HasEverLoggedIn = true, QianchuanAdvertiserIdInMemory = "1000001",
+                    HasDouyinBusinessData = true, DouyinBusinessGmv = 300m, DouyinBusinessOrders = 3, DouyinBusinessSpend = 100m, DouyinBusinessPeriod = "Real", DouyinBusinessLastSyncAt = yesterday });
+                stores.Add(new AccountSession { PersistentSessionId = "home-b", ShopId = shopId + "1", ShopName = "未选账户店", HasEverLoggedIn = true });
+                form.OpenPage("one-cut");
+                SidebarEntry(form, "home").PerformClick();
+                Application.DoEvents();
+                Assert.Equal("home", form.ActivePageKey);
+                var host = Field<HomeWebHost>(form, "homePage");
+                var home = Field<HomeDashboardControl>(form, "homeDashboard");
                 Assert.True(host.ShowingLegacy);
-                Assert.False(host.ReadyForDiagnostics);
-                Assert.Same(legacy, host.ActivePaintSurface);
-                Assert.True(legacy.Visible);
+                Assert.Same(home, host.ActivePaintSurface);
+                Assert.Equal(2, Field<ListView>(home, "storeList").Items.Count);
+
+                Field<RoundedButton>(home, "refreshButton").PerformClick();
+                Assert.Equal("本次同步：成功1家，失败或未完成0家，跳过1家。1家待选择千川账户。请点击店铺行的“选择千川账户”后重试。", Field<Label>(home, "statusLabel").Text);
+                var values = Field<Dictionary<HomeKpiMetric, Label>>(home, "valueLabels");
+                var periods = Field<Dictionary<DouyinBusinessHistoryPeriod, RoundedButton>>(home, "periodButtons");
+                Assert.Equal("—", values[HomeKpiMetric.Gmv].Text);
+                periods[DouyinBusinessHistoryPeriod.Yesterday].PerformClick();
+                Assert.Equal("¥300.00", values[HomeKpiMetric.Gmv].Text);
+                Assert.Equal("3", values[HomeKpiMetric.Orders].Text);
+                Assert.Equal("3.00", values[HomeKpiMetric.Roi].Text);
+                Assert.Equal("较前日", Field<Dictionary<HomeKpiMetric, HomeKpiTrendLabels>>(home, "trendLabels")[HomeKpiMetric.Gmv].ComparisonLabel.Text);
+                periods[DouyinBusinessHistoryPeriod.Today].PerformClick();
+                Assert.Equal("—", values[HomeKpiMetric.Gmv].Text);
+
+                Field<ListView>(home, "storeList").Items[0].Selected = true;
+                home.Controls.OfType<FlowLayoutPanel>().SelectMany(p => p.Controls.OfType<RoundedButton>()).First(b => b.Text == "进入店铺").PerformClick();
+                Assert.Equal("qianchuan-account", form.ActivePageKey);
             }
+        }
+
+        [Fact]
+        public void RechargeStopsAtSignInAndLicenceActivationIsRefused()
+        {
+            TestBrand.Ensure();
+            UiThread.Run(async window =>
+            {
+                using (var form = new MainForm())
+                {
+                    form.Show();
+                    var host = Field<HomeWebHost>(form, "homePage");
+                    using (var recharge = new HomeRechargeDialog(host.ComputeRechargeAsync))
+                    {
+                        await recharge.LoadCatalogAsync();
+                        Assert.Equal("请登录需要充值算力的软件用户账号", Field<Label>(recharge, "status").Text);
+                    }
+                    LicenseActivationResult activation = await Field<Func<string, Task<LicenseActivationResult>>>(host, "activationCommand")("TEST-0000-0000");
+                    Assert.False(activation.Success);
+                }
+            });
         }
 
         [Fact]
