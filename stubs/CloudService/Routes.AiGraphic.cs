@@ -62,7 +62,8 @@ namespace CloudService
                 { "target_audience", string.IsNullOrWhiteSpace(GraphicField(body, "audience")) ? "关注" + category + "的用户" : GraphicField(body, "audience") },
                 { "selling_points", points.Select(point => point + "看得见").ToArray() },
                 { "usage_scenarios", new[] { "日常使用" + category, category + "细节展示" } },
-                { "product_profile", new Dictionary<string, object> { { "name", name }, { "goal", GraphicField(body, "goal") }, { "reference_images", body.ContainsKey("images") ? body["images"] : new object[0] } } }
+                { "product_profile", new Dictionary<string, object> { { "product_id", GraphicField(body, "product_id") }, { "name", name }, { "goal", GraphicField(body, "goal") }, { "reference_images", body.ContainsKey("images") ? body["images"] : new object[0] },
+                    { "identity_prompt", name + "，外观以参考图为准" }, { "appearance_summary", name }, { "structure_summary", category + "，" + string.Join("、", points) } } }
             });
         }
 

@@ -5,7 +5,6 @@ using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Runtime.ExceptionServices;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
@@ -43,40 +42,25 @@ namespace QianchuanAuto.Tests
             return root;
         }
 
-        /// <summary>Builds the page in its host as MainForm does and runs the body on an STA thread with a message loop.</summary>
-        private static void WithPage(string root, Func<DouyinAiGraphicCleanForm, Task> body)
+        /// <summary>Builds the page in its host as MainForm does and runs the body in the host's window (UiThread).</summary>
+        private static void WithPage(string root, Func<DouyinAiGraphicCleanForm, Task> body, GraphicQianchuanUploadHandler upload = null)
         {
-            Exception error = null;
-            var thread = new Thread(() =>
+            UiThread.Run(async host =>
             {
-                var host = new Form { ShowInTaskbar = false, Width = 1200, Height = 800 };
-                host.Load += async (sender, args) =>
+                var page = new DouyinAiGraphicCleanForm(1f, root, TestBrand.CloudBase + "/", () => Task.FromResult(true), () => "slot1", () => "示例小店", () => ShopKey,
+                    shop => new[] { "图文计划" }, shop => Task.FromResult(true), (shop, plan) => "1790000000000000001", shop => "1700000000000000", shop => "slot1",
+                    upload ?? new QianchuanGraphicAtlasPublisher(slot => null).UploadAsync);
+                using (var graphicHost = new DouyinAiGraphicWebHost(page))
                 {
-                    try
-                    {
-                        var page = new DouyinAiGraphicCleanForm(1f, root, TestBrand.CloudBase + "/", () => Task.FromResult(true), () => "slot1", () => "示例小店", () => ShopKey,
-                            shop => new[] { "图文计划" }, shop => Task.FromResult(true), (shop, plan) => "1790000000000000001", shop => "1700000000000000", shop => "slot1",
-                            new QianchuanGraphicAtlasPublisher(slot => null).UploadAsync);
-                        using (var graphicHost = new DouyinAiGraphicWebHost(page))
-                        {
-                            host.Controls.Add(graphicHost);
-                            graphicHost.Show();
-                            graphicHost.ActivateForUser();
-                            // The page's web front end is not shipped, so the host falls back to the native screen.
-                            for (int wait = 0; wait < 100 && !graphicHost.ShowingLegacy; wait++) await Task.Delay(50);
-                            Assert.True(graphicHost.ShowingLegacy);
-                            await body(page);
-                        }
-                    }
-                    catch (Exception ex) { error = ex; }
-                    finally { host.Close(); }
-                };
-                Application.Run(host);
-            });
-            thread.SetApartmentState(ApartmentState.STA);
-            thread.Start();
-            Assert.True(thread.Join(TimeSpan.FromSeconds(120)), "UI body timed out");
-            if (error != null) ExceptionDispatchInfo.Capture(error).Throw();
+                    host.Controls.Add(graphicHost);
+                    graphicHost.Show();
+                    graphicHost.ActivateForUser();
+                    // The page's web front end is not shipped, so the host falls back to the native screen.
+                    for (int wait = 0; wait < 100 && !graphicHost.ShowingLegacy; wait++) await Task.Delay(50);
+                    Assert.True(graphicHost.ShowingLegacy);
+                    await body(page);
+                }
+            }, 1200, 800, 120);
         }
 
         private static T Get<T>(object target, string field)
@@ -109,7 +93,7 @@ namespace QianchuanAuto.Tests
             });
         }
 
-        [Fact(Skip = "Not passing yet: the AI stand-in's product profile lacks the identity fields the page checks; the run hangs.")]
+        [Fact]
         public void AnalysesProductAndPlansOneBriefPerPage()
         {
             WithPage(CreateCatalog(), async page =>
@@ -123,7 +107,7 @@ namespace QianchuanAuto.Tests
             });
         }
 
-        [Fact(Skip = "Not passing yet: the AI stand-in's product profile lacks the identity fields the page checks; the run hangs.")]
+        [Fact]
         public void GeneratesEveryPageThenAutoFixReplacesTheSelectedPage()
         {
             WithPage(CreateCatalog(), async page =>
@@ -132,14 +116,16 @@ namespace QianchuanAuto.Tests
                 await Call(page, "RunAiGraphicGenerationAsync", false);
                 Assert.Equal(6, Get<int>(page, "aiGenerationCompletedCount"));
                 var urls = Get<List<string>>(page, "aiGeneratedImageUrls");
-                string before = urls[0];
+                int selected = Get<int>(page, "editorSelectedPage");
+                List<string> before = urls.ToList();
                 await Call(page, "AutoFixCurrentEditorPageAsync");
-                Assert.NotEqual(before, urls[0]);
-                Assert.NotNull(Get<List<Image>>(page, "aiGeneratedPreviewImages")[0]);
+                Assert.NotEqual(before[selected], urls[selected]);
+                Assert.Equal(before.Where((url, index) => index != selected), urls.Where((url, index) => index != selected));
+                Assert.NotNull(Get<List<Image>>(page, "aiGeneratedPreviewImages")[selected]);
             });
         }
 
-        [Fact(Skip = "Not passing yet: the AI stand-in's product profile lacks the identity fields the page checks; the run hangs.")]
+        [Fact]
         public void SavesReopensAndDeletesDrafts()
         {
             string root = CreateCatalog();
@@ -162,27 +148,56 @@ namespace QianchuanAuto.Tests
             });
         }
 
-        [Fact(Skip = "Not passing yet: the AI stand-in's product profile lacks the identity fields the page checks; the run hangs.")]
-        public void PublisherRunsUntilTheBrowserReportsNoConnection()
+        [Fact]
+        public void PublishesAtlasWithMusicIntoPlanUntilTheBrowserReportsNoConnection()
         {
             string root = CreateCatalog();
-            var request = new GraphicQianchuanUploadRequest { ShopName = "示例小店", SessionSlot = "slot1", PlanName = "图文计划", PlanId = "1790000000000000001", AdvertiserId = "1700000000000000", ProductId = ProductId, Title = "标题", Content = "正文" };
-            request.ImageFiles.Add(Path.Combine(root, "main.png"));
-            GraphicQianchuanUploadResult result = null, refused = null;
-            var reports = new List<GraphicUploadProgress>();
+            string music = Path.Combine(root, "bgm.mp3");
+            File.WriteAllBytes(music, new byte[] { 0xFF, 0xFB, 0x90, 0x64, 0, 0, 0, 0 });
+            AccountSession session = null;
+            var publisher = new QianchuanGraphicAtlasPublisher(slot => slot == "slot1" ? session : null);
+            GraphicQianchuanUploadRequest sent = null;
+            GraphicQianchuanUploadResult result = null;
             WithPage(root, async page =>
             {
-                var view = new WebView2();
-                page.Controls.Add(view);
-                var publisher = new QianchuanGraphicAtlasPublisher(slot => slot == "slot1" ? new AccountSession { QianchuanWebView = view } : null);
-                result = await publisher.UploadAsync(request, new Progress<GraphicUploadProgress>(reports.Add), CancellationToken.None);
-                // A plan id that is not a platform id is refused before the session is touched.
-                refused = await publisher.UploadAsync(new GraphicQianchuanUploadRequest { PlanId = "图文计划", AdvertiserId = request.AdvertiserId, SessionSlot = "slot1", ImageFiles = request.ImageFiles }, null, CancellationToken.None);
-            });
-            Assert.False(result.Success);
+                session = new AccountSession { QianchuanWebView = new WebView2() };
+                page.Controls.Add(session.QianchuanWebView);
+                await SelectAnalyseAndPlanAsync(page);
+                await Call(page, "RunAiGraphicGenerationAsync", false);
+                // The native screen asks for the plan and the music in a dialog, then for confirmation on the page.
+                Control window = page.TopLevelControl;
+                window.ControlAdded += (sender, args) =>
+                {
+                    if (args.Control.Name == "workspaceInlineConfirmation")
+                        window.BeginInvoke((Action)(() => { foreach (Button accept in args.Control.Controls.Find("acceptFeedback", true).OfType<Button>()) accept.PerformClick(); }));
+                };
+                using (var answer = new System.Windows.Forms.Timer { Interval = 100 })
+                {
+                    answer.Tick += (sender, args) =>
+                    {
+                        Form dialog = Application.OpenForms.Cast<Form>().FirstOrDefault(form => form.Text == "选择千川计划与音乐");
+                        if (dialog == null) return;
+                        answer.Stop();
+                        All(dialog).OfType<TextBox>().Single().Text = music;
+                        dialog.DialogResult = DialogResult.OK;
+                    };
+                    answer.Start();
+                    await Call(page, "StartAiGraphicAtlasUploadAsync", (object)null);
+                }
+                Assert.Contains("无法连接千川", Get<Label>(page, "pageStatusLabel").Text);
+            }, async (request, progress, token) => { sent = request; return result = await publisher.UploadAsync(request, progress, token); });
+            Assert.Equal("1790000000000000001", sent.PlanId);
+            Assert.Equal(music, sent.MusicFile);
+            Assert.Equal(6, sent.ImageFiles.Count);
             Assert.Equal("connection_failed", result.Status);
-            Assert.Contains("无法连接千川", result.Message);
+            // A plan id that is not a platform id is refused before the session is touched.
+            var refused = publisher.UploadAsync(new GraphicQianchuanUploadRequest { PlanId = "图文计划", AdvertiserId = sent.AdvertiserId, SessionSlot = "slot1", ImageFiles = sent.ImageFiles }, null, CancellationToken.None).Result;
             Assert.Equal("invalid_request", refused.Status);
+        }
+
+        private static IEnumerable<Control> All(Control parent)
+        {
+            return parent.Controls.Cast<Control>().SelectMany(child => new[] { child }.Concat(All(child)));
         }
     }
 }
