@@ -14,19 +14,32 @@ namespace QianchuanAuto
         private AutoPlanWorkspaceControl autoPlanPage;
 
         /// <summary>
-        /// The current account, its stores, the product and plan-status reads and the page
-        /// session's requests come from the Qianchuan session layer; until it joins, the page has
-        /// no current account, offers no store and its publisher has no bound Douyin user.
+        /// The current account, its stores and the plan-status read come from the Qianchuan
+        /// session layer; the product read and the publisher's bound Douyin user are not joined
+        /// (their page reads are not in the code), so the page reads no products and its publisher
+        /// stops at the missing binding.
         /// </summary>
         private AutoPlanWorkspaceControl CreateAutoPlanPage()
         {
             string root = StabilityDataRoot;
             return autoPlanPage = new AutoPlanWorkspaceControl(root,
                 Path.Combine(ResolveMainSoftwareRoot(AppDomain.CurrentDomain.BaseDirectory), "qianchuan-material-mvp", "jobs"),
-                () => null, () => new List<AutoPlanStoreOption>(), shopKey => false,
-                () => Task.FromResult(false), () => Task.FromResult(false),
+                () => AutoPlanAccount(CurrentSession), () => { lock (accountSessions) return accountSessions.Select(s => new AutoPlanStoreOption { ShopKey = ShopKey(s), ShopName = ShopLabel(s), AccountName = s.Name, AdvertiserId = s.QianchuanAdvertiserIdInMemory, LoginReady = LoginReady(s), LoginStatus = s.LoginStateReason }).ToList(); },
+                SelectAccount, () => Task.FromResult(false), () => RefreshPlansAsync(currentAccountId),
                 (batch, progress, token) => PublishAutoPlanTasksAsync(batch, null, null, null, Path.Combine(root, "auto_plan_dispatch"), progress, token),
                 () => OpenPage("qianchuan-account"));
+        }
+
+        private static AutoPlanAccountContext AutoPlanAccount(AccountSession session)
+        {
+            if (session == null) return null;
+            return new AutoPlanAccountContext
+            {
+                ShopKey = ShopKey(session), ShopId = session.ShopId, ShopName = ShopLabel(session), SessionSlot = session.QianchuanSlot, AccountName = session.Name,
+                AdvertiserId = session.QianchuanAdvertiserIdInMemory, CatalogScopeKey = AutoPlanQianchuanCatalog.Scope(session.ShopId, session.QianchuanSlot, session.QianchuanAdvertiserIdInMemory),
+                HasTrustedShopIdentity = session.HasTrustedShopName, QianchuanLoginReady = LoginReady(session), LoginStatus = session.LoginStateReason, TargetRoi = session.TargetRoi,
+                ExistingPlanInventorySyncedAt = session.AutoPlanExistingPlanInventorySyncedAt, ExistingPlanInventoryLastError = session.AutoPlanExistingPlanInventoryLastError
+            };
         }
 
         private string AutoPlanBusyForUpdate()

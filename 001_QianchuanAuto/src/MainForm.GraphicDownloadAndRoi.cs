@@ -2,7 +2,7 @@ using System.IO;
 
 namespace QianchuanAuto
 {
-    // Pages of issue 15 that need nothing from the session layer yet: graphic download and the ROI calculator.
+    // Pages of issue 15: graphic download (its upload targets come from the session layer) and the ROI calculator.
     public sealed partial class MainForm
     {
         private GraphicDownloadController graphicDownloadController;
@@ -11,12 +11,12 @@ namespace QianchuanAuto
 
         /// <summary>
         /// The upload targets (logged-in shops, their plans and ids, plan refresh and the upload
-        /// handler) come from the session layer; until it joins, the page offers none.
+        /// handler) come from the session layer.
         /// </summary>
         private GraphicDownloadWebHost CreateGraphicDownloadPage()
         {
             graphicDownloadController = new GraphicDownloadController(StabilityDataRoot,
-                shop => new string[0], () => new string[0], (shop, plan) => string.Empty, shop => string.Empty, shop => string.Empty, null, null);
+                PlanNamesOf, LoggedInShopNames, PlanIdOf, AdvertiserOf, SlotOf, RefreshPlansAsync, new QianchuanGraphicAtlasPublisher(SessionFor).UploadAsync);
             return graphicDownloadPage = new GraphicDownloadWebHost(graphicDownloadController, Path.Combine(StabilityDataRoot, "WebView2", "graphic-download"));
         }
 

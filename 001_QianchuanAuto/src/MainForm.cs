@@ -134,6 +134,7 @@ namespace QianchuanAuto
             Controls.Add(content);
             Controls.Add(sidebar);
             WindowsApplicationBranding.ApplyExecutableIcon(this);
+            LoadAccountSessions();
             RegisterPages();
             ResumeLayout(true);
             TutorialUi.Watch(this);
@@ -164,6 +165,7 @@ namespace QianchuanAuto
         // Pages: one line each, in sidebar order. A page joins here when its part builds.
         private void RegisterPages()
         {
+            AddPage("home", "首页", SidebarIconKind.Home, CreateHomePage, null, () => homePage.ActivateForUser());
             AddPage("qianchuan-account", "千川账户", SidebarIconKind.Account, CreateAccountsPage, null, () => accountsPage.ActivateForUser());
             AddPage("selection-center", "选品中心", SidebarIconKind.Search, CreateSelectionPage);
             AddPage("one-cut", "一刀不剪", SidebarIconKind.OneCut, CreateOneCutPage, null, () => oneCutPage.ActivateForUser());

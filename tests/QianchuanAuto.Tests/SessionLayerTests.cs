@@ -122,6 +122,76 @@ namespace QianchuanAuto.Tests
             });
         }
 
+        private static T Field<T>(object owner, string name)
+        {
+            return (T)owner.GetType().GetField(name, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(owner);
+        }
+
+        [Fact]
+        public void SavedShopsLoadIntoTheWorkbenchAndThePagesOfferThem()
+        {
+            TestBrand.Ensure();
+            string id = Guid.NewGuid().ToString("N"), slot = "qa-" + id.Substring(0, 8), name = "已保存小店" + id.Substring(0, 4);
+            // Saved as the workbench saves a binding: the advertiser id protected for this user.
+            string advertiser = (string)typeof(MainForm).GetMethod("ProtectAdvertiserId", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic).Invoke(null, new object[] { "1853457141672963" });
+            Assert.True(UnifiedShopRepository.UpsertSession(MainForm.StabilityDataRoot,
+                new UnifiedShopSessionRecord { PersistentSessionId = id, SessionSlot = slot, DisplayName = name, IsActive = true, LastConfirmedLoginState = "Valid" },
+                new UnifiedAdvertiserBindingRecord { PersistentSessionId = id, SessionSlot = slot, AdvertiserIdProtected = advertiser, BindingConfirmed = true }));
+            try
+            {
+                using (var form = new MainForm())
+                {
+                    form.Show();
+                    AccountSession session = Field<List<AccountSession>>(form, "accountSessions").Single(s => s.PersistentSessionId == id);
+                    Assert.Equal("1853457141672963", session.QianchuanAdvertiserIdInMemory);
+                    Assert.True(session.HasEverLoggedIn);
+                    // The graphic download page offers the signed-in shop as an upload target.
+                    Assert.True(form.OpenPage("graphic-download"));
+                    var controller = Field<GraphicDownloadController>(form, "graphicDownloadController");
+                    controller.RefreshUploadTargetsFromHost();
+                    Assert.Contains(name, (List<string>)controller.BuildWebState()["shops"]);
+                }
+            }
+            finally { UnifiedShopRepository.RemoveAccountData(MainForm.StabilityDataRoot, id, slot, "", "", false); }
+        }
+
+        [Fact]
+        public void AccountsPageAddsAShopSignsItInUntilNoConnectionSwitchesAndRemovesIt()
+        {
+            TestBrand.Ensure();
+            UiThread.Run(async window =>
+            {
+                using (var form = new MainForm())
+                {
+                    form.Show();
+                    Assert.True(form.OpenPage("qianchuan-account"));
+                    var page = Field<QianchuanAccountWebHost>(form, "accountsPage");
+                    var command = Field<Func<string, string, string, Task>>(page, "commandHandler");
+                    var state = Field<Func<Dictionary<string, object>>>(page, "stateProvider");
+                    var sessions = Field<List<AccountSession>>(form, "accountSessions");
+                    string before = (string)state()["selectedAccountKey"];
+                    await command("addAccount", "", "新登录小店");
+                    AccountSession shop = sessions.Last();
+                    // The login page ran to the stand-in browser, which has no connection.
+                    Assert.Equal("官方登录页无法连接，请检查网络后点击重试当前步骤。", shop.LoginStateReason);
+                    Assert.NotNull(shop.QianchuanWebView);
+                    Assert.Equal(shop.PersistentSessionId, (string)state()["selectedAccountKey"]);
+                    Assert.Equal("NeverLoggedIn", UnifiedShopRepository.LoadSessions(MainForm.StabilityDataRoot).Single(r => r.PersistentSessionId == shop.PersistentSessionId).LastConfirmedLoginState);
+                    // Its plans are read through its page, which has no advertiser yet: the sync reports the failure.
+                    HomeStoreRefreshResult sync = await Field<Func<string, string, Task<HomeStoreRefreshResult>>>(page, "syncCommandHandler")("syncAccount", shop.PersistentSessionId);
+                    Assert.False(sync.AllSucceeded);
+                    if (!string.IsNullOrEmpty(before))
+                    {
+                        await command("selectAccount", before, "");
+                        Assert.Equal(before, (string)state()["selectedAccountKey"]);
+                    }
+                    await command("removeAccount", shop.PersistentSessionId, "");
+                    Assert.DoesNotContain(shop, sessions);
+                    Assert.DoesNotContain(UnifiedShopRepository.LoadSessions(MainForm.StabilityDataRoot), r => r.PersistentSessionId == shop.PersistentSessionId);
+                }
+            });
+        }
+
         private sealed class RelayIdentity : IQianchuanIdentityProvider
         {
             public bool IsTest { get { return true; } }
@@ -149,16 +219,17 @@ namespace QianchuanAuto.Tests
                 // No account web front end ships here, so the page falls back to its native screen.
                 for (int i = 0; i < 100 && !page.ShowingLegacy; i++) await Task.Delay(100);
                 Assert.True(page.ShowingLegacy);
-                // Shown, the view starts its own account load; a call made while that runs returns at once.
-                await view.LoadAccountsAsync();
+                // Shown, the view starts its own account load (once, whenever Mono raises VisibleChanged);
+                // the query button comes back when that load has ended.
                 ComboBox accounts = Find<ComboBox>(view).Single();
-                for (int i = 0; i < 100 && accounts.Items.Count == 0; i++) await Task.Delay(100);
+                Button query = Find<Button>(view).Single(b => b.Text == "查询总览");
+                for (int i = 0; i < 100 && !(accounts.Items.Count > 0 && query.Enabled); i++) await Task.Delay(100);
                 Assert.Equal(new[] { "1853457141672963", "1861005398534602" }, accounts.Items.Cast<string>().ToArray());
                 await view.RefreshAsync();
                 DataGridView[] grids = Find<DataGridView>(view);
                 DataGridView daily = grids.First(g => g.Columns[0].HeaderText == "日期");
                 DataGridView plans = grids.First(g => g.Columns[0].HeaderText == "计划名称");
-                Assert.True(7 == daily.Rows.Count, string.Join("|", Find<Label>(view).Select(l => l.Text)) + "|" + string.Join(",", Find<Button>(view).Select(b => b.Text + b.Enabled))); // DEBUG
+                Assert.Equal(7, daily.Rows.Count); // last seven days through yesterday
                 Assert.Contains(plans.Rows.Cast<DataGridViewRow>(), row => Convert.ToString(row.Cells[1].Value) == "185345714167296301");
                 // Switching the account and refreshing reads the other advertiser's overview.
                 accounts.SelectedIndex = 1;
