@@ -112,6 +112,8 @@ namespace QianchuanAuto
             {
                 loadingPanel.Visible = true;
                 loadingPanel.BringToFront();
+                legacyForm.Show();
+                legacyForm.BringToFront();
                 return;
             }
             if (webReady && bridgeReady)

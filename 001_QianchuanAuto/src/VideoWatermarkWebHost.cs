@@ -41,6 +41,7 @@ namespace QianchuanAuto
         private bool bridgeReady;
         private bool commandInProgress;
         private UiPageLifetime uiLifetime;
+        private readonly VideoWatermarkNativeScreen nativeScreen;
 
         internal VideoWatermarkWebHost(string isolatedUserDataFolder)
         {
@@ -50,6 +51,9 @@ namespace QianchuanAuto
                     this,
                     AppDomain.CurrentDomain.BaseDirectory,
                     Path.Combine(userDataFolder, "VideoWatermarkStudio")));
+            // The native screen drives the same studio; hosted hidden, shown when the web page fails.
+            nativeScreen = new VideoWatermarkNativeScreen(studio) { Dock = DockStyle.Fill, Visible = false };
+            Controls.Add(nativeScreen);
             serializer = new JavaScriptSerializer
             {
                 MaxJsonLength = int.MaxValue,
@@ -121,6 +125,8 @@ namespace QianchuanAuto
             {
                 loadingPanel.Visible = true;
                 loadingPanel.BringToFront();
+                nativeScreen.Show();
+                nativeScreen.BringToFront();
             }
             else if (webReady && bridgeReady)
             {
@@ -355,6 +361,7 @@ namespace QianchuanAuto
         {
             if (!webReady || !bridgeReady) return;
             initializationFailed = false;
+            nativeScreen.Visible = false;
             loadingPanel.Visible = false;
             webView.Visible = true;
             webView.BringToFront();
@@ -427,6 +434,8 @@ namespace QianchuanAuto
             loadingPanel.Visible = true;
             loadingPanel.BringToFront();
             retryButton.BringToFront();
+            nativeScreen.Show();
+            nativeScreen.BringToFront();
         }
 
         /// <summary>

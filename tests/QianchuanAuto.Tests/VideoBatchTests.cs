@@ -37,12 +37,12 @@ namespace QianchuanAuto.Tests
                 Directory.CreateDirectory(tools);
                 foreach (string name in new[] { "ffmpeg", "ffprobe" })
                     if (!File.Exists(Path.Combine(tools, name + ".exe"))) Run("ln", "-sf /usr/bin/" + name + " \"" + Path.Combine(tools, name + ".exe") + "\"");
+                Directory.CreateDirectory(Path.Combine(root, "assets", "one-cut-parser", "runtime"));
+                Run("ln", "-sf /usr/bin/python3 \"" + Path.Combine(root, "assets", "one-cut-parser", "runtime", "python.exe") + "\"");
+                Directory.CreateDirectory(Path.Combine(root, "assets", "video-watermark"));
+                File.Copy(Repo("stubs/watermark-worker/worker.py"), Path.Combine(root, "assets", "video-watermark", "worker.py"), true);
+                Directory.CreateDirectory(Path.Combine(root, "Tools", "Watermark"));
             }
-            Directory.CreateDirectory(Path.Combine(app, "assets", "one-cut-parser", "runtime"));
-            Run("ln", "-sf /usr/bin/python3 \"" + Path.Combine(app, "assets", "one-cut-parser", "runtime", "python.exe") + "\"");
-            Directory.CreateDirectory(Path.Combine(app, "assets", "video-watermark"));
-            File.Copy(Repo("stubs/watermark-worker/worker.py"), Path.Combine(app, "assets", "video-watermark", "worker.py"));
-            Directory.CreateDirectory(Path.Combine(app, "Tools", "Watermark"));
             foreach (string name in new[] { "template.json", "xiaoxiong-v3-template.json" })
                 if (!File.Exists(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, name))) File.Copy(Repo("001_QianchuanAuto/" + name), Path.Combine(AppDomain.CurrentDomain.BaseDirectory, name));
         }
@@ -192,6 +192,9 @@ namespace QianchuanAuto.Tests
                     host.Show();
                     host.ActivateForUser();
                     Until(() => form.Visible, 30);
+                    // A later visit to the page shows the native screen again, in front of the reload screen.
+                    host.ActivateForUser();
+                    Assert.Equal(0, host.Controls.GetChildIndex(form));
                     Call(form, "AddFiles", (object)new[] { a, b, bad, Path.Combine(folder, "notes.txt") });
                     Assert.Equal(3, Queue(form).Count);
                     Command(form, "setOutput", output);
@@ -223,23 +226,47 @@ namespace QianchuanAuto.Tests
         }
 
         [Fact]
-        public void WatermarkIsRemovedFromTheMarkedRegionAndTextAddedThroughTheWorker()
+        public void WatermarkPageShowsItsNativeScreenWhereAMarkedRegionIsRemovedAndTextAdded()
         {
-            string state = Path.Combine(folder, "ui", "VideoWatermarkStudio");
-            Directory.CreateDirectory(state);
-            File.WriteAllText(Path.Combine(state, "watermark-settings.json"), "{\"settings\":{\"Mode\":\"both\"},\"output\":" + Json.Serialize(output) + "}");
-            using (var studio = new VideoWatermarkStudio(new Control(), app, state))
+            string video = Video("mark.mp4", 2), ui = Path.Combine(folder, "ui", "video-watermark");
+            Directory.CreateDirectory(Path.Combine(ui, "VideoWatermarkStudio"));
+            File.WriteAllText(Path.Combine(ui, "VideoWatermarkStudio", "watermark-settings.json"), "{\"settings\":{\"Mode\":\"both\"},\"output\":" + Json.Serialize(output) + "}");
+            UiThread.Start(() =>
             {
-                studio.Import(new[] { Video("mark.mp4", 2) }, CancellationToken.None);
-                studio.Command("settings", Payload("{\"Mode\":\"both\",\"Method\":\"auto\",\"Quality\":\"ai\",\"Kind\":\"text\",\"Text\":\"千川测试\",\"Regions\":[{\"x\":0.1,\"y\":0.1,\"w\":0.2,\"h\":0.2,\"start\":0,\"end\":86400}]}"));
-                studio.Command("start", null);
-                Until(() => !studio.Busy, 300);
-                var item = ((WatermarkItem[])studio.State()["items"]).Single();
-                Assert.True(item.Media.Status == "已完成", item.Media.Error + " / " + studio.State()["message"]);
-                Assert.True(item.Detected);
-                Assert.True(File.Exists(item.Media.LastOutput));
-                Assert.Contains("sha256", File.ReadAllText(Path.Combine(Path.GetDirectoryName(item.Media.LastOutput), "处理记录.json")));
-            }
+                // The page as MainForm makes it; its web page is missing, so its native screen shows.
+                using (var host = new VideoWatermarkWebHost(ui) { Size = new System.Drawing.Size(1280, 800) })
+                {
+                    UiThread.Install(host);
+                    host.Show();
+                    host.ActivateForUser();
+                    var screen = host.Controls.OfType<VideoWatermarkNativeScreen>().Single();
+                    Assert.True(screen.Visible);
+                    var studio = Get<VideoWatermarkStudio>(screen, "studio");
+                    studio.Import(new[] { video }, CancellationToken.None);
+                    var frame = Get<PictureBox>(screen, "frame");
+                    Until(() => frame.Image != null, 30);
+                    // The user types the text, then drags a box over the middle of the frame.
+                    Get<TextBox>(screen, "textBox").Text = "千川测试";
+                    int cx = frame.ClientSize.Width / 2, cy = frame.ClientSize.Height / 2;
+                    Call(frame, "OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, cx - 20, cy - 15, 0));
+                    Call(frame, "OnMouseMove", new MouseEventArgs(MouseButtons.Left, 0, cx + 20, cy + 15, 0));
+                    Call(frame, "OnMouseUp", new MouseEventArgs(MouseButtons.Left, 1, cx + 20, cy + 15, 0));
+                    var item = ((WatermarkItem[])studio.State()["items"]).Single();
+                    Assert.Equal("千川测试", item.Settings.Text);
+                    WatermarkRegion region = item.Settings.Regions.Single();
+                    Assert.InRange(region.x, 0.3, 0.5);
+                    Get<List<Button>>(screen, "jobButtons").Single(b => b.Text == "开始处理").PerformClick();
+                    Until(() => !studio.Busy, 300);
+                    Assert.True(item.Media.Status == "已完成", item.Media.Error + " / " + studio.State()["message"]);
+                    Assert.True(item.Detected);
+                    Assert.True(File.Exists(item.Media.LastOutput));
+                    Assert.Contains("sha256", File.ReadAllText(Path.Combine(Path.GetDirectoryName(item.Media.LastOutput), "处理记录.json")));
+                    var row = Get<ListView>(screen, "list").Items[0];
+                    Until(() => row.SubItems[1].Text == "已完成" && row.SubItems[2].Text == Path.GetFileName(item.Media.LastOutput), 30);
+                    host.ActivateForUser();
+                    Assert.Equal(0, host.Controls.GetChildIndex(screen));
+                }
+            });
         }
 
         [Fact]
