@@ -9,7 +9,6 @@ namespace QianchuanAuto
 {
     internal sealed partial class MaterialGeneratorForm : Form
     {
-#if false // duplicate: the copy the callers use is built
         private async Task ShowGenerationRecordsPanelAsync()
         {
             // When the web surface is ready the records are shown there; the native panel is the
@@ -30,7 +29,6 @@ namespace QianchuanAuto
                 await RefreshGenerationRecordsPanelAsync();
             }
         }
-#endif
 
         /// <summary>
         /// Async void is needed for an event handler, so every exception is caught here; one

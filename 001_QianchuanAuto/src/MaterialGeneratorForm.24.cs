@@ -434,6 +434,7 @@ namespace QianchuanAuto
             generationRecordsButton.Invalidate();
         }
 
+#if false // duplicate: the copy in Material.Generation.Panel.cs is built (it also shows the native panel when the web page is missing)
         private async Task ShowGenerationRecordsPanelAsync()
         {
             if (aiService == null)
@@ -452,6 +453,7 @@ namespace QianchuanAuto
             MaterialHistoryActions.OpenRecords(this);
             await RefreshGenerationRecordsPanelAsync();
         }
+#endif
 
         private void EnsureGenerationRecordsPanel()
         {

@@ -1,5 +1,6 @@
 // Stand-in for the maker's AI service as the material page (AI 商品卡) calls it: product analysis,
-// copywriting, creative plans, card pricing/capabilities and the list/history of generation jobs.
+// copywriting, creative plans (each brief with the template, reference images, exact copy and
+// final prompt the page asks for), card pricing/capabilities and the list/history of generation jobs.
 // Every answer is computed from what is sent (the product name, its selling points, the requested
 // count and ratio) or from the jobs this stand-in has run. It is not the real AI service.
 using System;
@@ -7,6 +8,8 @@ using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
+using System.Text.RegularExpressions;
+using System.Web.Script.Serialization;
 
 namespace CloudService
 {
@@ -114,11 +117,28 @@ namespace CloudService
             if (!int.TryParse(GraphicField(body, countKey), out count) || count < 1) count = 1;
             string name = GraphicField(body, "product_name");
             List<string> points = MaterialPoints(body);
-            var briefs = Enumerable.Range(1, Math.Min(12, count)).Select(index => new Dictionary<string, object>
+            // The page's instruction lists the templates it allows ("当前可按广告角色选择的图片模板：I-03、I-05。");
+            // comparison templates (I-02/I-08/I-18) are left out when fewer than two reference images were sent.
+            int references = Math.Max(1, MaterialReferenceCount(body));
+            Match listed = Regex.Match(GraphicField(body, "instruction"), "当前可按广告角色选择的图片模板：([^。\n]+)");
+            List<string> templates = listed.Success ? listed.Groups[1].Value.Split('、').Select(id => id.Trim()).Where(id => id.Length > 0 && (references > 1 || !new[] { "I-02", "I-08", "I-18" }.Contains(id))).ToList() : new List<string>();
+            var briefs = Enumerable.Range(1, Math.Min(12, count)).Select(index =>
             {
-                { "index", index }, { "concept_name", "方案 " + index + " · " + points[(index - 1) % points.Count] }, { "objective", GraphicField(body, "goal") },
-                { "primary_selling_point", points[(index - 1) % points.Count] }, { "scene", GraphicField(body, "instruction") }, { "composition", "商品居中，标题在上方安全区" },
-                { "headline", points[(index - 1) % points.Count] }, { "subcopy", name }, { "ratio", GraphicField(body, "ratio") }
+                string point = points[(index - 1) % points.Count], second = points[index % points.Count];
+                string[] copy = point == second ? new[] { point } : new[] { point, second };
+                var brief = new Dictionary<string, object>
+                {
+                    { "index", index }, { "slot_index", index }, { "concept_name", "方案 " + index + " · " + point }, { "title", "方案 " + index + " · " + point }, { "objective", GraphicField(body, "goal") },
+                    { "primary_selling_point", point }, { "scene", GraphicField(body, "instruction") }, { "composition", "商品居中，标题在上方安全区" },
+                    { "headline", point }, { "subcopy", name }, { "ratio", GraphicField(body, "ratio") },
+                    { "reference_image_indices", Enumerable.Range(1, references).ToArray() }, { "exact_copy", copy },
+                    { "final_prompt", "商品身份锚点：" + name + "，外观、颜色、材质与结构以全部 " + references + " 张商品参考图为准，不改变商品本身。本图是第 " + index + " 张千川商品卡素材，广告角色为“"
+                        + point + "”的卖点强化展示，证明方式为真实商品细节与使用状态的清晰呈现。商品占画面约百分之五十五，居中偏下摆放，标题位于上方安全区。画幅 " + GraphicField(body, "ratio")
+                        + "，干净浅色背景，柔和自然光，主色取自商品本身，辅以白色与浅灰。画面准确文案只允许出现：" + string.Join("、", copy.Select(text => "“" + text + "”")) + "，文字清晰可读、不遮挡商品。"
+                        + "已确认卖点：" + string.Join("；", points) + "。禁止虚构容量、尺寸、功效、价格、赠品与认证，禁止夸大或绝对化承诺，禁止出现其他品牌标志与水印，禁止改变商品形状、颜色和数量，保持整批图片风格一致。" }
+                };
+                if (templates.Count > 0) brief["template_id"] = templates[(index - 1) % templates.Count];
+                return brief;
             }).ToArray();
             return new Dictionary<string, object>
             {
@@ -126,6 +146,17 @@ namespace CloudService
                 { "briefs", briefs }, { "visual_system", new Dictionary<string, object> { { "ratio", GraphicField(body, "ratio") }, { "palette", "白色与浅灰" } } },
                 { "publish_copy", new Dictionary<string, object> { { "recommended_title", name }, { "title_candidates", new[] { name } }, { "body", string.Join("；", points) } } }
             };
+        }
+
+        /// <summary>The reference images sent: the body's own list, or those the analysis put in the product profile.</summary>
+        static int MaterialReferenceCount(Dictionary<string, object> body)
+        {
+            object raw;
+            if (body.TryGetValue("images", out raw) && raw is object[]) return ((object[])raw).Length;
+            Dictionary<string, object> profile = null;
+            try { profile = new JavaScriptSerializer().DeserializeObject(GraphicField(body, "product_profile")) as Dictionary<string, object>; }
+            catch (ArgumentException) { }
+            return profile != null && profile.TryGetValue("reference_images", out raw) && raw is object[] ? ((object[])raw).Length : 0;
         }
 
         /// <summary>The jobs this stand-in has run, newest first, in the list form; a shop filter other than "all" keeps that shop's jobs.</summary>

@@ -6,7 +6,6 @@ using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Runtime.ExceptionServices;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
@@ -23,14 +22,18 @@ namespace QianchuanAuto.Tests
     /// </summary>
     public sealed class MaterialTests
     {
-        private const string ProductId = "3810918269397893203";
+        /// <summary>A new product id for each test, so the jobs and AI cache of an earlier test are not restored into it.</summary>
+        private static string ProductId = "3810918269397893203";
         private const string PlanId = "1790000000000000001";
         private const string AdvertiserId = "1700000000000000";
+        /// <summary>A plan entry as the host lists it: name, plan id and the plan's product ids.</summary>
+        private static string Plan { get { return "图片计划|" + PlanId + "|" + ProductId; } }
         private static string ShopKey { get { return SharedProductCatalog.BuildShopKey("1853457141", "slot1", "示例小店"); } }
 
         private static void SaveCatalog()
         {
             TestBrand.Ensure();
+            ProductId = "38" + DateTime.UtcNow.Ticks.ToString().Substring(1);
             string images = Path.Combine(MaterialGeneratorForm.DataRoot, "qa-images");
             Directory.CreateDirectory(images);
             string image = Path.Combine(images, "main.png");
@@ -52,41 +55,26 @@ namespace QianchuanAuto.Tests
         private static MaterialGeneratorForm CreatePage(Func<string, AccountSession> sessions)
         {
             return new MaterialGeneratorForm(TestBrand.CloudBase + "/", () => Task.FromResult(true), () => new[] { "示例小店" }, () => new[] { ShopKey }, () => "示例小店",
-                shop => new[] { "图片计划" }, shop => Task.FromResult(true),
+                shop => new[] { Plan }, shop => Task.FromResult(true),
                 new QianchuanImageUploader(MaterialGeneratorForm.DataRoot, sessions, (shop, plan) => PlanId, shop => AdvertiserId).UploadAsync);
         }
 
-        /// <summary>Hosts the page in a window as MainForm does and runs the body on an STA thread with a message loop.</summary>
+        /// <summary>Hosts the page in a window as MainForm does and runs the body in that window (UiThread).</summary>
         private static void WithPage(Func<MaterialGeneratorForm, Task> body, Func<string, AccountSession> sessions = null)
         {
             SaveCatalog();
-            Exception error = null;
-            var thread = new Thread(() =>
+            UiThread.Run(async host =>
             {
-                var host = new Form { ShowInTaskbar = false, Width = 1460, Height = 900 };
-                host.Load += async (sender, args) =>
+                using (MaterialGeneratorForm page = CreatePage(sessions ?? (slot => null)))
                 {
-                    try
-                    {
-                        using (MaterialGeneratorForm page = CreatePage(sessions ?? (slot => null)))
-                        {
-                            page.TopLevel = false;
-                            page.FormBorderStyle = FormBorderStyle.None;
-                            page.Dock = DockStyle.Fill;
-                            host.Controls.Add(page);
-                            page.Show();
-                            await body(page);
-                        }
-                    }
-                    catch (Exception ex) { error = ex; }
-                    finally { host.Close(); }
-                };
-                Application.Run(host);
-            });
-            thread.SetApartmentState(ApartmentState.STA);
-            thread.Start();
-            Assert.True(thread.Join(TimeSpan.FromSeconds(180)), "UI body timed out");
-            if (error != null) ExceptionDispatchInfo.Capture(error).Throw();
+                    page.TopLevel = false;
+                    page.FormBorderStyle = FormBorderStyle.None;
+                    page.Dock = DockStyle.Fill;
+                    host.Controls.Add(page);
+                    page.Show();
+                    await body(page);
+                }
+            }, 1460, 900, 180);
         }
 
         private static T Get<T>(object target, string field)
@@ -120,23 +108,31 @@ namespace QianchuanAuto.Tests
         private static async Task<object> SyncAndSelectAsync(MaterialGeneratorForm page)
         {
             Call(page, "SyncProductsButton_Click", null, EventArgs.Empty);
-            await WaitFor(() => Products(page).Any(p => (string)Prop(p, "Id") == ProductId), "catalog product shown");
+            await WaitFor(() => !Get<bool>(page, "materialProductSyncInProgress") && Products(page).Any(p => (string)Prop(p, "Id") == ProductId), "catalog product shown");
             object product = Products(page).First(p => (string)Prop(p, "Id") == ProductId);
             Call(page, "SelectProduct", product);
             return product;
         }
 
+        /// <summary>Analysis, plan and style as the page's buttons run them (analyze, creativePlan, confirmVisual).</summary>
+        private static async Task<object> AnalyseAndPlanAsync(MaterialGeneratorForm page)
+        {
+            object product = await SyncAndSelectAsync(page);
+            Assert.True(await (Task<bool>)Call(page, "TriggerProductAnalysis", new object[] { null }), Get<string>(page, "materialInlineError"));
+            Assert.True(await (Task<bool>)Call(page, "TriggerCreativePlanAsync", true), Get<string>(page, "materialInlineError"));
+            Call(page, "ConfirmCurrentVisualSystem");
+            return product;
+        }
+
         private static async Task<string> GenerateAsync(MaterialGeneratorForm page)
         {
-            await SyncAndSelectAsync(page);
-            Assert.True(await (Task<bool>)Call(page, "TriggerProductAnalysis", new object[] { null }));
-            Assert.True(await (Task<bool>)Call(page, "GenerateCreativePlanAsync", true));
+            await AnalyseAndPlanAsync(page);
             Call(page, "GenerateMaterialImages");
             await WaitFor(() => ((IList)Get<object>(page, "generatedAssets")).Count > 0, "generated images shown");
             return Get<string>(page, "displayedGenerationJobId");
         }
 
-        [Fact(Skip = "Not passing yet: the AI stand-in's creative plan lacks what the page checks (final_prompt); the run then hangs.")]
+        [Fact]
         public void SyncShowsTheShopCatalog()
         {
             WithPage(async page =>
@@ -147,70 +143,89 @@ namespace QianchuanAuto.Tests
             });
         }
 
-        [Fact(Skip = "Not passing yet: the AI stand-in's creative plan lacks what the page checks (final_prompt); the run then hangs.")]
-        public void AnalysesProductAndPlansCreative()
+        [Fact]
+        public void AnalysesProductPlansCreativeAndConfirmsStyle()
         {
             WithPage(async page =>
             {
-                object product = await SyncAndSelectAsync(page);
-                Assert.True(await (Task<bool>)Call(page, "TriggerProductAnalysis", new object[] { null }));
+                object product = await AnalyseAndPlanAsync(page);
                 Assert.Contains((List<string>)Prop(product, "SellingPoints"), point => point.Contains("马克杯"));
                 Assert.False(string.IsNullOrWhiteSpace((string)Prop(product, "ProductProfileJson")));
-                Assert.True(await (Task<bool>)Call(page, "GenerateCreativePlanAsync", true));
-                Assert.StartsWith("[", (string)Prop(product, "CreativePlanJson"));
+                Assert.Equal(6, ((object[])new System.Web.Script.Serialization.JavaScriptSerializer().DeserializeObject((string)Prop(product, "CreativePlanJson"))).Length);
+                Assert.True((bool)Call(page, "IsCurrentVisualSystemConfirmed", product));
             });
         }
 
-        [Fact(Skip = "Not passing yet: the AI stand-in's creative plan lacks what the page checks (final_prompt); the run then hangs.")]
+        [Fact]
         public void GeneratesMaterialImages()
         {
             WithPage(async page =>
             {
                 string jobId = await GenerateAsync(page);
                 Assert.StartsWith("qc_", jobId);
+                Assert.Equal(6, ((IList)Get<object>(page, "generatedAssets")).Count);
             });
         }
 
-        [Fact(Skip = "Not passing yet: the AI stand-in's creative plan lacks what the page checks (final_prompt); the run then hangs.")]
+        /// <summary>The 生成记录 panel lists the job from the service; 查看结果 brings it back after the gallery was reset; the package exports.</summary>
+        [Fact]
         public void ListsReusesAndExportsGenerationRecords()
         {
             WithPage(async page =>
             {
                 string jobId = await GenerateAsync(page);
-                await MaterialHistoryActions.ShowRecordsAsync(page);
-                Assert.True(MaterialHistoryActions.RecordsVisible(page));
-                Assert.Contains(jobId, new System.Web.Script.Serialization.JavaScriptSerializer().Serialize(MaterialHistoryActions.RecordsState(page)));
-                await MaterialHistoryActions.ViewAsync(page, jobId, null);
-                Assert.Equal(jobId, Get<string>(page, "displayedGenerationJobId"));
+                Call(page, "InvalidateMaterialPlanForReferenceChange", Get<object>(page, "currentProduct"));
+                Assert.Equal(string.Empty, Get<string>(page, "displayedGenerationJobId"));
+                await (Task)Call(page, "ShowGenerationRecordsPanelAsync");
+                Control card = Get<FlowLayoutPanel>(page, "generationRecordsListPanel").Controls.Cast<Control>().Single(c => Descendants(c).Any(label => label is Label && label.Text.Contains(jobId)));
+                ((Button)Descendants(card).Single(c => c is Button && c.Text == "查看结果")).PerformClick();
+                await WaitFor(() => Get<string>(page, "displayedGenerationJobId") == jobId && ((IList)Get<object>(page, "generatedAssets")).Count == 6, "record reopened");
                 string folder = await MaterialHistoryActions.DownloadJobAsync(page, jobId, CancellationToken.None);
-                Assert.NotEmpty(Directory.GetFiles(folder, "*.png"));
+                Assert.Equal(6, Directory.GetFiles(folder, "*.png").Length);
             });
         }
 
-        [Fact(Skip = "Not passing yet: the AI stand-in's creative plan lacks what the page checks (final_prompt); the run then hangs.")]
+        private static IEnumerable<Control> Descendants(Control root)
+        {
+            foreach (Control child in root.Controls)
+            {
+                yield return child;
+                foreach (Control inner in Descendants(child)) yield return inner;
+            }
+        }
+
+        /// <summary>上传千川 from the upload workspace: a square image dropped into the queue goes to the plan through the shop's browser, which has no connection.</summary>
+        [Fact]
         public void UploadRunsUntilTheBrowserReportsNoConnectionAndIsRecorded()
         {
             string file = Path.Combine(Path.GetTempPath(), "qa-material-" + Guid.NewGuid().ToString("N") + ".png");
             SavePng(file, 800);
-            QianchuanImageUploadResult result = null, refused = null;
-            var stages = new List<string>();
+            QianchuanImageUploadResult refused = null;
             WebView2 view = null;
+            object dropped = null;
             WithPage(async page =>
             {
                 view = new WebView2();
                 page.Controls.Add(view);
-                var upload = Get<QianchuanImageUploadHandler>(page, "qianchuanImageUploadHandler");
-                var request = new QianchuanImageUploadRequest { TaskId = "ai-goods-card|qa|" + ShopKey + "|" + ProductId + "|1", ShopName = "示例小店", SessionSlot = "slot1", PlanName = "图片计划", ProductId = ProductId, ProductTitle = "北欧风陶瓷马克杯咖啡杯", LocalFilePath = file };
-                result = await upload(request, progress => stages.Add(progress.Stage), CancellationToken.None);
+                await SyncAndSelectAsync(page);
+                Call(page, "EnsureMaterialUploadTabCreated");
+                Call(page, "AddDroppedImagesToQianchuanUploadWorkspace", new List<string> { file });
+                dropped = ((IList)Get<object>(page, "generatedAssets")).Cast<object>().Single(asset => (string)Prop(asset, "LocalPath") == file);
+                await (Task)Call(page, "HandleQianchuanImageUploadWebCommandAsync", "deselect_all", null);
+                await (Task)Call(page, "HandleQianchuanImageUploadWebCommandAsync", "toggle_qianchuan_upload_item", new Dictionary<string, object> { { "value", ((IList)Get<object>(page, "generatedAssets")).IndexOf(dropped) + 1 } });
+                await (Task)Call(page, "HandleQianchuanImageUploadWebCommandAsync", "set_upload_plan", new Dictionary<string, object> { { "value", Plan } });
+                await (Task)Call(page, "HandleQianchuanImageUploadWebCommandAsync", "start_qianchuan_upload", new Dictionary<string, object>());
                 // A product that is not a platform id is refused before the session is touched.
-                refused = await upload(new QianchuanImageUploadRequest { TaskId = "qa", ShopName = "示例小店", PlanName = "图片计划", ProductId = "马克杯", LocalFilePath = file }, null, CancellationToken.None);
-            }, slot => slot == "slot1" ? new AccountSession { QianchuanWebView = view } : null);
-            Assert.Equal("connection_failed", result.Status);
-            Assert.False(result.PlatformConfirmed);
-            Assert.Contains("无法连接千川", result.Message);
-            Assert.Equal(new[] { QianchuanUploadStage.Started }, stages);
+                refused = await Get<QianchuanImageUploadHandler>(page, "qianchuanImageUploadHandler")(new QianchuanImageUploadRequest { TaskId = "qa", ShopName = "示例小店", PlanName = Plan, ProductId = "马克杯", LocalFilePath = file }, null, CancellationToken.None);
+            }, shop => shop == "示例小店" ? new AccountSession { QianchuanWebView = view } : null);
+            Assert.True((bool)Prop(dropped, "QianchuanUploadFailed"));
+            QianchuanImageUploadReceipt receipt = new QianchuanImageUploadReceiptStore(MaterialGeneratorForm.DataRoot).LoadRecent(500).Single(item => item.LocalFilePath == file && item.ProductId == ProductId);
+            Assert.Equal("failed", receipt.Outcome);
+            Assert.Equal(PlanId, receipt.PlanId);
+            Assert.Contains("无法连接千川", receipt.LastMessage);
             Assert.Equal("invalid_request", refused.Status);
         }
+
         [Fact]
         public void UploadHistoryListsTheAttemptInItsBatch()
         {
@@ -218,7 +233,7 @@ namespace QianchuanAuto.Tests
             SavePng(file, 800);
             WithPage(async page =>
             {
-                var request = new QianchuanImageUploadRequest { TaskId = "ai-goods-card|qa-history|" + ShopKey + "|" + ProductId + "|2", ShopName = "示例小店", PlanName = "图片计划", ProductId = ProductId, LocalFilePath = file };
+                var request = new QianchuanImageUploadRequest { TaskId = "ai-goods-card|qa-history|" + ShopKey + "|" + ProductId + "|2", ShopName = "示例小店", PlanName = Plan, ProductId = ProductId, LocalFilePath = file };
                 // No session is logged in: the attempt is refused but already stands in the receipts.
                 QianchuanImageUploadResult result = await Get<QianchuanImageUploadHandler>(page, "qianchuanImageUploadHandler")(request, null, CancellationToken.None);
                 Assert.Equal("session_missing", result.Status);

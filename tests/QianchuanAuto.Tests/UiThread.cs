@@ -45,6 +45,8 @@ namespace QianchuanAuto.Tests
                 catch (Exception ex) { error = ex; }
                 finally { WindowsFormsSynchronizationContext.AutoInstall = true; }
             });
+            // A body still stuck after the time limit must not keep the test host from exiting.
+            thread.IsBackground = true;
             thread.SetApartmentState(ApartmentState.STA);
             thread.Start();
             Assert.True(thread.Join(TimeSpan.FromSeconds(seconds)), "UI body timed out");
