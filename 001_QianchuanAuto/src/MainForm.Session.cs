@@ -334,7 +334,7 @@ namespace QianchuanAuto
 
         private QianchuanAccountWebHost CreateAccountsPage()
         {
-            return accountsPage = new QianchuanAccountWebHost(new QianchuanOfficialApiView(),
+            return accountsPage = new QianchuanAccountWebHost(new QianchuanAccountNativeScreen(AccountsPageState, ExecuteAccountCommandAsync, SyncAccountsAsync),
                 Path.Combine(StabilityDataRoot, "webview2_ui", "qianchuan-account"),
                 AccountsPageState, ExecuteAccountCommandAsync, SyncAccountsAsync);
         }

@@ -159,37 +159,52 @@ namespace QianchuanAuto.Tests
         public void AccountsPageAddsAShopSignsItInUntilNoConnectionSwitchesAndRemovesIt()
         {
             TestBrand.Ensure();
-            UiThread.Run(async window =>
+            AccountSession shop = null;
+            try
             {
-                using (var form = new MainForm())
+                UiThread.Run(async window =>
                 {
-                    form.Show();
-                    Assert.True(form.OpenPage("qianchuan-account"));
-                    var page = Field<QianchuanAccountWebHost>(form, "accountsPage");
-                    var command = Field<Func<string, string, string, Task>>(page, "commandHandler");
-                    var state = Field<Func<Dictionary<string, object>>>(page, "stateProvider");
-                    var sessions = Field<List<AccountSession>>(form, "accountSessions");
-                    string before = (string)state()["selectedAccountKey"];
-                    await command("addAccount", "", "新登录小店");
-                    AccountSession shop = sessions.Last();
-                    // The login page ran to the stand-in browser, which has no connection.
-                    Assert.Equal("官方登录页无法连接，请检查网络后点击重试当前步骤。", shop.LoginStateReason);
-                    Assert.NotNull(shop.QianchuanWebView);
-                    Assert.Equal(shop.PersistentSessionId, (string)state()["selectedAccountKey"]);
-                    Assert.Equal("NeverLoggedIn", UnifiedShopRepository.LoadSessions(MainForm.StabilityDataRoot).Single(r => r.PersistentSessionId == shop.PersistentSessionId).LastConfirmedLoginState);
-                    // Its plans are read through its page, which has no advertiser yet: the sync reports the failure.
-                    HomeStoreRefreshResult sync = await Field<Func<string, string, Task<HomeStoreRefreshResult>>>(page, "syncCommandHandler")("syncAccount", shop.PersistentSessionId);
-                    Assert.False(sync.AllSucceeded);
-                    if (!string.IsNullOrEmpty(before))
+                    using (var form = new MainForm())
                     {
-                        await command("selectAccount", before, "");
-                        Assert.Equal(before, (string)state()["selectedAccountKey"]);
+                        form.Show();
+                        Find<RoundedButton>(form).Single(b => Equals(b.Tag, "qianchuan-account")).PerformClick();
+                        // No account web front end ships here, so the page shows its native screen.
+                        var page = Field<QianchuanAccountWebHost>(form, "accountsPage");
+                        Assert.True(page.ShowingLegacy);
+                        var screen = Find<QianchuanAccountNativeScreen>(page).Single();
+                        var stores = Field<ListView>(screen, "storeList");
+                        var status = Field<Label>(screen, "statusLabel");
+                        var sessions = Field<List<AccountSession>>(form, "accountSessions");
+                        Func<string, bool> click = text => { Find<RoundedButton>(screen).Single(b => b.Text == text).PerformClick(); return true; };
+                        Func<Func<bool>, Task> until = async done => { for (int i = 0; i < 150 && !done(); i++) await Task.Delay(100); Assert.True(done()); };
+                        Func<string, ListViewItem> row = key => stores.Items.Cast<ListViewItem>().SingleOrDefault(r => (string)r.Tag == key);
+                        string before = Field<string>(form, "currentAccountId");
+                        click("添加千川账户");
+                        shop = sessions.Last();
+                        // The login page ran to the stand-in browser, which has no connection; its window stays open with the shop's page.
+                        await until(() => row(shop.PersistentSessionId) != null && row(shop.PersistentSessionId).SubItems[1].Text == "官方登录页无法连接，请检查网络后点击重试当前步骤。");
+                        Form login = shop.QianchuanWebView.FindForm();
+                        Assert.True(login.TopLevel && login.Visible);
+                        Assert.Equal(shop.PersistentSessionId, Field<string>(form, "currentAccountId"));
+                        Assert.Equal("NeverLoggedIn", UnifiedShopRepository.LoadSessions(MainForm.StabilityDataRoot).Single(r => r.PersistentSessionId == shop.PersistentSessionId).LastConfirmedLoginState);
+                        // Its plans are read through its page, which has no advertiser yet: the sync reports the failure.
+                        click("同步当前");
+                        await until(() => status.Text.Contains("1家计划同步失败"));
+                        if (!string.IsNullOrEmpty(before))
+                        {
+                            row(before).Selected = true;
+                            click("切换");
+                            await until(() => Field<string>(form, "currentAccountId") == before);
+                        }
+                        row(shop.PersistentSessionId).Selected = true;
+                        click("移除");
+                        await until(() => row(shop.PersistentSessionId) == null);
+                        Assert.DoesNotContain(shop, sessions);
+                        Assert.DoesNotContain(UnifiedShopRepository.LoadSessions(MainForm.StabilityDataRoot), r => r.PersistentSessionId == shop.PersistentSessionId);
                     }
-                    await command("removeAccount", shop.PersistentSessionId, "");
-                    Assert.DoesNotContain(shop, sessions);
-                    Assert.DoesNotContain(UnifiedShopRepository.LoadSessions(MainForm.StabilityDataRoot), r => r.PersistentSessionId == shop.PersistentSessionId);
-                }
-            });
+                });
+            }
+            finally { if (shop != null) UnifiedShopRepository.RemoveAccountData(MainForm.StabilityDataRoot, shop.PersistentSessionId, shop.QianchuanSlot, "", "", false); }
         }
 
         private sealed class RelayIdentity : IQianchuanIdentityProvider
