@@ -35,12 +35,12 @@ namespace QianchuanAuto
             state.Reason = string.Empty;
             state.UpdatedAt = DateTime.Now;
             var affectedBatchIds = new HashSet<string>(StringComparer.Ordinal);
-            // Only upload-stage retries that failed for session or read-validation exhaustion are
+            // Only upload-stage tasks paused for session or read-validation exhaustion are
             // released. Tasks in paused, cancelled or missing batches stay waiting, although the
             // account pause itself is still cleared.
             foreach (var task in tasks.Values.Where(task =>
                 task.Snapshot.AccountId == accountId &&
-                task.Status == OneCutBackgroundTaskStatus.WaitingRetry &&
+                task.Status == OneCutBackgroundTaskStatus.Paused &&
                 task.RetryStage == OneCutRetryStage.Upload &&
                 (task.ErrorCode == "SESSION_PREPARATION_EXHAUSTED" || task.ErrorCode == "READ_VALIDATION_EXHAUSTED")))
             {

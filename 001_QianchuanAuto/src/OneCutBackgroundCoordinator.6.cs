@@ -204,10 +204,7 @@ namespace QianchuanAuto
         /// </summary>
         private static OneCutBackgroundMaterialTask CloneTask(OneCutBackgroundMaterialTask task)
         {
-            string json = new System.Web.Script.Serialization.JavaScriptSerializer
-            {
-                MaxJsonLength = int.MaxValue, RecursionLimit = 100
-            }.Serialize(task);
+            string json = OneCutBackgroundTaskStore.Serialize(task);
             return new System.Web.Script.Serialization.JavaScriptSerializer
             {
                 MaxJsonLength = int.MaxValue, RecursionLimit = 100

@@ -113,7 +113,7 @@ namespace QianchuanAuto
                 var busy = PlanLiveTask(coordinator, coordinator.GetTasks(busyBatch).First().LocalTaskId);
                 var sibling = PlanLiveTask(coordinator, coordinator.GetTasks(busyBatch).Last().LocalTaskId);
                 var independent = PlanLiveTask(coordinator, coordinator.GetTasks(otherBatch).Single().LocalTaskId);
-                busy.Status = sibling.Status = independent.Status = OneCutBackgroundTaskStatus.Uploading;
+                busy.Status = sibling.Status = independent.Status = OneCutBackgroundTaskStatus.Downloaded;
                 // Known ids and one upload attempt are planted so the test can check that
                 // requeueing keeps them rather than forcing a new upload.
                 busy.PlatformVideoId = "known-video";

@@ -33,7 +33,7 @@ namespace QianchuanAuto
                 var serializer = new System.Web.Script.Serialization.JavaScriptSerializer();
                 foreach (OneCutBackgroundMaterialTask row in tasks)
                 {
-                    string expectedName = OneCutFilePolicy.SanitizeFileName(row.Title) + ".mp4";
+                    string expectedName = OneCutFilePolicy.SanitizeFileName(OneCutFilePolicy.NumberedTitle(row.DownloadFileSequence, row.Title)) + ".mp4";
                     Assert(Path.GetFileName(row.GetDownloadPath()) == expectedName && File.Exists(row.GetDownloadPath()), "后台文件没有按原标题命名");
                     // Numbering changes only the local file name. The bound snapshot path and the
                     // upload title must keep their values from before the start.

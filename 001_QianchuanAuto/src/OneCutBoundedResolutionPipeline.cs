@@ -32,9 +32,9 @@ namespace QianchuanAuto {
             this.local=local; this.fallback=fallback; this.localMilliseconds=localMilliseconds; this.fallbackMilliseconds=fallbackMilliseconds; this.totalMilliseconds=totalMilliseconds;
         }
         internal Task<OneCutResolvedVideo> ResolveAsync(OneCutInputCandidate input, CancellationToken cancellationToken) { return ResolveAsync(input, cancellationToken, null); }
-        /// <summary>Ends a resolution for good: the failure carries RESOLUTION_EXHAUSTED, so it is not resolved again.</summary>
+        /// <summary>Ends a resolution for good: the failure carries RESOLUTION_EXHAUSTED and the page's text for it, so it is not resolved again.</summary>
         internal static OneCutResolverException EndResolution(string message, Exception cause = null, bool isTransient = false) {
-            return new OneCutResolverException(message, isTransient, "RESOLUTION_EXHAUSTED", cause);
+            return new OneCutResolverException("暂未取得视频，请稍后重试。" + message, isTransient, "RESOLUTION_EXHAUSTED", cause);
         }
         internal async Task<OneCutResolvedVideo> ResolveAsync(OneCutInputCandidate input, CancellationToken cancellationToken, IProgress<string> progress) {
             if (input==null) throw new ArgumentNullException("input"); cancellationToken.ThrowIfCancellationRequested();

@@ -179,7 +179,7 @@ namespace QianchuanAuto.Tests
             Assert.StartsWith("light-plan-catalog", OneCutPlanCatalogSelfTests.RunAll());
         }
 
-        [Fact(Skip = "Not passing yet: stops at its plan-update check 计划冷却误阻塞独立文件传输, which expects a task still marked Uploading to be eligible for upload.")]
+        [Fact(Skip = "Not passing under Mono: its two 300-task checks poll GetTasks every 20 ms while Mono's JavaScriptSerializer takes about 0.6 s to clone 300 tasks under the coordinator's lock, so the queue cannot finish in their 180 s; every other step passes.")]
         public void OneCutBackgroundSelfTestsPass()
         {
             Assert.StartsWith("PASS one-cut-background", OneCutBackgroundSelfTests.RunAll());
