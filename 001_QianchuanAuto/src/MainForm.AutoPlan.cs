@@ -4,30 +4,158 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using System.Web.Script.Serialization;
 
 namespace QianchuanAuto
 {
-    // The auto-plan page's share of the main window: the publisher the page's publish action
-    // hands its confirmed batch to, and the pause-polling self-tests.
+    // The auto-plan page's share of the main window: the plan-status read the page's refresh runs,
+    // the publisher the page's publish action hands its confirmed batch to, and the pause-polling
+    // self-tests.
     public sealed partial class MainForm
     {
         private AutoPlanWorkspaceControl autoPlanPage;
+        private readonly AutoPlanInventoryFlights autoPlanInventoryFlights = new AutoPlanInventoryFlights();
+        // The browser gate of the status read's gate lease: one auto-plan status read at a time over the shop browser.
+        private readonly AutoPlanTrackedSemaphore autoPlanBrowserGate = new AutoPlanTrackedSemaphore(1, 1);
+        private const string QianchuanOrigin = "https://qianchuan.jinritemai.com";
 
         /// <summary>
         /// The current account, its stores and the plan-status read come from the Qianchuan
         /// session layer; the product read and the publisher's bound Douyin user are not joined
         /// (their page reads are not in the code), so the page reads no products and its publisher
-        /// stops at the missing binding.
+        /// stops at the missing binding. Sign-in from the page opens the accounts page.
         /// </summary>
         private AutoPlanWorkspaceControl CreateAutoPlanPage()
         {
             string root = StabilityDataRoot;
-            return autoPlanPage = new AutoPlanWorkspaceControl(root,
+            autoPlanPage = new AutoPlanWorkspaceControl(root,
                 Path.Combine(ResolveMainSoftwareRoot(AppDomain.CurrentDomain.BaseDirectory), "qianchuan-material-mvp", "jobs"),
                 () => AutoPlanAccount(CurrentSession), () => { lock (accountSessions) return accountSessions.Select(s => new AutoPlanStoreOption { ShopKey = ShopKey(s), ShopName = ShopLabel(s), AccountName = s.Name, AdvertiserId = s.QianchuanAdvertiserIdInMemory, LoginReady = LoginReady(s), LoginStatus = s.LoginStateReason }).ToList(); },
-                SelectAccount, () => Task.FromResult(false), () => RefreshPlansAsync(currentAccountId),
-                (batch, progress, token) => PublishAutoPlanTasksAsync(batch, null, null, null, Path.Combine(root, "auto_plan_dispatch"), progress, token),
+                SelectAccount, () => Task.FromResult(false), RefreshAutoPlanStatusesAsync,
+                (batch, progress, token) =>
+                {
+                    AccountSession session = CurrentSession;
+                    return PublishAutoPlanTasksAsync(batch, null, (path, method, body, t) => SendThroughQianchuanPageAsync(session, path, method, body, t),
+                        (planId, productId, t) => ReadAutoPlanPlanAsync(session, planId, productId), Path.Combine(root, "auto_plan_dispatch"), progress, token);
+                },
                 () => OpenPage("qianchuan-account"));
+            autoPlanPage.ReservePlanStatusPriority = () =>
+            {
+                AccountSession s = CurrentSession;
+                return new AutoPlanStatusReservation(s, autoPlanPage.NotifyPlanInventoryChanged, new AutoPlanStatusWaitBudget(root, s, AutoPlanStatusWaitBudget.ReadConfiguredSeconds(root)));
+            };
+            autoPlanPage.OpenShopLogin = autoPlanPage.OpenQianchuanLogin = autoPlanPage.OpenDouyinProductLogin = () => OpenPage("qianchuan-account");
+            return autoPlanPage;
+        }
+
+        /// <summary>
+        /// The page's "refresh plan statuses": the current account's official plan list read into
+        /// an inventory (one read per account at a time), kept on the session, and a verified read
+        /// handed to the page to reconcile its records. True only for a verified read.
+        /// </summary>
+        private Task<bool> RefreshAutoPlanStatusesAsync()
+        {
+            AccountSession session = CurrentSession;
+            if (session == null) return Task.FromResult(false);
+            return autoPlanInventoryFlights.RunFreshAsync(session.PersistentSessionId, async () =>
+            {
+                string advertiser = session.QianchuanAdvertiserIdInMemory;
+                AutoPlanPacketInventory inventory = await ReadAutoPlanInventoryAsync(session, advertiser);
+                session.AutoPlanExistingPlanInventoryLastAttemptAt = DateTime.Now;
+                session.AutoPlanExistingPlanInventoryLastTransport = inventory.ReadTransport;
+                session.AutoPlanExistingPlanInventoryLastError = inventory.Verified ? string.Empty : inventory.Error;
+                if (!inventory.Verified) return false;
+                session.AutoPlanExistingPlansByProductId.Clear();
+                foreach (KeyValuePair<string, AutoPlanPacketExistingPlan> plan in inventory.ByProductId) session.AutoPlanExistingPlansByProductId[plan.Key] = plan.Value;
+                session.AutoPlanExistingPlanInventorySyncedAt = DateTime.Now;
+                session.AutoPlanExistingPlanInventoryLastProductCount = inventory.ByProductId.Count;
+                session.AutoPlanExistingPlanInventoryLastPlanCount = inventory.ByPlanId.Values.Select(p => p.PlanId).Distinct().Count();
+                session.AutoPlanStatusNeedsVerification = false;
+                session.AutoPlanPublishInventory = AutoPlanPublishInventoryProof.Capture(session, advertiser, inventory, DateTime.Now);
+                autoPlanPage.ReconcileConfirmedPauses(session.ShopId, advertiser, session.QianchuanSlot, inventory);
+                return true;
+            });
+        }
+
+        /// <summary>
+        /// Reads the official plan list of both plan types (放量 smartBidType 7, 全域 0) page by page,
+        /// at the inventory's page size of 10, through the shop's Qianchuan page. The account and
+        /// browser gates are held for the read, within the page's status wait budget (or one of
+        /// its own). A failed or incomplete read comes back unverified with its reason.
+        /// </summary>
+        private async Task<AutoPlanPacketInventory> ReadAutoPlanInventoryAsync(AccountSession session, string advertiser)
+        {
+            var inventory = new AutoPlanPacketInventory { CompleteReadStartedAt = DateTime.Now };
+            AutoPlanStatusWaitBudget own = session.AutoPlanStatusBudget == null
+                ? new AutoPlanStatusWaitBudget(StabilityDataRoot, session, AutoPlanStatusWaitBudget.ReadConfiguredSeconds(StabilityDataRoot)) : null;
+            AutoPlanStatusWaitBudget budget = own ?? session.AutoPlanStatusBudget;
+            Func<bool> current = () => !session.IsRetired && session.QianchuanAdvertiserIdInMemory == advertiser;
+            try
+            {
+                if (session.QianchuanWebView == null || !AutoPlanPacketContract.IsStableId(advertiser))
+                    throw new InvalidOperationException("店铺尚未登录千川或未绑定广告账户。");
+                using (var lease = new AutoPlanStatusGateLease(session.AccountDataSyncGate, autoPlanBrowserGate, session.QianchuanSlot))
+                {
+                    if (!await lease.AcquireAsync(current, budget.Token, budget)) throw new InvalidOperationException("账户已变化，本次核实停止。");
+                    foreach (int type in new[] { 7, 0 })
+                    {
+                        for (int page = 1, pages = 1; page <= pages; page++)
+                        {
+                            Dictionary<string, object> request = OneCutPlanCatalogQuery.BuildRequest(advertiser, type == 7 ? "放量投放" : "控成本投放", page);
+                            request["page_size"] = 10;
+                            QianchuanPlanFetchPageResult read = await AutoPlanListReadRecovery.ReadAsync(async () =>
+                            {
+                                QianchuanReadResult result = await ShopBrowserHost.ReadThroughOwnerAsync(session.QianchuanWebView, QianchuanPlanListUrl + "?aavid=" + advertiser, "POST",
+                                    new JavaScriptSerializer().Serialize(request), budget.Token, QianchuanRequestPriority.Manual);
+                                return new QianchuanPlanFetchPageResult { HttpStatus = result.Status, ResponseBody = result.Body, Error = result.Success ? null : result.Message };
+                            }, (ms, token) => Task.Delay(ms, token), budget.Token);
+                            string error;
+                            if (!string.IsNullOrEmpty(read.Error) || read.HttpStatus < 200 || read.HttpStatus >= 300)
+                                throw new InvalidOperationException(AutoPlanListReadRecovery.DescribeFailure(read));
+                            if (!AutoPlanPacketContract.MergePlanInventoryPageForRequest(read.ResponseBody, type, inventory, out pages, out error, page))
+                                throw new InvalidOperationException(error);
+                            inventory.NormalPlanPagesRead++;
+                        }
+                    }
+                }
+                inventory.Verified = true;
+            }
+            catch (Exception ex) { inventory.Error = budget.Expired ? budget.TimeoutMessage : ex.Message; }
+            finally { if (own != null) own.Dispose(); }
+            return inventory;
+        }
+
+        /// <summary>The publisher's read-back of one plan: the plan as the official plan list shows it, or null when absent.</summary>
+        private async Task<AutoPlanPacketExistingPlan> ReadAutoPlanPlanAsync(AccountSession session, string planId, string productId)
+        {
+            if (session == null) throw new InvalidOperationException("店铺尚未登录千川。");
+            AutoPlanPacketInventory inventory = await ReadAutoPlanInventoryAsync(session, session.QianchuanAdvertiserIdInMemory);
+            if (!inventory.Verified) throw new InvalidOperationException(inventory.Error);
+            AutoPlanPacketExistingPlan plan;
+            return inventory.ByPlanId.TryGetValue(planId + "\n" + productId, out plan) ? plan : null;
+        }
+
+        /// <summary>
+        /// The official page request of a shop's Qianchuan page (path relative to the Qianchuan
+        /// origin, the advertiser appended): a read endpoint goes through the page owner's read
+        /// queue, any other request is sent once from the page under the account's write reservation.
+        /// </summary>
+        private static async Task<AutoPlanPacketResponse> SendThroughQianchuanPageAsync(AccountSession session, string path, string method, object body, CancellationToken token)
+        {
+            if (session == null || session.QianchuanWebView == null) return new AutoPlanPacketResponse { RequestDispatched = false, Error = "店铺尚未登录千川。" };
+            string advertiser = session.QianchuanAdvertiserIdInMemory ?? string.Empty;
+            string url = QianchuanOrigin + path + (path.IndexOf('?') >= 0 ? "&" : "?") + "aavid=" + Uri.EscapeDataString(advertiser);
+            string json = body == null ? null : new JavaScriptSerializer().Serialize(body);
+            QianchuanReadResult result;
+            if (QianchuanTransport.IsReadEndpoint(url))
+                result = await ShopBrowserHost.ReadThroughOwnerAsync(session.QianchuanWebView, url, method, json, token, QianchuanRequestPriority.Manual);
+            else
+            {
+                using (await QianchuanTransport.ReserveWriteAsync(advertiser, () => !session.QianchuanWebView.IsDisposed, token))
+                    result = await QianchuanTransport.ExecutePageAsync(session.QianchuanWebView.CoreWebView2, url, method, json, token);
+                QianchuanTransport.RecordWriteResponse(advertiser, result.Status, result.Body);
+            }
+            return new AutoPlanPacketResponse { HttpStatus = result.Status, Body = result.Body, Error = result.Success ? null : QianchuanTransport.Describe(result.Error), Transport = "page-fetch" };
         }
 
         private static AutoPlanAccountContext AutoPlanAccount(AccountSession session)
@@ -38,7 +166,9 @@ namespace QianchuanAuto
                 ShopKey = ShopKey(session), ShopId = session.ShopId, ShopName = ShopLabel(session), SessionSlot = session.QianchuanSlot, AccountName = session.Name,
                 AdvertiserId = session.QianchuanAdvertiserIdInMemory, CatalogScopeKey = AutoPlanQianchuanCatalog.Scope(session.ShopId, session.QianchuanSlot, session.QianchuanAdvertiserIdInMemory),
                 HasTrustedShopIdentity = session.HasTrustedShopName, QianchuanLoginReady = LoginReady(session), LoginStatus = session.LoginStateReason, TargetRoi = session.TargetRoi,
-                ExistingPlanInventorySyncedAt = session.AutoPlanExistingPlanInventorySyncedAt, ExistingPlanInventoryLastError = session.AutoPlanExistingPlanInventoryLastError
+                ExistingPlanInventorySyncedAt = session.AutoPlanExistingPlanInventorySyncedAt, ExistingPlanInventoryLastError = session.AutoPlanExistingPlanInventoryLastError,
+                ExistingPlanInventoryVerified = !session.AutoPlanStatusNeedsVerification, ExistingPlanInventoryLastProductCount = session.AutoPlanExistingPlanInventoryLastProductCount,
+                ExistingPlanTypeByProductId = session.AutoPlanExistingPlansByProductId.ToDictionary(p => p.Key, p => p.Value.DeliveryType, StringComparer.Ordinal)
             };
         }
 

@@ -175,7 +175,7 @@ namespace QianchuanAuto
             AddPage("audio-remix", "混剪", SidebarIconKind.Remix, CreateAudioRemixPage, AudioRemixBusyForUpdate, () => audioRemixPage.ActivateForUser());
             AddPage("video-batch", "视频裂变", SidebarIconKind.Batch, CreateVideoBatchPage, null, () => videoBatchPage.ActivateForUser());
             AddPage("graphic-download", "图文下载", SidebarIconKind.Download, CreateGraphicDownloadPage, GraphicDownloadBusyForUpdate, () => graphicDownloadPage.ActivateForUser());
-            AddPage("auto-plan", "自动创建计划", SidebarIconKind.AutoPlanRefresh, CreateAutoPlanPage, AutoPlanBusyForUpdate, () => autoPlanPage.ActivateForCurrentAccount());
+            AddPage("auto-plan", "自动创建计划", SidebarIconKind.AutoPlanRefresh, CreateAutoPlanPage, AutoPlanBusyForUpdate, () => autoPlanPage.ActivateForCurrentAccount(), () => autoPlanPage.SetPageActive(false));
             AddPage("roi-calculator", "ROI计算器", SidebarIconKind.Calculator, CreateRoiCalculatorPage, null, () => roiCalculatorPage.ActivateForUser());
             AddPage("video-watermark", "视频水印", SidebarIconKind.Video, CreateVideoWatermarkPage, null, () => videoWatermarkPage.ActivateForUser());
             // The diagnostics center is a window of its own, not a page.
@@ -184,9 +184,9 @@ namespace QianchuanAuto
             sidebar.Controls.Add(diagnostics);
         }
 
-        private void AddPage(string key, string title, SidebarIconKind icon, Func<Control> create, Func<string> busyForUpdate = null, Action activate = null)
+        private void AddPage(string key, string title, SidebarIconKind icon, Func<Control> create, Func<string> busyForUpdate = null, Action activate = null, Action deactivate = null)
         {
-            var page = new MainPage { Key = key, Title = title, Create = create, BusyForUpdate = busyForUpdate, Activate = activate };
+            var page = new MainPage { Key = key, Title = title, Create = create, BusyForUpdate = busyForUpdate, Activate = activate, Deactivate = deactivate };
             int dpi = ScreenDpi;
             page.Button = new RoundedButton
             {
@@ -207,7 +207,10 @@ namespace QianchuanAuto
             pages.Add(page);
         }
 
-        /// <summary>Shows the page with this feature code, building it on first use. Unknown codes are ignored.</summary>
+        /// <summary>
+        /// Shows the page with this feature code, building it on first use; the page left is told
+        /// it is no longer shown. Unknown codes are ignored.
+        /// </summary>
         internal bool OpenPage(string key)
         {
             MainPage page = pages.FirstOrDefault(p => string.Equals(p.Key, key, StringComparison.OrdinalIgnoreCase));
@@ -225,6 +228,7 @@ namespace QianchuanAuto
                 content.Controls.Add(view);
                 page.View = view;
             }
+            if (activePage != null && activePage != page && activePage.Deactivate != null) activePage.Deactivate();
             foreach (MainPage other in pages)
             {
                 bool active = other == page;
@@ -329,7 +333,7 @@ namespace QianchuanAuto
             internal string Key, Title;
             internal Func<Control> Create;
             internal Func<string> BusyForUpdate;
-            internal Action Activate;
+            internal Action Activate, Deactivate;
             internal RoundedButton Button;
             internal Control View;
         }

@@ -353,6 +353,51 @@ namespace QianchuanAuto.Tests
             Assert.Equal("confirmed", saved.SubmissionStage);
         }
 
+        private static T Field<T>(object owner, string name)
+        {
+            return (T)owner.GetType().GetField(name, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(owner);
+        }
+
+        [Fact]
+        public void MainWindowPageReadsPlanStatusesUntilTheBrowserGivesNoAnswerAndLeavingItStopsAPublish()
+        {
+            UiThread.Run(async window =>
+            {
+                using (var form = new MainForm())
+                {
+                    form.Show();
+                    Assert.True(form.OpenPage("qianchuan-account"));
+                    var command = Field<Func<string, string, string, Task>>(Field<QianchuanAccountWebHost>(form, "accountsPage"), "commandHandler");
+                    await command("addAccount", "", "自动计划小店");
+                    AccountSession shop = Field<List<AccountSession>>(form, "accountSessions").Last();
+                    try
+                    {
+                        shop.QianchuanAdvertiserIdInMemory = "18" + DateTime.Now.Ticks.ToString().Substring(4);
+                        Assert.True(form.OpenPage("auto-plan"));
+                        var page = Field<AutoPlanWorkspaceControl>(form, "autoPlanPage");
+                        // The page's refresh reads the official plan list through the shop's page, which the
+                        // stand-in browser never answers: the inventory stays unverified with the read's reason.
+                        await page.ExecuteWebCommandAsync("refreshPlanStatuses");
+                        for (int i = 0; i < 600 && shop.AutoPlanExistingPlanInventoryLastAttemptAt == default(DateTime); i++) await Task.Delay(100);
+                        Assert.NotEqual(string.Empty, shop.AutoPlanExistingPlanInventoryLastError ?? string.Empty);
+                        Assert.Equal(default(DateTime), shop.AutoPlanExistingPlanInventorySyncedAt);
+                        Assert.True(shop.AutoPlanStatusNeedsVerification);
+                        Assert.Equal(0, shop.AutoPlanStatusReaders);
+                        for (int i = 0; i < 50 && !((string)page.BuildWebState()["actionStatus"]).Contains("计划状态刷新未完成"); i++) await Task.Delay(100);
+                        Assert.Contains(shop.AutoPlanExistingPlanInventoryLastError, (string)page.BuildWebState()["actionStatus"]);
+
+                        // Leaving the page (the window's deactivate of it) cancels a publish run under way.
+                        var publish = new CancellationTokenSource();
+                        typeof(AutoPlanWorkspaceControl).GetField("publishCancellation", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).SetValue(page, publish);
+                        object entry = Field<System.Collections.IList>(form, "pages").Cast<object>().Single(p => Field<string>(p, "Key") == "auto-plan");
+                        Field<Action>(entry, "Deactivate")();
+                        Assert.True(publish.IsCancellationRequested);
+                    }
+                    finally { await command("removeAccount", shop.PersistentSessionId, ""); }
+                }
+            }, seconds: 180);
+        }
+
         [Fact]
         public void PausePollsReadBackAndAcceptsOnlyThisPlansAcknowledgement()
         {
