@@ -149,7 +149,7 @@ namespace QianchuanAuto
                     // A failed image is capped at 99 percent so it never shows as fully uploaded.
                     asset.QianchuanUploadPercent = Math.Min(99, Math.Max(0, asset.QianchuanUploadPercent));
                     asset.QianchuanUploadFailed = true;
-                    new QianchuanImageUploadReceiptStore(DataRoot).RecordOutcome(request.OperationId, "failed", asset.QianchuanUploadMessage);
+                    new QianchuanImageUploadReceiptStore(DataRoot).RecordOutcome(request.OperationId, "failed", lastResult.Message ?? "上传失败");
                     failedCount++;
                     // Only failures the stop rule judges global end the queue. Per-image failures
                     // are counted, and the loop moves on to the next image.

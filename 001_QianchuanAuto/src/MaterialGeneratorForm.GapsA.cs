@@ -221,7 +221,7 @@ namespace QianchuanAuto
             if (old != null && !ReferenceEquals(old, image)) old.Dispose();
         }
 
-        // A service URL under /jobs/<id>/ maps to the downloaded copy in generated_materials.
+        // A service URL under /jobs/<id>/ maps to the downloaded copy in generated_materials/<id>/ (e.g. png/main_001.png).
         private string ResolveLocalFileFromUrl(string url)
         {
             if (string.IsNullOrWhiteSpace(url)) return string.Empty;
@@ -231,8 +231,8 @@ namespace QianchuanAuto
             string path = uri != null ? uri.AbsolutePath : url;
             string[] parts = path.Split(new[] { '/' }, StringSplitOptions.RemoveEmptyEntries);
             int jobs = Array.FindIndex(parts, part => string.Equals(part, "jobs", StringComparison.OrdinalIgnoreCase));
-            if (jobs < 0 || jobs + 1 >= parts.Length) return string.Empty;
-            string local = Path.Combine(DataRoot, "generated_materials", parts[jobs + 1], Uri.UnescapeDataString(parts[parts.Length - 1]));
+            if (jobs < 0 || jobs + 2 >= parts.Length) return string.Empty;
+            string local = Path.Combine(new[] { DataRoot, "generated_materials" }.Concat(parts.Skip(jobs + 1).Select(Uri.UnescapeDataString)).ToArray());
             return File.Exists(local) ? local : string.Empty;
         }
 

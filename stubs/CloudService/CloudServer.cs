@@ -5,6 +5,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Reflection;
 using System.Text;
@@ -111,7 +112,11 @@ namespace CloudService
                     request.Body = buffer.ToArray();
                 }
                 Func<CloudRequest, CloudResponse> handler;
-                response = routes.TryGetValue(request.Method + " " + request.Path, out handler)
+                string route = request.Method + " " + request.Path;
+                // A key ending in "*" serves every path that starts with the rest of it.
+                if (!routes.TryGetValue(route, out handler))
+                    handler = routes.Where(entry => entry.Key.EndsWith("*", StringComparison.Ordinal) && route.StartsWith(entry.Key.TrimEnd('*'), StringComparison.OrdinalIgnoreCase)).Select(entry => entry.Value).FirstOrDefault();
+                response = handler != null
                     ? handler(request)
                     : CloudResponse.Json(new { success = false, code = "NOT_FOUND", message = "no such endpoint" }, 404);
             }

@@ -1,7 +1,8 @@
 // Stand-in for the maker's AI service as the AI graphic page calls it: product analysis, compact
 // graphic plan and image generation jobs. Every answer is computed from what is sent (the product
 // name, its selling points, the requested page count and ratio); the "generated" images are plain
-// PNG cards drawn from the page text. It is not the real AI service.
+// PNG cards drawn from the page text, served at /v1/ai-graphic/jobs/<job id>/png/main_<slot>.png, the
+// names the job's package gives them. It is not the real AI service.
 using System;
 using System.Collections.Generic;
 using System.Drawing;
@@ -15,6 +16,7 @@ namespace CloudService
     internal static partial class Routes
     {
         static readonly Dictionary<string, Dictionary<string, object>> aiGraphicJobs = new Dictionary<string, Dictionary<string, object>>();
+        static readonly object aiGraphicRenderLock = new object();
 
         internal static void RegisterAiGraphic(Dictionary<string, Func<CloudRequest, CloudResponse>> routes)
         {
@@ -27,7 +29,14 @@ namespace CloudService
                 lock (aiGraphicJobs) aiGraphicJobs.TryGetValue(GraphicQuery(request, "id"), out job);
                 return job == null ? CloudResponse.Json(new { message = "任务不存在" }, 404) : CloudResponse.Json(job);
             };
-            routes["GET /v1/ai-graphic/image"] = RenderGraphicImage;
+            routes["GET /v1/ai-graphic/jobs/*"] = request =>
+            {
+                Match image = Regex.Match(request.Path, @"/jobs/([^/]+)/png/main_(\d+)\.png$");
+                if (!image.Success) return CloudResponse.Json(new { message = "图片不存在" }, 404);
+                request.Query["job"] = image.Groups[1].Value;
+                request.Query["slot"] = image.Groups[2].Value;
+                return RenderGraphicImage(request);
+            };
         }
 
         static string GraphicField(Dictionary<string, object> body, string key)
@@ -108,7 +117,7 @@ namespace CloudService
                 { "requested_image_count", count }, { "completed_image_count", count }, { "title", GraphicField(body, "ProductName") },
                 { "product_name", GraphicField(body, "ProductName") }, { "shop_key", GraphicField(body, "ShopKey") }, { "shop_name", GraphicField(body, "ShopName") },
                 { "updated_at", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") }, { "download_url", "/v1/ai-graphic/image-package?job=" + id },
-                { "assets", Enumerable.Range(1, count).Select(slot => new Dictionary<string, object> { { "slot", slot }, { "type", "main_image_png" }, { "url", "/v1/ai-graphic/image?job=" + id + "&slot=" + slot }, { "score", "100" }, { "quality_status", "passed" } }).ToArray() },
+                { "assets", Enumerable.Range(1, count).Select(slot => new Dictionary<string, object> { { "slot", slot }, { "type", "main_image_png" }, { "url", "http://" + request.Headers["Host"] + "/v1/ai-graphic/jobs/" + id + "/png/main_" + slot.ToString("000") + ".png" }, { "score", "100" }, { "quality_status", "passed" } }).ToArray() },
                 { "failed_slots", new object[0] }
             };
             lock (aiGraphicJobs) aiGraphicJobs[id] = job;
@@ -124,6 +133,8 @@ namespace CloudService
             if (job == null || !int.TryParse(GraphicQuery(request, "slot"), out slot)) return CloudResponse.Json(new { message = "图片不存在" }, 404);
             Match ratio = Regex.Match(GraphicField(job, "aspect_ratio"), @"(\d+)\s*:\s*(\d+)");
             int width = 600, height = ratio.Success ? 600 * int.Parse(ratio.Groups[2].Value) / Math.Max(1, int.Parse(ratio.Groups[1].Value)) : 800;
+            // One card at a time: Mono's libgdiplus does not draw text on several threads at once safely.
+            lock (aiGraphicRenderLock)
             using (var bitmap = new Bitmap(width, Math.Max(200, Math.Min(1600, height))))
             using (var g = Graphics.FromImage(bitmap))
             using (var font = new Font(FontFamily.GenericSansSerif, 28f))

@@ -194,31 +194,32 @@ namespace QianchuanAuto.Tests
             }
         }
 
-        /// <summary>上传千川 from the upload workspace: a square image dropped into the queue goes to the plan through the shop's browser, which has no connection.</summary>
+        /// <summary>上传千川 from the upload workspace: a generated image, saved locally from the job's package, goes to the plan through the shop's browser, which has no connection.</summary>
         [Fact]
         public void UploadRunsUntilTheBrowserReportsNoConnectionAndIsRecorded()
         {
-            string file = Path.Combine(Path.GetTempPath(), "qa-material-" + Guid.NewGuid().ToString("N") + ".png");
-            SavePng(file, 800);
             QianchuanImageUploadResult refused = null;
             WebView2 view = null;
-            object dropped = null;
+            object generated = null;
+            string jobId = null;
             WithPage(async page =>
             {
                 view = new WebView2();
                 page.Controls.Add(view);
-                await SyncAndSelectAsync(page);
+                jobId = await GenerateAsync(page);
+                generated = ((IList)Get<object>(page, "generatedAssets"))[0];
+                await WaitFor(() => File.Exists((string)Prop(generated, "LocalPath")), "generated original saved");
                 Call(page, "EnsureMaterialUploadTabCreated");
-                Call(page, "AddDroppedImagesToQianchuanUploadWorkspace", new List<string> { file });
-                dropped = ((IList)Get<object>(page, "generatedAssets")).Cast<object>().Single(asset => (string)Prop(asset, "LocalPath") == file);
                 await (Task)Call(page, "HandleQianchuanImageUploadWebCommandAsync", "deselect_all", null);
-                await (Task)Call(page, "HandleQianchuanImageUploadWebCommandAsync", "toggle_qianchuan_upload_item", new Dictionary<string, object> { { "value", ((IList)Get<object>(page, "generatedAssets")).IndexOf(dropped) + 1 } });
+                await (Task)Call(page, "HandleQianchuanImageUploadWebCommandAsync", "toggle_qianchuan_upload_item", new Dictionary<string, object> { { "value", 1 } });
                 await (Task)Call(page, "HandleQianchuanImageUploadWebCommandAsync", "set_upload_plan", new Dictionary<string, object> { { "value", Plan } });
                 await (Task)Call(page, "HandleQianchuanImageUploadWebCommandAsync", "start_qianchuan_upload", new Dictionary<string, object>());
                 // A product that is not a platform id is refused before the session is touched.
-                refused = await Get<QianchuanImageUploadHandler>(page, "qianchuanImageUploadHandler")(new QianchuanImageUploadRequest { TaskId = "qa", ShopName = "示例小店", PlanName = Plan, ProductId = "马克杯", LocalFilePath = file }, null, CancellationToken.None);
+                refused = await Get<QianchuanImageUploadHandler>(page, "qianchuanImageUploadHandler")(new QianchuanImageUploadRequest { TaskId = "qa", ShopName = "示例小店", PlanName = Plan, ProductId = "马克杯", LocalFilePath = (string)Prop(generated, "LocalPath") }, null, CancellationToken.None);
             }, shop => shop == "示例小店" ? new AccountSession { QianchuanWebView = view } : null);
-            Assert.True((bool)Prop(dropped, "QianchuanUploadFailed"));
+            string file = (string)Prop(generated, "LocalPath");
+            Assert.Equal(Path.GetFullPath(Path.Combine(MaterialGeneratorForm.DataRoot, "generated_materials", jobId, "png", "main_001.png")), file);
+            Assert.True((bool)Prop(generated, "QianchuanUploadFailed"));
             QianchuanImageUploadReceipt receipt = new QianchuanImageUploadReceiptStore(MaterialGeneratorForm.DataRoot).LoadRecent(500).Single(item => item.LocalFilePath == file && item.ProductId == ProductId);
             Assert.Equal("failed", receipt.Outcome);
             Assert.Equal(PlanId, receipt.PlanId);
