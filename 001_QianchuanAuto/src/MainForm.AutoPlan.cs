@@ -103,12 +103,8 @@ namespace QianchuanAuto
                         {
                             Dictionary<string, object> request = OneCutPlanCatalogQuery.BuildRequest(advertiser, type == 7 ? "放量投放" : "控成本投放", page);
                             request["page_size"] = 10;
-                            QianchuanPlanFetchPageResult read = await AutoPlanListReadRecovery.ReadAsync(async () =>
-                            {
-                                QianchuanReadResult result = await ShopBrowserHost.ReadThroughOwnerAsync(session.QianchuanWebView, QianchuanPlanListUrl + "?aavid=" + advertiser, "POST",
-                                    new JavaScriptSerializer().Serialize(request), budget.Token, QianchuanRequestPriority.Manual);
-                                return new QianchuanPlanFetchPageResult { HttpStatus = result.Status, ResponseBody = result.Body, Error = result.Success ? null : result.Message };
-                            }, (ms, token) => Task.Delay(ms, token), budget.Token);
+                            QianchuanPlanFetchPageResult read = await AutoPlanListReadRecovery.ReadAsync(() => ReadPlanListPageAsync(session, advertiser, request, budget.Token),
+                                (ms, token) => Task.Delay(ms, token), budget.Token);
                             string error;
                             if (!string.IsNullOrEmpty(read.Error) || read.HttpStatus < 200 || read.HttpStatus >= 300)
                                 throw new InvalidOperationException(AutoPlanListReadRecovery.DescribeFailure(read));

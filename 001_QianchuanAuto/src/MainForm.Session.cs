@@ -225,12 +225,9 @@ namespace QianchuanAuto
             session.IsQianchuanPlanSyncing = true;
             try
             {
-                await OneCutPlanCatalogQuery.FetchAllAsync(session.PersistentSessionId, advertiser, async (type, page) =>
-                {
-                    QianchuanReadResult read = await ShopBrowserHost.ReadThroughOwnerAsync(session.QianchuanWebView, QianchuanPlanListUrl + "?aavid=" + advertiser, "POST",
-                        new JavaScriptSerializer().Serialize(OneCutPlanCatalogQuery.BuildRequest(advertiser, type, page)), CancellationToken.None, QianchuanRequestPriority.Manual);
-                    return new QianchuanPlanFetchPageResult { HttpStatus = read.Status, ResponseBody = read.Body, Error = read.Success ? null : read.Message };
-                }, (type, plans) => catalog.CommitMode(type, started, DateTime.Now, plans));
+                await OneCutPlanCatalogQuery.FetchAllAsync(session.PersistentSessionId, advertiser,
+                    (type, page) => ReadPlanListPageAsync(session, advertiser, OneCutPlanCatalogQuery.BuildRequest(advertiser, type, page), CancellationToken.None),
+                    (type, plans) => catalog.CommitMode(type, started, DateTime.Now, plans));
                 session.QianchuanPlanLastSyncAt = DateTime.Now;
                 session.QianchuanPlanLastError = string.Empty;
                 return true;
@@ -241,6 +238,14 @@ namespace QianchuanAuto
                 return false;
             }
             finally { session.IsQianchuanPlanSyncing = false; }
+        }
+
+        /// <summary>One page of the official plan list, read through the shop's own Qianchuan page.</summary>
+        private static async Task<QianchuanPlanFetchPageResult> ReadPlanListPageAsync(AccountSession session, string advertiser, Dictionary<string, object> request, CancellationToken token)
+        {
+            QianchuanReadResult read = await ShopBrowserHost.ReadThroughOwnerAsync(session.QianchuanWebView, QianchuanPlanListUrl + "?aavid=" + advertiser, "POST",
+                new JavaScriptSerializer().Serialize(request), token, QianchuanRequestPriority.Manual);
+            return new QianchuanPlanFetchPageResult { HttpStatus = read.Status, ResponseBody = read.Body, Error = read.Success ? null : read.Message };
         }
 
         private IList<OneCutPlanOption> PlansOf(string key)

@@ -1,8 +1,9 @@
 // Stand-in for the maker's AI service as the AI graphic page calls it: product analysis, compact
 // graphic plan and image generation jobs. Every answer is computed from what is sent (the product
 // name, its selling points, the requested page count and ratio); the "generated" images are plain
-// PNG cards drawn from the page text, served at /v1/ai-graphic/jobs/<job id>/png/main_<slot>.png, the
-// names the job's package gives them. It is not the real AI service.
+// PNG cards coloured from the product name and marked with the page number, served at
+// /v1/ai-graphic/jobs/<job id>/png/main_<slot>.png, the names the job's package gives them.
+// It is not the real AI service.
 using System;
 using System.Collections.Generic;
 using System.Drawing;
@@ -16,7 +17,6 @@ namespace CloudService
     internal static partial class Routes
     {
         static readonly Dictionary<string, Dictionary<string, object>> aiGraphicJobs = new Dictionary<string, Dictionary<string, object>>();
-        static readonly object aiGraphicRenderLock = new object();
 
         internal static void RegisterAiGraphic(Dictionary<string, Func<CloudRequest, CloudResponse>> routes)
         {
@@ -124,7 +124,7 @@ namespace CloudService
             return CloudResponse.Json(job);
         }
 
-        /// <summary>Draws the page as a card of the job's ratio, with the product name and page number.</summary>
+        /// <summary>Draws the page as a card of the job's ratio, coloured by the product name, marked with its page number.</summary>
         static CloudResponse RenderGraphicImage(CloudRequest request)
         {
             Dictionary<string, object> job;
@@ -133,15 +133,15 @@ namespace CloudService
             if (job == null || !int.TryParse(GraphicQuery(request, "slot"), out slot)) return CloudResponse.Json(new { message = "图片不存在" }, 404);
             Match ratio = Regex.Match(GraphicField(job, "aspect_ratio"), @"(\d+)\s*:\s*(\d+)");
             int width = 600, height = ratio.Success ? 600 * int.Parse(ratio.Groups[2].Value) / Math.Max(1, int.Parse(ratio.Groups[1].Value)) : 800;
-            // One card at a time: Mono's libgdiplus does not draw text on several threads at once safely.
-            lock (aiGraphicRenderLock)
+            // No text is drawn: Mono's libgdiplus can hang drawing text on this thread while a window paints
+            // its own, so the card takes its colour from the title and shows one mark per page number.
+            int shade = GraphicField(job, "title").Aggregate(17, (hash, letter) => hash * 31 + letter) & 0x7f;
             using (var bitmap = new Bitmap(width, Math.Max(200, Math.Min(1600, height))))
             using (var g = Graphics.FromImage(bitmap))
-            using (var font = new Font(FontFamily.GenericSansSerif, 28f))
             using (var stream = new MemoryStream())
             {
-                g.Clear(Color.FromArgb(240, 244 - slot * 8 % 60, 250));
-                g.DrawString(GraphicField(job, "title") + "\n第 " + slot + " 页", font, Brushes.Black, new RectangleF(30, 30, bitmap.Width - 60, bitmap.Height - 60));
+                g.Clear(Color.FromArgb(128 + shade, 244 - slot * 8 % 60, 250));
+                for (int mark = 0; mark < slot; mark++) g.FillRectangle(Brushes.Black, 30 + mark % 10 * 40, 30 + mark / 10 * 40, 28, 28);
                 bitmap.Save(stream, ImageFormat.Png);
                 return CloudResponse.Bytes(stream.ToArray(), "image/png");
             }
