@@ -17,7 +17,6 @@ namespace QianchuanAuto
         private readonly AutoPlanInventoryFlights autoPlanInventoryFlights = new AutoPlanInventoryFlights();
         // The browser gate of the status read's gate lease: one auto-plan status read at a time over the shop browser.
         private readonly AutoPlanTrackedSemaphore autoPlanBrowserGate = new AutoPlanTrackedSemaphore(1, 1);
-        private const string QianchuanOrigin = "https://qianchuan.jinritemai.com";
 
         /// <summary>
         /// The current account, its stores and the plan-status read come from the Qianchuan

@@ -25,8 +25,9 @@ namespace QianchuanAuto
         private MaterialGeneratorForm materialPage;
         private string currentAccountId;
 
-        private const string QianchuanLoginUrl = "https://qianchuan.jinritemai.com/login";
-        private const string QianchuanPlanListUrl = "https://qianchuan.jinritemai.com/ad/api/pmc/v1/uni-promotion/ad/list-required";
+        private const string QianchuanOrigin = "https://qianchuan.jinritemai.com";
+        private const string QianchuanLoginUrl = QianchuanOrigin + "/login";
+        private const string QianchuanPlanListUrl = QianchuanOrigin + "/ad/api/pmc/v1/uni-promotion/ad/list-required";
         // The purpose the shop store compares protected advertiser ids under (UnifiedShopRepositoryMetadata.SameBindingContent).
         private const string AdvertiserIdPurpose = "QianchuanAuto.QianchuanAdvertiserId.v1";
 

@@ -32,10 +32,9 @@ namespace CloudService
             routes["GET /v1/ai-graphic/jobs/*"] = request =>
             {
                 Match image = Regex.Match(request.Path, @"/jobs/([^/]+)/png/main_(\d+)\.png$");
-                if (!image.Success) return CloudResponse.Json(new { message = "图片不存在" }, 404);
-                request.Query["job"] = image.Groups[1].Value;
-                request.Query["slot"] = image.Groups[2].Value;
-                return RenderGraphicImage(request);
+                int slot;
+                if (!image.Success || !int.TryParse(image.Groups[2].Value, out slot)) return CloudResponse.Json(new { message = "图片不存在" }, 404);
+                return RenderGraphicImage(image.Groups[1].Value, slot);
             };
         }
 
@@ -125,12 +124,11 @@ namespace CloudService
         }
 
         /// <summary>Draws the page as a card of the job's ratio, coloured by the product name, marked with its page number.</summary>
-        static CloudResponse RenderGraphicImage(CloudRequest request)
+        static CloudResponse RenderGraphicImage(string jobId, int slot)
         {
             Dictionary<string, object> job;
-            lock (aiGraphicJobs) aiGraphicJobs.TryGetValue(GraphicQuery(request, "job"), out job);
-            int slot;
-            if (job == null || !int.TryParse(GraphicQuery(request, "slot"), out slot)) return CloudResponse.Json(new { message = "图片不存在" }, 404);
+            lock (aiGraphicJobs) aiGraphicJobs.TryGetValue(jobId, out job);
+            if (job == null) return CloudResponse.Json(new { message = "图片不存在" }, 404);
             Match ratio = Regex.Match(GraphicField(job, "aspect_ratio"), @"(\d+)\s*:\s*(\d+)");
             int width = 600, height = ratio.Success ? 600 * int.Parse(ratio.Groups[2].Value) / Math.Max(1, int.Parse(ratio.Groups[1].Value)) : 800;
             // No text is drawn: Mono's libgdiplus can hang drawing text on this thread while a window paints

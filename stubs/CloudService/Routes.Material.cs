@@ -46,12 +46,9 @@ namespace CloudService
                     using (var archive = new ZipArchive(stream, ZipArchiveMode.Create, true))
                         for (int slot = 1; slot <= Convert.ToInt32(job["completed_image_count"]); slot++)
                         {
-                            var image = new CloudRequest { Method = "GET", Path = "/v1/ai-graphic/image" };
-                            image.Query["job"] = GraphicField(job, "job_id");
-                            image.Query["slot"] = slot.ToString();
                             using (Stream entry = archive.CreateEntry("png/main_" + slot.ToString("000") + ".png").Open())
                             {
-                                byte[] png = RenderGraphicImage(image).Body;
+                                byte[] png = RenderGraphicImage(GraphicField(job, "job_id"), slot).Body;
                                 entry.Write(png, 0, png.Length);
                             }
                         }
