@@ -49,26 +49,6 @@ namespace QianchuanAuto.Tests
             return Map(await service.HandleAsync("uploadFinish", Obj("token", token)));
         }
 
-        private static void OnUiThread(Func<Form, Task> body)
-        {
-            Exception error = null;
-            var thread = new Thread(() =>
-            {
-                var owner = new Form { ShowInTaskbar = false, Width = 1000, Height = 700 };
-                owner.Load += async (sender, args) =>
-                {
-                    try { await body(owner); }
-                    catch (Exception ex) { error = ex; }
-                    finally { owner.Close(); }
-                };
-                Application.Run(owner);
-            });
-            thread.SetApartmentState(ApartmentState.STA);
-            thread.Start();
-            Assert.True(thread.Join(TimeSpan.FromMinutes(2)), "UI thread did not finish");
-            if (error != null) throw new Exception(error.Message, error);
-        }
-
         [Fact]
         public async Task GeneratesVideoFromFirstFrameThroughCloud()
         {
@@ -147,7 +127,7 @@ namespace QianchuanAuto.Tests
         public void PageOpensOnItsNativeWorkspace()
         {
             TestBrand.Ensure();
-            OnUiThread(async owner =>
+            UiThread.Run(async owner =>
             {
                 using (var host = new AiVideoWebHost(new AiVideoStudioForm(), Path.Combine(TestBrand.InstallDirectory, "WebView2", "ai-video")))
                 {
@@ -157,7 +137,7 @@ namespace QianchuanAuto.Tests
                     for (int i = 0; i < 50 && !host.ShowingLegacy; i++) await Task.Delay(100);
                     Assert.True(host.ShowingLegacy);
                 }
-            });
+            }, 1000, 700, 120);
         }
 
         [Fact]
@@ -168,7 +148,7 @@ namespace QianchuanAuto.Tests
             Assert.Equal("ai-video", item["featureCode"]);
             Assert.EndsWith(".mp4", Convert.ToString(item["videoUrl"]));
             Assert.Throws<ArgumentException>(() => TutorialPlayerForm.Fetch("no-such-page", CancellationToken.None));
-            OnUiThread(async owner =>
+            UiThread.Run(async owner =>
             {
                 TutorialUi.Open(owner, "ai-video");
                 TutorialPlayerForm player = Application.OpenForms.OfType<TutorialPlayerForm>().Single();
@@ -179,7 +159,7 @@ namespace QianchuanAuto.Tests
                 TutorialUi.Open(owner, "ai-video");
                 Assert.Same(player, Application.OpenForms.OfType<TutorialPlayerForm>().Single());
                 player.Close();
-            });
+            }, 1000, 700, 120);
         }
     }
 }

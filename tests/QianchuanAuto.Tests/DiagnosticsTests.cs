@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
@@ -87,21 +88,25 @@ namespace QianchuanAuto.Tests
         [Fact]
         public void LiveProbeReadsTheRoiPageState()
         {
-            using (var frame = new Form())
-            using (var roi = new RoiCalculatorWebHost(new LegacyRoiSettlementForm(0m, 0m, 0), NewFolder()))
+            UiThread.Run(window =>
             {
-                frame.Controls.Add(roi);
-                roi.Show();
-                frame.Show();
-                roi.ActivateForUser();
-                // Through reflection: the center joins the build with the one-cut page it repairs.
-                var center = typeof(AssistantForm).Assembly.GetType("QianchuanAuto.SoftwareDiagnosticCenter", true);
-                var checks = (List<object>)center.GetMethod("CaptureUi", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, null);
-                var roiChecks = checks.Cast<Dictionary<string, object>>().Where(c => (string)c["checkId"] == "roi-live-ready").ToList();
-                Assert.NotEmpty(roiChecks);
-                Assert.All(roiChecks, c => Assert.Equal("failed", c["status"]));
-                Assert.All(roiChecks, c => Assert.Contains("加载失败=True；原版回退=True", (string)c["detail"]));
-            }
+                using (var frame = new Form())
+                using (var roi = new RoiCalculatorWebHost(new LegacyRoiSettlementForm(0m, 0m, 0), NewFolder()))
+                {
+                    frame.Controls.Add(roi);
+                    roi.Show();
+                    frame.Show();
+                    roi.ActivateForUser();
+                    // Through reflection: the center joins the build with the one-cut page it repairs.
+                    var center = typeof(AssistantForm).Assembly.GetType("QianchuanAuto.SoftwareDiagnosticCenter", true);
+                    var checks = (List<object>)center.GetMethod("CaptureUi", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, null);
+                    var roiChecks = checks.Cast<Dictionary<string, object>>().Where(c => (string)c["checkId"] == "roi-live-ready").ToList();
+                    Assert.NotEmpty(roiChecks);
+                    Assert.All(roiChecks, c => Assert.Equal("failed", c["status"]));
+                    Assert.All(roiChecks, c => Assert.Contains("加载失败=True；原版回退=True", (string)c["detail"]));
+                }
+                return Task.FromResult(0);
+            });
         }
 
         [Fact]

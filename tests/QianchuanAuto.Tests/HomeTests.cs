@@ -40,44 +40,48 @@ namespace QianchuanAuto.Tests
         public void HomeOpensOnItsNativeScreenRecordsStoresAndSwitchesPeriods()
         {
             TestBrand.Ensure();
-            using (var form = new MainForm())
+            UiThread.Run(window =>
             {
-                form.Show();
-                string shopId = "9" + DateTime.Now.Ticks.ToString().Substring(6);
-                DateTime yesterday = DouyinBusinessDailyHistoryStore.ChinaNow().AddDays(-1);
-                var stores = Field<List<AccountSession>>(form, "accountSessions");
-                // Only this test's stores, not the ones other tests left in the shared data folder.
-                stores.Clear();
-                stores.Add(new AccountSession { PersistentSessionId = "home-a", ShopId = shopId, ShopName = "首页测试店", HasEverLoggedIn = true, QianchuanAdvertiserIdInMemory = "1000001",
-                    HasDouyinBusinessData = true, DouyinBusinessGmv = 300m, DouyinBusinessOrders = 3, DouyinBusinessSpend = 100m, DouyinBusinessPeriod = "Real", DouyinBusinessLastSyncAt = yesterday });
-                stores.Add(new AccountSession { PersistentSessionId = "home-b", ShopId = shopId + "1", ShopName = "未选账户店", HasEverLoggedIn = true });
-                form.OpenPage("one-cut");
-                SidebarEntry(form, "home").PerformClick();
-                Application.DoEvents();
-                Assert.Equal("home", form.ActivePageKey);
-                var host = Field<HomeWebHost>(form, "homePage");
-                var home = Field<HomeDashboardControl>(form, "homeDashboard");
-                Assert.True(host.ShowingLegacy);
-                Assert.Same(home, host.ActivePaintSurface);
-                Assert.Equal(2, Field<ListView>(home, "storeList").Items.Count);
+                using (var form = new MainForm())
+                {
+                    form.Show();
+                    string shopId = "9" + DateTime.Now.Ticks.ToString().Substring(6);
+                    DateTime yesterday = DouyinBusinessDailyHistoryStore.ChinaNow().AddDays(-1);
+                    var stores = Field<List<AccountSession>>(form, "accountSessions");
+                    // Only this test's stores, not the ones other tests left in the shared data folder.
+                    stores.Clear();
+                    stores.Add(new AccountSession { PersistentSessionId = "home-a", ShopId = shopId, ShopName = "首页测试店", HasEverLoggedIn = true, QianchuanAdvertiserIdInMemory = "1000001",
+                        HasDouyinBusinessData = true, DouyinBusinessGmv = 300m, DouyinBusinessOrders = 3, DouyinBusinessSpend = 100m, DouyinBusinessPeriod = "Real", DouyinBusinessLastSyncAt = yesterday });
+                    stores.Add(new AccountSession { PersistentSessionId = "home-b", ShopId = shopId + "1", ShopName = "未选账户店", HasEverLoggedIn = true });
+                    form.OpenPage("one-cut");
+                    SidebarEntry(form, "home").PerformClick();
+                    Application.DoEvents();
+                    Assert.Equal("home", form.ActivePageKey);
+                    var host = Field<HomeWebHost>(form, "homePage");
+                    var home = Field<HomeDashboardControl>(form, "homeDashboard");
+                    Assert.True(host.ShowingLegacy);
+                    Assert.Same(home, host.ActivePaintSurface);
+                    Assert.Equal(2, Field<ListView>(home, "storeList").Items.Count);
 
-                Field<RoundedButton>(home, "refreshButton").PerformClick();
-                Assert.Equal("本次同步：成功1家，失败或未完成0家，跳过1家。1家待选择千川账户。请点击店铺行的“选择千川账户”后重试。", Field<Label>(home, "statusLabel").Text);
-                var values = Field<Dictionary<HomeKpiMetric, Label>>(home, "valueLabels");
-                var periods = Field<Dictionary<DouyinBusinessHistoryPeriod, RoundedButton>>(home, "periodButtons");
-                Assert.Equal("—", values[HomeKpiMetric.Gmv].Text);
-                periods[DouyinBusinessHistoryPeriod.Yesterday].PerformClick();
-                Assert.Equal("¥300.00", values[HomeKpiMetric.Gmv].Text);
-                Assert.Equal("3", values[HomeKpiMetric.Orders].Text);
-                Assert.Equal("3.00", values[HomeKpiMetric.Roi].Text);
-                Assert.Equal("较前日", Field<Dictionary<HomeKpiMetric, HomeKpiTrendLabels>>(home, "trendLabels")[HomeKpiMetric.Gmv].ComparisonLabel.Text);
-                periods[DouyinBusinessHistoryPeriod.Today].PerformClick();
-                Assert.Equal("—", values[HomeKpiMetric.Gmv].Text);
+                    Field<RoundedButton>(home, "refreshButton").PerformClick();
+                    Assert.Equal("本次同步：成功1家，失败或未完成0家，跳过1家。1家待选择千川账户。请点击店铺行的“选择千川账户”后重试。", Field<Label>(home, "statusLabel").Text);
+                    var values = Field<Dictionary<HomeKpiMetric, Label>>(home, "valueLabels");
+                    var periods = Field<Dictionary<DouyinBusinessHistoryPeriod, RoundedButton>>(home, "periodButtons");
+                    Assert.Equal("—", values[HomeKpiMetric.Gmv].Text);
+                    periods[DouyinBusinessHistoryPeriod.Yesterday].PerformClick();
+                    Assert.Equal("¥300.00", values[HomeKpiMetric.Gmv].Text);
+                    Assert.Equal("3", values[HomeKpiMetric.Orders].Text);
+                    Assert.Equal("3.00", values[HomeKpiMetric.Roi].Text);
+                    Assert.Equal("较前日", Field<Dictionary<HomeKpiMetric, HomeKpiTrendLabels>>(home, "trendLabels")[HomeKpiMetric.Gmv].ComparisonLabel.Text);
+                    periods[DouyinBusinessHistoryPeriod.Today].PerformClick();
+                    Assert.Equal("—", values[HomeKpiMetric.Gmv].Text);
 
-                Field<ListView>(home, "storeList").Items[0].Selected = true;
-                home.Controls.OfType<FlowLayoutPanel>().SelectMany(p => p.Controls.OfType<RoundedButton>()).First(b => b.Text == "进入店铺").PerformClick();
-                Assert.Equal("qianchuan-account", form.ActivePageKey);
-            }
+                    Field<ListView>(home, "storeList").Items[0].Selected = true;
+                    home.Controls.OfType<FlowLayoutPanel>().SelectMany(p => p.Controls.OfType<RoundedButton>()).First(b => b.Text == "进入店铺").PerformClick();
+                    Assert.Equal("qianchuan-account", form.ActivePageKey);
+                }
+                return Task.FromResult(0);
+            });
         }
 
         [Fact]
@@ -126,25 +130,29 @@ namespace QianchuanAuto.Tests
         [Fact]
         public void RoiPageFallsBackToTheSettlementCalculator()
         {
-            using (var frame = new Form())
-            using (var host = new RoiCalculatorWebHost(new LegacyRoiSettlementForm(0m, 1000m, 8), NewFolder()))
+            UiThread.Run(window =>
             {
-                frame.Controls.Add(host);
-                host.Show();
-                frame.Show();
-                host.ActivateForUser();
-                Assert.True(host.ShowingLegacy);
-                Assert.True(Field<bool>(host, "initializationFailed"));
-                var calculator = Field<LegacyRoiSettlementForm>(host, "legacy");
-                Assert.Equal(125m, Field<NumericUpDown>(calculator, "salePriceBox").Value);
-                Field<NumericUpDown>(calculator, "salePriceBox").Value = 100m;
-                Field<NumericUpDown>(calculator, "productCostBox").Value = 60m;
-                Field<NumericUpDown>(calculator, "refundRateBox").Value = 10m;
-                Assert.Equal("40.00 元", Field<Label>(calculator, "grossProfitValue").Text);
-                Assert.Equal("31.50 元", Field<Label>(calculator, "netProfitValue").Text);
-                Assert.Equal("2.500", Field<Label>(calculator, "estimatedRoiValue").Text);
-                Assert.Equal("3.175", Field<Label>(calculator, "breakEvenRoiValue").Text);
-            }
+                using (var frame = new Form())
+                using (var host = new RoiCalculatorWebHost(new LegacyRoiSettlementForm(0m, 1000m, 8), NewFolder()))
+                {
+                    frame.Controls.Add(host);
+                    host.Show();
+                    frame.Show();
+                    host.ActivateForUser();
+                    Assert.True(host.ShowingLegacy);
+                    Assert.True(Field<bool>(host, "initializationFailed"));
+                    var calculator = Field<LegacyRoiSettlementForm>(host, "legacy");
+                    Assert.Equal(125m, Field<NumericUpDown>(calculator, "salePriceBox").Value);
+                    Field<NumericUpDown>(calculator, "salePriceBox").Value = 100m;
+                    Field<NumericUpDown>(calculator, "productCostBox").Value = 60m;
+                    Field<NumericUpDown>(calculator, "refundRateBox").Value = 10m;
+                    Assert.Equal("40.00 元", Field<Label>(calculator, "grossProfitValue").Text);
+                    Assert.Equal("31.50 元", Field<Label>(calculator, "netProfitValue").Text);
+                    Assert.Equal("2.500", Field<Label>(calculator, "estimatedRoiValue").Text);
+                    Assert.Equal("3.175", Field<Label>(calculator, "breakEvenRoiValue").Text);
+                }
+                return Task.FromResult(0);
+            });
         }
 
         [Fact]

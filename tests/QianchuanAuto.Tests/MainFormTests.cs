@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using Xunit;
 
@@ -23,45 +24,53 @@ namespace QianchuanAuto.Tests
         public void SidebarOpensEveryJoinedPageInTheContentArea()
         {
             TestBrand.Ensure();
-            using (var form = new MainForm())
+            UiThread.Run(window =>
             {
-                bool firstFrame = false;
-                form.FirstFrameRendered += delegate { firstFrame = true; };
-                form.Show();
-                Application.DoEvents();
-                Assert.True(firstFrame);
-                List<RoundedButton> entries = SidebarEntries(form).ToList();
-                Assert.NotEmpty(entries);
-                foreach (RoundedButton entry in entries)
+                using (var form = new MainForm())
                 {
-                    entry.PerformClick();
+                    bool firstFrame = false;
+                    form.FirstFrameRendered += delegate { firstFrame = true; };
+                    form.Show();
                     Application.DoEvents();
-                    Assert.Equal((string)entry.Tag, form.ActivePageKey);
-                    Assert.True(entry.ShowLeftAccent);
+                    Assert.True(firstFrame);
+                    List<RoundedButton> entries = SidebarEntries(form).ToList();
+                    Assert.NotEmpty(entries);
+                    foreach (RoundedButton entry in entries)
+                    {
+                        entry.PerformClick();
+                        Application.DoEvents();
+                        Assert.Equal((string)entry.Tag, form.ActivePageKey);
+                        Assert.True(entry.ShowLeftAccent);
+                    }
+                    form.HandleDashboardAction((string)entries[0].Tag);
+                    Assert.Equal((string)entries[0].Tag, form.ActivePageKey);
                 }
-                form.HandleDashboardAction((string)entries[0].Tag);
-                Assert.Equal((string)entries[0].Tag, form.ActivePageKey);
-            }
+                return Task.FromResult(0);
+            });
         }
 
         [Fact]
         public void UpdateHoldFreezesPageSwitchingUntilReleased()
         {
             TestBrand.Ensure();
-            using (var form = new MainForm())
+            UiThread.Run(window =>
             {
-                form.Show();
-                List<RoundedButton> entries = SidebarEntries(form).ToList();
-                Assert.Empty(form.GetSoftwareUpdateBlockers());
-                IDisposable hold = form.HoldForSoftwareUpdate();
-                Assert.NotNull(hold);
-                string before = form.ActivePageKey;
-                Assert.False(form.OpenPage((string)entries.Last().Tag));
-                Assert.Equal(before, form.ActivePageKey);
-                hold.Dispose();
-                hold.Dispose();
-                Assert.True(form.OpenPage((string)entries.Last().Tag));
-            }
+                using (var form = new MainForm())
+                {
+                    form.Show();
+                    List<RoundedButton> entries = SidebarEntries(form).ToList();
+                    Assert.Empty(form.GetSoftwareUpdateBlockers());
+                    IDisposable hold = form.HoldForSoftwareUpdate();
+                    Assert.NotNull(hold);
+                    string before = form.ActivePageKey;
+                    Assert.False(form.OpenPage((string)entries.Last().Tag));
+                    Assert.Equal(before, form.ActivePageKey);
+                    hold.Dispose();
+                    hold.Dispose();
+                    Assert.True(form.OpenPage((string)entries.Last().Tag));
+                }
+                return Task.FromResult(0);
+            });
         }
 
         [Fact]

@@ -64,24 +64,15 @@ namespace QianchuanAuto.Tests
 
         private static void OnForm(Action<AudioRemixForm> body)
         {
-            Exception failure = null;
-            var thread = new Thread(() =>
+            UiThread.Start(() =>
             {
-                try
+                using (var form = new AudioRemixForm())
                 {
-                    using (var form = new AudioRemixForm())
-                    {
-                        IntPtr handle = form.Handle;
-                        body(form);
-                        Until(() => !Get<bool>(form, "remixRunning"), 120);
-                    }
+                    UiThread.Install(form);
+                    body(form);
+                    Until(() => !Get<bool>(form, "remixRunning"), 120);
                 }
-                catch (Exception exception) { failure = exception; }
             });
-            thread.SetApartmentState(ApartmentState.STA);
-            thread.Start();
-            thread.Join();
-            if (failure != null) ExceptionDispatchInfo.Capture(failure).Throw();
         }
 
         private static void Until(Func<bool> done, int seconds)

@@ -39,64 +39,72 @@ namespace QianchuanAuto.Tests
         [Fact]
         public void CapturePagesMergesRowsByIdAndCountsKinds()
         {
-            using (var workspace = new SelectionCenterWorkspace(dataRoot))
+            UiThread.Run(window =>
             {
-                const string url = "https://compass.jinritemai.com/shop/chance/product-rank";
-                var first = workspace.ParseSnapshot(Page(url,
-                    "{\"rawId\":\"3601\",\"kind\":\"product\",\"title\":\"抽纸\",\"price\":\"\"}",
-                    "{\"id\":\"video:9\",\"kind\":\"video\",\"title\":\"开箱视频\",\"mediaUrl\":\"https://www.douyin.com/video/9\"}"));
-                var second = workspace.ParseSnapshot(Page(url,
-                    "{\"id\":\"PRODUCT:3601\",\"kind\":\"product\",\"title\":\"抽纸\",\"price\":\"¥19.90\",\"metrics\":{\"佣金率\":\"20%\"}}",
-                    "{\"rawId\":\"3602\",\"kind\":\"product\",\"title\":\"芦荟胶\"}",
-                    "{\"kind\":\"product\"}"));
-                var batch = new Dictionary<string, SelectionCaptureItem>(StringComparer.OrdinalIgnoreCase);
-                SelectionCenterWorkspace.MergeCaptureItems(batch, first.Items);
-                SelectionCenterWorkspace.MergeCaptureItems(batch, second.Items);
-                var aggregate = SelectionCenterWorkspace.CreateAggregateSnapshot(second, batch.Values);
+                using (var workspace = new SelectionCenterWorkspace(dataRoot))
+                {
+                    const string url = "https://compass.jinritemai.com/shop/chance/product-rank";
+                    var first = workspace.ParseSnapshot(Page(url,
+                        "{\"rawId\":\"3601\",\"kind\":\"product\",\"title\":\"抽纸\",\"price\":\"\"}",
+                        "{\"id\":\"video:9\",\"kind\":\"video\",\"title\":\"开箱视频\",\"mediaUrl\":\"https://www.douyin.com/video/9\"}"));
+                    var second = workspace.ParseSnapshot(Page(url,
+                        "{\"id\":\"PRODUCT:3601\",\"kind\":\"product\",\"title\":\"抽纸\",\"price\":\"¥19.90\",\"metrics\":{\"佣金率\":\"20%\"}}",
+                        "{\"rawId\":\"3602\",\"kind\":\"product\",\"title\":\"芦荟胶\"}",
+                        "{\"kind\":\"product\"}"));
+                    var batch = new Dictionary<string, SelectionCaptureItem>(StringComparer.OrdinalIgnoreCase);
+                    SelectionCenterWorkspace.MergeCaptureItems(batch, first.Items);
+                    SelectionCenterWorkspace.MergeCaptureItems(batch, second.Items);
+                    var aggregate = SelectionCenterWorkspace.CreateAggregateSnapshot(second, batch.Values);
 
-                Assert.Equal(3, aggregate.Items.Count);
-                Assert.Equal(2, aggregate.ProductCount);
-                Assert.Equal(1, aggregate.VideoCount);
-                var merged = aggregate.Items.Single(item => item.RawId == "3601");
-                Assert.Equal("¥19.90", merged.Price);
-                Assert.Equal("20%", merged.Metrics["佣金率"]);
-            }
+                    Assert.Equal(3, aggregate.Items.Count);
+                    Assert.Equal(2, aggregate.ProductCount);
+                    Assert.Equal(1, aggregate.VideoCount);
+                    var merged = aggregate.Items.Single(item => item.RawId == "3601");
+                    Assert.Equal("¥19.90", merged.Price);
+                    Assert.Equal("20%", merged.Metrics["佣金率"]);
+                }
+                return Task.FromResult(0);
+            });
         }
 
         [Fact]
         public void SavedCaptureOpensInTheLibraryAndExportsToXlsx()
         {
-            using (var workspace = new SelectionCenterWorkspace(dataRoot))
+            UiThread.Run(window =>
             {
-                workspace.capturedItems.Add(new SelectionCaptureItem { Id = "product:1", RawId = "1", Kind = "product", Title = "植护抽纸", Price = "¥19.90" });
-                workspace.capturedItems.Add(new SelectionCaptureItem { Id = "product:2", Kind = "product", Title = "无编号也无链接" });
-                workspace.SaveCaptureClick(workspace, EventArgs.Empty);
-            }
-            var repository = new SelectionLibraryRepository(dataRoot);
-            var saved = repository.LoadAll();
-            Assert.Equal("植护抽纸", Assert.Single(saved).Title);
-
-            using (var library = new SelectionLibraryForm(repository))
-            {
-                library.Show();
-                Application.DoEvents();
-                var grid = Descendants(library).OfType<DataGridView>().Single();
-                Assert.Equal(1, grid.Rows.Cast<DataGridViewRow>().Count(row => !row.IsNewRow));
-            }
-
-            string file = Path.Combine(dataRoot, "export.xlsx");
-            SelectionExcelExporter.Export(file, saved);
-            using (var archive = ZipFile.OpenRead(file))
-            {
-                Assert.NotNull(archive.GetEntry("[Content_Types].xml"));
-                Assert.NotNull(archive.GetEntry("xl/workbook.xml"));
-                using (var reader = new StreamReader(archive.GetEntry("xl/worksheets/sheet1.xml").Open()))
+                using (var workspace = new SelectionCenterWorkspace(dataRoot))
                 {
-                    string sheet = reader.ReadToEnd();
-                    Assert.Contains("植护抽纸", sheet);
-                    Assert.Contains("r=\"B2\"", sheet);
+                    workspace.capturedItems.Add(new SelectionCaptureItem { Id = "product:1", RawId = "1", Kind = "product", Title = "植护抽纸", Price = "¥19.90" });
+                    workspace.capturedItems.Add(new SelectionCaptureItem { Id = "product:2", Kind = "product", Title = "无编号也无链接" });
+                    workspace.SaveCaptureClick(workspace, EventArgs.Empty);
                 }
-            }
+                var repository = new SelectionLibraryRepository(dataRoot);
+                var saved = repository.LoadAll();
+                Assert.Equal("植护抽纸", Assert.Single(saved).Title);
+
+                using (var library = new SelectionLibraryForm(repository))
+                {
+                    library.Show();
+                    Application.DoEvents();
+                    var grid = Descendants(library).OfType<DataGridView>().Single();
+                    Assert.Equal(1, grid.Rows.Cast<DataGridViewRow>().Count(row => !row.IsNewRow));
+                }
+
+                string file = Path.Combine(dataRoot, "export.xlsx");
+                SelectionExcelExporter.Export(file, saved);
+                using (var archive = ZipFile.OpenRead(file))
+                {
+                    Assert.NotNull(archive.GetEntry("[Content_Types].xml"));
+                    Assert.NotNull(archive.GetEntry("xl/workbook.xml"));
+                    using (var reader = new StreamReader(archive.GetEntry("xl/worksheets/sheet1.xml").Open()))
+                    {
+                        string sheet = reader.ReadToEnd();
+                        Assert.Contains("植护抽纸", sheet);
+                        Assert.Contains("r=\"B2\"", sheet);
+                    }
+                }
+                return Task.FromResult(0);
+            });
         }
 
         [Fact]
@@ -114,19 +122,23 @@ namespace QianchuanAuto.Tests
         [Fact]
         public void VideoLinksGoToTheOneCutHandlerOnceEach()
         {
-            using (var workspace = new SelectionCenterWorkspace(dataRoot))
+            UiThread.Run(window =>
             {
-                var message = json.Deserialize<Dictionary<string, object>>(
-                    "{\"type\":\"selectionVideoExtractionRequest\",\"links\":[\" https://v.douyin.com/a/ \",\"https://v.douyin.com/a/\",\"\",\"https://v.douyin.com/b/\"]}");
-                SelectionVideoExtractionRequestEventArgs received = null;
-                workspace.SelectionVideoExtractionRequested += (sender, e) => { received = e; e.ImportedCount = e.Links.Count; };
-                workspace.HandleSelectionVideoExtractionRequest(null, message);
+                using (var workspace = new SelectionCenterWorkspace(dataRoot))
+                {
+                    var message = json.Deserialize<Dictionary<string, object>>(
+                        "{\"type\":\"selectionVideoExtractionRequest\",\"links\":[\" https://v.douyin.com/a/ \",\"https://v.douyin.com/a/\",\"\",\"https://v.douyin.com/b/\"]}");
+                    SelectionVideoExtractionRequestEventArgs received = null;
+                    workspace.SelectionVideoExtractionRequested += (sender, e) => { received = e; e.ImportedCount = e.Links.Count; };
+                    workspace.HandleSelectionVideoExtractionRequest(null, message);
 
-                Assert.NotNull(received);
-                Assert.Equal(new[] { "https://v.douyin.com/a/", "https://v.douyin.com/b/" }, received.Links);
-                Assert.Equal("import", received.Action);
-                Assert.Equal(2, received.RecognizedCount);
-            }
+                    Assert.NotNull(received);
+                    Assert.Equal(new[] { "https://v.douyin.com/a/", "https://v.douyin.com/b/" }, received.Links);
+                    Assert.Equal("import", received.Action);
+                    Assert.Equal(2, received.RecognizedCount);
+                }
+                return Task.FromResult(0);
+            });
         }
 
         [Theory]

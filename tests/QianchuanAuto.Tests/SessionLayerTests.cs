@@ -137,22 +137,26 @@ namespace QianchuanAuto.Tests
             Assert.True(UnifiedShopRepository.UpsertSession(MainForm.StabilityDataRoot,
                 new UnifiedShopSessionRecord { PersistentSessionId = id, SessionSlot = slot, DisplayName = name, IsActive = true, LastConfirmedLoginState = "Valid" },
                 new UnifiedAdvertiserBindingRecord { PersistentSessionId = id, SessionSlot = slot, AdvertiserIdProtected = advertiser, BindingConfirmed = true }));
-            try
+            UiThread.Run(window =>
             {
-                using (var form = new MainForm())
+                try
                 {
-                    form.Show();
-                    AccountSession session = Field<List<AccountSession>>(form, "accountSessions").Single(s => s.PersistentSessionId == id);
-                    Assert.Equal("1853457141672963", session.QianchuanAdvertiserIdInMemory);
-                    Assert.True(session.HasEverLoggedIn);
-                    // The graphic download page offers the signed-in shop as an upload target.
-                    Assert.True(form.OpenPage("graphic-download"));
-                    var controller = Field<GraphicDownloadController>(form, "graphicDownloadController");
-                    controller.RefreshUploadTargetsFromHost();
-                    Assert.Contains(name, (List<string>)controller.BuildWebState()["shops"]);
+                    using (var form = new MainForm())
+                    {
+                        form.Show();
+                        AccountSession session = Field<List<AccountSession>>(form, "accountSessions").Single(s => s.PersistentSessionId == id);
+                        Assert.Equal("1853457141672963", session.QianchuanAdvertiserIdInMemory);
+                        Assert.True(session.HasEverLoggedIn);
+                        // The graphic download page offers the signed-in shop as an upload target.
+                        Assert.True(form.OpenPage("graphic-download"));
+                        var controller = Field<GraphicDownloadController>(form, "graphicDownloadController");
+                        controller.RefreshUploadTargetsFromHost();
+                        Assert.Contains(name, (List<string>)controller.BuildWebState()["shops"]);
+                    }
                 }
-            }
-            finally { UnifiedShopRepository.RemoveAccountData(MainForm.StabilityDataRoot, id, slot, "", "", false); }
+                finally { UnifiedShopRepository.RemoveAccountData(MainForm.StabilityDataRoot, id, slot, "", "", false); }
+                return Task.FromResult(0);
+            });
         }
 
         [Fact]

@@ -50,6 +50,10 @@ namespace QianchuanAuto.Tests
             thread.SetApartmentState(ApartmentState.STA);
             thread.Start();
             Assert.True(thread.Join(TimeSpan.FromSeconds(seconds)), "UI body timed out");
+            // What the window left is finalized now, while nothing draws: Mono's libgdiplus corrupts
+            // its heap when the finalizer frees fonts and images while another thread draws.
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
             if (error != null) ExceptionDispatchInfo.Capture(error).Throw();
         }
 
