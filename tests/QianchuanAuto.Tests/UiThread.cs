@@ -8,53 +8,35 @@ using Xunit;
 namespace QianchuanAuto.Tests
 {
     /// <summary>
-    /// Runs a test's window on its own STA thread with a message loop, as the main window's thread.
-    /// Await continuations go back to that window: Mono's own WinForms context posts through one
-    /// control made on the first UI thread of the process, which an earlier test may have ended.
+    /// Runs the tests' windows on one STA thread with a message loop, as the program runs its windows
+    /// on its one UI thread; the thread starts on first use and lives as long as the test host. Await
+    /// continuations go back to the test's window. Mono's X11 driver and libgdiplus do not stand
+    /// window threads that come and go: with one thread per test the test host's heap was corrupted.
     /// </summary>
     internal static class UiThread
     {
+        private static readonly object Sync = new object();
+        private static Control pump;
+        private static SynchronizationContext pumpContext;
+
         internal static void Run(Func<Form, Task> body, int width = 900, int height = 700, int seconds = 90)
         {
-            Exception error = null;
-            Start(() =>
+            Execute(async () =>
             {
                 using (var form = new Form { ShowInTaskbar = false, Width = width, Height = height })
                 {
-                    form.Load += async (sender, args) =>
-                    {
-                        Install(form);
-                        try { await body(form); }
-                        catch (Exception ex) { error = ex; }
-                        finally { form.Close(); }
-                    };
-                    Application.Run(form);
+                    form.Show();
+                    Install(form);
+                    try { await body(form); }
+                    finally { form.Close(); }
                 }
             }, seconds);
-            if (error != null) ExceptionDispatchInfo.Capture(error).Throw();
         }
 
-        /// <summary>Runs body on a new STA thread whose windows keep their own context; rethrows its failure.</summary>
+        /// <summary>Runs body on the window thread; rethrows its failure.</summary>
         internal static void Start(Action body, int seconds = 600)
         {
-            Exception error = null;
-            var thread = new Thread(() =>
-            {
-                WindowsFormsSynchronizationContext.AutoInstall = false;
-                try { body(); }
-                catch (Exception ex) { error = ex; }
-                finally { WindowsFormsSynchronizationContext.AutoInstall = true; }
-            });
-            // A body still stuck after the time limit must not keep the test host from exiting.
-            thread.IsBackground = true;
-            thread.SetApartmentState(ApartmentState.STA);
-            thread.Start();
-            Assert.True(thread.Join(TimeSpan.FromSeconds(seconds)), "UI body timed out");
-            // What the window left is finalized now, while nothing draws: Mono's libgdiplus corrupts
-            // its heap when the finalizer frees fonts and images while another thread draws.
-            GC.Collect();
-            GC.WaitForPendingFinalizers();
-            if (error != null) ExceptionDispatchInfo.Capture(error).Throw();
+            Execute(() => { body(); return Task.FromResult(0); }, seconds);
         }
 
         /// <summary>Sends this thread's continuations to the window's message loop.</summary>
@@ -62,6 +44,55 @@ namespace QianchuanAuto.Tests
         {
             IntPtr handle = window.Handle;
             SynchronizationContext.SetSynchronizationContext(new FormContext(window));
+        }
+
+        private static void Execute(Func<Task> work, int seconds)
+        {
+            var done = new TaskCompletionSource<bool>();
+            Pump().BeginInvoke((Action)(() =>
+            {
+                // Each test starts from the thread's own context, whatever the last one installed.
+                SynchronizationContext.SetSynchronizationContext(pumpContext);
+                Task running;
+                try { running = work(); }
+                catch (Exception ex) { done.TrySetException(ex); return; }
+                running.ContinueWith(task =>
+                {
+                    if (task.IsFaulted) done.TrySetException(task.Exception.InnerException);
+                    else done.TrySetResult(true);
+                }, TaskScheduler.Default);
+            }));
+            // A body still stuck after the time limit fails its test; the thread stays stuck with it.
+            Assert.True(((IAsyncResult)done.Task).AsyncWaitHandle.WaitOne(TimeSpan.FromSeconds(seconds)), "UI body timed out");
+            // What the window left is finalized now, while nothing draws: Mono's libgdiplus corrupts
+            // its heap when the finalizer frees fonts and images while another thread draws.
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
+            if (done.Task.IsFaulted) ExceptionDispatchInfo.Capture(done.Task.Exception.InnerException).Throw();
+        }
+
+        private static Control Pump()
+        {
+            lock (Sync)
+            {
+                if (pump != null) return pump;
+                var ready = new ManualResetEventSlim();
+                var thread = new Thread(() =>
+                {
+                    WindowsFormsSynchronizationContext.AutoInstall = false;
+                    var control = new Control();
+                    Install(control);
+                    pumpContext = SynchronizationContext.Current;
+                    pump = control;
+                    ready.Set();
+                    Application.Run();
+                });
+                thread.IsBackground = true;
+                thread.SetApartmentState(ApartmentState.STA);
+                thread.Start();
+                ready.Wait();
+                return pump;
+            }
         }
 
         private sealed class FormContext : SynchronizationContext
