@@ -175,7 +175,7 @@ namespace QianchuanAuto
             AddPage("audio-remix", "混剪", SidebarIconKind.Remix, CreateAudioRemixPage, AudioRemixBusyForUpdate, () => audioRemixPage.ActivateForUser());
             AddPage("video-batch", "视频裂变", SidebarIconKind.Batch, CreateVideoBatchPage, null, () => videoBatchPage.ActivateForUser());
             AddPage("graphic-download", "图文下载", SidebarIconKind.Download, CreateGraphicDownloadPage, GraphicDownloadBusyForUpdate, () => graphicDownloadPage.ActivateForUser());
-            AddPage("auto-plan", "自动创建计划", SidebarIconKind.AutoPlanRefresh, CreateAutoPlanPage, AutoPlanBusyForUpdate, () => autoPlanPage.ActivateForCurrentAccount(), () => autoPlanPage.SetPageActive(false));
+            AddPage("auto-plan", "自动创建计划", SidebarIconKind.AutoPlanRefresh, CreateAutoPlanPage, AutoPlanBusyForUpdate, () => autoPlanPage.SetPageActive(true), () => autoPlanPage.SetPageActive(false));
             AddPage("roi-calculator", "ROI计算器", SidebarIconKind.Calculator, CreateRoiCalculatorPage, null, () => roiCalculatorPage.ActivateForUser());
             AddPage("video-watermark", "视频水印", SidebarIconKind.Video, CreateVideoWatermarkPage, null, () => videoWatermarkPage.ActivateForUser());
             // The diagnostics center is a window of its own, not a page.

@@ -399,6 +399,38 @@ namespace QianchuanAuto.Tests
         }
 
         [Fact]
+        public void ShownFromTheSidebarThePageReadsPlanStatusesByItselfUntilItsWaitBudgetRunsOut()
+        {
+            Environment.SetEnvironmentVariable("DORBEREL_AUTO_PLAN_STATUS_TIMEOUT_SECONDS", "3");
+            try
+            {
+                UiThread.Run(async window =>
+                {
+                    using (var form = new MainForm())
+                    {
+                        form.Show();
+                        Assert.True(form.OpenPage("qianchuan-account"));
+                        var command = Field<Func<string, string, string, Task>>(Field<QianchuanAccountWebHost>(form, "accountsPage"), "commandHandler");
+                        await command("addAccount", "", "自动计划小店");
+                        AccountSession shop = Field<List<AccountSession>>(form, "accountSessions").Last();
+                        try
+                        {
+                            // A signed-in shop with its page: the stand-in browser never answers the plan list.
+                            shop.QianchuanAdvertiserIdInMemory = "18" + DateTime.Now.Ticks.ToString().Substring(4);
+                            shop.HasEverLoggedIn = true;
+                            Field<System.Collections.IList>(form, "pages").Cast<object>().Select(p => Field<RoundedButton>(p, "Button")).Single(b => Equals(b.Tag, "auto-plan")).PerformClick();
+                            Label status = Field<Label>(Field<AutoPlanWorkspaceControl>(form, "autoPlanPage"), "taskActionStatusLabel");
+                            for (int i = 0; i < 100 && !status.Text.StartsWith("计划状态刷新未完成", StringComparison.Ordinal); i++) await Task.Delay(100);
+                            Assert.Equal("计划状态刷新未完成：计划状态核实超过3秒，当前状态待核实，请重试。；当前状态待核实。", status.Text);
+                        }
+                        finally { await command("removeAccount", shop.PersistentSessionId, ""); }
+                    }
+                });
+            }
+            finally { Environment.SetEnvironmentVariable("DORBEREL_AUTO_PLAN_STATUS_TIMEOUT_SECONDS", null); }
+        }
+
+        [Fact]
         public void PausePollsReadBackAndAcceptsOnlyThisPlansAcknowledgement()
         {
             int reads = 0;
