@@ -26,6 +26,8 @@ namespace QianchuanAuto {
                                     Func<string, IList<OneCutPlanOption>> planOptionsProvider = null,
                                     Func<string, Task<bool>> planRefreshProvider = null) {
             items = new BindingList<OneCutTaskItem>();
+            taskRows = new BindingList<OneCutTaskItem>();
+            backgroundRows = new Dictionary<string, Dictionary<string, object>>(StringComparer.Ordinal);
             cancellations = new Dictionary<string, CancellationTokenSource>();
             pauseGates = new Dictionary<string, OneCutPauseGate>();
             coverImages = new Dictionary<string, Image>(StringComparer.Ordinal);
@@ -111,6 +113,19 @@ namespace QianchuanAuto {
             ApplyPlaceholder();
             RefreshInputState();
             RefreshTaskState();
+            // The grid and counts follow the background queue while the page is shown: a change
+            // of the queue's presentation revision is drawn at the next tick.
+            if(backgroundCoordinator != null) {
+                var queueTimer = new System.Windows.Forms.Timer { Interval = 500 };
+                long shownRevision = -1L;
+                queueTimer.Tick += delegate {
+                    if(!Visible || backgroundCoordinator.PresentationRevision == shownRevision) return;
+                    shownRevision = backgroundCoordinator.PresentationRevision;
+                    RefreshTaskState();
+                };
+                queueTimer.Start();
+                Disposed += delegate { queueTimer.Dispose(); };
+            }
             FormClosing += delegate{RequestShutdown();};
             // Shown posts a second refresh through BeginInvoke so plan lookup and layout run after
             // the first paint, at the real window size, instead of inside the event.

@@ -218,9 +218,9 @@ namespace QianchuanAuto
             };
             taskSummaryLayout = summary;
             summary.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
-            // The bulk action buttons get a fixed 480 pixels. The counts take whatever width is
+            // The bulk action buttons get a fixed 560 pixels. The counts take whatever width is
             // left.
-            summary.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 480));
+            summary.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 560));
             summary.RowStyles.Add(new RowStyle(SizeType.Percent, 100));
 
             var statusPanel = new TableLayoutPanel
@@ -271,16 +271,21 @@ namespace QianchuanAuto
             pauseAllButton = MaterialCompactOutlineButtonFactory.CreateMaterialCompactOutlineButton("全部暂停", true);
             cancelAllButton = MaterialCompactOutlineButtonFactory.CreateMaterialCompactOutlineButton("失败重试", true);
             clearButton = MaterialCompactOutlineButtonFactory.CreateMaterialCompactOutlineButton("清空记录", true);
+            var taskCenterButton = MaterialCompactOutlineButtonFactory.CreateMaterialCompactOutlineButton("任务中心", true);
+            taskCenterButton.Margin = new Padding(6, 6, 6, 6);
+            taskCenterButton.MinimumSize = new Size(104, 46);
+            taskCenterButton.Click += (sender, e) => ShowBackgroundTaskCenter();
             pauseAllButton.Margin = new Padding(6, 6, 6, 6);
             cancelAllButton.Margin = new Padding(6, 6, 6, 6);
             clearButton.Margin = new Padding(6, 6, 6, 6);
-            // The minimum size stops a button shrinking below 104x46 even if its third of the
-            // panel becomes narrower.
+            // The minimum size stops a button shrinking below 104x46 even if its quarter of
+            // the panel becomes narrower.
             pauseAllButton.MinimumSize = new Size(104, 46);
             cancelAllButton.MinimumSize = new Size(104, 46);
             clearButton.MinimumSize = new Size(104, 46);
             pauseAllButton.Click += (sender, e) => TogglePauseAll();
-            cancelAllButton.Click += (sender, e) => RetryFailedTasks();
+            // Retry takes the background queue's failed tasks first, as the web page's retry does.
+            cancelAllButton.Click += (sender, e) => RetryWebFailedTasks();
             clearButton.Click += async (sender, e) => await ClearAllTaskRecordsAsync();
             var actionPanel = new TableLayoutPanel
             {
@@ -288,18 +293,20 @@ namespace QianchuanAuto
                 BackColor = AppTheme.Panel,
                 Padding = Padding.Empty,
                 Margin = Padding.Empty,
-                ColumnCount = 3,
+                ColumnCount = 4,
                 RowCount = 1
             };
-            // The three weights add up to 100, so each button gets an equal third of the 480
+            // The four weights add up to 100, so each button gets an equal quarter of the 560
             // pixels.
-            actionPanel.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 33.333F));
-            actionPanel.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 33.333F));
-            actionPanel.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 33.334F));
+            actionPanel.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 25F));
+            actionPanel.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 25F));
+            actionPanel.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 25F));
+            actionPanel.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 25F));
             actionPanel.RowStyles.Add(new RowStyle(SizeType.Percent, 100));
             actionPanel.Controls.Add(pauseAllButton, 0, 0);
             actionPanel.Controls.Add(cancelAllButton, 1, 0);
             actionPanel.Controls.Add(clearButton, 2, 0);
+            actionPanel.Controls.Add(taskCenterButton, 3, 0);
             summary.Controls.Add(statusPanel, 0, 0);
             summary.Controls.Add(actionPanel, 1, 0);
             layout.Controls.Add(summary, 0, 0);
@@ -376,7 +383,7 @@ namespace QianchuanAuto
             taskGrid.Columns.Add(operationColumn);
             // Columns must all be added before DataSource is set, so the bound properties map onto
             // these columns and not onto generated ones.
-            taskGrid.DataSource = items;
+            taskGrid.DataSource = taskRows;
             taskGrid.CellContentClick += HandleTaskOperation;
             taskGrid.CellFormatting += HandleTaskFormatting;
             taskGrid.CellPainting += HandleTaskCellPainting;

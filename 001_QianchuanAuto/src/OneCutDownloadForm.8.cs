@@ -297,6 +297,24 @@ namespace QianchuanAuto
             if (string.IsNullOrWhiteSpace(id))
                 return;
 
+            // A background queue row is removed from the queue after the same confirmation; an
+            // unknown or already removed task returns without showing a dialog.
+            string batchId = string.Empty, localTaskId = string.Empty;
+            if (id.StartsWith("background:", StringComparison.Ordinal))
+            {
+                OneCutBackgroundMaterialTask task = backgroundCoordinator == null
+                    || !OneCutBackgroundUiPolicy.TryParseTaskKey(id.Substring("background:".Length), inlineBackgroundBatchId, out batchId, out localTaskId)
+                    ? null
+                    : backgroundCoordinator.GetDisplayTasks(batchId).FirstOrDefault(value => string.Equals(value.LocalTaskId, localTaskId, StringComparison.Ordinal));
+                if (task == null || !await ConfirmDeleteTaskRecordAsync(task.Title, BackgroundTaskStageDisplay(task),
+                    task.Status == OneCutBackgroundTaskStatus.Resolving || task.Status == OneCutBackgroundTaskStatus.Downloading
+                    || task.Status == OneCutBackgroundTaskStatus.Uploading || task.Status == OneCutBackgroundTaskStatus.WaitingConfirmation))
+                    return;
+                backgroundCoordinator.DeleteTask(batchId, localTaskId);
+                RefreshTaskState();
+                return;
+            }
+
             // Looks up by exact ordinal id on a snapshot; an unknown or already removed id returns
             // without showing a dialog.
             var index = items.ToList().FindIndex(candidate => string.Equals(candidate.Id, id, StringComparison.Ordinal));
@@ -479,24 +497,55 @@ namespace QianchuanAuto
             // throw.
             if (completedCountLabel == null)
                 return;
-            completedCountLabel.Text = "全部 " + items.Count.ToString(System.Globalization.CultureInfo.InvariantCulture);
-            downloadingCountLabel.Text = "下载中 " + items.Count(item => item.Status == OneCutTaskStatus.Downloading || item.Status == OneCutTaskStatus.Resolving).ToString(System.Globalization.CultureInfo.InvariantCulture);
-            uploadPendingCountLabel.Text = "待上传 " + items.Count(item => OneCutTaskBucketPolicy.IsPendingUpload(item.Status)).ToString(System.Globalization.CultureInfo.InvariantCulture);
-            uploadingCountLabel.Text = "上传中 " + items.Count(item => item.Status == OneCutTaskStatus.Uploading).ToString(System.Globalization.CultureInfo.InvariantCulture);
+            // The grid and the counts take the page's own tasks and the background queue's
+            // together; the grid is rebound only when the set of rows changed.
+            List<OneCutTaskItem> rows = items.Concat(BackgroundTaskRows()).ToList();
+            if (!rows.SequenceEqual(taskRows))
+            {
+                taskRows.RaiseListChangedEvents = false;
+                taskRows.Clear();
+                rows.ForEach(taskRows.Add);
+                taskRows.RaiseListChangedEvents = true;
+                taskRows.ResetBindings();
+            }
+            completedCountLabel.Text = "全部 " + rows.Count.ToString(System.Globalization.CultureInfo.InvariantCulture);
+            downloadingCountLabel.Text = "下载中 " + rows.Count(item => item.Status == OneCutTaskStatus.Downloading || item.Status == OneCutTaskStatus.Resolving).ToString(System.Globalization.CultureInfo.InvariantCulture);
+            uploadPendingCountLabel.Text = "待上传 " + rows.Count(item => OneCutTaskBucketPolicy.IsPendingUpload(item.Status)).ToString(System.Globalization.CultureInfo.InvariantCulture);
+            uploadingCountLabel.Text = "上传中 " + rows.Count(item => item.Status == OneCutTaskStatus.Uploading).ToString(System.Globalization.CultureInfo.InvariantCulture);
             // This label is named retryCountLabel but shows the completed-upload count.
-            retryCountLabel.Text = "已完成 " + items.Count(item => OneCutTaskBucketPolicy.IsUploadCompleted(item.Status)).ToString(System.Globalization.CultureInfo.InvariantCulture);
-            uploadFailedCountLabel.Text = "失败 " + items.Count(item => item.Status == OneCutTaskStatus.Failed || item.Status == OneCutTaskStatus.UploadFailed).ToString(System.Globalization.CultureInfo.InvariantCulture);
+            retryCountLabel.Text = "已完成 " + rows.Count(item => OneCutTaskBucketPolicy.IsUploadCompleted(item.Status)).ToString(System.Globalization.CultureInfo.InvariantCulture);
+            uploadFailedCountLabel.Text = "失败 " + rows.Count(item => item.Status == OneCutTaskStatus.Failed || item.Status == OneCutTaskStatus.UploadFailed).ToString(System.Globalization.CultureInfo.InvariantCulture);
             emptyPanel.Visible = false;
             taskGrid.Visible = true;
             pauseAllButton.Enabled = items.Any(item => item.Status == OneCutTaskStatus.Downloading || item.Status == OneCutTaskStatus.Paused);
             pauseAllButton.Text = items.Any(item => item.Status == OneCutTaskStatus.Downloading) ? "全部暂停" : "全部继续";
             // The cancel-all button is enabled only by failed or cancelled tasks, not by running
             // ones.
-            cancelAllButton.Enabled = items.Any(item => item.Status == OneCutTaskStatus.Failed || item.Status == OneCutTaskStatus.UploadFailed || item.Status == OneCutTaskStatus.Cancelled);
+            cancelAllButton.Enabled = rows.Any(item => item.Status == OneCutTaskStatus.Failed || item.Status == OneCutTaskStatus.UploadFailed || item.Status == OneCutTaskStatus.Cancelled);
             clearButton.Enabled = !submittingBackgroundBatch && (
                 items.Count > 0
                 || GetBackgroundSummaries().Any(value => value.TotalCount > 0));
             taskGrid.Refresh();
+        }
+
+        /// <summary>
+        /// The queue's tasks as grid rows, made from the rows the web page gets. A row keeps its
+        /// object from the last refresh, so the grid redraws it in place.
+        /// </summary>
+        private IEnumerable<OneCutTaskItem> BackgroundTaskRows()
+        {
+            backgroundRows.Clear();
+            foreach (Dictionary<string, object> task in BuildBackgroundWebTasks(GetBackgroundSummaries(), ReadOfflineBackgroundAccounts()))
+            {
+                string id = WebMessageText(task, "id");
+                OneCutTaskItem row = taskRows.FirstOrDefault(value => value.Id == id) ?? new OneCutTaskItem { Id = id };
+                backgroundRows[id] = task;
+                row.UploadShop = WebMessageText(task, "shop");
+                row.UploadPlan = WebMessageText(task, "plan");
+                row.ProgressPercent = WebMessageInteger(task, "progress", 0, 0, 100);
+                row.Status = (OneCutTaskStatus)Enum.Parse(typeof(OneCutTaskStatus), WebMessageText(task, "status"));
+                yield return row;
+            }
         }
 
         private void LoadHistory()

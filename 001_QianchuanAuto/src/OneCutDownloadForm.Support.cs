@@ -237,7 +237,7 @@ namespace QianchuanAuto
             SafeInvoke(delegate
             {
                 if (taskGrid == null || item == null) return;
-                int index = items.IndexOf(item);
+                int index = taskRows.IndexOf(item);
                 if (index >= 0 && index < taskGrid.Rows.Count) taskGrid.InvalidateRow(index);
             });
         }
@@ -391,15 +391,28 @@ namespace QianchuanAuto
         private void HandleTaskOperation(object sender, DataGridViewCellEventArgs e)
         {
             if (e.RowIndex < 0 || e.ColumnIndex < 0 || !(taskGrid.Columns[e.ColumnIndex] is DataGridViewButtonColumn)) return;
-            ExecuteWebTaskAction(taskGrid.Rows[e.RowIndex].DataBoundItem as OneCutTaskItem);
+            var item = taskGrid.Rows[e.RowIndex].DataBoundItem as OneCutTaskItem;
+            // A background queue row acts as its row on the web page does.
+            if (item != null && backgroundRows.ContainsKey(item.Id ?? string.Empty)) ExecuteBackgroundWebTaskAction(item.Id.Substring("background:".Length));
+            else ExecuteWebTaskAction(item);
         }
 
-        /// <summary>The stage column is coloured by outcome: red for failures, green once uploaded.</summary>
+        /// <summary>
+        /// The stage column is coloured by outcome: red for failures, green once uploaded. A
+        /// background queue row shows the queue's own words for its video, stage and operation.
+        /// </summary>
         private void HandleTaskFormatting(object sender, DataGridViewCellFormattingEventArgs e)
         {
             if (e.RowIndex < 0 || e.ColumnIndex < 0) return;
             var item = taskGrid.Rows[e.RowIndex].DataBoundItem as OneCutTaskItem;
-            if (item == null || taskGrid.Columns[e.ColumnIndex].DataPropertyName != "StageDisplay") return;
+            if (item == null) return;
+            string property = taskGrid.Columns[e.ColumnIndex].DataPropertyName;
+            Dictionary<string, object> background;
+            if (backgroundRows.TryGetValue(item.Id ?? string.Empty, out background))
+                e.Value = property == "VideoInfoDisplay" ? WebMessageText(background, "title") + "  ·  " + WebMessageText(background, "author")
+                    : property == "StageDisplay" ? WebMessageText(background, "stage")
+                    : property == "OperationText" ? WebMessageText(background, "operation") : e.Value;
+            if (property != "StageDisplay") return;
             if (item.Status == OneCutTaskStatus.Failed || item.Status == OneCutTaskStatus.UploadFailed) e.CellStyle.ForeColor = Color.FromArgb(224, 92, 75);
             else if (item.Status == OneCutTaskStatus.UploadCompleted || item.Status == OneCutTaskStatus.Completed) e.CellStyle.ForeColor = Color.FromArgb(24, 165, 115);
         }

@@ -36,6 +36,13 @@ namespace QianchuanAuto
 
         private readonly BindingList<OneCutTaskItem> items;
         /// <summary>
+        /// The grid's rows: the page's own tasks, then what it sent to the background queue. A
+        /// queue row's id is "background:" + its task key; backgroundRows keeps the row the web
+        /// page gets for it, whose stage and operation words the grid shows.
+        /// </summary>
+        private readonly BindingList<OneCutTaskItem> taskRows;
+        private readonly Dictionary<string, Dictionary<string, object>> backgroundRows;
+        /// <summary>
         /// These maps are keyed by task id and keep per-task cancellation and pause state for
         /// downloads that are running.
         /// </summary>

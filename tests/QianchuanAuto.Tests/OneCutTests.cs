@@ -157,6 +157,86 @@ namespace QianchuanAuto.Tests
             });
         }
 
+        private static T Field<T>(object owner, string name)
+        {
+            return (T)owner.GetType().GetField(name, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(owner);
+        }
+
+        private static IEnumerable<T> Find<T>(Control root) where T : Control
+        {
+            return root.Controls.Cast<Control>().SelectMany(c => (c is T ? new[] { (T)c } : new T[0]).Concat(Find<T>(c)));
+        }
+
+        [Fact]
+        public void TheNativeScreenShowsRetriesAndDeletesWhatItQueuedAndOpensTheTaskCenter()
+        {
+            SignOutOfCloud();
+            string id = Guid.NewGuid().ToString("N"), slot = "qa-" + id.Substring(0, 8), shop = "一刀小店" + id.Substring(0, 4);
+            const string advertiser = "1853457141672963";
+            // A saved shop, as the workbench saves a binding, and a plan its catalog confirmed.
+            string protectedId = (string)typeof(MainForm).GetMethod("ProtectAdvertiserId", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic).Invoke(null, new object[] { advertiser });
+            Assert.True(UnifiedShopRepository.UpsertSession(MainForm.StabilityDataRoot,
+                new UnifiedShopSessionRecord { PersistentSessionId = id, SessionSlot = slot, DisplayName = shop, IsActive = true, LastConfirmedLoginState = "Valid" },
+                new UnifiedAdvertiserBindingRecord { PersistentSessionId = id, SessionSlot = slot, AdvertiserIdProtected = protectedId, BindingConfirmed = true }));
+            Assert.True(MainForm.PlanCatalog(id, advertiser).AddConfirmedCreation(new OneCutPlanOption { AccountId = id, PlanId = "7000000000000001", PlanName = "一刀计划", DeliveryType = "放量投放" }, DateTime.Now));
+            UiThread.Run(async window =>
+            {
+                try
+                {
+                    using (var form = new MainForm())
+                    {
+                        form.Show();
+                        Find<RoundedButton>(form).Single(b => Equals(b.Tag, "one-cut")).PerformClick();
+                        // No one-cut web front end ships here, so the page shows its native screen.
+                        var host = Field<OneCutWebHost>(form, "oneCutPage");
+                        var page = Field<OneCutDownloadForm>(host, "legacyForm");
+                        var coordinator = Field<OneCutBackgroundCoordinator>(form, "oneCutCoordinator");
+                        Func<IEnumerable<OneCutBackgroundMaterialTask>> queued = () => coordinator.GetSummaries().Where(batch => batch.AccountName == shop).SelectMany(batch => coordinator.GetTasks(batch.BatchId));
+                        Func<Func<bool>, Task> until = async done => { for (int i = 0; i < 300 && !done(); i++) await Task.Delay(100); Assert.True(done()); };
+                        // A modal window the page opens is answered by clicking its button.
+                        Func<string, string, Task> answer = async (title, button) =>
+                        {
+                            await until(() => Application.OpenForms.Cast<Form>().Any(f => f.Text == title));
+                            Find<Control>(Application.OpenForms.Cast<Form>().Single(f => f.Text == title)).OfType<IButtonControl>().Single(b => ((Control)b).Text == button).PerformClick();
+                        };
+                        await until(() => page.Visible);
+                        DataGridView grid = Field<DataGridView>(page, "taskGrid");
+                        Func<string, int> count = label => int.Parse(Field<Label>(page, label).Text.Split(' ')[1]);
+                        int all = count("completedCountLabel"), failed = count("uploadFailedCountLabel");
+                        Field<ComboBox>(page, "shopBox").SelectedItem = shop;
+                        Field<ComboBox>(page, "deliveryTypeBox").SelectedItem = "放量投放";
+                        ComboBox plans = Field<ComboBox>(page, "planBox");
+                        plans.SelectedItem = plans.Items.Cast<object>().Single(plan => plan.ToString() == "一刀计划");
+                        Field<TextBox>(page, "inputBox").Text = string.Join(Environment.NewLine, "复制链接 https://www.douyin.com/video/7312345678901234567 打开抖音",
+                            "https://www.douyin.com/video/7312345678901234568", "7312345678901234569", "https://v.douyin.com/iRNBho6/", "https://www.example.com/video/1");
+                        // The stand-in browser opens no Qianchuan session, so the upload check never passes: 开始下载 downloads only.
+                        await host.DispatchWebCommandAsync("acceptDownloadDeclaration", null);
+                        await host.DispatchWebCommandAsync("startDownloadOnly", null);
+                        // Unsigned, the four links fail at the cloud's sign-in; the grid and the counts show them.
+                        await until(() => queued().Count() == 4 && queued().All(task => task.Status == OneCutBackgroundTaskStatus.Failed));
+                        await until(() => count("uploadFailedCountLabel") == failed + 4);
+                        Assert.Equal(all + 4, count("completedCountLabel"));
+                        Assert.Equal(4, grid.Rows.Cast<DataGridViewRow>().Count(row => ((OneCutTaskItem)row.DataBoundItem).UploadShop == shop));
+                        Field<RoundedButton>(page, "cancelAllButton").PerformClick();
+                        await until(() => queued().All(task => task.DownloadAttempts >= 2 && task.Status == OneCutBackgroundTaskStatus.Failed));
+                        // Deleting a row removes its task from the queue, after the confirmation.
+                        string deleted = grid.Rows.Cast<DataGridViewRow>().Select(row => (OneCutTaskItem)row.DataBoundItem).First(row => row.UploadShop == shop).Id;
+                        Task confirmed = answer("确认删除任务", "删除任务");
+                        await host.DispatchWebCommandAsync("deleteTask", new Dictionary<string, object> { { "id", deleted } });
+                        await confirmed;
+                        Assert.Equal(3, queued().Count());
+                        await until(() => count("completedCountLabel") == all + 3);
+                        // The task center opens from the page.
+                        Task closed = answer("后台任务中心", "关闭");
+                        Find<RoundedButton>(page).Single(b => b.Text == "任务中心").PerformClick();
+                        await closed;
+                        foreach (OneCutBackgroundMaterialTask task in queued().ToArray()) coordinator.DeleteTask(task.Snapshot.BatchId, task.LocalTaskId);
+                    }
+                }
+                finally { UnifiedShopRepository.RemoveAccountData(MainForm.StabilityDataRoot, id, slot, "", "", false); }
+            }, seconds: 150);
+        }
+
         [Fact]
         public void ThePagesTitleSettingsCommandIsSavedForLaterBatches()
         {
