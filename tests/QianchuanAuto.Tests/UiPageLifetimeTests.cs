@@ -70,7 +70,10 @@ namespace QianchuanAuto.Tests
         [Fact]
         public void HiddenIdlePageIsReleasedOnlyWithoutKeepAliveAndRestoredOnActivate()
         {
-            BrowserIdleLifecycle.TestAvailableMemory = () => 1;
+            // The machine's own memory reading (kernel32's GlobalMemoryStatusEx) is always below
+            // 100%, so the never-shown page is released; a failed reading counts as 100 and only suspends.
+            ControlConsoleOptions options = ControlConsoleOptions.Current;
+            ControlConsoleOptions.Current = new ControlConsoleOptions { IdleMemoryThresholdPercent = 100 };
             try
             {
                 using (var page = new Page("视频水印"))
@@ -94,7 +97,7 @@ namespace QianchuanAuto.Tests
             }
             finally
             {
-                BrowserIdleLifecycle.TestAvailableMemory = null;
+                ControlConsoleOptions.Current = options;
             }
         }
     }
