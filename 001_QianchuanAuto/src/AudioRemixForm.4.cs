@@ -89,7 +89,13 @@ namespace QianchuanAuto
                 Margin = new Padding(0, 5, 0, 4)
             };
             AppTheme.StyleButton(generateButton, true);
-            generateButton.Click += (a, b) => Generate();
+            // As the page's generate command does: smart mode prepares its plans first, and a
+            // refusal is shown to the user.
+            generateButton.Click += (a, b) =>
+            {
+                try { RequestRemixOutput("generate"); }
+                catch (Exception ex) { pendingSmartOutput = ""; FailRemixJob(ex.Message); InlineWorkspaceFeedback.Notice(this, ex.Message, "自动混剪", MessageBoxButtons.OK, MessageBoxIcon.Warning); }
+            };
             head.Controls.Add(generateButton, 3, 0);
 
             body.Controls.Add(head, 0, 0);

@@ -179,6 +179,36 @@ namespace QianchuanAuto.Tests
         }
 
         [Fact]
+        public void NativeGenerateButtonOnMainFormsPageRendersASmartRemix()
+        {
+            string first = Video("a.mp4", 3, true), second = Video("b.mp4", 3, true, "smptebars");
+            UiThread.Run(window =>
+            {
+                using (var main = new MainForm())
+                {
+                    main.Show();
+                    Assert.True(main.OpenPage("audio-remix"));
+                    // The web page is not shipped, so the page shows its native screen, in 智能混剪 mode.
+                    AudioRemixForm form = Get<AudioRemixForm>(main, "audioRemixForm");
+                    Until(() => form.Visible, 30);
+                    Import(form, first, second);
+                    Get<TextBox>(form, "outputBox").Text = Path.Combine(folder, "out");
+                    Get<NumericUpDown>(form, "countBox").Value = 1;
+                    // With no current plan the button has the plans made first, then renders them.
+                    Get<RoundedButton>(form, "generateButton").PerformClick();
+                    var results = Get<List<RemixOutputResult>>(form, "remixResults");
+                    Until(() => { lock (results) return results.Count == 1 && results[0].State != "queued" && results[0].State != "running"; }, 180);
+                    Until(() => !Get<bool>(form, "remixRunning"), 60);
+                    Assert.True(results[0].State == "completed", results[0].Error);
+                    Assert.True(File.Exists(results[0].OutputPath));
+                    Assert.Equal(3, results[0].Settings.Mode);
+                    Assert.True((bool)((Dictionary<string, object>)form.BuildWebState()["smart"])["ready"]);
+                }
+                return System.Threading.Tasks.Task.FromResult(0);
+            }, seconds: 240);
+        }
+
+        [Fact]
         public void SpeechCuttingStopsAtTheMissingSpeechComponent()
         {
             string spoken = Video("a.mp4", 3, true);
