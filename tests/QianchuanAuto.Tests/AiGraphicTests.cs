@@ -179,7 +179,7 @@ namespace QianchuanAuto.Tests
                         if (dialog == null) return;
                         answer.Stop();
                         All(dialog).OfType<TextBox>().Single().Text = music;
-                        dialog.DialogResult = DialogResult.OK;
+                        All(dialog).OfType<Button>().Single(button => button.Text == "确认并上传").PerformClick();
                     };
                     answer.Start();
                     await Call(page, "StartAiGraphicAtlasUploadAsync", (object)null);

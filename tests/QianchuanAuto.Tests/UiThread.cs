@@ -12,6 +12,7 @@ namespace QianchuanAuto.Tests
     /// on its one UI thread; the thread starts on first use and lives as long as the test host. Await
     /// continuations go back to the test's window. Mono's X11 driver and libgdiplus do not stand
     /// window threads that come and go: with one thread per test the test host's heap was corrupted.
+    /// Only a body that timed out leaves its thread behind; the tests after it get a new one.
     /// </summary>
     internal static class UiThread
     {
@@ -34,7 +35,7 @@ namespace QianchuanAuto.Tests
         }
 
         /// <summary>Runs body on the window thread; rethrows its failure.</summary>
-        internal static void Start(Action body, int seconds = 600)
+        internal static void Start(Action body, int seconds = 300)
         {
             Execute(() => { body(); return Task.FromResult(0); }, seconds);
         }
@@ -49,7 +50,8 @@ namespace QianchuanAuto.Tests
         private static void Execute(Func<Task> work, int seconds)
         {
             var done = new TaskCompletionSource<bool>();
-            Pump().BeginInvoke((Action)(() =>
+            Control window = Pump();
+            window.BeginInvoke((Action)(() =>
             {
                 // Each test starts from the thread's own context, whatever the last one installed.
                 SynchronizationContext.SetSynchronizationContext(pumpContext);
@@ -62,8 +64,13 @@ namespace QianchuanAuto.Tests
                     else done.TrySetResult(true);
                 }, TaskScheduler.Default);
             }));
-            // A body still stuck after the time limit fails its test; the thread stays stuck with it.
-            Assert.True(((IAsyncResult)done.Task).AsyncWaitHandle.WaitOne(TimeSpan.FromSeconds(seconds)), "UI body timed out");
+            // A body still stuck after the time limit fails its test; the thread stays stuck with it
+            // and the next test starts a new one.
+            if (!((IAsyncResult)done.Task).AsyncWaitHandle.WaitOne(TimeSpan.FromSeconds(seconds)))
+            {
+                lock (Sync) if (pump == window) pump = null;
+                Assert.True(false, "UI body timed out");
+            }
             // What the window left is finalized now, while nothing draws: Mono's libgdiplus corrupts
             // its heap when the finalizer frees fonts and images while another thread draws.
             GC.Collect();

@@ -46,42 +46,15 @@ namespace QianchuanAuto.Tests
             File.WriteAllText(Path.Combine(folder, "release-manifest.json"), Json.Serialize(manifest));
         }
 
-        /// <summary>Runs start on a shown window's UI thread and pumps messages until read() satisfies done.</summary>
+        /// <summary>Runs start in a shown window on the window thread (UiThread) until read() satisfies done.</summary>
         static string OnWindow(Func<Form, Func<string>> start, Func<string, bool> done)
         {
             string value = null;
-            Exception error = null;
-            var thread = new Thread(() =>
+            UiThread.Run(async form =>
             {
-                WindowsFormsSynchronizationContext.AutoInstall = false;
-                try
-                {
-                    using (var form = new Form { Width = 900, Height = 600 })
-                    using (var timer = new System.Windows.Forms.Timer { Interval = 100 })
-                    {
-                        Func<string> read = null;
-                        var clock = Stopwatch.StartNew();
-                        form.Shown += (sender, args) =>
-                        {
-                            UiThread.Install(form);
-                            read = start(form);
-                            timer.Start();
-                        };
-                        timer.Tick += (sender, args) =>
-                        {
-                            value = read();
-                            if (done(value) || clock.Elapsed.TotalSeconds > 30) { timer.Stop(); form.Close(); }
-                        };
-                        Application.Run(form);
-                    }
-                }
-                catch (Exception e) { error = e; }
-                finally { WindowsFormsSynchronizationContext.AutoInstall = true; }
-            });
-            thread.SetApartmentState(ApartmentState.STA);
-            thread.Start();
-            thread.Join();
-            if (error != null) throw error;
+                Func<string> read = start(form);
+                for (var clock = Stopwatch.StartNew(); !done(value = read()) && clock.Elapsed.TotalSeconds < 30;) await Task.Delay(100);
+            }, 900, 600);
             return value;
         }
 
@@ -194,22 +167,23 @@ namespace QianchuanAuto.Tests
             });
             string shown = null;
             bool stopped = false;
-            var thread = new Thread(() =>
+            UiThread.Start(() =>
             {
-                // The refusal is shown in a message box; the timer closes it once it is up.
+                // The refusal is shown in a message box; its OK button is clicked once it is up.
                 using (var timer = new System.Windows.Forms.Timer { Interval = 200 })
                 {
                     timer.Tick += (sender, args) =>
                     {
-                        foreach (Form box in Application.OpenForms.Cast<Form>().ToArray()) { shown = box.Text; box.Close(); }
+                        Form box = Application.OpenForms.Cast<Form>().FirstOrDefault(form => form.Modal && !form.InvokeRequired);
+                        if (box == null) return;
+                        timer.Stop();
+                        shown = box.Text;
+                        box.Controls.OfType<Button>().Single().PerformClick();
                     };
                     timer.Start();
                     stopped = ElleLix.UpdateRecovery.DispatchBeforeStartup(install);
                 }
-            });
-            thread.SetApartmentState(ApartmentState.STA);
-            thread.Start();
-            Assert.True(thread.Join(30000));
+            }, 30);
             Assert.True(stopped);
             Assert.Equal("软件更新恢复", shown);
             Assert.True(File.Exists(Path.Combine(install, ElleLix.UpdateRecovery.MarkerName)));
@@ -222,10 +196,7 @@ namespace QianchuanAuto.Tests
         }
     }
 
-    /// <summary>
-    /// Runs alone: these tests set process-wide update settings and, on their UI thread, keep
-    /// WinForms from installing its own synchronization context.
-    /// </summary>
+    /// <summary>Runs alone: these tests set process-wide update settings.</summary>
     [CollectionDefinition("Software update", DisableParallelization = true)]
     public sealed class SoftwareUpdateCollection { }
 }
