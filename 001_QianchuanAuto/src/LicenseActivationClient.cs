@@ -21,6 +21,7 @@ namespace QianchuanAuto
         private const string LegacyBase = "https://api.brand-service.example";
         private static readonly HttpClient Http = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false, UseProxy = false }) { Timeout = Timeout.InfiniteTimeSpan };
         private static readonly object TokenSync = new object();
+        private static readonly SemaphoreSlim RefreshSync = new SemaphoreSlim(1, 1);
         private static string cachedToken = string.Empty, cachedTokenPhone = string.Empty;
         private static DateTime cachedTokenExpiresUtc = DateTime.MinValue;
         private readonly JavaScriptSerializer serializer = new JavaScriptSerializer { MaxJsonLength = 16 * 1024 * 1024, RecursionLimit = 32 };
@@ -138,10 +139,21 @@ namespace QianchuanAuto
         }
 
         /// <summary>
+        /// The refresh token is one-time, so one caller refreshes at a time; the others wait and
+        /// take the token it cached.
+        /// </summary>
+        private async Task<AccessGrant> AccessTokenAsync(string account, CancellationToken cancellationToken)
+        {
+            await RefreshSync.WaitAsync(cancellationToken).ConfigureAwait(false);
+            try { return await RefreshAccessTokenAsync(account, cancellationToken).ConfigureAwait(false); }
+            finally { RefreshSync.Release(); }
+        }
+
+        /// <summary>
         /// The saved session of the account (or the active one) is exchanged for an access token;
         /// the rotated refresh token is saved before the token is used.
         /// </summary>
-        private async Task<AccessGrant> AccessTokenAsync(string account, CancellationToken cancellationToken)
+        private async Task<AccessGrant> RefreshAccessTokenAsync(string account, CancellationToken cancellationToken)
         {
             var store = new DorberelCloudSessionStore();
             DorberelCloudSession session;

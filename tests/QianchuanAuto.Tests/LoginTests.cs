@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
@@ -83,6 +84,30 @@ namespace QianchuanAuto.Tests
                 Assert.Equal(string.Empty, Field<string>(form, "pendingCloudLoginPhone"));
                 Assert.False(DorberelRuntimeAuthorization.IsAuthenticated);
                 Assert.False(handedOff);
+            }
+        }
+
+        [Fact]
+        public void ResolvesStartedTogetherAfterAnSmsSignInAllPassOnTheOneTimeRefreshToken()
+        {
+            const string phone = "13612345678";
+            var auth = new DorberelCloudAuthClient("1.0");
+            try
+            {
+                Assert.True(auth.RequestLoginCodeAsync(phone).GetAwaiter().GetResult().Success);
+                Assert.True(auth.LoginAsync(phone, Routes.IssuedSmsCode(phone, "LOGIN")).GetAwaiter().GetResult().Success);
+                // The sign-in leaves no access token: three links resolved together, as the one-cut
+                // page starts them, each need one, and the stand-in takes each refresh token once.
+                var resolver = new DorberelOneCutVideoResolver();
+                string[] works = { "7312345678901234561", "7312345678901234562", "7312345678901234563" };
+                OneCutResolvedVideo[] videos = Task.WhenAll(works.Select(work => Task.Run(() => resolver.ResolveAsync(
+                    OneCutInputPolicy.Parse("https://www.douyin.com/video/" + work, 500).Candidates.Single(), CancellationToken.None)))).GetAwaiter().GetResult();
+                Assert.Equal(works, videos.Select(video => video.WorkId));
+            }
+            finally
+            {
+                new DorberelCloudSessionStore().ClearIfAccount(phone);
+                DorberelRuntimeAuthorization.Clear();
             }
         }
 
