@@ -409,19 +409,7 @@ namespace QianchuanAuto
             }
             if (!string.IsNullOrWhiteSpace(OneCutSelfTestOutputPath))
             {
-                try
-                {
-                    string outputDirectory = Path.GetDirectoryName(Path.GetFullPath(OneCutSelfTestOutputPath));
-                    if (!string.IsNullOrWhiteSpace(outputDirectory)) Directory.CreateDirectory(outputDirectory);
-                    // Feature and background results are joined by a newline into a single file.
-                    File.WriteAllText(OneCutSelfTestOutputPath, OneCutFeatureSelfTests.RunAll() + Environment.NewLine + OneCutBackgroundSelfTests.RunAll(), new UTF8Encoding(false));
-                }
-                catch (Exception ex)
-                {
-                    try { File.WriteAllText(OneCutSelfTestOutputPath, "FAIL one-cut: " + ex, new UTF8Encoding(false)); }
-                    catch (Exception writeEx) { QianchuanDiagnostics.IgnoredExceptionLog.Write(writeEx, "QianchuanAuto.cs:398 Program.Main", null); }
-                    Environment.ExitCode = 1;
-                }
+                WriteOneCutSelfTestResult();
                 return;
             }
             if (!string.IsNullOrWhiteSpace(GraphicDownloadSelfTestOutputPath))
@@ -605,6 +593,27 @@ namespace QianchuanAuto
             return string.IsNullOrEmpty(value)
                 ? string.Empty
                 : value.Substring(prefix.Length).Trim();
+        }
+
+        /// <summary>
+        /// The self-tests wait on async code, whose continuations would queue behind this thread's
+        /// WinForms context while it waits, so they run on the thread pool.
+        /// </summary>
+        private static void WriteOneCutSelfTestResult()
+        {
+            try
+            {
+                string outputDirectory = Path.GetDirectoryName(Path.GetFullPath(OneCutSelfTestOutputPath));
+                if (!string.IsNullOrWhiteSpace(outputDirectory)) Directory.CreateDirectory(outputDirectory);
+                // Feature and background results are joined by a newline into a single file.
+                File.WriteAllText(OneCutSelfTestOutputPath, System.Threading.Tasks.Task.Run(() => OneCutFeatureSelfTests.RunAll() + Environment.NewLine + OneCutBackgroundSelfTests.RunAll()).GetAwaiter().GetResult(), new UTF8Encoding(false));
+            }
+            catch (Exception ex)
+            {
+                try { File.WriteAllText(OneCutSelfTestOutputPath, "FAIL one-cut: " + ex, new UTF8Encoding(false)); }
+                catch (Exception writeEx) { QianchuanDiagnostics.IgnoredExceptionLog.Write(writeEx, "QianchuanAuto.cs:398 Program.Main", null); }
+                Environment.ExitCode = 1;
+            }
         }
     }
 

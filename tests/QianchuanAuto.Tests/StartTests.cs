@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Reflection;
 using System.Threading.Tasks;
 using Xunit;
@@ -33,6 +34,28 @@ namespace QianchuanAuto.Tests
                 }
                 using (var next = new StartupInstanceGuard(slot, activation, false, pattern)) Assert.Equal(StartupAdmission.Ready, next.Check());
             });
+        }
+
+        [Fact(Skip = "Takes about 5 minutes under Mono: the background self-tests' first 300-task check waits its full 180 s before failing (see OneCutTests.OneCutBackgroundSelfTestsPass); without the switch's hand-off to the pool it hangs at the plan-title check.")]
+        public void OneCutSelfTestSwitchWritesItsResultFromTheWindowThread()
+        {
+            TestBrand.Ensure();
+            string output = Path.Combine(Path.GetTempPath(), "qa-one-cut-self-test-" + Guid.NewGuid().ToString("N"), "result.txt");
+            PropertyInfo path = typeof(Program).GetProperty("OneCutSelfTestOutputPath", BindingFlags.NonPublic | BindingFlags.Static);
+            path.SetValue(null, output);
+            try
+            {
+                // Program.Main writes the switch's result on its window thread, as here.
+                UiThread.Start(() => typeof(Program).GetMethod("WriteOneCutSelfTestResult", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null), 420);
+                // Whatever the self-tests found, the file holds it (under Mono the slow 300-task checks fail).
+                Assert.Matches("^(PASS one-cut-feature|FAIL one-cut)", File.ReadAllText(output));
+            }
+            finally
+            {
+                path.SetValue(null, null);
+                Environment.ExitCode = 0;
+                Directory.Delete(Path.GetDirectoryName(output), true);
+            }
         }
 
         [Fact]
