@@ -257,6 +257,9 @@ namespace QianchuanAuto
 
         private IEnumerable<string> PlanNamesOf(string shop) { return PlansOf(shop).Select(p => p.PlanName).ToList(); }
 
+        /// <summary>The plans as the material page reads them: "名称|计划ID|商品ID,商品ID".</summary>
+        private IEnumerable<string> PlanEntriesOf(string shop) { return PlansOf(shop).Select(p => p.PlanName + "|" + p.PlanId + "|" + string.Join(",", p.ProductIds ?? new string[0])).ToList(); }
+
         private string PlanIdOf(string shop, string plan)
         {
             OneCutPlanOption found = PlansOf(shop).FirstOrDefault(p => p.PlanName == plan || p.PlanId == plan);
@@ -363,8 +366,8 @@ namespace QianchuanAuto
         {
             return materialPage = new MaterialGeneratorForm(BrandRuntime.ApiUrl("https://api.brand-service.example") + "/",
                 () => Task.FromResult(false), LoggedInShopNames, LoggedInShopKeys, CurrentShopName,
-                PlanNamesOf, RefreshPlansAsync,
-                new QianchuanImageUploader(MaterialGeneratorForm.DataRoot, SessionFor, PlanIdOf, AdvertiserOf).UploadAsync);
+                PlanEntriesOf, RefreshPlansAsync,
+                new QianchuanImageUploader(MaterialGeneratorForm.DataRoot, SessionFor, (shop, plan) => PlanIdOf(shop, (plan ?? string.Empty).Split('|').ElementAtOrDefault(1) ?? plan), AdvertiserOf).UploadAsync);
         }
     }
 }

@@ -169,7 +169,7 @@ namespace QianchuanAuto
             AddPage("qianchuan-account", "千川账户", SidebarIconKind.Account, CreateAccountsPage, null, () => accountsPage.ActivateForUser());
             AddPage("selection-center", "选品中心", SidebarIconKind.Search, CreateSelectionPage);
             AddPage("one-cut", "一刀不剪", SidebarIconKind.OneCut, CreateOneCutPage, null, () => oneCutPage.ActivateForUser());
-            AddPage("material-generate", "AI商品卡", SidebarIconKind.Image, CreateMaterialPage);
+            AddPage("material-generate", "AI商品卡", SidebarIconKind.Image, CreateMaterialPage, null, () => materialPage.SetPageActive(true), () => materialPage.SetPageActive(false));
             AddPage("ai-graphic", "抖音AI图文", SidebarIconKind.Image, CreateAiGraphicPage, null, () => aiGraphicPage.ActivateForUser());
             AddPage("ai-video", "AI视频", SidebarIconKind.Ai, CreateAiVideoPage, null, () => aiVideoPage.ActivateForUser());
             AddPage("audio-remix", "混剪", SidebarIconKind.Remix, CreateAudioRemixPage, AudioRemixBusyForUpdate, () => audioRemixPage.ActivateForUser());

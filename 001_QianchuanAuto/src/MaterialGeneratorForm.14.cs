@@ -225,11 +225,13 @@ namespace QianchuanAuto
                 Padding = new Padding(MaterialContainerOutlineInset()),
                 Margin = new Padding(0, 0, TemplateX(12), 0)
             };
-            TableLayoutPanel galleryLayout = new TableLayoutPanel { Dock = DockStyle.Fill, RowCount = 2, ColumnCount = 1, BackColor = AppTheme.Panel };
+            TableLayoutPanel galleryLayout = new TableLayoutPanel { Dock = DockStyle.Fill, RowCount = 3, ColumnCount = 1, BackColor = AppTheme.Panel };
             // The gallery header is 44 scaled units high in the compact layout and 52 otherwise.
             templateGalleryHeaderRowStyle = new RowStyle(SizeType.Absolute, compactHeight ? TemplateY(44) : TemplateY(52));
             galleryLayout.RowStyles.Add(templateGalleryHeaderRowStyle);
             galleryLayout.RowStyles.Add(new RowStyle(SizeType.Percent, 100));
+            // The status line of the page's jobs sits under the gallery.
+            galleryLayout.RowStyles.Add(new RowStyle(SizeType.Absolute, TemplateY(26)));
             galleryCard.Controls.Add(galleryLayout);
             TableLayoutPanel galleryHeader = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 4, RowCount = 1, BackColor = AppTheme.Panel, Padding = new Padding(TemplateX(12), TemplateY(6), TemplateX(12), TemplateY(6)) };
             galleryHeader.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
@@ -246,7 +248,7 @@ namespace QianchuanAuto
                 AutoEllipsis = true
             };
             galleryHeader.Controls.Add(galleryTitleLabel, 0, 0);
-            statusLabel = new Label { Visible = false };
+            statusLabel = new Label { Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleLeft, ForeColor = AppTheme.Muted, AutoEllipsis = true, Padding = new Padding(TemplateX(12), 0, TemplateX(12), 0), Font = MaterialWeightedFont(MaterialMetaTypeSize(), 400) };
             qianchuanImageUploadButton = CreateTemplateQianchuanImageUploadButton();
             galleryHeader.Controls.Add(qianchuanImageUploadButton, 1, 0);
             generationRecordsButton = CreateTemplateGenerationRecordsButton();
@@ -277,6 +279,7 @@ namespace QianchuanAuto
                 ResizeTemplateGalleryCards();
             };
             galleryLayout.Controls.Add(galleryPanel, 0, 1);
+            galleryLayout.Controls.Add(statusLabel, 0, 2);
             panel.Controls.Add(galleryCard, 0, 2);
 
             AddEmptyGalleryState();

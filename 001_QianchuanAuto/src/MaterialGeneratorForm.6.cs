@@ -128,6 +128,26 @@ namespace QianchuanAuto
             materialAssistantPanel.Controls.Add(summary);
         }
 
+        // "AI策划并推荐风格": the product's plan and recommended style in one AI call, as the web command creativePlan runs it.
+        private void RenderCreativePlanAction()
+        {
+            if (materialAssistantPanel == null || currentProduct == null) return;
+            Button button = CreateMaterialActionButton("AI策划并推荐风格", !IsCreativePlanReady());
+            button.Name = "creativePlanButton";
+            button.AccessibleName = "AI策划并推荐风格";
+            button.Width = AssistantContentWidth();
+            button.Height = TemplateY(44);
+            button.Dock = DockStyle.None;
+            button.Margin = new Padding(0, TemplateY(6), 0, TemplateY(6));
+            button.Enabled = !materialAnalysisInProgress && !materialPlanInProgress && !materialImageGenerationInProgress;
+            button.Click += async delegate
+            {
+                try { await HandleMaterialAiCommandAsync("creativePlan", null); }
+                catch (Exception exception) { BrowserStability.Log("event-boundary", exception); }
+            };
+            materialAssistantPanel.Controls.Add(button);
+        }
+
         private void RenderVisualSystemConfirmationAction()
         {
             // Once the current visual system is confirmed, the button is not rendered at all.

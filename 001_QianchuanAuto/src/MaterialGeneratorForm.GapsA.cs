@@ -109,6 +109,7 @@ namespace QianchuanAuto
                 {
                     materialAssistantPanel.Controls.Add(CreateAssistantSectionTitle("提示", materialInlineError));
                 }
+                RenderCreativePlanAction();
                 RenderGeneratedVisualSystemSummary();
                 RenderVisualSystemConfirmationAction();
                 if (!string.IsNullOrWhiteSpace(currentProduct.CreativePlanJson)) RenderInlineCreativePlans();

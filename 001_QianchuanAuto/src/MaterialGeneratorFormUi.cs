@@ -425,7 +425,8 @@ namespace QianchuanAuto
                     {
                         materialGenerateWebSurface.ActivateForUser();
                         materialGenerateWebSurface.RefreshWebState();
-                        materialGenerateWebSurface.BringToFront();
+                        // While it shows the native screen (ShowingLegacy), the surface stays behind it.
+                        if (!materialGenerateWebSurface.ShowingLegacy) materialGenerateWebSurface.BringToFront();
                     }
                     // Readiness is reported only after the content is visible. The secondary tabs
                     // are warmed up after that, so they do not compete with the first reveal.
@@ -543,7 +544,8 @@ namespace QianchuanAuto
                 {
                     materialGenerateWebSurface.ActivateForUser();
                     materialGenerateWebSurface.RefreshWebState();
-                    materialGenerateWebSurface.BringToFront();
+                    // While it shows the native screen (ShowingLegacy), the surface stays behind it.
+                    if (!materialGenerateWebSurface.ShowingLegacy) materialGenerateWebSurface.BringToFront();
                 }
                 return;
             }

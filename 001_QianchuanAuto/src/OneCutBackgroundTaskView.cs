@@ -105,6 +105,8 @@ namespace QianchuanAuto
         public string DeliveryStatus { get; set; }
         public bool IsCachedSelection { get; set; }
         public string ConfigurationJson { get; set; }
+        /// <summary>The plan's product ids as the plan list gives them (none when it gives none).</summary>
+        public string[] ProductIds { get; set; }
         public override string ToString()
         {
             // A null name renders as empty. A cached selection is marked as still awaiting plan

@@ -3172,6 +3172,8 @@ namespace QianchuanAuto
                     : hasTotalPage ? page < totalPage : plans.Length == pageSize
             };
             var seen = new HashSet<string>(StringComparer.Ordinal);
+            // The plans' products, where the page lists them (adGoodsMap), go with each plan.
+            var goodsMap = DictionaryValue(data, "adGoodsMap");
             foreach (object infoValue in plans)
             {
                 var info = infoValue as Dictionary<string, object>;
@@ -3192,13 +3194,18 @@ namespace QianchuanAuto
                     return false;
                 }
                 TryReadScalarText(info, "adDeliveryName", out status);
+                object goods;
+                string[] productIds = ((TryGetValue(goodsMap, id, out goods) ? goods as object[] : null) ?? new object[0])
+                    .Select(good => { string productId; return TryReadScalarText(good as Dictionary<string, object>, "id", out productId) ? productId : string.Empty; })
+                    .Where(productId => Regex.IsMatch(productId, @"^\d{6,32}$")).Distinct(StringComparer.Ordinal).ToArray();
                 result2.Plans.Add(new OneCutPlanOption
                 {
                     AccountId = accountId,
                     PlanId = id,
                     PlanName = name,
                     DeliveryType = deliveryType,
-                    DeliveryStatus = status ?? string.Empty
+                    DeliveryStatus = status ?? string.Empty,
+                    ProductIds = productIds
                 });
             }
             result = result2; error = string.Empty; return true;

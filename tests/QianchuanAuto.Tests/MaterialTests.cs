@@ -30,7 +30,7 @@ namespace QianchuanAuto.Tests
         private static string Plan { get { return "图片计划|" + PlanId + "|" + ProductId; } }
         private static string ShopKey { get { return SharedProductCatalog.BuildShopKey("1853457141", "slot1", "示例小店"); } }
 
-        private static void SaveCatalog()
+        private static void SaveCatalog(string slot = "slot1", string shop = "示例小店")
         {
             TestBrand.Ensure();
             ProductId = "38" + DateTime.UtcNow.Ticks.ToString().Substring(1);
@@ -38,8 +38,9 @@ namespace QianchuanAuto.Tests
             Directory.CreateDirectory(images);
             string image = Path.Combine(images, "main.png");
             SavePng(image, 800);
-            var product = new SharedProductRecord { Id = ProductId, Name = "北欧风 陶瓷马克杯 咖啡杯", PlatformShopId = "1853457141", ShopKey = ShopKey, SessionSlot = "slot1", ShopName = "示例小店", Images = new List<string> { image } };
-            Assert.True(SharedProductCatalog.SaveShopSnapshot(MaterialGeneratorForm.DataRoot, "1853457141", ShopKey, "slot1", "示例小店", new[] { product }, "已同步"));
+            string key = SharedProductCatalog.BuildShopKey("1853457141", slot, shop);
+            var product = new SharedProductRecord { Id = ProductId, Name = "北欧风 陶瓷马克杯 咖啡杯", PlatformShopId = "1853457141", ShopKey = key, SessionSlot = slot, ShopName = shop, Images = new List<string> { image } };
+            Assert.True(SharedProductCatalog.SaveShopSnapshot(MaterialGeneratorForm.DataRoot, "1853457141", key, slot, shop, new[] { product }, "已同步"));
         }
 
         private static void SavePng(string path, int side)
@@ -51,21 +52,21 @@ namespace QianchuanAuto.Tests
             }
         }
 
-        /// <summary>The page as MainForm builds it, with the shop, plan and session providers the test gives.</summary>
-        private static MaterialGeneratorForm CreatePage(Func<string, AccountSession> sessions)
+        /// <summary>The page as MainForm builds it, with shop and plan providers of the test's own and no signed-in session.</summary>
+        private static MaterialGeneratorForm CreatePage()
         {
             return new MaterialGeneratorForm(TestBrand.CloudBase + "/", () => Task.FromResult(true), () => new[] { "示例小店" }, () => new[] { ShopKey }, () => "示例小店",
                 shop => new[] { Plan }, shop => Task.FromResult(true),
-                new QianchuanImageUploader(MaterialGeneratorForm.DataRoot, sessions, (shop, plan) => PlanId, shop => AdvertiserId).UploadAsync);
+                new QianchuanImageUploader(MaterialGeneratorForm.DataRoot, slot => null, (shop, plan) => PlanId, shop => AdvertiserId).UploadAsync);
         }
 
         /// <summary>Hosts the page in a window as MainForm does and runs the body in that window (UiThread).</summary>
-        private static void WithPage(Func<MaterialGeneratorForm, Task> body, Func<string, AccountSession> sessions = null)
+        private static void WithPage(Func<MaterialGeneratorForm, Task> body)
         {
             SaveCatalog();
             UiThread.Run(async host =>
             {
-                using (MaterialGeneratorForm page = CreatePage(sessions ?? (slot => null)))
+                using (MaterialGeneratorForm page = CreatePage())
                 {
                     page.TopLevel = false;
                     page.FormBorderStyle = FormBorderStyle.None;
@@ -75,6 +76,44 @@ namespace QianchuanAuto.Tests
                     await body(page);
                 }
             }, 1460, 900, 180);
+        }
+
+        /// <summary>
+        /// The page as the main window joins it: a saved signed-in shop (the unified shop store) with
+        /// its product (the shared catalog) and a plan of that product (a plan list page as the
+        /// accounts sync reads it into the plan catalog); the page is opened from the sidebar.
+        /// </summary>
+        private static void WithMainWindow(Func<MainForm, MaterialGeneratorForm, AccountSession, Task> body)
+        {
+            string id = Guid.NewGuid().ToString("N"), slot = "qa-" + id.Substring(0, 8), shop = "图片小店" + id.Substring(0, 4);
+            SaveCatalog(slot, shop);
+            string advertiser = (string)typeof(MainForm).GetMethod("ProtectAdvertiserId", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, new object[] { AdvertiserId });
+            Assert.True(UnifiedShopRepository.UpsertSession(MainForm.StabilityDataRoot,
+                new UnifiedShopSessionRecord { PersistentSessionId = id, SessionSlot = slot, DisplayName = shop, ShopId = "1853457141", ShopName = shop, IsActive = true, LastConfirmedLoginState = "Valid" },
+                new UnifiedAdvertiserBindingRecord { PersistentSessionId = id, SessionSlot = slot, AdvertiserIdProtected = advertiser, BindingConfirmed = true }));
+            OneCutLivePlanCatalog catalog = MainForm.PlanCatalog(id, AdvertiserId);
+            string list = "{\"status_code\":0,\"data\":{\"adInfos\":[{\"id\":\"" + PlanId + "\",\"name\":\"图片计划\",\"advId\":\"" + AdvertiserId + "\",\"smartBidType\":7,\"adDeliveryName\":\"投放中\"}],"
+                + "\"adGoodsMap\":{\"" + PlanId + "\":[{\"id\":\"" + ProductId + "\",\"name\":\"北欧风 陶瓷马克杯\"}]},\"pagination\":{\"page\":1,\"pageSize\":100,\"totalCount\":1}}}";
+            OneCutPlanCatalogPage plans;
+            string error;
+            Assert.True(QianchuanAccountPacketParser.TryParseOneCutPlanCatalogPage(list, id, AdvertiserId, "放量投放", 1, 100, out plans, out error), error);
+            Assert.True(catalog.CommitMode("放量投放", DateTime.Now, DateTime.Now, plans.Plans));
+            try
+            {
+                UiThread.Run(async window =>
+                {
+                    using (var form = new MainForm())
+                    {
+                        form.Show();
+                        Descendants(form).OfType<RoundedButton>().Single(b => Equals(b.Tag, "material-generate")).PerformClick();
+                        var page = Get<MaterialGeneratorForm>(form, "materialPage");
+                        // Shown, the page replaces its loading screen with the native screen.
+                        await WaitFor(() => Get<bool>(page, "materialGenerateFirstRevealDone"), "page revealed");
+                        await body(form, page, Get<List<AccountSession>>(form, "accountSessions").Single(s => s.PersistentSessionId == id));
+                    }
+                }, 1460, 900, 180);
+            }
+            finally { UnifiedShopRepository.RemoveAccountData(MainForm.StabilityDataRoot, id, slot, "", "", false); }
         }
 
         private static T Get<T>(object target, string field)
@@ -143,6 +182,49 @@ namespace QianchuanAuto.Tests
             });
         }
 
+        /// <summary>Opened from the sidebar, the page reveals its native screen with the shop's product; left for another page, it is no longer active.</summary>
+        [Fact]
+        public void SidebarActivatesThePageWithTheShopProducts()
+        {
+            WithMainWindow((form, page, shop) =>
+            {
+                Assert.Contains(Products(page), p => (string)Prop(p, "Id") == ProductId);
+                // The native screen, not the web surface (no web page ships), is in front.
+                Assert.IsNotType<MaterialGenerateWebSurface>(Get<Control>(page, "materialGenerateTabPage").Controls[0]);
+                Descendants(form).OfType<RoundedButton>().Single(b => Equals(b.Tag, "home")).PerformClick();
+                Assert.False(Get<bool>(page, "materialPageActive"));
+                return Task.FromResult(0);
+            });
+        }
+
+        /// <summary>同步商品 on the native screen: the window's sync reads nothing here, and the page's status line says so.</summary>
+        [Fact]
+        public void SyncTellsItsOutcomeOnTheStatusLine()
+        {
+            WithMainWindow(async (form, page, shop) =>
+            {
+                Get<Button>(page, "materialSyncProductsButton").PerformClick();
+                Label status = Get<Label>(page, "statusLabel");
+                await WaitFor(() => !Get<bool>(page, "materialProductSyncInProgress") && status.Text.Contains("历史缓存"), "sync outcome");
+                Assert.True(status.Visible);
+            });
+        }
+
+        /// <summary>AI策划并推荐风格 on the native assistant panel: the selected product's analysis, plan and recommended style.</summary>
+        [Fact]
+        public void AssistantButtonPlansTheProductAndRecommendsItsStyle()
+        {
+            WithMainWindow(async (form, page, shop) =>
+            {
+                object product = Products(page).First(p => (string)Prop(p, "Id") == ProductId);
+                Call(page, "SelectProduct", product);
+                Descendants(Get<Control>(page, "materialAssistantPanel")).OfType<Button>().Single(b => b.Text == "AI策划并推荐风格").PerformClick();
+                await WaitFor(() => !Get<bool>(page, "materialPlanInProgress") && !string.IsNullOrEmpty((string)Prop(product, "CreativePlanJson")), "plan made");
+                Assert.Contains((List<string>)Prop(product, "SellingPoints"), point => point.Contains("马克杯"));
+                Assert.False(string.IsNullOrEmpty((string)Prop(product, "GeneratedVisualSystemJson")));
+            });
+        }
+
         [Fact]
         public void AnalysesProductPlansCreativeAndConfirmsStyle()
         {
@@ -194,18 +276,18 @@ namespace QianchuanAuto.Tests
             }
         }
 
-        /// <summary>上传千川 from the upload workspace: a generated image, saved locally from the job's package, goes to the plan through the shop's browser, which has no connection.</summary>
+        /// <summary>上传千川 from the upload workspace of the main window's page: a generated image, saved locally from the job's package, goes to the plan the window's plan catalog offers through the shop's browser, which has no connection.</summary>
         [Fact]
         public void UploadRunsUntilTheBrowserReportsNoConnectionAndIsRecorded()
         {
             QianchuanImageUploadResult refused = null;
-            WebView2 view = null;
             object generated = null;
             string jobId = null;
-            WithPage(async page =>
+            WithMainWindow(async (form, page, shop) =>
             {
-                view = new WebView2();
-                page.Controls.Add(view);
+                // The signed-in shop's Qianchuan page.
+                shop.QianchuanWebView = new WebView2();
+                page.Controls.Add(shop.QianchuanWebView);
                 jobId = await GenerateAsync(page);
                 generated = ((IList)Get<object>(page, "generatedAssets"))[0];
                 await WaitFor(() => File.Exists((string)Prop(generated, "LocalPath")), "generated original saved");
@@ -215,8 +297,8 @@ namespace QianchuanAuto.Tests
                 await (Task)Call(page, "HandleQianchuanImageUploadWebCommandAsync", "set_upload_plan", new Dictionary<string, object> { { "value", Plan } });
                 await (Task)Call(page, "HandleQianchuanImageUploadWebCommandAsync", "start_qianchuan_upload", new Dictionary<string, object>());
                 // A product that is not a platform id is refused before the session is touched.
-                refused = await Get<QianchuanImageUploadHandler>(page, "qianchuanImageUploadHandler")(new QianchuanImageUploadRequest { TaskId = "qa", ShopName = "示例小店", PlanName = Plan, ProductId = "马克杯", LocalFilePath = (string)Prop(generated, "LocalPath") }, null, CancellationToken.None);
-            }, shop => shop == "示例小店" ? new AccountSession { QianchuanWebView = view } : null);
+                refused = await Get<QianchuanImageUploadHandler>(page, "qianchuanImageUploadHandler")(new QianchuanImageUploadRequest { TaskId = "qa", ShopName = shop.ShopName, PlanName = Plan, ProductId = "马克杯", LocalFilePath = (string)Prop(generated, "LocalPath") }, null, CancellationToken.None);
+            });
             string file = (string)Prop(generated, "LocalPath");
             Assert.Equal(Path.GetFullPath(Path.Combine(MaterialGeneratorForm.DataRoot, "generated_materials", jobId, "png", "main_001.png")), file);
             Assert.True((bool)Prop(generated, "QianchuanUploadFailed"));
