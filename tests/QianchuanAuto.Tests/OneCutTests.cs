@@ -107,8 +107,9 @@ namespace QianchuanAuto.Tests
                 coordinator.RetryFailed(batch);
                 WaitUntil(() => coordinator.GetTasks(batch).Single().DownloadAttempts >= 2, 20000);
             }
-            // The queue is persisted: a new coordinator over the same folder sees the batch.
-            using (var reloaded = new OneCutBackgroundCoordinator(dataRoot, null, null, null, null))
+            // The queue is persisted: a new coordinator over the same folder sees the batch. It only
+            // reads, as the disposed one's workers may still be saving their last state.
+            using (var reloaded = new OneCutBackgroundCoordinator(dataRoot, null, null, null, null, inspectionOnly: true))
                 Assert.Single(reloaded.GetSummaries());
         }
 
