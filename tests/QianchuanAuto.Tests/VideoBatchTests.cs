@@ -16,8 +16,9 @@ namespace QianchuanAuto.Tests
     /// <summary>
     /// The video batch (视频裂变) and video watermark pages, on tiny videos made with ffmpeg's lavfi
     /// sources. The engines take a program folder: here a temp one whose Tools\FFmpeg\*.exe and
-    /// assets\one-cut-parser\runtime\python.exe link to Debian's ffmpeg and python3, with the
-    /// stand-in watermark worker (stubs/watermark-worker) at assets\video-watermark\worker.py.
+    /// assets\one-cut-parser\runtime\python.exe link to Debian's ffmpeg and python3, as the README
+    /// says. The watermark page runs from the tests' own folder, where the build puts the stand-in
+    /// watermark worker (stubs/watermark-worker) and the component folder Tools\Watermark.
     /// </summary>
     [Collection("VideoBatchPage")]
     public sealed class VideoBatchTests : IDisposable
@@ -39,9 +40,6 @@ namespace QianchuanAuto.Tests
                     if (!File.Exists(Path.Combine(tools, name + ".exe"))) Run("ln", "-sf /usr/bin/" + name + " \"" + Path.Combine(tools, name + ".exe") + "\"");
                 Directory.CreateDirectory(Path.Combine(root, "assets", "one-cut-parser", "runtime"));
                 Run("ln", "-sf /usr/bin/python3 \"" + Path.Combine(root, "assets", "one-cut-parser", "runtime", "python.exe") + "\"");
-                Directory.CreateDirectory(Path.Combine(root, "assets", "video-watermark"));
-                File.Copy(Repo("stubs/watermark-worker/worker.py"), Path.Combine(root, "assets", "video-watermark", "worker.py"), true);
-                Directory.CreateDirectory(Path.Combine(root, "Tools", "Watermark"));
             }
             foreach (string name in new[] { "template.json", "xiaoxiong-v3-template.json" })
                 if (!File.Exists(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, name))) File.Copy(Repo("001_QianchuanAuto/" + name), Path.Combine(AppDomain.CurrentDomain.BaseDirectory, name));
@@ -275,7 +273,7 @@ namespace QianchuanAuto.Tests
             string state = Path.Combine(folder, "ui", "VideoWatermarkStudio");
             Directory.CreateDirectory(state);
             File.WriteAllText(Path.Combine(state, "watermark-settings.json"), "{\"settings\":{\"Mode\":\"both\"},\"output\":" + Json.Serialize(output) + "}");
-            using (var studio = new VideoWatermarkStudio(new Control(), app, state))
+            using (var studio = new VideoWatermarkStudio(new Control(), AppDomain.CurrentDomain.BaseDirectory, state))
             {
                 studio.Import(new[] { Video("plain.mp4") }, CancellationToken.None);
                 studio.Command("settings", new Dictionary<string, object> { { "Mode", "remove" }, { "Method", "manual" }, { "Quality", "fast" } });
