@@ -128,9 +128,9 @@ namespace QianchuanAuto
             foreach (SuperMixRecipe recipe in recipes)
             {
                 var output = new SuperMixOutput { index = recipe.index, productId = product.id, productName = product.name, recipeId = recipe.recipeId, taskId = taskId, duration = recipe.duration, status = "生成中", renderMode = "ffmpeg" };
-                output.path = Path.Combine(directory, (preview ? "preview_" : product.name + "_") + taskId.Substring(0, 8) + "_" + (recipe.index + 1).ToString("00") + ".mp4");
+                output.path = Path.Combine(directory, (preview ? "preview_" : product.name + "_") + taskId.Substring(0, 8) + "_" + recipe.index.ToString("00") + ".mp4");
                 if (!preview) outputs.Add(output);
-                message = (preview ? "正在生成预览" : "正在生成第 " + (recipe.index + 1) + " / " + recipes.Count + " 条");
+                message = (preview ? "正在生成预览" : "正在生成第 " + recipe.index + " / " + recipes.Count + " 条");
                 var result = tools.FfmpegRun(Arguments(recipe, output.path), token, directory, 1800000);
                 if (result.Code != 0) { output.status = "失败"; output.error = result.Error.Trim(); output.fatal = true; continue; }
                 tools.Verify(output.path, recipe, token);

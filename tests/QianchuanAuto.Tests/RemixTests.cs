@@ -251,7 +251,8 @@ namespace QianchuanAuto.Tests
                 var item = (SuperMixProduct)typeof(SuperMixWorkspace).GetProperty("Selected", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(workspace);
                 item.target = 12;
                 // The default cache drive is found through the Windows folder; here the project names its cache.
-                ((SuperMixProject)typeof(SuperMixWorkspace).GetField("project", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(workspace)).cacheDirectory = Path.Combine(folder, "cache");
+                var project = Get<SuperMixProject>(workspace, "project");
+                project.cacheDirectory = Path.Combine(folder, "cache");
                 // The pick dialogs hand their files to AddVideos: each is checked and its scene
                 // cuts found; then the page's "preview" command plans one mix and renders it.
                 workspace.AddVideos(item, new[] { a, b, c }, CancellationToken.None);
@@ -260,6 +261,19 @@ namespace QianchuanAuto.Tests
                 string preview = workspace.MediaPath("super-preview");
                 Assert.True(File.Exists(preview));
                 Assert.Contains("预览已生成", (string)((Dictionary<string, object>)workspace.State())["message"]);
+                Assert.EndsWith("_01.mp4", preview);
+                // "start" renders the chosen count, numbered from 1; the progress counts up to it.
+                item.countMode = "custom"; item.count = 2; item.target = 10;
+                project.outputDirectory = Path.Combine(folder, "out"); project.lowSpec = true;
+                var progress = new List<string>();
+                var run = workspace.Command(null, "start", new Dictionary<string, object>());
+                for (string now; !run.IsCompleted; Thread.Sleep(10))
+                    if ((now = Get<string>(workspace, "message")).StartsWith("正在生成第", StringComparison.Ordinal) && !progress.Contains(now)) progress.Add(now);
+                run.GetAwaiter().GetResult();
+                Assert.Equal(new[] { "正在生成第 1 / 2 条", "正在生成第 2 / 2 条" }, progress);
+                var state = (Dictionary<string, object>)workspace.State();
+                Assert.Equal("已生成 2 / 2 条", state["message"]);
+                Assert.Equal(new[] { "_01.mp4", "_02.mp4" }, ((SuperMixOutput[])state["outputs"]).Select(o => o.path.Substring(o.path.Length - 7)));
             }
         }
     }
