@@ -349,6 +349,7 @@ namespace QianchuanAuto
             retryButton.Visible = true;
             loadingPanel.Visible = true;
             loadingPanel.BringToFront();
+            retryButton.BringToFront();
         }
 
         private void SendState(bool force)

@@ -200,6 +200,25 @@ namespace QianchuanAuto.Tests
         }
 
         [Fact]
+        public void GraphicDownloadShowsItsReloadButtonWhenItsPageFailsToLoad()
+        {
+            TestBrand.Ensure();
+            UiThread.Run(async window =>
+            {
+                using (var form = new MainForm())
+                {
+                    form.Show();
+                    SidebarEntry(form, "graphic-download").PerformClick();
+                    // Its web page is missing (and the stand-in browser has no network): the page shows its error screen.
+                    var retry = Field<Button>(Field<GraphicDownloadWebHost>(form, "graphicDownloadPage"), "retryButton");
+                    for (int i = 0; i < 100 && !retry.Visible; i++) await Task.Delay(100);
+                    Assert.True(retry.Visible);
+                    Assert.Same(retry, retry.Parent.GetChildAtPoint(new System.Drawing.Point(retry.Left + retry.Width / 2, retry.Top + retry.Height / 2)));
+                }
+            });
+        }
+
+        [Fact]
         public void StoreRefreshResultSummarisesOutcomes()
         {
             var result = new HomeStoreRefreshResult();
