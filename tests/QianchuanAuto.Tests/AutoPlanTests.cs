@@ -364,6 +364,7 @@ namespace QianchuanAuto.Tests
             UiThread.Run(async window =>
             {
                 using (var form = new MainForm())
+                using (UiThread.Closing(form))
                 {
                     form.Show();
                     Assert.True(form.OpenPage("qianchuan-account"));
@@ -407,6 +408,7 @@ namespace QianchuanAuto.Tests
                 UiThread.Run(async window =>
                 {
                     using (var form = new MainForm())
+                    using (UiThread.Closing(form))
                     {
                         form.Show();
                         Assert.True(form.OpenPage("qianchuan-account"));

@@ -43,6 +43,7 @@ namespace QianchuanAuto.Tests
             UiThread.Run(window =>
             {
                 using (var form = new MainForm())
+                using (UiThread.Closing(form))
                 {
                     form.Show();
                     string shopId = "9" + DateTime.Now.Ticks.ToString().Substring(6);
@@ -91,6 +92,7 @@ namespace QianchuanAuto.Tests
             UiThread.Run(async window =>
             {
                 using (var form = new MainForm())
+                using (UiThread.Closing(form))
                 {
                     form.Show();
                     var host = Field<HomeWebHost>(form, "homePage");
@@ -206,6 +208,7 @@ namespace QianchuanAuto.Tests
             UiThread.Run(async window =>
             {
                 using (var form = new MainForm())
+                using (UiThread.Closing(form))
                 {
                     form.Show();
                     SidebarEntry(form, "graphic-download").PerformClick();

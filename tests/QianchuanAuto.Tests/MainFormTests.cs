@@ -27,6 +27,7 @@ namespace QianchuanAuto.Tests
             UiThread.Run(window =>
             {
                 using (var form = new MainForm())
+                using (UiThread.Closing(form))
                 {
                     bool firstFrame = false;
                     form.FirstFrameRendered += delegate { firstFrame = true; };
@@ -56,6 +57,7 @@ namespace QianchuanAuto.Tests
             UiThread.Run(window =>
             {
                 using (var form = new MainForm())
+                using (UiThread.Closing(form))
                 {
                     form.Show();
                     List<RoundedButton> entries = SidebarEntries(form).ToList();

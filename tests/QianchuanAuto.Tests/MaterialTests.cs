@@ -103,6 +103,7 @@ namespace QianchuanAuto.Tests
                 UiThread.Run(async window =>
                 {
                     using (var form = new MainForm())
+                    using (UiThread.Closing(form))
                     {
                         form.Show();
                         Descendants(form).OfType<RoundedButton>().Single(b => Equals(b.Tag, "material-generate")).PerformClick();

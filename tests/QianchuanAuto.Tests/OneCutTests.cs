@@ -185,6 +185,7 @@ namespace QianchuanAuto.Tests
                 try
                 {
                     using (var form = new MainForm())
+                    using (UiThread.Closing(form))
                     {
                         form.Show();
                         Find<RoundedButton>(form).Single(b => Equals(b.Tag, "one-cut")).PerformClick();

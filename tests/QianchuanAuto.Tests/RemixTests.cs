@@ -185,6 +185,7 @@ namespace QianchuanAuto.Tests
             UiThread.Run(window =>
             {
                 using (var main = new MainForm())
+                using (UiThread.Closing(main))
                 {
                     main.Show();
                     Assert.True(main.OpenPage("audio-remix"));

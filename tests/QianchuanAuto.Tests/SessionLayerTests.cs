@@ -142,6 +142,7 @@ namespace QianchuanAuto.Tests
                 try
                 {
                     using (var form = new MainForm())
+                    using (UiThread.Closing(form))
                     {
                         form.Show();
                         AccountSession session = Field<List<AccountSession>>(form, "accountSessions").Single(s => s.PersistentSessionId == id);
@@ -169,6 +170,7 @@ namespace QianchuanAuto.Tests
                 UiThread.Run(async window =>
                 {
                     using (var form = new MainForm())
+                    using (UiThread.Closing(form))
                     {
                         form.Show();
                         Find<RoundedButton>(form).Single(b => Equals(b.Tag, "qianchuan-account")).PerformClick();

@@ -40,6 +40,20 @@ namespace QianchuanAuto.Tests
             Execute(() => { body(); return Task.FromResult(0); }, seconds);
         }
 
+        /// <summary>
+        /// Closes the main window when disposed, as the program's window closes when it ends, so its
+        /// FormClosed clean-up runs (the one-cut queue, the shop browser): Dispose alone skips it,
+        /// and a queue left running writes the same files as the next test's.
+        /// </summary>
+        internal static IDisposable Closing(QianchuanAuto.MainForm form) { return new Closer(form); }
+
+        private sealed class Closer : IDisposable
+        {
+            private readonly QianchuanAuto.MainForm form;
+            internal Closer(QianchuanAuto.MainForm window) { form = window; }
+            public void Dispose() { if (!form.IsDisposed) form.CloseForSoftwareUpdate(); }
+        }
+
         /// <summary>Sends this thread's continuations to the window's message loop.</summary>
         internal static void Install(Control window)
         {
