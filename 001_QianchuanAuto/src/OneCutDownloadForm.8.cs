@@ -535,7 +535,8 @@ namespace QianchuanAuto
         private IEnumerable<OneCutTaskItem> BackgroundTaskRows()
         {
             backgroundRows.Clear();
-            foreach (Dictionary<string, object> task in BuildBackgroundWebTasks(GetBackgroundSummaries(), ReadOfflineBackgroundAccounts()))
+            IList<OneCutBackgroundBatchSummary> summaries;
+            foreach (Dictionary<string, object> task in BackgroundPresentation(out summaries))
             {
                 string id = WebMessageText(task, "id");
                 OneCutTaskItem row = taskRows.FirstOrDefault(value => value.Id == id) ?? new OneCutTaskItem { Id = id };

@@ -21,40 +21,8 @@ namespace QianchuanAuto
             // snapshot even if the items collection changes during this build.
             List<OneCutTaskItem> liveTasks = items.ToList();
             var nativeTasks = new List<Dictionary<string, object>>();
-            HashSet<string> offlineBackgroundAccounts = ReadOfflineBackgroundAccounts();
-            // The offline accounts are sorted case-insensitively and joined with newlines so the
-            // same set always yields the same scope string, letting an ordinal comparison detect a
-            // real change regardless of HashSet order.
-            string offlineBackgroundScope = string.Join("\n", offlineBackgroundAccounts.OrderBy(value => value, StringComparer.OrdinalIgnoreCase));
-            long presentationRevision = backgroundCoordinator == null ? 0L : backgroundCoordinator.PresentationRevision;
-            // The cached summaries and tasks are reused only while coordinator instance,
-            // presentation revision, submitting flag and offline account scope all match; a change
-            // in any of them, such as an account going offline, forces a rebuild.
-            bool reusableCache = object.ReferenceEquals(cachedPresentationCoordinator, backgroundCoordinator) &&
-                cachedPresentationRevision == presentationRevision &&
-                cachedPresentationSubmitting == submittingBackgroundBatch &&
-                cachedPresentationSummaries != null &&
-                string.Equals(cachedPresentationOfflineScope, offlineBackgroundScope, StringComparison.Ordinal);
-            IList<OneCutBackgroundBatchSummary> backgroundSummaries = reusableCache
-                // 列表、筛选计数和 canDelete 必须来自同一份快照。
-                ? cachedPresentationSummaries
-                : GetBackgroundSummaries();
-            var backgroundTasks = reusableCache
-                ? cachedPresentationTasks
-                : BuildBackgroundWebTasks(backgroundSummaries, offlineBackgroundAccounts);
-            // The cache is only stored when the coordinator's revision did not move while the
-            // summaries were being built; otherwise a snapshot taken mid-change would be reused as
-            // if it matched the newer revision. With no coordinator the revision stays 0 and the
-            // empty result is cached.
-            if (!reusableCache && (backgroundCoordinator == null || backgroundCoordinator.PresentationRevision == presentationRevision))
-            {
-                cachedPresentationCoordinator = backgroundCoordinator;
-                cachedPresentationRevision = presentationRevision;
-                cachedPresentationSubmitting = submittingBackgroundBatch;
-                cachedPresentationOfflineScope = offlineBackgroundScope;
-                cachedPresentationSummaries = backgroundSummaries;
-                cachedPresentationTasks = backgroundTasks;
-            }
+            IList<OneCutBackgroundBatchSummary> backgroundSummaries;
+            List<Dictionary<string, object>> backgroundTasks = BackgroundPresentation(out backgroundSummaries);
             nativeTasks.AddRange(backgroundTasks);
             foreach (OneCutTaskItem task in liveTasks)
             {
@@ -235,6 +203,49 @@ namespace QianchuanAuto
                 { "canRetryFailed", !inspectionOnly && (backgroundTasks.Any(item => WebTaskHasStatus(item, "UploadFailed")) || liveTasks.Any(item => item.Status == OneCutTaskStatus.Failed || item.Status == OneCutTaskStatus.UploadFailed || item.Status == OneCutTaskStatus.Cancelled)) },
                 { "canClearFinished", !inspectionOnly && nativeTasks.Count > 0 && !submittingBackgroundBatch }
             };
+        }
+
+        /// <summary>
+        /// The queue's batch summaries and its tasks as the page's rows, for the web state and the
+        /// native grid alike; built again only when the queue or what the rows depend on changed.
+        /// </summary>
+        private List<Dictionary<string, object>> BackgroundPresentation(out IList<OneCutBackgroundBatchSummary> backgroundSummaries)
+        {
+            HashSet<string> offlineBackgroundAccounts = ReadOfflineBackgroundAccounts();
+            // The offline accounts are sorted case-insensitively and joined with newlines so the
+            // same set always yields the same scope string, letting an ordinal comparison detect a
+            // real change regardless of HashSet order.
+            string offlineBackgroundScope = string.Join("\n", offlineBackgroundAccounts.OrderBy(value => value, StringComparer.OrdinalIgnoreCase));
+            long presentationRevision = backgroundCoordinator == null ? 0L : backgroundCoordinator.PresentationRevision;
+            // The cached summaries and tasks are reused only while coordinator instance,
+            // presentation revision, submitting flag and offline account scope all match; a change
+            // in any of them, such as an account going offline, forces a rebuild.
+            bool reusableCache = object.ReferenceEquals(cachedPresentationCoordinator, backgroundCoordinator) &&
+                cachedPresentationRevision == presentationRevision &&
+                cachedPresentationSubmitting == submittingBackgroundBatch &&
+                cachedPresentationSummaries != null &&
+                string.Equals(cachedPresentationOfflineScope, offlineBackgroundScope, StringComparison.Ordinal);
+            backgroundSummaries = reusableCache
+                // 列表、筛选计数和 canDelete 必须来自同一份快照。
+                ? cachedPresentationSummaries
+                : GetBackgroundSummaries();
+            var backgroundTasks = reusableCache
+                ? cachedPresentationTasks
+                : BuildBackgroundWebTasks(backgroundSummaries, offlineBackgroundAccounts);
+            // The cache is only stored when the coordinator's revision did not move while the
+            // summaries were being built; otherwise a snapshot taken mid-change would be reused as
+            // if it matched the newer revision. With no coordinator the revision stays 0 and the
+            // empty result is cached.
+            if (!reusableCache && (backgroundCoordinator == null || backgroundCoordinator.PresentationRevision == presentationRevision))
+            {
+                cachedPresentationCoordinator = backgroundCoordinator;
+                cachedPresentationRevision = presentationRevision;
+                cachedPresentationSubmitting = submittingBackgroundBatch;
+                cachedPresentationOfflineScope = offlineBackgroundScope;
+                cachedPresentationSummaries = backgroundSummaries;
+                cachedPresentationTasks = backgroundTasks;
+            }
+            return backgroundTasks;
         }
 
         /// <summary>
