@@ -358,8 +358,11 @@ namespace QianchuanAuto.Tests
             return (T)owner.GetType().GetField(name, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(owner);
         }
 
-        [Fact]
-        public void MainWindowPageReadsPlanStatusesUntilTheBrowserGivesNoAnswerAndLeavingItStopsAPublish()
+        /// <summary>
+        /// The main window with a shop added through its accounts page (so the shop has its own
+        /// Qianchuan page) and an advertiser id; the shop is removed again after the body.
+        /// </summary>
+        private static void WithAddedShop(Func<MainForm, AccountSession, Task> body, int seconds = 90)
         {
             UiThread.Run(async window =>
             {
@@ -374,28 +377,37 @@ namespace QianchuanAuto.Tests
                     try
                     {
                         shop.QianchuanAdvertiserIdInMemory = "18" + DateTime.Now.Ticks.ToString().Substring(4);
-                        Assert.True(form.OpenPage("auto-plan"));
-                        var page = Field<AutoPlanWorkspaceControl>(form, "autoPlanPage");
-                        // The page's refresh reads the official plan list through the shop's page, which the
-                        // stand-in browser never answers: the inventory stays unverified with the read's reason.
-                        await page.ExecuteWebCommandAsync("refreshPlanStatuses");
-                        for (int i = 0; i < 600 && shop.AutoPlanExistingPlanInventoryLastAttemptAt == default(DateTime); i++) await Task.Delay(100);
-                        Assert.NotEqual(string.Empty, shop.AutoPlanExistingPlanInventoryLastError ?? string.Empty);
-                        Assert.Equal(default(DateTime), shop.AutoPlanExistingPlanInventorySyncedAt);
-                        Assert.True(shop.AutoPlanStatusNeedsVerification);
-                        Assert.Equal(0, shop.AutoPlanStatusReaders);
-                        for (int i = 0; i < 50 && !((string)page.BuildWebState()["actionStatus"]).Contains("计划状态刷新未完成"); i++) await Task.Delay(100);
-                        Assert.Contains(shop.AutoPlanExistingPlanInventoryLastError, (string)page.BuildWebState()["actionStatus"]);
-
-                        // Leaving the page (the window's deactivate of it) cancels a publish run under way.
-                        var publish = new CancellationTokenSource();
-                        typeof(AutoPlanWorkspaceControl).GetField("publishCancellation", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).SetValue(page, publish);
-                        object entry = Field<System.Collections.IList>(form, "pages").Cast<object>().Single(p => Field<string>(p, "Key") == "auto-plan");
-                        Field<Action>(entry, "Deactivate")();
-                        Assert.True(publish.IsCancellationRequested);
+                        await body(form, shop);
                     }
                     finally { await command("removeAccount", shop.PersistentSessionId, ""); }
                 }
+            }, seconds: seconds);
+        }
+
+        [Fact]
+        public void MainWindowPageReadsPlanStatusesUntilTheBrowserGivesNoAnswerAndLeavingItStopsAPublish()
+        {
+            WithAddedShop(async (form, shop) =>
+            {
+                Assert.True(form.OpenPage("auto-plan"));
+                var page = Field<AutoPlanWorkspaceControl>(form, "autoPlanPage");
+                // The page's refresh reads the official plan list through the shop's page, which the
+                // stand-in browser never answers: the inventory stays unverified with the read's reason.
+                await page.ExecuteWebCommandAsync("refreshPlanStatuses");
+                for (int i = 0; i < 600 && shop.AutoPlanExistingPlanInventoryLastAttemptAt == default(DateTime); i++) await Task.Delay(100);
+                Assert.NotEqual(string.Empty, shop.AutoPlanExistingPlanInventoryLastError ?? string.Empty);
+                Assert.Equal(default(DateTime), shop.AutoPlanExistingPlanInventorySyncedAt);
+                Assert.True(shop.AutoPlanStatusNeedsVerification);
+                Assert.Equal(0, shop.AutoPlanStatusReaders);
+                for (int i = 0; i < 50 && !((string)page.BuildWebState()["actionStatus"]).Contains("计划状态刷新未完成"); i++) await Task.Delay(100);
+                Assert.Contains(shop.AutoPlanExistingPlanInventoryLastError, (string)page.BuildWebState()["actionStatus"]);
+
+                // Leaving the page (the window's deactivate of it) cancels a publish run under way.
+                var publish = new CancellationTokenSource();
+                typeof(AutoPlanWorkspaceControl).GetField("publishCancellation", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).SetValue(page, publish);
+                object entry = Field<System.Collections.IList>(form, "pages").Cast<object>().Single(p => Field<string>(p, "Key") == "auto-plan");
+                Field<Action>(entry, "Deactivate")();
+                Assert.True(publish.IsCancellationRequested);
             }, seconds: 180);
         }
 
@@ -405,28 +417,14 @@ namespace QianchuanAuto.Tests
             Environment.SetEnvironmentVariable("DORBEREL_AUTO_PLAN_STATUS_TIMEOUT_SECONDS", "3");
             try
             {
-                UiThread.Run(async window =>
+                WithAddedShop(async (form, shop) =>
                 {
-                    using (var form = new MainForm())
-                    using (UiThread.Closing(form))
-                    {
-                        form.Show();
-                        Assert.True(form.OpenPage("qianchuan-account"));
-                        var command = Field<Func<string, string, string, Task>>(Field<QianchuanAccountWebHost>(form, "accountsPage"), "commandHandler");
-                        await command("addAccount", "", "自动计划小店");
-                        AccountSession shop = Field<List<AccountSession>>(form, "accountSessions").Last();
-                        try
-                        {
-                            // A signed-in shop with its page: the stand-in browser never answers the plan list.
-                            shop.QianchuanAdvertiserIdInMemory = "18" + DateTime.Now.Ticks.ToString().Substring(4);
-                            shop.HasEverLoggedIn = true;
-                            Field<System.Collections.IList>(form, "pages").Cast<object>().Select(p => Field<RoundedButton>(p, "Button")).Single(b => Equals(b.Tag, "auto-plan")).PerformClick();
-                            Label status = Field<Label>(Field<AutoPlanWorkspaceControl>(form, "autoPlanPage"), "taskActionStatusLabel");
-                            for (int i = 0; i < 100 && !status.Text.StartsWith("计划状态刷新未完成", StringComparison.Ordinal); i++) await Task.Delay(100);
-                            Assert.Equal("计划状态刷新未完成：计划状态核实超过3秒，当前状态待核实，请重试。；当前状态待核实。", status.Text);
-                        }
-                        finally { await command("removeAccount", shop.PersistentSessionId, ""); }
-                    }
+                    // A signed-in shop with its page: the stand-in browser never answers the plan list.
+                    shop.HasEverLoggedIn = true;
+                    Field<System.Collections.IList>(form, "pages").Cast<object>().Select(p => Field<RoundedButton>(p, "Button")).Single(b => Equals(b.Tag, "auto-plan")).PerformClick();
+                    Label status = Field<Label>(Field<AutoPlanWorkspaceControl>(form, "autoPlanPage"), "taskActionStatusLabel");
+                    for (int i = 0; i < 100 && !status.Text.StartsWith("计划状态刷新未完成", StringComparison.Ordinal); i++) await Task.Delay(100);
+                    Assert.Equal("计划状态刷新未完成：计划状态核实超过3秒，当前状态待核实，请重试。；当前状态待核实。", status.Text);
                 });
             }
             finally { Environment.SetEnvironmentVariable("DORBEREL_AUTO_PLAN_STATUS_TIMEOUT_SECONDS", null); }
