@@ -38,9 +38,9 @@ namespace QianchuanAuto {
             Controls.Add(status);
             Controls.Add(notice);
             // Status sits above the browser until the first successful navigation hides it, while
-            // the notice bar stays on top.
+            // the notice bar is docked first so it keeps its own strip at the top.
             status.BringToFront();
-            notice.BringToFront();
+            notice.SendToBack();
             Shown += async delegate {
                 // Shown can fire again, and the started flag keeps the WebView2 from being
                 // initialised twice.
