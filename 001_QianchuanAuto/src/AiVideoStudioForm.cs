@@ -1441,11 +1441,11 @@ namespace QianchuanAuto
             label.Height = 50;
             label.Padding = new Padding(16, 11, 8, 5);
             card.Controls.Add(label);
-            label.BringToFront();
-            // Each later add puts the new control on top of the z-order, so that it would dock
-            // before the title. Bringing the title back to the front makes it dock first, so it
-            // keeps the top strip.
-            card.ControlAdded += delegate { label.BringToFront(); };
+            label.SendToBack();
+            // Each later add puts the new control at the back of the z-order, so that it would dock
+            // before the title. Sending the title back again makes it dock first, so it keeps the
+            // top strip.
+            card.ControlAdded += delegate { label.SendToBack(); };
             return card;
         }
 
