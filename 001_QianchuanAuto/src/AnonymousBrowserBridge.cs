@@ -61,20 +61,21 @@ namespace QianchuanAuto
 
         private static void Listen()
         {
-            try
+            while (true)
             {
-                while (true)
+                NamedPipeServerStream pipe = null;
+                try
                 {
                     // A new instance is made for each client, up to 8 at once, and only the
                     // current Windows user may open it.
                     PipeSecurity security = new PipeSecurity();
                     security.AddAccessRule(new PipeAccessRule(WindowsIdentity.GetCurrent().User, PipeAccessRights.FullControl, System.Security.AccessControl.AccessControlType.Allow));
-                    NamedPipeServerStream pipe = new NamedPipeServerStream(pipeName, PipeDirection.InOut, 8, PipeTransmissionMode.Byte, PipeOptions.Asynchronous, 4096, 4096, security);
+                    pipe = new NamedPipeServerStream(pipeName, PipeDirection.InOut, 8, PipeTransmissionMode.Byte, PipeOptions.Asynchronous, 4096, 4096, security);
                     pipe.WaitForConnection();
                     Task.Run(delegate { return Handle(pipe); });
                 }
+                catch (Exception exception) { pipe?.Dispose(); BrowserStability.Log("anonymous-pipe", exception); Thread.Sleep(1000); }
             }
-            catch (Exception exception) { BrowserStability.Log("anonymous-pipe", exception); }
         }
 
         private static async Task Handle(NamedPipeServerStream pipe)
