@@ -421,6 +421,7 @@ namespace QianchuanAuto
             viralSegmentsLimit = Math.Max(2, (int)segmentsBox.Value);
             viralKeepOpeningSeconds = Math.Max(0, (int)keepOpeningBox.Value);
             viralSpeedEnabled = speedBox.Checked;
+            remixCancelRequested = false;
             viralReplicaRunning = true;
             Log("爆款复刻任务已开始，软件会在后台分析和生成，期间窗口不会卡死。");
             Task.Factory.StartNew(() =>
