@@ -155,7 +155,14 @@ namespace QianchuanAuto
                 }
             }
             // The combined group only expands when every selected product produced exactly one
-            // record, meaning none was skipped for review. Otherwise the batch is left as built.
+            // record, meaning none was skipped for review. Otherwise the group is rejected.
+            if (combineSelectedProducts && batch.Count != 0 && batch.Count != selected.Count)
+            {
+                taskActionStatusLabel.Text = "合建组内有商品存在待人工确认记录，系统不会自动缩减本组；请移除该商品后重试。";
+                taskActionStatusLabel.ForeColor = AutoPlanWarning;
+                UpdateProductDecisionsAndPreview();
+                return;
+            }
             if (combineSelectedProducts && batch.Count == selected.Count)
             {
                 // The first record is the template, so all combined plans share its budget, ROI,
