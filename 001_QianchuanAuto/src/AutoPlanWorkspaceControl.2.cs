@@ -536,7 +536,7 @@ namespace QianchuanAuto
             }
             if (string.Equals(name, "autoPauseAfterCreation", StringComparison.OrdinalIgnoreCase))
             {
-                autoPauseAfterCreation = true;
+                autoPauseAfterCreation = WebPayloadBool(payload, "value");
                 return;
             }
 
