@@ -48,7 +48,12 @@ namespace QianchuanAuto
             productPagination.SuspendLayout();
             try
             {
+                Control[] oldControls = productPagination.Controls.Cast<Control>().ToArray();
                 productPagination.Controls.Clear();
+                foreach (Control oldControl in oldControls)
+                {
+                    oldControl.Dispose();
+                }
                 controls.Add(CreateProductPageButton("‹", productCurrentPage > 1, false,
                     () => { productCurrentPage--; RenderProducts(); }));
                 // The page list shows the first three pages, then the last page. 10 pages show 1,
@@ -213,14 +218,14 @@ namespace QianchuanAuto
                     // unchecked unless selections are combined.
                     bool recorded;
                     view.Selected = (!combineSelectedProducts && !view.CanCreate) ||
-                        !selectedByIdentity.TryGetValue(view.Identity, out recorded)
+                        !selectedByIdentity.TryGetValue(view.Identity ?? string.Empty, out recorded)
                         ? false
                         : recorded;
                 }
 
                 // The outcome is recorded for every product, so a later switch back to checked
                 // products sees the latest state.
-                selectedByIdentity[view.Identity] = view.Selected;
+                selectedByIdentity[view.Identity ?? string.Empty] = view.Selected;
             }
 
             RenderProducts();
