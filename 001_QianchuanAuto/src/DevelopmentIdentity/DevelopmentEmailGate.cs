@@ -422,6 +422,10 @@ namespace QianchuanAuto.DevelopmentIdentity
             }
             LastProfile = new Dictionary<string, object> {
                 { "userId", session.UserId },
+                { "email", Text(user, "email") },
+                { "username", Text(user, "username") },
+                { "emailVerified", True(user, "emailVerified") },
+                { "passwordSet", True(user, "passwordSet") },
                 { "canSkip", true }
             };
             // Feature codes are only collected under the manual mail contract, matching the
