@@ -40,10 +40,15 @@ namespace QianchuanAuto
                     // Stopped first so a slow save cannot let a second tick capture again or close
                     // the dialog twice.
                     timer.Stop();
-                    using (var bitmap = new Bitmap(dialog.ClientSize.Width, dialog.ClientSize.Height, PixelFormat.Format32bppArgb))
+                    using (var window = new Bitmap(dialog.Width, dialog.Height, PixelFormat.Format32bppArgb))
                     {
-                        dialog.DrawToBitmap(bitmap, dialog.ClientRectangle);
-                        bitmap.Save(fullPath, ImageFormat.Png);
+                        dialog.DrawToBitmap(window, new Rectangle(Point.Empty, dialog.Size));
+                        Point clientOrigin = dialog.PointToScreen(Point.Empty);
+                        var clientArea = new Rectangle(clientOrigin.X - dialog.Left, clientOrigin.Y - dialog.Top, dialog.ClientSize.Width, dialog.ClientSize.Height);
+                        using (var bitmap = window.Clone(clientArea, PixelFormat.Format32bppArgb))
+                        {
+                            bitmap.Save(fullPath, ImageFormat.Png);
+                        }
                     }
                     // Closing ends Application.Run, which returns control to the caller after the
                     // image is written.
