@@ -136,7 +136,7 @@ namespace QianchuanAuto
         {
             // The code copies the profile dictionary so the added type, status and canSkip keys
             // never change the gate's LastProfile.
-            var state = new Dictionary<string, object>(EmailDevelopmentRuntime.Gate.LastProfile);
+            var state = new Dictionary<string, object>(EmailDevelopmentRuntime.Gate.LastProfile ?? new Dictionary<string, object>());
             state["type"] = "emailAccountResult";
             state["status"] = "IDENTITY_PROFILE";
             state["canSkip"] = true;
@@ -149,8 +149,8 @@ namespace QianchuanAuto
         }
 
         /// <summary>
-        /// This returns false only when there is no profile. Otherwise the result comes from
-        /// running the binding handler on the prompt message itself.
+        /// This returns false only when there is no profile. Otherwise the prompt is shown and the
+        /// binding screen stays open for the page's actions.
         /// </summary>
         private async Task<bool> OfferBusinessBindingAsync()
         {
@@ -172,9 +172,8 @@ namespace QianchuanAuto
             SendToWeb(message);
             SendBusy(false);
             developmentBindingVisible = true;
-            // The outgoing prompt is passed back into the handler. It has no action field, so the
-            // handler takes the default path.
-            return await HandleBusinessBindingAsync(message).ConfigureAwait(true);
+            // The prompt is now on screen. Page actions reach the handler as later messages.
+            return true;
         }
 
         /// <summary>
@@ -268,15 +267,14 @@ namespace QianchuanAuto
                     (emailComplete ? "正在绑定邮箱..." : "正在跳过补充信息..."));
                 if (emailSkip)
                 {
-                    // When skipping is not allowed, the session is kept, but the signer is still
-                    // reset and the binding screen closed. The method returns false so normal
-                    // dispatch can handle the message.
+                    // When skipping is not allowed, the session, signer and binding screen are
+                    // kept. The method returns false so normal dispatch can handle the message.
                     bool canSkip = DevelopmentIdentitySession
                         .CanSkip;
                     if (canSkip) await DevelopmentIdentitySession.AbandonAsync()
                         .ConfigureAwait(true);
-                    ResetSessionSigner();
-                    developmentBindingVisible = false;
+                    if (canSkip) { ResetSessionSigner();
+                    developmentBindingVisible = false; }
                     SendResult("emailAccountResult", false, canSkip ? BrandRuntime.CustomerText(
                         "EmailAccount.Skipped") : "请先完成创建绑定。");
                     return canSkip;
@@ -346,7 +344,8 @@ namespace QianchuanAuto
                             : null;
                         string passwordResetRequestId = hasEndpoint
                             ? RequireSignedRequestField(message, "passwordResetRequestId")
-                            : (completing || usernameEmail
+                            : (usernameEmail || (completing &&
+                                    !string.IsNullOrWhiteSpace(Field(message, "passwordResetRequestId")))
                                 ? RequireSignedRequestField(message, "passwordResetRequestId")
                                 : null);
                         // Registration needs both a signed registration id and a username.
