@@ -142,9 +142,9 @@ namespace QianchuanAuto
         }
         private string GetAiGraphicSellingPointsText()
         {
-            var sellingPoints = aiGraphicProductAnalysis != null
+            var sellingPoints = (aiGraphicProductAnalysis != null
                 ? aiGraphicProductAnalysis.SellingPoints
-                : (selectedSharedProduct != null ? selectedSharedProduct.SellingPoints : Enumerable.Empty<string>())
+                : (selectedSharedProduct != null ? selectedSharedProduct.SellingPoints : Enumerable.Empty<string>()))
                     ?? new List<string>();
 
             // Blank entries are skipped, only the first line of each point is kept, and at most
