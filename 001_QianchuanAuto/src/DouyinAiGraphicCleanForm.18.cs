@@ -272,7 +272,8 @@ namespace QianchuanAuto
                 editorAutoFixButton.Enabled = false;
             try
             {
-                var state = GetOrCreateEditorPageState(editorSelectedPage);
+                var pageIndex = editorSelectedPage;
+                var state = GetOrCreateEditorPageState(pageIndex);
                 // The stored state is first pushed to the canvas, so the canvas matches the data
                 // being normalized before the fix is written back.
                 editorApplyingState = true;
@@ -288,13 +289,16 @@ namespace QianchuanAuto
                 var titleFruitless = issues.Any(LooksLikeTitleStructural);
 
                 // A null result from the reroll keeps the normalized state, so the page is still
-                // saved and reapplied when the reroll produces nothing.
-                state = await TryAiRerollCurrentPageAsync(editorSelectedPage, state, issues, output) ?? state;
+                // saved, and reapplied if still selected, when the reroll produces nothing.
+                state = await TryAiRerollCurrentPageAsync(pageIndex, state, issues, output) ?? state;
 
-                editorPageStates[editorSelectedPage] = state;
-                editorApplyingState = true;
-                try { editorCanvasView.ApplyState(state); }
-                finally { editorApplyingState = false; }
+                editorPageStates[pageIndex] = state;
+                if (editorSelectedPage == pageIndex)
+                {
+                    editorApplyingState = true;
+                    try { editorCanvasView.ApplyState(state); }
+                    finally { editorApplyingState = false; }
+                }
                 UpdateEditorSafetyStatus();
                 UpdateEditorLayerQualityStatus();
                 UpdateEditorUndoRedoButtons();
@@ -302,7 +306,7 @@ namespace QianchuanAuto
                     ? " 文案已吸到右侧空白白区，如仍有异常请手动放大标题或重新生成本页。"
                     : "";
                 ShowEditorTransientNotice(string.Format(
-                    CultureInfo.InvariantCulture, "已修复当前第 {0} 张安全区/字号异常。{1}", editorSelectedPage + 1, suffix));
+                    CultureInfo.InvariantCulture, "已修复当前第 {0} 张安全区/字号异常。{1}", pageIndex + 1, suffix));
                 QueueDraftAutoSave();
             }
             catch (Exception ex)
