@@ -139,9 +139,10 @@ namespace QianchuanAuto
                 return;
             }
             publishTitleCandidateIndex = ClampPublishTitleCandidateIndex(publishCopy, publishTitleCandidateIndex);
-            // Only the null check on publishCopy guards this line. An empty TitleCandidates list
-            // still yields index 0 and makes this read throw.
-            string title = publishCopy.TitleCandidates[publishTitleCandidateIndex];
+            // When there are no title candidates, the current work title is kept.
+            string title = publishCopy.TitleCandidates == null || publishCopy.TitleCandidates.Count == 0
+                ? workTitleValue ?? string.Empty
+                : publishCopy.TitleCandidates[publishTitleCandidateIndex];
             workTitleValue = title;
             workDescriptionValue = publishCopy.Body ?? string.Empty;
             if (publishPreviewTitleLabel != null
