@@ -284,10 +284,11 @@ namespace QianchuanAuto
                         // main image task may still complete, and its image is never awaited or
                         // disposed.
                         if (!AiGraphicDeliveryIsCurrent(displayKey, token)) { if (spread != null) spread.Dispose(); if (wide != null) wide.Dispose(); return; }
+                        var original = layer == null ? await originalTask : await CreateFlattenedLayerPreview(layer, await originalTask, token);
                         if (aiGeneratedPreviewImages[index] != null) aiGeneratedPreviewImages[index].Dispose();
                         // The old preview is disposed before it is replaced, and the new image
                         // becomes owned by the preview list.
-                        aiGeneratedPreviewImages[index] = layer == null ? await originalTask : await CreateFlattenedLayerPreview(layer, await originalTask, token);
+                        aiGeneratedPreviewImages[index] = original;
                         if (spread != null) { if (aiSpreadPreviewImages[index] != null) aiSpreadPreviewImages[index].Dispose(); aiSpreadPreviewImages[index] = layer == null ? spread : await CreateFlattenedLayerPreview(layer, spread, token); }
                         if (wide != null) { if (aiWidePreviewImages[index] != null) aiWidePreviewImages[index].Dispose(); aiWidePreviewImages[index] = layer == null ? wide : await CreateFlattenedLayerPreview(layer, wide, token); }
                         // Once the original is saved, the thumbnail is no longer needed and is
@@ -316,6 +317,7 @@ namespace QianchuanAuto
             using (var gate = new SemaphoreSlim(3))
             {
                 var tasks = new List<Task>(); var failed = new List<int>();
+                var displayKey = aiGraphicDisplayKey;
                 GraphicPublicationIntent publication;
                 string directory;
                 try
@@ -344,14 +346,14 @@ namespace QianchuanAuto
                             if (string.IsNullOrWhiteSpace(result.LayerPages[page].Preview))
                                 throw new InvalidOperationException("复杂图片缺少完整预览，未能保存当前作品。请重新生成或调整后再试。");
                             layerResults[page] = CreateEditableLayerPreview(result.LayerPages[page], result.Quality == null ? null : result.Quality.LayerPages.ElementAtOrDefault(page), result.JobId + "|layer|" + result.LayerPages[page].Preview, token)
-                                .ContinueWith(task => { if (!task.IsCanceled && task.Exception == null) BeginInvoke((Action<int, Image>)((_, preview) => { DispatchGeneratedImage(currentPage, preview); NotifyAiGraphicDelivery(); }), currentPage, task.Result.Preview); }, TaskContinuationOptions.ExecuteSynchronously);
+                                .ContinueWith(task => { var layerResult = task.GetAwaiter().GetResult(); BeginInvoke((Action<int, Image>)((_, preview) => { DispatchGeneratedImage(currentPage, preview); NotifyAiGraphicDelivery(); }), currentPage, layerResult.Preview); }, TaskContinuationOptions.ExecuteSynchronously);
                         }
                         await Task.WhenAll(layerResults);
                     }
                     directory = Path.Combine(ImageGenerationDir(), "job_" + result.JobId);
                     // Originals are read by list position, which assumes the assets are in page
                     // order, with at least as many assets as pages.
-                    for (var index = 0; index < pages.Count; index++) tasks.Add(ReadAiGraphicOriginalAsync(result.Assets[index], null, index, directory, aiGraphicDisplayKey, gate, token, failed));
+                    for (var index = 0; index < pages.Count; index++) tasks.Add(ReadAiGraphicOriginalAsync(result.Assets[index], null, pages[index], directory, aiGraphicDisplayKey, gate, token, failed));
                     await Task.WhenAll(tasks);
                 }
                 catch (OperationCanceledException) { if (!IsDisposed && !disposingDraftForm) { foreach (var index in pages) { if (aiGeneratedPreviewImages[index] == null && !aiGraphicThumbnails.ContainsKey(index)) aiGraphicDeliveryStatus[index] = "已停止"; } NotifyAiGraphicDelivery(); } throw; }
@@ -408,10 +410,10 @@ namespace QianchuanAuto
                     {
                         var name = Path.GetFileName(item) ?? "";
                         var normalized = Path.GetFullPath(item);
-                        // Seven-character names such as "01.png" are the saved page originals and
+                        // Six-character names such as "01.png" are the saved page originals and
                         // are kept, as are rejected files, collected backups and anything under a
                         // .quarantine folder.
-                        return !string.IsNullOrWhiteSpace(name) && name.Length != 7 && name.IndexOf(".rejected.", StringComparison.OrdinalIgnoreCase) < 0
+                        return !string.IsNullOrWhiteSpace(name) && name.Length != 6 && name.IndexOf(".rejected.", StringComparison.OrdinalIgnoreCase) < 0
                             && !exactBackups.Contains(normalized) && !normalized.Split(Path.DirectorySeparatorChar).Any(part => string.Equals(part, ".quarantine", StringComparison.OrdinalIgnoreCase));
                     }))
                     {
@@ -442,7 +444,7 @@ namespace QianchuanAuto
                     else { ZipFile.CreateFromDirectory(directory, zip, CompressionLevel.NoCompression, false); }
                     return zip;
                 }, token);
-                await RunOnUiThreadAsync(() => { if (!IsDisposed && AiGraphicDeliveryIsCurrent(aiGraphicDisplayKey, token)) { Text = "图文生成工作台"; ApplyAiGeneratedQualityState(result); } });
+                await RunOnUiThreadAsync(() => { if (!IsDisposed && AiGraphicDeliveryIsCurrent(displayKey, token)) { Text = "图文生成工作台"; ApplyAiGeneratedQualityState(result); } });
             }
         }
 #endif
