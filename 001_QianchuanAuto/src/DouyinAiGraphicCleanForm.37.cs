@@ -69,7 +69,7 @@ namespace QianchuanAuto
             public void EndTextEditing(bool keepTextVisible)
             {
                 CommitInlineEdit();
-                EditModeActive = true;
+                EditModeActive = false;
                 // Text stays shown if the caller asks for it, or if either text layer is still
                 // visible.
                 TextContentVisible = keepTextVisible || IsLayerVisible(EditorLayerKind.Title) || IsLayerVisible(EditorLayerKind.Subtitle);
