@@ -252,7 +252,8 @@ namespace QianchuanAuto
                         InlineWorkspaceFeedback.Notice(dialog, "删除失败：\r\n" + ex.Message, "草稿箱", MessageBoxButtons.OK, MessageBoxIcon.Error);
                     }
                 };
-                dialog.ShowDialog(this);
+                if (dialog.ShowDialog(this) == DialogResult.OK && dialog.Tag is string)
+                    RestoreDraftProject((string)dialog.Tag, false);
             }
         }
 #endif
