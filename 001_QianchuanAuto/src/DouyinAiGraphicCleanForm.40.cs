@@ -58,9 +58,8 @@ namespace QianchuanAuto {
                 ShowProductReadStatus("没有从输入内容中识别到商品ID，请检查链接或ID。");
                 return;
             }
-            // The previous selection is cleared before the lookup, so a failed or cancelled read
-            // leaves no product selected.
-            ClearSelectedSharedProduct();
+            // The previous selection is kept during the lookup, so the switch confirmation can see
+            // it; a failed or cancelled read clears it and leaves no product selected.
             productReadInProgress = true;
             if (readButton != null) readButton.Enabled = false;
             try {
@@ -77,6 +76,7 @@ namespace QianchuanAuto {
                     matches = SharedProductCatalog.FindMatches(productDataRoot, productId, sessionSlot, shopKey);
                 }
                 if (matches.Count == 0) {
+                    ClearSelectedSharedProduct();
                     string shopName = SafeProviderValue(currentShopNameProvider);
                     string shopText = string.IsNullOrWhiteSpace(shopName) ? string.Empty : " 当前店铺：" + shopName + "。";
                     ShowProductReadStatus("未在已同步店铺中找到商品ID " + productId + "。" + shopText);
@@ -87,11 +87,13 @@ namespace QianchuanAuto {
                 // returns null when the user cancels.
                 SharedProductRecord selected = matches.Count == 1 ? matches[0] : SelectSharedProductMatch(matches, sessionSlot);
                 if (selected == null) {
+                    ClearSelectedSharedProduct();
                     ShowProductReadStatus("已取消商品选择。");
                     return;
                 }
                 await UpdateSelectedSharedProductWithConfirmationAsync(selected);
             } catch (Exception ex) {
+                ClearSelectedSharedProduct();
                 ShowProductReadStatus("读取商品失败：" + ex.Message);
                 InlineWorkspaceFeedback.Notice(this, "读取商品失败：\r\n" + ex.Message, "抖音AI图文", MessageBoxButtons.OK, MessageBoxIcon.Error);
             } finally {
