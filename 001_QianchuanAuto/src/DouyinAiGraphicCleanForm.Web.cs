@@ -299,7 +299,7 @@ namespace QianchuanAuto
                 { "recommended_title", publishCopy.RecommendedTitle ?? string.Empty },
                 { "title_candidates", publishCopy.TitleCandidates.ToArray() },
                 { "body", publishCopy.Body ?? string.Empty },
-                { "hashtags", publishCopy.Hashtags.ToArray() }
+                { "hashtags", publishCopy.Hashtags == null ? new string[0] : publishCopy.Hashtags.ToArray() }
             });
         }
 
@@ -542,7 +542,7 @@ namespace QianchuanAuto
         {
             if (aiGraphicProductAnalysis == null) return new List<string>();
             QianchuanPublishCopy publish = aiGraphicCreativePlan == null ? null : aiGraphicCreativePlan.PublishCopy;
-            var list = publish == null
+            var list = publish == null || publish.TitleCandidates == null
                 ? new List<string>()
                 : publish.TitleCandidates.Where(value => !string.IsNullOrWhiteSpace(value)).Take(2).ToList();
             // With no generated candidates, falls back to the preview title plus "name: first
