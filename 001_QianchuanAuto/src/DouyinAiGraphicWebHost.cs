@@ -1908,6 +1908,7 @@ namespace QianchuanAuto
         {
             if (IsDisposed || Disposing) return;
             if (webView == null || webView.IsDisposed) CreateWorkspaceView();
+            generationRefreshTimer.Start();
             loadingPanel.Visible = true;
             loadingPanel.BringToFront();
             initializationStarted = true;
