@@ -40,6 +40,7 @@ namespace QianchuanAuto
         private readonly string filePath;
         private List<DouyinBusinessDailyRecord> records = new List<DouyinBusinessDailyRecord>();
         private List<DouyinBusinessDailyRecord> intradayRecords = new List<DouyinBusinessDailyRecord>();
+        private bool loadFailed;
 
         /// <summary>
         /// A null path becomes empty. With an empty path Load keeps both lists empty and every
@@ -220,6 +221,8 @@ namespace QianchuanAuto
 
             lock (syncRoot)
             {
+                List<DouyinBusinessDailyRecord> backupRecords = records.ToList();
+                List<DouyinBusinessDailyRecord> backupIntraday = intradayRecords.ToList();
                 DouyinBusinessDailyRecord existing = records.FirstOrDefault(record =>
                     string.Equals(record.ShopHash, shopHash, StringComparison.OrdinalIgnoreCase) &&
                     string.Equals(record.DateKey, dateKey, StringComparison.Ordinal));
@@ -249,35 +252,16 @@ namespace QianchuanAuto
                 }
 
                 // Pruning can replace the records and intradayRecords lists with new ones. The
-                // rollback below still works because incoming, intradayCopy and the old entries
-                // are the same objects inside the new lists. When the new snapshot is dated
-                // outside the window, the prune drops it, and the Remove calls then find nothing.
+                // rollback below restores the lists as they were before this call.
                 PruneLocked(NormalizeChinaTime(effectiveChinaNow).Date);
                 if (SaveLocked())
                 {
                     return true;
                 }
 
-                // On a failed save, the replaced entries are put back or the added ones removed.
-                // Anything the prune dropped stays dropped in memory.
-                if (existingIndex >= 0)
-                {
-                    records[existingIndex] = existing;
-                }
-                else
-                {
-                    records.Remove(incoming);
-                }
-
-                if (intradayIndex >= 0)
-                {
-                    intradayRecords[intradayIndex] = existingIntraday;
-                }
-                else
-                {
-                    intradayRecords.Remove(intradayCopy);
-                }
-
+                // On a failed save, both lists go back to their state before this call.
+                records = backupRecords;
+                intradayRecords = backupIntraday;
                 return false;
             }
         }
@@ -947,6 +931,8 @@ namespace QianchuanAuto
                 {
                     records = new List<DouyinBusinessDailyRecord>();
                     intradayRecords = new List<DouyinBusinessDailyRecord>();
+                    // The existing file is kept untouched, so saves are refused from now on.
+                    loadFailed = true;
                 }
             }
             finally
@@ -966,7 +952,7 @@ namespace QianchuanAuto
         /// </summary>
         private bool SaveLocked()
         {
-            if (string.IsNullOrWhiteSpace(filePath))
+            if (string.IsNullOrWhiteSpace(filePath) || loadFailed)
             {
                 return false;
             }
