@@ -396,8 +396,8 @@ namespace QianchuanAuto
                 return;
             }
             // The account menu click is rerouted to a manualAccountMenu message under the same
-            // condition that the message handler checks in the opposite sense.
-            if (!EmailDevelopmentRuntime.Enabled || EmailDevelopmentRuntime.FixtureToolsEnabled)
+            // condition that the message handler checks.
+            if (EmailDevelopmentRuntime.Enabled && !EmailDevelopmentRuntime.FixtureToolsEnabled)
             {
                 try
                 {
