@@ -409,7 +409,10 @@ namespace QianchuanAuto
             qianchuanUploadHistoryListPanel.SuspendLayout();
             try
             {
+                var oldRows = qianchuanUploadHistoryListPanel.Controls
+                    .Cast<System.Windows.Forms.Control>().ToList();
                 qianchuanUploadHistoryListPanel.Controls.Clear();
+                foreach (var oldRow in oldRows) oldRow.Dispose();
                 if (!string.IsNullOrWhiteSpace(loadError))
                 {
                     qianchuanUploadHistoryListPanel.Controls.Add(
