@@ -284,8 +284,8 @@ namespace QianchuanAuto
             if (!string.IsNullOrEmpty(q))
             {
                 // The search text matches case-insensitively anywhere in the name or the ID. A
-                // null Name or Id would throw here.
-                query = query.Where(p => p.Name.IndexOf(q, StringComparison.OrdinalIgnoreCase) >= 0 || p.Id.IndexOf(q, StringComparison.OrdinalIgnoreCase) >= 0);
+                // null Name would throw here; a null Id is treated as empty.
+                query = query.Where(p => p.Name.IndexOf(q, StringComparison.OrdinalIgnoreCase) >= 0 || (p.Id ?? string.Empty).IndexOf(q, StringComparison.OrdinalIgnoreCase) >= 0);
             }
             if (sortBox != null)
             {
