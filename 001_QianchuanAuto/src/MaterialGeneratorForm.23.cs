@@ -460,9 +460,9 @@ namespace QianchuanAuto
                 if (currentProduct != null) result.AddRange(currentProduct.SellingPoints);
                 return result;
             }
-            // In template mode every non-blank product point is returned, regardless of which chip
-            // is highlighted.
-            if (Equals(sellingPointPanel.Tag, "template") && currentProduct != null)
+            // In template mode with no chip highlighted, every non-blank product point is returned.
+            if (Equals(sellingPointPanel.Tag, "template") && currentProduct != null
+                && !sellingPointPanel.Controls.OfType<Button>().Any(b => b.Tag is MaterialChipState s && s.Selected && string.Equals(s.Kind, "selling-point", StringComparison.OrdinalIgnoreCase)))
             {
                 result.AddRange(System.Linq.Enumerable.Where(currentProduct.SellingPoints, delegate(string point) { return !string.IsNullOrWhiteSpace(point); }));
                 return result;
