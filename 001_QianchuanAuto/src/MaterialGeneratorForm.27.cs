@@ -411,7 +411,7 @@ namespace QianchuanAuto
                         JsonValue.PairString("type", "generatedAssetPreview"),
                         JsonValue.PairString("key", key),
                         JsonValue.PairString("path", path),
-                        JsonValue.PairRaw("dataUrl", dataUrl)));
+                        JsonValue.PairString("dataUrl", dataUrl)));
                 }
             }
             catch { }
