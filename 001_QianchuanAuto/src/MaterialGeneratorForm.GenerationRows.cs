@@ -82,7 +82,10 @@ namespace QianchuanAuto
                 ? historyEntry.GenerationStateTexts[slot]
                 : "生成中 0%...").Trim();
             historyEntry.ImageUrls[slot] = string.Empty;
-            historyEntry.GenerationStateTexts[slot] = stateText;
+            if (slot < historyEntry.GenerationStateTexts.Length)
+            {
+                historyEntry.GenerationStateTexts[slot] = stateText;
+            }
             // Only non-blank URLs are joined with newlines, so the slot being retried is left out
             // of the current selection until it produces a new image.
             UpdateCurrentHistorySelection(string.Empty, string.Empty, string.Join("\n", currentHistoryEntry.ImageUrls.Where(url => !string.IsNullOrWhiteSpace(url)).ToArray()));
@@ -788,9 +791,10 @@ namespace QianchuanAuto
                                     }
                                 }
                                 // A result for a PictureBox that has since asked for another image
-                                // is dropped. This path returns without disposing task.Result.
+                                // is dropped. This path disposes task.Result before returning.
                                 if (!object.Equals(picture.Tag, requestToken))
                                 {
+                                    task.Result.Dispose();
                                     return;
                                 }
                                 ReplacePictureImage(picture, task.Result);
