@@ -23,9 +23,16 @@ namespace QianchuanAuto
         /// <summary>由主窗体在素材图像换页成功后调用，用本机独立流程上传到巨量。</summary>
         public bool TryStartMaterialImageUploadFromHost(string requestedPlanName)
         {
-            // Blocks the calling thread until the whole async upload finishes; the returned flag
-            // is the same as the async variant's.
-            return TryStartMaterialImageUploadFromHostAsync(requestedPlanName).GetAwaiter().GetResult();
+            // Waits until the whole async upload finishes while still processing window messages,
+            // so continuations posted to the UI thread can run; the returned flag is the same as
+            // the async variant's.
+            Task<bool> uploadTask = TryStartMaterialImageUploadFromHostAsync(requestedPlanName);
+            while (!uploadTask.IsCompleted)
+            {
+                Application.DoEvents();
+                Thread.Sleep(1);
+            }
+            return uploadTask.GetAwaiter().GetResult();
         }
 #endif
 
