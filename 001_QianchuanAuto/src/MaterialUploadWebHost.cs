@@ -268,6 +268,9 @@ namespace QianchuanAuto
 
         private void WebViewProcessFailed(object sender, CoreWebView2ProcessFailedEventArgs e)
         {
+            webReady = false;
+            bridgeReady = false;
+            cardPaintReady = false;
             FailToLegacy("自动上传浏览器进程异常，已切换到基础上传页。");
         }
 
