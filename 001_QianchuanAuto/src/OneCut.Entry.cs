@@ -84,15 +84,15 @@ namespace QianchuanAuto
                     bool pending = materialPending.TryGetValue(entry.Key, out uploadPath);
                     string[] uploadNames = null;
                     if (pending) materialPendingNames.TryGetValue(entry.Key, out uploadNames);
-                    // Non-pending entries come from a recoverable repair task whose assigned
-                    // upload name equals the entry key. If there is no such task, or the
+                    // Non-pending entries come from a recoverable repair task whose local
+                    // task id equals the entry key. If there is no such task, or the
                     // coordinator already holds a replacement for it, the entry is skipped and not
                     // counted.
                     if (!pending)
                     {
                         var recovery = MaterialTasks().FirstOrDefault(task =>
                             OneCutBackgroundCoordinator.CanMaterialAutomaticRepairRecover(task)
-                            && task.Snapshot.AssignedUploadMaterialName == entry.Key);
+                            && task.LocalTaskId == entry.Key);
                         if (recovery == null || backgroundCoordinator.HasMaterialRepairReplacement(recovery)) continue;
                         uploadPath = recovery.MaterialManualRepairPath;
                         // The task keeps its assigned name, and the manual title is taken from
