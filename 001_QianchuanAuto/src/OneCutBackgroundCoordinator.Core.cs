@@ -726,6 +726,7 @@ internal sealed partial class OneCutBackgroundCoordinator : IDisposable {
                     throw new OneCutPlatformNonRetryableException("LOCAL_FILE_RENAME_FAILED",
                         "恢复下载完成标记后无法恢复原片文件名；未入库账号根目录。");
                 }
+                output = finalOutput;
             }
             string fileHash, fileMd5;
             ComputeFingerprints(output, out fileHash, out fileMd5);
