@@ -447,11 +447,11 @@ namespace QianchuanAuto
                     if (WebMessageBool(payload, "active", true)) PauseAll();
                     else ResumeAll();
                     break;
-                case "retrybackground": RetryFailedTasks(); break;
+                case "retrybackground": RetryWebFailedTasks(); break;
                 case "cancel":
                     string taskId = WebMessageText(payload, "id");
                     if (taskId.StartsWith("background:", StringComparison.Ordinal))
-                        ExecuteBackgroundWebTaskAction(taskId);
+                        ExecuteBackgroundWebTaskAction(taskId.Substring("background:".Length));
                     else ExecuteWebTaskAction(items.FirstOrDefault(item => item.Id == taskId));
                     break;
                 case "taskdelivery":
