@@ -958,7 +958,7 @@ namespace QianchuanAuto
             List<OneCutTaskItem> duplicateCandidates = new List<OneCutTaskItem>();
             foreach (OneCutInputCandidate candidate in candidates)
             {
-                OneCutTaskItem item;
+                OneCutTaskItem item = null;
                 RetentionReconciliationResult saveResult = Program.OneCutUiQaEnabled ? null : BeginTaskWithRetention(
                     candidate,
                     out item);
