@@ -115,7 +115,8 @@ internal sealed partial class OneCutDownloadForm : Form
                 .Select(value => new OneCutPlanOption
                 {
                     AccountId = account.AccountId, PlanId = value.PlanId, PlanName = value.PlanName,
-                    DeliveryType = value.DeliveryType, DeliveryStatus = value.DeliveryStatus
+                    DeliveryType = value.DeliveryType, DeliveryStatus = value.DeliveryStatus,
+                    ConfigurationJson = value.ConfigurationJson
                 })
                 .ToList()
         };
