@@ -155,8 +155,8 @@ internal sealed partial class ShopBrowserHost : IDisposable
                 cookie.Domain, cookie.Path);
             replacement.IsHttpOnly = cookie.HttpOnly;
             replacement.IsSecure = cookie.Secure;
-            page.ExpectedShop = "";
-            page.ExpectedAdvertiser = "";
+            page.ExpectedShop = page.Shop.ShopId;
+            page.ExpectedAdvertiser = page.Shop.QianchuanAdvertiserIdInMemory;
             page.Core.CookieManager.AddOrUpdateCookie(replacement);
             CheckPage(page);
             // Values of 36 or more characters pass their first 36 to the page. A shorter value
