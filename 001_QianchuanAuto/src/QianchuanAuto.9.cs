@@ -235,12 +235,12 @@ namespace QianchuanAuto
         {
             var result = FfmpegRun(new[] {
                 "-hide_banner", "-nostdin", "-v", "info", "-i", path, "-an",
-                "-vf", "scale=320:-2,select='gt(scene,"+ SuperMixJson.N(SceneCutThreshold)+ ")',showinfo", "-f", "null", "-"
+                "-vf", "scale=320:-2,select='gt(scene,"+ SuperMixJson.N(SceneCutThreshold)+ ")',metadata=print:file=-", "-f", "null", "-"
             }, token, null, 1800000);
             if (result.Code != 0) throw new SuperMixFailure("场景切换点检测失败：" + Path.GetFileName(path), false);
-            // Cut times are parsed from the showinfo lines on standard error. Duplicates are
+            // Cut times are parsed from the metadata lines on standard output. Duplicates are
             // removed and the list is capped at 20000 entries.
-            return Regex.Matches(result.Error, @"pts_time:([0-9.]+)").Cast<Match>()
+            return Regex.Matches(result.Output, @"pts_time:([0-9.]+)").Cast<Match>()
                 .Select(delegate(Match m) { return SuperMixJson.Number(m.Groups[1].Value); })
                 .Distinct().Take(20000).ToList();
         }
