@@ -144,8 +144,8 @@ namespace QianchuanAuto
                     if (capturedOwner != api.Scope || api.Disposed) return;
                     Dictionary<string, object> result = sharedAccounts == null ? null : sharedAccounts();
                     bool fromShared = result != null;
-                    if (result == null && sharedAccountLoader != null) { result = await sharedAccountLoader().ConfigureAwait(false); fromShared = true; }
-                    if (result == null) result = await api.Reads.AccountsAsync(api.Lifetime.Token).ConfigureAwait(false);
+                    if (result == null && sharedAccountLoader != null) { result = await sharedAccountLoader(); fromShared = true; }
+                    if (result == null) result = await api.Reads.AccountsAsync(api.Lifetime.Token);
                     // The scope is checked again after the await, because the login may have
                     // changed while the read was in flight.
                     if (capturedOwner != api.Scope) return;
@@ -200,7 +200,7 @@ namespace QianchuanAuto
                     // Shared or loaded results stop after one pass, as do the fifth attempt and
                     // any server wait over 60 seconds.
                     if (fromShared || !recovering || attempt == 4 || retry > 60) break;
-                    await delay(TimeSpan.FromSeconds(retry), api.Lifetime.Token).ConfigureAwait(false);
+                    await delay(TimeSpan.FromSeconds(retry), api.Lifetime.Token);
                 }
             }
             catch (OperationCanceledException) { if (capturedOwner == api.Scope) AccountMessage = "API账户读取已取消，请刷新账户"; }
@@ -286,7 +286,7 @@ namespace QianchuanAuto
                     DateTime today = DateTime.UtcNow.AddHours(8).Date; DateTime attemptUntil = now().AddSeconds(60);
                     while (true)
                     {
-                        Dictionary<string, object> result = await api.Reads.SelectedPlansAsync(account.AdvertiserId, today, today, source.Token).ConfigureAwait(false);
+                        Dictionary<string, object> result = await api.Reads.SelectedPlansAsync(account.AdvertiserId, today, today, source.Token);
                         if (!CurrentPlanRead(key, account, capturedOwner, captured)) return false;
                         if (OfficialJson.Text(result, "queue_status") == "loaded")
                         {
@@ -343,7 +343,7 @@ namespace QianchuanAuto
                         // The deferral message recorded just above tells the user when to try
                         // again.
                         if (now().AddSeconds(refreshDelay) >= attemptUntil) return false;
-                        await delay(TimeSpan.FromSeconds(refreshDelay), source.Token).ConfigureAwait(false);
+                        await delay(TimeSpan.FromSeconds(refreshDelay), source.Token);
                         if (!CurrentPlanRead(key, account, capturedOwner, captured)) return false;
                         // The clock is checked again after the wait, because the injected delay
                         // may return later than requested.
