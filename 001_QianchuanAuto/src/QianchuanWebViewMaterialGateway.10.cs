@@ -237,7 +237,7 @@ namespace QianchuanAuto
                         return Task.FromResult(true);
                     }, CancellationToken.None, null, false);
             })).ConfigureAwait(false);
-            if (shared.Count(changed => changed) != (Volatile.Read(ref remoteHasTitle) == 0 ? 1 : 0)
+            if (shared.Count(changed => changed) != (Volatile.Read(ref remoteHasTitle) != 0 ? 1 : 0)
                 || Volatile.Read(ref prepared) > 1 || Volatile.Read(ref submitted) > 1)
             {
                 throw new Exception("OneCut 标题初始化未能防止并发重复提交");
