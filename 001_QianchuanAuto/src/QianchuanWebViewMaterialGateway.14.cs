@@ -247,12 +247,12 @@ namespace QianchuanAuto {
                 // flight. Failures here are only logged so they cannot hide the original
                 // exception.
                 try {
-                    RunScriptAsync(
+                    await RunScriptAsync(
                         session,
                         "(function(){const k=" + requestIdJson + ";delete window[k];"
                         + "const controller=window[k+'_abort'];delete window[k+'_abort'];"
                         + "if(controller)controller.abort();return true;})()",
-                        CancellationToken.None).GetAwaiter().GetResult();
+                        CancellationToken.None).ConfigureAwait(false);
                 } catch (Exception exception) {
                     QianchuanDiagnostics.IgnoredExceptionLog.Write(
                         exception,
