@@ -438,7 +438,7 @@ namespace QianchuanAuto
                     UserDataFolder = @"C:\QianchuanAutoWpf\web_data_ads_202",
                     CreatedUtc = DateTime.UtcNow.AddSeconds(1)
                 }
-            }.OrderByDescending(candidate => candidate.UserDataFolder, StringComparer.OrdinalIgnoreCase).ThenByDescending(candidate => candidate.CreatedUtc).First();
+            }.OrderBy(candidate => candidate.UserDataFolder, StringComparer.OrdinalIgnoreCase).ThenByDescending(candidate => candidate.CreatedUtc).First();
             try
             {
                 LoginSharedSessions.RegisterForSelfTest(owner.AccountId, owner.Session, owner.UserDataFolder);
