@@ -318,6 +318,7 @@ namespace QianchuanAuto
                         // the wait starts is not seen, so the wait can end in ADMISSION_TIMEOUT.
                         // The wait is at least 1000 ms even when the deadline is already close.
                         var entered = new TaskCompletionSource<bool>();
+                        if (string.Equals(currentUrl, expected, StringComparison.OrdinalIgnoreCase)) entered.TrySetResult(true);
                         EventHandler<CoreWebView2NavigationCompletedEventArgs> done = (sender, args) => entered.TrySetResult(args.IsSuccess);
                         webView.CoreWebView2.NavigationCompleted += done;
                         try { if (!await OneCutAsync.WaitAsync(entered.Task, cancellationToken, Math.Max(1000, (int)(deadline - DateTime.UtcNow).TotalMilliseconds)).ConfigureAwait(true) || !entered.Task.Result) throw new OneCutPlatformSessionStartingException("千川页面进入超时，已按平台后台生命周期继续恢复。", "ADMISSION_TIMEOUT"); }
@@ -351,6 +352,7 @@ namespace QianchuanAuto
                             mutationTimer.Interval = 50;
                             mutationTimer.Tick += delegate
                             {
+                                if (completion.Task.IsCompleted) { mutationTimer.Stop(); mutationTimer.Dispose(); return; }
                                 if (timer == null || mutationTimerRunning || DateTime.UtcNow >= deadline) return;
                                 queueBrowserRequestMutation();
                             };
@@ -485,10 +487,12 @@ namespace QianchuanAuto
                                     }
                                     catch { }
                                 }
-                                // Any state other than the literal "null" ends polling. If
-                                // SetReadResult refuses the state, the request is reported as
-                                // FRAME_RELEASED and the task ends with "null".
-                                if (state != "null")
+                                // A state that carries a response which is not pending ends
+                                // polling. If SetReadResult refuses the state, the request is
+                                // reported as FRAME_RELEASED and the task ends with "null".
+                                var stateRoot = DeserializeObject(DecodeScriptString(state));
+                                object stateResponse = Value(stateRoot, "response");
+                                if (stateResponse != null && !BooleanValue(Value(stateResponse as Dictionary<string, object>, "pending")))
                                 {
                                     timer.Stop();
                                     if (!SetReadResult(key, state)) failure = new OneCutPlatformSessionStartingException("千川页面正在恢复，未执行的请求已按释放流程重新排队。", "FRAME_RELEASED", false);
@@ -519,12 +523,11 @@ namespace QianchuanAuto
                         }
                         void queueRead()
                         {
-                            // queueRead sets readInProgress itself before starting the poll on the
-                            // thread pool. A second call in the meantime throws instead of
-                            // starting a parallel read.
+                            // queueRead starts the poll on the UI thread, and the poll sets
+                            // readInProgress itself. A second call in the meantime throws instead
+                            // of starting a parallel read.
                             if (readInProgress || timer == null || !timer.Enabled) throw new InvalidOperationException("千川断点读取尚未初始化。");
-                            readInProgress = true;
-                            Task.Run(readOnceAsync);
+                            readOnceAsync();
                         }
                     }
                     catch (Exception error)
