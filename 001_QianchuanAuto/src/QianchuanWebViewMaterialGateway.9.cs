@@ -70,15 +70,15 @@ namespace QianchuanAuto
                 };
             }
             // No product card matches the video, yet the plan already carries titled material, so
-            // the result is reported as bound with the plan's existing titles and not as a new
-            // submission.
+            // the result carries the plan's existing titles and is not reported as bound; the
+            // video still needs its submission.
             string materialId = ReadPlanLibraryMaterialId(detail, productIds, videoId, task.PlatformMaterialId);
             return new OneCutPlatformUploadResult
             {
                 PlatformVideoId = videoId,
                 PlatformMaterialId = materialId,
-                AlreadyExisted = true,
-                BindingConfirmed = true,
+                AlreadyExisted = false,
+                BindingConfirmed = false,
                 TitleDisposition = "existing_plan_titles",
                 TitleWarning = task.TitleWarning ?? string.Empty
             };
