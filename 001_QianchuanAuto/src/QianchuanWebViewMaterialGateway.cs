@@ -324,7 +324,7 @@ namespace QianchuanAuto
             }
             byte[] reportedMd5, uploaderMd5;
             try {
-                UploadSourceMd5Reader.Compute(task, task.Snapshot.SourcePath, out reportedMd5, out uploaderMd5);
+                UploadSourceMd5Reader.Compute(task, task.Snapshot != null ? task.Snapshot.SourcePath : uploadPath, out reportedMd5, out uploaderMd5);
             } catch (InvalidOperationException ex) when (ex.Message.StartsWith("UPLOAD_SOURCE_CHANGED", StringComparison.Ordinal)) { throw; }
             // An MD5 digest is exactly 16 bytes. Any other length means the source hash was not
             // computed, and the upload must not start with it.
@@ -353,12 +353,12 @@ namespace QianchuanAuto
             using (TransferLease _ = new TransferLease(context.Session, nativeTransferSessionId, MaxConcurrentFileUploadsPerAccount, cancellationToken))
             using (cancellationToken.Register(() => { uploader.TryCancel(); })) {
                 var upload = uploader.UploadFileAsync(nonceHex, reportedMd5, uploaderMd5, name, accountId: string.Empty, businessType: 0, resumeState: task.ResumeUploadState, readBytes: readUploadBytes, diagnostics: diagnostics, idempotencyNonce: idempotencyKey, intentHint: intentHint, transferSessionId: nativeTransferSessionId, accountBinding: session.AccessToken + "|" + session.FrameUrl + "|" + session.BusinessType.ToString(CultureInfo.InvariantCulture), authToken: session.AccessToken, uploadUrl: session.FrameUrl + "/janice/webcast/cloudshop/file_uploader/?biz_type=" + (session.BusinessType == 8 ? "PC85" : "PC" + session.AccountId), onProgress: percent => { if (cancellationToken.IsCancellationRequested) return; FriendlyOperation(progress, percent, 99); });
-            // The whole upload is bounded by scriptTimeoutMilliseconds, not by
-            // TransferTimeoutSeconds. If the delay finishes first, the uploader is asked to cancel
+            // The whole upload is bounded by TransferTimeoutSeconds for the source file size. If
+            // the delay finishes first, the uploader is asked to cancel
             // and the upload task's later exception is observed, so it is not raised as
             // unobserved.
-            Task firstOperation = await Task.WhenAny(upload, Task.Delay(scriptTimeoutMilliseconds, cancellationToken));
-            if (!ReferenceEquals(firstOperation, upload)) { try { await uploader.TryCancelAsync().ConfigureAwait(false); } catch(Exception ex){TestDiagnostics.Swallow("quick.material.transferred.composite.failed",ex);} finally { upload.IgnoreException(); } throw new TimeoutException("交互上传超时，请重试。"); }
+            Task firstOperation = await Task.WhenAny(upload, Task.Delay(TimeSpan.FromSeconds(TransferTimeoutSeconds(new FileInfo(uploadPath).Length)), cancellationToken));
+            if (!ReferenceEquals(firstOperation, upload)) { try { await uploader.TryCancelAsync().ConfigureAwait(false); } catch(Exception ex){TestDiagnostics.Swallow("quick.material.transferred.composite.failed",ex);} finally { upload.IgnoreException(); } cancellationToken.ThrowIfCancellationRequested(); throw new TimeoutException("交互上传超时，请重试。"); }
             string operationId;
             Dictionary<string, object> token;
             VodUploadResult result;
