@@ -128,7 +128,8 @@ namespace QianchuanAuto
                 return;
             }
             if (!Directory.Exists(sourceBox.Text)) { Log("素材文件夹不存在。"); return; }
-            // The output folder is created on demand; an empty path makes CreateDirectory throw.
+            // The output folder is created on demand; an empty path is reported and stops the run.
+            if (string.IsNullOrWhiteSpace(outputBox.Text)) { Log("请先选择输出文件夹。"); return; }
             if (!Directory.Exists(outputBox.Text)) Directory.CreateDirectory(outputBox.Text);
             var files = Directory.GetFiles(sourceBox.Text).Where(IsVideo).ToList();
             if (files.Count == 0) { Log("素材文件夹里没有可用视频。支持 mp4/mov/mkv/avi。"); return; }
@@ -170,7 +171,7 @@ namespace QianchuanAuto
                 string list = Path.Combine(temp, "list_" + i + ".txt");
                 // Concat demuxer lists quote each path in single quotes, writing an embedded quote
                 // as '\''.
-                File.WriteAllLines(list, segments.Select(f => "file '" + f.Replace("'", "'\\''") + "'"), System.Text.Encoding.UTF8);
+                File.WriteAllLines(list, segments.Select(f => "file '" + f.Replace("'", "'\\''") + "'"), new System.Text.UTF8Encoding(false));
                 // The second-resolution timestamp plus the index keeps names distinct within one
                 // run.
                 string output = Path.Combine(outputBox.Text, "混剪_" + DateTime.Now.ToString("yyyyMMdd_HHmmss") + "_" + i + ".mp4");
