@@ -261,8 +261,8 @@ namespace QianchuanAuto
                 // An item is matched by submission number, task number or reference record number.
                 // If nothing matches, the first non-empty item is used, so a detail response with
                 // unrelated items still yields a status.
-                if (Text(item, "submissionNo") == submissionNo || Text(item, "taskNo") == submissionNo || Text(item, "taskNo") == taskNo
-                    || Text(reference, "recordNo") == submissionNo || Text(reference, "recordNo") == taskNo)
+                if ((!string.IsNullOrEmpty(submissionNo) && (Text(item, "submissionNo") == submissionNo || Text(item, "taskNo") == submissionNo || Text(reference, "recordNo") == submissionNo))
+                    || (!string.IsNullOrEmpty(taskNo) && (Text(item, "taskNo") == taskNo || Text(reference, "recordNo") == taskNo)))
                 {
                     selectedItem = item;
                     break;
