@@ -143,9 +143,8 @@ namespace QianchuanAuto
             // their spend is small.
             AppendActionList(sb, "计划调整建议", rows.OrderByDescending(r => ActionPriority(r)).ThenByDescending(r => r.Spend).Take(12));
             AppendActionList(sb, "素材排行榜", rows.OrderByDescending(r => r.Roi).ThenByDescending(r => r.Conversions).Take(10));
-            // ProblemArea is dereferenced without a null fallback here, unlike the grouping in the
-            // diagnosis report.
-            AppendActionList(sb, "异常预警", rows.Where(r => r.SuggestedAction == "暂停计划" || r.ProblemArea.Contains("承接") || r.ProblemArea.Contains("预算")).OrderByDescending(r => r.Spend).Take(10));
+            // A null ProblemArea is treated as empty here, so it matches neither keyword.
+            AppendActionList(sb, "异常预警", rows.Where(r => r.SuggestedAction == "暂停计划" || (r.ProblemArea ?? string.Empty).Contains("承接") || (r.ProblemArea ?? string.Empty).Contains("预算")).OrderByDescending(r => r.Spend).Take(10));
 
             sb.AppendLine("明日预算分配");
             sb.AppendLine("- 60%给ROI达标且转化稳定的计划。");
