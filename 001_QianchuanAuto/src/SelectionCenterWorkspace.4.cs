@@ -29,7 +29,7 @@ namespace QianchuanAuto
                 // Messages from any other source are ignored, so a reply from a page that replaced
                 // the one captured at the start cannot complete this call.
                 if (!string.Equals(e.Source, source, StringComparison.Ordinal)) return;
-                string line = e.TryGetWebMessageAsString();
+                string line = e.WebMessageAsJson;
                 if (string.IsNullOrWhiteSpace(line)) return;
                 try
                 {
