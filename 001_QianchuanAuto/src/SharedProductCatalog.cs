@@ -105,7 +105,7 @@ namespace QianchuanAuto
                 sessionSlot = (sessionSlot ?? string.Empty).Trim();
                 try
                 {
-                    List<SharedShopRecord> indexed = ReadShopIndex(dataRoot);
+                    List<SharedShopRecord> indexed = File.Exists(ShopIndexPath(dataRoot)) ? (JsonSerializer().Deserialize<List<SharedShopRecord>>(File.ReadAllText(ShopIndexPath(dataRoot), Encoding.UTF8)) ?? new List<SharedShopRecord>()) : new List<SharedShopRecord>();
                     // A shop row is removed when any one supplied value matches its platform ID,
                     // ShopKey or session slot. Empty arguments never match, so calling with all
                     // three empty removes nothing from the index.
@@ -631,7 +631,7 @@ namespace QianchuanAuto
                     shops = JsonSerializer().Deserialize<List<SharedShopRecord>>(File.ReadAllText(path, Encoding.UTF8)) ?? new List<SharedShopRecord>();
                 }
             }
-            catch { shops.Clear(); }
+            catch { throw; }
             // Drops any existing row for the same shop before adding the new one, so each shop
             // identity has at most one row written by this path. The list is then ordered by the
             // most recent product sync.
