@@ -233,7 +233,7 @@ namespace QianchuanAuto
                 result = new SoftwareUpdateSnapshot(
                     value.Stage, value.Release, value.Message);
             }
-            catch (OperationCanceledException)
+            catch (OperationCanceledException) when (shutdown.IsCancellationRequested)
             {
                 lock (sync)
                 {
