@@ -473,9 +473,9 @@ namespace QianchuanAuto
         internal static SuperMixRecipe Build(SuperMixProduct p, System.Collections.Generic.List<SuperMixMedia> modules, SuperMixMedia intro,
             string taskId, string seed, int index, bool lowSpec, System.Collections.Generic.List<SuperMixAsset> assets)
         {
-            // Modules are put back into upload order, so the set key and the shot ordering do not
-            // depend on the shuffle.
-            modules = System.Linq.Enumerable.ToList(System.Linq.Enumerable.OrderBy(modules, x => p.videos.IndexOf(x)));
+            // In shot mode, modules are put back into upload order, so the shot ordering does not
+            // depend on the shuffle. Continuous mode keeps the order chosen by the caller.
+            if (p.shotLevel || p.cutMode == "scene") modules = System.Linq.Enumerable.ToList(System.Linq.Enumerable.OrderBy(modules, x => p.videos.IndexOf(x)));
             SuperMixRecipe r = new SuperMixRecipe { taskId = taskId, productId = p.id, seed = seed, index = index + 1, setKey = Key(modules),
                 target = p.target, lowSpec = lowSpec, fps = lowSpec ? 24 : 30, originalAudio = p.originalAudio, musicVolume = p.musicVolume };
             r.introDuration = intro == null ? 0 : intro.introSeconds;
@@ -487,6 +487,7 @@ namespace QianchuanAuto
             r.moduleIds = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Select(modules, x => x.id));
             SuperMixRandom tailRandom = new SuperMixRandom(seed + ":images");
             List<SuperMixMedia> random = tailRandom.Shuffle(System.Linq.Enumerable.Where(p.images, x => x.valid));
+            if (p.imageMode != "overlay") random = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Take(random, 5));
             List<SuperMixMedia> tails = p.imageMode == "tail" ? random : (p.imageMode == "hybrid" ? System.Linq.Enumerable.ToList(System.Linq.Enumerable.Take(random, 1)) : new System.Collections.Generic.List<SuperMixMedia>());
             if (p.shotLevel || p.cutMode == "scene")
             {
