@@ -685,7 +685,7 @@ namespace QianchuanAuto
         private static bool SameAdvertiser(UnifiedAdvertiserBindingRecord left, UnifiedAdvertiserBindingRecord right)
         {
             return string.Equals(AdvertiserIdentity(left), AdvertiserIdentity(right), StringComparison.OrdinalIgnoreCase)
-                || string.Equals(left == null ? string.Empty : left.SessionSlot, right == null ? string.Empty : right.SessionSlot, StringComparison.OrdinalIgnoreCase);
+                || (!string.IsNullOrWhiteSpace(left == null ? null : left.SessionSlot) && string.Equals(left.SessionSlot, right == null ? string.Empty : right.SessionSlot, StringComparison.OrdinalIgnoreCase));
         }
 
         private static UnifiedShopIdentityRecord CloneShop(UnifiedShopIdentityRecord source)
