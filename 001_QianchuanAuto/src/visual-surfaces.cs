@@ -37,9 +37,9 @@ internal static class OneCutVisualTheme {
     }
 
     internal static Font SectionHeadingFont() {
-        // Unlike the other helpers, this passes SectionHeadingSize to AppTheme without multiplying
+        // Like the other helpers, this passes SectionHeadingSize to AppTheme after multiplying
         // it by TypographyScale.
-        return AppTheme.WeightedFont(SectionHeadingSize, SectionHeadingWeight);
+        return WeightedFont(SectionHeadingSize, SectionHeadingWeight);
     }
 
     internal static Font TaskHeaderFont() {
