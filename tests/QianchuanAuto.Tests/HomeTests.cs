@@ -230,5 +230,35 @@ namespace QianchuanAuto.Tests
             Assert.False(result.AllSucceeded);
             Assert.Equal("本次同步：成功1家，失败或未完成1家，跳过0家。1家登录失效。", result.Message);
         }
+
+        private static DouyinBusinessSnapshot BusinessSnapshot(DateTime syncedAt, decimal gmv)
+        {
+            return new DouyinBusinessSnapshot { Gmv = gmv, Orders = 1, Spend = 1m, StatisticalPeriod = "Real", SyncedAt = syncedAt };
+        }
+
+        [Fact]
+        public void BusinessHistoryKeepsItsRecordsWhenASaveAfterPruningFails()
+        {
+            string path = Path.Combine(NewFolder(), "history.json");
+            DateTime now = DouyinBusinessDailyHistoryStore.ChinaNow();
+            var store = new DouyinBusinessDailyHistoryStore(path);
+            Assert.True(store.Upsert("1001", "店铺", BusinessSnapshot(now.AddDays(-100), 100m), now));
+            Assert.True(store.Upsert("1001", "店铺", BusinessSnapshot(now, 200m), now));
+            // The save cannot write its temp file; the later clock prunes the older day first.
+            Directory.CreateDirectory(path + ".tmp");
+            Assert.False(store.Upsert("1001", "店铺", BusinessSnapshot(now, 300m), now.AddDays(90)));
+            Assert.Equal(2, store.RecordCountForTests());
+            Assert.True(store.HasCompleteRecord("1001", now.AddDays(-100)));
+        }
+
+        [Fact]
+        public void BusinessHistoryLeavesAnUnreadableFileAsItIs()
+        {
+            string path = Path.Combine(NewFolder(), "history.json");
+            File.WriteAllText(path, "{\"records\":[");
+            var store = new DouyinBusinessDailyHistoryStore(path);
+            Assert.False(store.Upsert("1001", "店铺", BusinessSnapshot(DouyinBusinessDailyHistoryStore.ChinaNow(), 100m)));
+            Assert.Equal("{\"records\":[", File.ReadAllText(path));
+        }
     }
 }
