@@ -161,5 +161,27 @@ namespace QianchuanAuto.Tests
                 player.Close();
             }, 1000, 700, 120);
         }
+
+        [Fact]
+        public void CardTitlesKeepTheirStripAboveTheCardBody()
+        {
+            TestBrand.Ensure();
+            UiThread.Run(async owner =>
+            {
+                using (var page = new AiVideoStudioForm { TopLevel = false })
+                {
+                    owner.Controls.Add(page);
+                    page.Show();
+                    await Task.Delay(200);
+                    Func<Control, IEnumerable<Control>> all = null;
+                    all = parent => parent.Controls.Cast<Control>().SelectMany(child => new[] { child }.Concat(all(child)));
+                    Label[] titles = all(page).OfType<Label>().Where(label => label.Parent is CardPanel && label.Dock == DockStyle.Top && label.Height == 50).ToArray();
+                    Assert.NotEmpty(titles);
+                    foreach (Label title in titles)
+                        foreach (Control body in title.Parent.Controls.Cast<Control>().Where(child => child.Dock == DockStyle.Fill))
+                            Assert.True(body.Top >= title.Bottom, title.Text);
+                }
+            }, 1400, 900);
+        }
     }
 }
