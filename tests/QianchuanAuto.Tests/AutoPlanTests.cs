@@ -464,5 +464,22 @@ namespace QianchuanAuto.Tests
             Assert.True(AutoPlanMultiBatch.MustStop(new AutoPlanPacketResponse { HttpStatus = 429 }));
             Assert.False(AutoPlanMultiBatch.MustStop(FakeSession.Ok("{\"status_code\":0,\"data\":{\"note\":\"风险提示\"}}")));
         }
+
+        [Fact]
+        public void PageRuleTurnsAutoPauseAfterCreationOff()
+        {
+            var account = new AutoPlanAccountContext { ShopKey = "shop-a", ShopId = "7000000000000001", ShopName = "店铺A", SessionSlot = "slot-a", AdvertiserId = Advertiser };
+            UiThread.Start(() =>
+            {
+                using (var frame = new Form())
+                using (var page = new AutoPlanWorkspaceControl(dataRoot, Path.Combine(dataRoot, "jobs"), () => account, () => new List<AutoPlanStoreOption>(),
+                    key => false, () => Task.FromResult(true), () => Task.FromResult(true), (batch, progress, token) => Task.FromResult(0), null))
+                {
+                    UiThread.Install(frame);
+                    page.ExecuteWebCommandAsync("setRule", new Dictionary<string, object> { { "name", "autoPauseAfterCreation" }, { "value", false } }).GetAwaiter().GetResult();
+                    Assert.False((bool)((Dictionary<string, object>)page.BuildWebState()["rules"])["autoPauseAfterCreation"]);
+                }
+            });
+        }
     }
 }
