@@ -199,5 +199,40 @@ namespace QianchuanAuto.Tests
         {
             return parent.Controls.Cast<Control>().SelectMany(child => new[] { child }.Concat(All(child)));
         }
+
+        [Fact]
+        public void RestoredBrowserResumesPushingStateToThePage()
+        {
+            // Every hidden idle page is released (the machine's memory reading is below 100%).
+            ControlConsoleOptions options = ControlConsoleOptions.Current;
+            ControlConsoleOptions.Current = new ControlConsoleOptions { IdleMemoryThresholdPercent = 100, IdleRetainRecent = 0 };
+            string root = CreateCatalog();
+            try
+            {
+                UiThread.Run(async host =>
+                {
+                    var page = new DouyinAiGraphicCleanForm(1f, root, TestBrand.CloudBase + "/", () => Task.FromResult(true), () => "slot1", () => "示例小店", () => ShopKey,
+                        shop => new[] { "图文计划" }, shop => Task.FromResult(true), (shop, plan) => "1790000000000000001", shop => "1700000000000000", shop => "slot1",
+                        new QianchuanGraphicAtlasPublisher(slot => null).UploadAsync);
+                    using (var graphicHost = new DouyinAiGraphicWebHost(page))
+                    {
+                        host.Controls.Add(graphicHost);
+                        var lifetime = Get<UiPageLifetime>(graphicHost, "uiLifetime");
+                        DateTime hidden = DateTime.Now.AddYears(-1);
+                        lifetime.Evaluate(hidden);
+                        lifetime.Evaluate(hidden.AddHours(2));
+                        Assert.True(lifetime.Released);
+                        graphicHost.Show();
+                        graphicHost.ActivateForUser();
+                        Assert.True(Get<System.Windows.Forms.Timer>(graphicHost, "generationRefreshTimer").Enabled);
+                        for (int wait = 0; wait < 100 && !graphicHost.ShowingLegacy; wait++) await Task.Delay(50);
+                    }
+                }, 1200, 800, 120);
+            }
+            finally
+            {
+                ControlConsoleOptions.Current = options;
+            }
+        }
     }
 }
