@@ -234,5 +234,23 @@ namespace QianchuanAuto.Tests
                 ControlConsoleOptions.Current = options;
             }
         }
+
+        [Fact]
+        public void FinishingTextEditingTurnsTheCanvasEditModeOff()
+        {
+            WithPage(CreateCatalog(), async page =>
+            {
+                await SelectAnalyseAndPlanAsync(page);
+                await Call(page, "RunAiGraphicGenerationAsync", false);
+                page.GetType().GetMethod("ShowStage", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(page, new object[] { 2 });
+                object canvas = Get<object>(page, "editorCanvasView");
+                Button edit = All(page).OfType<Button>().Single(button => button.Text == "编辑文字");
+                edit.PerformClick();
+                Assert.Equal("完成编辑", edit.Text);
+                edit.PerformClick();
+                // Safe-area frames and layer drags belong to edit mode only.
+                Assert.False((bool)canvas.GetType().GetProperty("EditModeActive").GetValue(canvas));
+            });
+        }
     }
 }
