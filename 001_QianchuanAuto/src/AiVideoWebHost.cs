@@ -291,6 +291,8 @@ namespace QianchuanAuto
 
         private void WebViewProcessFailed(object sender, CoreWebView2ProcessFailedEventArgs e)
         {
+            webReady = false;
+            bridgeReady = false;
             FailToLegacy("AI视频网页浏览器进程异常，已切换到原版页面。");
         }
 
