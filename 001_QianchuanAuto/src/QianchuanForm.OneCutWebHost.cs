@@ -523,6 +523,8 @@ namespace QianchuanAuto
 
         private void WebViewProcessFailed(object sender, CoreWebView2ProcessFailedEventArgs e)
         {
+            webReady = false;
+            bridgeReady = false;
             FailToLegacy("一刀不剪新版页面浏览器进程异常，已切换到原版页面。");
         }
 
