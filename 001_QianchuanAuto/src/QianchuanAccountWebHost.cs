@@ -1073,6 +1073,8 @@ return {ready:ready&&(login||selector||workbench)&&contained,stage:login?'login'
         private void WebViewProcessFailed(object sender,
             CoreWebView2ProcessFailedEventArgs e)
         {
+            webReady = false;
+            bridgeReady = false;
             FailToLegacy("新版千川账户浏览器进程异常，已自动切换到原版账户页。");
         }
 
