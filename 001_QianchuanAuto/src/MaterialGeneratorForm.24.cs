@@ -590,6 +590,7 @@ namespace QianchuanAuto
             generationRecordsListPanel.SuspendLayout();
             try
             {
+                foreach (Control card in generationRecordsListPanel.Controls) DisposeGenerationRecordImages(card);
                 ClearMaterialCardsFromPanel(generationRecordsListPanel);
                 generationRecordsListPanel.Controls.Add(CreateHistoryLoadingCard("正在加载生成记录..."));
             }
