@@ -328,5 +328,25 @@ namespace QianchuanAuto.Tests
                 Call(page, "RefreshQianchuanImageUploadHistoryWorkspace", false);
             });
         }
+
+        /// <summary>Refreshing the upload queue and the upload history again disposes the rows they showed before.</summary>
+        [Fact]
+        public void RefreshedUploadListsDisposeTheirOldRows()
+        {
+            WithPage(page =>
+            {
+                Call(page, "EnsureMaterialUploadTabCreated");
+                Call(page, "EnsureMaterialUploadHistoryTabCreated");
+                Control[] lists = { Get<Control>(page, "qianchuanUploadWorkspaceQueuePanel"), Get<Control>(page, "qianchuanUploadHistoryListPanel") };
+                Call(page, "RefreshQianchuanImageUploadWorkspace");
+                Call(page, "RefreshQianchuanImageUploadHistoryWorkspace", false);
+                Control[] shown = lists.Select(list => list.Controls[0]).ToArray();
+                Call(page, "RefreshQianchuanImageUploadWorkspace");
+                Call(page, "RefreshQianchuanImageUploadHistoryWorkspace", false);
+                Assert.All(shown, row => Assert.True(row.IsDisposed));
+                return Task.FromResult(0);
+            });
+        }
+
     }
 }
