@@ -212,9 +212,9 @@ internal sealed partial class QianchuanWebViewMaterialGateway :
                 // error here is only logged so the original cancellation is rethrown.
                 try
                 {
-                    RunScriptAsync(session, "(function(){var s=window[" + CreateSerializer().Serialize(stateKey) +
+                    await RunScriptAsync(session, "(function(){var s=window[" + CreateSerializer().Serialize(stateKey) +
                         "];try{if(s&&s.uploader)s.uploader.cancel(s.fileKey);}catch(_){}return true;})()",
-                        CancellationToken.None).GetAwaiter().GetResult();
+                        CancellationToken.None).ConfigureAwait(false);
                 }
                 catch (Exception exception)
                 {
@@ -241,7 +241,7 @@ internal sealed partial class QianchuanWebViewMaterialGateway :
                         : "")
                     + "delete window[k];return true;})()";
 
-                RunScriptAsync(session, terminal, CancellationToken.None).GetAwaiter().GetResult();
+                await RunScriptAsync(session, terminal, CancellationToken.None).ConfigureAwait(false);
             }
             catch (Exception exception)
             {
