@@ -307,5 +307,23 @@ namespace QianchuanAuto.Tests
                 Assert.Equal(new[] { "_01.mp4", "_02.mp4" }, ((SuperMixOutput[])state["outputs"]).Select(o => o.path.Substring(o.path.Length - 7)));
             }
         }
+
+        [Fact]
+        public void SuperMixKeepsTheEarlyCutsOfAVideoWithManyCuts()
+        {
+            // The brightness jumps on two frames of every three: over a thousand cuts, whose
+            // ffmpeg log runs past 256 KB.
+            string video = Path.Combine(folder, "cuts.mp4");
+            Run("ffmpeg", "-nostdin -v error -y -f lavfi -i color=black:size=320x240:rate=25:duration=60,geq=lum='mod(N*97\\,256)':cb=128:cr=128 -c:v libx264 -pix_fmt yuv420p \"" + video + "\"");
+            using (var workspace = new SuperMixWorkspace(AppDomain.CurrentDomain.BaseDirectory, Path.Combine(folder, "super-mix")))
+            {
+                var item = (SuperMixProduct)typeof(SuperMixWorkspace).GetProperty("Selected", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(workspace);
+                Get<SuperMixProject>(workspace, "project").cacheDirectory = Path.Combine(folder, "cache");
+                workspace.AddVideos(item, new[] { video }, CancellationToken.None);
+                List<double> cuts = item.videos.Single().sceneCuts;
+                Assert.InRange(cuts.Count, 1000, 1500);
+                Assert.Equal(0.04, cuts.Min(), 3);
+            }
+        }
     }
 }
