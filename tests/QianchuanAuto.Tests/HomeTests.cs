@@ -260,5 +260,14 @@ namespace QianchuanAuto.Tests
             Assert.False(store.Upsert("1001", "店铺", BusinessSnapshot(DouyinBusinessDailyHistoryStore.ChinaNow(), 100m)));
             Assert.Equal("{\"records\":[", File.ReadAllText(path));
         }
+
+        [Fact]
+        public void DailyReportTakesRowsWithoutAProblemArea()
+        {
+            var account = new AccountSession { Name = "测试店铺" };
+            account.Rows.Add(new PlanRow { PlanId = "1", PlanName = "放量计划", Spend = 100m, Gmv = 300m, Roi = 3m, Conversions = 3, SuggestedAction = "加预算20%" });
+            string report = ReportBuilder.BuildDailyWeeklyReport(account, new ReportSettings { TargetRoi = 2m, TargetCpa = 50m });
+            Assert.Contains("- 复投：1条。", report);
+        }
     }
 }
