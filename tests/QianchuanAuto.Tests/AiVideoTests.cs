@@ -183,5 +183,15 @@ namespace QianchuanAuto.Tests
                 }
             }, 1400, 900);
         }
+
+        [Fact]
+        public void JobDetailOfARecordWithoutTaskNumberTakesItsOwnItem()
+        {
+            TestBrand.Ensure();
+            var detail = RenbetixVideoService.NormalizeHistoryDetail(Obj("items", new object[] {
+                Obj("item", Obj("state", "running")),
+                Obj("item", Obj("submissionNo", "s2", "state", "success")) }), "c2", "s2");
+            Assert.Equal("SUCCEEDED", detail["status"]);
+        }
     }
 }
