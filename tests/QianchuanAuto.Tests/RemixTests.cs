@@ -325,5 +325,18 @@ namespace QianchuanAuto.Tests
                 Assert.Equal(0.04, cuts.Min(), 3);
             }
         }
+
+        [Fact]
+        public void SuperMixContinuousPlanKeepsItsOrderAndAtMostFiveImages()
+        {
+            var item = new SuperMixProduct { shotLevel = false, imageMode = "tail", target = 10 };
+            foreach (string name in new[] { "a", "b" })
+                item.videos.Add(new SuperMixMedia { path = name + ".mp4", duration = 3, width = 1080, height = 1920, valid = true });
+            for (int i = 0; i < 6; i++) item.images.Add(new SuperMixMedia { path = i + ".png", valid = true, image = true });
+            List<SuperMixRecipe> recipes = SuperMixPlanner.Plan(item, "task", 2, true, new List<SuperMixAsset>());
+            // The one pair of clips is used twice, the second time in the other order.
+            Assert.NotEqual(recipes[0].moduleIds, recipes[1].moduleIds);
+            Assert.All(recipes, r => Assert.Equal(5, r.clips.Count(c => c.kind == "image")));
+        }
     }
 }
