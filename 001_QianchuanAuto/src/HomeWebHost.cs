@@ -385,6 +385,8 @@ namespace QianchuanAuto
 
         private void WebViewProcessFailed(object sender, CoreWebView2ProcessFailedEventArgs e)
         {
+            webReady = false;
+            bridgeReady = false;
             FailToLegacy("新版首页浏览器进程异常，已自动切换到原版首页。");
         }
 
