@@ -537,9 +537,9 @@ namespace QianchuanAuto
         // ffmpeg 镜头检测
         private List<double> DetectSceneCuts(string ffmpeg, string referencePath)
         {
-            // Frames whose scene-change score is above 0.28 are logged by showinfo. Their pts_time
-            // values are treated as cut points.
-            string args = "-i " + Quote(referencePath) + " -vf " + Quote("select='gt(scene,0.28)',showinfo") + " -an -f null -";
+            // Frames whose scene-change score is above 0.28 are printed to standard output, which
+            // is kept whole. Their pts_time values are treated as cut points.
+            string args = "-i " + Quote(referencePath) + " -vf " + Quote("select='gt(scene,0.28)',metadata=print:file=-") + " -an -f null -";
             string output = RunCapture(ffmpeg, args);
             var matches = Regex.Matches(output, @"pts_time:(\d+(?:\.\d+)?)");
             var cuts = new List<double>();
