@@ -2,7 +2,7 @@ using System.Threading.Tasks;
 
 namespace QianchuanAuto
 {
-    // The AI graphic page's share of the main window (抖音AI图文, issue 7).
+    // The AI graphic page's share of the main window (抖音AI图文).
     public sealed partial class MainForm
     {
         private DouyinAiGraphicWebHost aiGraphicPage;

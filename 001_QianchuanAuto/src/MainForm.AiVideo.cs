@@ -2,7 +2,7 @@ using System.IO;
 
 namespace QianchuanAuto
 {
-    // The AI video page's share of the main window (AI视频, issue 14).
+    // The AI video page's share of the main window (AI视频).
     public sealed partial class MainForm
     {
         private AiVideoWebHost aiVideoPage;

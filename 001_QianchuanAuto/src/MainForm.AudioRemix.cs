@@ -2,7 +2,7 @@ using System.IO;
 
 namespace QianchuanAuto
 {
-    // The audio remix page's share of the main window (混剪, issue 12).
+    // The audio remix page's share of the main window (混剪).
     public sealed partial class MainForm
     {
         private AudioRemixForm audioRemixForm;

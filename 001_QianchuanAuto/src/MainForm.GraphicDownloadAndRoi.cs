@@ -2,7 +2,7 @@ using System.IO;
 
 namespace QianchuanAuto
 {
-    // Pages of issue 15: graphic download (its upload targets come from the session layer) and the ROI calculator.
+    // The graphic download and ROI pages: graphic download (its upload targets come from the session layer) and the ROI calculator.
     public sealed partial class MainForm
     {
         private GraphicDownloadController graphicDownloadController;

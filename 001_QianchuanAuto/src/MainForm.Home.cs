@@ -7,7 +7,7 @@ using System.Windows.Forms;
 
 namespace QianchuanAuto
 {
-    // The home page's share of the main window (首页, issue 15): the native home inside the home
+    // The home page's share of the main window (首页): the native home inside the home
     // host, both fed from the signed-in stores and the daily business history.
     public sealed partial class MainForm
     {

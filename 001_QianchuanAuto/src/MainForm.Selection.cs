@@ -3,7 +3,7 @@ using System.Windows.Forms;
 
 namespace QianchuanAuto
 {
-    // The selection center page's share of the main window (选品中心, issue 11).
+    // The selection center page's share of the main window (选品中心).
     public sealed partial class MainForm
     {
         private const string OneCutPageKey = "one-cut";

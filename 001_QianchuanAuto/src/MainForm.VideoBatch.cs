@@ -2,7 +2,7 @@ using System.IO;
 
 namespace QianchuanAuto
 {
-    // The video batch (视频裂变) and video watermark pages' share of the main window (issue 13).
+    // The video batch (视频裂变) and video watermark pages' share of the main window.
     public sealed partial class MainForm
     {
         private VideoBatchWebHost videoBatchPage;
