@@ -89,7 +89,7 @@ namespace QianchuanAuto
 
 #if DORBEREL_LOGIN_POST_MESSAGE_BRIDGE
         // Earlier bridge: the page now receives through window.dorberelHostReceive (SendToWeb and
-        // BeginQaCaptureIfRequested in DorberelLoginForm.5.cs), so this copy is not built.
+        // BeginQaCaptureIfRequested in DorberelLoginForm.Authentication.cs), so this copy is not built.
         private async void SendToWeb(Dictionary<String, Object> payload)
         {
             try

@@ -561,7 +561,7 @@ namespace QianchuanAuto
         }
 
 #if DORBEREL_LOGIN_EMAIL_GATE_DISPATCHER
-        // Earlier email-gate dispatcher; the full dispatcher in DorberelLoginForm.3.cs is the one
+        // Earlier email-gate dispatcher; the full dispatcher in DorberelLoginForm.Messages.cs is the one
         // attached to the page, so this copy is not built.
         /// <summary>
         /// This is an async void event handler. Every failure is logged here and never rethrown to
