@@ -311,7 +311,7 @@ namespace QianchuanAuto
         }
 
         // A second copy of the web command dispatcher (other command names, other helpers); the
-        // surface and the manual refresh queue call the one in AutoPlanWorkspaceControl.12.cs.
+        // surface and the manual refresh queue call the one in AutoPlanWorkspaceControl.WebCommands.cs.
 #if AUTO_PLAN_WEB_COMMANDS_V2
         /// <summary>
         /// Web commands dispatch on the UI thread only; an unknown command name throws rather than
