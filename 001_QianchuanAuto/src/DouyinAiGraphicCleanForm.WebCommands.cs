@@ -17,7 +17,7 @@ namespace QianchuanAuto
 {
 	internal sealed partial class DouyinAiGraphicCleanForm : Form
 	{
-#if false // duplicate; built copy in .40.cs
+#if false // duplicate; built copy in .ProductInput.cs
 	internal async Task<bool> WebSelectProductAsync(string identity)
 		{
 			IList<SharedProductRecord> products = SharedProductLibrary.Load();
@@ -35,7 +35,7 @@ namespace QianchuanAuto
 			return selectedSharedProduct != null && string.Equals(selectedSharedProduct.Identity, product.Identity, StringComparison.OrdinalIgnoreCase);
 		}
 #endif
-#if false // another object model; callers use WebSelectProductAsync (.40.cs)
+#if false // another object model; callers use WebSelectProductAsync (.ProductInput.cs)
 		internal async Task<bool> WebSelectProductInputAsync(string input)
 		{
 			IList<SharedProductRecord> products = SharedProductLibrary.Load();
@@ -54,7 +54,7 @@ namespace QianchuanAuto
 			return Task.FromResult(selectedSharedProduct != null && string.Equals(ProductIdentity(selectedSharedProduct), ProductIdentity(product), StringComparison.OrdinalIgnoreCase));
 		}
 
-#if false // another object model; callers use ReadbackRefreshGraphicCatalogAsync (.41.cs)
+#if false // another object model; callers use ReadbackRefreshGraphicCatalogAsync (.WorkflowAdvance.cs)
 	internal async Task<bool> WebSyncProductsAsync()
 		{
 			string account = QianchuanPublisherWebForm.CurrentQianchuanAccountKeyForViewer();
@@ -498,7 +498,7 @@ namespace QianchuanAuto
 			sharedProductUiImages.Clear();
 		}
 
-#if false // uncalled variant of the goal section; the built one is in .6.cs (RoundedButton goal cards)
+#if false // uncalled variant of the goal section; the built one is in .IntegratedProductLibrary.cs (RoundedButton goal cards)
 		private Control BuildCombinedContentPlanStage()
 		{
 			TableLayoutPanel root = CreateFiveStepPage(74, 2, 24);

@@ -308,7 +308,7 @@ namespace QianchuanAuto
             finally { gate.Release(); }
         }
 #endif
-#if false // duplicate; built copy in .43.cs
+#if false // duplicate; built copy in .AiGeneration.cs
         private async Task DeliverAiGraphicJobAsync(QianchuanImageGenerationResult result, IList<int> pages, CancellationToken token)
         {
             // The semaphore is disposed only after every queued task has been awaited, because
@@ -620,7 +620,7 @@ namespace QianchuanAuto
             return catalog;
         }
 #endif
-#if false // another object model; callers use WebPrepareMusicPreservingAsync (.45.cs)
+#if false // another object model; callers use WebPrepareMusicPreservingAsync (.MusicPreview.cs)
         internal async Task<AiGraphicMusicSelection> WebMusicPreviewAsync(string id, string shop, string productKey)
         {
             if (atlasUploadInProgress || !MusicContextMatches(shop, productKey) || !AiGraphicMusicProtocol.ValidId(id))

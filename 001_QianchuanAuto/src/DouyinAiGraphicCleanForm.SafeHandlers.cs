@@ -153,7 +153,7 @@ namespace QianchuanAuto
                 ShowAiWorkflowStatus("项目仍保留在草稿箱，可随时继续。");
         }
 
-#if false // uncalled variant of OpenAiGraphicDraftBox (.4.cs), written against another form
+#if false // uncalled variant of OpenAiGraphicDraftBox (.DraftBox.cs), written against another form
         private void ShowDraftCenter()
         {
             using (Form dialog = new Form())
@@ -257,7 +257,7 @@ namespace QianchuanAuto
         }
 #endif
 
-#if false // export button handler; the export (.22.cs) rests on another object model
+#if false // export button handler; the export (.PublishExport.cs) rests on another object model
         /// <summary>
         /// An async void event handler cannot pass exceptions to a caller, so they are logged here
         /// instead of reaching the UI thread.

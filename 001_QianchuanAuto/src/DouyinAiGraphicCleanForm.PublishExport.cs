@@ -105,7 +105,7 @@ namespace QianchuanAuto
 			return StartAiGraphicAtlasUploadAsync(webSelection);
 		}
 
-#if false // duplicate; built copy in .44.cs
+#if false // duplicate; built copy in .AtlasUpload.cs
 		private async Task StartAiGraphicAtlasUploadAsync(
 			AiGraphicAtlasUploadSelection webSelection = null)
 		{
@@ -480,7 +480,7 @@ namespace QianchuanAuto
 			}
 		}
 
-#if false // duplicate; built copy in .44.cs
+#if false // duplicate; built copy in .AtlasUpload.cs
 		private async Task<AiGraphicAtlasPackage> PrepareAiGraphicAtlasPackageAsync(
 			string title,
 			string description,

@@ -67,7 +67,7 @@ internal sealed partial class DouyinAiGraphicCleanForm : Form
         publishExportButton.BorderColor = AppTheme.Primary;
         publishExportButton.HoverBackColor = Color.FromArgb(246, 250, 255);
         publishExportButton.Visible = false;
-#if false // the export package rests on another object model (.22.cs ExportAiGraphicPublishPackageAsync, excluded)
+#if false // the export package rests on another object model (.PublishExport.cs ExportAiGraphicPublishPackageAsync, excluded)
         publishExportButton.Click += async delegate { await AppendPublishOutputAsync(); };
 #endif
         bottomLayout.Controls.Add(publishExportButton, 2, 0);

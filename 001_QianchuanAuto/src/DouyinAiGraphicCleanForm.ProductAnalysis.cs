@@ -198,7 +198,7 @@ namespace QianchuanAuto
             UpdateAiActionAvailability();
         }
 
-#if false // duplicate; built copy in .42.cs
+#if false // duplicate; built copy in .CreativePlan.cs
         /// <summary>
         /// The wrapper refreshes resolved state, the profile UI and the footer buttons even when
         /// the run returns early, for example when it is already in progress or no product is
@@ -219,7 +219,7 @@ namespace QianchuanAuto
         }
 #endif
 
-#if false // duplicate; built copy in .41.cs
+#if false // duplicate; built copy in .WorkflowAdvance.cs
         private async System.Threading.Tasks.Task<bool> RunAiGraphicProductAnalysisAsync(bool force)
         {
             // This is a re-entrancy guard. A second click while an analysis runs returns false
@@ -398,7 +398,7 @@ namespace QianchuanAuto
             return roles[Math.Max(0, Math.Min(roles.Count - 1, index))];
         }
 
-#if false // duplicate; built copy in .42.cs
+#if false // duplicate; built copy in .CreativePlan.cs
         private async System.Threading.Tasks.Task<bool> EnsureAiGraphicCreativePlanAsync(bool force)
         {
             if (selectedSharedProduct == null || aiGraphicProductAnalysis == null || aiGraphicClassification == null)
@@ -431,7 +431,7 @@ namespace QianchuanAuto
         }
 #endif
 
-#if false // duplicate; built copy in .42.cs
+#if false // duplicate; built copy in .CreativePlan.cs
         private async System.Threading.Tasks.Task<bool> RunAiGraphicCreativePlanAsync(bool force, string signature)
         {
             // The flags are set before the await so that the retry and category controls are

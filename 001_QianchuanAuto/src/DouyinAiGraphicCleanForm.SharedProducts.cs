@@ -286,7 +286,7 @@ namespace QianchuanAuto
                 sharedProductFilterEmptyLabel.Size = new Size(usableWidth, cardHeight);
         }
 
-#if false // duplicate; built copy in .40.cs
+#if false // duplicate; built copy in .ProductInput.cs
         /// <summary>
         /// The selected product comes from the card that is both visible and checked. A checked
         /// card hidden by the filter is ignored.
@@ -439,7 +439,7 @@ namespace QianchuanAuto
             }
         }
 
-#if false // duplicate; built copy in .40.cs
+#if false // duplicate; built copy in .ProductInput.cs
         private async Task UpdateSelectedSharedProductWithConfirmationAsync(SharedProductRecord product)
         {
             if (product == null)

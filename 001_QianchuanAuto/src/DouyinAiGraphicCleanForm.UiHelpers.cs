@@ -490,7 +490,7 @@ internal sealed partial class DouyinAiGraphicCleanForm
 
     private async Task RefreshGraphicCatalogCoreAsync()
     {
-#if false // another object model; the catalogue snapshot is read by LoadProductsAndShops (.34.cs)
+#if false // another object model; the catalogue snapshot is read by LoadProductsAndShops (.DeliveryAndMusic.cs)
         // Reading records runs off the UI thread. The UI lists below are filled after the await,
         // on the calling context.
         var result = await Task.Run(() =>
@@ -531,7 +531,7 @@ internal sealed partial class DouyinAiGraphicCleanForm
 
     private async Task ScanGraphicRecoveryAsync()
     {
-#if false // another object model; the recoverable draft is found by FindRecoverableDraftPath (.34.cs)
+#if false // another object model; the recoverable draft is found by FindRecoverableDraftPath (.DeliveryAndMusic.cs)
         // Short delay before the scan, with a disposal check after it.
         await Task.Delay(650);
         if (IsDisposed)
