@@ -78,7 +78,7 @@ internal sealed partial class ShopBrowserHost : IDisposable
 
     // A pool-controller variant of ShopBrowserHost (string modes, a diagnostics purpose, fixed
     // addresses) that the rest of the class does not use; the class builds the copies in
-    // ShopBrowserHost.3.cs and ShopBrowserHost.4.cs instead.
+    // ShopBrowserHost.PageInitialization.cs and ShopBrowserHost.PageVerification.cs instead.
 #if SHOP_BROWSER_POOL_CONTROLLER
     private async Task RestorePoolSessionCookiesAsync(Page page)
     {
@@ -519,7 +519,7 @@ internal sealed partial class ShopBrowserHost : IDisposable
 
     // A pool-controller variant of ShopBrowserHost (string modes, a diagnostics purpose, fixed
     // addresses) that the rest of the class does not use; the class builds the copies in
-    // ShopBrowserHost.3.cs and ShopBrowserHost.4.cs instead.
+    // ShopBrowserHost.PageInitialization.cs and ShopBrowserHost.PageVerification.cs instead.
 #if SHOP_BROWSER_POOL_CONTROLLER
     private async Task<CoreWebView2Environment> CreateEnvironmentAsync(
         EnvironmentRecord record, int port, EnvironmentRecord predecessor)
@@ -622,7 +622,7 @@ internal sealed partial class ShopBrowserHost : IDisposable
 
     // A pool-controller variant of ShopBrowserHost (string modes, a diagnostics purpose, fixed
     // addresses) that the rest of the class does not use; the class builds the copies in
-    // ShopBrowserHost.3.cs and ShopBrowserHost.4.cs instead.
+    // ShopBrowserHost.PageInitialization.cs and ShopBrowserHost.PageVerification.cs instead.
 #if SHOP_BROWSER_POOL_CONTROLLER
     private async Task<WebView2> InitializePageAsync(Page page, ShopBrowserMode? modeOverride,
         bool profileMaintenance)
@@ -824,7 +824,7 @@ internal sealed partial class ShopBrowserHost : IDisposable
 
     // A pool-controller variant of ShopBrowserHost (string modes, a diagnostics purpose, fixed
     // addresses) that the rest of the class does not use; the class builds the copies in
-    // ShopBrowserHost.3.cs and ShopBrowserHost.4.cs instead.
+    // ShopBrowserHost.PageInitialization.cs and ShopBrowserHost.PageVerification.cs instead.
 #if SHOP_BROWSER_POOL_CONTROLLER
     private async Task VerifyWhenReadyAsync(Page page)
     {
