@@ -306,7 +306,7 @@ namespace QianchuanAuto
             wake.Set();
         }
 
-#if ONECUT_PLANS_SESSION_CHECK // Duplicates of CheckUploadSessionAsync/CheckUploadSessionCoreAsync in .7.cs (the copy the callers use).
+#if ONECUT_PLANS_SESSION_CHECK // Duplicates of CheckUploadSessionAsync/CheckUploadSessionCoreAsync in .ProgressAndSessionCheck.cs (the copy the callers use).
         public async Task<OneCutUploadSessionCheckResult> CheckUploadSessionAsync(OneCutBackgroundBatchRequest request,
                                                                                    CancellationToken cancellationToken)
         {
