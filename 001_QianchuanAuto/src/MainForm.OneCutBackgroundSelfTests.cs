@@ -8,7 +8,7 @@ namespace QianchuanAuto
 {
     internal static partial class OneCutBackgroundSelfTests
     {
-#if ONECUT_BARRIER_COPY // ConfirmAndBindAsync is built from OneCutBackgroundSelfTests.12.cs.
+#if ONECUT_BARRIER_COPY // ConfirmAndBindAsync is built from OneCutBackgroundSelfTests.FakeGateways.cs.
         private sealed partial class ConfirmationBarrierGateway : IOneCutPlatformMaterialGateway
         {
             public async Task<OneCutPlatformUploadResult> ConfirmAndBindAsync(OneCutBackgroundMaterialTask task, OneCutPlatformUploadResult upload, CancellationToken token)
