@@ -1056,7 +1056,7 @@ namespace QianchuanAuto
         /// The method runs on a pool thread. Each step first tries to move the row to its next
         /// state, and the run stops when that state change is refused.
         /// </summary>
-#if ONECUT_SESSION_TASK_MODEL // RunTaskAsync/RetryTask for another task model; the page runs the copies in .12.cs.
+#if ONECUT_SESSION_TASK_MODEL // RunTaskAsync/RetryTask for another task model; the page runs the copies in .TaskRun.cs.
         private async Task RunTaskAsync(OneCutTaskItem item, SemaphoreSlim limiter, bool uploadAfterDownload = false)
         {
             await limiter.WaitAsync();

@@ -362,7 +362,7 @@ namespace QianchuanAuto
             return task == null ? string.Empty : task.Title;
         }
 
-#if ONECUT_REAL_BROWSER_COMMANDS // Another command set (real-browser API); the page dispatches through ProcessWebMessageAsync (.14.cs).
+#if ONECUT_REAL_BROWSER_COMMANDS // Another command set (real-browser API); the page dispatches through ProcessWebMessageAsync (.WebMessages.cs).
         internal async Task ExportTaskDiagnosticsAsync()
         {
             try
