@@ -16,7 +16,7 @@ namespace QianchuanAuto
 {
     internal sealed partial class MaterialGeneratorForm
     {
-#if false // foreign fragment (history-entry generator model); the retry of the job model is in MaterialGeneratorForm.GapsA.cs
+#if false // foreign fragment (history-entry generator model); the retry of the job model is in MaterialGeneratorForm.FieldsAndHelpers.cs
         private async System.Threading.Tasks.Task RetrySingleGenerationSlot(int slot)
         {
             if (slot < 0 || currentHistoryEntry == null || currentHistoryEntry.ImageUrls == null)
