@@ -304,28 +304,28 @@ namespace QianchuanAuto
                 cancellationToken.ThrowIfCancellationRequested();
                 // Names are two-digit and one-based, e.g. page index 0 becomes 01.png and index 9
                 // becomes 10.png. Invariant culture keeps the digits ASCII.
-                string text = Path.Combine(imageDirectory, (i + 1).ToString("00", CultureInfo.InvariantCulture) + ".png");
+                string imagePath = Path.Combine(imageDirectory, (i + 1).ToString("00", CultureInfo.InvariantCulture) + ".png");
                 // An existing file is rewritten only when its SHA-256 differs from the new render.
                 // Identical files keep their timestamps on a retry.
-                bool flag2 = !File.Exists(text);
-                if (!flag2)
+                bool needsWrite = !File.Exists(imagePath);
+                if (!needsWrite)
                 {
-                    using (SHA256 sHA = SHA256.Create())
+                    using (SHA256 sha256 = SHA256.Create())
                     {
-                        byte[] array = sHA.ComputeHash(renderedPages[i]);
-                        using (FileStream inputStream = new FileStream(text, FileMode.Open, FileAccess.Read, FileShare.Read))
+                        byte[] renderedHash = sha256.ComputeHash(renderedPages[i]);
+                        using (FileStream inputStream = new FileStream(imagePath, FileMode.Open, FileAccess.Read, FileShare.Read))
                         {
-                            flag2 = !array.SequenceEqual(sHA.ComputeHash(inputStream));
+                            needsWrite = !renderedHash.SequenceEqual(sha256.ComputeHash(inputStream));
                         }
                     }
                 }
 
-                if (flag2)
+                if (needsWrite)
                 {
-                    File.WriteAllBytes(text, renderedPages[i]);
+                    File.WriteAllBytes(imagePath, renderedPages[i]);
                 }
 
-                imageFiles.Add(text);
+                imageFiles.Add(imagePath);
             }
 
             DouyinAiGraphicCleanForm.AiGraphicAtlasPackage package = new DouyinAiGraphicCleanForm.AiGraphicAtlasPackage();
@@ -355,28 +355,28 @@ namespace QianchuanAuto
             public string Write()
             {
                 Directory.CreateDirectory(packageDirectory);
-                string text = Path.Combine(packageDirectory, "images");
-                Directory.CreateDirectory(text);
+                string imageDirectory = Path.Combine(packageDirectory, "images");
+                Directory.CreateDirectory(imageDirectory);
                 for (int i = 0; i < pageStates.Count; i++)
                 {
                     // Pages beyond the definitions list get a generic file name instead of
                     // throwing.
-                    string text2 = i < definitions.Count ? definitions[i][0] : "图文页";
+                    string pageName = i < definitions.Count ? definitions[i][0] : "图文页";
                     // This uses the current culture for the number, unlike the layer folder name
                     // below, which uses invariant culture.
-                    string fileName = (i + 1).ToString("00") + "_" + DouyinAiGraphicCleanForm.SafePublishFileName(text2) + ".png";
+                    string fileName = (i + 1).ToString("00") + "_" + DouyinAiGraphicCleanForm.SafePublishFileName(pageName) + ".png";
                     using (Bitmap bitmap = DouyinAiGraphicCleanForm.EditorPosterCanvas.RenderStateToBitmap(pageStates[i], outputSize))
                     {
-                        bitmap.Save(Path.Combine(text, fileName), ImageFormat.Png);
+                        bitmap.Save(Path.Combine(imageDirectory, fileName), ImageFormat.Png);
                     }
 
-                    string text3 = Path.Combine(packageDirectory, "layers", (i + 1).ToString("00", CultureInfo.InvariantCulture));
-                    Directory.CreateDirectory(text3);
-                    DouyinAiGraphicCleanForm.SaveExportLayerImage(pageStates[i].BackgroundImage, Path.Combine(text3, "background.png"));
-                    DouyinAiGraphicCleanForm.SaveExportLayerImage(pageStates[i].ProductImage, Path.Combine(text3, "product.png"));
-                    DouyinAiGraphicCleanForm.SaveExportLayerImage(pageStates[i].DecorationImage, Path.Combine(text3, "decoration.png"));
+                    string layerDirectory = Path.Combine(packageDirectory, "layers", (i + 1).ToString("00", CultureInfo.InvariantCulture));
+                    Directory.CreateDirectory(layerDirectory);
+                    DouyinAiGraphicCleanForm.SaveExportLayerImage(pageStates[i].BackgroundImage, Path.Combine(layerDirectory, "background.png"));
+                    DouyinAiGraphicCleanForm.SaveExportLayerImage(pageStates[i].ProductImage, Path.Combine(layerDirectory, "product.png"));
+                    DouyinAiGraphicCleanForm.SaveExportLayerImage(pageStates[i].DecorationImage, Path.Combine(layerDirectory, "decoration.png"));
                     // The JSON is written as UTF-8 without a BOM, like the text files below.
-                    File.WriteAllText(Path.Combine(text3, "layers.json"), DouyinAiGraphicCleanForm.DraftJsonSerializer().Serialize(DouyinAiGraphicCleanForm.BuildExportLayerConfig(pageStates[i], outputSize, i, owner.HasIndependentLayerAssets(i))), new UTF8Encoding(false));
+                    File.WriteAllText(Path.Combine(layerDirectory, "layers.json"), DouyinAiGraphicCleanForm.DraftJsonSerializer().Serialize(DouyinAiGraphicCleanForm.BuildExportLayerConfig(pageStates[i], outputSize, i, owner.HasIndependentLayerAssets(i))), new UTF8Encoding(false));
                 }
 
                 File.WriteAllText(Path.Combine(packageDirectory, "01_标题文案.txt"), title ?? string.Empty, new UTF8Encoding(false));

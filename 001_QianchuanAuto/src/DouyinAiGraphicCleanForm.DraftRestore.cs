@@ -132,9 +132,9 @@ namespace QianchuanAuto
         {
             if (product == null)
                 return "未命名 AI 图文项目";
-            string str1 = string.IsNullOrWhiteSpace(product.Name) ? "未命名商品" : product.Name;
-            string str2 = string.IsNullOrWhiteSpace(product.ShopName) ? "未命名店铺" : product.ShopName;
-            return str1 + " · " + str2;
+            string productName = string.IsNullOrWhiteSpace(product.Name) ? "未命名商品" : product.Name;
+            string shopName = string.IsNullOrWhiteSpace(product.ShopName) ? "未命名店铺" : product.ShopName;
+            return productName + " · " + shopName;
         }
 
         private bool RestoreDraftProject(string projectPath, bool recoveredFromCrash)
@@ -302,12 +302,12 @@ namespace QianchuanAuto
                 // The stage is set to -1 so ShowStage treats the target stage as a change and
                 // redraws it.
                 this.currentStage = -1;
-                int num = MapDraftStageToCurrentWorkflow(draftProject.SchemaVersion, draftProject.CurrentStage);
+                int stage = MapDraftStageToCurrentWorkflow(draftProject.SchemaVersion, draftProject.CurrentStage);
                 // Until every page has an image, the workflow may not go past stage 1, even if the
                 // draft was saved at a later stage.
                 if (this.aiGenerationCompletedCount < this.generationPageCount)
-                    num = Math.Min(1, num);
-                this.ShowStage(num);
+                    stage = Math.Min(1, stage);
+                this.ShowStage(stage);
                 this.UpdateAiProfileUi();
                 this.UpdateAiGenerationUi();
                 this.pendingRecoveryProjectPath = string.Empty;
@@ -333,12 +333,12 @@ namespace QianchuanAuto
             this.DisposeGeneratedPreviewImages();
             this.aiGeneratedImageUrls.Clear();
             string directoryName = Path.GetDirectoryName(projectPath);
-            foreach (string str in project.GeneratedImageFiles ?? new List<string>())
+            foreach (string relativePath in project.GeneratedImageFiles ?? new List<string>())
             {
                 Image image = null;
                 try
                 {
-                    string path = string.IsNullOrWhiteSpace(str) ? string.Empty : Path.Combine(directoryName, str);
+                    string path = string.IsNullOrWhiteSpace(relativePath) ? string.Empty : Path.Combine(directoryName, relativePath);
                     if (File.Exists(path))
                     {
                         // Each image is copied into a new Bitmap and the file-backed image is
@@ -360,8 +360,8 @@ namespace QianchuanAuto
                 // stay aligned with page indices.
                 this.aiGeneratedPreviewImages.Add(image);
             }
-            foreach (string str in project.GeneratedImageUrls ?? new List<string>())
-                this.aiGeneratedImageUrls.Add(str ?? string.Empty);
+            foreach (string url in project.GeneratedImageUrls ?? new List<string>())
+                this.aiGeneratedImageUrls.Add(url ?? string.Empty);
             // URLs are padded with empty strings until they are at least as many as the images, so
             // every image index has a URL entry.
             while (this.aiGeneratedImageUrls.Count < this.aiGeneratedPreviewImages.Count)
@@ -378,12 +378,12 @@ namespace QianchuanAuto
         private static void LoadDraftLayerImageList(string projectDirectory, IEnumerable<string> relativePaths, IList<Image> destination)
         {
             destination.Clear();
-            foreach (string str in relativePaths ?? Enumerable.Empty<string>())
+            foreach (string relativePath in relativePaths ?? Enumerable.Empty<string>())
             {
                 Image image = null;
                 try
                 {
-                    string path = string.IsNullOrWhiteSpace(str) ? string.Empty : Path.Combine(projectDirectory, str);
+                    string path = string.IsNullOrWhiteSpace(relativePath) ? string.Empty : Path.Combine(projectDirectory, relativePath);
                     if (File.Exists(path))
                     {
                         using (Image original = Image.FromFile(path))
@@ -545,8 +545,8 @@ namespace QianchuanAuto
                     };
                 }
                 // visual_system is read only from the first brief that gets added.
-                if (result.Briefs.Count == 0 && dictionary.TryGetValue("visual_system", out object obj))
-                    result.VisualSystemJson = serializer.Serialize(obj);
+                if (result.Briefs.Count == 0 && dictionary.TryGetValue("visual_system", out object visualSystem))
+                    result.VisualSystemJson = serializer.Serialize(visualSystem);
                 // The style name comes from the project's recommended style once, unless it is
                 // already set.
                 if (string.IsNullOrWhiteSpace(result.StyleName))

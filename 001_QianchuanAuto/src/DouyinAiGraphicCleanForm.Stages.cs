@@ -241,8 +241,8 @@ internal sealed partial class DouyinAiGraphicCleanForm : Form
             // The old Font is disposed only after the new one is assigned, so the control never
             // holds a disposed font. Each call to ShowStage creates fresh fonts, so skipping the
             // dispose would leak GDI handles.
-            Font ddf = draftButton.Font; draftButton.Font = ScaledFont(currentStage >= 2 ? 10 : (productWorkspace ? 9.5f : 13), FontStyle.Bold); if (ddf != null) { ddf.Dispose(); }
-            Font npf = nextButton.Font; nextButton.Font = ScaledFont(currentStage >= 2 ? 10 : (productWorkspace ? 11.5f : 13), FontStyle.Bold); if (npf != null) { npf.Dispose(); }
+            Font oldDraftFont = draftButton.Font; draftButton.Font = ScaledFont(currentStage >= 2 ? 10 : (productWorkspace ? 9.5f : 13), FontStyle.Bold); if (oldDraftFont != null) { oldDraftFont.Dispose(); }
+            Font oldNextFont = nextButton.Font; nextButton.Font = ScaledFont(currentStage >= 2 ? 10 : (productWorkspace ? 11.5f : 13), FontStyle.Bold); if (oldNextFont != null) { oldNextFont.Dispose(); }
         }
         // One label per stage, indexed by currentStage, which is always 0..3 here. Example: with
         // generationPageCount = 6, stage 0 reads "下一步：生成6张图文  〉".
