@@ -99,9 +99,9 @@ namespace QianchuanAuto
                     Shop = shop, AdvertiserId = advertiser,
                     PreviewUrl = PreviewUrl(Text(item, source == "mine" ? "audioUrl" : "url")) });
             }
-            var page0 = data.TryGetValue("pageInfo", out value) ? value as Dictionary<string, object> : null;
+            var pageInfo = data.TryGetValue("pageInfo", out value) ? value as Dictionary<string, object> : null;
             // A missing pageInfo or a hasMore other than "true" (any case) means no further pages.
-            catalog.HasMore = string.Equals(Text(page0, "hasMore"), "true", StringComparison.OrdinalIgnoreCase);
+            catalog.HasMore = string.Equals(Text(pageInfo, "hasMore"), "true", StringComparison.OrdinalIgnoreCase);
             return catalog;
         }
 

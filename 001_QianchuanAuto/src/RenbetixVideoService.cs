@@ -457,9 +457,9 @@ namespace QianchuanAuto
                     if (Number(result, "written") != offset) throw new InvalidOperationException("服务器素材上传进度异常，请重新上传。");
                 }
             }
-            var result2 = Map(await ReplayUploadAsync("upload-finish", Obj("token", token)));
-            lock (sync) { materials.Add(result2); SaveList("materials.json", materials); }
-            return result2;
+            var material = Map(await ReplayUploadAsync("upload-finish", Obj("token", token)));
+            lock (sync) { materials.Add(material); SaveList("materials.json", materials); }
+            return material;
         }
 
         private async Task<object> ReplayUploadAsync(string action, Dictionary<string, object> payload)
