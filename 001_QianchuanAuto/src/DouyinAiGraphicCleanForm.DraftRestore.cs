@@ -311,7 +311,7 @@ namespace QianchuanAuto
                 this.UpdateAiProfileUi();
                 this.UpdateAiGenerationUi();
                 this.pendingRecoveryProjectPath = string.Empty;
-                this.ShowAiWorkflowStatus(recoveredFromCrash ? "已恢复异常项目：保留了 " + (object)this.aiGenerationCompletedCount + " / " + (object)this.generationPageCount + " 张，点击“继续生成”可从断点续跑。" : "草稿已恢复：" + DouyinAiGraphicCleanForm.BuildDraftProjectName(this.selectedSharedProduct));
+                this.ShowAiWorkflowStatus(recoveredFromCrash ? "已恢复异常项目：保留了 " + this.aiGenerationCompletedCount + " / " + this.generationPageCount + " 张，点击“继续生成”可从断点续跑。" : "草稿已恢复：" + DouyinAiGraphicCleanForm.BuildDraftProjectName(this.selectedSharedProduct));
             }
             catch (Exception ex)
             {
@@ -496,51 +496,51 @@ namespace QianchuanAuto
                     {
                         {
                             "concept_name",
-                            (object) (draftBrief.ConceptName ?? string.Empty)
+                            draftBrief.ConceptName ?? string.Empty
                         },
                         {
                             "objective",
-                            (object) (draftBrief.Objective ?? string.Empty)
+                            draftBrief.Objective ?? string.Empty
                         },
                         {
                             "primary_selling_point",
-                            (object) (draftBrief.PrimarySellingPoint ?? string.Empty)
+                            draftBrief.PrimarySellingPoint ?? string.Empty
                         },
                         {
                             "scene",
-                            (object) (draftBrief.Scene ?? string.Empty)
+                            draftBrief.Scene ?? string.Empty
                         },
                         {
                             "composition",
-                            (object) (draftBrief.Composition ?? string.Empty)
+                            draftBrief.Composition ?? string.Empty
                         },
                         {
                             "camera",
-                            (object) (draftBrief.Camera ?? string.Empty)
+                            draftBrief.Camera ?? string.Empty
                         },
                         {
                             "lighting",
-                            (object) (draftBrief.Lighting ?? string.Empty)
+                            draftBrief.Lighting ?? string.Empty
                         },
                         {
                             "palette",
-                            (object) (draftBrief.Palette ?? string.Empty)
+                            draftBrief.Palette ?? string.Empty
                         },
                         {
                             "headline",
-                            (object) (draftBrief.Headline ?? string.Empty)
+                            draftBrief.Headline ?? string.Empty
                         },
                         {
                             "subcopy",
-                            (object) (draftBrief.Subcopy ?? string.Empty)
+                            draftBrief.Subcopy ?? string.Empty
                         },
                         {
                             "text_zone",
-                            (object) (draftBrief.TextZone ?? string.Empty)
+                            draftBrief.TextZone ?? string.Empty
                         },
                         {
                             "differentiation",
-                            (object) (draftBrief.Differentiation ?? string.Empty)
+                            draftBrief.Differentiation ?? string.Empty
                         }
                     };
                 }
