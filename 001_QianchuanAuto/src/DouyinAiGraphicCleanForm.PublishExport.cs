@@ -292,21 +292,21 @@ namespace QianchuanAuto
 					BackColor = AppTheme.Bg
 				};
 				root.ColumnStyles.Add(
-					new ColumnStyle(SizeType.Absolute, (float)S(118f)));
+					new ColumnStyle(SizeType.Absolute, S(118f)));
 				root.ColumnStyles.Add(
 					new ColumnStyle(SizeType.Percent, 100f));
 				root.RowStyles.Add(
-					new RowStyle(SizeType.Absolute, (float)S(42f)));
+					new RowStyle(SizeType.Absolute, S(42f)));
 				root.RowStyles.Add(
-					new RowStyle(SizeType.Absolute, (float)S(56f)));
+					new RowStyle(SizeType.Absolute, S(56f)));
 				root.RowStyles.Add(
-					new RowStyle(SizeType.Absolute, (float)S(56f)));
+					new RowStyle(SizeType.Absolute, S(56f)));
 				root.RowStyles.Add(
-					new RowStyle(SizeType.Absolute, (float)S(56f)));
+					new RowStyle(SizeType.Absolute, S(56f)));
 				root.RowStyles.Add(
 					new RowStyle(SizeType.Percent, 100f));
 				root.RowStyles.Add(
-					new RowStyle(SizeType.Absolute, (float)S(52f)));
+					new RowStyle(SizeType.Absolute, S(52f)));
 				root.Controls.Add(
 					NewLabel(
 						"目标店铺",
@@ -369,7 +369,7 @@ namespace QianchuanAuto
 				musicRow.ColumnStyles.Add(
 					new ColumnStyle(SizeType.Percent, 100f));
 				musicRow.ColumnStyles.Add(
-					new ColumnStyle(SizeType.Absolute, (float)S(112f)));
+					new ColumnStyle(SizeType.Absolute, S(112f)));
 				TextBox musicPath =
 					new TextBox
 				{
@@ -916,9 +916,9 @@ namespace QianchuanAuto
 		{
 			CardPanel card = new CardPanel { Dock = DockStyle.Fill, Margin = SP(0f, 0f, 4f, 0f), Padding = SP(8f, 5f, 8f, 8f), BackColor = AppTheme.Panel, BorderColor = AppTheme.Line, BorderWidth = SF(1f), Radius = S(7f), Shadow = false };
 			BufferedTableLayoutPanel frame = new BufferedTableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 1, RowCount = 3, BackColor = AppTheme.Panel, Margin = Padding.Empty };
-			frame.RowStyles.Add(new RowStyle(SizeType.Absolute, (float)S(46f)));
+			frame.RowStyles.Add(new RowStyle(SizeType.Absolute, S(46f)));
 			frame.RowStyles.Add(new RowStyle(SizeType.Percent, 100f));
-			frame.RowStyles.Add(new RowStyle(SizeType.Absolute, (float)S(54f)));
+			frame.RowStyles.Add(new RowStyle(SizeType.Absolute, S(54f)));
 			frame.Controls.Add(NewLabel("待发布内容", 10f, FontStyle.Bold, AppTheme.Text, ContentAlignment.MiddleLeft), 0, 0);
 			publishContentListTable = new BufferedTableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 1, RowCount = 5, BackColor = AppTheme.Panel, Margin = Padding.Empty, Padding = Padding.Empty };
 			// Five rows of 20% each fill the list card; the list only ever shows a window of five
@@ -949,9 +949,9 @@ namespace QianchuanAuto
 		{
 			CardPanel row = new CardPanel { Dock = DockStyle.Fill, Margin = SP(0f, 3f, 0f, 3f), Padding = SP(6f, 5f, 6f, 5f), BackColor = selected ? Color.FromArgb(247, 251, 255) : AppTheme.Panel, BorderColor = selected ? AppTheme.Primary : AppTheme.Line, BorderWidth = SF(selected ? 1.5f : 1f), Radius = S(6f), Shadow = false, Cursor = Cursors.Hand };
 			BufferedTableLayoutPanel grid = new BufferedTableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 3, RowCount = 1, BackColor = Color.Transparent, Margin = Padding.Empty };
-			grid.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, (float)S(76f)));
+			grid.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, S(76f)));
 			grid.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100f));
-			grid.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, (float)S(72f)));
+			grid.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, S(72f)));
 			PictureBox thumb = new PictureBox { Dock = DockStyle.Fill, Margin = SP(0f, 0f, 8f, 0f), BackColor = Color.FromArgb(252, 244, 247), SizeMode = PictureBoxSizeMode.Zoom, Image = GetEditorImage(index) ?? planProductImage ?? productPortraitImage ?? sampleProductImage };
 			grid.Controls.Add(thumb, 0, 0);
 			BufferedTableLayoutPanel text = new BufferedTableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 1, RowCount = 2, BackColor = Color.Transparent, Margin = Padding.Empty };
@@ -1009,10 +1009,10 @@ namespace QianchuanAuto
 			frame.BackColor = Color.Transparent;
 			frame.Margin = Padding.Empty;
 			frame.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 50f));
-			frame.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, (float)S(58f)));
+			frame.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, S(58f)));
 			frame.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 50f));
 			frame.RowStyles.Add(new RowStyle(SizeType.Percent, 50f));
-			frame.RowStyles.Add(new RowStyle(SizeType.Absolute, (float)S(30f)));
+			frame.RowStyles.Add(new RowStyle(SizeType.Absolute, S(30f)));
 			frame.RowStyles.Add(new RowStyle(SizeType.Percent, 50f));
 			PublishStatusBadge label = new PublishStatusBadge();
 			label.Text = state;
