@@ -190,7 +190,7 @@ namespace QianchuanAuto
             // message's lParam. This makes the hit tests and the deltas use screen coordinates,
             // whichever control received the message.
             Point mouse = Control.MousePosition;
-            if (message.Msg == 0x0201)
+            if (message.Msg == WmLButtonDown)
             {
                 Rectangle statusRectangle = generationRatioEditHintLabel != null && !generationRatioEditHintLabel.IsDisposed ? generationRatioEditHintLabel.RectangleToScreen(generationRatioEditHintLabel.ClientRectangle) : Rectangle.Empty;
                 Rectangle choicesRectangle = generationRatioPositionChoices.RectangleToScreen(generationRatioPositionChoices.ClientRectangle);
