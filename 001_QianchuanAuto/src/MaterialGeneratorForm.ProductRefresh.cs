@@ -70,7 +70,7 @@ namespace QianchuanAuto
         /// <summary>
         /// Captures the product id and form so the H5 image fetch can run on a worker thread.
         /// </summary>
-        private sealed class productH5RefreshOperation
+        private sealed class ProductH5RefreshOperation
         {
             public string productId;
             public MaterialGeneratorForm form;
@@ -104,7 +104,7 @@ namespace QianchuanAuto
                 return;
             }
 
-            var operation = new productH5RefreshOperation();
+            var operation = new ProductH5RefreshOperation();
             operation.form = this;
             operation.productId = currentProduct.Id;
             SetStatus("正在通过商品 H5 详情页补全真实主图...", 40);
