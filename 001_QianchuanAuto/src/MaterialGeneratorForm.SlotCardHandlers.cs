@@ -325,10 +325,10 @@ namespace QianchuanAuto
                 var clientRectangle = art.ClientRectangle;
                 // Artwork scale follows card width against a 140 px base, clamped to 0.82 to 1.45;
                 // for example 210 px wide gives 1.5, clamped to 1.45.
-                var num = Math.Max(0.82f, Math.Min(1.45f, clientRectangle.Width / 140f));
+                var paintScale = Math.Max(0.82f, Math.Min(1.45f, clientRectangle.Width / 140f));
                 using (var brush = new SolidBrush(TemplatePreviewBackgroundColor()))
                     e.Graphics.FillRectangle(brush, clientRectangle);
-                owner.DrawMaterialPendingArtwork(e.Graphics, clientRectangle, stateText, num);
+                owner.DrawMaterialPendingArtwork(e.Graphics, clientRectangle, stateText, paintScale);
             }
 
             public void OnSafetyDetailsClick(object sender, EventArgs e)
