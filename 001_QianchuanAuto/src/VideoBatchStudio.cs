@@ -237,8 +237,7 @@ namespace QianchuanAuto {
             // cache. Mask reports are stored by path under resultsLock because workers run in
             // parallel.
             Func<BatchStudioMedia, BatchStudioMedia> prepare = source => maskedInputs.Get(source, () => {
-                BatchStudioMedia masked = FaceSource(source, s, token, report: result => { lock (resultsLock) maskReports[source.Path] = result; });
-                return masked;
+                return FaceSource(source, s, token, report: result => { lock (resultsLock) maskReports[source.Path] = result; });
             }, token);
             string recordDirectory = Path.Combine(Path.GetDirectoryName(settingsFile), "history"); Directory.CreateDirectory(recordDirectory); string created = DateTime.Now.ToString("s"); string recordPath = Path.Combine(recordDirectory, Path.GetFileName(run) + ".json");
             Action<bool> save = force => {
