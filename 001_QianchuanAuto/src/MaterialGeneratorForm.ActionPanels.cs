@@ -80,7 +80,7 @@ namespace QianchuanAuto
                 Dock = DockStyle.Fill,
                 FlowDirection = FlowDirection.LeftToRight,
                 WrapContents = false,
-                Padding = new Padding(8, MaxMaterialImageCount, 0, MaxBuiltInStyleCount),
+                Padding = new Padding(8, 12, 0, 10),
                 BackColor = AppTheme.Panel,
                 Margin = new Padding(0)
             };
@@ -95,7 +95,7 @@ namespace QianchuanAuto
                 AutoScroll = true,
                 WrapContents = false,
                 FlowDirection = FlowDirection.LeftToRight,
-                Padding = new Padding(0, 8, 0, MaxBuiltInStyleCount),
+                Padding = new Padding(0, 8, 0, 10),
                 BackColor = AppTheme.Panel
             };
             mainImagePanel.Resize += (_, __) => ResizeMainImageCards();
@@ -190,7 +190,7 @@ namespace QianchuanAuto
                 Dock = DockStyle.Fill,
                 Minimum = 0,
                 Maximum = 100,
-                Margin = new Padding(MaxBuiltInStyleCount, 8, MaxBuiltInStyleCount, 8),
+                Margin = new Padding(10, 8, 10, 8),
                 Visible = false
             };
             downloadPackButton = CreateActionButton("");
@@ -242,7 +242,7 @@ namespace QianchuanAuto
                 Dock = DockStyle.Fill,
                 ColumnCount = 3,
                 RowCount = 1,
-                Padding = new Padding(0, 8, 0, MaxMaterialImageCount),
+                Padding = new Padding(0, 8, 0, 12),
                 BackColor = AppTheme.Panel
             };
             segment.RowStyles.Add(new RowStyle(SizeType.Percent, 100));
@@ -258,7 +258,7 @@ namespace QianchuanAuto
                 TextAlign = ContentAlignment.MiddleLeft,
                 ForeColor = AppTheme.Muted,
                 AutoEllipsis = true,
-                Padding = new Padding(MaxBuiltInStyleCount, 0, 0, 0)
+                Padding = new Padding(10, 0, 0, 0)
             };
             segment.Controls.Add(statusLabel, 2, 0);
             gallery.Controls.Add(segment, 0, 1);
@@ -268,7 +268,7 @@ namespace QianchuanAuto
                 AutoScroll = true,
                 WrapContents = true,
                 BackColor = AppTheme.Panel,
-                Padding = new Padding(2, MaxBuiltInStyleCount, 2, 2)
+                Padding = new Padding(2, 10, 2, 2)
             };
             // The empty-state placeholder is re-centred whenever the gallery is resized.
             galleryPanel.Resize += (_, __) => CenterEmptyGalleryState();
@@ -475,7 +475,7 @@ namespace QianchuanAuto
                 var oldButtonX = uiSettings.GenerateActionX < 0 ? defaultButtonLocation.X : uiSettings.GenerateActionX;
                 var oldButtonY = uiSettings.GenerateActionY < 0 ? defaultButtonLocation.Y : uiSettings.GenerateActionY;
                 var oldCountX = uiSettings.CountActionX < 0 ? oldButtonX + 166 : uiSettings.CountActionX;
-                var oldCountY = uiSettings.CountActionY < 0 ? oldButtonY + MaxBuiltInStyleCount : uiSettings.CountActionY;
+                var oldCountY = uiSettings.CountActionY < 0 ? oldButtonY + 10 : uiSettings.CountActionY;
                 uiSettings.GenerateActionX = ClampFloatingActionX(host, generateActionPanel, oldButtonX);
                 uiSettings.GenerateActionY = ClampFloatingActionY(host, generateActionPanel, oldButtonY);
                 uiSettings.CountActionX = ClampFloatingActionX(host, countInputActionPanel, oldCountX);
@@ -584,9 +584,9 @@ namespace QianchuanAuto
         private Point DefaultCountInputActionPanelLocation(Control host, Point buttonLocation)
         {
             // The count input defaults to the right of the button, offset by the button width plus
-            // a gap taken from MaxMaterialImageCount.
-            var defaultX = buttonLocation.X + generateActionPanel.Width + MaxMaterialImageCount;
-            var defaultY = buttonLocation.Y + MaxBuiltInStyleCount;
+            // a 12 px gap.
+            var defaultX = buttonLocation.X + generateActionPanel.Width + 12;
+            var defaultY = buttonLocation.Y + 10;
             return new Point(
                 ClampFloatingActionX(host, countInputActionPanel, defaultX),
                 ClampFloatingActionY(host, countInputActionPanel, defaultY));

@@ -30,7 +30,7 @@ namespace QianchuanAuto
                 BackColor = AppTheme.PanelAlt,
                 BorderColor = asset.ReviewRequired ? Color.FromArgb(241, 153, 55) : AppOutlineTokens.Neutral,
                 BorderWidth = 1f,
-                Radius = MaxBuiltInStyleCount,
+                Radius = 10,
                 Shadow = false,
                 Tag = "generated-asset"
             };
@@ -251,7 +251,7 @@ namespace QianchuanAuto
             {
                 safetyRejectLabel = new Label
                 {
-                    Left = MaxMaterialImageCount,
+                    Left = 12,
                     Top = 106,
                     Width = 132,
                     Height = 42,
@@ -282,7 +282,7 @@ namespace QianchuanAuto
                 card.Disposed += (sender, eventArgs) => reviewToolTip.Dispose();
             }
 
-            RoundedButton viewButton = new RoundedButton { Left = MaxBuiltInStyleCount, Top = 214, Width = 62, Height = 24, Text = "打开", Tag = "asset-action-1-open" };
+            RoundedButton viewButton = new RoundedButton { Left = 10, Top = 214, Width = 62, Height = 24, Text = "打开", Tag = "asset-action-1-open" };
             AppTheme.StyleButton(viewButton, false);
             viewButton.Click += (sender, eventArgs) => ShowGeneratedAssetPreview(asset, imageUrl, titleLabel.Text, pictureBox.Image);
 
@@ -326,7 +326,7 @@ namespace QianchuanAuto
             {
                 // The review retry only shows a message and does not regenerate anything. The
                 // other two buttons are narrowed to make room for it.
-                retryButton = new RoundedButton { Left = MaxBuiltInStyleCount, Top = 214, Width = 42, Height = 24, Text = "重试", Tag = "asset-action-0-retry" };
+                retryButton = new RoundedButton { Left = 10, Top = 214, Width = 42, Height = 24, Text = "重试", Tag = "asset-action-0-retry" };
                 AppTheme.StyleButton(retryButton, true);
                 retryButton.Click += (sender, eventArgs) => MessageBox.Show(this, "本期先保存复核候选图；重新生成会消耗额度，确认后再开放。", "复核素材", MessageBoxButtons.OK, MessageBoxIcon.Information);
                 viewButton.Left = 58;
@@ -418,7 +418,7 @@ namespace QianchuanAuto
                 ColumnCount = 1,
                 RowCount = 3,
                 BackColor = AppTheme.Bg,
-                Padding = new Padding(TemplateX(16), TemplateY(MaxMaterialImageCount), TemplateX(16), TemplateY(14)),
+                Padding = new Padding(TemplateX(16), TemplateY(12), TemplateX(16), TemplateY(14)),
                 Margin = Padding.Empty
             };
             root.RowStyles.Add(new RowStyle(SizeType.Absolute, TemplateY(54)));
@@ -454,7 +454,7 @@ namespace QianchuanAuto
                 TextAlign = System.Drawing.ContentAlignment.MiddleRight,
                 ForeColor = AppTheme.Muted,
                 Font = MaterialWeightedFont(MaterialMetaTypeSize(), 500),
-                Margin = new Padding(TemplateX(MaxMaterialImageCount), 0, 0, 0)
+                Margin = new Padding(TemplateX(12), 0, 0, 0)
             }, 1, 0);
 
             CardPanel imageCard = new CardPanel
@@ -463,7 +463,7 @@ namespace QianchuanAuto
                 BackColor = AppTheme.Panel,
                 BorderColor = AppTheme.Line,
                 BorderWidth = Math.Max(1f, MaterialDpiScale()),
-                Radius = TemplateX(MaxBuiltInStyleCount),
+                Radius = TemplateX(10),
                 Shadow = false,
                 Padding = new Padding(TemplateX(14), TemplateY(14), TemplateX(14), TemplateY(14)),
                 Margin = Padding.Empty
@@ -502,7 +502,7 @@ namespace QianchuanAuto
                 FlowDirection = FlowDirection.RightToLeft,
                 WrapContents = false,
                 BackColor = AppTheme.Bg,
-                Padding = new Padding(0, TemplateY(MaxBuiltInStyleCount), 0, 0),
+                Padding = new Padding(0, TemplateY(10), 0, 0),
                 Margin = Padding.Empty
             };
             RoundedButton closeButton = new RoundedButton { Width = TemplateX(92), Height = TemplateY(38), Text = "关闭", Margin = new Padding(TemplateX(8), 0, 0, 0) };
@@ -567,7 +567,7 @@ namespace QianchuanAuto
                 BackColor = Color.FromArgb(253, 254, 255),
                 BorderColor = AppOutlineTokens.Neutral,
                 BorderWidth = 1f,
-                Radius = MaxBuiltInStyleCount,
+                Radius = 10,
                 Shadow = false,
                 Tag = "template-preview"
             };
@@ -630,7 +630,7 @@ namespace QianchuanAuto
             {
                 dynamicProgress = new MaterialGenerationProgressBar
                 {
-                    Height = MaxBuiltInStyleCount,
+                    Height = 10,
                     Tag = "template-generation-progress",
                     Anchor = AnchorStyles.Bottom | AnchorStyles.Left | AnchorStyles.Right
                 };
@@ -654,8 +654,8 @@ namespace QianchuanAuto
             string pillText = string.IsNullOrWhiteSpace(stateText) ? (selected ? "已选" : "未选") : stateText;
             CheckBox pill = new CheckBox
             {
-                Left = MaxBuiltInStyleCount,
-                Top = MaxMaterialImageCount,
+                Left = 10,
+                Top = 12,
                 Width = 58,
                 Height = 24,
                 Text = pillText,
@@ -688,7 +688,7 @@ namespace QianchuanAuto
                 };
             }
 
-            RoundedButton viewButton = new RoundedButton { Left = MaxBuiltInStyleCount, Top = 214, Width = 62, Height = 24, Text = "打开" };
+            RoundedButton viewButton = new RoundedButton { Left = 10, Top = 214, Width = 62, Height = 24, Text = "打开" };
             AppTheme.StyleButton(viewButton, false);
             RoundedButton downloadButton = new RoundedButton { Left = 84, Top = 214, Width = 62, Height = 24, Text = "下载" };
             AppTheme.StyleButton(downloadButton, false);

@@ -648,7 +648,7 @@ namespace QianchuanAuto
                 button.Dock = DockStyle.None;
                 button.Anchor = AnchorStyles.None;
                 button.Margin = Padding.Empty;
-                button.Padding = new Padding(TemplateX(MaxMaterialImageCount), 0, TemplateX(MaxMaterialImageCount), 0);
+                button.Padding = new Padding(TemplateX(12), 0, TemplateX(12), 0);
                 button.Font = MaterialWeightedFont(Math.Max(12f, TemplateFontSize(12f)), 600);
                 button.TextAlign = ContentAlignment.MiddleCenter;
                 button.AutoEllipsis = false;

@@ -112,7 +112,7 @@ namespace QianchuanAuto
             {
                 materialTopActionsLayout.Padding = new Padding(0, TemplateY(14), 0, TemplateY(2));
                 materialTopActionsLayout.ColumnStyles[0].Width = TemplateX(146);
-                materialTopActionsLayout.ColumnStyles[1].Width = TemplateX(MaxMaterialImageCount);
+                materialTopActionsLayout.ColumnStyles[1].Width = TemplateX(12);
                 materialTopActionsLayout.ColumnStyles[2].Width = TemplateX(174);
                 materialTopActionsLayout.ColumnStyles[3].Width = TemplateX(16);
             }
@@ -142,7 +142,7 @@ namespace QianchuanAuto
                 templateWorkflowCard.Margin = new Padding(0, 0, 0, TemplateY(8));
                 templateWorkflowCard.Padding = new Padding(TemplateX(56), TemplateY(2), TemplateX(256), TemplateY(2));
                 templateWorkflowCard.BorderColor = AppOutlineTokens.Neutral;
-                templateWorkflowCard.Radius = MaxBuiltInStyleCount;
+                templateWorkflowCard.Radius = 10;
                 templateWorkflowCard.BorderWidth = 1f;
             }
             if (templateWorkflowLayout != null && templateWorkflowLayout.ColumnStyles.Count >= 7)
@@ -217,7 +217,7 @@ namespace QianchuanAuto
                 templateBottomCard.Padding = new Padding(bottomCardPadding, TemplateY(4), bottomCardPadding, TemplateY(4));
                 templateBottomCard.Margin = new Padding(0, TemplateY(4), 0, 0);
                 templateBottomCard.BorderColor = AppOutlineTokens.Neutral;
-                templateBottomCard.Radius = MaxBuiltInStyleCount;
+                templateBottomCard.Radius = 10;
                 templateBottomCard.BorderWidth = 1f;
             }
             if (templateBottomActionLayout != null && templateBottomActionLayout.ColumnStyles.Count >= 4)
@@ -237,7 +237,7 @@ namespace QianchuanAuto
             foreach (var button in new Button[] { templateSaveConfigurationButton, generateButton })
             {
                 if (button == null) continue;
-                button.Padding = new Padding(TemplateX(MaxMaterialImageCount), 0, TemplateX(MaxMaterialImageCount), 0);
+                button.Padding = new Padding(TemplateX(12), 0, TemplateX(12), 0);
                 button.TextAlign = ContentAlignment.MiddleCenter;
                 button.AutoEllipsis = false;
                 button.UseCompatibleTextRendering = false;

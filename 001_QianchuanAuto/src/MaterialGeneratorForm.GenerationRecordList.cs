@@ -170,9 +170,9 @@ namespace QianchuanAuto
                 {
                     var empty = new CardPanel
                     {
-                        Width = Math.Max(600, generationRecordsListPanel.ClientSize.Width - MaxMaterialImageCount), Height = TemplateY(180),
+                        Width = Math.Max(600, generationRecordsListPanel.ClientSize.Width - 12), Height = TemplateY(180),
                         BackColor = AppTheme.Panel, BorderColor = AppTheme.Line, Radius = 8,
-                        Shadow = false, Margin = new Padding(0, 0, 0, MaxBuiltInStyleCount), Tag = "generation-record-card"
+                        Shadow = false, Margin = new Padding(0, 0, 0, 10), Tag = "generation-record-card"
                     };
                     empty.Controls.Add(new Label
                     {
@@ -201,12 +201,12 @@ namespace QianchuanAuto
         {
             var card = new CardPanel
             {
-                Width = Math.Max(600, generationRecordsListPanel.ClientSize.Width - MaxMaterialImageCount), Height = TemplateY(112),
+                Width = Math.Max(600, generationRecordsListPanel.ClientSize.Width - 12), Height = TemplateY(112),
                 BackColor = AppTheme.Panel,
                 BorderColor = string.Equals(job.JobId, displayedGenerationJobId, StringComparison.OrdinalIgnoreCase) ? AppTheme.Primary : AppTheme.Line,
                 BorderWidth = string.Equals(job.JobId, displayedGenerationJobId, StringComparison.OrdinalIgnoreCase) ? 2f : 1f,
-                Radius = 8, Shadow = false, Padding = new Padding(MaxMaterialImageCount, 8, MaxMaterialImageCount, 8),
-                Margin = new Padding(0, 0, 0, MaxBuiltInStyleCount), Tag = "generation-record-card"
+                Radius = 8, Shadow = false, Padding = new Padding(12, 8, 12, 8),
+                Margin = new Padding(0, 0, 0, 10), Tag = "generation-record-card"
             };
             var row = new TableLayoutPanel
             {
@@ -223,7 +223,7 @@ namespace QianchuanAuto
             {
                 Dock = DockStyle.Fill, SizeMode = PictureBoxSizeMode.Zoom,
                 BackColor = TemplatePreviewBackgroundColor(),
-                Margin = new Padding(0, 0, MaxMaterialImageCount, 0)
+                Margin = new Padding(0, 0, 12, 0)
             };
             // A placeholder is drawn at once; the thumbnail at the preview URL, if any, is queued
             // to load over it. Max(1, ...) keeps the count at least 1 when no images are done.
@@ -249,7 +249,7 @@ namespace QianchuanAuto
             var progress = new TableLayoutPanel
             {
                 Dock = DockStyle.Fill, RowCount = 2, ColumnCount = 1, BackColor = AppTheme.Panel,
-                Padding = new Padding(MaxMaterialImageCount, MaxBuiltInStyleCount, MaxMaterialImageCount, MaxBuiltInStyleCount), Margin = Padding.Empty
+                Padding = new Padding(12, 10, 12, 10), Margin = Padding.Empty
             };
             progress.RowStyles.Add(new RowStyle(SizeType.Percent, 50F));
             progress.RowStyles.Add(new RowStyle(SizeType.Percent, 50F));

@@ -150,7 +150,7 @@ namespace QianchuanAuto
                     BackColor = emptyBackground,
                     BorderColor = AppTheme.Line,
                     Padding = new Padding(0),
-                    Radius = MaxBuiltInStyleCount
+                    Radius = 10
                 };
                 Panel imageBox = new Panel
                 {
@@ -831,8 +831,8 @@ namespace QianchuanAuto
                 if (creativeCard || button != null)
                 {
                     int cardHeight = creativeCard ? Math.Max(62, Math.Min(96, TemplateY(76))) : Math.Max(62, Math.Min(104, TemplateY(78)));
-                    Padding cardMargin = new Padding(0, 0, 0, TemplateY(MaxBuiltInStyleCount));
-                    Padding cardPadding = new Padding(TemplateX(MaxMaterialImageCount), 0, TemplateX(MaxMaterialImageCount), 0);
+                    Padding cardMargin = new Padding(0, 0, 0, TemplateY(10));
+                    Padding cardPadding = new Padding(TemplateX(12), 0, TemplateX(12), 0);
                     if (item.Width != availableWidth)
                     {
                         item.Width = availableWidth;

@@ -426,7 +426,7 @@ namespace QianchuanAuto
             // Warms at most the previous and the next page of 6 each. A single page has no
             // neighbours.
             if (materialProducts == null || materialProducts.Count == 0 || totalPages <= 1) return;
-            var pageProducts = new List<MaterialProduct>(MaxMaterialImageCount);
+            var pageProducts = new List<MaterialProduct>(12);
             if (productPageIndex > 0)
                 pageProducts.AddRange(materialProducts.Skip((productPageIndex - 1) * 6).Take(6));
             if (productPageIndex + 1 < totalPages)

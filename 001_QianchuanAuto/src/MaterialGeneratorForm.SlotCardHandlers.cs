@@ -382,7 +382,7 @@ namespace QianchuanAuto
             /// </summary>
             public void LayoutProgress()
             {
-                dynamicProgress.Left = Math.Max(MaxMaterialImageCount, card.art.ClientSize.Width / MaxMaterialImageCount);
+                dynamicProgress.Left = Math.Max(12, card.art.ClientSize.Width / 12);
                 // Width is what remains after equal left and right margins, and never less than 36
                 // px.
                 dynamicProgress.Width = Math.Max(36, card.art.ClientSize.Width - dynamicProgress.Left * 2);
