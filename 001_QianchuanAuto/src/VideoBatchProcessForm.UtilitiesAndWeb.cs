@@ -284,7 +284,7 @@ namespace QianchuanAuto
             {
                 // Copies are clamped to 1..200 before assignment, keeping the value inside that
                 // range.
-                var copies = Math.Max(1, Math.Min(200, WebBatchPayloadInt(payload, "value", 1)));
+                var copies = Math.Max(1, Math.Min(VideoBatchLimits.MaxCopies, WebBatchPayloadInt(payload, "value", 1)));
                 if (copiesBox != null) copiesBox.Value = copies;
             }
             else if (string.Equals(command, "setOutput", StringComparison.OrdinalIgnoreCase) && !running)

@@ -284,7 +284,7 @@ namespace QianchuanAuto
             copiesBox = new NumericUpDown
             {
                 Minimum = 1,
-                Maximum = 200,
+                Maximum = VideoBatchLimits.MaxCopies,
                 Value = 1,
                 Visible = false
             };
