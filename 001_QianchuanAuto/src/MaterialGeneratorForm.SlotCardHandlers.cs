@@ -325,10 +325,10 @@ namespace QianchuanAuto
                 var clientRectangle = art.ClientRectangle;
                 // Artwork scale follows card width against a 140 px base, clamped to 0.82 to 1.45;
                 // for example 210 px wide gives 1.5, clamped to 1.45.
-                var num = Math.Max(0.82f, Math.Min(1.45f, clientRectangle.Width / 140f));
+                var paintScale = Math.Max(0.82f, Math.Min(1.45f, clientRectangle.Width / 140f));
                 using (var brush = new SolidBrush(TemplatePreviewBackgroundColor()))
                     e.Graphics.FillRectangle(brush, clientRectangle);
-                owner.DrawMaterialPendingArtwork(e.Graphics, clientRectangle, stateText, num);
+                owner.DrawMaterialPendingArtwork(e.Graphics, clientRectangle, stateText, paintScale);
             }
 
             public void OnSafetyDetailsClick(object sender, EventArgs e)
@@ -382,7 +382,7 @@ namespace QianchuanAuto
             /// </summary>
             public void LayoutProgress()
             {
-                dynamicProgress.Left = Math.Max(MaxMaterialImageCount, card.art.ClientSize.Width / MaxMaterialImageCount);
+                dynamicProgress.Left = Math.Max(12, card.art.ClientSize.Width / 12);
                 // Width is what remains after equal left and right margins, and never less than 36
                 // px.
                 dynamicProgress.Width = Math.Max(36, card.art.ClientSize.Width - dynamicProgress.Left * 2);
