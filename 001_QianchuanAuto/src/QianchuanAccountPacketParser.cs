@@ -926,11 +926,11 @@ namespace QianchuanAuto
                 return false;
             }
 
-            string today2 = today.Date.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
+            string todayText = today.Date.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
             // The page URL must carry the date range dr=today,today plus uniVideoTab=1 and usbt=7.
             // A comparison or yesterday view, or another tab, is rejected.
             string rawPageUrl = Uri.UnescapeDataString(page.OriginalString ?? string.Empty);
-            if (rawPageUrl.IndexOf("dr=" + today2 + "," + today2,
+            if (rawPageUrl.IndexOf("dr=" + todayText + "," + todayText,
                     StringComparison.OrdinalIgnoreCase) < 0
                 || !Regex.IsMatch(rawPageUrl, @"(?:[?&#]|^)uniVideoTab=1(?:[&#]|$)",
                     RegexOptions.IgnoreCase)
@@ -975,7 +975,7 @@ namespace QianchuanAuto
 
             // The account is not part of the signature. The marketing goal is confirmed later from
             // the response by TryValidatePushProductOverallResponse.
-            string identity = endpoint.ToLowerInvariant() + "|" + today2
+            string identity = endpoint.ToLowerInvariant() + "|" + todayText
                 + "|scope=global-delivery/push-product|marketing-goal=response-verified|overall";
             string signatureHash;
             using (var sha = SHA256.Create())
@@ -985,7 +985,7 @@ namespace QianchuanAuto
             }
             scope = new QianchuanOverviewRequestScope
             {
-                StatisticalDate = today2,
+                StatisticalDate = todayText,
                 StatisticalScope = "全域投放/推商品",
                 RequestSignatureHash = signatureHash
             };
@@ -3165,7 +3165,7 @@ namespace QianchuanAuto
             {
                 error = "计划清单总页数不一致"; return false;
             }
-            var result2 = new OneCutPlanCatalogPage
+            var catalogPage = new OneCutPlanCatalogPage
             {
                 TotalCount = hasTotalCount ? (int?)totalCount : null,
                 HasMore = hasTotalCount ? page * pageSize < totalCount
@@ -3198,7 +3198,7 @@ namespace QianchuanAuto
                 string[] productIds = ((TryGetValue(goodsMap, id, out goods) ? goods as object[] : null) ?? new object[0])
                     .Select(good => { string productId; return TryReadScalarText(good as Dictionary<string, object>, "id", out productId) ? productId : string.Empty; })
                     .Where(productId => Regex.IsMatch(productId, @"^\d{6,32}$")).Distinct(StringComparer.Ordinal).ToArray();
-                result2.Plans.Add(new OneCutPlanOption
+                catalogPage.Plans.Add(new OneCutPlanOption
                 {
                     AccountId = accountId,
                     PlanId = id,
@@ -3208,7 +3208,7 @@ namespace QianchuanAuto
                     ProductIds = productIds
                 });
             }
-            result = result2; error = string.Empty; return true;
+            result = catalogPage; error = string.Empty; return true;
         }
     }
 }

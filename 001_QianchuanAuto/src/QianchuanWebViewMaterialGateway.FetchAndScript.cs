@@ -165,16 +165,16 @@ namespace QianchuanAuto {
                             RecordRequestTransport(context, RequestTransportNotice(useOfficialTransport, officialTransportFallback, false));
                             continue;
                         }
-                        var response2 = DecodeFetchResponse(wrapper);
-                        if (response2.DefinitelyNotSent) {
+                        var fetchResult = DecodeFetchResponse(wrapper);
+                        if (fetchResult.DefinitelyNotSent) {
                             Interlocked.Exchange(ref requestMayHaveStarted, 0);
                         }
-                        RecordRequestTransport(context, response2.RequestTransportNotice);
+                        RecordRequestTransport(context, fetchResult.RequestTransportNotice);
                         // Write responses are recorded before RequireFetchResponse can throw, so
                         // failed writes are also seen by the transport.
-                        if (isWrite) QianchuanTransport.RecordWriteResponse(context.AdvertiserId, response2.Status, response2.Body);
-                        RequireFetchResponse(response2, isWrite);
-                        if (!isWrite && IsBareReadAccessRejection(response2.Status, response2.Body, path)) {
+                        if (isWrite) QianchuanTransport.RecordWriteResponse(context.AdvertiserId, fetchResult.Status, fetchResult.Body);
+                        RequireFetchResponse(fetchResult, isWrite);
+                        if (!isWrite && IsBareReadAccessRejection(fetchResult.Status, fetchResult.Body, path)) {
                             throw new OneCutPlatformReadDeferredException(
                                 "READ_SESSION_RECHECK",
                                 "千川只读接口返回 HTTP 403，将先重新核验后台会话。",
@@ -184,15 +184,15 @@ namespace QianchuanAuto {
                         // video is not ready yet, so it is deferred and not treated as a result.
                         if (!isWrite
                             && path.StartsWith("/ad/api/creation/v1/material/get-video-play-info", StringComparison.Ordinal)
-                            && response2.Status == 200
-                            && EvidencePlatformCode(response2.Body) == "2") {
+                            && fetchResult.Status == 200
+                            && EvidencePlatformCode(fetchResult.Body) == "2") {
                             throw new OneCutPlatformReadDeferredException(
                                 "READ_VIDEO_PENDING",
                                 "读取视频信息失败（业务码 2）",
                                 200,
                                 "2");
                         }
-                        return response2;
+                        return fetchResult;
                     }
                     throw new TimeoutException("千川平台接口响应超时。");
                 } catch (OneCutPlatformSessionStartingException exception) {
