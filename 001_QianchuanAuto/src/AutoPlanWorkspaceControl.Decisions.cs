@@ -520,7 +520,7 @@ namespace QianchuanAuto
             previewBudgetValue.Text = "¥" + daily.ToString("N0", System.Globalization.CultureInfo.InvariantCulture);
             // The total budget is the plan count times the daily budget. For example, 6 plans ×
             // 300 shows "¥1,800" with N0 grouping.
-            previewTotalBudgetValue.Text = "¥" + ((decimal)planCount * daily).ToString("N0", System.Globalization.CultureInfo.InvariantCulture);
+            previewTotalBudgetValue.Text = "¥" + (planCount * daily).ToString("N0", System.Globalization.CultureInfo.InvariantCulture);
             previewInitialStateValue.Text = autoPauseAfterCreation ? "已暂停（待素材）" : "创建后立即投放";
             string mode = deliveryModeBox == null || string.IsNullOrWhiteSpace(deliveryModeBox.Text)
                 ? "放量投放" : deliveryModeBox.Text;

@@ -184,7 +184,7 @@ namespace QianchuanAuto
                 object context = Activator.CreateInstance(
                     contextType, new object[] { session, CancellationToken.None, null });
                 ((System.Collections.IDictionary)PlanTestField(preflight, "sessionContexts"))[
-                    (object)session] = context;
+                    session] = context;
                 OneCutBackgroundMaterialTask task = new OneCutBackgroundMaterialTask
                 {
                     Snapshot = new OneCutImmutableTaskSnapshot

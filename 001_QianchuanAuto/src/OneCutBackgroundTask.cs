@@ -179,7 +179,7 @@ namespace QianchuanAuto
         /// </summary>
         public void PrepareNumberedDownloadPath()
         {
-            PrepareNumberedDownloadPath((IEnumerable<string>)null);
+            PrepareNumberedDownloadPath(null);
         }
     }
 
