@@ -431,7 +431,7 @@ namespace QianchuanAuto
             ruleScopeBox = CreateCombo(new string[] { "勾选商品", "当前商品", "符合条件商品", "全部出售中" });
             // The arguments read as min 1, max 20, start 1, 0 decimals, going by how they line up
             // with the budget and ROI boxes below.
-            plansPerProductBox = CreateNumber(1, 20, 1, 0);
+            plansPerProductBox = CreateNumber(1, AutoPlanMultiBatch.MaxPlansPerProduct, 1, 0);
             deliveryModeBox = CreateCombo(new string[] { "全域投放", "放量投放", "乘方投放" });
             // The mode is preselected before its SelectedIndexChanged handler is attached further
             // down. Building the panel therefore does not run ApplyDailyBudgetForSelectedMode or a

@@ -104,7 +104,7 @@ namespace QianchuanAuto
             // Example: 6 products × 3 plans per product = 18, accepted; 7 × 3 = 21 exceeds the
             // limit of 20. In combined mode only combinedPlanCount matters.
             int plannedCreateCount = combineSelectedProducts ? combinedPlanCount : selected.Count * PlansPerProduct;
-            if (plannedCreateCount > 20)
+            if (plannedCreateCount > AutoPlanMultiBatch.MaxPlansPerBatch)
             {
                 taskActionStatusLabel.Text = "一批最多 20 个计划，请减少商品或每品计划数。";
                 return;

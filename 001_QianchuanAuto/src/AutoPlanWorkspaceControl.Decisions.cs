@@ -37,7 +37,7 @@ namespace QianchuanAuto
 
             // Five products per page: 0 products still gives 1 page, 5 give 1, 6 give 2, and 12
             // give 3.
-            int totalPages = Math.Max(1, (int)Math.Ceiling(filteredCount / 5d));
+            int totalPages = Math.Max(1, (int)Math.Ceiling(filteredCount / (double)ProductPageSize));
             // Clamp the current page after the filter or the data has shrunk. For example, page 4
             // of a list that now has 2 pages becomes page 2. Without the clamp, the page would
             // render empty.
@@ -534,7 +534,7 @@ namespace QianchuanAuto
             // plans, or with more than 20 plans.
             generateTasksButton.Enabled = !publishing && !publicationConfirmationOpen &&
                 BatchWritesEnabled && planCount > 0 &&
-                planCount <= 20;
+                planCount <= AutoPlanMultiBatch.MaxPlansPerBatch;
             UpdateSelectionFooter();
         }
 

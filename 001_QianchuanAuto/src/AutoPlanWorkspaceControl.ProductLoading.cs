@@ -554,11 +554,11 @@ namespace QianchuanAuto {
                 // Pages hold 5 rows, and there is always at least one page. For example, 12
                 // matches give 3 pages, and a current page of 7 is clamped to 3. An empty list
                 // stays on page 1.
-                int pageCount = Math.Max(1, (int) Math.Ceiling(filteredViews.Count / 5d));
+                int pageCount = Math.Max(1, (int) Math.Ceiling(filteredViews.Count / (double)ProductPageSize));
                 productCurrentPage = Math.Max(1, Math.Min(productCurrentPage, pageCount));
                 foreach (AutoPlanProductView view in filteredViews
-                    .Skip((productCurrentPage - 1) * 5)
-                    .Take(5)) {
+                    .Skip((productCurrentPage - 1) * ProductPageSize)
+                    .Take(ProductPageSize)) {
                     SharedProductRecord product = view.Product;
                     // The values must follow the column order set in CreateProductGrid: Selected,
                     // Product, Status, Stock, Materials, Plans, Decision.

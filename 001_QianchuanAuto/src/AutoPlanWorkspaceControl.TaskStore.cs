@@ -179,8 +179,8 @@ namespace QianchuanAuto
                 SelectComboValue(ruleScopeBox, "勾选商品");
                 // Stored counts are clamped to the range 1 to 20. Budget and ROI are clamped to
                 // the current control limits so an edited template cannot throw on assignment.
-                plansPerProductBox.Value = Math.Max(1, Math.Min(20, document.PlansPerProduct));
-                combinedPlanCount = Math.Max(1, Math.Min(20, document.CombinedPlanCount));
+                plansPerProductBox.Value = Math.Max(1, Math.Min(AutoPlanMultiBatch.MaxPlansPerProduct, document.PlansPerProduct));
+                combinedPlanCount = Math.Max(1, Math.Min(AutoPlanMultiBatch.MaxPlansPerBatch, document.CombinedPlanCount));
                 combineSelectedProducts = document.CombineSelectedProducts;
                 // Combined plans always load as "全域投放". Any mode other than 全域 or 放量 falls back to
                 // 放量.

@@ -599,7 +599,7 @@ namespace QianchuanAuto
                 // Values must be whole numbers from 1 to 20 in invariant format; invalid input
                 // only sets a message and keeps the previous count.
                 if (!int.TryParse(value, System.Globalization.NumberStyles.Integer, System.Globalization.CultureInfo.InvariantCulture, out result)
-                    || result < 1 || result > 20)
+                    || result < 1 || result > AutoPlanMultiBatch.MaxPlansPerBatch)
                 {
                     taskActionStatusLabel.Text = "合建计划数请填写 1–20 的整数。";
                     return;
