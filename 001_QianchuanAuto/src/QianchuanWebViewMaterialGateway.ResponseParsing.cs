@@ -167,8 +167,8 @@ namespace QianchuanAuto
         }
 
         // The second copy of these members, written against a transport-session model the
-        // rest of the gateway does not have; the class builds the copies in the .5, .7 and
-        // .14 pieces instead.
+        // rest of the gateway does not have; the class builds the copies in the
+        // TitleRulesAndSessionLease, UploadVideo and FetchAndScript pieces instead.
 #if QIANCHUAN_TRANSPORT_SESSION_MODEL
         private async Task<PlatformHttpResult> FetchJsonAsync(AccountSession session, string path, string method, object body, CancellationToken cancellationToken, Action beforeWriteDispatch = null)
         {
@@ -263,8 +263,8 @@ namespace QianchuanAuto
         /// continuation once the task finishes, whichever way it ends.
         /// </summary>
         // The second copy of these members, written against a transport-session model the
-        // rest of the gateway does not have; the class builds the copies in the .5, .7 and
-        // .14 pieces instead.
+        // rest of the gateway does not have; the class builds the copies in the
+        // TitleRulesAndSessionLease, UploadVideo and FetchAndScript pieces instead.
 #if QIANCHUAN_TRANSPORT_SESSION_MODEL
         private Task<string> RunScriptAsync(AccountSession session, string script, CancellationToken cancellationToken, Action onDispatched = null, string requiredCapability = null)
         {

@@ -92,8 +92,8 @@ namespace QianchuanAuto
         }
 
         // The second copy of these members, written against a transport-session model the
-        // rest of the gateway does not have; the class builds the copies in the .5, .7 and
-        // .14 pieces instead.
+        // rest of the gateway does not have; the class builds the copies in the
+        // TitleRulesAndSessionLease, UploadVideo and FetchAndScript pieces instead.
 #if QIANCHUAN_TRANSPORT_SESSION_MODEL
         public async Task<IDisposable> AcquireSessionLeaseAsync(OneCutBackgroundMaterialTask task, CancellationToken cancellationToken) {
             if (disposed) throw new ObjectDisposedException("QianchuanWebViewMaterialGateway");
@@ -291,8 +291,8 @@ namespace QianchuanAuto
 #endif
 
         // The second copy of these members, written against a transport-session model the
-        // rest of the gateway does not have; the class builds the copies in the .5, .7 and
-        // .14 pieces instead.
+        // rest of the gateway does not have; the class builds the copies in the
+        // TitleRulesAndSessionLease, UploadVideo and FetchAndScript pieces instead.
 #if QIANCHUAN_TRANSPORT_SESSION_MODEL
         public async Task<OneCutPlatformUploadResult> UploadAsync(OneCutBackgroundMaterialTask task, IProgress<int> progress, CancellationToken cancellationToken) {
             if (disposed) throw new ObjectDisposedException("QianchuanWebViewMaterialGateway");
