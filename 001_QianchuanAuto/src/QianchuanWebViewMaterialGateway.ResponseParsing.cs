@@ -177,8 +177,7 @@ namespace QianchuanAuto
             // WRITE_BUSY while an upload write is in flight.
             if (session == null || string.IsNullOrWhiteSpace(session.AdvertiserId) || path.IndexOf("aavid=", StringComparison.OrdinalIgnoreCase) < 0) throw new InvalidOperationException("千川请求缺少投流账户ID。");
             if (QianchuanTransport.IsWriteEndpoint(QianchuanOrigin + path) && OneCutUploadStart.IsSoftwareOwnedEndpoint(path)) { await OneCutUploadOwner.Current.EnsureWriteReadyAsync(session, cancellationToken).ConfigureAwait(false); if (OneCutUploadOwner.WriteInFlight) throw new OneCutPlatformSessionStartingException("千川写入正被上传流程使用，请稍后重试。", "WRITE_BUSY", false); }
-            var result = await QianchuanTransport.Current.RequestAsync(path, method, body, session.AdvertiserId, session.CookieHeader, DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(), true, cancellationToken, beforeWriteDispatch).ConfigureAwait(false);
-            return result;
+            return await QianchuanTransport.Current.RequestAsync(path, method, body, session.AdvertiserId, session.CookieHeader, DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(), true, cancellationToken, beforeWriteDispatch).ConfigureAwait(false);
         }
 #endif
 
