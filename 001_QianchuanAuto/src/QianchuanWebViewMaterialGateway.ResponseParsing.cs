@@ -167,8 +167,8 @@ namespace QianchuanAuto
         }
 
         // The second copy of these members, written against a transport-session model the
-        // rest of the gateway does not have; the class builds the copies in the .5, .7 and
-        // .14 pieces instead.
+        // rest of the gateway does not have; the class builds the copies in the
+        // TitleRulesAndSessionLease, UploadVideo and FetchAndScript pieces instead.
 #if QIANCHUAN_TRANSPORT_SESSION_MODEL
         private async Task<PlatformHttpResult> FetchJsonAsync(AccountSession session, string path, string method, object body, CancellationToken cancellationToken, Action beforeWriteDispatch = null)
         {
@@ -177,8 +177,7 @@ namespace QianchuanAuto
             // WRITE_BUSY while an upload write is in flight.
             if (session == null || string.IsNullOrWhiteSpace(session.AdvertiserId) || path.IndexOf("aavid=", StringComparison.OrdinalIgnoreCase) < 0) throw new InvalidOperationException("千川请求缺少投流账户ID。");
             if (QianchuanTransport.IsWriteEndpoint(QianchuanOrigin + path) && OneCutUploadStart.IsSoftwareOwnedEndpoint(path)) { await OneCutUploadOwner.Current.EnsureWriteReadyAsync(session, cancellationToken).ConfigureAwait(false); if (OneCutUploadOwner.WriteInFlight) throw new OneCutPlatformSessionStartingException("千川写入正被上传流程使用，请稍后重试。", "WRITE_BUSY", false); }
-            var result = await QianchuanTransport.Current.RequestAsync(path, method, body, session.AdvertiserId, session.CookieHeader, DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(), true, cancellationToken, beforeWriteDispatch).ConfigureAwait(false);
-            return result;
+            return await QianchuanTransport.Current.RequestAsync(path, method, body, session.AdvertiserId, session.CookieHeader, DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(), true, cancellationToken, beforeWriteDispatch).ConfigureAwait(false);
         }
 #endif
 
@@ -263,8 +262,8 @@ namespace QianchuanAuto
         /// continuation once the task finishes, whichever way it ends.
         /// </summary>
         // The second copy of these members, written against a transport-session model the
-        // rest of the gateway does not have; the class builds the copies in the .5, .7 and
-        // .14 pieces instead.
+        // rest of the gateway does not have; the class builds the copies in the
+        // TitleRulesAndSessionLease, UploadVideo and FetchAndScript pieces instead.
 #if QIANCHUAN_TRANSPORT_SESSION_MODEL
         private Task<string> RunScriptAsync(AccountSession session, string script, CancellationToken cancellationToken, Action onDispatched = null, string requiredCapability = null)
         {
