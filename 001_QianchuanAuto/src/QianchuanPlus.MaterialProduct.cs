@@ -571,10 +571,9 @@ namespace QianchuanAuto
                 DownBackColor = templatePrimaryMainImageSelected ? Color.FromArgb(36, 94, 205) : Color.FromArgb(216, 231, 255)
             };
             badge.ShowCheckGlyph = templatePrimaryMainImageSelected;
-            // The badge is placed 12 px in from the top-right corner, using the image-count
-            // constant as its inset.
-            badge.Left = Math.Max(MaxMaterialImageCount, templateMainPreviewPanel.ClientSize.Width - badge.Width - MaxMaterialImageCount);
-            badge.Top = MaxMaterialImageCount;
+            // The badge is placed 12 px in from the top-right corner.
+            badge.Left = Math.Max(12, templateMainPreviewPanel.ClientSize.Width - badge.Width - 12);
+            badge.Top = 12;
             // Clips the badge to an ellipse so clicks and painting outside the circle are ignored.
             using (System.Drawing.Drawing2D.GraphicsPath path = new System.Drawing.Drawing2D.GraphicsPath())
             {
