@@ -624,14 +624,10 @@ namespace QianchuanAuto
         {
             string path = ShopIndexPath(dataRoot);
             List<SharedShopRecord> shops = new List<SharedShopRecord>();
-            try
+            if (File.Exists(path))
             {
-                if (File.Exists(path))
-                {
-                    shops = JsonSerializer().Deserialize<List<SharedShopRecord>>(File.ReadAllText(path, Encoding.UTF8)) ?? new List<SharedShopRecord>();
-                }
+                shops = JsonSerializer().Deserialize<List<SharedShopRecord>>(File.ReadAllText(path, Encoding.UTF8)) ?? new List<SharedShopRecord>();
             }
-            catch { throw; }
             // Drops any existing row for the same shop before adding the new one, so each shop
             // identity has at most one row written by this path. The list is then ordered by the
             // most recent product sync.
