@@ -240,61 +240,61 @@ namespace QianchuanAuto
 			graphics.Clear(clearColor);
 			// A negative inset is treated as zero, so the surface never grows past the client
 			// bounds.
-			int num = Math.Max(0, this.SurfacePaintInset);
-			Rectangle rectangle = Rectangle.Inflate(base.ClientRectangle, -num, -num);
+			int inset = Math.Max(0, this.SurfacePaintInset);
+			Rectangle surface = Rectangle.Inflate(base.ClientRectangle, -inset, -inset);
 			// Shrinks width and height by one so the right and bottom edges of the path land
 			// inside the client area; a path built on the full rectangle would lose its last pixel
 			// column and row to clipping.
-			rectangle.Width--;
-			rectangle.Height--;
+			surface.Width--;
+			surface.Height--;
 			// With ShowSurface off the base color is the parent color, so the hover, pressed and
 			// disabled colors below never apply.
-			Color color = this.ShowSurface ? this.BackColor : clearColor;
+			Color surfaceColor = this.ShowSurface ? this.BackColor : clearColor;
 			// Priority order is disabled, then pressed, then hover. A disabled button ignores
 			// mouse state even if the flags are still set.
 			if (this.ShowSurface && !base.Enabled)
 			{
-				color = (this.DisabledBackColor.IsEmpty ? Color.FromArgb(239, 243, 249) : this.DisabledBackColor);
+				surfaceColor = (this.DisabledBackColor.IsEmpty ? Color.FromArgb(239, 243, 249) : this.DisabledBackColor);
 			}
 			else if (this.ShowSurface && this.pressed && !this.DownBackColor.IsEmpty)
 			{
-				color = this.DownBackColor;
+				surfaceColor = this.DownBackColor;
 			}
 			else if (this.ShowSurface && this.hover && !this.HoverBackColor.IsEmpty)
 			{
-				color = this.HoverBackColor;
+				surfaceColor = this.HoverBackColor;
 			}
 			// Monochrome navigation always paints a flat parent-colored surface, overriding every
 			// state color chosen above.
 			if (this.MonochromeNavigation)
 			{
-				color = clearColor;
+				surfaceColor = clearColor;
 			}
 			if (this.ShowSurface && !this.MonochromeNavigation)
 			{
-				Color color2 = base.Enabled ? this.GradientEndColor : this.DisabledGradientEndColor;
+				Color gradientEndColor = base.Enabled ? this.GradientEndColor : this.DisabledGradientEndColor;
 				// The gradient is used only at rest, or whenever the button is disabled, so hover
 				// and pressed show their solid color instead of being masked by the gradient.
-				bool flag = !color2.IsEmpty && (!base.Enabled || (!this.hover && !this.pressed));
-				Color color3 = base.Enabled ? this.BorderColor : (this.DisabledBorderColor.IsEmpty ? AppTheme.Line : this.DisabledBorderColor);
+				bool useGradient = !gradientEndColor.IsEmpty && (!base.Enabled || (!this.hover && !this.pressed));
+				Color borderColor = base.Enabled ? this.BorderColor : (this.DisabledBorderColor.IsEmpty ? AppTheme.Line : this.DisabledBorderColor);
 				// The pen width is at least one pixel, so a zero or negative BorderWidth still
 				// gives a visible stroke.
-				float num2 = Math.Max(1f, this.BorderWidth);
-				using (GraphicsPath graphicsPath = RoundedButton.CreateRoundPath(rectangle, this.Radius))
+				float borderWidth = Math.Max(1f, this.BorderWidth);
+				using (GraphicsPath surfacePath = RoundedButton.CreateRoundPath(surface, this.Radius))
 				{
-					using (Brush brush = flag ? new LinearGradientBrush(rectangle, color, color2, LinearGradientMode.Horizontal) : new SolidBrush(color))
+					using (Brush surfaceBrush = useGradient ? new LinearGradientBrush(surface, surfaceColor, gradientEndColor, LinearGradientMode.Horizontal) : new SolidBrush(surfaceColor))
 					{
-						using (Pen pen = new Pen(color3, num2))
+						using (Pen borderPen = new Pen(borderColor, borderWidth))
 						{
 							// An inset pen keeps the stroke inside the path, so a thick border is
 							// not clipped at the control edge.
-							pen.Alignment = PenAlignment.Inset;
-							graphics.FillPath(brush, graphicsPath);
+							borderPen.Alignment = PenAlignment.Inset;
+							graphics.FillPath(surfaceBrush, surfacePath);
 							// When the complete outline renderer is on, the border is drawn once
 							// at the end of painting, over all content, instead of here.
 							if (!this.UseCompleteOutlineRenderer)
 							{
-								graphics.DrawPath(pen, graphicsPath);
+								graphics.DrawPath(borderPen, surfacePath);
 							}
 						}
 					}
@@ -303,26 +303,26 @@ namespace QianchuanAuto
 				// renderer draws its own edge.
 				if (this.ShowBottomBorder && !this.UseCompleteOutlineRenderer)
 				{
-					RoundedButton.DrawBottomRoundedBorder(graphics, rectangle, this.Radius, this.BottomBorderColor.IsEmpty ? color3 : this.BottomBorderColor, num2);
+					RoundedButton.DrawBottomRoundedBorder(graphics, surface, this.Radius, this.BottomBorderColor.IsEmpty ? borderColor : this.BottomBorderColor, borderWidth);
 				}
 			}
 			if (this.ShowLeftAccent && base.Enabled && !this.MonochromeNavigation)
 			{
 				// The accent bar height is clamped to between 18 and 30. For example, a 40 pixel
 				// tall rectangle gives 40 - 20 = 20.
-				int num3 = Math.Max(18, Math.Min(30, rectangle.Height - 20));
+				int accentHeight = Math.Max(18, Math.Min(30, surface.Height - 20));
 				// These two Tag values stretch the accent to nearly full height, two pixels short
 				// at top and bottom.
 				if (string.Equals(Convert.ToString(base.Tag), "secondary-nav", StringComparison.Ordinal) || string.Equals(Convert.ToString(base.Tag), "home-nav", StringComparison.Ordinal))
 				{
-					num3 = Math.Max(1, rectangle.Height - 4);
+					accentHeight = Math.Max(1, surface.Height - 4);
 				}
-				Rectangle rect = new Rectangle(rectangle.Left + 3, rectangle.Top + Math.Max(0, (rectangle.Height - num3) / 2), 4, num3);
-				using (GraphicsPath graphicsPath2 = RoundedButton.CreateRoundPath(rect, 2))
+				Rectangle accentRect = new Rectangle(surface.Left + 3, surface.Top + Math.Max(0, (surface.Height - accentHeight) / 2), 4, accentHeight);
+				using (GraphicsPath accentPath = RoundedButton.CreateRoundPath(accentRect, 2))
 				{
-					using (SolidBrush brush2 = new SolidBrush(this.LeftAccentColor.IsEmpty ? AppTheme.Primary : this.LeftAccentColor))
+					using (SolidBrush accentBrush = new SolidBrush(this.LeftAccentColor.IsEmpty ? AppTheme.Primary : this.LeftAccentColor))
 					{
-						graphics.FillPath(brush2, graphicsPath2);
+						graphics.FillPath(accentBrush, accentPath);
 					}
 				}
 			}
@@ -338,55 +338,55 @@ namespace QianchuanAuto
 			// The text rectangle starts as the padded surface, and each content block below
 			// narrows or moves it in turn. The order of those blocks matters, because later blocks
 			// read the rectangle left by earlier ones.
-			Rectangle rectangle2 = new Rectangle(rectangle.Left + base.Padding.Left, rectangle.Top + base.Padding.Top, Math.Max(0, rectangle.Width - base.Padding.Horizontal), Math.Max(0, rectangle.Height - base.Padding.Vertical));
+			Rectangle textRect = new Rectangle(surface.Left + base.Padding.Left, surface.Top + base.Padding.Top, Math.Max(0, surface.Width - base.Padding.Horizontal), Math.Max(0, surface.Height - base.Padding.Vertical));
 			if (this.ContentGoalGlyph != ContentGoalGlyphKind.None)
 			{
 				// The glyph size is kept between 16 and the rectangle height minus 12, but never
 				// below 16 even on short buttons. For example, with a size of 20 and a height of
 				// 30, the result is min(20, 18) = 18.
-				int num4 = Math.Max(16, Math.Min(this.ContentGoalGlyphSize, Math.Max(16, rectangle.Height - 12)));
-				int num5 = Math.Max(4, this.ContentGoalGlyphGap);
-				Size size = TextRenderer.MeasureText(this.Text ?? string.Empty, this.Font, new Size(int.MaxValue, int.MaxValue), TextFormatFlags.SingleLine | TextFormatFlags.NoPrefix | TextFormatFlags.NoPadding);
-				int num6 = num4 + num5 + size.Width;
+				int goalGlyphSize = Math.Max(16, Math.Min(this.ContentGoalGlyphSize, Math.Max(16, surface.Height - 12)));
+				int goalGlyphGap = Math.Max(4, this.ContentGoalGlyphGap);
+				Size goalTextSize = TextRenderer.MeasureText(this.Text ?? string.Empty, this.Font, new Size(int.MaxValue, int.MaxValue), TextFormatFlags.SingleLine | TextFormatFlags.NoPrefix | TextFormatFlags.NoPadding);
+				int goalGroupWidth = goalGlyphSize + goalGlyphGap + goalTextSize.Width;
 				// The glyph and text are centered as one group. The left offset is at least 4, so
 				// a text wider than the button starts at the left edge instead of a negative
 				// position.
-				int num7 = rectangle.Left + Math.Max(4, (rectangle.Width - num6) / 2);
-				Rectangle rectangle3 = new Rectangle(num7, rectangle.Top + Math.Max(0, (rectangle.Height - num4) / 2), num4, num4);
-				RoundedButton.DrawContentGoalGlyph(graphics, rectangle3, this.ContentGoalGlyph, this.ContentGoalGlyphSelected, foreColor);
+				int goalGlyphLeft = surface.Left + Math.Max(4, (surface.Width - goalGroupWidth) / 2);
+				Rectangle goalGlyphRect = new Rectangle(goalGlyphLeft, surface.Top + Math.Max(0, (surface.Height - goalGlyphSize) / 2), goalGlyphSize, goalGlyphSize);
+				RoundedButton.DrawContentGoalGlyph(graphics, goalGlyphRect, this.ContentGoalGlyph, this.ContentGoalGlyphSelected, foreColor);
 				// The text rectangle is only as wide as the measured text plus two pixels, and the
 				// caller's text alignment works inside that narrow box.
-				rectangle2 = new Rectangle(rectangle3.Right + num5, rectangle.Top + base.Padding.Top, Math.Min(size.Width + 2, Math.Max(0, rectangle.Right - rectangle3.Right - num5 - 4)), Math.Max(0, rectangle.Height - base.Padding.Vertical));
+				textRect = new Rectangle(goalGlyphRect.Right + goalGlyphGap, surface.Top + base.Padding.Top, Math.Min(goalTextSize.Width + 2, Math.Max(0, surface.Right - goalGlyphRect.Right - goalGlyphGap - 4)), Math.Max(0, surface.Height - base.Padding.Vertical));
 			}
 			else if (this.SidebarIcon != SidebarIconKind.None)
 			{
 				// A zero or negative IconSize falls back to 28 here, while the IconText badge
 				// further down falls back to 26.
-				int num8 = (this.IconSize <= 0) ? 28 : this.IconSize;
-				int num9 = Math.Max(4, this.SidebarIconTextGap);
-				int num10 = rectangle.Left + Math.Max(4, this.SidebarIconLeft);
-				Size size2 = Size.Empty;
+				int sidebarIconSize = (this.IconSize <= 0) ? 28 : this.IconSize;
+				int sidebarIconGap = Math.Max(4, this.SidebarIconTextGap);
+				int sidebarIconLeft = surface.Left + Math.Max(4, this.SidebarIconLeft);
+				Size sidebarTextSize = Size.Empty;
 				if (this.CenterSidebarIconAndText)
 				{
-					size2 = TextRenderer.MeasureText(this.Text ?? string.Empty, this.Font, new Size(int.MaxValue, int.MaxValue), TextFormatFlags.SingleLine | TextFormatFlags.NoPrefix | TextFormatFlags.NoPadding);
-					int num11 = num8 + num9 + size2.Width;
+					sidebarTextSize = TextRenderer.MeasureText(this.Text ?? string.Empty, this.Font, new Size(int.MaxValue, int.MaxValue), TextFormatFlags.SingleLine | TextFormatFlags.NoPrefix | TextFormatFlags.NoPadding);
+					int sidebarGroupWidth = sidebarIconSize + sidebarIconGap + sidebarTextSize.Width;
 					// Centering replaces SidebarIconLeft, which is ignored in this mode.
-					num10 = rectangle.Left + Math.Max(4, (rectangle.Width - num11) / 2);
+					sidebarIconLeft = surface.Left + Math.Max(4, (surface.Width - sidebarGroupWidth) / 2);
 				}
-				Rectangle rectangle4 = new Rectangle(num10, rectangle.Top + Math.Max(0, (rectangle.Height - num8) / 2), num8, num8);
-				Color color5 = base.Enabled ? (this.IconForeColor.IsEmpty ? AppTheme.Primary : this.IconForeColor) : (this.DisabledIconForeColor.IsEmpty ? Color.FromArgb(145, 154, 171) : this.DisabledIconForeColor);
+				Rectangle sidebarIconRect = new Rectangle(sidebarIconLeft, surface.Top + Math.Max(0, (surface.Height - sidebarIconSize) / 2), sidebarIconSize, sidebarIconSize);
+				Color sidebarIconColor = base.Enabled ? (this.IconForeColor.IsEmpty ? AppTheme.Primary : this.IconForeColor) : (this.DisabledIconForeColor.IsEmpty ? Color.FromArgb(145, 154, 171) : this.DisabledIconForeColor);
 				if (!this.IconBackColor.IsEmpty)
 				{
-					using (GraphicsPath graphicsPath3 = RoundedButton.CreateRoundPath(rectangle4, Math.Max(4, num8 / 4)))
+					using (GraphicsPath iconBackPath = RoundedButton.CreateRoundPath(sidebarIconRect, Math.Max(4, sidebarIconSize / 4)))
 					{
-						using (SolidBrush brush3 = new SolidBrush(this.IconBackColor))
+						using (SolidBrush iconBackBrush = new SolidBrush(this.IconBackColor))
 						{
-							graphics.FillPath(brush3, graphicsPath3);
+							graphics.FillPath(iconBackBrush, iconBackPath);
 							if (!this.IconBorderColor.IsEmpty)
 							{
-								using (Pen pen2 = new Pen(this.IconBorderColor, 1f))
+								using (Pen iconBorderPen = new Pen(this.IconBorderColor, 1f))
 								{
-									graphics.DrawPath(pen2, graphicsPath3);
+									graphics.DrawPath(iconBorderPen, iconBackPath);
 								}
 							}
 						}
@@ -396,105 +396,105 @@ namespace QianchuanAuto
 				// background box keeps its own colors in monochrome mode.
 				if (this.MonochromeNavigation)
 				{
-					color5 = foreColor;
+					sidebarIconColor = foreColor;
 				}
 				// When brand artwork is set it replaces the line icon, except in monochrome mode,
 				// where the tinted line icon is always drawn.
 				if (this.SharedBrandArtwork != null && !this.MonochromeNavigation)
 				{
-					graphics.DrawImage(this.SharedBrandArtwork, rectangle4);
+					graphics.DrawImage(this.SharedBrandArtwork, sidebarIconRect);
 				}
 				else
 				{
-					RoundedButton.DrawSidebarLineIcon(graphics, rectangle4, this.SidebarIcon, color5);
+					RoundedButton.DrawSidebarLineIcon(graphics, sidebarIconRect, this.SidebarIcon, sidebarIconColor);
 				}
 				if (this.ShowIconUnderline && base.Enabled)
 				{
-					using (Pen pen3 = new Pen(color5, 3f))
+					using (Pen underlinePen = new Pen(sidebarIconColor, 3f))
 					{
-						pen3.StartCap = LineCap.Round;
-						pen3.EndCap = LineCap.Round;
+						underlinePen.StartCap = LineCap.Round;
+						underlinePen.EndCap = LineCap.Round;
 						// The underline sits at the bottom of the button, not under the icon box,
 						// and runs five pixels past the icon on each side.
-						graphics.DrawLine(pen3, rectangle4.Left - 5, rectangle.Bottom - 3, rectangle4.Right + 5, rectangle.Bottom - 3);
+						graphics.DrawLine(underlinePen, sidebarIconRect.Left - 5, surface.Bottom - 3, sidebarIconRect.Right + 5, surface.Bottom - 3);
 					}
 				}
 				if (this.CenterSidebarIconAndText)
 				{
-					rectangle2 = new Rectangle(rectangle4.Right + num9, rectangle.Top + base.Padding.Top, Math.Min(size2.Width + 2, Math.Max(0, rectangle.Right - rectangle4.Right - num9 - 4)), Math.Max(0, rectangle.Height - base.Padding.Vertical));
+					textRect = new Rectangle(sidebarIconRect.Right + sidebarIconGap, surface.Top + base.Padding.Top, Math.Min(sidebarTextSize.Width + 2, Math.Max(0, surface.Right - sidebarIconRect.Right - sidebarIconGap - 4)), Math.Max(0, surface.Height - base.Padding.Vertical));
 				}
 				else
 				{
 					// Extra right margin is reserved for the right dot: 20 pixels with the dot and
 					// 6 without, both multiplied by the layout scale. For example, a scale of 1.5
 					// with the dot gives 30.
-					int num12 = Math.Max(1, (int)Math.Round((double)((float)(this.ShowRightDot ? 20 : 6) * this.SidebarLayoutScale)));
-					rectangle2 = new Rectangle(rectangle4.Right + num9, rectangle.Top + base.Padding.Top, Math.Max(0, rectangle.Right - rectangle4.Right - num9 - num12), Math.Max(0, rectangle.Height - base.Padding.Vertical));
+					int rightDotMargin = Math.Max(1, (int)Math.Round((double)((float)(this.ShowRightDot ? 20 : 6) * this.SidebarLayoutScale)));
+					textRect = new Rectangle(sidebarIconRect.Right + sidebarIconGap, surface.Top + base.Padding.Top, Math.Max(0, surface.Right - sidebarIconRect.Right - sidebarIconGap - rightDotMargin), Math.Max(0, surface.Height - base.Padding.Vertical));
 				}
 			}
 			else if (!string.IsNullOrWhiteSpace(this.IconText))
 			{
-				int num13 = (this.IconSize <= 0) ? 26 : this.IconSize;
-				Rectangle rectangle5 = new Rectangle(rectangle.Left + 12, rectangle.Top + Math.Max(0, (rectangle.Height - num13) / 2), num13, num13);
-				Color color6 = this.IconBackColor.IsEmpty ? Color.FromArgb(237, 244, 255) : this.IconBackColor;
-				Color color7 = this.IconForeColor.IsEmpty ? AppTheme.Primary : this.IconForeColor;
+				int iconTextSize = (this.IconSize <= 0) ? 26 : this.IconSize;
+				Rectangle iconTextRect = new Rectangle(surface.Left + 12, surface.Top + Math.Max(0, (surface.Height - iconTextSize) / 2), iconTextSize, iconTextSize);
+				Color iconTextBackColor = this.IconBackColor.IsEmpty ? Color.FromArgb(237, 244, 255) : this.IconBackColor;
+				Color iconTextForeColor = this.IconForeColor.IsEmpty ? AppTheme.Primary : this.IconForeColor;
 				if (!base.Enabled)
 				{
-					color6 = Color.FromArgb(232, 236, 244);
-					color7 = Color.FromArgb(145, 154, 171);
+					iconTextBackColor = Color.FromArgb(232, 236, 244);
+					iconTextForeColor = Color.FromArgb(145, 154, 171);
 				}
 				// Labels with more than one character use a smaller font so they fit the box. For
 				// example, a 26 pixel box gives 26 × 0.36 = 9.36, raised to the 9.8 minimum, for
 				// one character, and 26 × 0.3 = 7.8 for two.
-				float num14 = (this.IconText.Length > 1) ? Math.Max(7.8f, (float)num13 * 0.3f) : Math.Max(9.8f, (float)num13 * 0.36f);
-				using (GraphicsPath graphicsPath4 = RoundedButton.CreateRoundPath(rectangle5, 7))
+				float iconTextFontSize = (this.IconText.Length > 1) ? Math.Max(7.8f, (float)iconTextSize * 0.3f) : Math.Max(9.8f, (float)iconTextSize * 0.36f);
+				using (GraphicsPath iconTextPath = RoundedButton.CreateRoundPath(iconTextRect, 7))
 				{
-					using (SolidBrush brush4 = new SolidBrush(color6))
+					using (SolidBrush iconTextBrush = new SolidBrush(iconTextBackColor))
 					{
-						using (Font font = AppTheme.Font(num14, FontStyle.Bold))
+						using (Font iconTextFont = AppTheme.Font(iconTextFontSize, FontStyle.Bold))
 						{
-							graphics.FillPath(brush4, graphicsPath4);
+							graphics.FillPath(iconTextBrush, iconTextPath);
 							if (!this.IconBorderColor.IsEmpty)
 							{
-								using (Pen pen4 = new Pen(this.IconBorderColor))
+								using (Pen iconTextBorderPen = new Pen(this.IconBorderColor))
 								{
-									graphics.DrawPath(pen4, graphicsPath4);
+									graphics.DrawPath(iconTextBorderPen, iconTextPath);
 								}
 							}
-							TextRenderer.DrawText(graphics, this.IconText, font, rectangle5, color7, TextFormatFlags.SingleLine | TextFormatFlags.NoPrefix | TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
+							TextRenderer.DrawText(graphics, this.IconText, iconTextFont, iconTextRect, iconTextForeColor, TextFormatFlags.SingleLine | TextFormatFlags.NoPrefix | TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
 						}
 					}
 				}
 				// The text starts 12 pixels after the badge, and 20 is taken off the width,
 				// leaving 8 pixels on the right.
-				rectangle2 = new Rectangle(rectangle5.Right + 12, rectangle.Top + base.Padding.Top, Math.Max(0, rectangle.Right - rectangle5.Right - 20), Math.Max(0, rectangle.Height - base.Padding.Vertical));
+				textRect = new Rectangle(iconTextRect.Right + 12, surface.Top + base.Padding.Top, Math.Max(0, surface.Right - iconTextRect.Right - 20), Math.Max(0, surface.Height - base.Padding.Vertical));
 			}
 			// The radio circle is placed at the left of the current text rectangle, so it follows
 			// any icon placed before it.
 			if (this.ShowRadioGlyph)
 			{
-				int num15 = Math.Max(13, Math.Min(17, rectangle.Height - 16));
-				Rectangle rectangle6 = new Rectangle(rectangle2.Left, rectangle.Top + Math.Max(0, (rectangle.Height - num15) / 2), num15, num15);
+				int radioSize = Math.Max(13, Math.Min(17, surface.Height - 16));
+				Rectangle radioRect = new Rectangle(textRect.Left, surface.Top + Math.Max(0, (surface.Height - radioSize) / 2), radioSize, radioSize);
 				// A selected radio on a disabled button keeps its dot but drops the ring to the
 				// unselected gray.
-				Color color8 = (this.RadioSelected && base.Enabled) ? AppTheme.Primary : Color.FromArgb(157, 169, 190);
-				using (Pen pen5 = new Pen(color8, 1.25f))
+				Color radioColor = (this.RadioSelected && base.Enabled) ? AppTheme.Primary : Color.FromArgb(157, 169, 190);
+				using (Pen radioPen = new Pen(radioColor, 1.25f))
 				{
-					graphics.DrawEllipse(pen5, rectangle6);
+					graphics.DrawEllipse(radioPen, radioRect);
 				}
 				if (this.RadioSelected)
 				{
 					// The inner dot is inset by at least 3 pixels. For example, a 17 pixel ring
 					// gives an inset of 4 and a dot of 9.
-					int num16 = Math.Max(3, num15 / 4);
-					Rectangle rectangle7 = Rectangle.Inflate(rectangle6, -num16, -num16);
-					using (SolidBrush brush5 = new SolidBrush(base.Enabled ? AppTheme.Primary : Color.FromArgb(145, 154, 171)))
+					int radioDotInset = Math.Max(3, radioSize / 4);
+					Rectangle radioDotRect = Rectangle.Inflate(radioRect, -radioDotInset, -radioDotInset);
+					using (SolidBrush radioDotBrush = new SolidBrush(base.Enabled ? AppTheme.Primary : Color.FromArgb(145, 154, 171)))
 					{
-						graphics.FillEllipse(brush5, rectangle7);
+						graphics.FillEllipse(radioDotBrush, radioDotRect);
 					}
 				}
-				int num17 = 9;
-				rectangle2 = new Rectangle(rectangle6.Right + num17, rectangle2.Top, Math.Max(0, rectangle2.Right - rectangle6.Right - num17), rectangle2.Height);
+				int radioTextGap = 9;
+				textRect = new Rectangle(radioRect.Right + radioTextGap, textRect.Top, Math.Max(0, textRect.Right - radioRect.Right - radioTextGap), textRect.Height);
 			}
 			// The batch glyph lays out the text from the full surface, discarding any text
 			// rectangle set by icon blocks above it.
@@ -502,12 +502,12 @@ namespace QianchuanAuto
 			{
 				// The same clamp as the goal glyph, with a floor of 14: a size of 18 on a 24 pixel
 				// button gives min(18, 12) = 12, raised to 14.
-				int num18 = Math.Max(14, Math.Min(this.BatchGlyphSize, Math.Max(14, rectangle.Height - 12)));
-				Size size3 = TextRenderer.MeasureText(this.Text ?? string.Empty, this.Font, new Size(int.MaxValue, int.MaxValue), TextFormatFlags.SingleLine | TextFormatFlags.NoPrefix | TextFormatFlags.NoPadding);
-				int num19 = (this.BatchGlyphGap <= 0) ? 7 : this.BatchGlyphGap;
-				int num20 = num18 + num19 + size3.Width;
-				int num21 = rectangle.Left + Math.Max(4, (rectangle.Width - num20) / 2);
-				Rectangle rectangle8 = new Rectangle(num21, rectangle.Top + (rectangle.Height - num18) / 2, num18, num18);
+				int batchGlyphSize = Math.Max(14, Math.Min(this.BatchGlyphSize, Math.Max(14, surface.Height - 12)));
+				Size batchTextSize = TextRenderer.MeasureText(this.Text ?? string.Empty, this.Font, new Size(int.MaxValue, int.MaxValue), TextFormatFlags.SingleLine | TextFormatFlags.NoPrefix | TextFormatFlags.NoPadding);
+				int batchGlyphGap = (this.BatchGlyphGap <= 0) ? 7 : this.BatchGlyphGap;
+				int batchGroupWidth = batchGlyphSize + batchGlyphGap + batchTextSize.Width;
+				int batchGlyphLeft = surface.Left + Math.Max(4, (surface.Width - batchGroupWidth) / 2);
+				Rectangle batchGlyphRect = new Rectangle(batchGlyphLeft, surface.Top + (surface.Height - batchGlyphSize) / 2, batchGlyphSize, batchGlyphSize);
 				// Rotation below 0.01 degrees is skipped, so the usual case avoids touching the
 				// graphics transform.
 				if (Math.Abs(this.BatchGlyphRotationDegrees) > 0.01f)
@@ -518,10 +518,10 @@ namespace QianchuanAuto
 					GraphicsState gstate = graphics.Save();
 					try
 					{
-						graphics.TranslateTransform((float)rectangle8.Left + (float)rectangle8.Width / 2f, (float)rectangle8.Top + (float)rectangle8.Height / 2f);
+						graphics.TranslateTransform((float)batchGlyphRect.Left + (float)batchGlyphRect.Width / 2f, (float)batchGlyphRect.Top + (float)batchGlyphRect.Height / 2f);
 						graphics.RotateTransform(this.BatchGlyphRotationDegrees);
-						graphics.TranslateTransform(-((float)rectangle8.Left + (float)rectangle8.Width / 2f), -((float)rectangle8.Top + (float)rectangle8.Height / 2f));
-						RoundedButton.DrawBatchToolbarGlyph(graphics, rectangle8, this.BatchGlyph, foreColor);
+						graphics.TranslateTransform(-((float)batchGlyphRect.Left + (float)batchGlyphRect.Width / 2f), -((float)batchGlyphRect.Top + (float)batchGlyphRect.Height / 2f));
+						RoundedButton.DrawBatchToolbarGlyph(graphics, batchGlyphRect, this.BatchGlyph, foreColor);
 					}
 					finally
 					{
@@ -530,126 +530,126 @@ namespace QianchuanAuto
 				}
 				else
 				{
-					RoundedButton.DrawBatchToolbarGlyph(graphics, rectangle8, this.BatchGlyph, foreColor);
+					RoundedButton.DrawBatchToolbarGlyph(graphics, batchGlyphRect, this.BatchGlyph, foreColor);
 				}
 				// Non-compact mode keeps at least the measured text width, even when that runs
 				// past the right edge, so the text is cut off by the control rather than squeezed.
-				rectangle2 = new Rectangle(rectangle8.Right + num19, rectangle.Top, this.CompactBatchGlyph ? (size3.Width + 3) : Math.Max(size3.Width + 3, rectangle.Right - rectangle8.Right - num19), rectangle.Height);
+				textRect = new Rectangle(batchGlyphRect.Right + batchGlyphGap, surface.Top, this.CompactBatchGlyph ? (batchTextSize.Width + 3) : Math.Max(batchTextSize.Width + 3, surface.Right - batchGlyphRect.Right - batchGlyphGap), surface.Height);
 			}
 			if (this.ShowDropdownGlyph)
 			{
 				// The sidebar layout scale affects dropdown sizing only when a sidebar icon is
 				// shown. The 0.01 floor prevents zero or negative scales.
-				float num22 = (this.SidebarIcon == SidebarIconKind.None) ? 1f : Math.Max(0.01f, this.SidebarLayoutScale);
-				float num23 = Math.Max(0.75f, Math.Min(1.5f, this.DropdownGlyphScale));
+				float dropdownScale = (this.SidebarIcon == SidebarIconKind.None) ? 1f : Math.Max(0.01f, this.SidebarLayoutScale);
+				float dropdownGlyphScale = Math.Max(0.75f, Math.Min(1.5f, this.DropdownGlyphScale));
 				// The arrow box is 46% of the height, adjusted by the glyph scale clamped to
 				// 0.75–1.5, then bounded to 14–32 scaled pixels. For example, a 36 pixel height at
 				// scale 1 gives round(16.56) = 17.
-				int num24 = Math.Max(Math.Max(1, (int)Math.Round((double)(14f * num22))), Math.Min(Math.Max(1, (int)Math.Round((double)(32f * num22))), (int)Math.Round((double)((float)rectangle.Height * 0.46f * num23))));
+				int dropdownBoxSize = Math.Max(Math.Max(1, (int)Math.Round((double)(14f * dropdownScale))), Math.Min(Math.Max(1, (int)Math.Round((double)(32f * dropdownScale))), (int)Math.Round((double)((float)surface.Height * 0.46f * dropdownGlyphScale))));
 				if (this.SidebarIcon != SidebarIconKind.None && !string.IsNullOrWhiteSpace(this.SidebarBadgeText))
 				{
 					// A sidebar badge shares the row, so the box is limited to 18 scaled pixels,
 					// and never below 10.
-					num24 = Math.Min(num24, Math.Max(10, (int)Math.Round((double)(18f * num22))));
+					dropdownBoxSize = Math.Min(dropdownBoxSize, Math.Max(10, (int)Math.Round((double)(18f * dropdownScale))));
 				}
-				int num25 = rectangle.Right - num24 - Math.Max(1, (int)Math.Round((double)(5f * num22)));
+				int dropdownBoxLeft = surface.Right - dropdownBoxSize - Math.Max(1, (int)Math.Round((double)(5f * dropdownScale)));
 				if (this.CompactDropdownGlyph)
 				{
-					Size size4 = TextRenderer.MeasureText(this.Text ?? string.Empty, this.Font, new Size(int.MaxValue, int.MaxValue), TextFormatFlags.SingleLine | TextFormatFlags.NoPrefix | TextFormatFlags.NoPadding);
+					Size dropdownTextSize = TextRenderer.MeasureText(this.Text ?? string.Empty, this.Font, new Size(int.MaxValue, int.MaxValue), TextFormatFlags.SingleLine | TextFormatFlags.NoPrefix | TextFormatFlags.NoPadding);
 					// Compact mode puts the arrow just after the measured text, but never further
 					// right than the normal right-edge spot.
-					num25 = Math.Min(num25, rectangle2.Left + size4.Width + Math.Max(4, this.DropdownGlyphGap));
+					dropdownBoxLeft = Math.Min(dropdownBoxLeft, textRect.Left + dropdownTextSize.Width + Math.Max(4, this.DropdownGlyphGap));
 				}
-				Rectangle rectangle9 = new Rectangle(num25, rectangle.Top + Math.Max(0, (rectangle.Height - num24) / 2), num24, num24);
-				using (GraphicsPath graphicsPath5 = RoundedButton.CreateRoundPath(rectangle9, Math.Max(3, num24 / 4)))
+				Rectangle dropdownBoxRect = new Rectangle(dropdownBoxLeft, surface.Top + Math.Max(0, (surface.Height - dropdownBoxSize) / 2), dropdownBoxSize, dropdownBoxSize);
+				using (GraphicsPath dropdownBoxPath = RoundedButton.CreateRoundPath(dropdownBoxRect, Math.Max(3, dropdownBoxSize / 4)))
 				{
-					using (Pen pen6 = new Pen(Color.FromArgb(193, 207, 226), 1f))
+					using (Pen dropdownBorderPen = new Pen(Color.FromArgb(193, 207, 226), 1f))
 					{
-						using (Pen pen7 = new Pen(foreColor, Math.Max(1f, (float)num24 * 0.065f)))
+						using (Pen chevronPen = new Pen(foreColor, Math.Max(1f, (float)dropdownBoxSize * 0.065f)))
 						{
-							pen7.StartCap = LineCap.Round;
-							pen7.EndCap = LineCap.Round;
+							chevronPen.StartCap = LineCap.Round;
+							chevronPen.EndCap = LineCap.Round;
 							if (this.ShowDropdownGlyphBorder)
 							{
-								graphics.DrawPath(pen6, graphicsPath5);
+								graphics.DrawPath(dropdownBorderPen, dropdownBoxPath);
 							}
-							float num26 = (float)rectangle9.Left + (float)rectangle9.Width / 2f;
+							float chevronCenterX = (float)dropdownBoxRect.Left + (float)dropdownBoxRect.Width / 2f;
 							// The half-pixel drop offsets the antialiased chevron toward the
 							// center of the pixels.
-							float num27 = (float)rectangle9.Top + (float)rectangle9.Height / 2f + 0.5f;
-							float num28 = (float)rectangle9.Width * 0.18f;
+							float chevronCenterY = (float)dropdownBoxRect.Top + (float)dropdownBoxRect.Height / 2f + 0.5f;
+							float chevronHalfWidth = (float)dropdownBoxRect.Width * 0.18f;
 							if (this.DropdownGlyphExpanded)
 							{
-								graphics.DrawLine(pen7, num26 - num28, num27 + num28 * 0.45f, num26, num27 - num28 * 0.45f);
-								graphics.DrawLine(pen7, num26, num27 - num28 * 0.45f, num26 + num28, num27 + num28 * 0.45f);
+								graphics.DrawLine(chevronPen, chevronCenterX - chevronHalfWidth, chevronCenterY + chevronHalfWidth * 0.45f, chevronCenterX, chevronCenterY - chevronHalfWidth * 0.45f);
+								graphics.DrawLine(chevronPen, chevronCenterX, chevronCenterY - chevronHalfWidth * 0.45f, chevronCenterX + chevronHalfWidth, chevronCenterY + chevronHalfWidth * 0.45f);
 							}
 							else
 							{
-								graphics.DrawLine(pen7, num26 - num28, num27 - num28 * 0.45f, num26, num27 + num28 * 0.45f);
-								graphics.DrawLine(pen7, num26, num27 + num28 * 0.45f, num26 + num28, num27 - num28 * 0.45f);
+								graphics.DrawLine(chevronPen, chevronCenterX - chevronHalfWidth, chevronCenterY - chevronHalfWidth * 0.45f, chevronCenterX, chevronCenterY + chevronHalfWidth * 0.45f);
+								graphics.DrawLine(chevronPen, chevronCenterX, chevronCenterY + chevronHalfWidth * 0.45f, chevronCenterX + chevronHalfWidth, chevronCenterY - chevronHalfWidth * 0.45f);
 							}
 						}
 					}
 				}
 				// The text width is cut so it ends 7 scaled pixels before the arrow box, and
 				// ellipsis truncation then avoids overlapping the arrow.
-				rectangle2 = new Rectangle(rectangle2.Left, rectangle2.Top, Math.Max(0, rectangle9.Left - rectangle2.Left - Math.Max(1, (int)Math.Round((double)(7f * num22)))), rectangle2.Height);
+				textRect = new Rectangle(textRect.Left, textRect.Top, Math.Max(0, dropdownBoxRect.Left - textRect.Left - Math.Max(1, (int)Math.Round((double)(7f * dropdownScale)))), textRect.Height);
 			}
 			if (this.ShowForwardChevron)
 			{
-				float num29 = Math.Max(0.01f, this.SidebarLayoutScale);
-				float num30 = (float)rectangle.Right - 21f * num29;
-				float num31 = (float)rectangle.Top + (float)rectangle.Height / 2f;
-				float num32 = 5f * num29;
-				using (Pen pen8 = new Pen(foreColor, Math.Max(1f, 2f * num29)))
+				float forwardScale = Math.Max(0.01f, this.SidebarLayoutScale);
+				float forwardCenterX = (float)surface.Right - 21f * forwardScale;
+				float forwardCenterY = (float)surface.Top + (float)surface.Height / 2f;
+				float forwardArmLength = 5f * forwardScale;
+				using (Pen forwardChevronPen = new Pen(foreColor, Math.Max(1f, 2f * forwardScale)))
 				{
-					pen8.StartCap = LineCap.Round;
-					pen8.EndCap = LineCap.Round;
-					graphics.DrawLines(pen8, new PointF[]
+					forwardChevronPen.StartCap = LineCap.Round;
+					forwardChevronPen.EndCap = LineCap.Round;
+					graphics.DrawLines(forwardChevronPen, new PointF[]
 					{
-						new PointF(num30 - num32 / 2f, num31 - num32),
-						new PointF(num30 + num32 / 2f, num31),
-						new PointF(num30 - num32 / 2f, num31 + num32)
+						new PointF(forwardCenterX - forwardArmLength / 2f, forwardCenterY - forwardArmLength),
+						new PointF(forwardCenterX + forwardArmLength / 2f, forwardCenterY),
+						new PointF(forwardCenterX - forwardArmLength / 2f, forwardCenterY + forwardArmLength)
 					});
 				}
 				// The text stops 14 scaled pixels before the chevron center. The cast truncates,
 				// and a negative result is clamped to zero.
-				rectangle2.Width = Math.Max(0, (int)(num30 - 14f * num29) - rectangle2.Left);
+				textRect.Width = Math.Max(0, (int)(forwardCenterX - 14f * forwardScale) - textRect.Left);
 			}
 			if (!string.IsNullOrWhiteSpace(this.SidebarBadgeText) && !string.IsNullOrWhiteSpace(this.Text))
 			{
-				float num33 = Math.Max(0.01f, this.SidebarLayoutScale);
+				float sidebarBadgeScale = Math.Max(0.01f, this.SidebarLayoutScale);
 				// The badge font is derived from the button font, at 48% in monochrome mode and
 				// 62% otherwise. It is a new Font, so the using statement disposes it.
-				using (Font font2 = new Font(this.Font.FontFamily, this.Font.Size * (this.MonochromeNavigation ? 0.48f : 0.62f), FontStyle.Bold, this.Font.Unit))
+				using (Font sidebarBadgeFont = new Font(this.Font.FontFamily, this.Font.Size * (this.MonochromeNavigation ? 0.48f : 0.62f), FontStyle.Bold, this.Font.Unit))
 				{
 					TextFormatFlags textFormatFlags = TextFormatFlags.SingleLine | TextFormatFlags.NoPrefix | TextFormatFlags.NoPadding;
-					Size size5 = TextRenderer.MeasureText(graphics, this.SidebarBadgeText, font2, Size.Empty, textFormatFlags);
-					Size size6 = TextRenderer.MeasureText(graphics, this.Text, this.Font, Size.Empty, textFormatFlags);
-					int num34 = Math.Max(2, (int)Math.Round((double)(4f * num33)));
-					int num35 = size5.Width + Math.Max(4, (int)Math.Round((double)(6f * num33)));
-					int num36 = Math.Min(rectangle.Height - 2, size5.Height + Math.Max(2, (int)Math.Round((double)(4f * num33))));
-					int num37 = rectangle2.Left + size6.Width + num34;
-					Rectangle rectangle10 = new Rectangle(num37, rectangle.Top + (rectangle.Height - num36) / 2, num35, num36);
+					Size sidebarBadgeTextSize = TextRenderer.MeasureText(graphics, this.SidebarBadgeText, sidebarBadgeFont, Size.Empty, textFormatFlags);
+					Size textSize = TextRenderer.MeasureText(graphics, this.Text, this.Font, Size.Empty, textFormatFlags);
+					int sidebarBadgeGap = Math.Max(2, (int)Math.Round((double)(4f * sidebarBadgeScale)));
+					int sidebarBadgeWidth = sidebarBadgeTextSize.Width + Math.Max(4, (int)Math.Round((double)(6f * sidebarBadgeScale)));
+					int sidebarBadgeHeight = Math.Min(surface.Height - 2, sidebarBadgeTextSize.Height + Math.Max(2, (int)Math.Round((double)(4f * sidebarBadgeScale))));
+					int sidebarBadgeLeft = textRect.Left + textSize.Width + sidebarBadgeGap;
+					Rectangle sidebarBadgeRect = new Rectangle(sidebarBadgeLeft, surface.Top + (surface.Height - sidebarBadgeHeight) / 2, sidebarBadgeWidth, sidebarBadgeHeight);
 					if (this.MonochromeNavigation)
 					{
-						rectangle10.Y = rectangle.Top + Math.Max(1, (int)Math.Round((double)(3f * num33)));
+						sidebarBadgeRect.Y = surface.Top + Math.Max(1, (int)Math.Round((double)(3f * sidebarBadgeScale)));
 					}
 					// The badge is drawn only if it fits inside the text rectangle. Then the text
 					// rectangle shrinks to the exact text width so the badge sits right after the
 					// text.
-					if (rectangle10.Right <= rectangle2.Right)
+					if (sidebarBadgeRect.Right <= textRect.Right)
 					{
-						rectangle2.Width = size6.Width;
-						using (GraphicsPath graphicsPath6 = RoundedButton.CreateRoundPath(rectangle10, Math.Max(2, num36 / 2)))
+						textRect.Width = textSize.Width;
+						using (GraphicsPath sidebarBadgePath = RoundedButton.CreateRoundPath(sidebarBadgeRect, Math.Max(2, sidebarBadgeHeight / 2)))
 						{
-							using (SolidBrush brush6 = new SolidBrush(Color.FromArgb(255, 247, 230)))
+							using (SolidBrush sidebarBadgeBrush = new SolidBrush(Color.FromArgb(255, 247, 230)))
 							{
-								using (Pen pen9 = new Pen(Color.FromArgb(255, 213, 145), Math.Max(1f, num33)))
+								using (Pen sidebarBadgePen = new Pen(Color.FromArgb(255, 213, 145), Math.Max(1f, sidebarBadgeScale)))
 								{
-									graphics.FillPath(brush6, graphicsPath6);
-									graphics.DrawPath(pen9, graphicsPath6);
-									TextRenderer.DrawText(graphics, this.SidebarBadgeText, font2, rectangle10, Color.FromArgb(212, 136, 6), textFormatFlags | TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
+									graphics.FillPath(sidebarBadgeBrush, sidebarBadgePath);
+									graphics.DrawPath(sidebarBadgePen, sidebarBadgePath);
+									TextRenderer.DrawText(graphics, this.SidebarBadgeText, sidebarBadgeFont, sidebarBadgeRect, Color.FromArgb(212, 136, 6), textFormatFlags | TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
 								}
 							}
 						}
@@ -663,29 +663,29 @@ namespace QianchuanAuto
 			{
 				tflags |= TextFormatFlags.NoPadding;
 			}
-			TextRenderer.DrawText(graphics, this.Text, this.Font, rectangle2, foreColor, tflags);
+			TextRenderer.DrawText(graphics, this.Text, this.Font, textRect, foreColor, tflags);
 			if (this.ShowCopyGlyph)
 			{
 				// The copy icon is 8–11 pixels, centered in the whole button, not in the text
 				// rectangle, so it is meant for buttons without text.
-				int num38 = Math.Max(8, Math.Min(11, Math.Min(rectangle.Width - 9, rectangle.Height - 8)));
-				int num39 = rectangle.Left + Math.Max(4, (rectangle.Width - num38) / 2);
-				int num40 = rectangle.Top + Math.Max(4, (rectangle.Height - num38) / 2);
-				Rectangle rect2 = new Rectangle(num39 - 2, num40 - 2, num38, num38);
-				Rectangle rect3 = new Rectangle(num39 + 1, num40 + 1, num38, num38);
-				using (Pen pen10 = new Pen(foreColor, 1.35f))
+				int copyGlyphSize = Math.Max(8, Math.Min(11, Math.Min(surface.Width - 9, surface.Height - 8)));
+				int copyGlyphX = surface.Left + Math.Max(4, (surface.Width - copyGlyphSize) / 2);
+				int copyGlyphY = surface.Top + Math.Max(4, (surface.Height - copyGlyphSize) / 2);
+				Rectangle copyBackRect = new Rectangle(copyGlyphX - 2, copyGlyphY - 2, copyGlyphSize, copyGlyphSize);
+				Rectangle copyFrontRect = new Rectangle(copyGlyphX + 1, copyGlyphY + 1, copyGlyphSize, copyGlyphSize);
+				using (Pen copyPen = new Pen(foreColor, 1.35f))
 				{
 					// The front square is filled with the surface color so it hides the outline of
 					// the square behind it.
-					using (SolidBrush brush7 = new SolidBrush(color))
+					using (SolidBrush copyFillBrush = new SolidBrush(surfaceColor))
 					{
-						using (GraphicsPath graphicsPath7 = RoundedButton.CreateRoundPath(rect2, 2))
+						using (GraphicsPath copyBackPath = RoundedButton.CreateRoundPath(copyBackRect, 2))
 						{
-							using (GraphicsPath graphicsPath8 = RoundedButton.CreateRoundPath(rect3, 2))
+							using (GraphicsPath copyFrontPath = RoundedButton.CreateRoundPath(copyFrontRect, 2))
 							{
-								graphics.DrawPath(pen10, graphicsPath7);
-								graphics.FillPath(brush7, graphicsPath8);
-								graphics.DrawPath(pen10, graphicsPath8);
+								graphics.DrawPath(copyPen, copyBackPath);
+								graphics.FillPath(copyFillBrush, copyFrontPath);
+								graphics.DrawPath(copyPen, copyFrontPath);
 							}
 						}
 					}
@@ -693,27 +693,27 @@ namespace QianchuanAuto
 			}
 			if (!string.IsNullOrWhiteSpace(this.BadgeText) && base.Enabled)
 			{
-				Size size7 = TextRenderer.MeasureText(this.Text ?? string.Empty, this.Font, new Size(int.MaxValue, int.MaxValue), TextFormatFlags.SingleLine | TextFormatFlags.NoPrefix | TextFormatFlags.NoPadding);
-				using (Font font3 = AppTheme.Font(Math.Max(7.2f, this.Font.Size - 1.4f), FontStyle.Regular))
+				Size labelSize = TextRenderer.MeasureText(this.Text ?? string.Empty, this.Font, new Size(int.MaxValue, int.MaxValue), TextFormatFlags.SingleLine | TextFormatFlags.NoPrefix | TextFormatFlags.NoPadding);
+				using (Font badgeMeasureFont = AppTheme.Font(Math.Max(7.2f, this.Font.Size - 1.4f), FontStyle.Regular))
 				{
-					Size size8 = TextRenderer.MeasureText(this.BadgeText, font3, new Size(int.MaxValue, int.MaxValue), TextFormatFlags.SingleLine | TextFormatFlags.NoPrefix | TextFormatFlags.NoPadding);
-					int num41 = size8.Width + 14;
-					int num42 = Math.Min(Math.Max(22, size8.Height + 6), Math.Max(22, rectangle.Height - 8));
+					Size badgeSize = TextRenderer.MeasureText(this.BadgeText, badgeMeasureFont, new Size(int.MaxValue, int.MaxValue), TextFormatFlags.SingleLine | TextFormatFlags.NoPrefix | TextFormatFlags.NoPadding);
+					int badgeWidth = badgeSize.Width + 14;
+					int badgeHeight = Math.Min(Math.Max(22, badgeSize.Height + 6), Math.Max(22, surface.Height - 8));
 					// The badge follows the text by 12 pixels, but it is pulled left to stay 10
 					// pixels inside the right edge, and never before the text start.
-					int num43 = Math.Min(rectangle.Right - num41 - 10, rectangle2.Left + size7.Width + 12);
-					Rectangle rect4 = new Rectangle(Math.Max(rectangle2.Left, num43), rectangle.Top + (rectangle.Height - num42) / 2, num41, num42);
-					using (GraphicsPath graphicsPath9 = RoundedButton.CreateRoundPath(rect4, 5))
+					int badgeLeft = Math.Min(surface.Right - badgeWidth - 10, textRect.Left + labelSize.Width + 12);
+					Rectangle badgeRect = new Rectangle(Math.Max(textRect.Left, badgeLeft), surface.Top + (surface.Height - badgeHeight) / 2, badgeWidth, badgeHeight);
+					using (GraphicsPath badgePath = RoundedButton.CreateRoundPath(badgeRect, 5))
 					{
-						using (SolidBrush brush8 = new SolidBrush(this.BadgeBackColor.IsEmpty ? Color.FromArgb(237, 244, 255) : this.BadgeBackColor))
+						using (SolidBrush badgeBrush = new SolidBrush(this.BadgeBackColor.IsEmpty ? Color.FromArgb(237, 244, 255) : this.BadgeBackColor))
 						{
-							using (Pen pen11 = new Pen(Color.FromArgb(153, 188, 250)))
+							using (Pen badgePen = new Pen(Color.FromArgb(153, 188, 250)))
 							{
-								using (Font font4 = AppTheme.Font(Math.Max(7.2f, this.Font.Size - 1.4f), FontStyle.Regular))
+								using (Font badgeFont = AppTheme.Font(Math.Max(7.2f, this.Font.Size - 1.4f), FontStyle.Regular))
 								{
-									graphics.FillPath(brush8, graphicsPath9);
-									graphics.DrawPath(pen11, graphicsPath9);
-									TextRenderer.DrawText(graphics, this.BadgeText, font4, rect4, this.BadgeForeColor.IsEmpty ? AppTheme.Primary : this.BadgeForeColor, TextFormatFlags.SingleLine | TextFormatFlags.NoPrefix | TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
+									graphics.FillPath(badgeBrush, badgePath);
+									graphics.DrawPath(badgePen, badgePath);
+									TextRenderer.DrawText(graphics, this.BadgeText, badgeFont, badgeRect, this.BadgeForeColor.IsEmpty ? AppTheme.Primary : this.BadgeForeColor, TextFormatFlags.SingleLine | TextFormatFlags.NoPrefix | TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
 								}
 							}
 						}
@@ -722,27 +722,27 @@ namespace QianchuanAuto
 			}
 			if (this.ShowRightDot && base.Enabled)
 			{
-				using (SolidBrush brush9 = new SolidBrush(this.IconForeColor.IsEmpty ? AppTheme.Primary : this.IconForeColor))
+				using (SolidBrush rightDotBrush = new SolidBrush(this.IconForeColor.IsEmpty ? AppTheme.Primary : this.IconForeColor))
 				{
-					graphics.FillEllipse(brush9, rectangle.Right - 16, rectangle.Top + rectangle.Height / 2 - 4, 8, 8);
+					graphics.FillEllipse(rightDotBrush, surface.Right - 16, surface.Top + surface.Height / 2 - 4, 8, 8);
 				}
 			}
 			if (this.ShowCheckGlyph)
 			{
-				Color color9 = base.Enabled ? this.ForeColor : Color.FromArgb(145, 154, 171);
+				Color checkColor = base.Enabled ? this.ForeColor : Color.FromArgb(145, 154, 171);
 				// The check stroke scales with the smaller side, at least 3 pixels. For example, a
 				// 40 × 40 button gives 3.8.
-				float width = Math.Max(3f, Math.Min((float)rectangle.Width, (float)rectangle.Height) * 0.095f);
-				using (Pen pen12 = new Pen(color9, width))
+				float width = Math.Max(3f, Math.Min((float)surface.Width, (float)surface.Height) * 0.095f);
+				using (Pen checkPen = new Pen(checkColor, width))
 				{
-					pen12.StartCap = LineCap.Round;
-					pen12.EndCap = LineCap.Round;
-					pen12.LineJoin = LineJoin.Round;
-					graphics.DrawLines(pen12, new PointF[]
+					checkPen.StartCap = LineCap.Round;
+					checkPen.EndCap = LineCap.Round;
+					checkPen.LineJoin = LineJoin.Round;
+					graphics.DrawLines(checkPen, new PointF[]
 					{
-						new PointF((float)rectangle.Left + (float)rectangle.Width * 0.25f, (float)rectangle.Top + (float)rectangle.Height * 0.53f),
-						new PointF((float)rectangle.Left + (float)rectangle.Width * 0.43f, (float)rectangle.Top + (float)rectangle.Height * 0.7f),
-						new PointF((float)rectangle.Left + (float)rectangle.Width * 0.76f, (float)rectangle.Top + (float)rectangle.Height * 0.34f)
+						new PointF((float)surface.Left + (float)surface.Width * 0.25f, (float)surface.Top + (float)surface.Height * 0.53f),
+						new PointF((float)surface.Left + (float)surface.Width * 0.43f, (float)surface.Top + (float)surface.Height * 0.7f),
+						new PointF((float)surface.Left + (float)surface.Width * 0.76f, (float)surface.Top + (float)surface.Height * 0.34f)
 					});
 				}
 			}
