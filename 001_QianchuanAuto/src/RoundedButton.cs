@@ -775,14 +775,14 @@ namespace QianchuanAuto
 		{
 			// The half-pixel inset and 1.5 reduction keep the antialiased circle inside the
 			// rectangle. The 2 pixel minimum keeps tiny rectangles drawable.
-			RectangleF rectangleF = new RectangleF((float)rect.Left + 0.5f, (float)rect.Top + 0.5f, Math.Max(2f, (float)rect.Width - 1.5f), Math.Max(2f, (float)rect.Height - 1.5f));
+			RectangleF circleRect = new RectangleF((float)rect.Left + 0.5f, (float)rect.Top + 0.5f, Math.Max(2f, (float)rect.Width - 1.5f), Math.Max(2f, (float)rect.Height - 1.5f));
 			// The selected state replaces the kind-specific drawing with a filled circle and a
 			// white check, whatever the glyph is.
 			if (selected)
 			{
 				using (SolidBrush solidBrush = new SolidBrush(iconColor))
 				{
-					g.FillEllipse(solidBrush, rectangleF);
+					g.FillEllipse(solidBrush, circleRect);
 				}
 				using (Pen pen = new Pen(Color.White, Math.Max(1.4f, (float)rect.Width * 0.085f)))
 				{
@@ -790,26 +790,26 @@ namespace QianchuanAuto
 					pen.EndCap = LineCap.Round;
 					g.DrawLines(pen, new PointF[]
 					{
-						new PointF(rectangleF.Left + rectangleF.Width * 0.25f, rectangleF.Top + rectangleF.Height * 0.52f),
-						new PointF(rectangleF.Left + rectangleF.Width * 0.43f, rectangleF.Top + rectangleF.Height * 0.69f),
-						new PointF(rectangleF.Left + rectangleF.Width * 0.76f, rectangleF.Top + rectangleF.Height * 0.34f)
+						new PointF(circleRect.Left + circleRect.Width * 0.25f, circleRect.Top + circleRect.Height * 0.52f),
+						new PointF(circleRect.Left + circleRect.Width * 0.43f, circleRect.Top + circleRect.Height * 0.69f),
+						new PointF(circleRect.Left + circleRect.Width * 0.76f, circleRect.Top + circleRect.Height * 0.34f)
 					});
 					return;
 				}
 			}
-			using (Pen pen2 = new Pen(iconColor, Math.Max(1f, (float)rect.Width * 0.055f)))
+			using (Pen circlePen = new Pen(iconColor, Math.Max(1f, (float)rect.Width * 0.055f)))
 			{
-				g.DrawEllipse(pen2, rectangleF);
+				g.DrawEllipse(circlePen, circleRect);
 			}
 			// The inner drawing area is inset by 22% of the width, at least 4 pixels. For example,
 			// a 20 pixel glyph gives 18.5 × 0.22 = 4.07.
-			float num = Math.Max(4f, rectangleF.Width * 0.22f);
-			RectangleF rect2 = RectangleF.Inflate(rectangleF, -num, -num);
-			using (Pen pen3 = new Pen(iconColor, Math.Max(1.05f, (float)rect.Width * 0.065f)))
+			float innerInset = Math.Max(4f, circleRect.Width * 0.22f);
+			RectangleF innerRect = RectangleF.Inflate(circleRect, -innerInset, -innerInset);
+			using (Pen glyphPen = new Pen(iconColor, Math.Max(1.05f, (float)rect.Width * 0.065f)))
 			{
-				pen3.StartCap = LineCap.Round;
-				pen3.EndCap = LineCap.Round;
-				pen3.LineJoin = LineJoin.Round;
+				glyphPen.StartCap = LineCap.Round;
+				glyphPen.EndCap = LineCap.Round;
+				glyphPen.LineJoin = LineJoin.Round;
 				switch (glyph)
 				{
 				case ContentGoalGlyphKind.ProductSeed:
@@ -817,58 +817,58 @@ namespace QianchuanAuto
 					using (GraphicsPath graphicsPath = new GraphicsPath())
 					{
 						graphicsPath.StartFigure();
-						graphicsPath.AddBezier(rect2.Left + rect2.Width * 0.38f, rect2.Top + rect2.Height * 0.86f, rect2.Left + rect2.Width * 0.25f, rect2.Top + rect2.Height * 0.73f, rect2.Left + rect2.Width * 0.04f, rect2.Top + rect2.Height * 0.56f, rect2.Left + rect2.Width * 0.04f, rect2.Top + rect2.Height * 0.34f);
-						graphicsPath.AddBezier(rect2.Left + rect2.Width * 0.04f, rect2.Top + rect2.Height * 0.34f, rect2.Left + rect2.Width * 0.04f, rect2.Top + rect2.Height * 0.13f, rect2.Left + rect2.Width * 0.31f, rect2.Top + rect2.Height * 0.08f, rect2.Left + rect2.Width * 0.38f, rect2.Top + rect2.Height * 0.28f);
-						graphicsPath.AddBezier(rect2.Left + rect2.Width * 0.38f, rect2.Top + rect2.Height * 0.28f, rect2.Left + rect2.Width * 0.47f, rect2.Top + rect2.Height * 0.08f, rect2.Left + rect2.Width * 0.72f, rect2.Top + rect2.Height * 0.13f, rect2.Left + rect2.Width * 0.72f, rect2.Top + rect2.Height * 0.35f);
-						graphicsPath.AddBezier(rect2.Left + rect2.Width * 0.72f, rect2.Top + rect2.Height * 0.35f, rect2.Left + rect2.Width * 0.72f, rect2.Top + rect2.Height * 0.56f, rect2.Left + rect2.Width * 0.51f, rect2.Top + rect2.Height * 0.73f, rect2.Left + rect2.Width * 0.38f, rect2.Top + rect2.Height * 0.86f);
-						g.DrawPath(pen3, graphicsPath);
+						graphicsPath.AddBezier(innerRect.Left + innerRect.Width * 0.38f, innerRect.Top + innerRect.Height * 0.86f, innerRect.Left + innerRect.Width * 0.25f, innerRect.Top + innerRect.Height * 0.73f, innerRect.Left + innerRect.Width * 0.04f, innerRect.Top + innerRect.Height * 0.56f, innerRect.Left + innerRect.Width * 0.04f, innerRect.Top + innerRect.Height * 0.34f);
+						graphicsPath.AddBezier(innerRect.Left + innerRect.Width * 0.04f, innerRect.Top + innerRect.Height * 0.34f, innerRect.Left + innerRect.Width * 0.04f, innerRect.Top + innerRect.Height * 0.13f, innerRect.Left + innerRect.Width * 0.31f, innerRect.Top + innerRect.Height * 0.08f, innerRect.Left + innerRect.Width * 0.38f, innerRect.Top + innerRect.Height * 0.28f);
+						graphicsPath.AddBezier(innerRect.Left + innerRect.Width * 0.38f, innerRect.Top + innerRect.Height * 0.28f, innerRect.Left + innerRect.Width * 0.47f, innerRect.Top + innerRect.Height * 0.08f, innerRect.Left + innerRect.Width * 0.72f, innerRect.Top + innerRect.Height * 0.13f, innerRect.Left + innerRect.Width * 0.72f, innerRect.Top + innerRect.Height * 0.35f);
+						graphicsPath.AddBezier(innerRect.Left + innerRect.Width * 0.72f, innerRect.Top + innerRect.Height * 0.35f, innerRect.Left + innerRect.Width * 0.72f, innerRect.Top + innerRect.Height * 0.56f, innerRect.Left + innerRect.Width * 0.51f, innerRect.Top + innerRect.Height * 0.73f, innerRect.Left + innerRect.Width * 0.38f, innerRect.Top + innerRect.Height * 0.86f);
+						g.DrawPath(glyphPen, graphicsPath);
 					}
-					PointF pointF = new PointF(rect2.Left + rect2.Width * 0.82f, rect2.Top + rect2.Height * 0.34f);
-					float num2 = rect2.Width * 0.17f;
-					float num3 = rect2.Width * 0.055f;
-					using (GraphicsPath graphicsPath2 = new GraphicsPath())
+					PointF sparkleCenter = new PointF(innerRect.Left + innerRect.Width * 0.82f, innerRect.Top + innerRect.Height * 0.34f);
+					float sparkleArm = innerRect.Width * 0.17f;
+					float sparkleWaist = innerRect.Width * 0.055f;
+					using (GraphicsPath sparklePath = new GraphicsPath())
 					{
-						graphicsPath2.AddPolygon(new PointF[]
+						sparklePath.AddPolygon(new PointF[]
 						{
-							new PointF(pointF.X, pointF.Y - num2),
-							new PointF(pointF.X + num3, pointF.Y - num3),
-							new PointF(pointF.X + num2, pointF.Y),
-							new PointF(pointF.X + num3, pointF.Y + num3),
-							new PointF(pointF.X, pointF.Y + num2),
-							new PointF(pointF.X - num3, pointF.Y + num3),
-							new PointF(pointF.X - num2, pointF.Y),
-							new PointF(pointF.X - num3, pointF.Y - num3)
+							new PointF(sparkleCenter.X, sparkleCenter.Y - sparkleArm),
+							new PointF(sparkleCenter.X + sparkleWaist, sparkleCenter.Y - sparkleWaist),
+							new PointF(sparkleCenter.X + sparkleArm, sparkleCenter.Y),
+							new PointF(sparkleCenter.X + sparkleWaist, sparkleCenter.Y + sparkleWaist),
+							new PointF(sparkleCenter.X, sparkleCenter.Y + sparkleArm),
+							new PointF(sparkleCenter.X - sparkleWaist, sparkleCenter.Y + sparkleWaist),
+							new PointF(sparkleCenter.X - sparkleArm, sparkleCenter.Y),
+							new PointF(sparkleCenter.X - sparkleWaist, sparkleCenter.Y - sparkleWaist)
 						});
-						g.DrawPath(pen3, graphicsPath2);
+						g.DrawPath(glyphPen, sparklePath);
 					}
 					return;
 				}
 				case ContentGoalGlyphKind.SellingPoint:
 				{
-					RectangleF r = new RectangleF(rect2.Left + rect2.Width * 0.1f, rect2.Top + rect2.Height * 0.31f, rect2.Width * 0.8f, rect2.Height * 0.61f);
-					using (GraphicsPath graphicsPath3 = RoundedButton.CreateRoundPath(Rectangle.Round(r), Math.Max(1, (int)Math.Round((double)(rect2.Width * 0.08f)))))
+					RectangleF r = new RectangleF(innerRect.Left + innerRect.Width * 0.1f, innerRect.Top + innerRect.Height * 0.31f, innerRect.Width * 0.8f, innerRect.Height * 0.61f);
+					using (GraphicsPath graphicsPath3 = RoundedButton.CreateRoundPath(Rectangle.Round(r), Math.Max(1, (int)Math.Round((double)(innerRect.Width * 0.08f)))))
 					{
-						g.DrawPath(pen3, graphicsPath3);
+						g.DrawPath(glyphPen, graphicsPath3);
 					}
-					g.DrawArc(pen3, rect2.Left + rect2.Width * 0.31f, rect2.Top + rect2.Height * 0.04f, rect2.Width * 0.38f, rect2.Height * 0.5f, 180f, 180f);
+					g.DrawArc(glyphPen, innerRect.Left + innerRect.Width * 0.31f, innerRect.Top + innerRect.Height * 0.04f, innerRect.Width * 0.38f, innerRect.Height * 0.5f, 180f, 180f);
 					return;
 				}
 				case ContentGoalGlyphKind.Tutorial:
-					g.DrawLines(pen3, new PointF[]
+					g.DrawLines(glyphPen, new PointF[]
 					{
-						new PointF(rect2.Left + rect2.Width * 0.05f, rect2.Top + rect2.Height * 0.45f),
-						new PointF(rect2.Left + rect2.Width * 0.5f, rect2.Top + rect2.Height * 0.08f),
-						new PointF(rect2.Left + rect2.Width * 0.95f, rect2.Top + rect2.Height * 0.45f)
+						new PointF(innerRect.Left + innerRect.Width * 0.05f, innerRect.Top + innerRect.Height * 0.45f),
+						new PointF(innerRect.Left + innerRect.Width * 0.5f, innerRect.Top + innerRect.Height * 0.08f),
+						new PointF(innerRect.Left + innerRect.Width * 0.95f, innerRect.Top + innerRect.Height * 0.45f)
 					});
-					g.DrawRectangle(pen3, rect2.Left + rect2.Width * 0.18f, rect2.Top + rect2.Height * 0.42f, rect2.Width * 0.64f, rect2.Height * 0.5f);
-					g.DrawRectangle(pen3, rect2.Left + rect2.Width * 0.43f, rect2.Top + rect2.Height * 0.65f, rect2.Width * 0.17f, rect2.Height * 0.27f);
+					g.DrawRectangle(glyphPen, innerRect.Left + innerRect.Width * 0.18f, innerRect.Top + innerRect.Height * 0.42f, innerRect.Width * 0.64f, innerRect.Height * 0.5f);
+					g.DrawRectangle(glyphPen, innerRect.Left + innerRect.Width * 0.43f, innerRect.Top + innerRect.Height * 0.65f, innerRect.Width * 0.17f, innerRect.Height * 0.27f);
 					return;
 				case ContentGoalGlyphKind.Conversion:
-					g.DrawRectangle(pen3, rect2.Left + rect2.Width * 0.1f, rect2.Top + rect2.Height * 0.36f, rect2.Width * 0.8f, rect2.Height * 0.56f);
-					g.DrawRectangle(pen3, rect2.Left + rect2.Width * 0.05f, rect2.Top + rect2.Height * 0.27f, rect2.Width * 0.9f, rect2.Height * 0.17f);
-					g.DrawLine(pen3, rect2.Left + rect2.Width * 0.5f, rect2.Top + rect2.Height * 0.27f, rect2.Left + rect2.Width * 0.5f, rect2.Bottom - rect2.Height * 0.08f);
-					g.DrawBezier(pen3, rect2.Left + rect2.Width * 0.5f, rect2.Top + rect2.Height * 0.28f, rect2.Left + rect2.Width * 0.35f, rect2.Top - rect2.Height * 0.04f, rect2.Left + rect2.Width * 0.11f, rect2.Top + rect2.Height * 0.09f, rect2.Left + rect2.Width * 0.5f, rect2.Top + rect2.Height * 0.28f);
-					g.DrawBezier(pen3, rect2.Left + rect2.Width * 0.5f, rect2.Top + rect2.Height * 0.28f, rect2.Left + rect2.Width * 0.65f, rect2.Top - rect2.Height * 0.04f, rect2.Left + rect2.Width * 0.89f, rect2.Top + rect2.Height * 0.09f, rect2.Left + rect2.Width * 0.5f, rect2.Top + rect2.Height * 0.28f);
+					g.DrawRectangle(glyphPen, innerRect.Left + innerRect.Width * 0.1f, innerRect.Top + innerRect.Height * 0.36f, innerRect.Width * 0.8f, innerRect.Height * 0.56f);
+					g.DrawRectangle(glyphPen, innerRect.Left + innerRect.Width * 0.05f, innerRect.Top + innerRect.Height * 0.27f, innerRect.Width * 0.9f, innerRect.Height * 0.17f);
+					g.DrawLine(glyphPen, innerRect.Left + innerRect.Width * 0.5f, innerRect.Top + innerRect.Height * 0.27f, innerRect.Left + innerRect.Width * 0.5f, innerRect.Bottom - innerRect.Height * 0.08f);
+					g.DrawBezier(glyphPen, innerRect.Left + innerRect.Width * 0.5f, innerRect.Top + innerRect.Height * 0.28f, innerRect.Left + innerRect.Width * 0.35f, innerRect.Top - innerRect.Height * 0.04f, innerRect.Left + innerRect.Width * 0.11f, innerRect.Top + innerRect.Height * 0.09f, innerRect.Left + innerRect.Width * 0.5f, innerRect.Top + innerRect.Height * 0.28f);
+					g.DrawBezier(glyphPen, innerRect.Left + innerRect.Width * 0.5f, innerRect.Top + innerRect.Height * 0.28f, innerRect.Left + innerRect.Width * 0.65f, innerRect.Top - innerRect.Height * 0.04f, innerRect.Left + innerRect.Width * 0.89f, innerRect.Top + innerRect.Height * 0.09f, innerRect.Left + innerRect.Width * 0.5f, innerRect.Top + innerRect.Height * 0.28f);
 					break;
 				default:
 					return;
@@ -1157,21 +1157,21 @@ namespace QianchuanAuto
 		{
 			// Publish icons use a 1 pixel inset and a pen that scales with size. Other icons,
 			// except shield and back arrow, use a fixed 2.2 pixel pen.
-			bool flag = kind == SidebarIconKind.PublishFolder || kind == SidebarIconKind.PublishCopy || kind == SidebarIconKind.PublishMonitor || kind == SidebarIconKind.PublishUserCheck;
-			bool flag2 = kind == SidebarIconKind.ShieldCheck || kind == SidebarIconKind.BackArrow;
+			bool isPublishIcon = kind == SidebarIconKind.PublishFolder || kind == SidebarIconKind.PublishCopy || kind == SidebarIconKind.PublishMonitor || kind == SidebarIconKind.PublishUserCheck;
+			bool isShieldOrBackArrow = kind == SidebarIconKind.ShieldCheck || kind == SidebarIconKind.BackArrow;
 			// The inset is 1 for publish icons, 2 for the queue list and 3 for others. For
 			// example, a 28 pixel box with inset 3 leaves a 22 pixel drawing area.
-			float num = flag ? 1f : ((kind == SidebarIconKind.QueueList) ? 2f : 3f);
-			float num2 = (float)rect.Left + num;
-			float num3 = (float)rect.Top + num;
-			float num4 = (float)rect.Right - num;
-			float num5 = (float)rect.Bottom - num;
-			float num6 = num4 - num2;
-			float num7 = num5 - num3;
-			float num8 = (num2 + num4) / 2f;
-			float num9 = (num3 + num5) / 2f;
-			float num10 = flag ? Math.Max(2.6f, Math.Min((float)rect.Width, (float)rect.Height) * 0.095f) : (flag2 ? Math.Max(2.8f, Math.Min((float)rect.Width, (float)rect.Height) * 0.095f) : 2.2f);
-			using (Pen pen = new Pen(color, num10))
+			float inset = isPublishIcon ? 1f : ((kind == SidebarIconKind.QueueList) ? 2f : 3f);
+			float left = (float)rect.Left + inset;
+			float top = (float)rect.Top + inset;
+			float right = (float)rect.Right - inset;
+			float bottom = (float)rect.Bottom - inset;
+			float width = right - left;
+			float height = bottom - top;
+			float centerX = (left + right) / 2f;
+			float centerY = (top + bottom) / 2f;
+			float penWidth = isPublishIcon ? Math.Max(2.6f, Math.Min((float)rect.Width, (float)rect.Height) * 0.095f) : (isShieldOrBackArrow ? Math.Max(2.8f, Math.Min((float)rect.Width, (float)rect.Height) * 0.095f) : 2.2f);
+			using (Pen pen = new Pen(color, penWidth))
 			{
 				pen.StartCap = LineCap.Round;
 				pen.EndCap = LineCap.Round;
@@ -1181,21 +1181,21 @@ namespace QianchuanAuto
 				case SidebarIconKind.Home:
 					g.DrawLines(pen, new PointF[]
 					{
-						new PointF(num2, num9 - 1f),
-						new PointF(num8, num3),
-						new PointF(num4, num9 - 1f)
+						new PointF(left, centerY - 1f),
+						new PointF(centerX, top),
+						new PointF(right, centerY - 1f)
 					});
-					g.DrawLine(pen, num2 + 2f, num9 - 2f, num2 + 2f, num5);
-					g.DrawLine(pen, num4 - 2f, num9 - 2f, num4 - 2f, num5);
-					g.DrawLine(pen, num2 + 2f, num5, num4 - 2f, num5);
-					g.DrawRectangle(pen, num8 - num6 * 0.13f, num5 - num7 * 0.38f, num6 * 0.26f, num7 * 0.38f);
+					g.DrawLine(pen, left + 2f, centerY - 2f, left + 2f, bottom);
+					g.DrawLine(pen, right - 2f, centerY - 2f, right - 2f, bottom);
+					g.DrawLine(pen, left + 2f, bottom, right - 2f, bottom);
+					g.DrawRectangle(pen, centerX - width * 0.13f, bottom - height * 0.38f, width * 0.26f, height * 0.38f);
 					return;
 				case SidebarIconKind.Account:
 				{
-					RectangleF rectangleF = new RectangleF(num2 + num6 * 0.03f, num3 + num7 * 0.13f, num6 * 0.94f, num7 * 0.74f);
+					RectangleF rectangleF = new RectangleF(left + width * 0.03f, top + height * 0.13f, width * 0.94f, height * 0.74f);
 					using (GraphicsPath graphicsPath = new GraphicsPath())
 					{
-						float num11 = Math.Max(2.5f, num6 * 0.08f);
+						float num11 = Math.Max(2.5f, width * 0.08f);
 						float num12 = num11 * 2f;
 						graphicsPath.AddArc(rectangleF.Left, rectangleF.Top, num12, num12, 180f, 90f);
 						graphicsPath.AddArc(rectangleF.Right - num12, rectangleF.Top, num12, num12, 270f, 90f);
@@ -1204,44 +1204,44 @@ namespace QianchuanAuto
 						graphicsPath.CloseFigure();
 						g.DrawPath(pen, graphicsPath);
 					}
-					g.DrawLine(pen, rectangleF.Left + num6 * 0.08f, rectangleF.Top + num7 * 0.23f, rectangleF.Right - num6 * 0.08f, rectangleF.Top + num7 * 0.23f);
-					g.DrawEllipse(pen, rectangleF.Left + num6 * 0.6f, rectangleF.Top + num7 * 0.44f, num6 * 0.13f, num7 * 0.13f);
+					g.DrawLine(pen, rectangleF.Left + width * 0.08f, rectangleF.Top + height * 0.23f, rectangleF.Right - width * 0.08f, rectangleF.Top + height * 0.23f);
+					g.DrawEllipse(pen, rectangleF.Left + width * 0.6f, rectangleF.Top + height * 0.44f, width * 0.13f, height * 0.13f);
 					return;
 				}
 				case SidebarIconKind.Search:
-					g.DrawEllipse(pen, num2, num3, num6 * 0.7f, num7 * 0.7f);
-					g.DrawLine(pen, num2 + num6 * 0.57f, num3 + num7 * 0.57f, num4, num5);
+					g.DrawEllipse(pen, left, top, width * 0.7f, height * 0.7f);
+					g.DrawLine(pen, left + width * 0.57f, top + height * 0.57f, right, bottom);
 					return;
 				case SidebarIconKind.Refresh:
 				{
-					RectangleF rect2 = new RectangleF(num2 + num6 * 0.12f, num3 + num7 * 0.12f, num6 * 0.76f, num7 * 0.76f);
+					RectangleF rect2 = new RectangleF(left + width * 0.12f, top + height * 0.12f, width * 0.76f, height * 0.76f);
 					g.DrawArc(pen, rect2, -52f, 278f);
 					g.DrawLines(pen, new PointF[]
 					{
-						new PointF(num4 - num6 * 0.04f, num3 + num7 * 0.14f),
-						new PointF(num4 - num6 * 0.05f, num3 + num7 * 0.4f),
-						new PointF(num4 - num6 * 0.3f, num3 + num7 * 0.28f)
+						new PointF(right - width * 0.04f, top + height * 0.14f),
+						new PointF(right - width * 0.05f, top + height * 0.4f),
+						new PointF(right - width * 0.3f, top + height * 0.28f)
 					});
 					return;
 				}
 				case SidebarIconKind.AutoPlanRefresh:
 				{
-					RectangleF rect3 = new RectangleF(num2 + num6 * 0.08f, num3 + num7 * 0.08f, num6 * 0.84f, num7 * 0.84f);
+					RectangleF rect3 = new RectangleF(left + width * 0.08f, top + height * 0.08f, width * 0.84f, height * 0.84f);
 					g.DrawArc(pen, rect3, 200f, 135f);
 					g.DrawArc(pen, rect3, 20f, 135f);
 					using (SolidBrush solidBrush = new SolidBrush(pen.Color))
 					{
 						g.FillPolygon(solidBrush, new PointF[]
 						{
-							new PointF(num4 - num6 * 0.02f, num3 + num7 * 0.43f),
-							new PointF(num4 - num6 * 0.27f, num3 + num7 * 0.28f),
-							new PointF(num4 - num6 * 0.23f, num3 + num7 * 0.53f)
+							new PointF(right - width * 0.02f, top + height * 0.43f),
+							new PointF(right - width * 0.27f, top + height * 0.28f),
+							new PointF(right - width * 0.23f, top + height * 0.53f)
 						});
 						g.FillPolygon(solidBrush, new PointF[]
 						{
-							new PointF(num2 + num6 * 0.02f, num3 + num7 * 0.57f),
-							new PointF(num2 + num6 * 0.27f, num3 + num7 * 0.72f),
-							new PointF(num2 + num6 * 0.23f, num3 + num7 * 0.47f)
+							new PointF(left + width * 0.02f, top + height * 0.57f),
+							new PointF(left + width * 0.27f, top + height * 0.72f),
+							new PointF(left + width * 0.23f, top + height * 0.47f)
 						});
 					}
 					return;
@@ -1251,49 +1251,49 @@ namespace QianchuanAuto
 					{
 						graphicsPath2.AddLines(new PointF[]
 						{
-							new PointF(num8, num3),
-							new PointF(num4 - num6 * 0.08f, num3 + num7 * 0.18f),
-							new PointF(num4 - num6 * 0.16f, num3 + num7 * 0.63f),
-							new PointF(num8, num5),
-							new PointF(num2 + num6 * 0.16f, num3 + num7 * 0.63f),
-							new PointF(num2 + num6 * 0.08f, num3 + num7 * 0.18f)
+							new PointF(centerX, top),
+							new PointF(right - width * 0.08f, top + height * 0.18f),
+							new PointF(right - width * 0.16f, top + height * 0.63f),
+							new PointF(centerX, bottom),
+							new PointF(left + width * 0.16f, top + height * 0.63f),
+							new PointF(left + width * 0.08f, top + height * 0.18f)
 						});
 						graphicsPath2.CloseFigure();
 						g.DrawPath(pen, graphicsPath2);
 					}
 					g.DrawLines(pen, new PointF[]
 					{
-						new PointF(num2 + num6 * 0.29f, num3 + num7 * 0.51f),
-						new PointF(num2 + num6 * 0.44f, num3 + num7 * 0.66f),
-						new PointF(num2 + num6 * 0.73f, num3 + num7 * 0.36f)
+						new PointF(left + width * 0.29f, top + height * 0.51f),
+						new PointF(left + width * 0.44f, top + height * 0.66f),
+						new PointF(left + width * 0.73f, top + height * 0.36f)
 					});
 					return;
 				case SidebarIconKind.BackArrow:
-					g.DrawLine(pen, num4 - num6 * 0.06f, num9, num2 + num6 * 0.14f, num9);
-					g.DrawLine(pen, num2 + num6 * 0.14f, num9, num2 + num6 * 0.43f, num3 + num7 * 0.22f);
-					g.DrawLine(pen, num2 + num6 * 0.14f, num9, num2 + num6 * 0.43f, num5 - num7 * 0.22f);
+					g.DrawLine(pen, right - width * 0.06f, centerY, left + width * 0.14f, centerY);
+					g.DrawLine(pen, left + width * 0.14f, centerY, left + width * 0.43f, top + height * 0.22f);
+					g.DrawLine(pen, left + width * 0.14f, centerY, left + width * 0.43f, bottom - height * 0.22f);
 					return;
 				case SidebarIconKind.Plus:
-					g.DrawLine(pen, num8, num3 + num7 * 0.18f, num8, num5 - num7 * 0.18f);
-					g.DrawLine(pen, num2 + num6 * 0.18f, num9, num4 - num6 * 0.18f, num9);
+					g.DrawLine(pen, centerX, top + height * 0.18f, centerX, bottom - height * 0.18f);
+					g.DrawLine(pen, left + width * 0.18f, centerY, right - width * 0.18f, centerY);
 					return;
 				case SidebarIconKind.Upload:
-					g.DrawLine(pen, num8, num3 + num7 * 0.1f, num8, num3 + num7 * 0.66f);
-					g.DrawLine(pen, num8, num3 + num7 * 0.1f, num2 + num6 * 0.25f, num3 + num7 * 0.36f);
-					g.DrawLine(pen, num8, num3 + num7 * 0.1f, num4 - num6 * 0.25f, num3 + num7 * 0.36f);
-					g.DrawLine(pen, num2 + num6 * 0.13f, num5 - num7 * 0.24f, num2 + num6 * 0.13f, num5 - num7 * 0.08f);
-					g.DrawLine(pen, num2 + num6 * 0.13f, num5 - num7 * 0.08f, num4 - num6 * 0.13f, num5 - num7 * 0.08f);
-					g.DrawLine(pen, num4 - num6 * 0.13f, num5 - num7 * 0.08f, num4 - num6 * 0.13f, num5 - num7 * 0.24f);
+					g.DrawLine(pen, centerX, top + height * 0.1f, centerX, top + height * 0.66f);
+					g.DrawLine(pen, centerX, top + height * 0.1f, left + width * 0.25f, top + height * 0.36f);
+					g.DrawLine(pen, centerX, top + height * 0.1f, right - width * 0.25f, top + height * 0.36f);
+					g.DrawLine(pen, left + width * 0.13f, bottom - height * 0.24f, left + width * 0.13f, bottom - height * 0.08f);
+					g.DrawLine(pen, left + width * 0.13f, bottom - height * 0.08f, right - width * 0.13f, bottom - height * 0.08f);
+					g.DrawLine(pen, right - width * 0.13f, bottom - height * 0.08f, right - width * 0.13f, bottom - height * 0.24f);
 					return;
 				case SidebarIconKind.Link:
 				{
 					// The two overlapping squares are offset by 62% of their side, so the pair
 					// spans 1.62 sides and is centered on the icon.
-					float num13 = Math.Max(8f, Math.Min(num6, num7) * 0.56f);
+					float num13 = Math.Max(8f, Math.Min(width, height) * 0.56f);
 					float num14 = num13 * 0.62f;
 					float num15 = num13 + num14;
-					float num16 = num8 - num15 / 2f;
-					float num17 = num9 - num15 / 2f;
+					float num16 = centerX - num15 / 2f;
+					float num17 = centerY - num15 / 2f;
 					using (GraphicsPath graphicsPath3 = RoundedButton.CreateRoundPath(Rectangle.Round(new RectangleF(num16, num17, num13, num13)), Math.Max(2, (int)Math.Round((double)(num13 * 0.27f)))))
 					{
 						using (GraphicsPath graphicsPath4 = RoundedButton.CreateRoundPath(Rectangle.Round(new RectangleF(num16 + num14, num17 + num14, num13, num13)), Math.Max(2, (int)Math.Round((double)(num13 * 0.27f)))))
@@ -1315,98 +1315,98 @@ namespace QianchuanAuto
 					{
 						g.FillPolygon(solidBrush2, new PointF[]
 						{
-							new PointF(num2 + num6 * 0.3f, num3 + num7 * 0.16f),
-							new PointF(num2 + num6 * 0.3f, num5 - num7 * 0.16f),
-							new PointF(num4 - num6 * 0.16f, num9)
+							new PointF(left + width * 0.3f, top + height * 0.16f),
+							new PointF(left + width * 0.3f, bottom - height * 0.16f),
+							new PointF(right - width * 0.16f, centerY)
 						});
 					}
 					return;
 				case SidebarIconKind.Pause:
 					using (SolidBrush pauseBrush = new SolidBrush(color))
 					{
-						g.FillRectangle(pauseBrush, num2 + num6 * 0.22f, num3 + num7 * 0.15f, num6 * 0.18f, num7 * 0.7f);
-						g.FillRectangle(pauseBrush, num4 - num6 * 0.4f, num3 + num7 * 0.15f, num6 * 0.18f, num7 * 0.7f);
+						g.FillRectangle(pauseBrush, left + width * 0.22f, top + height * 0.15f, width * 0.18f, height * 0.7f);
+						g.FillRectangle(pauseBrush, right - width * 0.4f, top + height * 0.15f, width * 0.18f, height * 0.7f);
 					}
 					return;
 				case SidebarIconKind.Close:
-					g.DrawLine(pen, num2 + num6 * 0.18f, num3 + num7 * 0.18f, num4 - num6 * 0.18f, num5 - num7 * 0.18f);
-					g.DrawLine(pen, num4 - num6 * 0.18f, num3 + num7 * 0.18f, num2 + num6 * 0.18f, num5 - num7 * 0.18f);
+					g.DrawLine(pen, left + width * 0.18f, top + height * 0.18f, right - width * 0.18f, bottom - height * 0.18f);
+					g.DrawLine(pen, right - width * 0.18f, top + height * 0.18f, left + width * 0.18f, bottom - height * 0.18f);
 					return;
 				case SidebarIconKind.Trash:
-					g.DrawLine(pen, num2 + num6 * 0.16f, num3 + num7 * 0.27f, num4 - num6 * 0.16f, num3 + num7 * 0.27f);
-					g.DrawLine(pen, num2 + num6 * 0.37f, num3 + num7 * 0.12f, num4 - num6 * 0.37f, num3 + num7 * 0.12f);
+					g.DrawLine(pen, left + width * 0.16f, top + height * 0.27f, right - width * 0.16f, top + height * 0.27f);
+					g.DrawLine(pen, left + width * 0.37f, top + height * 0.12f, right - width * 0.37f, top + height * 0.12f);
 					using (GraphicsPath graphicsPath5 = new GraphicsPath())
 					{
 						graphicsPath5.AddLines(new PointF[]
 						{
-							new PointF(num2 + num6 * 0.25f, num3 + num7 * 0.36f),
-							new PointF(num2 + num6 * 0.31f, num5 - num7 * 0.1f),
-							new PointF(num4 - num6 * 0.31f, num5 - num7 * 0.1f),
-							new PointF(num4 - num6 * 0.25f, num3 + num7 * 0.36f)
+							new PointF(left + width * 0.25f, top + height * 0.36f),
+							new PointF(left + width * 0.31f, bottom - height * 0.1f),
+							new PointF(right - width * 0.31f, bottom - height * 0.1f),
+							new PointF(right - width * 0.25f, top + height * 0.36f)
 						});
 						g.DrawPath(pen, graphicsPath5);
 					}
-					g.DrawLine(pen, num2 + num6 * 0.43f, num3 + num7 * 0.44f, num2 + num6 * 0.45f, num5 - num7 * 0.22f);
-					g.DrawLine(pen, num4 - num6 * 0.43f, num3 + num7 * 0.44f, num4 - num6 * 0.45f, num5 - num7 * 0.22f);
+					g.DrawLine(pen, left + width * 0.43f, top + height * 0.44f, left + width * 0.45f, bottom - height * 0.22f);
+					g.DrawLine(pen, right - width * 0.43f, top + height * 0.44f, right - width * 0.45f, bottom - height * 0.22f);
 					return;
 				case SidebarIconKind.ChevronDown:
-					g.DrawLine(pen, num2 + num6 * 0.18f, num3 + num7 * 0.38f, num8, num3 + num7 * 0.66f);
-					g.DrawLine(pen, num8, num3 + num7 * 0.66f, num4 - num6 * 0.18f, num3 + num7 * 0.38f);
+					g.DrawLine(pen, left + width * 0.18f, top + height * 0.38f, centerX, top + height * 0.66f);
+					g.DrawLine(pen, centerX, top + height * 0.66f, right - width * 0.18f, top + height * 0.38f);
 					return;
 				case SidebarIconKind.Remix:
-					g.DrawEllipse(pen, num2, num3 + num7 * 0.57f, num6 * 0.28f, num7 * 0.28f);
-					g.DrawEllipse(pen, num4 - num6 * 0.28f, num3 + num7 * 0.57f, num6 * 0.28f, num7 * 0.28f);
-					g.DrawLine(pen, num2 + num6 * 0.22f, num3 + num7 * 0.68f, num4 - num6 * 0.12f, num3 + num7 * 0.05f);
-					g.DrawLine(pen, num4 - num6 * 0.22f, num3 + num7 * 0.68f, num2 + num6 * 0.12f, num3 + num7 * 0.05f);
+					g.DrawEllipse(pen, left, top + height * 0.57f, width * 0.28f, height * 0.28f);
+					g.DrawEllipse(pen, right - width * 0.28f, top + height * 0.57f, width * 0.28f, height * 0.28f);
+					g.DrawLine(pen, left + width * 0.22f, top + height * 0.68f, right - width * 0.12f, top + height * 0.05f);
+					g.DrawLine(pen, right - width * 0.22f, top + height * 0.68f, left + width * 0.12f, top + height * 0.05f);
 					return;
 				case SidebarIconKind.Batch:
 					// Fixed pixel offsets mean this icon does not scale; it is laid out for a box
 					// of about 28 pixels.
-					g.DrawLine(pen, num8, num3 + 5f, num8, num9);
-					g.DrawLine(pen, num2 + 5f, num9, num4 - 5f, num9);
-					g.DrawLine(pen, num2 + 5f, num9, num2 + 5f, num5 - 5f);
-					g.DrawLine(pen, num4 - 5f, num9, num4 - 5f, num5 - 5f);
-					g.DrawEllipse(pen, num8 - 4f, num3, 8f, 8f);
-					g.DrawEllipse(pen, num2 + 1f, num5 - 9f, 8f, 8f);
-					g.DrawEllipse(pen, num4 - 9f, num5 - 9f, 8f, 8f);
+					g.DrawLine(pen, centerX, top + 5f, centerX, centerY);
+					g.DrawLine(pen, left + 5f, centerY, right - 5f, centerY);
+					g.DrawLine(pen, left + 5f, centerY, left + 5f, bottom - 5f);
+					g.DrawLine(pen, right - 5f, centerY, right - 5f, bottom - 5f);
+					g.DrawEllipse(pen, centerX - 4f, top, 8f, 8f);
+					g.DrawEllipse(pen, left + 1f, bottom - 9f, 8f, 8f);
+					g.DrawEllipse(pen, right - 9f, bottom - 9f, 8f, 8f);
 					return;
 				case SidebarIconKind.OneCut:
 					g.DrawLines(pen, new PointF[]
 					{
-						new PointF(num2 + num6 * 0.18f, num5 - num7 * 0.12f),
-						new PointF(num2 + num6 * 0.48f, num3 + num7 * 0.08f),
-						new PointF(num4 - num6 * 0.05f, num3 + num7 * 0.36f),
-						new PointF(num2 + num6 * 0.18f, num5 - num7 * 0.12f)
+						new PointF(left + width * 0.18f, bottom - height * 0.12f),
+						new PointF(left + width * 0.48f, top + height * 0.08f),
+						new PointF(right - width * 0.05f, top + height * 0.36f),
+						new PointF(left + width * 0.18f, bottom - height * 0.12f)
 					});
-					g.DrawLine(pen, num2 + num6 * 0.12f, num5 - num7 * 0.02f, num4 - num6 * 0.02f, num3 + num7 * 0.42f);
-					g.DrawLine(pen, num2 + num6 * 0.22f, num5 - num7 * 0.2f, num2 + num6 * 0.46f, num5 - num7 * 0.02f);
+					g.DrawLine(pen, left + width * 0.12f, bottom - height * 0.02f, right - width * 0.02f, top + height * 0.42f);
+					g.DrawLine(pen, left + width * 0.22f, bottom - height * 0.2f, left + width * 0.46f, bottom - height * 0.02f);
 					return;
 				case SidebarIconKind.Download:
-					g.DrawLine(pen, num8, num3 + num7 * 0.04f, num8, num5 - num7 * 0.34f);
-					g.DrawLine(pen, num8, num5 - num7 * 0.34f, num2 + num6 * 0.29f, num9);
-					g.DrawLine(pen, num8, num5 - num7 * 0.34f, num4 - num6 * 0.29f, num9);
-					g.DrawLine(pen, num2 + num6 * 0.12f, num5 - num7 * 0.23f, num2 + num6 * 0.12f, num5 - num7 * 0.02f);
-					g.DrawLine(pen, num2 + num6 * 0.12f, num5 - num7 * 0.02f, num4 - num6 * 0.12f, num5 - num7 * 0.02f);
-					g.DrawLine(pen, num4 - num6 * 0.12f, num5 - num7 * 0.02f, num4 - num6 * 0.12f, num5 - num7 * 0.23f);
+					g.DrawLine(pen, centerX, top + height * 0.04f, centerX, bottom - height * 0.34f);
+					g.DrawLine(pen, centerX, bottom - height * 0.34f, left + width * 0.29f, centerY);
+					g.DrawLine(pen, centerX, bottom - height * 0.34f, right - width * 0.29f, centerY);
+					g.DrawLine(pen, left + width * 0.12f, bottom - height * 0.23f, left + width * 0.12f, bottom - height * 0.02f);
+					g.DrawLine(pen, left + width * 0.12f, bottom - height * 0.02f, right - width * 0.12f, bottom - height * 0.02f);
+					g.DrawLine(pen, right - width * 0.12f, bottom - height * 0.02f, right - width * 0.12f, bottom - height * 0.23f);
 					return;
 				case SidebarIconKind.Image:
-					using (GraphicsPath graphicsPath6 = RoundedButton.CreateRoundPath(Rectangle.Round(new RectangleF(num2, num3, num6, num7)), 4))
+					using (GraphicsPath graphicsPath6 = RoundedButton.CreateRoundPath(Rectangle.Round(new RectangleF(left, top, width, height)), 4))
 					{
 						g.DrawPath(pen, graphicsPath6);
 					}
-					g.DrawEllipse(pen, num4 - num6 * 0.28f, num3 + num7 * 0.16f, num6 * 0.13f, num7 * 0.13f);
+					g.DrawEllipse(pen, right - width * 0.28f, top + height * 0.16f, width * 0.13f, height * 0.13f);
 					g.DrawLines(pen, new PointF[]
 					{
-						new PointF(num2 + num6 * 0.12f, num5 - num7 * 0.18f),
-						new PointF(num2 + num6 * 0.38f, num3 + num7 * 0.48f),
-						new PointF(num2 + num6 * 0.56f, num3 + num7 * 0.68f),
-						new PointF(num2 + num6 * 0.72f, num3 + num7 * 0.52f),
-						new PointF(num4 - num6 * 0.08f, num5 - num7 * 0.18f)
+						new PointF(left + width * 0.12f, bottom - height * 0.18f),
+						new PointF(left + width * 0.38f, top + height * 0.48f),
+						new PointF(left + width * 0.56f, top + height * 0.68f),
+						new PointF(left + width * 0.72f, top + height * 0.52f),
+						new PointF(right - width * 0.08f, bottom - height * 0.18f)
 					});
 					return;
 				case SidebarIconKind.Ai:
 				{
-					using (GraphicsPath graphicsPath7 = RoundedButton.CreateRoundPath(Rectangle.Round(new RectangleF(num2, num3, num6, num7)), 4))
+					using (GraphicsPath graphicsPath7 = RoundedButton.CreateRoundPath(Rectangle.Round(new RectangleF(left, top, width, height)), 4))
 					{
 						g.DrawPath(pen, graphicsPath7);
 					}
@@ -1417,40 +1417,40 @@ namespace QianchuanAuto
 					return;
 				}
 				case SidebarIconKind.Video:
-					using (GraphicsPath graphicsPath17 = RoundedButton.CreateRoundPath(Rectangle.Round(new RectangleF(num2, num3, num6, num7)), 4))
+					using (GraphicsPath graphicsPath17 = RoundedButton.CreateRoundPath(Rectangle.Round(new RectangleF(left, top, width, height)), 4))
 					{
 						g.DrawPath(pen, graphicsPath17);
 					}
 					// The camera lens is drawn to the right of the box edge, up to 24% of the
 					// width past it, so it can spill outside the icon rectangle.
-					g.DrawLine(pen, num4, num9 - num7 * 0.22f, num4 + num6 * 0.24f, num3 + num7 * 0.27f);
-					g.DrawLine(pen, num4 + num6 * 0.24f, num3 + num7 * 0.27f, num4 + num6 * 0.24f, num5 - num7 * 0.27f);
-					g.DrawLine(pen, num4 + num6 * 0.24f, num5 - num7 * 0.27f, num4, num9 + num7 * 0.22f);
+					g.DrawLine(pen, right, centerY - height * 0.22f, right + width * 0.24f, top + height * 0.27f);
+					g.DrawLine(pen, right + width * 0.24f, top + height * 0.27f, right + width * 0.24f, bottom - height * 0.27f);
+					g.DrawLine(pen, right + width * 0.24f, bottom - height * 0.27f, right, centerY + height * 0.22f);
 					using (SolidBrush videoBrush = new SolidBrush(color))
 					{
 						g.FillPolygon(videoBrush, new PointF[]
 						{
-							new PointF(num2 + num6 * 0.38f, num3 + num7 * 0.3f),
-							new PointF(num2 + num6 * 0.38f, num5 - num7 * 0.3f),
-							new PointF(num2 + num6 * 0.68f, num9)
+							new PointF(left + width * 0.38f, top + height * 0.3f),
+							new PointF(left + width * 0.38f, bottom - height * 0.3f),
+							new PointF(left + width * 0.68f, centerY)
 						});
 					}
 					return;
 				case SidebarIconKind.Calculator:
 				{
-					using (GraphicsPath calculatorPath = RoundedButton.CreateRoundPath(Rectangle.Round(new RectangleF(num2, num3, num6, num7)), 4))
+					using (GraphicsPath calculatorPath = RoundedButton.CreateRoundPath(Rectangle.Round(new RectangleF(left, top, width, height)), 4))
 					{
 						g.DrawPath(pen, calculatorPath);
 					}
-					g.DrawLine(pen, num2 + num6 * 0.18f, num3 + num7 * 0.28f, num4 - num6 * 0.18f, num3 + num7 * 0.28f);
+					g.DrawLine(pen, left + width * 0.18f, top + height * 0.28f, right - width * 0.18f, top + height * 0.28f);
 					using (SolidBrush solidBrush5 = new SolidBrush(color))
 					{
 						for (int k = 0; k < 2; k++)
 						{
 							for (int l = 0; l < 3; l++)
 							{
-								float num30 = num2 + num6 * (0.23f + (float)l * 0.27f);
-								float num31 = num3 + num7 * (0.55f + (float)k * 0.22f);
+								float num30 = left + width * (0.23f + (float)l * 0.27f);
+								float num31 = top + height * (0.55f + (float)k * 0.22f);
 								// Keys are fixed 3 pixel dots placed on a 3 by 2 grid in relative
 								// positions.
 								g.FillEllipse(solidBrush5, num30 - 1.5f, num31 - 1.5f, 3f, 3f);
@@ -1461,35 +1461,35 @@ namespace QianchuanAuto
 				}
 				case SidebarIconKind.Report:
 				{
-					float num18 = num6 * 0.28f;
+					float num18 = width * 0.28f;
 					g.DrawLines(pen, new PointF[]
 					{
-						new PointF(num2 + 2f, num3),
-						new PointF(num4 - num18, num3),
-						new PointF(num4, num3 + num18),
-						new PointF(num4, num5),
-						new PointF(num2 + 2f, num5),
-						new PointF(num2 + 2f, num3)
+						new PointF(left + 2f, top),
+						new PointF(right - num18, top),
+						new PointF(right, top + num18),
+						new PointF(right, bottom),
+						new PointF(left + 2f, bottom),
+						new PointF(left + 2f, top)
 					});
-					g.DrawLine(pen, num4 - num18, num3, num4 - num18, num3 + num18);
-					g.DrawLine(pen, num4 - num18, num3 + num18, num4, num3 + num18);
-					g.DrawLine(pen, num2 + num6 * 0.2f, num3 + num7 * 0.52f, num4 - num6 * 0.16f, num3 + num7 * 0.52f);
-					g.DrawLine(pen, num2 + num6 * 0.2f, num3 + num7 * 0.7f, num4 - num6 * 0.16f, num3 + num7 * 0.7f);
+					g.DrawLine(pen, right - num18, top, right - num18, top + num18);
+					g.DrawLine(pen, right - num18, top + num18, right, top + num18);
+					g.DrawLine(pen, left + width * 0.2f, top + height * 0.52f, right - width * 0.16f, top + height * 0.52f);
+					g.DrawLine(pen, left + width * 0.2f, top + height * 0.7f, right - width * 0.16f, top + height * 0.7f);
 					return;
 				}
 				case SidebarIconKind.QueueList:
 				{
 					using (SolidBrush solidBrush3 = new SolidBrush(color))
 					{
-						float num19 = Math.Max(3f, num6 * 0.14f);
-						float num20 = Math.Max(2.2f, num7 * 0.1f);
-						float num21 = num2 + num6 * 0.31f;
-						float num22 = num7 * 0.36f;
+						float num19 = Math.Max(3f, width * 0.14f);
+						float num20 = Math.Max(2.2f, height * 0.1f);
+						float num21 = left + width * 0.31f;
+						float num22 = height * 0.36f;
 						for (int i = 0; i < 3; i++)
 						{
-							float num23 = num3 + num7 * 0.06f + (float)i * num22;
-							g.FillRectangle(solidBrush3, num2, num23, num19, num19);
-							g.FillRectangle(solidBrush3, num21, num23 + (num19 - num20) / 2f, num4 - num21, num20);
+							float num23 = top + height * 0.06f + (float)i * num22;
+							g.FillRectangle(solidBrush3, left, num23, num19, num19);
+							g.FillRectangle(solidBrush3, num21, num23 + (num19 - num20) / 2f, right - num21, num20);
 						}
 					}
 					return;
@@ -1500,16 +1500,16 @@ namespace QianchuanAuto
 						using (GraphicsPath graphicsPath9 = new GraphicsPath())
 						{
 							graphicsPath8.StartFigure();
-							graphicsPath8.AddLine(num2 + num6 * 0.08f, num3 + num7 * 0.38f, num2 + num6 * 0.08f, num3 + num7 * 0.24f);
-							graphicsPath8.AddLine(num2 + num6 * 0.08f, num3 + num7 * 0.24f, num2 + num6 * 0.36f, num3 + num7 * 0.24f);
-							graphicsPath8.AddLine(num2 + num6 * 0.36f, num3 + num7 * 0.24f, num2 + num6 * 0.47f, num3 + num7 * 0.39f);
-							graphicsPath8.AddLine(num2 + num6 * 0.47f, num3 + num7 * 0.39f, num4 - num6 * 0.07f, num3 + num7 * 0.39f);
+							graphicsPath8.AddLine(left + width * 0.08f, top + height * 0.38f, left + width * 0.08f, top + height * 0.24f);
+							graphicsPath8.AddLine(left + width * 0.08f, top + height * 0.24f, left + width * 0.36f, top + height * 0.24f);
+							graphicsPath8.AddLine(left + width * 0.36f, top + height * 0.24f, left + width * 0.47f, top + height * 0.39f);
+							graphicsPath8.AddLine(left + width * 0.47f, top + height * 0.39f, right - width * 0.07f, top + height * 0.39f);
 							g.DrawPath(pen, graphicsPath8);
 							graphicsPath9.StartFigure();
-							graphicsPath9.AddLine(num2 + num6 * 0.06f, num3 + num7 * 0.4f, num4 - num6 * 0.05f, num3 + num7 * 0.4f);
-							graphicsPath9.AddLine(num4 - num6 * 0.05f, num3 + num7 * 0.4f, num4 - num6 * 0.16f, num5 - num7 * 0.11f);
-							graphicsPath9.AddLine(num4 - num6 * 0.16f, num5 - num7 * 0.11f, num2 + num6 * 0.15f, num5 - num7 * 0.11f);
-							graphicsPath9.AddLine(num2 + num6 * 0.15f, num5 - num7 * 0.11f, num2 + num6 * 0.06f, num3 + num7 * 0.4f);
+							graphicsPath9.AddLine(left + width * 0.06f, top + height * 0.4f, right - width * 0.05f, top + height * 0.4f);
+							graphicsPath9.AddLine(right - width * 0.05f, top + height * 0.4f, right - width * 0.16f, bottom - height * 0.11f);
+							graphicsPath9.AddLine(right - width * 0.16f, bottom - height * 0.11f, left + width * 0.15f, bottom - height * 0.11f);
+							graphicsPath9.AddLine(left + width * 0.15f, bottom - height * 0.11f, left + width * 0.06f, top + height * 0.4f);
 							graphicsPath9.CloseFigure();
 							g.DrawPath(pen, graphicsPath9);
 						}
@@ -1517,75 +1517,75 @@ namespace QianchuanAuto
 					return;
 				case SidebarIconKind.PublishCopy:
 				{
-					using (GraphicsPath graphicsPath10 = RoundedButton.CreateRoundPath(Rectangle.Round(new RectangleF(num2 + num6 * 0.08f, num3 + num7 * 0.05f, num6 * 0.66f, num7 * 0.76f)), 3))
+					using (GraphicsPath graphicsPath10 = RoundedButton.CreateRoundPath(Rectangle.Round(new RectangleF(left + width * 0.08f, top + height * 0.05f, width * 0.66f, height * 0.76f)), 3))
 					{
-						using (GraphicsPath graphicsPath11 = RoundedButton.CreateRoundPath(Rectangle.Round(new RectangleF(num2 + num6 * 0.26f, num3 + num7 * 0.19f, num6 * 0.66f, num7 * 0.76f)), 3))
+						using (GraphicsPath graphicsPath11 = RoundedButton.CreateRoundPath(Rectangle.Round(new RectangleF(left + width * 0.26f, top + height * 0.19f, width * 0.66f, height * 0.76f)), 3))
 						{
 							g.DrawPath(pen, graphicsPath10);
 							g.DrawPath(pen, graphicsPath11);
 						}
 					}
-					g.DrawLine(pen, num2 + num6 * 0.39f, num3 + num7 * 0.43f, num4 - num6 * 0.17f, num3 + num7 * 0.43f);
-					g.DrawLine(pen, num2 + num6 * 0.39f, num3 + num7 * 0.6f, num4 - num6 * 0.17f, num3 + num7 * 0.6f);
-					g.DrawLine(pen, num2 + num6 * 0.39f, num3 + num7 * 0.77f, num4 - num6 * 0.24f, num3 + num7 * 0.77f);
+					g.DrawLine(pen, left + width * 0.39f, top + height * 0.43f, right - width * 0.17f, top + height * 0.43f);
+					g.DrawLine(pen, left + width * 0.39f, top + height * 0.6f, right - width * 0.17f, top + height * 0.6f);
+					g.DrawLine(pen, left + width * 0.39f, top + height * 0.77f, right - width * 0.24f, top + height * 0.77f);
 					return;
 				}
 				case SidebarIconKind.PublishMonitor:
 				{
-					using (GraphicsPath graphicsPath12 = RoundedButton.CreateRoundPath(Rectangle.Round(new RectangleF(num2 + num6 * 0.04f, num3 + num7 * 0.06f, num6 * 0.92f, num7 * 0.64f)), 3))
+					using (GraphicsPath graphicsPath12 = RoundedButton.CreateRoundPath(Rectangle.Round(new RectangleF(left + width * 0.04f, top + height * 0.06f, width * 0.92f, height * 0.64f)), 3))
 					{
 						g.DrawPath(pen, graphicsPath12);
 					}
-					g.DrawLine(pen, num8, num3 + num7 * 0.7f, num8, num5 - num7 * 0.12f);
-					g.DrawLine(pen, num2 + num6 * 0.27f, num5 - num7 * 0.12f, num4 - num6 * 0.27f, num5 - num7 * 0.12f);
+					g.DrawLine(pen, centerX, top + height * 0.7f, centerX, bottom - height * 0.12f);
+					g.DrawLine(pen, left + width * 0.27f, bottom - height * 0.12f, right - width * 0.27f, bottom - height * 0.12f);
 					return;
 				}
 				case SidebarIconKind.PublishUserCheck:
 				{
-					g.DrawEllipse(pen, num2 + num6 * 0.22f, num3 + num7 * 0.04f, num6 * 0.3f, num7 * 0.3f);
+					g.DrawEllipse(pen, left + width * 0.22f, top + height * 0.04f, width * 0.3f, height * 0.3f);
 					using (GraphicsPath graphicsPath13 = new GraphicsPath())
 					{
-						graphicsPath13.AddBezier(num2 + num6 * 0.07f, num5 - num7 * 0.1f, num2 + num6 * 0.1f, num3 + num7 * 0.47f, num2 + num6 * 0.63f, num3 + num7 * 0.47f, num2 + num6 * 0.66f, num5 - num7 * 0.1f);
+						graphicsPath13.AddBezier(left + width * 0.07f, bottom - height * 0.1f, left + width * 0.1f, top + height * 0.47f, left + width * 0.63f, top + height * 0.47f, left + width * 0.66f, bottom - height * 0.1f);
 						g.DrawPath(pen, graphicsPath13);
 					}
 					g.DrawLines(pen, new PointF[]
 					{
-						new PointF(num2 + num6 * 0.57f, num3 + num7 * 0.69f),
-						new PointF(num2 + num6 * 0.7f, num3 + num7 * 0.82f),
-						new PointF(num4 - num6 * 0.04f, num3 + num7 * 0.51f)
+						new PointF(left + width * 0.57f, top + height * 0.69f),
+						new PointF(left + width * 0.7f, top + height * 0.82f),
+						new PointF(right - width * 0.04f, top + height * 0.51f)
 					});
 					return;
 				}
 				case SidebarIconKind.PublishCheckCircle:
-					g.DrawEllipse(pen, num2 + num6 * 0.05f, num3 + num7 * 0.05f, num6 * 0.9f, num7 * 0.9f);
+					g.DrawEllipse(pen, left + width * 0.05f, top + height * 0.05f, width * 0.9f, height * 0.9f);
 					g.DrawLines(pen, new PointF[]
 					{
-						new PointF(num2 + num6 * 0.25f, num9),
-						new PointF(num2 + num6 * 0.43f, num3 + num7 * 0.68f),
-						new PointF(num4 - num6 * 0.2f, num3 + num7 * 0.31f)
+						new PointF(left + width * 0.25f, centerY),
+						new PointF(left + width * 0.43f, top + height * 0.68f),
+						new PointF(right - width * 0.2f, top + height * 0.31f)
 					});
 					return;
 				case SidebarIconKind.PublishInfo:
-					g.DrawEllipse(pen, num2 + num6 * 0.05f, num3 + num7 * 0.05f, num6 * 0.9f, num7 * 0.9f);
+					g.DrawEllipse(pen, left + width * 0.05f, top + height * 0.05f, width * 0.9f, height * 0.9f);
 					using (SolidBrush solidBrush4 = new SolidBrush(color))
 					{
-						g.FillEllipse(solidBrush4, num8 - 1.6f, num3 + num7 * 0.24f, 3.2f, 3.2f);
+						g.FillEllipse(solidBrush4, centerX - 1.6f, top + height * 0.24f, 3.2f, 3.2f);
 					}
-					g.DrawLine(pen, num8, num3 + num7 * 0.45f, num8, num5 - num7 * 0.2f);
+					g.DrawLine(pen, centerX, top + height * 0.45f, centerX, bottom - height * 0.2f);
 					return;
 				case SidebarIconKind.Settings:
 				{
-					g.DrawEllipse(pen, num8 - num6 * 0.2f, num9 - num7 * 0.2f, num6 * 0.4f, num7 * 0.4f);
-					g.DrawEllipse(pen, num8 - num6 * 0.38f, num9 - num7 * 0.38f, num6 * 0.76f, num7 * 0.76f);
+					g.DrawEllipse(pen, centerX - width * 0.2f, centerY - height * 0.2f, width * 0.4f, height * 0.4f);
+					g.DrawEllipse(pen, centerX - width * 0.38f, centerY - height * 0.38f, width * 0.76f, height * 0.76f);
 					for (int j = 0; j < 8; j++)
 					{
 						// Eight spokes at 45 degree steps run from the outer ring at 38% to 49% of
 						// the size.
 						double num24 = (double)j * 3.1415926535897931 / 4.0;
-						float num25 = num8 + (float)Math.Cos(num24) * num6 * 0.38f;
-						float num26 = num9 + (float)Math.Sin(num24) * num7 * 0.38f;
-						float num27 = num8 + (float)Math.Cos(num24) * num6 * 0.49f;
-						float num28 = num9 + (float)Math.Sin(num24) * num7 * 0.49f;
+						float num25 = centerX + (float)Math.Cos(num24) * width * 0.38f;
+						float num26 = centerY + (float)Math.Sin(num24) * height * 0.38f;
+						float num27 = centerX + (float)Math.Cos(num24) * width * 0.49f;
+						float num28 = centerY + (float)Math.Sin(num24) * height * 0.49f;
 						g.DrawLine(pen, num25, num26, num27, num28);
 					}
 					return;
@@ -1594,25 +1594,25 @@ namespace QianchuanAuto
 					using (GraphicsPath graphicsPath14 = new GraphicsPath())
 					{
 						graphicsPath14.StartFigure();
-						graphicsPath14.AddBezier(num2 + num6 * 0.22f, num5 - num7 * 0.27f, num2 + num6 * 0.29f, num5 - num7 * 0.42f, num2 + num6 * 0.28f, num3 + num7 * 0.23f, num8, num3 + num7 * 0.16f);
-						graphicsPath14.AddBezier(num8, num3 + num7 * 0.16f, num4 - num6 * 0.28f, num3 + num7 * 0.23f, num4 - num6 * 0.29f, num5 - num7 * 0.42f, num4 - num6 * 0.22f, num5 - num7 * 0.27f);
-						graphicsPath14.AddLine(num4 - num6 * 0.22f, num5 - num7 * 0.27f, num2 + num6 * 0.22f, num5 - num7 * 0.27f);
+						graphicsPath14.AddBezier(left + width * 0.22f, bottom - height * 0.27f, left + width * 0.29f, bottom - height * 0.42f, left + width * 0.28f, top + height * 0.23f, centerX, top + height * 0.16f);
+						graphicsPath14.AddBezier(centerX, top + height * 0.16f, right - width * 0.28f, top + height * 0.23f, right - width * 0.29f, bottom - height * 0.42f, right - width * 0.22f, bottom - height * 0.27f);
+						graphicsPath14.AddLine(right - width * 0.22f, bottom - height * 0.27f, left + width * 0.22f, bottom - height * 0.27f);
 						g.DrawPath(pen, graphicsPath14);
 					}
-					g.DrawArc(pen, num8 - num6 * 0.12f, num5 - num7 * 0.31f, num6 * 0.24f, num7 * 0.22f, 0f, 180f);
+					g.DrawArc(pen, centerX - width * 0.12f, bottom - height * 0.31f, width * 0.24f, height * 0.22f, 0f, 180f);
 					return;
 				case SidebarIconKind.Headset:
-					g.DrawArc(pen, num2 + num6 * 0.12f, num3 + num7 * 0.1f, num6 * 0.76f, num7 * 0.76f, 190f, 160f);
-					using (GraphicsPath graphicsPath15 = RoundedButton.CreateRoundPath(Rectangle.Round(new RectangleF(num2 + num6 * 0.08f, num9, num6 * 0.2f, num7 * 0.34f)), 3))
+					g.DrawArc(pen, left + width * 0.12f, top + height * 0.1f, width * 0.76f, height * 0.76f, 190f, 160f);
+					using (GraphicsPath graphicsPath15 = RoundedButton.CreateRoundPath(Rectangle.Round(new RectangleF(left + width * 0.08f, centerY, width * 0.2f, height * 0.34f)), 3))
 					{
-						using (GraphicsPath graphicsPath16 = RoundedButton.CreateRoundPath(Rectangle.Round(new RectangleF(num4 - num6 * 0.28f, num9, num6 * 0.2f, num7 * 0.34f)), 3))
+						using (GraphicsPath graphicsPath16 = RoundedButton.CreateRoundPath(Rectangle.Round(new RectangleF(right - width * 0.28f, centerY, width * 0.2f, height * 0.34f)), 3))
 						{
 							g.DrawPath(pen, graphicsPath15);
 							g.DrawPath(pen, graphicsPath16);
 						}
 					}
-					g.DrawArc(pen, num4 - num6 * 0.34f, num5 - num7 * 0.27f, num6 * 0.25f, num7 * 0.22f, 0f, 90f);
-					g.DrawLine(pen, num4 - num6 * 0.12f, num5 - num7 * 0.16f, num8 + num6 * 0.08f, num5 - num7 * 0.16f);
+					g.DrawArc(pen, right - width * 0.34f, bottom - height * 0.27f, width * 0.25f, height * 0.22f, 0f, 90f);
+					g.DrawLine(pen, right - width * 0.12f, bottom - height * 0.16f, centerX + width * 0.08f, bottom - height * 0.16f);
 					return;
 				default:
 					return;
@@ -1642,24 +1642,24 @@ namespace QianchuanAuto
 
 		private static GraphicsPath CreateRoundPath(Rectangle rect, int radius)
 		{
-			GraphicsPath graphicsPath = new GraphicsPath();
+			GraphicsPath path = new GraphicsPath();
 			// The corner diameter is twice the radius, but no more than the shorter side. For
 			// example, a radius of 7 on a 10 pixel tall rectangle gives 10.
-			int num = Math.Max(1, Math.Min(radius * 2, Math.Min(rect.Width, rect.Height)));
+			int diameter = Math.Max(1, Math.Min(radius * 2, Math.Min(rect.Width, rect.Height)));
 			// A diameter of 2 or less falls back to a plain rectangle, which also covers zero or
 			// negative radius and empty rectangles.
-			if (num <= 2)
+			if (diameter <= 2)
 			{
-				graphicsPath.AddRectangle(rect);
-				graphicsPath.CloseFigure();
-				return graphicsPath;
+				path.AddRectangle(rect);
+				path.CloseFigure();
+				return path;
 			}
-			graphicsPath.AddArc(rect.Left, rect.Top, num, num, 180f, 90f);
-			graphicsPath.AddArc(rect.Right - num, rect.Top, num, num, 270f, 90f);
-			graphicsPath.AddArc(rect.Right - num, rect.Bottom - num, num, num, 0f, 90f);
-			graphicsPath.AddArc(rect.Left, rect.Bottom - num, num, num, 90f, 90f);
-			graphicsPath.CloseFigure();
-			return graphicsPath;
+			path.AddArc(rect.Left, rect.Top, diameter, diameter, 180f, 90f);
+			path.AddArc(rect.Right - diameter, rect.Top, diameter, diameter, 270f, 90f);
+			path.AddArc(rect.Right - diameter, rect.Bottom - diameter, diameter, diameter, 0f, 90f);
+			path.AddArc(rect.Left, rect.Bottom - diameter, diameter, diameter, 90f, 90f);
+			path.CloseFigure();
+			return path;
 		}
 
 		private static void DrawBottomRoundedBorder(Graphics graphics, Rectangle rect, int radius, Color color, float width)
@@ -1670,29 +1670,29 @@ namespace QianchuanAuto
 			{
 				return;
 			}
-			float num = Math.Max(1f, width);
-			float num2 = num / 2f;
-			float num3 = (float)rect.Left + num2;
-			float num4 = (float)rect.Right - num2 - 1f;
-			float num5 = (float)rect.Bottom - num2 - 1f;
+			float penWidth = Math.Max(1f, width);
+			float halfPen = penWidth / 2f;
+			float left = (float)rect.Left + halfPen;
+			float right = (float)rect.Right - halfPen - 1f;
+			float bottom = (float)rect.Bottom - halfPen - 1f;
 			// The corner radius is clamped to half the inner width or height, and at least 1, so
 			// the arcs never cross each other.
-			float num6 = Math.Max(1f, Math.Min((float)radius, Math.Min((num4 - num3) / 2f, (num5 - (float)rect.Top) / 2f)));
-			float num7 = num6 * 2f;
-			using (GraphicsPath graphicsPath = new GraphicsPath())
+			float cornerRadius = Math.Max(1f, Math.Min((float)radius, Math.Min((right - left) / 2f, (bottom - (float)rect.Top) / 2f)));
+			float cornerDiameter = cornerRadius * 2f;
+			using (GraphicsPath path = new GraphicsPath())
 			{
-				using (Pen pen = new Pen(color, num))
+				using (Pen pen = new Pen(color, penWidth))
 				{
 					pen.StartCap = LineCap.Round;
 					pen.EndCap = LineCap.Round;
 					pen.LineJoin = LineJoin.Round;
-					graphicsPath.StartFigure();
+					path.StartFigure();
 					// Only the bottom edge and the lower halves of the corners are drawn, as an
 					// open figure with round caps, so it blends into the rounded fill.
-					graphicsPath.AddArc(num3, num5 - num7, num7, num7, 180f, -90f);
-					graphicsPath.AddLine(num3 + num6, num5, num4 - num6, num5);
-					graphicsPath.AddArc(num4 - num7, num5 - num7, num7, num7, 90f, -90f);
-					graphics.DrawPath(pen, graphicsPath);
+					path.AddArc(left, bottom - cornerDiameter, cornerDiameter, cornerDiameter, 180f, -90f);
+					path.AddLine(left + cornerRadius, bottom, right - cornerRadius, bottom);
+					path.AddArc(right - cornerDiameter, bottom - cornerDiameter, cornerDiameter, cornerDiameter, 90f, -90f);
+					graphics.DrawPath(pen, path);
 				}
 			}
 		}
