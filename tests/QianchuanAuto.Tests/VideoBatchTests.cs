@@ -42,7 +42,7 @@ namespace QianchuanAuto.Tests
                 Run("ln", "-sf /usr/bin/python3 \"" + Path.Combine(root, "assets", "one-cut-parser", "runtime", "python.exe") + "\"");
             }
             foreach (string name in new[] { "template.json", "xiaoxiong-v3-template.json" })
-                if (!File.Exists(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, name))) File.Copy(Repo("001_QianchuanAuto/" + name), Path.Combine(AppDomain.CurrentDomain.BaseDirectory, name));
+                if (!File.Exists(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, name))) File.Copy(Repo("QianchuanAuto/" + name), Path.Combine(AppDomain.CurrentDomain.BaseDirectory, name));
         }
 
         public void Dispose()
