@@ -780,9 +780,9 @@ namespace QianchuanAuto
 			// white check, whatever the glyph is.
 			if (selected)
 			{
-				using (SolidBrush solidBrush = new SolidBrush(iconColor))
+				using (SolidBrush circleBrush = new SolidBrush(iconColor))
 				{
-					g.FillEllipse(solidBrush, circleRect);
+					g.FillEllipse(circleBrush, circleRect);
 				}
 				using (Pen pen = new Pen(Color.White, Math.Max(1.4f, (float)rect.Width * 0.085f)))
 				{
@@ -814,14 +814,14 @@ namespace QianchuanAuto
 				{
 				case ContentGoalGlyphKind.ProductSeed:
 				{
-					using (GraphicsPath graphicsPath = new GraphicsPath())
+					using (GraphicsPath seedPath = new GraphicsPath())
 					{
-						graphicsPath.StartFigure();
-						graphicsPath.AddBezier(innerRect.Left + innerRect.Width * 0.38f, innerRect.Top + innerRect.Height * 0.86f, innerRect.Left + innerRect.Width * 0.25f, innerRect.Top + innerRect.Height * 0.73f, innerRect.Left + innerRect.Width * 0.04f, innerRect.Top + innerRect.Height * 0.56f, innerRect.Left + innerRect.Width * 0.04f, innerRect.Top + innerRect.Height * 0.34f);
-						graphicsPath.AddBezier(innerRect.Left + innerRect.Width * 0.04f, innerRect.Top + innerRect.Height * 0.34f, innerRect.Left + innerRect.Width * 0.04f, innerRect.Top + innerRect.Height * 0.13f, innerRect.Left + innerRect.Width * 0.31f, innerRect.Top + innerRect.Height * 0.08f, innerRect.Left + innerRect.Width * 0.38f, innerRect.Top + innerRect.Height * 0.28f);
-						graphicsPath.AddBezier(innerRect.Left + innerRect.Width * 0.38f, innerRect.Top + innerRect.Height * 0.28f, innerRect.Left + innerRect.Width * 0.47f, innerRect.Top + innerRect.Height * 0.08f, innerRect.Left + innerRect.Width * 0.72f, innerRect.Top + innerRect.Height * 0.13f, innerRect.Left + innerRect.Width * 0.72f, innerRect.Top + innerRect.Height * 0.35f);
-						graphicsPath.AddBezier(innerRect.Left + innerRect.Width * 0.72f, innerRect.Top + innerRect.Height * 0.35f, innerRect.Left + innerRect.Width * 0.72f, innerRect.Top + innerRect.Height * 0.56f, innerRect.Left + innerRect.Width * 0.51f, innerRect.Top + innerRect.Height * 0.73f, innerRect.Left + innerRect.Width * 0.38f, innerRect.Top + innerRect.Height * 0.86f);
-						g.DrawPath(glyphPen, graphicsPath);
+						seedPath.StartFigure();
+						seedPath.AddBezier(innerRect.Left + innerRect.Width * 0.38f, innerRect.Top + innerRect.Height * 0.86f, innerRect.Left + innerRect.Width * 0.25f, innerRect.Top + innerRect.Height * 0.73f, innerRect.Left + innerRect.Width * 0.04f, innerRect.Top + innerRect.Height * 0.56f, innerRect.Left + innerRect.Width * 0.04f, innerRect.Top + innerRect.Height * 0.34f);
+						seedPath.AddBezier(innerRect.Left + innerRect.Width * 0.04f, innerRect.Top + innerRect.Height * 0.34f, innerRect.Left + innerRect.Width * 0.04f, innerRect.Top + innerRect.Height * 0.13f, innerRect.Left + innerRect.Width * 0.31f, innerRect.Top + innerRect.Height * 0.08f, innerRect.Left + innerRect.Width * 0.38f, innerRect.Top + innerRect.Height * 0.28f);
+						seedPath.AddBezier(innerRect.Left + innerRect.Width * 0.38f, innerRect.Top + innerRect.Height * 0.28f, innerRect.Left + innerRect.Width * 0.47f, innerRect.Top + innerRect.Height * 0.08f, innerRect.Left + innerRect.Width * 0.72f, innerRect.Top + innerRect.Height * 0.13f, innerRect.Left + innerRect.Width * 0.72f, innerRect.Top + innerRect.Height * 0.35f);
+						seedPath.AddBezier(innerRect.Left + innerRect.Width * 0.72f, innerRect.Top + innerRect.Height * 0.35f, innerRect.Left + innerRect.Width * 0.72f, innerRect.Top + innerRect.Height * 0.56f, innerRect.Left + innerRect.Width * 0.51f, innerRect.Top + innerRect.Height * 0.73f, innerRect.Left + innerRect.Width * 0.38f, innerRect.Top + innerRect.Height * 0.86f);
+						g.DrawPath(glyphPen, seedPath);
 					}
 					PointF sparkleCenter = new PointF(innerRect.Left + innerRect.Width * 0.82f, innerRect.Top + innerRect.Height * 0.34f);
 					float sparkleArm = innerRect.Width * 0.17f;
@@ -846,9 +846,9 @@ namespace QianchuanAuto
 				case ContentGoalGlyphKind.SellingPoint:
 				{
 					RectangleF r = new RectangleF(innerRect.Left + innerRect.Width * 0.1f, innerRect.Top + innerRect.Height * 0.31f, innerRect.Width * 0.8f, innerRect.Height * 0.61f);
-					using (GraphicsPath graphicsPath3 = RoundedButton.CreateRoundPath(Rectangle.Round(r), Math.Max(1, (int)Math.Round((double)(innerRect.Width * 0.08f)))))
+					using (GraphicsPath bodyPath = RoundedButton.CreateRoundPath(Rectangle.Round(r), Math.Max(1, (int)Math.Round((double)(innerRect.Width * 0.08f)))))
 					{
-						g.DrawPath(glyphPen, graphicsPath3);
+						g.DrawPath(glyphPen, bodyPath);
 					}
 					g.DrawArc(glyphPen, innerRect.Left + innerRect.Width * 0.31f, innerRect.Top + innerRect.Height * 0.04f, innerRect.Width * 0.38f, innerRect.Height * 0.5f, 180f, 180f);
 					return;
@@ -889,15 +889,15 @@ namespace QianchuanAuto
 				if (glyph == BatchGlyphKind.HomeRefresh)
 				{
 					// Two 125 degree arcs on opposite sides leave gaps where the arrowheads go.
-					RectangleF rect2 = RectangleF.Inflate(rect, (float)(-(float)rect.Width) * 0.14f, (float)(-(float)rect.Height) * 0.14f);
-					g.DrawArc(pen, rect2, 205f, 125f);
+					RectangleF arcRect = RectangleF.Inflate(rect, (float)(-(float)rect.Width) * 0.14f, (float)(-(float)rect.Height) * 0.14f);
+					g.DrawArc(pen, arcRect, 205f, 125f);
 					g.DrawLines(pen, new PointF[]
 					{
 						new PointF((float)rect.Left + (float)rect.Width * 0.62f, (float)rect.Top + (float)rect.Height * 0.31f),
 						new PointF((float)rect.Left + (float)rect.Width * 0.81f, (float)rect.Top + (float)rect.Height * 0.32f),
 						new PointF((float)rect.Left + (float)rect.Width * 0.76f, (float)rect.Top + (float)rect.Height * 0.49f)
 					});
-					g.DrawArc(pen, rect2, 25f, 125f);
+					g.DrawArc(pen, arcRect, 25f, 125f);
 					g.DrawLines(pen, new PointF[]
 					{
 						new PointF((float)rect.Left + (float)rect.Width * 0.38f, (float)rect.Top + (float)rect.Height * 0.69f),
@@ -908,8 +908,8 @@ namespace QianchuanAuto
 				}
 				if (glyph == BatchGlyphKind.Refresh)
 				{
-					RectangleF rect3 = RectangleF.Inflate(rect, (float)(-(float)rect.Width) * 0.16f, (float)(-(float)rect.Height) * 0.16f);
-					g.DrawArc(pen, rect3, 35f, 255f);
+					RectangleF arcRect = RectangleF.Inflate(rect, (float)(-(float)rect.Width) * 0.16f, (float)(-(float)rect.Height) * 0.16f);
+					g.DrawArc(pen, arcRect, 35f, 255f);
 					g.DrawLines(pen, new PointF[]
 					{
 						new PointF((float)rect.Right - (float)rect.Width * 0.18f, (float)rect.Top + (float)rect.Height * 0.18f),
@@ -920,86 +920,86 @@ namespace QianchuanAuto
 				}
 				if (glyph == BatchGlyphKind.Download)
 				{
-					float num = (float)rect.Left + (float)rect.Width * 0.5f;
-					float num2 = (float)rect.Top + (float)rect.Height * 0.12f;
-					float num3 = (float)rect.Top + (float)rect.Height * 0.62f;
-					g.DrawLine(pen, num, num2, num, num3);
+					float centerX = (float)rect.Left + (float)rect.Width * 0.5f;
+					float arrowTopY = (float)rect.Top + (float)rect.Height * 0.12f;
+					float arrowTipY = (float)rect.Top + (float)rect.Height * 0.62f;
+					g.DrawLine(pen, centerX, arrowTopY, centerX, arrowTipY);
 					g.DrawLines(pen, new PointF[]
 					{
 						new PointF((float)rect.Left + (float)rect.Width * 0.29f, (float)rect.Top + (float)rect.Height * 0.44f),
-						new PointF(num, num3),
+						new PointF(centerX, arrowTipY),
 						new PointF((float)rect.Right - (float)rect.Width * 0.29f, (float)rect.Top + (float)rect.Height * 0.44f)
 					});
-					float num4 = (float)rect.Top + (float)rect.Height * 0.72f;
-					g.DrawLine(pen, (float)rect.Left + (float)rect.Width * 0.18f, num4, (float)rect.Left + (float)rect.Width * 0.18f, (float)rect.Bottom - (float)rect.Height * 0.1f);
+					float trayTopY = (float)rect.Top + (float)rect.Height * 0.72f;
+					g.DrawLine(pen, (float)rect.Left + (float)rect.Width * 0.18f, trayTopY, (float)rect.Left + (float)rect.Width * 0.18f, (float)rect.Bottom - (float)rect.Height * 0.1f);
 					g.DrawLine(pen, (float)rect.Left + (float)rect.Width * 0.18f, (float)rect.Bottom - (float)rect.Height * 0.1f, (float)rect.Right - (float)rect.Width * 0.18f, (float)rect.Bottom - (float)rect.Height * 0.1f);
-					g.DrawLine(pen, (float)rect.Right - (float)rect.Width * 0.18f, (float)rect.Bottom - (float)rect.Height * 0.1f, (float)rect.Right - (float)rect.Width * 0.18f, num4);
+					g.DrawLine(pen, (float)rect.Right - (float)rect.Width * 0.18f, (float)rect.Bottom - (float)rect.Height * 0.1f, (float)rect.Right - (float)rect.Width * 0.18f, trayTopY);
 					return;
 				}
 				if (glyph == BatchGlyphKind.StoreAdd)
 				{
-					using (Pen pen2 = new Pen(color, Math.Max(1.35f, (float)rect.Width * 0.06f)))
+					using (Pen storePen = new Pen(color, Math.Max(1.35f, (float)rect.Width * 0.06f)))
 					{
-						pen2.StartCap = LineCap.Round;
-						pen2.EndCap = LineCap.Round;
-						pen2.LineJoin = LineJoin.Round;
+						storePen.StartCap = LineCap.Round;
+						storePen.EndCap = LineCap.Round;
+						storePen.LineJoin = LineJoin.Round;
 						// The lid height is at least 5 pixels so small glyphs still show a visible
 						// band.
-						Rectangle rectangle = new Rectangle(rect.Left + (int)Math.Round((double)((float)rect.Width * 0.1f)), rect.Top + (int)Math.Round((double)((float)rect.Height * 0.13f)), (int)Math.Round((double)((float)rect.Width * 0.8f)), Math.Max(5, (int)Math.Round((double)((float)rect.Height * 0.24f))));
-						using (GraphicsPath graphicsPath = RoundedButton.CreateRoundPath(rectangle, Math.Max(2, rect.Width / 11)))
+						Rectangle lidRect = new Rectangle(rect.Left + (int)Math.Round((double)((float)rect.Width * 0.1f)), rect.Top + (int)Math.Round((double)((float)rect.Height * 0.13f)), (int)Math.Round((double)((float)rect.Width * 0.8f)), Math.Max(5, (int)Math.Round((double)((float)rect.Height * 0.24f))));
+						using (GraphicsPath lidPath = RoundedButton.CreateRoundPath(lidRect, Math.Max(2, rect.Width / 11)))
 						{
-							g.DrawPath(pen2, graphicsPath);
+							g.DrawPath(storePen, lidPath);
 						}
-						float num5 = (float)rect.Left + (float)rect.Width * 0.19f;
-						float num6 = (float)rect.Right - (float)rect.Width * 0.19f;
-						float num7 = (float)rectangle.Bottom + (float)rect.Height * 0.035f;
-						float num8 = (float)rect.Bottom - (float)rect.Height * 0.12f;
-						float num9 = Math.Max(2f, (float)rect.Width * 0.1f);
-						g.DrawLine(pen2, num5, num7, num5, num8 - num9);
+						float leftX = (float)rect.Left + (float)rect.Width * 0.19f;
+						float rightX = (float)rect.Right - (float)rect.Width * 0.19f;
+						float wallTopY = (float)lidRect.Bottom + (float)rect.Height * 0.035f;
+						float baseY = (float)rect.Bottom - (float)rect.Height * 0.12f;
+						float cornerRadius = Math.Max(2f, (float)rect.Width * 0.1f);
+						g.DrawLine(storePen, leftX, wallTopY, leftX, baseY - cornerRadius);
 						// A negative sweep draws the bottom-left corner counterclockwise, so the
 						// arc joins the side line and the base line.
-						g.DrawArc(pen2, num5, num8 - num9 * 2f, num9 * 2f, num9 * 2f, 180f, -90f);
-						g.DrawLine(pen2, num5 + num9, num8, num6 - num9, num8);
-						g.DrawArc(pen2, num6 - num9 * 2f, num8 - num9 * 2f, num9 * 2f, num9 * 2f, 90f, -90f);
-						g.DrawLine(pen2, num6, num8 - num9, num6, num7);
-						float num10 = num7 + (num8 - num7) * 0.48f;
-						float num11 = (float)rect.Width * 0.085f;
-						float num12 = (float)rect.Left + (float)rect.Width * 0.5f;
-						g.DrawLine(pen2, num12 - num11, num10, num12 + num11, num10);
+						g.DrawArc(storePen, leftX, baseY - cornerRadius * 2f, cornerRadius * 2f, cornerRadius * 2f, 180f, -90f);
+						g.DrawLine(storePen, leftX + cornerRadius, baseY, rightX - cornerRadius, baseY);
+						g.DrawArc(storePen, rightX - cornerRadius * 2f, baseY - cornerRadius * 2f, cornerRadius * 2f, cornerRadius * 2f, 90f, -90f);
+						g.DrawLine(storePen, rightX, baseY - cornerRadius, rightX, wallTopY);
+						float dashY = wallTopY + (baseY - wallTopY) * 0.48f;
+						float dashHalfWidth = (float)rect.Width * 0.085f;
+						float centerX = (float)rect.Left + (float)rect.Width * 0.5f;
+						g.DrawLine(storePen, centerX - dashHalfWidth, dashY, centerX + dashHalfWidth, dashY);
 					}
 					return;
 				}
 				if (glyph == BatchGlyphKind.Search)
 				{
-					RectangleF rect4 = new RectangleF((float)rect.Left + (float)rect.Width * 0.1f, (float)rect.Top + (float)rect.Height * 0.08f, (float)rect.Width * 0.58f, (float)rect.Height * 0.58f);
-					g.DrawEllipse(pen, rect4);
+					RectangleF lensRect = new RectangleF((float)rect.Left + (float)rect.Width * 0.1f, (float)rect.Top + (float)rect.Height * 0.08f, (float)rect.Width * 0.58f, (float)rect.Height * 0.58f);
+					g.DrawEllipse(pen, lensRect);
 					g.DrawLine(pen, (float)rect.Left + (float)rect.Width * 0.61f, (float)rect.Top + (float)rect.Height * 0.61f, (float)rect.Right - (float)rect.Width * 0.08f, (float)rect.Bottom - (float)rect.Height * 0.08f);
 					return;
 				}
 				if (glyph == BatchGlyphKind.Trash)
 				{
-					float num13 = (float)rect.Left + (float)rect.Width * 0.25f;
-					float num14 = (float)rect.Right - (float)rect.Width * 0.25f;
-					float num15 = (float)rect.Top + (float)rect.Height * 0.29f;
-					float num16 = (float)rect.Bottom - (float)rect.Height * 0.13f;
-					g.DrawLine(pen, (float)rect.Left + (float)rect.Width * 0.16f, num15, (float)rect.Right - (float)rect.Width * 0.16f, num15);
+					float leftX = (float)rect.Left + (float)rect.Width * 0.25f;
+					float rightX = (float)rect.Right - (float)rect.Width * 0.25f;
+					float lidY = (float)rect.Top + (float)rect.Height * 0.29f;
+					float bottomY = (float)rect.Bottom - (float)rect.Height * 0.13f;
+					g.DrawLine(pen, (float)rect.Left + (float)rect.Width * 0.16f, lidY, (float)rect.Right - (float)rect.Width * 0.16f, lidY);
 					g.DrawLine(pen, (float)rect.Left + (float)rect.Width * 0.39f, (float)rect.Top + (float)rect.Height * 0.17f, (float)rect.Right - (float)rect.Width * 0.39f, (float)rect.Top + (float)rect.Height * 0.17f);
 					g.DrawLines(pen, new PointF[]
 					{
-						new PointF(num13, num15 + (float)rect.Height * 0.09f),
-						new PointF(num13 + (float)rect.Width * 0.07f, num16),
-						new PointF(num14 - (float)rect.Width * 0.07f, num16),
-						new PointF(num14, num15 + (float)rect.Height * 0.09f)
+						new PointF(leftX, lidY + (float)rect.Height * 0.09f),
+						new PointF(leftX + (float)rect.Width * 0.07f, bottomY),
+						new PointF(rightX - (float)rect.Width * 0.07f, bottomY),
+						new PointF(rightX, lidY + (float)rect.Height * 0.09f)
 					});
-					g.DrawLine(pen, (float)rect.Left + (float)rect.Width * 0.43f, num15 + (float)rect.Height * 0.16f, (float)rect.Left + (float)rect.Width * 0.45f, num16 - (float)rect.Height * 0.12f);
-					g.DrawLine(pen, (float)rect.Right - (float)rect.Width * 0.43f, num15 + (float)rect.Height * 0.16f, (float)rect.Right - (float)rect.Width * 0.45f, num16 - (float)rect.Height * 0.12f);
+					g.DrawLine(pen, (float)rect.Left + (float)rect.Width * 0.43f, lidY + (float)rect.Height * 0.16f, (float)rect.Left + (float)rect.Width * 0.45f, bottomY - (float)rect.Height * 0.12f);
+					g.DrawLine(pen, (float)rect.Right - (float)rect.Width * 0.43f, lidY + (float)rect.Height * 0.16f, (float)rect.Right - (float)rect.Width * 0.45f, bottomY - (float)rect.Height * 0.12f);
 					return;
 				}
 				if (glyph == BatchGlyphKind.Clear)
 				{
-					PointF pt = new PointF((float)rect.Right - (float)rect.Width * 0.14f, (float)rect.Top + (float)rect.Height * 0.12f);
-					PointF pt2 = new PointF((float)rect.Left + (float)rect.Width * 0.43f, (float)rect.Top + (float)rect.Height * 0.64f);
-					g.DrawLine(pen, pt, pt2);
+					PointF handleTop = new PointF((float)rect.Right - (float)rect.Width * 0.14f, (float)rect.Top + (float)rect.Height * 0.12f);
+					PointF handleBottom = new PointF((float)rect.Left + (float)rect.Width * 0.43f, (float)rect.Top + (float)rect.Height * 0.64f);
+					g.DrawLine(pen, handleTop, handleBottom);
 					PointF[] points = new PointF[]
 					{
 						new PointF((float)rect.Left + (float)rect.Width * 0.37f, (float)rect.Top + (float)rect.Height * 0.55f),
@@ -1015,44 +1015,44 @@ namespace QianchuanAuto
 				}
 				if (glyph == BatchGlyphKind.AddCircle)
 				{
-					RectangleF rect5 = RectangleF.Inflate(rect, (float)(-(float)rect.Width) * 0.06f, (float)(-(float)rect.Height) * 0.06f);
-					g.DrawEllipse(pen, rect5);
+					RectangleF circleRect = RectangleF.Inflate(rect, (float)(-(float)rect.Width) * 0.06f, (float)(-(float)rect.Height) * 0.06f);
+					g.DrawEllipse(pen, circleRect);
 					g.DrawLine(pen, (float)rect.Left + (float)rect.Width * 0.31f, (float)rect.Top + (float)rect.Height * 0.5f, (float)rect.Right - (float)rect.Width * 0.31f, (float)rect.Top + (float)rect.Height * 0.5f);
 					g.DrawLine(pen, (float)rect.Left + (float)rect.Width * 0.5f, (float)rect.Top + (float)rect.Height * 0.31f, (float)rect.Left + (float)rect.Width * 0.5f, (float)rect.Bottom - (float)rect.Height * 0.31f);
 					return;
 				}
 				if (glyph == BatchGlyphKind.Folder)
 				{
-					float num17 = (float)rect.Left + (float)rect.Width * 0.1f;
-					float num18 = (float)rect.Right - (float)rect.Width * 0.08f;
-					float num19 = (float)rect.Top + (float)rect.Height * 0.25f;
-					float num20 = (float)rect.Bottom - (float)rect.Height * 0.15f;
-					float num21 = (float)rect.Left + (float)rect.Width * 0.48f;
+					float leftX = (float)rect.Left + (float)rect.Width * 0.1f;
+					float rightX = (float)rect.Right - (float)rect.Width * 0.08f;
+					float topY = (float)rect.Top + (float)rect.Height * 0.25f;
+					float bottomY = (float)rect.Bottom - (float)rect.Height * 0.15f;
+					float tabEndX = (float)rect.Left + (float)rect.Width * 0.48f;
 					g.DrawLines(pen, new PointF[]
 					{
-						new PointF(num17, num19 + (float)rect.Height * 0.1f),
-						new PointF(num17 + (float)rect.Width * 0.05f, num19 - (float)rect.Height * 0.12f),
-						new PointF(num21 - (float)rect.Width * 0.08f, num19 - (float)rect.Height * 0.12f),
-						new PointF(num21, num19 + (float)rect.Height * 0.04f),
-						new PointF(num18, num19 + (float)rect.Height * 0.04f),
-						new PointF(num18 - (float)rect.Width * 0.06f, num20),
-						new PointF(num17 + (float)rect.Width * 0.06f, num20),
-						new PointF(num17, num19 + (float)rect.Height * 0.1f)
+						new PointF(leftX, topY + (float)rect.Height * 0.1f),
+						new PointF(leftX + (float)rect.Width * 0.05f, topY - (float)rect.Height * 0.12f),
+						new PointF(tabEndX - (float)rect.Width * 0.08f, topY - (float)rect.Height * 0.12f),
+						new PointF(tabEndX, topY + (float)rect.Height * 0.04f),
+						new PointF(rightX, topY + (float)rect.Height * 0.04f),
+						new PointF(rightX - (float)rect.Width * 0.06f, bottomY),
+						new PointF(leftX + (float)rect.Width * 0.06f, bottomY),
+						new PointF(leftX, topY + (float)rect.Height * 0.1f)
 					});
 					return;
 				}
 				if (glyph == BatchGlyphKind.Magic)
 				{
-					using (GraphicsPath graphicsPath2 = new GraphicsPath())
+					using (GraphicsPath wandPath = new GraphicsPath())
 					{
-						graphicsPath2.AddPolygon(new PointF[]
+						wandPath.AddPolygon(new PointF[]
 						{
 							new PointF((float)rect.Left + (float)rect.Width * 0.79f, (float)rect.Top + (float)rect.Height * 0.08f),
 							new PointF((float)rect.Left + (float)rect.Width * 0.92f, (float)rect.Top + (float)rect.Height * 0.21f),
 							new PointF((float)rect.Left + (float)rect.Width * 0.21f, (float)rect.Top + (float)rect.Height * 0.92f),
 							new PointF((float)rect.Left + (float)rect.Width * 0.08f, (float)rect.Top + (float)rect.Height * 0.79f)
 						});
-						g.DrawPath(pen, graphicsPath2);
+						g.DrawPath(pen, wandPath);
 					}
 					g.DrawLine(pen, (float)rect.Left + (float)rect.Width * 0.58f, (float)rect.Top + (float)rect.Height * 0.29f, (float)rect.Left + (float)rect.Width * 0.71f, (float)rect.Top + (float)rect.Height * 0.42f);
 					g.DrawLine(pen, (float)rect.Left + (float)rect.Width * 0.21f, (float)rect.Top + (float)rect.Height * 0.25f, (float)rect.Left + (float)rect.Width * 0.21f, (float)rect.Top + (float)rect.Height * 0.42f);
@@ -1065,32 +1065,32 @@ namespace QianchuanAuto
 				}
 				if (glyph == BatchGlyphKind.Sliders)
 				{
-					float num22 = (float)rect.Top + (float)rect.Height * 0.21f;
-					float num23 = (float)rect.Top + (float)rect.Height * 0.5f;
-					float num24 = (float)rect.Top + (float)rect.Height * 0.79f;
-					float num25 = (float)rect.Left + (float)rect.Width * 0.08f;
-					float num26 = (float)rect.Right - (float)rect.Width * 0.08f;
-					float num27 = (float)rect.Height * 0.13f;
-					float num28 = (float)rect.Left + (float)rect.Width * 0.61f;
-					float num29 = (float)rect.Left + (float)rect.Width * 0.33f;
-					float num30 = (float)rect.Left + (float)rect.Width * 0.48f;
-					g.DrawLine(pen, num25, num22, num26, num22);
-					g.DrawLine(pen, num25, num23, num26, num23);
-					g.DrawLine(pen, num25, num24, num26, num24);
-					g.DrawLine(pen, num28, num22 - num27, num28, num22 + num27);
-					g.DrawLine(pen, num29, num23 - num27, num29, num23 + num27);
-					g.DrawLine(pen, num30, num24 - num27, num30, num24 + num27);
+					float topLineY = (float)rect.Top + (float)rect.Height * 0.21f;
+					float middleLineY = (float)rect.Top + (float)rect.Height * 0.5f;
+					float bottomLineY = (float)rect.Top + (float)rect.Height * 0.79f;
+					float leftX = (float)rect.Left + (float)rect.Width * 0.08f;
+					float rightX = (float)rect.Right - (float)rect.Width * 0.08f;
+					float knobHalfHeight = (float)rect.Height * 0.13f;
+					float topKnobX = (float)rect.Left + (float)rect.Width * 0.61f;
+					float middleKnobX = (float)rect.Left + (float)rect.Width * 0.33f;
+					float bottomKnobX = (float)rect.Left + (float)rect.Width * 0.48f;
+					g.DrawLine(pen, leftX, topLineY, rightX, topLineY);
+					g.DrawLine(pen, leftX, middleLineY, rightX, middleLineY);
+					g.DrawLine(pen, leftX, bottomLineY, rightX, bottomLineY);
+					g.DrawLine(pen, topKnobX, topLineY - knobHalfHeight, topKnobX, topLineY + knobHalfHeight);
+					g.DrawLine(pen, middleKnobX, middleLineY - knobHalfHeight, middleKnobX, middleLineY + knobHalfHeight);
+					g.DrawLine(pen, bottomKnobX, bottomLineY - knobHalfHeight, bottomKnobX, bottomLineY + knobHalfHeight);
 					return;
 				}
 				if (glyph == BatchGlyphKind.Bag)
 				{
-					float num31 = (float)rect.Left + (float)rect.Width * 0.1f;
-					float num32 = (float)rect.Top + (float)rect.Height * 0.25f;
-					float num33 = (float)rect.Width * 0.8f;
-					float num34 = (float)rect.Height * 0.67f;
-					using (GraphicsPath graphicsPath3 = RoundedButton.CreateRoundPath(Rectangle.Round(new RectangleF(num31, num32, num33, num34)), Math.Max(2, (int)Math.Round((double)((float)rect.Width * 0.1f)))))
+					float bodyLeft = (float)rect.Left + (float)rect.Width * 0.1f;
+					float bodyTop = (float)rect.Top + (float)rect.Height * 0.25f;
+					float bodyWidth = (float)rect.Width * 0.8f;
+					float bodyHeight = (float)rect.Height * 0.67f;
+					using (GraphicsPath bodyPath = RoundedButton.CreateRoundPath(Rectangle.Round(new RectangleF(bodyLeft, bodyTop, bodyWidth, bodyHeight)), Math.Max(2, (int)Math.Round((double)((float)rect.Width * 0.1f)))))
 					{
-						g.DrawPath(pen, graphicsPath3);
+						g.DrawPath(pen, bodyPath);
 					}
 					g.DrawArc(pen, (float)rect.Left + (float)rect.Width * 0.33f, (float)rect.Top + (float)rect.Height * 0.05f, (float)rect.Width * 0.34f, (float)rect.Height * 0.4f, 180f, 180f);
 					g.DrawArc(pen, (float)rect.Left + (float)rect.Width * 0.31f, (float)rect.Top + (float)rect.Height * 0.35f, (float)rect.Width * 0.38f, (float)rect.Height * 0.25f, 0f, 180f);
@@ -1098,9 +1098,9 @@ namespace QianchuanAuto
 				}
 				if (glyph == BatchGlyphKind.Skip)
 				{
-					using (SolidBrush solidBrush = new SolidBrush(color))
+					using (SolidBrush skipBrush = new SolidBrush(color))
 					{
-						g.FillPolygon(solidBrush, new PointF[]
+						g.FillPolygon(skipBrush, new PointF[]
 						{
 							new PointF(rect.Left + rect.Width * 0.2f, rect.Top + rect.Height * 0.18f),
 							new PointF(rect.Left + rect.Width * 0.2f, rect.Bottom - rect.Height * 0.18f),
@@ -1112,22 +1112,22 @@ namespace QianchuanAuto
 				}
 				if (glyph == BatchGlyphKind.Pause)
 				{
-					using (Pen pen3 = new Pen(color, Math.Max(2.2f, (float)rect.Width * 0.16f)))
+					using (Pen barPen = new Pen(color, Math.Max(2.2f, (float)rect.Width * 0.16f)))
 					{
 						// Flat caps keep the pause bars at exactly the computed length; round caps
 						// would make them longer.
-						pen3.StartCap = LineCap.Flat;
-						pen3.EndCap = LineCap.Flat;
-						g.DrawLine(pen3, (float)rect.Left + (float)rect.Width * 0.34f, (float)rect.Top + (float)rect.Height * 0.2f, (float)rect.Left + (float)rect.Width * 0.34f, (float)rect.Bottom - (float)rect.Height * 0.2f);
-						g.DrawLine(pen3, (float)rect.Right - (float)rect.Width * 0.34f, (float)rect.Top + (float)rect.Height * 0.2f, (float)rect.Right - (float)rect.Width * 0.34f, (float)rect.Bottom - (float)rect.Height * 0.2f);
+						barPen.StartCap = LineCap.Flat;
+						barPen.EndCap = LineCap.Flat;
+						g.DrawLine(barPen, (float)rect.Left + (float)rect.Width * 0.34f, (float)rect.Top + (float)rect.Height * 0.2f, (float)rect.Left + (float)rect.Width * 0.34f, (float)rect.Bottom - (float)rect.Height * 0.2f);
+						g.DrawLine(barPen, (float)rect.Right - (float)rect.Width * 0.34f, (float)rect.Top + (float)rect.Height * 0.2f, (float)rect.Right - (float)rect.Width * 0.34f, (float)rect.Bottom - (float)rect.Height * 0.2f);
 						return;
 					}
 				}
 				if (glyph == BatchGlyphKind.Play)
 				{
-					using (SolidBrush solidBrush2 = new SolidBrush(color))
+					using (SolidBrush playBrush = new SolidBrush(color))
 					{
-						g.FillPolygon(solidBrush2, new PointF[]
+						g.FillPolygon(playBrush, new PointF[]
 						{
 							new PointF(rect.Left + rect.Width * 0.28f, rect.Top + rect.Height * 0.16f),
 							new PointF(rect.Left + rect.Width * 0.28f, rect.Bottom - rect.Height * 0.16f),
@@ -1138,16 +1138,16 @@ namespace QianchuanAuto
 				}
 				if (glyph == BatchGlyphKind.Cancel)
 				{
-					using (SolidBrush solidBrush3 = new SolidBrush(color))
+					using (SolidBrush circleBrush = new SolidBrush(color))
 					{
-						g.FillEllipse(solidBrush3, rect);
+						g.FillEllipse(circleBrush, rect);
 					}
-					using (Pen pen4 = new Pen(Color.White, Math.Max(1.35f, (float)rect.Width * 0.085f)))
+					using (Pen crossPen = new Pen(Color.White, Math.Max(1.35f, (float)rect.Width * 0.085f)))
 					{
-						pen4.StartCap = LineCap.Round;
-						pen4.EndCap = LineCap.Round;
-						g.DrawLine(pen4, (float)rect.Left + (float)rect.Width * 0.34f, (float)rect.Top + (float)rect.Height * 0.34f, (float)rect.Right - (float)rect.Width * 0.34f, (float)rect.Bottom - (float)rect.Height * 0.34f);
-						g.DrawLine(pen4, (float)rect.Right - (float)rect.Width * 0.34f, (float)rect.Top + (float)rect.Height * 0.34f, (float)rect.Left + (float)rect.Width * 0.34f, (float)rect.Bottom - (float)rect.Height * 0.34f);
+						crossPen.StartCap = LineCap.Round;
+						crossPen.EndCap = LineCap.Round;
+						g.DrawLine(crossPen, (float)rect.Left + (float)rect.Width * 0.34f, (float)rect.Top + (float)rect.Height * 0.34f, (float)rect.Right - (float)rect.Width * 0.34f, (float)rect.Bottom - (float)rect.Height * 0.34f);
+						g.DrawLine(crossPen, (float)rect.Right - (float)rect.Width * 0.34f, (float)rect.Top + (float)rect.Height * 0.34f, (float)rect.Left + (float)rect.Width * 0.34f, (float)rect.Bottom - (float)rect.Height * 0.34f);
 					}
 				}
 			}
@@ -1192,20 +1192,20 @@ namespace QianchuanAuto
 					return;
 				case SidebarIconKind.Account:
 				{
-					RectangleF rectangleF = new RectangleF(left + width * 0.03f, top + height * 0.13f, width * 0.94f, height * 0.74f);
-					using (GraphicsPath graphicsPath = new GraphicsPath())
+					RectangleF cardRect = new RectangleF(left + width * 0.03f, top + height * 0.13f, width * 0.94f, height * 0.74f);
+					using (GraphicsPath cardPath = new GraphicsPath())
 					{
-						float num11 = Math.Max(2.5f, width * 0.08f);
-						float num12 = num11 * 2f;
-						graphicsPath.AddArc(rectangleF.Left, rectangleF.Top, num12, num12, 180f, 90f);
-						graphicsPath.AddArc(rectangleF.Right - num12, rectangleF.Top, num12, num12, 270f, 90f);
-						graphicsPath.AddArc(rectangleF.Right - num12, rectangleF.Bottom - num12, num12, num12, 0f, 90f);
-						graphicsPath.AddArc(rectangleF.Left, rectangleF.Bottom - num12, num12, num12, 90f, 90f);
-						graphicsPath.CloseFigure();
-						g.DrawPath(pen, graphicsPath);
+						float cornerRadius = Math.Max(2.5f, width * 0.08f);
+						float cornerDiameter = cornerRadius * 2f;
+						cardPath.AddArc(cardRect.Left, cardRect.Top, cornerDiameter, cornerDiameter, 180f, 90f);
+						cardPath.AddArc(cardRect.Right - cornerDiameter, cardRect.Top, cornerDiameter, cornerDiameter, 270f, 90f);
+						cardPath.AddArc(cardRect.Right - cornerDiameter, cardRect.Bottom - cornerDiameter, cornerDiameter, cornerDiameter, 0f, 90f);
+						cardPath.AddArc(cardRect.Left, cardRect.Bottom - cornerDiameter, cornerDiameter, cornerDiameter, 90f, 90f);
+						cardPath.CloseFigure();
+						g.DrawPath(pen, cardPath);
 					}
-					g.DrawLine(pen, rectangleF.Left + width * 0.08f, rectangleF.Top + height * 0.23f, rectangleF.Right - width * 0.08f, rectangleF.Top + height * 0.23f);
-					g.DrawEllipse(pen, rectangleF.Left + width * 0.6f, rectangleF.Top + height * 0.44f, width * 0.13f, height * 0.13f);
+					g.DrawLine(pen, cardRect.Left + width * 0.08f, cardRect.Top + height * 0.23f, cardRect.Right - width * 0.08f, cardRect.Top + height * 0.23f);
+					g.DrawEllipse(pen, cardRect.Left + width * 0.6f, cardRect.Top + height * 0.44f, width * 0.13f, height * 0.13f);
 					return;
 				}
 				case SidebarIconKind.Search:
@@ -1214,8 +1214,8 @@ namespace QianchuanAuto
 					return;
 				case SidebarIconKind.Refresh:
 				{
-					RectangleF rect2 = new RectangleF(left + width * 0.12f, top + height * 0.12f, width * 0.76f, height * 0.76f);
-					g.DrawArc(pen, rect2, -52f, 278f);
+					RectangleF arcRect = new RectangleF(left + width * 0.12f, top + height * 0.12f, width * 0.76f, height * 0.76f);
+					g.DrawArc(pen, arcRect, -52f, 278f);
 					g.DrawLines(pen, new PointF[]
 					{
 						new PointF(right - width * 0.04f, top + height * 0.14f),
@@ -1226,18 +1226,18 @@ namespace QianchuanAuto
 				}
 				case SidebarIconKind.AutoPlanRefresh:
 				{
-					RectangleF rect3 = new RectangleF(left + width * 0.08f, top + height * 0.08f, width * 0.84f, height * 0.84f);
-					g.DrawArc(pen, rect3, 200f, 135f);
-					g.DrawArc(pen, rect3, 20f, 135f);
-					using (SolidBrush solidBrush = new SolidBrush(pen.Color))
+					RectangleF arcRect = new RectangleF(left + width * 0.08f, top + height * 0.08f, width * 0.84f, height * 0.84f);
+					g.DrawArc(pen, arcRect, 200f, 135f);
+					g.DrawArc(pen, arcRect, 20f, 135f);
+					using (SolidBrush arrowBrush = new SolidBrush(pen.Color))
 					{
-						g.FillPolygon(solidBrush, new PointF[]
+						g.FillPolygon(arrowBrush, new PointF[]
 						{
 							new PointF(right - width * 0.02f, top + height * 0.43f),
 							new PointF(right - width * 0.27f, top + height * 0.28f),
 							new PointF(right - width * 0.23f, top + height * 0.53f)
 						});
-						g.FillPolygon(solidBrush, new PointF[]
+						g.FillPolygon(arrowBrush, new PointF[]
 						{
 							new PointF(left + width * 0.02f, top + height * 0.57f),
 							new PointF(left + width * 0.27f, top + height * 0.72f),
@@ -1247,9 +1247,9 @@ namespace QianchuanAuto
 					return;
 				}
 				case SidebarIconKind.ShieldCheck:
-					using (GraphicsPath graphicsPath2 = new GraphicsPath())
+					using (GraphicsPath shieldPath = new GraphicsPath())
 					{
-						graphicsPath2.AddLines(new PointF[]
+						shieldPath.AddLines(new PointF[]
 						{
 							new PointF(centerX, top),
 							new PointF(right - width * 0.08f, top + height * 0.18f),
@@ -1258,8 +1258,8 @@ namespace QianchuanAuto
 							new PointF(left + width * 0.16f, top + height * 0.63f),
 							new PointF(left + width * 0.08f, top + height * 0.18f)
 						});
-						graphicsPath2.CloseFigure();
-						g.DrawPath(pen, graphicsPath2);
+						shieldPath.CloseFigure();
+						g.DrawPath(pen, shieldPath);
 					}
 					g.DrawLines(pen, new PointF[]
 					{
@@ -1289,31 +1289,31 @@ namespace QianchuanAuto
 				{
 					// The two overlapping squares are offset by 62% of their side, so the pair
 					// spans 1.62 sides and is centered on the icon.
-					float num13 = Math.Max(8f, Math.Min(width, height) * 0.56f);
-					float num14 = num13 * 0.62f;
-					float num15 = num13 + num14;
-					float num16 = centerX - num15 / 2f;
-					float num17 = centerY - num15 / 2f;
-					using (GraphicsPath graphicsPath3 = RoundedButton.CreateRoundPath(Rectangle.Round(new RectangleF(num16, num17, num13, num13)), Math.Max(2, (int)Math.Round((double)(num13 * 0.27f)))))
+					float squareSize = Math.Max(8f, Math.Min(width, height) * 0.56f);
+					float squareOffset = squareSize * 0.62f;
+					float pairSize = squareSize + squareOffset;
+					float pairLeft = centerX - pairSize / 2f;
+					float pairTop = centerY - pairSize / 2f;
+					using (GraphicsPath firstSquarePath = RoundedButton.CreateRoundPath(Rectangle.Round(new RectangleF(pairLeft, pairTop, squareSize, squareSize)), Math.Max(2, (int)Math.Round((double)(squareSize * 0.27f)))))
 					{
-						using (GraphicsPath graphicsPath4 = RoundedButton.CreateRoundPath(Rectangle.Round(new RectangleF(num16 + num14, num17 + num14, num13, num13)), Math.Max(2, (int)Math.Round((double)(num13 * 0.27f)))))
+						using (GraphicsPath secondSquarePath = RoundedButton.CreateRoundPath(Rectangle.Round(new RectangleF(pairLeft + squareOffset, pairTop + squareOffset, squareSize, squareSize)), Math.Max(2, (int)Math.Round((double)(squareSize * 0.27f)))))
 						{
-							using (Pen pen2 = new Pen(color, Math.Max(1.7f, Math.Min((float)rect.Width, (float)rect.Height) * 0.085f)))
+							using (Pen linkPen = new Pen(color, Math.Max(1.7f, Math.Min((float)rect.Width, (float)rect.Height) * 0.085f)))
 							{
-								pen2.StartCap = LineCap.Round;
-								pen2.EndCap = LineCap.Round;
-								pen2.LineJoin = LineJoin.Round;
-								g.DrawPath(pen2, graphicsPath3);
-								g.DrawPath(pen2, graphicsPath4);
+								linkPen.StartCap = LineCap.Round;
+								linkPen.EndCap = LineCap.Round;
+								linkPen.LineJoin = LineJoin.Round;
+								g.DrawPath(linkPen, firstSquarePath);
+								g.DrawPath(linkPen, secondSquarePath);
 							}
 						}
 					}
 					return;
 				}
 				case SidebarIconKind.Play:
-					using (SolidBrush solidBrush2 = new SolidBrush(color))
+					using (SolidBrush playBrush = new SolidBrush(color))
 					{
-						g.FillPolygon(solidBrush2, new PointF[]
+						g.FillPolygon(playBrush, new PointF[]
 						{
 							new PointF(left + width * 0.3f, top + height * 0.16f),
 							new PointF(left + width * 0.3f, bottom - height * 0.16f),
@@ -1335,16 +1335,16 @@ namespace QianchuanAuto
 				case SidebarIconKind.Trash:
 					g.DrawLine(pen, left + width * 0.16f, top + height * 0.27f, right - width * 0.16f, top + height * 0.27f);
 					g.DrawLine(pen, left + width * 0.37f, top + height * 0.12f, right - width * 0.37f, top + height * 0.12f);
-					using (GraphicsPath graphicsPath5 = new GraphicsPath())
+					using (GraphicsPath binPath = new GraphicsPath())
 					{
-						graphicsPath5.AddLines(new PointF[]
+						binPath.AddLines(new PointF[]
 						{
 							new PointF(left + width * 0.25f, top + height * 0.36f),
 							new PointF(left + width * 0.31f, bottom - height * 0.1f),
 							new PointF(right - width * 0.31f, bottom - height * 0.1f),
 							new PointF(right - width * 0.25f, top + height * 0.36f)
 						});
-						g.DrawPath(pen, graphicsPath5);
+						g.DrawPath(pen, binPath);
 					}
 					g.DrawLine(pen, left + width * 0.43f, top + height * 0.44f, left + width * 0.45f, bottom - height * 0.22f);
 					g.DrawLine(pen, right - width * 0.43f, top + height * 0.44f, right - width * 0.45f, bottom - height * 0.22f);
@@ -1390,9 +1390,9 @@ namespace QianchuanAuto
 					g.DrawLine(pen, right - width * 0.12f, bottom - height * 0.02f, right - width * 0.12f, bottom - height * 0.23f);
 					return;
 				case SidebarIconKind.Image:
-					using (GraphicsPath graphicsPath6 = RoundedButton.CreateRoundPath(Rectangle.Round(new RectangleF(left, top, width, height)), 4))
+					using (GraphicsPath framePath = RoundedButton.CreateRoundPath(Rectangle.Round(new RectangleF(left, top, width, height)), 4))
 					{
-						g.DrawPath(pen, graphicsPath6);
+						g.DrawPath(pen, framePath);
 					}
 					g.DrawEllipse(pen, right - width * 0.28f, top + height * 0.16f, width * 0.13f, height * 0.13f);
 					g.DrawLines(pen, new PointF[]
@@ -1406,9 +1406,9 @@ namespace QianchuanAuto
 					return;
 				case SidebarIconKind.Ai:
 				{
-					using (GraphicsPath graphicsPath7 = RoundedButton.CreateRoundPath(Rectangle.Round(new RectangleF(left, top, width, height)), 4))
+					using (GraphicsPath framePath = RoundedButton.CreateRoundPath(Rectangle.Round(new RectangleF(left, top, width, height)), 4))
 					{
-						g.DrawPath(pen, graphicsPath7);
+						g.DrawPath(pen, framePath);
 					}
 					using (Font font = AppTheme.Font(Math.Max(7.5f, (float)rect.Height * 0.29f), FontStyle.Regular))
 					{
@@ -1417,9 +1417,9 @@ namespace QianchuanAuto
 					return;
 				}
 				case SidebarIconKind.Video:
-					using (GraphicsPath graphicsPath17 = RoundedButton.CreateRoundPath(Rectangle.Round(new RectangleF(left, top, width, height)), 4))
+					using (GraphicsPath framePath = RoundedButton.CreateRoundPath(Rectangle.Round(new RectangleF(left, top, width, height)), 4))
 					{
-						g.DrawPath(pen, graphicsPath17);
+						g.DrawPath(pen, framePath);
 					}
 					// The camera lens is drawn to the right of the box edge, up to 24% of the
 					// width past it, so it can spill outside the icon rectangle.
@@ -1443,17 +1443,17 @@ namespace QianchuanAuto
 						g.DrawPath(pen, calculatorPath);
 					}
 					g.DrawLine(pen, left + width * 0.18f, top + height * 0.28f, right - width * 0.18f, top + height * 0.28f);
-					using (SolidBrush solidBrush5 = new SolidBrush(color))
+					using (SolidBrush keyBrush = new SolidBrush(color))
 					{
 						for (int k = 0; k < 2; k++)
 						{
 							for (int l = 0; l < 3; l++)
 							{
-								float num30 = left + width * (0.23f + (float)l * 0.27f);
-								float num31 = top + height * (0.55f + (float)k * 0.22f);
+								float keyX = left + width * (0.23f + (float)l * 0.27f);
+								float keyY = top + height * (0.55f + (float)k * 0.22f);
 								// Keys are fixed 3 pixel dots placed on a 3 by 2 grid in relative
 								// positions.
-								g.FillEllipse(solidBrush5, num30 - 1.5f, num31 - 1.5f, 3f, 3f);
+								g.FillEllipse(keyBrush, keyX - 1.5f, keyY - 1.5f, 3f, 3f);
 							}
 						}
 					}
@@ -1461,68 +1461,68 @@ namespace QianchuanAuto
 				}
 				case SidebarIconKind.Report:
 				{
-					float num18 = width * 0.28f;
+					float foldSize = width * 0.28f;
 					g.DrawLines(pen, new PointF[]
 					{
 						new PointF(left + 2f, top),
-						new PointF(right - num18, top),
-						new PointF(right, top + num18),
+						new PointF(right - foldSize, top),
+						new PointF(right, top + foldSize),
 						new PointF(right, bottom),
 						new PointF(left + 2f, bottom),
 						new PointF(left + 2f, top)
 					});
-					g.DrawLine(pen, right - num18, top, right - num18, top + num18);
-					g.DrawLine(pen, right - num18, top + num18, right, top + num18);
+					g.DrawLine(pen, right - foldSize, top, right - foldSize, top + foldSize);
+					g.DrawLine(pen, right - foldSize, top + foldSize, right, top + foldSize);
 					g.DrawLine(pen, left + width * 0.2f, top + height * 0.52f, right - width * 0.16f, top + height * 0.52f);
 					g.DrawLine(pen, left + width * 0.2f, top + height * 0.7f, right - width * 0.16f, top + height * 0.7f);
 					return;
 				}
 				case SidebarIconKind.QueueList:
 				{
-					using (SolidBrush solidBrush3 = new SolidBrush(color))
+					using (SolidBrush rowBrush = new SolidBrush(color))
 					{
-						float num19 = Math.Max(3f, width * 0.14f);
-						float num20 = Math.Max(2.2f, height * 0.1f);
-						float num21 = left + width * 0.31f;
-						float num22 = height * 0.36f;
+						float bulletSize = Math.Max(3f, width * 0.14f);
+						float barThickness = Math.Max(2.2f, height * 0.1f);
+						float barLeft = left + width * 0.31f;
+						float rowSpacing = height * 0.36f;
 						for (int i = 0; i < 3; i++)
 						{
-							float num23 = top + height * 0.06f + (float)i * num22;
-							g.FillRectangle(solidBrush3, left, num23, num19, num19);
-							g.FillRectangle(solidBrush3, num21, num23 + (num19 - num20) / 2f, right - num21, num20);
+							float rowTop = top + height * 0.06f + (float)i * rowSpacing;
+							g.FillRectangle(rowBrush, left, rowTop, bulletSize, bulletSize);
+							g.FillRectangle(rowBrush, barLeft, rowTop + (bulletSize - barThickness) / 2f, right - barLeft, barThickness);
 						}
 					}
 					return;
 				}
 				case SidebarIconKind.PublishFolder:
-					using (GraphicsPath graphicsPath8 = new GraphicsPath())
+					using (GraphicsPath backPath = new GraphicsPath())
 					{
-						using (GraphicsPath graphicsPath9 = new GraphicsPath())
+						using (GraphicsPath frontPath = new GraphicsPath())
 						{
-							graphicsPath8.StartFigure();
-							graphicsPath8.AddLine(left + width * 0.08f, top + height * 0.38f, left + width * 0.08f, top + height * 0.24f);
-							graphicsPath8.AddLine(left + width * 0.08f, top + height * 0.24f, left + width * 0.36f, top + height * 0.24f);
-							graphicsPath8.AddLine(left + width * 0.36f, top + height * 0.24f, left + width * 0.47f, top + height * 0.39f);
-							graphicsPath8.AddLine(left + width * 0.47f, top + height * 0.39f, right - width * 0.07f, top + height * 0.39f);
-							g.DrawPath(pen, graphicsPath8);
-							graphicsPath9.StartFigure();
-							graphicsPath9.AddLine(left + width * 0.06f, top + height * 0.4f, right - width * 0.05f, top + height * 0.4f);
-							graphicsPath9.AddLine(right - width * 0.05f, top + height * 0.4f, right - width * 0.16f, bottom - height * 0.11f);
-							graphicsPath9.AddLine(right - width * 0.16f, bottom - height * 0.11f, left + width * 0.15f, bottom - height * 0.11f);
-							graphicsPath9.AddLine(left + width * 0.15f, bottom - height * 0.11f, left + width * 0.06f, top + height * 0.4f);
-							graphicsPath9.CloseFigure();
-							g.DrawPath(pen, graphicsPath9);
+							backPath.StartFigure();
+							backPath.AddLine(left + width * 0.08f, top + height * 0.38f, left + width * 0.08f, top + height * 0.24f);
+							backPath.AddLine(left + width * 0.08f, top + height * 0.24f, left + width * 0.36f, top + height * 0.24f);
+							backPath.AddLine(left + width * 0.36f, top + height * 0.24f, left + width * 0.47f, top + height * 0.39f);
+							backPath.AddLine(left + width * 0.47f, top + height * 0.39f, right - width * 0.07f, top + height * 0.39f);
+							g.DrawPath(pen, backPath);
+							frontPath.StartFigure();
+							frontPath.AddLine(left + width * 0.06f, top + height * 0.4f, right - width * 0.05f, top + height * 0.4f);
+							frontPath.AddLine(right - width * 0.05f, top + height * 0.4f, right - width * 0.16f, bottom - height * 0.11f);
+							frontPath.AddLine(right - width * 0.16f, bottom - height * 0.11f, left + width * 0.15f, bottom - height * 0.11f);
+							frontPath.AddLine(left + width * 0.15f, bottom - height * 0.11f, left + width * 0.06f, top + height * 0.4f);
+							frontPath.CloseFigure();
+							g.DrawPath(pen, frontPath);
 						}
 					}
 					return;
 				case SidebarIconKind.PublishCopy:
 				{
-					using (GraphicsPath graphicsPath10 = RoundedButton.CreateRoundPath(Rectangle.Round(new RectangleF(left + width * 0.08f, top + height * 0.05f, width * 0.66f, height * 0.76f)), 3))
+					using (GraphicsPath backPagePath = RoundedButton.CreateRoundPath(Rectangle.Round(new RectangleF(left + width * 0.08f, top + height * 0.05f, width * 0.66f, height * 0.76f)), 3))
 					{
-						using (GraphicsPath graphicsPath11 = RoundedButton.CreateRoundPath(Rectangle.Round(new RectangleF(left + width * 0.26f, top + height * 0.19f, width * 0.66f, height * 0.76f)), 3))
+						using (GraphicsPath frontPagePath = RoundedButton.CreateRoundPath(Rectangle.Round(new RectangleF(left + width * 0.26f, top + height * 0.19f, width * 0.66f, height * 0.76f)), 3))
 						{
-							g.DrawPath(pen, graphicsPath10);
-							g.DrawPath(pen, graphicsPath11);
+							g.DrawPath(pen, backPagePath);
+							g.DrawPath(pen, frontPagePath);
 						}
 					}
 					g.DrawLine(pen, left + width * 0.39f, top + height * 0.43f, right - width * 0.17f, top + height * 0.43f);
@@ -1532,9 +1532,9 @@ namespace QianchuanAuto
 				}
 				case SidebarIconKind.PublishMonitor:
 				{
-					using (GraphicsPath graphicsPath12 = RoundedButton.CreateRoundPath(Rectangle.Round(new RectangleF(left + width * 0.04f, top + height * 0.06f, width * 0.92f, height * 0.64f)), 3))
+					using (GraphicsPath screenPath = RoundedButton.CreateRoundPath(Rectangle.Round(new RectangleF(left + width * 0.04f, top + height * 0.06f, width * 0.92f, height * 0.64f)), 3))
 					{
-						g.DrawPath(pen, graphicsPath12);
+						g.DrawPath(pen, screenPath);
 					}
 					g.DrawLine(pen, centerX, top + height * 0.7f, centerX, bottom - height * 0.12f);
 					g.DrawLine(pen, left + width * 0.27f, bottom - height * 0.12f, right - width * 0.27f, bottom - height * 0.12f);
@@ -1543,10 +1543,10 @@ namespace QianchuanAuto
 				case SidebarIconKind.PublishUserCheck:
 				{
 					g.DrawEllipse(pen, left + width * 0.22f, top + height * 0.04f, width * 0.3f, height * 0.3f);
-					using (GraphicsPath graphicsPath13 = new GraphicsPath())
+					using (GraphicsPath shouldersPath = new GraphicsPath())
 					{
-						graphicsPath13.AddBezier(left + width * 0.07f, bottom - height * 0.1f, left + width * 0.1f, top + height * 0.47f, left + width * 0.63f, top + height * 0.47f, left + width * 0.66f, bottom - height * 0.1f);
-						g.DrawPath(pen, graphicsPath13);
+						shouldersPath.AddBezier(left + width * 0.07f, bottom - height * 0.1f, left + width * 0.1f, top + height * 0.47f, left + width * 0.63f, top + height * 0.47f, left + width * 0.66f, bottom - height * 0.1f);
+						g.DrawPath(pen, shouldersPath);
 					}
 					g.DrawLines(pen, new PointF[]
 					{
@@ -1567,9 +1567,9 @@ namespace QianchuanAuto
 					return;
 				case SidebarIconKind.PublishInfo:
 					g.DrawEllipse(pen, left + width * 0.05f, top + height * 0.05f, width * 0.9f, height * 0.9f);
-					using (SolidBrush solidBrush4 = new SolidBrush(color))
+					using (SolidBrush dotBrush = new SolidBrush(color))
 					{
-						g.FillEllipse(solidBrush4, centerX - 1.6f, top + height * 0.24f, 3.2f, 3.2f);
+						g.FillEllipse(dotBrush, centerX - 1.6f, top + height * 0.24f, 3.2f, 3.2f);
 					}
 					g.DrawLine(pen, centerX, top + height * 0.45f, centerX, bottom - height * 0.2f);
 					return;
@@ -1581,34 +1581,34 @@ namespace QianchuanAuto
 					{
 						// Eight spokes at 45 degree steps run from the outer ring at 38% to 49% of
 						// the size.
-						double num24 = (double)j * 3.1415926535897931 / 4.0;
-						float num25 = centerX + (float)Math.Cos(num24) * width * 0.38f;
-						float num26 = centerY + (float)Math.Sin(num24) * height * 0.38f;
-						float num27 = centerX + (float)Math.Cos(num24) * width * 0.49f;
-						float num28 = centerY + (float)Math.Sin(num24) * height * 0.49f;
-						g.DrawLine(pen, num25, num26, num27, num28);
+						double angle = (double)j * 3.1415926535897931 / 4.0;
+						float innerX = centerX + (float)Math.Cos(angle) * width * 0.38f;
+						float innerY = centerY + (float)Math.Sin(angle) * height * 0.38f;
+						float outerX = centerX + (float)Math.Cos(angle) * width * 0.49f;
+						float outerY = centerY + (float)Math.Sin(angle) * height * 0.49f;
+						g.DrawLine(pen, innerX, innerY, outerX, outerY);
 					}
 					return;
 				}
 				case SidebarIconKind.Bell:
-					using (GraphicsPath graphicsPath14 = new GraphicsPath())
+					using (GraphicsPath bellPath = new GraphicsPath())
 					{
-						graphicsPath14.StartFigure();
-						graphicsPath14.AddBezier(left + width * 0.22f, bottom - height * 0.27f, left + width * 0.29f, bottom - height * 0.42f, left + width * 0.28f, top + height * 0.23f, centerX, top + height * 0.16f);
-						graphicsPath14.AddBezier(centerX, top + height * 0.16f, right - width * 0.28f, top + height * 0.23f, right - width * 0.29f, bottom - height * 0.42f, right - width * 0.22f, bottom - height * 0.27f);
-						graphicsPath14.AddLine(right - width * 0.22f, bottom - height * 0.27f, left + width * 0.22f, bottom - height * 0.27f);
-						g.DrawPath(pen, graphicsPath14);
+						bellPath.StartFigure();
+						bellPath.AddBezier(left + width * 0.22f, bottom - height * 0.27f, left + width * 0.29f, bottom - height * 0.42f, left + width * 0.28f, top + height * 0.23f, centerX, top + height * 0.16f);
+						bellPath.AddBezier(centerX, top + height * 0.16f, right - width * 0.28f, top + height * 0.23f, right - width * 0.29f, bottom - height * 0.42f, right - width * 0.22f, bottom - height * 0.27f);
+						bellPath.AddLine(right - width * 0.22f, bottom - height * 0.27f, left + width * 0.22f, bottom - height * 0.27f);
+						g.DrawPath(pen, bellPath);
 					}
 					g.DrawArc(pen, centerX - width * 0.12f, bottom - height * 0.31f, width * 0.24f, height * 0.22f, 0f, 180f);
 					return;
 				case SidebarIconKind.Headset:
 					g.DrawArc(pen, left + width * 0.12f, top + height * 0.1f, width * 0.76f, height * 0.76f, 190f, 160f);
-					using (GraphicsPath graphicsPath15 = RoundedButton.CreateRoundPath(Rectangle.Round(new RectangleF(left + width * 0.08f, centerY, width * 0.2f, height * 0.34f)), 3))
+					using (GraphicsPath leftCupPath = RoundedButton.CreateRoundPath(Rectangle.Round(new RectangleF(left + width * 0.08f, centerY, width * 0.2f, height * 0.34f)), 3))
 					{
-						using (GraphicsPath graphicsPath16 = RoundedButton.CreateRoundPath(Rectangle.Round(new RectangleF(right - width * 0.28f, centerY, width * 0.2f, height * 0.34f)), 3))
+						using (GraphicsPath rightCupPath = RoundedButton.CreateRoundPath(Rectangle.Round(new RectangleF(right - width * 0.28f, centerY, width * 0.2f, height * 0.34f)), 3))
 						{
-							g.DrawPath(pen, graphicsPath15);
-							g.DrawPath(pen, graphicsPath16);
+							g.DrawPath(pen, leftCupPath);
+							g.DrawPath(pen, rightCupPath);
 						}
 					}
 					g.DrawArc(pen, right - width * 0.34f, bottom - height * 0.27f, width * 0.25f, height * 0.22f, 0f, 90f);
