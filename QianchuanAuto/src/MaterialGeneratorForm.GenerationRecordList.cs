@@ -161,9 +161,7 @@ namespace QianchuanAuto
             generationRecordsListPanel.SuspendLayout();
             try
             {
-                var oldCards = generationRecordsListPanel.Controls.Cast<Control>().ToList();
-                generationRecordsListPanel.Controls.Clear();
-                foreach (var oldCard in oldCards) { DisposeGenerationRecordImages(oldCard); oldCard.Dispose(); }
+                ClearChildControlsWithImages(generationRecordsListPanel);
                 // An empty or null list shows one placeholder card. It carries the same tag as a
                 // real card, so the resize pass below still sizes it.
                 if (jobs == null || jobs.Count == 0)
@@ -285,18 +283,6 @@ namespace QianchuanAuto
 
             card.Controls.Add(row);
             return card;
-        }
-
-        private static void DisposeGenerationRecordImages(Control control)
-        {
-            var picture = control as PictureBox;
-            if (picture != null && picture.Image != null)
-            {
-                var image = picture.Image;
-                picture.Image = null;
-                image.Dispose();
-            }
-            foreach (Control child in control.Controls) DisposeGenerationRecordImages(child);
         }
 
         private static string GenerationJobShopLabel(GenerationJobListItem job)

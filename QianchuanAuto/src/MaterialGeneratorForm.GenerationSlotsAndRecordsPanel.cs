@@ -590,8 +590,7 @@ namespace QianchuanAuto
             generationRecordsListPanel.SuspendLayout();
             try
             {
-                foreach (Control card in generationRecordsListPanel.Controls) DisposeGenerationRecordImages(card);
-                ClearMaterialCardsFromPanel(generationRecordsListPanel);
+                ClearChildControlsWithImages(generationRecordsListPanel);
                 generationRecordsListPanel.Controls.Add(CreateHistoryLoadingCard("正在加载生成记录..."));
             }
             finally

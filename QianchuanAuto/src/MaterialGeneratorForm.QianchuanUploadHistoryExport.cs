@@ -409,10 +409,7 @@ namespace QianchuanAuto
             qianchuanUploadHistoryListPanel.SuspendLayout();
             try
             {
-                var oldRows = qianchuanUploadHistoryListPanel.Controls
-                    .Cast<System.Windows.Forms.Control>().ToList();
-                qianchuanUploadHistoryListPanel.Controls.Clear();
-                foreach (var oldRow in oldRows) oldRow.Dispose();
+                ClearMaterialCardsFromPanel(qianchuanUploadHistoryListPanel);
                 if (!string.IsNullOrWhiteSpace(loadError))
                 {
                     qianchuanUploadHistoryListPanel.Controls.Add(

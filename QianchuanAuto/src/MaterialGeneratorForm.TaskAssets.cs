@@ -226,9 +226,7 @@ namespace QianchuanAuto
                 qianchuanUploadWorkspaceQueuePanel.SuspendLayout();
                 try
                 {
-                    var oldRows = qianchuanUploadWorkspaceQueuePanel.Controls.Cast<Control>().ToList();
-                    qianchuanUploadWorkspaceQueuePanel.Controls.Clear();
-                    foreach (Control oldRow in oldRows) { DisposeGenerationRecordImages(oldRow); oldRow.Dispose(); }
+                    ClearChildControlsWithImages(qianchuanUploadWorkspaceQueuePanel);
                     var assets = VisibleQianchuanUploadAssets().ToList();
                     // An empty asset list shows a single hint label instead of rows. Its width
                     // never drops below 300 pixels, even when the panel is very narrow or not yet
