@@ -105,7 +105,7 @@ namespace QianchuanAuto
                 sessionSlot = (sessionSlot ?? string.Empty).Trim();
                 try
                 {
-                    List<SharedShopRecord> indexed = File.Exists(ShopIndexPath(dataRoot)) ? (JsonSerializer().Deserialize<List<SharedShopRecord>>(File.ReadAllText(ShopIndexPath(dataRoot), Encoding.UTF8)) ?? new List<SharedShopRecord>()) : new List<SharedShopRecord>();
+                    List<SharedShopRecord> indexed = ReadShopIndexFile(dataRoot);
                     // A shop row is removed when any one supplied value matches its platform ID,
                     // ShopKey or session slot. Empty arguments never match, so calling with all
                     // three empty removes nothing from the index.
@@ -278,11 +278,17 @@ namespace QianchuanAuto
         {
             try
             {
-                string path = ShopIndexPath(dataRoot);
-                if (!File.Exists(path)) return new List<SharedShopRecord>();
-                return JsonSerializer().Deserialize<List<SharedShopRecord>>(File.ReadAllText(path, Encoding.UTF8)) ?? new List<SharedShopRecord>();
+                return ReadShopIndexFile(dataRoot);
             }
             catch { return new List<SharedShopRecord>(); }
+        }
+
+        /// <summary>Reads the shop index; an unreadable index throws instead of reading as empty.</summary>
+        private static List<SharedShopRecord> ReadShopIndexFile(string dataRoot)
+        {
+            string path = ShopIndexPath(dataRoot);
+            if (!File.Exists(path)) return new List<SharedShopRecord>();
+            return JsonSerializer().Deserialize<List<SharedShopRecord>>(File.ReadAllText(path, Encoding.UTF8)) ?? new List<SharedShopRecord>();
         }
 
         private static List<SharedProductRecord> LoadCatalogFilesUnindexed(string dataRoot)
@@ -623,11 +629,7 @@ namespace QianchuanAuto
         private static void UpdateShopIndex(string dataRoot, SharedShopRecord updated)
         {
             string path = ShopIndexPath(dataRoot);
-            List<SharedShopRecord> shops = new List<SharedShopRecord>();
-            if (File.Exists(path))
-            {
-                shops = JsonSerializer().Deserialize<List<SharedShopRecord>>(File.ReadAllText(path, Encoding.UTF8)) ?? new List<SharedShopRecord>();
-            }
+            List<SharedShopRecord> shops = ReadShopIndexFile(dataRoot);
             // Drops any existing row for the same shop before adding the new one, so each shop
             // identity has at most one row written by this path. The list is then ordered by the
             // most recent product sync.
