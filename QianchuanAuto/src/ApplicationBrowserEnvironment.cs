@@ -387,10 +387,7 @@ namespace QianchuanAuto {
                 // All shared surfaces use one WebView2 UserDataFolder and
                 // therefore one browser process.
                 if (entry.Shared) {
-                    string optionsText =
-                        (TestRoot == null && String.Equals(directory,SharedDirectory,StringComparison.OrdinalIgnoreCase)
-                         ? "--remote-debugging-address=127.0.0.1 --remote-debugging-port=19990 " : "") +
-                        "--autoplay-policy=no-user-gesture-required";
+                    string optionsText = "--autoplay-policy=no-user-gesture-required";
                     options = new CoreWebView2EnvironmentOptions(optionsText);
                     options.AreBrowserExtensionsEnabled = true;
                 }
