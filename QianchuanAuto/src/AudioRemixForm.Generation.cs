@@ -26,6 +26,7 @@ namespace QianchuanAuto
     {
         private void GenerateStructureReplicaOnly()
         {
+            if (remixRunning) return;
             string ffmpeg = FindFfmpeg();
             if (string.IsNullOrEmpty(ffmpeg))
             {
@@ -69,12 +70,25 @@ namespace QianchuanAuto
             Directory.CreateDirectory(tempRoot);
             Log("开始结构复刻。参考时长：" + referenceDuration.ToString("0.0", System.Globalization.CultureInfo.InvariantCulture) + "秒，镜头数：" + template.Count + "，只套节奏，不复制原视频。");
 
-            for (int i = 1; i <= (int)countBox.Value; i++)
+            // The renders run off the window thread, one job at a time, and stop at a cancel.
+            int count = (int)countBox.Value;
+            string outputFolder = outputBox.Text;
+            remixCancelRequested = false;
+            remixRunning = true;
+            SetRemixRunningUi(true, "正在结构复刻…");
+            System.Threading.Tasks.Task.Run(delegate
             {
-                string output = Path.Combine(outputBox.Text, "结构复刻_" + System.DateTime.Now.ToString("yyyyMMdd_HHmmss") + "_" + i + ".mp4");
-                bool ok = GenerateStructureReplica(ffmpeg, files, template, tempRoot, output, i, random);
-                Log(ok ? "已生成结构复刻视频：" + output : "结构复刻失败：第" + i + "条");
-            }
+                try
+                {
+                    for (int i = 1; i <= count && !remixCancelRequested; i++)
+                    {
+                        string output = Path.Combine(outputFolder, "结构复刻_" + System.DateTime.Now.ToString("yyyyMMdd_HHmmss") + "_" + i + ".mp4");
+                        bool ok = GenerateStructureReplica(ffmpeg, files, template, tempRoot, output, i, random);
+                        Log(ok ? "已生成结构复刻视频：" + output : "结构复刻失败：第" + i + "条");
+                    }
+                }
+                finally { remixRunning = false; SetRemixRunningUi(false, remixCancelRequested ? "任务已取消" : "任务已结束"); }
+            });
         }
 
         private bool GenerateStructureReplica(string ffmpeg, List<string> files, List<double> template, string tempRoot, string output, int index, Random random)
