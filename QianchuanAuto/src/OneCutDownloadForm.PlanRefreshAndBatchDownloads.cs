@@ -325,6 +325,9 @@ namespace QianchuanAuto
         {
             OneCutAccountOption account = null;
             OneCutPlanOption plan = null;
+            // The check runs for a ready target only, with the account and plan it resolves to.
+            if (!targetState.Ready || !TryResolveBackgroundTarget(out account, out plan, false))
+                return;
             CancellationTokenSource operationCts = null;
             CancellationTokenSource replacedCheck = null;
             operationCts = new CancellationTokenSource();
