@@ -542,7 +542,7 @@ namespace QianchuanAuto
                         if (TextValue(Value(bridgeMetadataJson, "verified")) == "true") { item = new Dictionary<string, object>(item); item["trajectory"] = Dictionary(Value(bridgeMetadataJson, "trajectory")); item["mediaCountEvidence"] = Dictionary(Value(bridgeMetadataJson, "mediaCountEvidence")); }
                         else throw new VolcVodTransientHandoffException(TrajectoryFailureMessage(SafeTextValue(Value(bridgeMetadataJson, "failure") ?? string.Empty)));
                     } catch (VolcVodTransientHandoffException ex) { if (ex.InnerException != null && !IsTransientTransportFailure(ex.InnerException)) throw ex.InnerException; throw; }
-                } else { throw new VolcVodTransientHandoffException("账户轨迹缺少已匹配素材的实例与槽位证明"); }
+                }
                 try {
                     VodReadDecisionProvider.ValidateDuplication(item, session, videoId, task);
                 } catch (InvalidOperationException exception) {
