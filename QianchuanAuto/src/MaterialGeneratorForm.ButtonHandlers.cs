@@ -99,13 +99,14 @@ namespace QianchuanAuto
             useStyle.Location = new Point(1065, 22);
             // Captured into a local so the click closure below holds this card's recommendation.
             QianchuanStyleRecommendation capturedStyle = recommendation;
-            // The button does not apply the style itself; it hides the selection view and requests
-            // a fresh plan. In fast planning mode, when analysis is not ready, it runs the
-            // combined analysis instead and skips the plan request.
+            // The button applies this card's style, hides the selection view and requests a fresh
+            // plan. In fast planning mode, when analysis is not ready, it runs the combined
+            // analysis instead and skips the plan request.
             useStyle.Click += async delegate
             {
                 try
                 {
+                    ApplyStyleRecommendation(currentProduct, capturedStyle);
                     materialStyleSelectionVisible = false;
                     materialInlineError = string.Empty;
                     if (IsFastPlanningMode(currentProduct) && !IsAnalysisReadyForMode(currentProduct))
