@@ -147,10 +147,10 @@ namespace QianchuanAuto
             // Nothing to redraw before the style panel host exists.
             if (stylePanelHost == null) return;
             // When the style subpanel is active the whole next-steps area is rebuilt. Otherwise
-            // rows are added to the existing host without clearing it first.
+            // the existing host is cleared and its rows are added again.
 #if false // the rows belong to the foreign style-panel fragment above
             if (nextStepSubpanel == NextStepSubpanel.StylePanel) RenderStreamlinedNextSteps();
-            else AddInlineStyleRecommendationRows(stylePanelHost, currentProduct == null ? null : currentProduct.CachedCreativePlan);
+            else { ClearChildControlsWithImages(stylePanelHost); AddInlineStyleRecommendationRows(stylePanelHost, currentProduct == null ? null : currentProduct.CachedCreativePlan); }
 #endif
         }
 
